@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+using Autodesk.Revit.DB;
+
+namespace WallSplitting
+{
+    /// <summary>
+    /// Holds a revision number with lists of names and element ids.
+    /// </summary>
+    public class RoutingState
+    {
+        public int Revision { get; set; }
+        /// <summary>
+        /// Get-only, so callers change the list in place.
+        /// </summary>
+        public List<string> Names { get; } = new List<string>();
+        public List<ElementId> ElementIds { get; } = new List<ElementId>();
+    }
+}
