@@ -1,0 +1,10 @@
+// Stand-in for Revit's API (host not available here): the Revit session: its version and user.
+namespace Autodesk.Revit.ApplicationServices
+{
+    public class Application
+    {
+        public string VersionNumber { get; set; } = "2025";
+        public string VersionName { get; set; } = "Autodesk Revit 2025";
+        public string Username { get; set; } = System.Environment.UserName;
+    }
+}

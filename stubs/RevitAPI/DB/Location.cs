@@ -1,0 +1,7 @@
+// Stand-in for Revit's API (host not available here): an element's place in the model.
+namespace Autodesk.Revit.DB
+{
+    public class Location
+    {
+    }
+}

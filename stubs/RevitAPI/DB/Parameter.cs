@@ -1,0 +1,58 @@
+// Stand-in for Revit's API (host not available here): a parameter of an element that keeps its value in memory.
+using System;
+
+namespace Autodesk.Revit.DB
+{
+    public class Parameter
+    {
+        private object _value;
+
+        /// <summary>Stand-in only: a parameter on an element, as a test builds it.</summary>
+        public Parameter(Element element, Definition definition, StorageType storageType)
+        {
+            Element = element;
+            Definition = definition;
+            StorageType = storageType;
+        }
+
+        public Element Element { get; }
+        public Definition Definition { get; }
+        public StorageType StorageType { get; }
+        public bool IsReadOnly { get; set; }
+        public bool IsShared => GUID != Guid.Empty;
+        public Guid GUID { get; set; }
+        public ElementId Id { get; set; } = ElementId.InvalidElementId;
+        public bool HasValue => _value != null;
+        public bool UserModifiable => !IsReadOnly;
+
+        public string AsString() => StorageType == StorageType.String ? (string)_value : null;
+        public double AsDouble() => _value is double d ? d : 0.0;
+        public int AsInteger() => _value is int i ? i : 0;
+        public ElementId AsElementId() => _value as ElementId ?? ElementId.InvalidElementId;
+
+        public string AsValueString()
+        {
+            switch (StorageType)
+            {
+                case StorageType.Double: return HasValue ? AsDouble().ToString(System.Globalization.CultureInfo.InvariantCulture) : null;
+                case StorageType.Integer: return HasValue ? AsInteger().ToString() : null;
+                case StorageType.ElementId:
+                    var id = AsElementId();
+                    return Element?.Document?.GetElement(id)?.Name ?? (HasValue ? id.ToString() : null);
+                default: return AsString();
+            }
+        }
+
+        public bool Set(string value) => Store(StorageType.String, value);
+        public bool Set(double value) => Store(StorageType.Double, value);
+        public bool Set(int value) => Store(StorageType.Integer, value);
+        public bool Set(ElementId value) => Store(StorageType.ElementId, value);
+
+        private bool Store(StorageType kind, object value)
+        {
+            if (IsReadOnly || kind != StorageType) return false;
+            _value = value;
+            return true;
+        }
+    }
+}

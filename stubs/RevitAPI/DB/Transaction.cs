@@ -1,0 +1,48 @@
+// Stand-in for Revit's API (host not available here): a transaction that keeps its name and status.
+using System;
+
+namespace Autodesk.Revit.DB
+{
+    public class Transaction : IDisposable
+    {
+        private string _name;
+        private TransactionStatus _status = TransactionStatus.Uninitialized;
+
+        public Transaction(Document document) { Document = document; }
+        public Transaction(Document document, string name) : this(document) { _name = name; }
+
+        public Document Document { get; }
+        public string GetName() => _name;
+        public void SetName(string name) => _name = name;
+        public TransactionStatus GetStatus() => _status;
+        public bool HasStarted() => _status == TransactionStatus.Started;
+        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
+
+        public TransactionStatus Start() => Start(_name);
+        public TransactionStatus Start(string name)
+        {
+            if (_status == TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has already started.");
+            _name = name;
+            return _status = TransactionStatus.Started;
+        }
+
+        public TransactionStatus Commit()
+        {
+            if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has not started.");
+            return _status = TransactionStatus.Committed;
+        }
+
+        public TransactionStatus RollBack()
+        {
+            if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has not started.");
+            return _status = TransactionStatus.RolledBack;
+        }
+
+        public bool IsValidObject => true;
+
+        public void Dispose()
+        {
+            if (_status == TransactionStatus.Started) _status = TransactionStatus.RolledBack;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for Revit's API (host not available here): thrown when an argument is not valid.
+namespace Autodesk.Revit.Exceptions
+{
+    public class ArgumentException : ApplicationException
+    {
+        public ArgumentException() { }
+        public ArgumentException(string message) : base(message) { }
+    }
+}

@@ -1,0 +1,5 @@
+// Stand-in for Revit's API (host not available here): what a command or application returns to the host.
+namespace Autodesk.Revit.UI
+{
+    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+}
