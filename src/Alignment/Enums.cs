@@ -12,7 +12,9 @@ namespace Alignment
     public enum ViewMode
     {
         Standard,
-        Compact
+        Compact,
+        Hidden,
+        Shown
     }
 
     public enum SizeClass

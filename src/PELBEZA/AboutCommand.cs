@@ -26,7 +26,7 @@ namespace PELBEZA
                 {
                     // Read before the dialog, since the window may clear the cached update and the
                     // check below needs the version it was opened for.
-                    string version = UpdateManager.CachedUpdate.Latest;
+                    string version = UpdateManager.CachedUpdate.Version;
                     UpdateWindow w = new UpdateWindow();
                     w.ShowDialog();
 

@@ -699,14 +699,14 @@ namespace PELBEZA
             try
             {
                 if (_statusButton == null || e == null) return;
-                if (UpdateManager.IsArmed(e.Version()))
+                if (UpdateManager.IsArmed(e.Version))
                 {
-                    SetStatusText(e.Version());
+                    SetStatusText(e.Version);
                     return;
                 }
 
                 _statusButton.ItemText = StringTable.UpdateAvailableText() + Environment.NewLine + StringTable.UpdateAvailableText2();
-                _statusButton.ToolTip = StringTable.UpdateToolTipPrefix() + e.Version() + StringTable.UpdateAvailableToolTipSuffix();
+                _statusButton.ToolTip = StringTable.UpdateToolTipPrefix() + e.Version + StringTable.UpdateAvailableToolTipSuffix();
                 _statusButton.LongDescription = StringTable.UpdateAvailableDescription();
             }
             catch { }

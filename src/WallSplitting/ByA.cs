@@ -174,7 +174,7 @@ namespace WallSplitting
             Dictionary<string, int> counts = null;
             try
             {
-                if (!UsageTelemetry.IsTelemetryEnabled())
+                if (!UsageTelemetry.IsTelemetryEnabled)
                 {
                     return;
                 }

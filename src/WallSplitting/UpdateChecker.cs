@@ -72,7 +72,7 @@ namespace WallSplitting
             if (UpdateManager.ChecksDisabled) return UpdateState.Expired;
             if (UpdateManager.IsArmed(info.Version)) return UpdateState.Available;
             if (UpdateManager.IsSkipped(info.Version)) return UpdateState.Blocked;
-            if (UpdateManager.IsSnoozed) return UpdateState.Restricted;
+            if (UpdateManager.IsSnoozed()) return UpdateState.Restricted;
             return UpdateState.Current;
         }
 

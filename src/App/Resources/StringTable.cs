@@ -1,6 +1,8 @@
 // Stand-in for the program's hidden string table (its values are not in this repo and are not
 // recovered): every member the code uses returns its own name. StringAt579 is parsed as a Guid
-// by RulesetStorage, so it returns a made-up Guid.
+// by RulesetStorage, so it returns a made-up Guid; GetStringAt1474 (the byte format of UpdateManager's
+// SHA-256 text) and StringAt463 (the round-trip date format of its stored times) return a format of
+// the form the code needs.
 namespace App.Resources
 {
     public static class StringTable
@@ -2753,7 +2755,7 @@ namespace App.Resources
         public static string GetStringAt1466() => nameof(GetStringAt1466);
         public static string GetStringAt1467() => nameof(GetStringAt1467);
         public static string GetStringAt1469() => nameof(GetStringAt1469);
-        public static string GetStringAt1474() => nameof(GetStringAt1474);
+        public static string GetStringAt1474() => "x2";
         public static string GetStringAt1477() => nameof(GetStringAt1477);
         public static string GetStringAt1478() => nameof(GetStringAt1478);
         public static string GetStringAt1487() => nameof(GetStringAt1487);
@@ -3718,7 +3720,7 @@ namespace App.Resources
         public static string StringAt460() => nameof(StringAt460);
         public static string StringAt461() => nameof(StringAt461);
         public static string StringAt462() => nameof(StringAt462);
-        public static string StringAt463() => nameof(StringAt463);
+        public static string StringAt463() => "o";
         public static string StringAt464() => nameof(StringAt464);
         public static string StringAt465() => nameof(StringAt465);
         public static string StringAt466() => nameof(StringAt466);

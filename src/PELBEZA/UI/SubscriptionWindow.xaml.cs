@@ -107,7 +107,7 @@ namespace PELBEZA.UI
             string deviceId = UpdateManager.GetMachineGuid();
             w.DeviceIdBox.Text = string.IsNullOrEmpty(deviceId) ? "unavailable on this machine" : deviceId;
             w.SeatBox.Text = string.IsNullOrEmpty(seat) ? "not assigned" : seat;
-            w.VersionBox.Text = UpdateManager.GetCurrentVersion() ?? "";
+            w.VersionBox.Text = UpdateManager.GetCurrentVersion ?? "";
             // Decide the enrolment controls before the window first appears, so a machine that already
             // holds its key never flashes an empty box and a live Enrol button on screen.
             try { w.ShowEnrolmentState(); } catch { }
@@ -331,12 +331,12 @@ namespace PELBEZA.UI
         private void PrefillRequester()
         {
             // Saved value wins, then the Windows account, otherwise the field starts empty.
-            string name = UserSettings.RequesterName();
+            string name = UserSettings.RequesterName;
             if (string.IsNullOrWhiteSpace(name)) name = Environment.UserName ?? "";
             NameBox.Text = name;
 
-            PhoneBox.Text = UserSettings.RequesterPhone();
-            EmailBox.Text = UserSettings.RequesterEmail();
+            PhoneBox.Text = UserSettings.RequesterPhone;
+            EmailBox.Text = UserSettings.RequesterEmail;
         }
 
         private void RequestAccessButton_Click(object sender, RoutedEventArgs e)

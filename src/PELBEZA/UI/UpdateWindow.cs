@@ -26,7 +26,7 @@ namespace PELBEZA.UI
 			InitializeComponent();
 			base.Icon = AppIcon.Source;
 			_info = UpdateManager.CachedUpdate;
-			string text = UpdateManager.GetCurrentVersion();
+			string text = UpdateManager.GetCurrentVersion;
 			if (_info == null)
 			{
 				HeadlineText.Text = "You are up to date";
