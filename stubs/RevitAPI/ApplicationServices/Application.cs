@@ -6,5 +6,9 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionNumber { get; set; } = "2025";
         public string VersionName { get; set; } = "Autodesk Revit 2025";
         public string Username { get; set; } = System.Environment.UserName;
+        public string VersionBuild { get; set; } = "25.0.0.0";
+        public double ShortCurveTolerance { get; set; } = 0.00256;
+        public static bool IsLoggedIn { get; set; }
+        public Autodesk.Revit.DB.DocumentSet Documents { get; } = new Autodesk.Revit.DB.DocumentSet();
     }
 }

@@ -1,5 +1,7 @@
 // Stand-in for Revit's API (host not available here): the running session as seen by a command.
+using System;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI.Events;
 
 namespace Autodesk.Revit.UI
 {
@@ -8,5 +10,13 @@ namespace Autodesk.Revit.UI
         public UIApplication(Autodesk.Revit.ApplicationServices.Application application) { Application = application; }
         public Autodesk.Revit.ApplicationServices.Application Application { get; }
         public UIDocument ActiveUIDocument { get; set; }
+        public IntPtr MainWindowHandle => IntPtr.Zero;
+        public event EventHandler<DialogBoxShowingEventArgs> DialogBoxShowing;
+        /// <summary>Stand-in only: shows a dialog to the handlers of DialogBoxShowing, as the host does before it shows one; returns the result they chose (0 when none did).</summary>
+        public int RaiseDialogBoxShowing(DialogBoxShowingEventArgs e)
+        {
+            DialogBoxShowing?.Invoke(this, e);
+            return e.OverriddenResult;
+        }
     }
 }
