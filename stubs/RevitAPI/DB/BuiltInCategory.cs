@@ -83,5 +83,6 @@ namespace Autodesk.Revit.DB
         OST_Walls = -2000076,
         OST_Welds = -2000077,
         OST_Windows = -2000078,
+        OST_Materials = -2001000,
     }
 }

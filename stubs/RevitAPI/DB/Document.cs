@@ -56,5 +56,70 @@ namespace Autodesk.Revit.DB
 
         public ICollection<ElementId> Delete(ICollection<ElementId> elementIds) =>
             elementIds.ToList().SelectMany(Delete).ToList();
+        public View ActiveView { get; set; }
+        private Autodesk.Revit.Creation.Document _create;
+        public Autodesk.Revit.Creation.Document Create => _create ??= new Autodesk.Revit.Creation.Document(this);
+        private Settings _settings;
+        public Settings Settings => _settings ??= new Settings(this);
+        /// <summary>The project information element; made the first time it is asked for, as a project always has one.</summary>
+        public ProjectInfo ProjectInformation =>
+            IsFamilyDocument ? null : AllElements.OfType<ProjectInfo>().FirstOrDefault() ?? AddElement(new ProjectInfo { Name = "Project Information" });
+        /// <summary>The active project location; made the first time it is asked for ("Internal"), as a project always has one.</summary>
+        public ProjectLocation ActiveProjectLocation
+        {
+            get => _activeProjectLocation ?? (_activeProjectLocation = AllElements.OfType<ProjectLocation>().FirstOrDefault() ?? AddElement(new ProjectLocation { Name = "Internal" }));
+            set => _activeProjectLocation = value;
+        }
+        private ProjectLocation _activeProjectLocation;
+        public ProjectLocationSet ProjectLocations { get { var active = ActiveProjectLocation; return new ProjectLocationSet(AllElements.OfType<ProjectLocation>()); } }
+        private Units _units = new Units(UnitSystem.Imperial);
+        public Units GetUnits() => _units;
+        public void SetUnits(Units units) => _units = units ?? new Units(UnitSystem.Imperial);
+        public UnitSystem DisplayUnitSystem => _units.UnitSystem;
+        /// <summary>True while a transaction of this document is open.</summary>
+        public bool IsModifiable => OpenTransactionCount > 0;
+        internal int OpenTransactionCount { get; set; }
+        /// <summary>Stand-in only: how many times Regenerate was called.</summary>
+        public int RegenerateCount { get; private set; }
+        public void Regenerate() => RegenerateCount++;
+        public void AutoJoinElements() { }
+        /// <summary>The family document of a loadable family (a new, empty family document the first time).</summary>
+        public Document EditFamily(Family loadedFamily)
+        {
+            if (loadedFamily == null || loadedFamily.IsInPlace || !loadedFamily.IsEditable) throw new Autodesk.Revit.Exceptions.ArgumentException("The family cannot be edited.");
+            if (!_familyDocuments.TryGetValue(loadedFamily.Id.Value, out var familyDocument))
+            {
+                familyDocument = new Document(loadedFamily.Name, string.Empty) { IsFamilyDocument = true, Application = Application };
+                _familyDocuments[loadedFamily.Id.Value] = familyDocument;
+            }
+            return familyDocument;
+        }
+        private readonly Dictionary<long, Document> _familyDocuments = new Dictionary<long, Document>();
+        /// <summary>The room containing the point (last phase), or null.</summary>
+        public Autodesk.Revit.DB.Architecture.Room GetRoomAtPoint(XYZ point) =>
+            AllElements.OfType<Autodesk.Revit.DB.Architecture.Room>().FirstOrDefault(r => r.IsPointInRoom(point));
+        /// <summary>Stand-in only: whether Close was called.</summary>
+        public bool IsClosed { get; private set; }
+        public bool Close() => Close(true);
+        public bool Close(bool saveModified) { if (saveModified && IsModified) Save(); IsClosed = true; return true; }
+        /// <summary>Saving records nothing on disk here; the document just stops being modified.</summary>
+        public void Save() { if (IsReadOnly) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is read-only."); IsModified = false; }
+        public void SaveAs(string filepath) { PathName = filepath; Title = System.IO.Path.GetFileNameWithoutExtension(filepath); IsModified = false; }
+        /// <summary>The element types of the given categories (all when empty) that no element uses.</summary>
+        public ISet<ElementId> GetUnusedElements(ISet<ElementId> categories)
+        {
+            var used = new HashSet<ElementId>(AllElements.Select(e => e.GetTypeId()).Where(id => id != null && id != ElementId.InvalidElementId));
+            return new HashSet<ElementId>(AllElements.OfType<ElementType>()
+                .Where(t => categories == null || categories.Count == 0 || (t.Category != null && categories.Contains(t.Category.Id)))
+                .Where(t => !used.Contains(t.Id)).Select(t => t.Id));
+        }
+        /// <summary>Stand-in only: the element ids and objects, to put back on a rollback.</summary>
+        internal Dictionary<long, Element> TakeSnapshot() => new Dictionary<long, Element>(_elements);
+        internal void RestoreSnapshot(Dictionary<long, Element> snapshot)
+        {
+            foreach (var e in _elements.Values) if (!snapshot.ContainsKey(e.Id.Value)) e.Document = null;
+            _elements.Clear();
+            foreach (var pair in snapshot) { _elements[pair.Key] = pair.Value; pair.Value.Document = this; }
+        }
     }
 }

@@ -42,5 +42,51 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(Guid guid) => _parameters.FirstOrDefault(p => p.GUID == guid && guid != Guid.Empty);
         public Parameter get_Parameter(Definition definition) => _parameters.FirstOrDefault(p => p.Definition == definition)
             ?? (definition == null ? null : LookupParameter(definition.Name));
+        public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
+        public ElementId AssemblyInstanceId { get; set; } = ElementId.InvalidElementId;
+        public DesignOption DesignOption { get; set; }
+        public ElementId CreatedPhaseId { get; set; } = ElementId.InvalidElementId;
+        public ElementId DemolishedPhaseId { get; set; } = ElementId.InvalidElementId;
+        public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
+        public bool IsModifiable => Document != null && !Document.IsReadOnly;
+        public bool IsTransient => false;
+        public bool CanBeHidden(View view) => !(this is ElementType) && !(this is View);
+        public bool IsHidden(View view) => view != null && view.IsElementHidden(this);
+        /// <summary>Stand-in only: the material ids a test gives the element.</summary>
+        public IList<ElementId> MaterialIds { get; set; } = new List<ElementId>();
+        public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => MaterialIds.ToList();
+        public IList<Parameter> GetOrderedParameters() => _parameters.ToList();
+        public bool IsValidType(ElementId typeId) => Document?.GetElement(typeId) is ElementType t && t.Category?.Id == Category?.Id;
+        public ICollection<ElementId> GetValidTypes() =>
+            Document == null ? new List<ElementId>() : Document.AllElements.OfType<ElementType>().Where(t => t.Category?.Id == Category?.Id && GetType() != typeof(ElementType)).Select(t => t.Id).ToList();
+        /// <summary>The ids of the elements that depend on this one (its hosted and nested instances, openings, sweeps, tags), passing the filter; this element included.</summary>
+        public IList<ElementId> GetDependentElements(ElementFilter filter)
+        {
+            var result = new List<ElementId>();
+            if (Document == null) return result;
+            foreach (var e in Document.AllElements)
+            {
+                bool depends = e == this
+                    || (e is FamilyInstance fi && (fi.Host == this || fi.SuperComponent == this))
+                    || (e is Opening o && o.Host == this)
+                    || (e is IndependentTag tag && tag.GetTaggedLocalElementIds().Contains(Id))
+                    || (e is WallSweep sweep && sweep.GetHostIds().Contains(Id))
+                    || (e is WallFoundation wf && wf.WallId == Id);
+                if (depends && (filter == null || filter.PassesFilter(e))) result.Add(e.Id);
+            }
+            return result;
+        }
+        /// <summary>Stand-in only: a copy of this element (with copies of its parameters) that is in no document yet.</summary>
+        internal Element CopyDetached()
+        {
+            var copy = (Element)MemberwiseClone();
+            var parameters = new List<Parameter>();
+            foreach (var p in _parameters) parameters.Add(p.CopyFor(copy));
+            typeof(Element).GetField(nameof(_parameters), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(copy, parameters);
+            copy.Id = ElementId.InvalidElementId;
+            copy.Document = null;
+            copy.Location = Location?.Copy();
+            return copy;
+        }
     }
 }

@@ -3,5 +3,10 @@ namespace Autodesk.Revit.DB
 {
     public class Floor : HostObject
     {
+        public FloorType FloorType
+        {
+            get => Document?.GetElement(GetTypeId()) as FloorType;
+            set => TypeId = value == null ? ElementId.InvalidElementId : value.Id;
+        }
     }
 }

@@ -3,5 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public class Location
     {
+        /// <summary>Moves the location; a plain location has nothing to move.</summary>
+        public virtual bool Move(XYZ translation) => false;
+        /// <summary>Stand-in only: a copy of this location for a copied element.</summary>
+        public virtual Location Copy() => (Location)MemberwiseClone();
     }
 }

@@ -54,5 +54,10 @@ namespace Autodesk.Revit.DB
             _value = value;
             return true;
         }
+        /// <summary>Stand-in only: a copy of this parameter, with its value, on another element.</summary>
+        internal Parameter CopyFor(Element owner) => new Parameter(owner, Definition, StorageType) { IsReadOnly = IsReadOnly, GUID = GUID, Id = Id, _value = _value };
+        public ForgeTypeId GetUnitTypeId() => DisplayUnitTypeId ?? Autodesk.Revit.DB.UnitTypeId.Feet;
+        /// <summary>Stand-in only: the unit a double value is shown in.</summary>
+        public ForgeTypeId DisplayUnitTypeId { get; set; }
     }
 }

@@ -1,0 +1,8 @@
+// Stand-in for Revit's API (host not available here): a grid line.
+namespace Autodesk.Revit.DB
+{
+    public class Grid : Element
+    {
+        public bool IsCurved { get; set; }
+    }
+}

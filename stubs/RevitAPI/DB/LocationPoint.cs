@@ -1,0 +1,16 @@
+// Stand-in for Revit's API (host not available here): the location of an element placed at a point (family instances and the like).
+namespace Autodesk.Revit.DB
+{
+    public class LocationPoint : Location
+    {
+        public LocationPoint() { }
+        /// <summary>Stand-in only: a location at the point, as a test builds it.</summary>
+        public LocationPoint(XYZ point) { Point = point; }
+
+        public XYZ Point { get; set; } = XYZ.Zero;
+        /// <summary>The rotation about the Z axis, in radians.</summary>
+        public double Rotation { get; set; }
+
+        public override bool Move(XYZ translation) { Point = Point.Add(translation); return true; }
+    }
+}

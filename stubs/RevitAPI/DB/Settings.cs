@@ -1,0 +1,9 @@
+// Stand-in for Revit's API (host not available here): the settings of a document (its categories).
+namespace Autodesk.Revit.DB
+{
+    public class Settings
+    {
+        internal Settings(Document document) { Categories = new Categories(document); }
+        public Categories Categories { get; }
+    }
+}

@@ -1,0 +1,5 @@
+// Stand-in for Revit's API (host not available here): the structural role of a placed family instance.
+namespace Autodesk.Revit.DB.Structure
+{
+    public enum StructuralType { NonStructural = 0, Beam = 1, Brace = 2, Column = 3, Footing = 4, UnknownFraming = 5 }
+}
