@@ -8,6 +8,17 @@ namespace Autodesk.Revit.DB
         private string _name;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
 
+        private System.Collections.Generic.Dictionary<long, Element> _snapshot;
+
+        /// <summary>Ends the transaction; a rollback puts back the elements the document held at Start (added ones go, deleted ones return).</summary>
+        private void Close(bool rollBack)
+        {
+            if (Document == null) return;
+            if (rollBack && _snapshot != null) Document.RestoreSnapshot(_snapshot);
+            _snapshot = null;
+            if (Document.OpenTransactionCount > 0) Document.OpenTransactionCount--;
+        }
+
         public Transaction(Document document) { Document = document; }
         public Transaction(Document document, string name) : this(document) { _name = name; }
 
@@ -23,18 +34,21 @@ namespace Autodesk.Revit.DB
         {
             if (_status == TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has already started.");
             _name = name;
+            if (Document != null) { _snapshot = Document.TakeSnapshot(); Document.OpenTransactionCount++; }
             return _status = TransactionStatus.Started;
         }
 
         public TransactionStatus Commit()
         {
             if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has not started.");
+            Close(false);
             return _status = TransactionStatus.Committed;
         }
 
         public TransactionStatus RollBack()
         {
             if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has not started.");
+            Close(true);
             return _status = TransactionStatus.RolledBack;
         }
 
@@ -42,7 +56,7 @@ namespace Autodesk.Revit.DB
 
         public void Dispose()
         {
-            if (_status == TransactionStatus.Started) _status = TransactionStatus.RolledBack;
+            if (_status == TransactionStatus.Started) { Close(true); _status = TransactionStatus.RolledBack; }
         }
     }
 }
