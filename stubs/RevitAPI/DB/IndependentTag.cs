@@ -14,7 +14,7 @@ namespace Autodesk.Revit.DB
         public bool IsOrphaned => Document != null && _tagged.All(id => Document.GetElement(id) == null);
         public ElementId TaggedLocalElementId => _tagged.Count > 0 ? _tagged[0] : ElementId.InvalidElementId;
 
-        public ICollection<ElementId> GetTaggedLocalElementIds() => _tagged.ToList();
+        public ISet<ElementId> GetTaggedLocalElementIds() => new HashSet<ElementId>(_tagged);
         public ICollection<Element> GetTaggedLocalElements() => _tagged.Select(id => Document?.GetElement(id)).Where(e => e != null).ToList();
         /// <summary>Stand-in only: records a tagged element.</summary>
         public void AddTaggedElement(ElementId id) { if (!_tagged.Contains(id)) _tagged.Add(id); }

@@ -61,5 +61,25 @@ namespace Autodesk.Revit.DB
         public bool IsValidViewTemplate(ElementId templateId) => Document?.GetElement(templateId) is View v && v.IsTemplate;
         public void ApplyViewTemplateParameters(View otherView) { }
         public ICollection<ElementId> GetFilters() => new List<ElementId>();
+        /// <summary>Stand-in only: the parameters a template leaves to each view.</summary>
+        public ISet<ElementId> NonControlledTemplateParameterIds { get; set; } = new HashSet<ElementId>();
+        public ICollection<ElementId> GetNonControlledTemplateParameterIds() => NonControlledTemplateParameterIds.ToList();
+        public ICollection<ElementId> GetTemplateParameterIds() => GetParameters().Select(p => p.Id).Where(id => !NonControlledTemplateParameterIds.Contains(id)).ToList();
+        private IEnumerable<Parameter> GetParameters() => Parameters;
+        public void SetNonControlledTemplateParameterIds(ICollection<ElementId> newSet) => NonControlledTemplateParameterIds = new HashSet<ElementId>(newSet);
+        /// <summary>Isolates, until the temporary mode is disabled, the elements of the categories.</summary>
+        public void IsolateCategoriesTemporary(ICollection<ElementId> categoryIds)
+        {
+            var categories = new HashSet<ElementId>(categoryIds);
+            _isolated = new HashSet<ElementId>((Document?.AllElements ?? Enumerable.Empty<Element>()).Where(e => e.Category != null && categories.Contains(e.Category.Id)).Select(e => e.Id));
+        }
+        public void IsolateCategoryTemporary(ElementId categoryId) => IsolateCategoriesTemporary(new List<ElementId> { categoryId });
+        /// <summary>Hides, until the temporary mode is disabled, the elements of the category.</summary>
+        public void HideCategoryTemporary(ElementId categoryId) => HideCategoriesTemporary(new List<ElementId> { categoryId });
+        public void HideCategoriesTemporary(ICollection<ElementId> categoryIds) =>
+            HideElementsTemporary((Document?.AllElements ?? Enumerable.Empty<Element>()).Where(e => e.Category != null && categoryIds.Contains(e.Category.Id)).Select(e => e.Id).ToList());
+        /// <summary>The view this one depends on (a dependent view), or invalid.</summary>
+        public ElementId PrimaryViewId { get; set; } = ElementId.InvalidElementId;
+        public ElementId GetPrimaryViewId() => PrimaryViewId;
     }
 }
