@@ -56,5 +56,6 @@ namespace Autodesk.Revit.DB
 
         public ICollection<ElementId> Delete(ICollection<ElementId> elementIds) =>
             elementIds.ToList().SelectMany(Delete).ToList();
+        public Autodesk.Revit.DB.Mechanical.Space GetSpaceAtPoint(XYZ point) => _elements.Values.OfType<Autodesk.Revit.DB.Mechanical.Space>().FirstOrDefault(s => s.IsPointInSpace(point));
     }
 }

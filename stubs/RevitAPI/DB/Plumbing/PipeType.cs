@@ -1,0 +1,7 @@
+// Stand-in for Revit's API (host not available here): a pipe type.
+namespace Autodesk.Revit.DB.Plumbing
+{
+    public class PipeType : MEPCurveType
+    {
+    }
+}
