@@ -11,6 +11,8 @@ namespace Autodesk.Revit.DB
     public class Connector
     {
         private readonly List<Connector> _refs = new List<Connector>();
+        private XYZ _origin = XYZ.Zero;
+        private XYZ _anchor;
 
         public Connector() { }
 
@@ -25,7 +27,27 @@ namespace Autodesk.Revit.DB
         public ConnectorManager ConnectorManager { get; internal set; }
         public Element Owner => ConnectorManager?.Owner;
         public bool IsValidObject => true;
-        public XYZ Origin { get; set; } = XYZ.Zero;
+
+        /// <summary>Where the connector is. The end connectors (ids 0 and 1) of an MEP curve with a curve location are
+        /// its curve's end points; any other connector moves with its owner's location point (or curve start).</summary>
+        public XYZ Origin
+        {
+            get
+            {
+                var curveEnd = CurveEnd();
+                if (curveEnd != null) return curveEnd;
+                var anchor = LocationAnchor(Owner);
+                if (anchor == null) return _origin;
+                if (_anchor == null) _anchor = anchor;
+                return _origin.Add(anchor.Subtract(_anchor));
+            }
+            set
+            {
+                _origin = value ?? XYZ.Zero;
+                _anchor = LocationAnchor(Owner);
+            }
+        }
+
         public Domain Domain { get; set; } = Domain.DomainUndefined;
         public ConnectorType ConnectorType { get; set; } = ConnectorType.End;
         public ConnectorProfileType Shape { get; set; } = ConnectorProfileType.Round;
@@ -66,6 +88,23 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("The connectors are not connected.");
             _refs.Remove(connector);
             connector._refs.Remove(this);
+        }
+
+        private XYZ CurveEnd()
+        {
+            if (!(Owner is MEPCurve) || ConnectorType != ConnectorType.End || Id < 0 || Id > 1) return null;
+            var curve = Owner.Location?.GetType().GetProperty("Curve")?.GetValue(Owner.Location);
+            return curve?.GetType().GetMethod("GetEndPoint", new[] { typeof(int) })?.Invoke(curve, new object[] { Id }) as XYZ;
+        }
+
+        // The location's point (a point location) or start point (a curve location), read by the Revit member names.
+        private static XYZ LocationAnchor(Element owner)
+        {
+            var location = owner?.Location;
+            if (location == null) return null;
+            if (location.GetType().GetProperty("Point")?.GetValue(location) is XYZ point) return point;
+            var curve = location.GetType().GetProperty("Curve")?.GetValue(location);
+            return curve?.GetType().GetMethod("GetEndPoint", new[] { typeof(int) })?.Invoke(curve, new object[] { 0 }) as XYZ;
         }
 
         /// <summary>Stand-in only: drops every connection of this connector on both sides (used when its element is deleted).</summary>

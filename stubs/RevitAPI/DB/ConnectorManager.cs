@@ -20,7 +20,9 @@ namespace Autodesk.Revit.DB
         {
             if (connector.ConnectorManager != null && connector.ConnectorManager != this) connector.ConnectorManager.Remove(connector);
             if (_connectors.Any(c => c.Id == connector.Id && c != connector)) connector.Id = _connectors.Max(c => c.Id) + 1;
+            var origin = connector.Origin;
             connector.ConnectorManager = this;
+            connector.Origin = origin;
             if (!_connectors.Contains(connector)) _connectors.Add(connector);
             return connector;
         }
