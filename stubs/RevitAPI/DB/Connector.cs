@@ -63,10 +63,17 @@ namespace Autodesk.Revit.DB
         public ElectricalSystemType ElectricalSystemType { get; set; } = ElectricalSystemType.UndefinedSystemType;
         public MEPSystem MEPSystem { get; set; }
 
-        /// <summary>Every connector this one is joined to (both sides are kept in step by ConnectTo/DisconnectFrom).</summary>
-        public ConnectorSet AllRefs => new ConnectorSet(_refs);
-        public bool IsConnected => _refs.Count > 0;
-        public bool IsConnectedTo(Connector connector) => connector != null && _refs.Contains(connector);
+        /// <summary>Every connector this one is joined to (both sides are kept in step by ConnectTo/DisconnectFrom;
+        /// a connector of an element deleted from its document drops out).</summary>
+        public ConnectorSet AllRefs => new ConnectorSet(LiveRefs());
+        public bool IsConnected => LiveRefs().Count > 0;
+        public bool IsConnectedTo(Connector connector) => connector != null && LiveRefs().Contains(connector);
+
+        private List<Connector> LiveRefs()
+        {
+            _refs.RemoveAll(r => r.Owner != null && r.Owner.Id != ElementId.InvalidElementId && r.Owner.Document == null);
+            return _refs;
+        }
 
         public void ConnectTo(Connector connector)
         {
@@ -105,6 +112,15 @@ namespace Autodesk.Revit.DB
             if (location.GetType().GetProperty("Point")?.GetValue(location) is XYZ point) return point;
             var curve = location.GetType().GetProperty("Curve")?.GetValue(location);
             return curve?.GetType().GetMethod("GetEndPoint", new[] { typeof(int) })?.Invoke(curve, new object[] { 0 }) as XYZ;
+        }
+
+        /// <summary>Stand-in only: a copy of this connector, with no connections and no manager.</summary>
+        internal Connector CopyDetached()
+        {
+            var copy = (Connector)MemberwiseClone();
+            typeof(Connector).GetField(nameof(_refs), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(copy, new List<Connector>());
+            copy.ConnectorManager = null;
+            return copy;
         }
 
         /// <summary>Stand-in only: drops every connection of this connector on both sides (used when its element is deleted).</summary>

@@ -31,6 +31,19 @@ namespace Autodesk.Revit.DB
         public Connector AddConnector(Domain domain, ConnectorType connectorType, XYZ origin) =>
             Add(new Connector(domain, connectorType, origin));
 
+        /// <summary>Stand-in only: a copy of these connectors (unconnected) for a copy of the element.</summary>
+        internal ConnectorManager CopyFor(Element owner)
+        {
+            var copy = new ConnectorManager(owner);
+            foreach (var c in _connectors)
+            {
+                var twin = c.CopyDetached();
+                twin.ConnectorManager = copy;
+                copy._connectors.Add(twin);
+            }
+            return copy;
+        }
+
         /// <summary>Stand-in only: takes a connector off this element, disconnecting it first.</summary>
         public bool Remove(Connector connector)
         {

@@ -5,9 +5,13 @@ namespace Autodesk.Revit.DB
     {
         public FabricationPart()
         {
-            ConnectorManager = new ConnectorManager(this);
+            _connectorManager = new ConnectorManager(this);
         }
 
-        public ConnectorManager ConnectorManager { get; }
+        private ConnectorManager _connectorManager;
+
+        /// <summary>The element's connectors (a copied element gets its own unconnected copies of them).</summary>
+        public ConnectorManager ConnectorManager =>
+            _connectorManager.Owner == this ? _connectorManager : (_connectorManager = _connectorManager.CopyFor(this));
     }
 }

@@ -12,10 +12,14 @@ namespace Autodesk.Revit.DB
 
         public MEPCurve()
         {
-            ConnectorManager = new ConnectorManager(this);
+            _connectorManager = new ConnectorManager(this);
         }
 
-        public ConnectorManager ConnectorManager { get; }
+        private ConnectorManager _connectorManager;
+
+        /// <summary>The element's connectors (a copied element gets its own unconnected copies of them).</summary>
+        public ConnectorManager ConnectorManager =>
+            _connectorManager.Owner == this ? _connectorManager : (_connectorManager = _connectorManager.CopyFor(this));
         public double LevelOffset { get; set; }
 
         /// <summary>The system of the curve; setting it also sets it on the curve's connectors.</summary>

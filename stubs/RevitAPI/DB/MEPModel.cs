@@ -20,6 +20,15 @@ namespace Autodesk.Revit.DB
         public Element Owner { get; set; }
         public ConnectorManager ConnectorManager { get; set; }
 
+        /// <summary>Stand-in only: a copy of this model (with unconnected copies of its connectors) for a copy of the element.</summary>
+        public MEPModel CopyFor(Element owner)
+        {
+            var copy = (MEPModel)MemberwiseClone();
+            copy.Owner = owner;
+            copy.ConnectorManager = ConnectorManager?.CopyFor(owner);
+            return copy;
+        }
+
         /// <summary>The circuits this element is part of, or feeds as their panel.</summary>
         public ISet<ElectricalSystem> GetElectricalSystems() =>
             new HashSet<ElectricalSystem>(Circuits().Where(s => s.HasMember(Owner) || s.IsFedBy(Owner)));
