@@ -121,5 +121,6 @@ namespace Autodesk.Revit.DB
             _elements.Clear();
             foreach (var pair in snapshot) { _elements[pair.Key] = pair.Value; pair.Value.Document = this; }
         }
+        public Autodesk.Revit.DB.Mechanical.Space GetSpaceAtPoint(XYZ point) => _elements.Values.OfType<Autodesk.Revit.DB.Mechanical.Space>().FirstOrDefault(s => s.IsPointInSpace(point));
     }
 }
