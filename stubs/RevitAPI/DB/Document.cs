@@ -56,5 +56,7 @@ namespace Autodesk.Revit.DB
 
         public ICollection<ElementId> Delete(ICollection<ElementId> elementIds) =>
             elementIds.ToList().SelectMany(Delete).ToList();
-    }
+            private WorksetTable _worksetTable;
+        public WorksetTable GetWorksetTable() => _worksetTable ??= new WorksetTable(this);
+}
 }

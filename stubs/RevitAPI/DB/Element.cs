@@ -42,5 +42,39 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(Guid guid) => _parameters.FirstOrDefault(p => p.GUID == guid && guid != Guid.Empty);
         public Parameter get_Parameter(Definition definition) => _parameters.FirstOrDefault(p => p.Definition == definition)
             ?? (definition == null ? null : LookupParameter(definition.Name));
-    }
+            private readonly Dictionary<Guid, Autodesk.Revit.DB.ExtensibleStorage.Entity> _entities = new Dictionary<Guid, Autodesk.Revit.DB.ExtensibleStorage.Entity>();
+        private WorksetId _worksetId;
+        /// <summary>The entity of that schema stored on this element, or an invalid entity when there is none.</summary>
+        public Autodesk.Revit.DB.ExtensibleStorage.Entity GetEntity(Autodesk.Revit.DB.ExtensibleStorage.Schema schema) =>
+            schema != null && _entities.TryGetValue(schema.GUID, out var entity) ? new Autodesk.Revit.DB.ExtensibleStorage.Entity(entity) : new Autodesk.Revit.DB.ExtensibleStorage.Entity();
+        public void SetEntity(Autodesk.Revit.DB.ExtensibleStorage.Entity entity)
+        {
+            if (entity == null || !entity.IsValid()) throw new Autodesk.Revit.Exceptions.ArgumentException("The entity is not valid.");
+            _entities[entity.SchemaGUID] = new Autodesk.Revit.DB.ExtensibleStorage.Entity(entity);
+            if (Document != null) Document.IsModified = true;
+        }
+        public bool DeleteEntity(Autodesk.Revit.DB.ExtensibleStorage.Schema schema) => schema != null && _entities.Remove(schema.GUID);
+        public IList<Guid> GetEntitySchemaGuids() => _entities.Keys.ToList();
+        /// <summary>The element's workset; kept in its ELEM_PARTITION_PARAM parameter (added on first set), so setting either moves the element.
+        /// Never set, it is the active workset of a workshared document when first read, else invalid.</summary>
+        public WorksetId WorksetId
+        {
+            get
+            {
+                var partition = get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM);
+                if (partition != null && partition.HasValue) return new WorksetId(partition.AsInteger());
+                if (_worksetId == null && Document != null && Document.IsWorkshared) _worksetId = Document.GetWorksetTable().GetActiveWorksetId();
+                return _worksetId ?? WorksetId.InvalidWorksetId;
+            }
+            set
+            {
+                _worksetId = value ?? WorksetId.InvalidWorksetId;
+                var partition = get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM) ?? AddParameter("Workset", StorageType.Integer, BuiltInParameter.ELEM_PARTITION_PARAM);
+                var readOnly = partition.IsReadOnly;
+                partition.IsReadOnly = false;
+                partition.Set(_worksetId.IntegerValue);
+                partition.IsReadOnly = readOnly;
+            }
+        }
+}
 }
