@@ -6,5 +6,8 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionNumber { get; set; } = "2025";
         public string VersionName { get; set; } = "Autodesk Revit 2025";
         public string Username { get; set; } = System.Environment.UserName;
-    }
+            /// <summary>The failures processor registered for the session (null restores Revit's own).</summary>
+        public static Autodesk.Revit.DB.IFailuresProcessor FailuresProcessor { get; private set; }
+        public static void RegisterFailuresProcessor(Autodesk.Revit.DB.IFailuresProcessor processor) => FailuresProcessor = processor;
+}
 }

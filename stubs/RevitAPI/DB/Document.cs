@@ -58,5 +58,9 @@ namespace Autodesk.Revit.DB
             elementIds.ToList().SelectMany(Delete).ToList();
             private WorksetTable _worksetTable;
         public WorksetTable GetWorksetTable() => _worksetTable ??= new WorksetTable(this);
+        private readonly List<FailureMessage> _warnings = new List<FailureMessage>();
+        public IList<FailureMessage> GetWarnings() => _warnings.ToList();
+        /// <summary>Stand-in only: records a warning that GetWarnings then lists, as a test builds a model.</summary>
+        public void AddWarning(FailureMessage warning) => _warnings.Add(warning);
 }
 }
