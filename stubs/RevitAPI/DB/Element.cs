@@ -76,5 +76,26 @@ namespace Autodesk.Revit.DB
                 partition.IsReadOnly = readOnly;
             }
         }
+        private ExternalFileReference _externalFileReference;
+        private readonly Dictionary<Guid, ExternalResourceReference> _externalResources = new Dictionary<Guid, ExternalResourceReference>();
+        /// <summary>Stand-in only: makes this element refer to an external file (null: to none).</summary>
+        public void SetExternalFileReference(ExternalFileReference reference) => _externalFileReference = reference;
+        public bool IsExternalFileReference() => _externalFileReference != null;
+        public ExternalFileReference GetExternalFileReference() =>
+            _externalFileReference ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("The element is not an external file reference.");
+        /// <summary>Stand-in only: gives this element an external resource of that type.</summary>
+        public void SetExternalResourceReference(ExternalResourceType resourceType, ExternalResourceReference reference) => _externalResources[resourceType.TypeId] = reference;
+        public ExternalResourceReference GetExternalResourceReference(ExternalResourceType resourceType) =>
+            resourceType != null && _externalResources.TryGetValue(resourceType.TypeId, out var reference) ? reference : null;
+        public IDictionary<ExternalResourceType, ExternalResourceReference> GetExternalResourceReferences() =>
+            _externalResources.ToDictionary(p => new ExternalResourceType(p.Key), p => p.Value);
+        /// <summary>Stand-in only: adds a parameter of that definition (a bound project or shared parameter).</summary>
+        internal Parameter AttachParameter(Definition definition, StorageType storageType, Guid guid)
+        {
+            var p = new Parameter(this, definition, storageType) { GUID = guid };
+            _parameters.Add(p);
+            return p;
+        }
+        internal bool RemoveParameter(Parameter parameter) => _parameters.Remove(parameter);
 }
 }
