@@ -37,7 +37,7 @@ namespace Autodesk.Revit.DB
             var i = IndexOf(key);
             if (i < 0) return Insert(key, item, groupTypeId);
             var definition = (InternalDefinition)Entries[i].Key;
-            if (groupTypeId != null) definition.GroupTypeId = groupTypeId;
+            if (groupTypeId != null) definition.GroupId = groupTypeId;
             Entries[i] = new KeyValuePair<Definition, Binding>(definition, binding);
             Strip(definition, binding);
             Apply(definition, binding);
@@ -86,10 +86,10 @@ namespace Autodesk.Revit.DB
         {
             if (key is InternalDefinition existing && _document.GetElement(existing.Id) is ParameterElement)
             {
-                if (groupTypeId != null) existing.GroupTypeId = groupTypeId;
+                if (groupTypeId != null) existing.GroupId = groupTypeId;
                 return existing;
             }
-            var definition = new InternalDefinition { Name = key.Name, DataType = key.GetDataType(), GroupTypeId = groupTypeId ?? key.GroupTypeId };
+            var definition = new InternalDefinition { Name = key.Name, DataTypeId = key.GetDataType(), GroupId = groupTypeId ?? key.GetGroupTypeId() };
             ParameterElement element = key is ExternalDefinition external
                 ? new SharedParameterElement { Name = key.Name, GuidValue = external.GUID }
                 : new ParameterElement { Name = key.Name };

@@ -4,10 +4,10 @@ namespace Autodesk.Revit.DB
     public abstract class Definition
     {
         public string Name { get; set; }
-            /// <summary>Stand-in only: the spec of the values (SpecTypeId) and the group it is shown under (GroupTypeId).</summary>
-        public ForgeTypeId DataType { get; set; }
-        public ForgeTypeId GroupTypeId { get; set; }
-        public ForgeTypeId GetDataType() => DataType ?? new ForgeTypeId();
-        public ForgeTypeId GetGroupTypeId() => GroupTypeId ?? new ForgeTypeId();
-}
+        /// <summary>Stand-in only: the spec of the values (SpecTypeId) and the group the parameter is shown under (GroupTypeId).</summary>
+        public ForgeTypeId DataTypeId { get; set; } = new ForgeTypeId();
+        public ForgeTypeId GroupId { get; set; } = new ForgeTypeId();
+        public virtual ForgeTypeId GetDataType() => DataTypeId;
+        public virtual ForgeTypeId GetGroupTypeId() => GroupId;
+    }
 }

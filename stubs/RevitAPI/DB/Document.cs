@@ -126,7 +126,6 @@ namespace Autodesk.Revit.DB
             Title = System.IO.Path.GetFileNameWithoutExtension(filepath);
             IsModified = false;
         }
-        public void SaveAs(string filepath) => SaveAs(filepath, new SaveAsOptions());
         public void SaveAs(ModelPath path, SaveAsOptions options) => SaveAs(ModelPathUtils.ConvertModelPathToUserVisiblePath(path), options);
         /// <summary>Records the call and writes a small placeholder file (folder/name.nwc) where the export would be.</summary>
         public void Export(string folder, string name, NavisworksExportOptions options)

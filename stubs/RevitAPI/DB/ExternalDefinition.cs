@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
         {
             OwnerGroup = ownerGroup;
             Name = name;
-            DataType = dataType ?? new ForgeTypeId();
+            DataTypeId = dataType ?? new ForgeTypeId();
             GUID = guid;
         }
 
