@@ -6,7 +6,7 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionNumber { get; set; } = "2025";
         public string VersionName { get; set; } = "Autodesk Revit 2025";
         public string Username { get; set; } = System.Environment.UserName;
-            /// <summary>The failures processor registered for the session (null restores Revit's own).</summary>
+        /// <summary>The failures processor registered for the session (null restores Revit's own).</summary>
         public static Autodesk.Revit.DB.IFailuresProcessor FailuresProcessor { get; private set; }
         public static void RegisterFailuresProcessor(Autodesk.Revit.DB.IFailuresProcessor processor) => FailuresProcessor = processor;
         /// <summary>The shared-parameter file in use (a path; empty when none is set).</summary>
@@ -27,5 +27,5 @@ namespace Autodesk.Revit.ApplicationServices
             var title = modelPath.CloudPath ? modelPath.GetModelGUID().ToString() : System.IO.Path.GetFileNameWithoutExtension(path);
             return new Autodesk.Revit.DB.Document(title, modelPath.CloudPath ? string.Empty : path) { Application = this, IsWorkshared = workshared, IsModelInCloud = modelPath.CloudPath };
         }
-}
+    }
 }

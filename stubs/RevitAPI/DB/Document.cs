@@ -56,7 +56,7 @@ namespace Autodesk.Revit.DB
 
         public ICollection<ElementId> Delete(ICollection<ElementId> elementIds) =>
             elementIds.ToList().SelectMany(Delete).ToList();
-            private WorksetTable _worksetTable;
+        private WorksetTable _worksetTable;
         public WorksetTable GetWorksetTable() => _worksetTable ??= new WorksetTable(this);
         private readonly List<FailureMessage> _warnings = new List<FailureMessage>();
         public IList<FailureMessage> GetWarnings() => _warnings.ToList();
@@ -138,5 +138,5 @@ namespace Autodesk.Revit.DB
         }
         private BindingMap _parameterBindings;
         public BindingMap ParameterBindings => _parameterBindings ??= new BindingMap(this);
-}
+    }
 }

@@ -42,7 +42,7 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(Guid guid) => _parameters.FirstOrDefault(p => p.GUID == guid && guid != Guid.Empty);
         public Parameter get_Parameter(Definition definition) => _parameters.FirstOrDefault(p => p.Definition == definition)
             ?? (definition == null ? null : LookupParameter(definition.Name));
-            private readonly Dictionary<Guid, Autodesk.Revit.DB.ExtensibleStorage.Entity> _entities = new Dictionary<Guid, Autodesk.Revit.DB.ExtensibleStorage.Entity>();
+        private readonly Dictionary<Guid, Autodesk.Revit.DB.ExtensibleStorage.Entity> _entities = new Dictionary<Guid, Autodesk.Revit.DB.ExtensibleStorage.Entity>();
         private WorksetId _worksetId;
         /// <summary>The entity of that schema stored on this element, or an invalid entity when there is none.</summary>
         public Autodesk.Revit.DB.ExtensibleStorage.Entity GetEntity(Autodesk.Revit.DB.ExtensibleStorage.Schema schema) =>
@@ -97,5 +97,5 @@ namespace Autodesk.Revit.DB
             return p;
         }
         internal bool RemoveParameter(Parameter parameter) => _parameters.Remove(parameter);
-}
+    }
 }

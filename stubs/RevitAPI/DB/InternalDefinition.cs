@@ -4,7 +4,7 @@ namespace Autodesk.Revit.DB
     public class InternalDefinition : Definition
     {
         public BuiltInParameter BuiltInParameter { get; set; } = BuiltInParameter.INVALID;
-            /// <summary>The id of the parameter element that stores this definition (a built-in parameter's own id otherwise).</summary>
+        /// <summary>The id of the parameter element that stores this definition (a built-in parameter's own id otherwise).</summary>
         public ElementId Id { get; set; } = ElementId.InvalidElementId;
-}
+    }
 }

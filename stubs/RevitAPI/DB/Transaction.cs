@@ -44,8 +44,8 @@ namespace Autodesk.Revit.DB
         {
             if (_status == TransactionStatus.Started) _status = TransactionStatus.RolledBack;
         }
-            private FailureHandlingOptions _failureHandlingOptions = new FailureHandlingOptions();
+        private FailureHandlingOptions _failureHandlingOptions = new FailureHandlingOptions();
         public FailureHandlingOptions GetFailureHandlingOptions() => _failureHandlingOptions.Copy();
         public void SetFailureHandlingOptions(FailureHandlingOptions options) => _failureHandlingOptions = (options ?? new FailureHandlingOptions()).Copy();
-}
+    }
 }
