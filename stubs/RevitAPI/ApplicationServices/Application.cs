@@ -12,20 +12,11 @@ namespace Autodesk.Revit.ApplicationServices
         /// <summary>The shared-parameter file in use (a path; empty when none is set).</summary>
         public string SharedParametersFilename { get; set; } = string.Empty;
         /// <summary>Reads the shared-parameter file; null when none is set or it does not exist.</summary>
-        public Autodesk.Revit.DB.DefinitionFile OpenSharedParameterFile() =>
-            string.IsNullOrEmpty(SharedParametersFilename) || !System.IO.File.Exists(SharedParametersFilename) ? null : Autodesk.Revit.DB.DefinitionFile.Open(SharedParametersFilename);
+        public Autodesk.Revit.DB.DefinitionFile OpenSharedParameterFile() => string.IsNullOrEmpty(SharedParametersFilename) || !System.IO.File.Exists(SharedParametersFilename) ? null : Autodesk.Revit.DB.DefinitionFile.Open(SharedParametersFilename);
         private Autodesk.Revit.Creation.Application _create;
         public Autodesk.Revit.Creation.Application Create => _create ??= new Autodesk.Revit.Creation.Application();
-        /// <summary>Opens a model: a new in-memory document named after the file (workshared as its saved header says, unless detached with worksets discarded). A missing local file throws.</summary>
-        public Autodesk.Revit.DB.Document OpenDocumentFile(Autodesk.Revit.DB.ModelPath modelPath, Autodesk.Revit.DB.OpenOptions openOptions)
-        {
-            if (modelPath == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The path is null.");
-            var path = Autodesk.Revit.DB.ModelPathUtils.ConvertModelPathToUserVisiblePath(modelPath);
-            if (!modelPath.CloudPath && !System.IO.File.Exists(path)) throw new Autodesk.Revit.Exceptions.ArgumentException("The file does not exist: " + path);
-            var workshared = !modelPath.CloudPath && Autodesk.Revit.DB.BasicFileInfo.Extract(path).IsWorkshared;
-            if (openOptions != null && openOptions.DetachFromCentralOption == Autodesk.Revit.DB.DetachFromCentralOption.DetachAndDiscardWorksets) workshared = false;
-            var title = modelPath.CloudPath ? modelPath.GetModelGUID().ToString() : System.IO.Path.GetFileNameWithoutExtension(path);
-            return new Autodesk.Revit.DB.Document(title, modelPath.CloudPath ? string.Empty : path) { Application = this, IsWorkshared = workshared, IsModelInCloud = modelPath.CloudPath };
-        }
+        /// <summary>Opens a model: a new in-memory document named after the file (workshared as its saved header says, unless detached with worksets discarded); a missing local file throws.</summary>
+        public Autodesk.Revit.DB.Document OpenDocumentFile(Autodesk.Revit.DB.ModelPath modelPath, Autodesk.Revit.DB.OpenOptions openOptions) => OpenModel(modelPath ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The path is null."), openOptions, Autodesk.Revit.DB.ModelPathUtils.ConvertModelPathToUserVisiblePath(modelPath));
+        private Autodesk.Revit.DB.Document OpenModel(Autodesk.Revit.DB.ModelPath modelPath, Autodesk.Revit.DB.OpenOptions openOptions, string path) => !modelPath.CloudPath && !System.IO.File.Exists(path) ? throw new Autodesk.Revit.Exceptions.ArgumentException("The file does not exist: " + path) : new Autodesk.Revit.DB.Document(modelPath.CloudPath ? modelPath.GetModelGUID().ToString() : System.IO.Path.GetFileNameWithoutExtension(path), modelPath.CloudPath ? string.Empty : path) { Application = this, IsModelInCloud = modelPath.CloudPath, IsWorkshared = !modelPath.CloudPath && Autodesk.Revit.DB.BasicFileInfo.Extract(path).IsWorkshared && openOptions?.DetachFromCentralOption != Autodesk.Revit.DB.DetachFromCentralOption.DetachAndDiscardWorksets };
     }
 }

@@ -62,6 +62,8 @@ namespace Autodesk.Revit.DB
         public IList<FailureMessage> GetWarnings() => _warnings.ToList();
         /// <summary>Stand-in only: records a warning that GetWarnings then lists, as a test builds a model.</summary>
         public void AddWarning(FailureMessage warning) => _warnings.Add(warning);
+        private BindingMap _parameterBindings;
+        public BindingMap ParameterBindings => _parameterBindings ??= new BindingMap(this);
         /// <summary>Stand-in only: the calls that have no in-memory meaning (saves, exports, cloud), one line each.</summary>
         public IList<string> RecordedCalls { get; } = new List<string>();
         public bool IsModelInCloud { get; set; }
@@ -69,74 +71,22 @@ namespace Autodesk.Revit.DB
         private string _hubId = string.Empty;
         private string _projectId = string.Empty;
         private string _cloudFolderId = string.Empty;
-        public ModelPath GetCloudModelPath() =>
-            IsModelInCloud ? _cloudModelPath ?? (_cloudModelPath = ModelPathUtils.ConvertCloudGUIDsToCloudPath(ModelPathUtils.CloudRegionUS, Guid.Empty, Guid.NewGuid()))
-                           : throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not a cloud model.");
+        public ModelPath GetCloudModelPath() => IsModelInCloud ? _cloudModelPath ??= ModelPathUtils.ConvertCloudGUIDsToCloudPath(ModelPathUtils.CloudRegionUS, Guid.Empty, Guid.NewGuid()) : throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not a cloud model.");
         public string GetHubId() => IsModelInCloud ? _hubId : string.Empty;
         public string GetProjectId() => IsModelInCloud ? _projectId : string.Empty;
         public string GetCloudFolderId(bool forceRefresh) => IsModelInCloud ? _cloudFolderId : string.Empty;
         /// <summary>Records the call and makes this a cloud model in that folder (nothing is uploaded).</summary>
-        public void SaveAsCloudModel(Guid accountId, Guid projectId, string folderId, string modelName)
-        {
-            RecordedCalls.Add("SaveAsCloudModel " + accountId + " " + projectId + " " + folderId + " " + modelName);
-            IsModelInCloud = true;
-            _hubId = "b." + accountId;
-            _projectId = "b." + projectId;
-            _cloudFolderId = folderId ?? string.Empty;
-            _cloudModelPath = ModelPathUtils.ConvertCloudGUIDsToCloudPath(ModelPathUtils.CloudRegionUS, projectId, Guid.NewGuid());
-            Title = modelName;
-            IsModified = false;
-        }
-        public void SaveCloudModel()
-        {
-            if (!IsModelInCloud) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not a cloud model.");
-            RecordedCalls.Add("SaveCloudModel");
-            IsModified = false;
-        }
+        public void SaveAsCloudModel(Guid accountId, Guid projectId, string folderId, string modelName) { RecordedCalls.Add("SaveAsCloudModel " + accountId + " " + projectId + " " + folderId + " " + modelName); IsModelInCloud = true; _hubId = "b." + accountId; _projectId = "b." + projectId; _cloudFolderId = folderId ?? string.Empty; _cloudModelPath = ModelPathUtils.ConvertCloudGUIDsToCloudPath(ModelPathUtils.CloudRegionUS, projectId, Guid.NewGuid()); Title = modelName; IsModified = false; }
+        public void SaveCloudModel() { if (!IsModelInCloud) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not a cloud model."); RecordedCalls.Add("SaveCloudModel"); IsModified = false; }
         public bool CanEnableCloudWorksharing() => IsModelInCloud && !IsWorkshared;
-        public void EnableCloudWorksharing()
-        {
-            if (!CanEnableCloudWorksharing()) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Cloud worksharing cannot be enabled.");
-            RecordedCalls.Add("EnableCloudWorksharing");
-            EnableWorksharing("Shared Levels and Grids", "Workset1");
-        }
+        public void EnableCloudWorksharing() { if (!CanEnableCloudWorksharing()) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Cloud worksharing cannot be enabled."); RecordedCalls.Add("EnableCloudWorksharing"); EnableWorksharing("Shared Levels and Grids", "Workset1"); }
         public bool CanEnableWorksharing() => !IsWorkshared && !IsFamilyDocument;
         /// <summary>Makes the document workshared: the default workset takes worksetName and a second user workset worksetNameGridLevel is added.</summary>
-        public void EnableWorksharing(string worksetNameGridLevel, string worksetName)
-        {
-            if (!CanEnableWorksharing()) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Worksharing cannot be enabled.");
-            var table = GetWorksetTable();
-            table.GetWorkset(table.GetActiveWorksetId()).Name = worksetName;
-            if (WorksetTable.IsWorksetNameUnique(this, worksetNameGridLevel)) table.Add(worksetNameGridLevel, WorksetKind.UserWorkset);
-            IsWorkshared = true;
-        }
+        public void EnableWorksharing(string worksetNameGridLevel, string worksetName) { if (!CanEnableWorksharing()) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Worksharing cannot be enabled."); var table = GetWorksetTable(); table.GetWorkset(table.GetActiveWorksetId()).Name = worksetName; if (WorksetTable.IsWorksetNameUnique(this, worksetNameGridLevel)) table.Add(worksetNameGridLevel, WorksetKind.UserWorkset); IsWorkshared = true; }
         /// <summary>Records the call, writes an empty marker file at the path and remembers its header for BasicFileInfo.Extract.</summary>
-        public void SaveAs(string filepath, SaveAsOptions options)
-        {
-            if (string.IsNullOrEmpty(filepath)) throw new Autodesk.Revit.Exceptions.ArgumentException("The path is empty.");
-            if (System.IO.File.Exists(filepath) && (options == null || !options.OverwriteExistingFile))
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The file already exists.");
-            RecordedCalls.Add("SaveAs " + filepath);
-            var folder = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(filepath));
-            if (!string.IsNullOrEmpty(folder)) System.IO.Directory.CreateDirectory(folder);
-            System.IO.File.WriteAllBytes(filepath, new byte[0]);
-            var central = options?.GetWorksharingOptions()?.SaveAsCentral == true;
-            BasicFileInfo.Register(filepath, new BasicFileInfo { Format = Application?.VersionNumber ?? "2025", IsWorkshared = IsWorkshared, IsCentral = IsWorkshared && central, CentralPath = IsWorkshared && central ? filepath : string.Empty, Username = Application?.Username ?? string.Empty });
-            PathName = filepath;
-            Title = System.IO.Path.GetFileNameWithoutExtension(filepath);
-            IsModified = false;
-        }
+        public void SaveAs(string filepath, SaveAsOptions options) { if (string.IsNullOrEmpty(filepath)) throw new Autodesk.Revit.Exceptions.ArgumentException("The path is empty."); if (System.IO.File.Exists(filepath) && (options == null || !options.OverwriteExistingFile)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The file already exists."); RecordedCalls.Add("SaveAs " + filepath); var folder = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(filepath)); if (!string.IsNullOrEmpty(folder)) System.IO.Directory.CreateDirectory(folder); System.IO.File.WriteAllBytes(filepath, new byte[0]); var central = IsWorkshared && options?.GetWorksharingOptions()?.SaveAsCentral == true; BasicFileInfo.Register(filepath, new BasicFileInfo { Format = Application?.VersionNumber ?? "2025", IsWorkshared = IsWorkshared, IsCentral = central, CentralPath = central ? filepath : string.Empty, Username = Application?.Username ?? string.Empty }); PathName = filepath; Title = System.IO.Path.GetFileNameWithoutExtension(filepath); IsModified = false; }
         public void SaveAs(ModelPath path, SaveAsOptions options) => SaveAs(ModelPathUtils.ConvertModelPathToUserVisiblePath(path), options);
         /// <summary>Records the call and writes a small placeholder file (folder/name.nwc) where the export would be.</summary>
-        public void Export(string folder, string name, NavisworksExportOptions options)
-        {
-            if (string.IsNullOrEmpty(folder) || string.IsNullOrEmpty(name)) throw new Autodesk.Revit.Exceptions.ArgumentException("The folder or name is empty.");
-            RecordedCalls.Add("Export NWC " + System.IO.Path.Combine(folder, name));
-            System.IO.Directory.CreateDirectory(folder);
-            var file = System.IO.Path.Combine(folder, name.EndsWith(".nwc", StringComparison.OrdinalIgnoreCase) ? name : name + ".nwc");
-            System.IO.File.WriteAllText(file, "NWC export placeholder: " + Title + ", scope " + (options?.ExportScope.ToString() ?? "Model") + "\n");
-        }
-        private BindingMap _parameterBindings;
-        public BindingMap ParameterBindings => _parameterBindings ??= new BindingMap(this);
+        public void Export(string folder, string name, NavisworksExportOptions options) { if (string.IsNullOrEmpty(folder) || string.IsNullOrEmpty(name)) throw new Autodesk.Revit.Exceptions.ArgumentException("The folder or name is empty."); RecordedCalls.Add("Export NWC " + System.IO.Path.Combine(folder, name)); System.IO.Directory.CreateDirectory(folder); System.IO.File.WriteAllText(System.IO.Path.Combine(folder, name.EndsWith(".nwc", StringComparison.OrdinalIgnoreCase) ? name : name + ".nwc"), "NWC export placeholder: " + Title + ", scope " + (options?.ExportScope.ToString() ?? "Model") + "\n"); }
     }
 }

@@ -43,59 +43,28 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(Definition definition) => _parameters.FirstOrDefault(p => p.Definition == definition)
             ?? (definition == null ? null : LookupParameter(definition.Name));
         private readonly Dictionary<Guid, Autodesk.Revit.DB.ExtensibleStorage.Entity> _entities = new Dictionary<Guid, Autodesk.Revit.DB.ExtensibleStorage.Entity>();
-        private WorksetId _worksetId;
         /// <summary>The entity of that schema stored on this element, or an invalid entity when there is none.</summary>
-        public Autodesk.Revit.DB.ExtensibleStorage.Entity GetEntity(Autodesk.Revit.DB.ExtensibleStorage.Schema schema) =>
-            schema != null && _entities.TryGetValue(schema.GUID, out var entity) ? new Autodesk.Revit.DB.ExtensibleStorage.Entity(entity) : new Autodesk.Revit.DB.ExtensibleStorage.Entity();
-        public void SetEntity(Autodesk.Revit.DB.ExtensibleStorage.Entity entity)
-        {
-            if (entity == null || !entity.IsValid()) throw new Autodesk.Revit.Exceptions.ArgumentException("The entity is not valid.");
-            _entities[entity.SchemaGUID] = new Autodesk.Revit.DB.ExtensibleStorage.Entity(entity);
-            if (Document != null) Document.IsModified = true;
-        }
+        public Autodesk.Revit.DB.ExtensibleStorage.Entity GetEntity(Autodesk.Revit.DB.ExtensibleStorage.Schema schema) => schema != null && _entities.TryGetValue(schema.GUID, out var entity) ? new Autodesk.Revit.DB.ExtensibleStorage.Entity(entity) : new Autodesk.Revit.DB.ExtensibleStorage.Entity();
+        public void SetEntity(Autodesk.Revit.DB.ExtensibleStorage.Entity entity) => _entities[(entity != null && entity.IsValid() ? entity : throw new Autodesk.Revit.Exceptions.ArgumentException("The entity is not valid.")).SchemaGUID] = new Autodesk.Revit.DB.ExtensibleStorage.Entity(entity);
         public bool DeleteEntity(Autodesk.Revit.DB.ExtensibleStorage.Schema schema) => schema != null && _entities.Remove(schema.GUID);
         public IList<Guid> GetEntitySchemaGuids() => _entities.Keys.ToList();
-        /// <summary>The element's workset; kept in its ELEM_PARTITION_PARAM parameter (added on first set), so setting either moves the element.
-        /// Never set, it is the active workset of a workshared document when first read, else invalid.</summary>
-        public WorksetId WorksetId
-        {
-            get
-            {
-                var partition = get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM);
-                if (partition != null && partition.HasValue) return new WorksetId(partition.AsInteger());
-                if (_worksetId == null && Document != null && Document.IsWorkshared) _worksetId = Document.GetWorksetTable().GetActiveWorksetId();
-                return _worksetId ?? WorksetId.InvalidWorksetId;
-            }
-            set
-            {
-                _worksetId = value ?? WorksetId.InvalidWorksetId;
-                var partition = get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM) ?? AddParameter("Workset", StorageType.Integer, BuiltInParameter.ELEM_PARTITION_PARAM);
-                var readOnly = partition.IsReadOnly;
-                partition.IsReadOnly = false;
-                partition.Set(_worksetId.IntegerValue);
-                partition.IsReadOnly = readOnly;
-            }
-        }
+        private WorksetId _worksetId;
+        /// <summary>The element's workset, kept in its ELEM_PARTITION_PARAM parameter (added on first set), so setting either moves the element; never set, it is the active workset of a workshared document when first read, else invalid.</summary>
+        public WorksetId WorksetId { get => ReadWorksetId(); set => WriteWorksetId(value); }
+        private WorksetId ReadWorksetId() { var partition = get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM); if (partition != null && partition.HasValue) return new WorksetId(partition.AsInteger()); if (_worksetId == null && Document != null && Document.IsWorkshared) _worksetId = Document.GetWorksetTable().GetActiveWorksetId(); return _worksetId ?? WorksetId.InvalidWorksetId; }
+        private void WriteWorksetId(WorksetId value) { _worksetId = value ?? WorksetId.InvalidWorksetId; var partition = get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM) ?? AddParameter("Workset", StorageType.Integer, BuiltInParameter.ELEM_PARTITION_PARAM); var readOnly = partition.IsReadOnly; partition.IsReadOnly = false; partition.Set(_worksetId.IntegerValue); partition.IsReadOnly = readOnly; }
         private ExternalFileReference _externalFileReference;
         private readonly Dictionary<Guid, ExternalResourceReference> _externalResources = new Dictionary<Guid, ExternalResourceReference>();
         /// <summary>Stand-in only: makes this element refer to an external file (null: to none).</summary>
         public void SetExternalFileReference(ExternalFileReference reference) => _externalFileReference = reference;
         public bool IsExternalFileReference() => _externalFileReference != null;
-        public ExternalFileReference GetExternalFileReference() =>
-            _externalFileReference ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("The element is not an external file reference.");
+        public ExternalFileReference GetExternalFileReference() => _externalFileReference ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("The element is not an external file reference.");
         /// <summary>Stand-in only: gives this element an external resource of that type.</summary>
         public void SetExternalResourceReference(ExternalResourceType resourceType, ExternalResourceReference reference) => _externalResources[resourceType.TypeId] = reference;
-        public ExternalResourceReference GetExternalResourceReference(ExternalResourceType resourceType) =>
-            resourceType != null && _externalResources.TryGetValue(resourceType.TypeId, out var reference) ? reference : null;
-        public IDictionary<ExternalResourceType, ExternalResourceReference> GetExternalResourceReferences() =>
-            _externalResources.ToDictionary(p => new ExternalResourceType(p.Key), p => p.Value);
+        public ExternalResourceReference GetExternalResourceReference(ExternalResourceType resourceType) => resourceType != null && _externalResources.TryGetValue(resourceType.TypeId, out var reference) ? reference : null;
+        public IDictionary<ExternalResourceType, ExternalResourceReference> GetExternalResourceReferences() => _externalResources.ToDictionary(p => new ExternalResourceType(p.Key), p => p.Value);
         /// <summary>Stand-in only: adds a parameter of that definition (a bound project or shared parameter).</summary>
-        internal Parameter AttachParameter(Definition definition, StorageType storageType, Guid guid)
-        {
-            var p = new Parameter(this, definition, storageType) { GUID = guid };
-            _parameters.Add(p);
-            return p;
-        }
+        internal Parameter AttachParameter(Definition definition, StorageType storageType, Guid guid) { var added = new Parameter(this, definition, storageType) { GUID = guid }; _parameters.Add(added); return added; }
         internal bool RemoveParameter(Parameter parameter) => _parameters.Remove(parameter);
     }
 }
