@@ -86,6 +86,7 @@ namespace Autodesk.Revit.DB
             copy.Id = ElementId.InvalidElementId;
             copy.Document = null;
             copy.Location = Location?.Copy();
+            if (copy is FamilyInstance instance) instance.MEPModel = instance.MEPModel?.CopyFor(copy);
             return copy;
         }
         private readonly Dictionary<Guid, Autodesk.Revit.DB.ExtensibleStorage.Entity> _entities = new Dictionary<Guid, Autodesk.Revit.DB.ExtensibleStorage.Entity>();

@@ -17,6 +17,7 @@ namespace Autodesk.Revit.DB
         }
 
         public Element Host { get; set; }
+        public MEPModel MEPModel { get; set; }
         public Reference HostFace { get; set; }
         public double HostParameter { get; set; }
         public Element SuperComponent { get; set; }

@@ -21,6 +21,7 @@ namespace Autodesk.Revit.DB
         public ConnectorManager ConnectorManager =>
             _connectorManager.Owner == this ? _connectorManager : (_connectorManager = _connectorManager.CopyFor(this));
         public double LevelOffset { get; set; }
+        public Level ReferenceLevel { get => Document?.GetElement(LevelId) as Level; set => LevelId = value?.Id ?? ElementId.InvalidElementId; }
 
         /// <summary>The system of the curve; setting it also sets it on the curve's connectors.</summary>
         public MEPSystem MEPSystem

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB.Electrical
 {
-    public class PanelScheduleView : Element
+    public class PanelScheduleView : View
     {
         private const int LeftColumn = 1;
         private const int RightColumn = 3;

@@ -1,9 +1,8 @@
 // Stand-in for Revit's API (host not available here): an MEP space, with a box that stands in for its volume.
 namespace Autodesk.Revit.DB.Mechanical
 {
-    public class Space : Element
+    public class Space : SpatialElement
     {
-        public string Number { get; set; } = string.Empty;
 
         /// <summary>Stand-in only: the lower corner of the box the space fills.</summary>
         public XYZ Min { get; set; }
