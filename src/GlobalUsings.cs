@@ -8,7 +8,6 @@ global using Autodesk.Revit.UI;
 global using Autodesk.Revit.UI.Selection;
 global using CategorySet = Autodesk.Revit.DB.CategorySet;
 global using Ceiling = Autodesk.Revit.DB.Ceiling;
-global using Document = Autodesk.Revit.DB.Document;
 global using Element = Autodesk.Revit.DB.Element;
 global using ElementSet = Autodesk.Revit.DB.ElementSet;
 global using Floor = Autodesk.Revit.DB.Floor;

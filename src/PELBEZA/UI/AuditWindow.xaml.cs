@@ -16,7 +16,6 @@ using System.Windows.Shapes;
 using System.Windows.Input;
 using Autodesk.Revit.UI;
 using Document = Autodesk.Revit.DB.Document;
-using Element = Autodesk.Revit.DB.Element;
 using PELBEZA.Models;
 using CadWallImport;
 using Audit.Checks;
