@@ -19,7 +19,7 @@ public static partial class CloudModelHelper
 			try
 			{
 				failuresAccessor.DeleteAllWarnings();
-				FailureMessages failureMessages = failuresAccessor.GetFailureMessages(FailureSeverity.Error);
+				System.Collections.Generic.IList<FailureMessageAccessor> failureMessages = failuresAccessor.GetFailureMessages(FailureSeverity.Error);
 				foreach (FailureMessageAccessor item in failureMessages)
 				{
 					if (item.HasResolutions())

@@ -24,7 +24,7 @@ namespace PELBEZA.UI
             LinkedInIcon.Source = (ImageSource)LoadImage("Resources/linkedin32.png");
             LogoImage.Source    = (ImageSource)LoadImage("Resources/logo_full_2000_transparent.png");
 
-            string ver = UpdateManager.GetCurrentVersion();
+            string ver = UpdateManager.GetCurrentVersion;
             // A null or empty version leaves the line blank rather than showing a bare "Version
             // V".
             VersionText.Text = string.IsNullOrEmpty(ver) ? "" : "Version V" + ver;
@@ -41,14 +41,14 @@ namespace PELBEZA.UI
             // failure comes before it is made visible.
             try
             {
-                var staged = UpdateManager.CachedUpdate();
+                var staged = UpdateManager.CachedUpdate;
                 if (staged == null)
                     return;   // nothing waiting: the card stays hidden
 
                 UpdateHeadline.Text = "PELBEZA " + staged.Version + " is downloaded and ready.";
                 UpdateSubText.Text = string.IsNullOrWhiteSpace(staged.InfoUrl)
-                    ? "You are on " + UpdateManager.GetCurrentVersion() + "."
-                    : $"You are on {UpdateManager.GetCurrentVersion()}. Released {staged.InfoUrl}.";
+                    ? "You are on " + UpdateManager.GetCurrentVersion + "."
+                    : $"You are on {UpdateManager.GetCurrentVersion}. Released {staged.InfoUrl}.";
 
                 UpdateNotesText.Text = (staged.Notes ?? "").Trim();
                 // Tested after the trim, so notes of only whitespace hide the scroll area too.
@@ -78,7 +78,7 @@ namespace PELBEZA.UI
             {
                 // The cached update is read again at click time; if it has gone since the window
                 // opened, the click does nothing.
-                var staged = UpdateManager.CachedUpdate();
+                var staged = UpdateManager.CachedUpdate;
                 if (staged == null)
                     return;
 
@@ -98,7 +98,7 @@ namespace PELBEZA.UI
         {
             try
             {
-                var staged = UpdateManager.CachedUpdate();
+                var staged = UpdateManager.CachedUpdate;
                 if (staged == null)
                     return;
 
@@ -169,7 +169,7 @@ namespace PELBEZA.UI
                 Close();
                 // About does no network, so nothing is checked here: only this
                 // device's id is shown.
-                SubscriptionWindow.Show(SubscriptionState.Active, null, null, DeviceIdentity.LocalDeviceId(), null);
+                SubscriptionWindow.Show(SubscriptionState.Active, null, null, DeviceIdentity.GetDeviceId(), null);
             }
             catch { /* purely cosmetic */ }
         }

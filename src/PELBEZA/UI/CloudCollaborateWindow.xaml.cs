@@ -175,7 +175,7 @@ namespace PELBEZA.UI
                 Name = name.Trim(), AccountId = account, ProjectId = project, FolderId = folder, Region = region,
             };
             _destinations.Add(d);
-            CloudModelHelper.BuildUploadRows(_destinations);
+            CloudModelHelper.SaveDestinations(_destinations);
             RefreshDestinations(_destinations.Count - 1);
             UrlBox.Text = "";
             NameBox.Text = "";
@@ -206,7 +206,7 @@ namespace PELBEZA.UI
             // The index is taken before the refresh so the renamed item stays selected.
             var index = _destinations.IndexOf(d);
             d.Name = name;
-            CloudModelHelper.BuildUploadRows(_destinations);
+            CloudModelHelper.SaveDestinations(_destinations);
             RefreshDestinations(index);
             Say("Renamed to \"" + name + "\". This is only a label on your PC — nothing in ACC changed.");
         }
@@ -229,7 +229,7 @@ namespace PELBEZA.UI
 
             var index = _destinations.IndexOf(d);
             _destinations.Remove(d);
-            CloudModelHelper.BuildUploadRows(_destinations);
+            CloudModelHelper.SaveDestinations(_destinations);
             // Keeps the selection on the item that moved into the removed one's place, or on the
             // new last item. For example, removing index 2 of 3 selects index 1. Removing the only
             // item gives -1, and nothing is selected.
@@ -252,7 +252,7 @@ namespace PELBEZA.UI
             if (d == null) { Say(reason); return; }
 
             _destinations.Add(d);
-            CloudModelHelper.BuildUploadRows(_destinations);
+            CloudModelHelper.SaveDestinations(_destinations);
             RefreshDestinations(_destinations.Count - 1);
             // The typed account is replaced only when the open model supplies one.
             if (d.AccountId != Guid.Empty)
@@ -399,48 +399,46 @@ namespace PELBEZA.UI
 
             // Everything the run needs is read off the form exactly once, up front, so
             // the batch cannot quietly change shape if a control is touched mid-run.
-            var opt = new CloudModelHelper.UploadOptions
-            {
-                IsCloud = ToCloud,
-                DetachOption = DetachFor(DetachCombo.SelectedIndex),
-                SaveAsCentral = CentralCheck.IsChecked == true,
-                OverwriteExisting = OverwriteCheck.IsChecked == true,
-            };
+            var opt = new CloudModelHelper.UploadOptions();
+            opt.IsCloud(ToCloud);
+            opt.DetachOption(DetachFor(DetachCombo.SelectedIndex));
+            opt.SaveAsCentral(CentralCheck.IsChecked == true);
+            opt.OverwriteExisting(OverwriteCheck.IsChecked == true);
             string where;
-            if (opt.IsCloud)
+            if (opt.IsCloud())
             {
-                opt.CloudTarget = Selected;
-                if (opt.CloudTarget == null || !opt.CloudTarget.IsComplete)
+                opt.CloudTarget(Selected);
+                if (opt.CloudTarget() == null || !opt.CloudTarget().IsComplete)
                 { Say("Choose a destination in Upload into first."); return; }
                 if (!Application.IsLoggedIn)
                 { Say("Revit is not signed in to Autodesk. Sign in (top-right of Revit) and try again — this feature uses Revit's own sign-in, not a separate login."); return; }
-                where = opt.CloudTarget.Name + Environment.NewLine + "    "
-                      + opt.CloudTarget.Region + " · " + opt.CloudTarget.FolderId
+                where = opt.CloudTarget().Name + Environment.NewLine + "    "
+                      + opt.CloudTarget().Region + " · " + opt.CloudTarget().FolderId
                       + Environment.NewLine + Environment.NewLine + "Each becomes a NEW cloud-workshared model.";
             }
             else
             {
-                opt.LocalFolder = (LocalFolderBox.Text ?? "").Trim();
-                if (opt.LocalFolder.Length == 0)
+                opt.LocalFolder((LocalFolderBox.Text ?? "").Trim());
+                if (opt.LocalFolder().Length == 0)
                 { Say("Choose the folder to save into first."); return; }
                 // The typed folder is remembered even if the run is then cancelled at the
                 // confirmation box.
-                UserSettings.SetValue("accLocalOutFolder", opt.LocalFolder);
-                where = opt.LocalFolder + Environment.NewLine + Environment.NewLine
-                      + (opt.SaveAsCentral
+                UserSettings.SetValue("accLocalOutFolder", opt.LocalFolder());
+                where = opt.LocalFolder() + Environment.NewLine + Environment.NewLine
+                      + (opt.SaveAsCentral()
                          ? "Each is saved as a NEW central that belongs to you."
                          : "Each is saved as a copy.");
             }
 
             // The replace warning applies only to local output. Cloud runs always create new
             // models.
-            var overwrite = !opt.IsCloud && opt.OverwriteExisting
+            var overwrite = !opt.IsCloud() && opt.OverwriteExisting()
                 ? Environment.NewLine + "Any file in that folder with the same name will be REPLACED." + Environment.NewLine
                 : "";
             var go = MessageBox.Show(
                 queue.Count + " model(s) will be saved into:" + Environment.NewLine + Environment.NewLine
                 + "    " + where + Environment.NewLine + Environment.NewLine
-                + DetachText(opt.DetachOption) + Environment.NewLine + overwrite
+                + DetachText(opt.DetachOption()) + Environment.NewLine + overwrite
                 + "Your source files are not modified." + Environment.NewLine + Environment.NewLine
                 + "Go ahead?",
                 "PELBEZA — Cloud Collaborate", MessageBoxButton.OKCancel, MessageBoxImage.Question);
