@@ -1,0 +1,12 @@
+// Stand-in for Revit's API (host not available here): the base of the geometric objects (curves, faces, solids, instances).
+namespace Autodesk.Revit.DB
+{
+    public class GeometryObject
+    {
+        public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
+        public Visibility Visibility { get; set; } = Visibility.Visible;
+        public bool IsElementGeometry { get; set; } = true;
+        public bool IsValidObject => true;
+        public int Id { get; set; } = -1;
+    }
+}
