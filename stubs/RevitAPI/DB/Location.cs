@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class Location
     {
+        public virtual bool Move(XYZ translation) => false;
+        public virtual bool Rotate(Line axis, double angle) => false;
     }
 }

@@ -1,0 +1,33 @@
+// Stand-in for Revit's API (host not available here): an element placed along a curve (walls, beams, pipes, lines).
+using System.Collections.Generic;
+
+namespace Autodesk.Revit.DB
+{
+    public class LocationCurve : Location
+    {
+        private readonly Dictionary<int, JoinType> _joinTypes = new Dictionary<int, JoinType>();
+
+        public LocationCurve() { }
+        /// <summary>Stand-in only: a location along the given curve.</summary>
+        public LocationCurve(Curve curve) { Curve = curve; }
+
+        public Curve Curve { get; set; }
+
+        public override bool Move(XYZ translation)
+        {
+            if (Curve == null) return false;
+            Curve = Curve.CreateTransformed(Transform.CreateTranslation(translation));
+            return true;
+        }
+
+        public override bool Rotate(Line axis, double angle)
+        {
+            if (Curve == null) return false;
+            Curve = Curve.CreateTransformed(Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin));
+            return true;
+        }
+
+        public JoinType get_JoinType(int end) => _joinTypes.TryGetValue(end, out var j) ? j : JoinType.Abut;
+        public void set_JoinType(int end, JoinType joinType) => _joinTypes[end] = joinType;
+    }
+}

@@ -1,0 +1,14 @@
+// Stand-in for Revit's API (host not available here): what an element's geometry request asks for.
+namespace Autodesk.Revit.DB
+{
+    public class Options
+    {
+        public Options() { }
+
+        public bool ComputeReferences { get; set; }
+        public bool IncludeNonVisibleObjects { get; set; }
+        /// <summary>The view whose geometry is asked for (a View in Revit; typed Element here so it builds on its own).</summary>
+        public Element View { get; set; }
+        public bool IsValidObject => true;
+    }
+}
