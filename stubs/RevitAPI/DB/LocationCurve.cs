@@ -27,6 +27,13 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
+        public override Location Copy()
+        {
+            var copy = new LocationCurve(Curve);
+            foreach (var pair in _joinTypes) copy._joinTypes[pair.Key] = pair.Value;
+            return copy;
+        }
+
         public JoinType get_JoinType(int end) => _joinTypes.TryGetValue(end, out var j) ? j : JoinType.Abut;
         public void set_JoinType(int end, JoinType joinType) => _joinTypes[end] = joinType;
     }
