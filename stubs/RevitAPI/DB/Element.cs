@@ -42,28 +42,13 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(Guid guid) => _parameters.FirstOrDefault(p => p.GUID == guid && guid != Guid.Empty);
         public Parameter get_Parameter(Definition definition) => _parameters.FirstOrDefault(p => p.Definition == definition)
             ?? (definition == null ? null : LookupParameter(definition.Name));
-
         /// <summary>Stand-in only: the geometry a test gives this element (model coordinates).</summary>
         public GeometryElement ModelGeometry { get; set; }
         /// <summary>Stand-in only: the bounding box a test gives this element; otherwise it comes from the geometry or the location.</summary>
         public BoundingBoxXYZ ModelBoundingBox { get; set; }
         public GeometryElement get_Geometry(Options options) => ModelGeometry;
         /// <summary>The element's box in model coordinates (the view is a View in Revit; typed Element here so it builds on its own).</summary>
-        public BoundingBoxXYZ get_BoundingBox(Element view)
-        {
-            if (ModelBoundingBox != null) return ModelBoundingBox;
-            if (ModelGeometry != null && ModelGeometry.Any()) return ModelGeometry.GetBoundingBox();
-            if (Location is LocationPoint lp) return new BoundingBoxXYZ { Min = lp.Point, Max = lp.Point };
-            if (Location is LocationCurve lc && lc.Curve != null && lc.Curve.IsBound)
-            {
-                var points = lc.Curve.Tessellate();
-                return new BoundingBoxXYZ
-                {
-                    Min = new XYZ(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)),
-                    Max = new XYZ(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)),
-                };
-            }
-            return null;
-        }
+        public BoundingBoxXYZ get_BoundingBox(Element view) => ModelBoundingBox ?? (ModelGeometry != null && ModelGeometry.Any() ? ModelGeometry.GetBoundingBox() : BoundingBoxXYZ.AroundLocation(Location));
+        public GeometryObject GetGeometryObjectFromReference(Reference reference) => reference?.GeometryObject;
     }
 }

@@ -7,5 +7,7 @@ namespace Autodesk.Revit.DB
         public ElementId ElementId { get; }
         public ElementId LinkedElementId { get; set; } = ElementId.InvalidElementId;
         public XYZ GlobalPoint { get; set; }
+        /// <summary>Stand-in only: the face or curve this reference points at, when a ray cast or a test sets it.</summary>
+        public GeometryObject GeometryObject { get; set; }
     }
 }

@@ -43,20 +43,20 @@ namespace Autodesk.Revit.DB
                 if (_filter != null && !_filter.PassesFilter(element)) continue;
                 var geometry = element.get_Geometry(new Options());
                 if (geometry == null) continue;
-                var found = new List<(XYZ point, double t)>();
+                var found = new List<(XYZ point, double t, Face face)>();
                 foreach (var face in Faces(geometry))
                 {
                     if (face.Intersect(ray, out var results) != SetComparisonResult.Overlap || results == null) continue;
                     for (int i = 0; i < results.Size; i++)
                     {
                         double t = results[i].Parameter;
-                        if (t >= -1e-9) found.Add((results[i].XYZPoint, t / speed));
+                        if (t >= -1e-9) found.Add((results[i].XYZPoint, t / speed, face));
                     }
                 }
                 if (found.Count == 0) continue;
                 var kept = TargetType == FindReferenceTarget.Element ? found.OrderBy(f => f.t).Take(1) : found.OrderBy(f => f.t);
                 foreach (var f in kept)
-                    hits.Add(new ReferenceWithContext(new Reference(element) { GlobalPoint = f.point }, f.t * speed));
+                    hits.Add(new ReferenceWithContext(new Reference(element) { GlobalPoint = f.point, GeometryObject = f.face }, f.t * speed));
             }
             return hits.OrderBy(h => h.Proximity).ToList();
         }
