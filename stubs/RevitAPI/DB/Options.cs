@@ -7,6 +7,7 @@ namespace Autodesk.Revit.DB
 
         public bool ComputeReferences { get; set; }
         public bool IncludeNonVisibleObjects { get; set; }
+        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
         /// <summary>The view whose geometry is asked for (a View in Revit; typed Element here so it builds on its own).</summary>
         public Element View { get; set; }
         public bool IsValidObject => true;
