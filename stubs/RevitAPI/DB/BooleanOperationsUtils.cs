@@ -22,9 +22,6 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public static void ExecuteBooleanOperationModifyingOriginalSolid(Solid solid0, Solid solid1, BooleanOperationsType booleanType) =>
-            solid0.CopyFrom(ExecuteBooleanOperation(solid0, solid1, booleanType));
-
         /// <summary>The part of the solid on the side of the plane its normal points to (axis-aligned planes and box solids only).</summary>
         public static Solid CutWithHalfSpace(Solid solid, Plane plane)
         {
@@ -35,7 +32,5 @@ namespace Autodesk.Revit.DB
             bool positive = n[axis] > 0;
             return new Solid(solid.Boxes.Select(b => b.ClipToHalfSpace(axis, plane.Origin[axis], positive)).Where(b => b != null).ToList());
         }
-
-        public static void CutWithHalfSpaceModifyingOriginalSolid(Solid solid, Plane plane) => solid.CopyFrom(CutWithHalfSpace(solid, plane));
     }
 }

@@ -5,9 +5,6 @@ namespace Autodesk.Revit.DB
 {
     public class BoundingBoxXYZ
     {
-        private readonly bool[] _minEnabled = { true, true, true };
-        private readonly bool[] _maxEnabled = { true, true, true };
-
         public BoundingBoxXYZ() { }
 
         public XYZ Min { get; set; } = XYZ.Zero;
@@ -17,15 +14,6 @@ namespace Autodesk.Revit.DB
         public bool IsSet => Min != null && Max != null;
         public bool IsValidObject => true;
 
-        public bool get_MinEnabled(int dimension) => _minEnabled[dimension];
-        public void set_MinEnabled(int dimension, bool value) => _minEnabled[dimension] = value;
-        public bool get_MaxEnabled(int dimension) => _maxEnabled[dimension];
-        public void set_MaxEnabled(int dimension, bool value) => _maxEnabled[dimension] = value;
-        public bool get_BoundEnabled(int bound, int dimension) => bound == 0 ? _minEnabled[dimension] : _maxEnabled[dimension];
-        public void set_BoundEnabled(int bound, int dimension, bool value)
-        {
-            if (bound == 0) _minEnabled[dimension] = value; else _maxEnabled[dimension] = value;
-        }
         /// <summary>Stand-in only: the box of a location (a point, or a bound curve's points); null for anything else.</summary>
         internal static BoundingBoxXYZ AroundLocation(Location location)
         {
@@ -37,12 +25,6 @@ namespace Autodesk.Revit.DB
                 Min = new XYZ(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)),
                 Max = new XYZ(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)),
             };
-        }
-
-        public XYZ get_Bounds(int bound) => bound == 0 ? Min : Max;
-        public void set_Bounds(int bound, XYZ value)
-        {
-            if (bound == 0) Min = value; else Max = value;
         }
     }
 }

@@ -29,15 +29,11 @@ namespace Autodesk.Revit.DB
         internal abstract Curve Reversed();
 
         public double Length => Bound ? Math.Abs(P1 - P0) * Speed : IsCyclic ? Period * Speed : double.PositiveInfinity;
-        public double ApproximateLength => Length;
 
         public double GetEndParameter(int index) => index == 0 ? P0 : P1;
         public XYZ GetEndPoint(int index) => PointAt(GetEndParameter(index));
-        public Reference GetEndPointReference(int index) => null;
 
         public double ComputeRawParameter(double normalizedParameter) => Bound ? P0 + normalizedParameter * (P1 - P0) : normalizedParameter;
-        public double ComputeNormalizedParameter(double rawParameter) =>
-            Bound && Math.Abs(P1 - P0) > 1e-15 ? (rawParameter - P0) / (P1 - P0) : rawParameter;
 
         public XYZ Evaluate(double parameter, bool normalized) => PointAt(normalized ? ComputeRawParameter(parameter) : parameter);
 
@@ -88,8 +84,6 @@ namespace Autodesk.Revit.DB
         {
             P0 = startParameter; P1 = endParameter; Bound = true;
         }
-
-        public void MakeUnbound() { Bound = false; }
 
         public virtual IList<XYZ> Tessellate() => new List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
     }

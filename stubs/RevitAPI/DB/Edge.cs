@@ -10,12 +10,9 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in only: an edge along the given curve (model coordinates).</summary>
         public Edge(Curve curve) { _curve = curve; }
 
-        public double ApproximateLength => _curve.Length;
         public Reference Reference => null;
         public Curve AsCurve() => _curve.Clone();
-        public Curve AsCurveFollowingFace(Face faceForDirection) => _curve.Clone();
         public XYZ Evaluate(double param) => _curve.Evaluate(param, true);
         public IList<XYZ> Tessellate() => _curve.Tessellate();
-        public Reference GetEndPointReference(int index) => null;
     }
 }

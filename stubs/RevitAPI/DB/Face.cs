@@ -18,9 +18,6 @@ namespace Autodesk.Revit.DB
 
         public virtual double Area => _area;
         public Reference Reference => null;
-        public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
-        public bool IsTwoSided => false;
-        public bool OrientationMatchesSurfaceOrientation => true;
 
         public EdgeArrayArray EdgeLoops
         {

@@ -69,13 +69,6 @@ namespace Autodesk.Revit.DB
             return new Solid(faces, volume, centroid, Boxes(loops, dir, extrusionDist));
         }
 
-        public static Solid CreateExtrusionGeometry(IList<CurveLoop> profileLoops, XYZ extrusionDir, double extrusionDist, SolidOptions options)
-        {
-            var solid = CreateExtrusionGeometry(profileLoops, extrusionDir, extrusionDist);
-            if (options != null) solid.GraphicsStyleId = options.GraphicsStyleId;
-            return solid;
-        }
-
         /// <summary>The exact box cells of a rectilinear profile extruded along an axis, or null for any other extrusion.</summary>
         private static List<SolidBox> Boxes(List<CurveLoop> loops, XYZ dir, double dist)
         {

@@ -18,8 +18,6 @@ namespace Autodesk.Revit.DB
         public Document SymbolDocument { get; set; }
 
         public Document GetDocument() => SymbolDocument ?? Symbol?.Document;
-        public GeometryElement GetSymbolGeometry() => _symbolGeometry;
-        public GeometryElement GetSymbolGeometry(Transform transform) => _symbolGeometry.GetTransformed(transform);
         public GeometryElement GetInstanceGeometry() => _symbolGeometry.GetTransformed(Transform);
         public GeometryElement GetInstanceGeometry(Transform transform) => _symbolGeometry.GetTransformed(transform.Multiply(Transform));
 

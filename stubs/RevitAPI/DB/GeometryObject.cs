@@ -4,7 +4,6 @@ namespace Autodesk.Revit.DB
     public class GeometryObject
     {
         public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
-        public bool IsElementGeometry { get; set; } = true;
         public bool IsValidObject => true;
         public int Id { get; set; } = -1;
     }

@@ -17,8 +17,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Host objects (walls, floors, ceilings, roofs) can be cut; other elements cannot.</summary>
         public static bool CanBeCutWithVoid(Element element) => element is HostObject;
 
-        public static bool IsVoidInstanceCuttingElement(Element element) => Of(element.Document).Any(c => c.cutter == element.Id.Value);
-
         public static bool InstanceVoidCutExists(Element element, Element cuttingInstance) =>
             Of(element.Document).Contains((element.Id.Value, cuttingInstance.Id.Value));
 
@@ -37,8 +35,5 @@ namespace Autodesk.Revit.DB
 
         public static ICollection<ElementId> GetCuttingVoidInstances(Element element) =>
             Of(element.Document).Where(c => c.element == element.Id.Value).Select(c => new ElementId(c.cutter)).ToList();
-
-        public static ICollection<ElementId> GetElementsBeingCut(Element cuttingInstance) =>
-            Of(cuttingInstance.Document).Where(c => c.cutter == cuttingInstance.Id.Value).Select(c => new ElementId(c.element)).ToList();
     }
 }

@@ -8,8 +8,6 @@ namespace Autodesk.Revit.DB
         public UV UVPoint { get; set; }
         public double Parameter { get; set; }
         public double Distance { get; set; }
-        public Edge EdgeObject { get; set; }
-        public double EdgeParameter { get; set; }
         public bool IsValidObject => true;
     }
 }

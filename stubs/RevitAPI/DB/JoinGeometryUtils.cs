@@ -29,13 +29,6 @@ namespace Autodesk.Revit.DB
             Of(document).Add((firstElement.Id.Value, secondElement.Id.Value));
         }
 
-        public static void UnjoinGeometry(Document document, Element firstElement, Element secondElement)
-        {
-            int index = IndexOf(document, firstElement, secondElement);
-            if (index < 0) throw new Autodesk.Revit.Exceptions.ArgumentException("The elements are not joined.");
-            Of(document).RemoveAt(index);
-        }
-
         public static void SwitchJoinOrder(Document document, Element firstElement, Element secondElement)
         {
             int index = IndexOf(document, firstElement, secondElement);
@@ -50,9 +43,5 @@ namespace Autodesk.Revit.DB
             if (index < 0) throw new Autodesk.Revit.Exceptions.ArgumentException("The elements are not joined.");
             return Of(document)[index].cutting == firstElement.Id.Value;
         }
-
-        public static ICollection<ElementId> GetJoinedElements(Document document, Element element) =>
-            Of(document).Where(j => j.cutting == element.Id.Value || j.cut == element.Id.Value)
-                .Select(j => new ElementId(j.cutting == element.Id.Value ? j.cut : j.cutting)).ToList();
     }
 }

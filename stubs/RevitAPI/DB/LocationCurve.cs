@@ -5,7 +5,6 @@ namespace Autodesk.Revit.DB
 {
     public class LocationCurve : Location
     {
-        private readonly Dictionary<int, JoinType> _joinTypes = new Dictionary<int, JoinType>();
         private readonly Dictionary<int, ElementArray> _joined = new Dictionary<int, ElementArray>();
 
         public LocationCurve() { }
@@ -31,13 +30,10 @@ namespace Autodesk.Revit.DB
         public override Location Copy()
         {
             var copy = new LocationCurve(Curve);
-            foreach (var pair in _joinTypes) copy._joinTypes[pair.Key] = pair.Value;
             foreach (var pair in _joined) copy._joined[pair.Key] = pair.Value;
             return copy;
         }
 
-        public JoinType get_JoinType(int end) => _joinTypes.TryGetValue(end, out var j) ? j : JoinType.Abut;
-        public void set_JoinType(int end, JoinType joinType) => _joinTypes[end] = joinType;
         /// <summary>The elements joined at an end (0 or 1), as set with set_ElementsAtJoin; none otherwise.</summary>
         public ElementArray get_ElementsAtJoin(int end) => _joined.TryGetValue(end, out var a) ? a : new ElementArray();
         public void set_ElementsAtJoin(int end, ElementArray elements) => _joined[end] = elements ?? new ElementArray();

@@ -125,7 +125,7 @@ namespace Autodesk.Revit.DB
         {
             var loops = Loops.Select(l => CurveLoop.CreateViaTransform(l, transform)).ToList();
             XYZ n = transform.OfVector(FaceNormal).Normalize();
-            return new PlanarFace(loops, n) { MaterialElementId = MaterialElementId };
+            return new PlanarFace(loops, n);
         }
     }
 }

@@ -23,16 +23,6 @@ namespace Autodesk.Revit.DB
             return new Plane(origin, x, y, n);
         }
 
-        public static Plane CreateByOriginAndBasis(XYZ origin, XYZ basisX, XYZ basisY) =>
-            new Plane(origin, basisX.Normalize(), basisY.Normalize(), basisX.CrossProduct(basisY).Normalize());
-
-        public static Plane CreateByThreePoints(XYZ point1, XYZ point2, XYZ point3)
-        {
-            XYZ x = (point2 - point1).Normalize();
-            XYZ n = (point2 - point1).CrossProduct(point3 - point1).Normalize();
-            return new Plane(point1, x, n.CrossProduct(x).Normalize(), n);
-        }
-
         /// <summary>The UV of the point's projection onto the plane and its signed distance from it.</summary>
         public void Project(XYZ point, out UV uv, out double distance)
         {
@@ -43,9 +33,5 @@ namespace Autodesk.Revit.DB
 
         /// <summary>Stand-in only: the point of the plane at the given UV.</summary>
         public XYZ Evaluate(UV uv) => Origin + XVec * uv.U + YVec * uv.V;
-        /// <summary>Stand-in only: the signed distance of a point from the plane (positive on the normal's side).</summary>
-        public double SignedDistanceTo(XYZ point) => (point - Origin).DotProduct(Normal);
-        /// <summary>Stand-in only: the foot of the point on the plane.</summary>
-        public XYZ ProjectPoint(XYZ point) => point - Normal * SignedDistanceTo(point);
     }
 }

@@ -12,17 +12,8 @@ namespace Autodesk.Revit.DB
 
         public static PolyLine Create(IList<XYZ> coordinates) => new PolyLine(coordinates);
 
-        public int NumberOfCoordinates => _points.Count;
         public IList<XYZ> GetCoordinates() => _points.ToList();
-        public XYZ GetCoordinate(int index) => _points[index];
         public PolyLine GetTransformed(Transform transform) => new PolyLine(_points.Select(transform.OfPoint));
-
-        public Outline GetOutline()
-        {
-            var outline = new Outline(_points[0], _points[0]);
-            foreach (var p in _points) outline.AddPoint(p);
-            return outline;
-        }
 
         /// <summary>The point at a normalized parameter along the chain's length.</summary>
         public XYZ Evaluate(double parameter)

@@ -17,6 +17,5 @@ namespace Autodesk.Revit.DB
         public double Proximity { get; }
         public bool IsValidObject => true;
         public Reference GetReference() => _reference;
-        public Transform GetInstanceTransform() => new Transform(_instanceTransform);
     }
 }

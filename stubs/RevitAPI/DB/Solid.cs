@@ -38,7 +38,6 @@ namespace Autodesk.Revit.DB
         }
 
         public double Volume => _volume;
-        public double SurfaceArea => _faces.Sum(f => f.Area);
 
         public FaceArray Faces
         {
@@ -110,7 +109,7 @@ namespace Autodesk.Revit.DB
             foreach (var seg in wanted)
             {
                 if (line.Evaluate(seg.a, false).DistanceTo(line.Evaluate(seg.b, false)) < Line.ShortCurveTolerance) continue;
-                result.Add(Line.CreateBound(line.Evaluate(seg.a, false), line.Evaluate(seg.b, false)), seg.a, seg.b);
+                result.Add(Line.CreateBound(line.Evaluate(seg.a, false), line.Evaluate(seg.b, false)));
             }
             return result;
         }

@@ -7,20 +7,14 @@ namespace Autodesk.Revit.DB
     public class SolidCurveIntersection : IEnumerable<Curve>
     {
         private readonly List<Curve> _segments = new List<Curve>();
-        private readonly List<CurveExtents> _extents = new List<CurveExtents>();
 
         internal SolidCurveIntersection(SolidCurveIntersectionMode resultType) { ResultType = resultType; }
 
-        internal void Add(Curve segment, double start, double end)
-        {
-            _segments.Add(segment);
-            _extents.Add(new CurveExtents(start, end));
-        }
+        internal void Add(Curve segment) => _segments.Add(segment);
 
         public SolidCurveIntersectionMode ResultType { get; }
         public int SegmentCount => _segments.Count;
         public Curve GetCurveSegment(int index) => _segments[index];
-        public CurveExtents GetCurveSegmentExtents(int index) => _extents[index];
         public IEnumerator<Curve> GetEnumerator() => _segments.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _segments.GetEnumerator();
     }

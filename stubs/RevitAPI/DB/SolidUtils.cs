@@ -34,7 +34,5 @@ namespace Autodesk.Revit.DB
             }
             return parts;
         }
-
-        public static bool IsValidForTessellation(Solid solid) => solid != null && solid.Volume > 0;
     }
 }

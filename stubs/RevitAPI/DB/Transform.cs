@@ -23,26 +23,10 @@ namespace Autodesk.Revit.DB
         public XYZ BasisZ { get; set; }
         public bool IsValidObject => true;
 
-        public XYZ get_Basis(int dimension) => dimension == 0 ? BasisX : dimension == 1 ? BasisY : BasisZ;
-        public void set_Basis(int dimension, XYZ basis)
-        {
-            if (dimension == 0) BasisX = basis; else if (dimension == 1) BasisY = basis; else BasisZ = basis;
-        }
-
         public double Determinant => BasisX.TripleProduct(BasisY, BasisZ);
-        public bool HasReflection => Determinant < 0;
         public double Scale => Math.Pow(Math.Abs(Determinant), 1.0 / 3.0);
         public bool IsIdentity => Origin.IsZeroLength() && IsTranslation;
         public bool IsTranslation => BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
-        public bool IsConformal
-        {
-            get
-            {
-                double s = BasisX.GetLength();
-                return Math.Abs(BasisY.GetLength() - s) < 1e-9 && Math.Abs(BasisZ.GetLength() - s) < 1e-9
-                    && Math.Abs(BasisX.DotProduct(BasisY)) < 1e-9 && Math.Abs(BasisY.DotProduct(BasisZ)) < 1e-9 && Math.Abs(BasisZ.DotProduct(BasisX)) < 1e-9;
-            }
-        }
 
         public XYZ OfPoint(XYZ point) => Origin + OfVector(point);
         public XYZ OfVector(XYZ vector) => BasisX * vector.X + BasisY * vector.Y + BasisZ * vector.Z;
@@ -69,13 +53,6 @@ namespace Autodesk.Revit.DB
                 return inverse;
             }
         }
-
-        public Transform ScaleBasis(double scale) => new Transform(Origin, BasisX * scale, BasisY * scale, BasisZ * scale);
-        public Transform ScaleBasisAndOrigin(double scale) => new Transform(Origin * scale, BasisX * scale, BasisY * scale, BasisZ * scale);
-
-        public bool AlmostEqual(Transform right) =>
-            Origin.IsAlmostEqualTo(right.Origin) && BasisX.IsAlmostEqualTo(right.BasisX)
-            && BasisY.IsAlmostEqualTo(right.BasisY) && BasisZ.IsAlmostEqualTo(right.BasisZ);
 
         public static Transform CreateTranslation(XYZ vector) => new Transform(vector, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
 

@@ -6,8 +6,6 @@ namespace Autodesk.Revit.DB
     public class UV
     {
         public static UV Zero { get; } = new UV(0, 0);
-        public static UV BasisU { get; } = new UV(1, 0);
-        public static UV BasisV { get; } = new UV(0, 1);
 
         public UV() : this(0, 0) { }
         public UV(double u, double v) { U = u; V = v; }
@@ -32,14 +30,6 @@ namespace Autodesk.Revit.DB
             return length < 1e-12 ? Zero : Divide(length);
         }
         public bool IsZeroLength() => GetLength() < 1e-9;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1.0) < 1e-9;
-        public bool IsAlmostEqualTo(UV source) => IsAlmostEqualTo(source, 1e-9);
-        public bool IsAlmostEqualTo(UV source, double tolerance) => DistanceTo(source) <= tolerance;
-        public double AngleTo(UV source)
-        {
-            double angle = Math.Atan2(CrossProduct(source), DotProduct(source));
-            return angle < 0 ? angle + 2 * Math.PI : angle;
-        }
 
         public static UV operator +(UV a, UV b) => a.Add(b);
         public static UV operator -(UV a, UV b) => a.Subtract(b);
