@@ -129,5 +129,9 @@ namespace Autodesk.Revit.DB
             foreach (var other in _refs.ToList()) other._refs.Remove(this);
             _refs.Clear();
         }
-    }
+    
+        private Transform _coordinateSystem;
+        /// <summary>The connector's frame at its origin; an MEP curve's end connector points out of the curve along it, others keep the frame they were given.</summary>
+        public Transform CoordinateSystem { get { var frame = new Transform(_coordinateSystem ?? Transform.Identity) { Origin = Origin }; if (CurveEnd() != null && Owner.Location is LocationCurve lc && lc.Curve is Line line) frame.BasisZ = Id == 0 ? line.Direction.Negate() : line.Direction; return frame; } set => _coordinateSystem = value; }
+}
 }

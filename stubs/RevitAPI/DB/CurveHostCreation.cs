@@ -36,5 +36,14 @@ namespace Autodesk.Revit.DB
             floor.AddParameter("Height Offset From Level", StorageType.Double, BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).Set(0.0);
             return document.AddElement(floor);
         }
-    }
+    
+        public static Ceiling NewCeiling(Document document, IList<CurveLoop> profile, ElementId ceilingTypeId, ElementId levelId)
+        {
+            if (profile == null || profile.Count == 0 || profile.Any(l => l.IsOpen()))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The ceiling boundary must be closed loops.");
+            var ceiling = new Ceiling { LevelId = levelId, TypeId = ceilingTypeId, Category = Category.GetCategory(document, BuiltInCategory.OST_Ceilings) };
+            ceiling.AddParameter("Level", StorageType.ElementId, BuiltInParameter.LEVEL_PARAM).Set(levelId);
+            return document.AddElement(ceiling);
+        }
+}
 }

@@ -154,5 +154,7 @@ namespace Autodesk.Revit.DB
         public void SaveAs(ModelPath path, SaveAsOptions options) => SaveAs(ModelPathUtils.ConvertModelPathToUserVisiblePath(path), options);
         /// <summary>Records the call and writes a small placeholder file (folder/name.nwc) where the export would be.</summary>
         public void Export(string folder, string name, NavisworksExportOptions options) { if (string.IsNullOrEmpty(folder) || string.IsNullOrEmpty(name)) throw new Autodesk.Revit.Exceptions.ArgumentException("The folder or name is empty."); RecordedCalls.Add("Export NWC " + System.IO.Path.Combine(folder, name)); System.IO.Directory.CreateDirectory(folder); System.IO.File.WriteAllText(System.IO.Path.Combine(folder, name.EndsWith(".nwc", StringComparison.OrdinalIgnoreCase) ? name : name + ".nwc"), "NWC export placeholder: " + Title + ", scope " + (options?.ExportScope.ToString() ?? "Model") + "\n"); }
-    }
+    
+        public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
+}
 }

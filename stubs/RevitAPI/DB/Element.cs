@@ -119,7 +119,7 @@ namespace Autodesk.Revit.DB
         public BoundingBoxXYZ ModelBoundingBox { get; set; }
         public GeometryElement get_Geometry(Options options) => ModelGeometry;
         /// <summary>The element's box in model coordinates (the view is a View in Revit; typed Element here so it builds on its own).</summary>
-        public BoundingBoxXYZ get_BoundingBox(Element view) => ModelBoundingBox ?? (ModelGeometry != null && ModelGeometry.Any() ? ModelGeometry.GetBoundingBox() : BoundingBoxXYZ.AroundLocation(Location));
+        public BoundingBoxXYZ get_BoundingBox(View view) => ModelBoundingBox ?? (ModelGeometry != null && ModelGeometry.Any() ? ModelGeometry.GetBoundingBox() : BoundingBoxXYZ.AroundLocation(Location));
         public GeometryObject GetGeometryObjectFromReference(Reference reference) => reference?.GeometryObject;
     }
 }

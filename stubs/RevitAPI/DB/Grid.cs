@@ -4,5 +4,6 @@ namespace Autodesk.Revit.DB
     public class Grid : Element
     {
         public bool IsCurved { get; set; }
+        public Curve Curve { get; set; }
     }
 }

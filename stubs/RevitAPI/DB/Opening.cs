@@ -8,6 +8,7 @@ namespace Autodesk.Revit.DB
         public Element Host { get; set; }
         public bool IsRectBoundary { get; set; } = true;
         public IList<XYZ> BoundaryRect { get; set; } = new List<XYZ>();
+        public CurveArray BoundaryCurves { get; set; }
         public bool IsTransparentInElevation { get; set; }
     }
 }

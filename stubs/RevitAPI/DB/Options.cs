@@ -8,8 +8,8 @@ namespace Autodesk.Revit.DB
         public bool ComputeReferences { get; set; }
         public bool IncludeNonVisibleObjects { get; set; }
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
-        /// <summary>The view whose geometry is asked for (a View in Revit; typed Element here so it builds on its own).</summary>
-        public Element View { get; set; }
+        /// <summary>The view whose geometry is asked for.</summary>
+        public View View { get; set; }
         public bool IsValidObject => true;
     }
 }

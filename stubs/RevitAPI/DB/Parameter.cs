@@ -59,5 +59,18 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId GetUnitTypeId() => DisplayUnitTypeId ?? Autodesk.Revit.DB.UnitTypeId.Feet;
         /// <summary>Stand-in only: the unit a double value is shown in.</summary>
         public ForgeTypeId DisplayUnitTypeId { get; set; }
-    }
+    
+        /// <summary>Sets the value from its text (numbers in invariant form); false when the text does not fit the storage type.</summary>
+        public bool SetValueString(string valueString)
+        {
+            var culture = System.Globalization.CultureInfo.InvariantCulture;
+            switch (StorageType)
+            {
+                case StorageType.String: return Set(valueString);
+                case StorageType.Double: return double.TryParse(valueString, System.Globalization.NumberStyles.Float, culture, out double d) && Set(d);
+                case StorageType.Integer: return int.TryParse(valueString, System.Globalization.NumberStyles.Integer, culture, out int i) && Set(i);
+                default: return false;
+            }
+        }
+}
 }

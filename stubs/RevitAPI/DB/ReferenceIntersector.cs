@@ -11,15 +11,14 @@ namespace Autodesk.Revit.DB
         private readonly HashSet<ElementId> _targetIds;
         private readonly Element _view;
 
-        /// <summary>The view is a View3D in Revit; typed Element here so the stand-in builds on its own.</summary>
-        public ReferenceIntersector(Element view3d) { _view = view3d; }
-        public ReferenceIntersector(ElementFilter filter, FindReferenceTarget targetType, Element view3d)
+        public ReferenceIntersector(View3D view3d) { _view = view3d; }
+        public ReferenceIntersector(ElementFilter filter, FindReferenceTarget targetType, View3D view3d)
         {
             _filter = filter; TargetType = targetType; _view = view3d;
         }
-        public ReferenceIntersector(ElementId targetElementId, FindReferenceTarget targetType, Element view3d)
+        public ReferenceIntersector(ElementId targetElementId, FindReferenceTarget targetType, View3D view3d)
             : this(new List<ElementId> { targetElementId }, targetType, view3d) { }
-        public ReferenceIntersector(ICollection<ElementId> targetElementIds, FindReferenceTarget targetType, Element view3d)
+        public ReferenceIntersector(ICollection<ElementId> targetElementIds, FindReferenceTarget targetType, View3D view3d)
         {
             _targetIds = new HashSet<ElementId>(targetElementIds ?? new List<ElementId>()); TargetType = targetType; _view = view3d;
         }

@@ -7,6 +7,7 @@ namespace Autodesk.Revit.DB
     {
         public ElementId OwnerId { get; set; } = ElementId.InvalidElementId;
         public SketchPlane SketchPlane { get; set; }
+        public CurveArrArray Profile { get; set; } = new CurveArrArray();
         public IList<ElementId> GetAllElements() => new List<ElementId>();
     }
 }

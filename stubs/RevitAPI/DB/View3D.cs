@@ -8,6 +8,9 @@ namespace Autodesk.Revit.DB
         public bool IsPerspective { get; set; }
         public bool IsSectionBoxActive { get; set; }
         public bool IsLocked { get; set; }
+        private BoundingBoxXYZ _sectionBox;
+        public void SetSectionBox(BoundingBoxXYZ boundingBox) { _sectionBox = boundingBox; IsSectionBoxActive = boundingBox != null; }
+        public BoundingBoxXYZ GetSectionBox() => _sectionBox;
 
         /// <summary>Makes an isometric 3D view of the given view family type in the document.</summary>
         public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)

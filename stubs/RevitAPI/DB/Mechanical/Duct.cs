@@ -20,6 +20,7 @@ namespace Autodesk.Revit.DB.Mechanical
                 TypeId = ductTypeId,
                 LevelId = levelId ?? ElementId.InvalidElementId,
             };
+            duct.Location = new LocationCurve(Line.CreateBound(startPoint, endPoint));
             duct.AddEndConnectors(Domain.DomainHvac, type.Shape, startPoint, endPoint);
             duct.AddParameter("System Type", StorageType.ElementId, BuiltInParameter.RBS_DUCT_SYSTEM_TYPE_PARAM)
                 .Set(systemTypeId ?? ElementId.InvalidElementId);

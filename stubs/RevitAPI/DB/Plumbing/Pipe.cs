@@ -20,6 +20,7 @@ namespace Autodesk.Revit.DB.Plumbing
                 TypeId = pipeTypeId,
                 LevelId = levelId ?? ElementId.InvalidElementId,
             };
+            pipe.Location = new LocationCurve(Line.CreateBound(startPoint, endPoint));
             pipe.AddEndConnectors(Domain.DomainPiping, ConnectorProfileType.Round, startPoint, endPoint);
             pipe.AddParameter("System Type", StorageType.ElementId, BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM)
                 .Set(systemTypeId ?? ElementId.InvalidElementId);
