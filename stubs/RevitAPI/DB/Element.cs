@@ -113,5 +113,13 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in only: adds a parameter of that definition (a bound project or shared parameter).</summary>
         internal Parameter AttachParameter(Definition definition, StorageType storageType, Guid guid) { var added = new Parameter(this, definition, storageType) { GUID = guid }; _parameters.Add(added); return added; }
         internal bool RemoveParameter(Parameter parameter) => _parameters.Remove(parameter);
+        /// <summary>Stand-in only: the geometry a test gives this element (model coordinates).</summary>
+        public GeometryElement ModelGeometry { get; set; }
+        /// <summary>Stand-in only: the bounding box a test gives this element; otherwise it comes from the geometry or the location.</summary>
+        public BoundingBoxXYZ ModelBoundingBox { get; set; }
+        public GeometryElement get_Geometry(Options options) => ModelGeometry;
+        /// <summary>The element's box in model coordinates (the view is a View in Revit; typed Element here so it builds on its own).</summary>
+        public BoundingBoxXYZ get_BoundingBox(View view) => ModelBoundingBox ?? (ModelGeometry != null && ModelGeometry.Any() ? ModelGeometry.GetBoundingBox() : BoundingBoxXYZ.AroundLocation(Location));
+        public GeometryObject GetGeometryObjectFromReference(Reference reference) => reference?.GeometryObject;
     }
 }

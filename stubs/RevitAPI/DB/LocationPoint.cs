@@ -12,5 +12,17 @@ namespace Autodesk.Revit.DB
         public double Rotation { get; set; }
 
         public override bool Move(XYZ translation) { Point = Point.Add(translation); return true; }
+        /// <summary>Rotates the point about the axis; a vertical axis also turns the rotation.</summary>
+        public override bool Rotate(Line axis, double angle)
+        {
+            Point = Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin).OfPoint(Point);
+            double vertical = axis.Direction.Normalize().Z;
+            if (System.Math.Abs(System.Math.Abs(vertical) - 1) < 1e-9)
+            {
+                double r = Rotation + angle * System.Math.Sign(vertical);
+                Rotation = r - System.Math.Floor(r / (2 * System.Math.PI)) * 2 * System.Math.PI;
+            }
+            return true;
+        }
     }
 }
