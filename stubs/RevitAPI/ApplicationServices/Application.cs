@@ -21,6 +21,14 @@ namespace Autodesk.Revit.ApplicationServices
         public Autodesk.Revit.Creation.Application Create => _create ??= new Autodesk.Revit.Creation.Application();
         /// <summary>Opens a model: a new in-memory document named after the file (workshared as its saved header says, unless detached with worksets discarded); a missing local file throws.</summary>
         public Autodesk.Revit.DB.Document OpenDocumentFile(Autodesk.Revit.DB.ModelPath modelPath, Autodesk.Revit.DB.OpenOptions openOptions) => OpenModel(modelPath ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The path is null."), openOptions, Autodesk.Revit.DB.ModelPathUtils.ConvertModelPathToUserVisiblePath(modelPath));
-        private Autodesk.Revit.DB.Document OpenModel(Autodesk.Revit.DB.ModelPath modelPath, Autodesk.Revit.DB.OpenOptions openOptions, string path) => !modelPath.CloudPath && !System.IO.File.Exists(path) ? throw new Autodesk.Revit.Exceptions.ArgumentException("The file does not exist: " + path) : new Autodesk.Revit.DB.Document(modelPath.CloudPath ? modelPath.GetModelGUID().ToString() : System.IO.Path.GetFileNameWithoutExtension(path), modelPath.CloudPath ? string.Empty : path) { Application = this, IsModelInCloud = modelPath.CloudPath, IsWorkshared = !modelPath.CloudPath && Autodesk.Revit.DB.BasicFileInfo.Extract(path).IsWorkshared && openOptions?.DetachFromCentralOption != Autodesk.Revit.DB.DetachFromCentralOption.DetachAndDiscardWorksets };
+        /// <summary>The opened document joins Documents and, as every project does, has a 3D view family type.</summary>
+        private Autodesk.Revit.DB.Document OpenModel(Autodesk.Revit.DB.ModelPath modelPath, Autodesk.Revit.DB.OpenOptions openOptions, string path)
+        {
+            if (!modelPath.CloudPath && !System.IO.File.Exists(path)) throw new Autodesk.Revit.Exceptions.ArgumentException("The file does not exist: " + path);
+            var document = new Autodesk.Revit.DB.Document(modelPath.CloudPath ? modelPath.GetModelGUID().ToString() : System.IO.Path.GetFileNameWithoutExtension(path), modelPath.CloudPath ? string.Empty : path) { Application = this, IsModelInCloud = modelPath.CloudPath, IsWorkshared = !modelPath.CloudPath && Autodesk.Revit.DB.BasicFileInfo.Extract(path).IsWorkshared && openOptions?.DetachFromCentralOption != Autodesk.Revit.DB.DetachFromCentralOption.DetachAndDiscardWorksets };
+            document.AddElement(new Autodesk.Revit.DB.ViewFamilyType { Name = "3D View", ViewFamily = Autodesk.Revit.DB.ViewFamily.ThreeDimensional });
+            Documents.Insert(document);
+            return document;
+        }
     }
 }
