@@ -44,7 +44,7 @@ namespace AuditChecks2
         {
             reason = null;
 
-            if (!NamingSchemaStore.IsLoaded())
+            if (!NamingSchemaStore.IsLoaded)
             {
                 reason = StringTable.LoadString4859();
                 return false;

@@ -54,7 +54,7 @@ namespace AuditChecks2
         public override bool IsConfigured(AuditRuleset? ruleset, out string reason)
         {
             reason = null;
-            if (!NamingSchemaStore.IsLoaded())
+            if (!NamingSchemaStore.IsLoaded)
             {
                 reason = StringTable.LoadString4859();
                 return false;
@@ -80,7 +80,7 @@ namespace AuditChecks2
             AuditRuleset auditRuleset = ctx.Rules ?? new AuditRuleset();
             NamingRules namingRules = auditRuleset.Naming ?? new NamingRules();
             AuditSeverity severity = auditRuleset.SeverityFor(Key, AuditSeverity.Warning);
-            NamingSchemaSet cachedNamingSet = NamingSchemaStore.Current();
+            NamingSchemaSet cachedNamingSet = NamingSchemaStore.Current;
             if (cachedNamingSet == null)
             {
                 result.MarkNotConfigured(StringTable.LoadString4859());

@@ -19,9 +19,9 @@ namespace ElementPlacement
         private static string _activePath;
         private static DateTime _activeStamp;
 
-        public static string SchemaPath
+        public static string SchemaPath()
         {
-            get { lock (_lock) { return _activePath ?? StringTable.Empty(); } }
+            lock (_lock) { return _activePath ?? StringTable.Empty(); }
         }
 
         /// <summary>True when a standard is loaded and holds at least one schema.</summary>
@@ -449,7 +449,7 @@ namespace ElementPlacement
             List<NamingSchema> all = set.AllFor(target);
             string book = StringTable.Empty();
             // If the file name cannot be taken from the path, the heading uses an empty name.
-            try { book = System.IO.Path.GetFileName(SchemaPath); } catch { }
+            try { book = System.IO.Path.GetFileName(SchemaPath()); } catch { }
 
             if (all.Count == 0)
                 return book + StringTable.GetString2775() + target.ToString() + StringTable.GetString2776();

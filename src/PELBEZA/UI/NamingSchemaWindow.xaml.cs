@@ -33,7 +33,7 @@ namespace PELBEZA.UI
             // This is set before Bind, so the selection events Bind raises by swapping ItemsSource
             // reach the handlers.
             _isInitialized = true;
-            _set = NamingSchemaStore.Current();
+            _set = NamingSchemaStore.Current;
             Bind();
         }
 
@@ -164,7 +164,7 @@ namespace PELBEZA.UI
             }
 
             // Show the store's copy so the grid matches what is actually in force.
-            _set = NamingSchemaStore.Current();
+            _set = NamingSchemaStore.Current;
             Bind();
 
             // Only bound conventions are listed, and the discipline part is added only when Disc
@@ -211,7 +211,7 @@ namespace PELBEZA.UI
             DetailPattern.Text = "";
             ValuesText.Text = "Select a level to see what it accepts.";
 
-            ActiveText.Text = NamingSchemaStore.IsLoaded()
+            ActiveText.Text = NamingSchemaStore.IsLoaded
                 ? "ACTIVE: " + NamingSchemaStore.SchemaPath()
                 : "No schema is active — every naming tool is using PELBEZA's built-in tables.";
 
