@@ -175,7 +175,7 @@ namespace Alignment
         }
 
         /// <summary>Apply TypeName changes. Returns (applied count, error list).</summary>
-        public (int applied, List<string> errors) ApplyTypeRenames(Document doc,
+        public (int applied, List<string> errors) ApplyTypeNames(Document doc,
             List<(ElementId id, string newName)> changes)
         {
             int applied = 0;

@@ -63,14 +63,14 @@ namespace CadWallImport
                     worksheet.Cell(rowIndex, 2).Value = row.TypeName ?? StringTable.cv();
                     worksheet.Cell(rowIndex, 3).Value = row.ExpectedValue ?? StringTable.cv();
                     // The actual value is shown only for set rows, whatever ActualValue holds.
-                    worksheet.Cell(rowIndex, 4).Value = row.IsSet
+                    worksheet.Cell(rowIndex, 4).Value = row.IsCompliant
                         ? (row.ActualValue ?? StringTable.cv())
                         : StringTable.cv();
 
                     IXLCell statusCell = worksheet.Cell(rowIndex, 5);
                     statusCell.Value = row.StatusText;
                     statusCell.Style.Font.Bold = true;
-                    statusCell.Style.Font.FontColor = !row.IsSet
+                    statusCell.Style.Font.FontColor = !row.IsCompliant
                         ? UnsetColor
                         : row.IsMatch
                             ? MatchColor
@@ -218,7 +218,7 @@ namespace CadWallImport
             public string? TypeName { get; set; }
             public string? ExpectedValue { get; set; }
             public string? ActualValue { get; set; }
-            public bool IsSet { get; set; }
+            public bool IsCompliant { get; set; }
             public bool? MatchOverride { get; set; }
 
             /// <summary>
@@ -226,14 +226,14 @@ namespace CadWallImport
             /// matches and values are compared ordinally, so case matters.
             /// </summary>
             public bool IsMatch => MatchOverride ??
-                (IsSet &&
+                (IsCompliant &&
                  string.Equals(ExpectedValue, ActualValue, StringComparison.Ordinal));
 
             /// <summary>
             /// Unset takes priority over mismatch, which matches the colour order used in
             /// WriteSheets.
             /// </summary>
-            public string StatusText => !IsSet
+            public string StatusText => !IsCompliant
                 ? StringTable.GetCachedString4426()
                 : !IsMatch
                     ? StringTable.GetCachedString4424()

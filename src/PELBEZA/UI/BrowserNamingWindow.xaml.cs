@@ -361,8 +361,8 @@ namespace PELBEZA.UI
         private void ViewsGrid_PreviewMouseLeftButtonDown(object? sender, MouseButtonEventArgs e)
         {
             if (GridCheckBoxes.Toggle(ViewsGrid, e,
-                get: v => v.IsIncluded,
-                set: (v, val) => v.IsIncluded = val,
+                read: v => v.IsIncluded,
+                write: (v, val) => v.IsIncluded = val,
                 ref _tickAnchor))
             {
                 UpdateStatus();
@@ -747,13 +747,13 @@ namespace PELBEZA.UI
             var rows = _allViews.Select(v =>
             {
                 var r = new SheetWorkbook.ExportRow();
-                r.SetItemId(v.ViewId);
-                r.SetKind(v.ViewTypeName);
-                r.SetOriginalName(v.OriginalName);
-                r.SetStandardName(v.NewName);
+                r.ElementId = v.ViewId;
+                r.TypeName = v.ViewTypeName;
+                r.ActualValue = v.OriginalName;
+                r.ExpectedValue = v.NewName;
                 // Pass reflects whether a mapping was found, not whether the current name already
                 // complies.
-                r.SetPassed(v.IsMapped);
+                r.IsCompliant = v.IsMapped;
                 return r;
             }).ToList();
 

@@ -1,5 +1,4 @@
 using System.Windows;
-using PELBEZA.Common.Specs;
 using ElementPlacement;
 
 namespace PELBEZA.UI

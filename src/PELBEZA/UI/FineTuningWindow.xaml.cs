@@ -859,7 +859,7 @@ namespace PELBEZA.UI
                 return;
             }
 
-            ReportSettings sampleFields = new ReportSettings
+            WallSplitting.ReportSettings sampleFields = new WallSplitting.ReportSettings
             {
                 Title = originator,
                 Prefix = owner,
@@ -948,7 +948,7 @@ namespace PELBEZA.UI
                     continue;
                 }
 
-                ReportSettings fields = new ReportSettings
+                WallSplitting.ReportSettings fields = new WallSplitting.ReportSettings
                 {
                     Title = originator,
                     Prefix = owner,

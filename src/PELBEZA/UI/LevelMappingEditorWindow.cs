@@ -1,4 +1,3 @@
-using PELBEZA.Services;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;

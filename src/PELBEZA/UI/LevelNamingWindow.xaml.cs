@@ -427,7 +427,7 @@ namespace PELBEZA.UI
                 // The order matters. The imported tables are installed first, so the combos and
                 // the re-parse use them. ApplyLevelMap runs last, so the sheet's per-level values
                 // override the parsed codes.
-                LevelNamer.SetOverride(data.LevelCodes, data.ExtraLevelCodes);
+                LevelNamer.ApplyLevelTaxonomy(data.LevelCodes, data.ExtraLevelCodes);
 
                 // Setting the box raises StandardInput_TextChanged, which also stores the imported
                 // originator in the user settings.

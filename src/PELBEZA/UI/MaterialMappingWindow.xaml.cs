@@ -107,8 +107,8 @@ namespace PELBEZA.UI
             try { file = Path.GetFileName(path); } catch { }
             SchemaText.Text = string.IsNullOrWhiteSpace(file)
                 ? "No schema file loaded — mapping cannot be saved until you load one from the Naming Schema button."
-                : $"Saving into {file} · {MaterialLookup.AliasCount()} abbreviations available"
-                  + (MaterialLookup.HasAliases() ? " (from your schema)" : " (PELBEZA's built-in list)");
+                : $"Saving into {file} · {MaterialLookup.AliasCount} abbreviations available"
+                  + (MaterialLookup.HasAliases ? " (from your schema)" : " (PELBEZA's built-in list)");
             // Save is enabled only when a schema path exists, because ReadAliases and WriteAliases
             // both work on that path.
             ApplyButton.IsEnabled = !string.IsNullOrWhiteSpace(path);

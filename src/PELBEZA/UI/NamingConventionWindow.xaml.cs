@@ -69,7 +69,7 @@ namespace PELBEZA.UI
 					code = "HV"; eyebrow = "PELBEZA · MECHANICAL DISCIPLINE"; tooltip = "HV = HVAC, FF = Fire Fighting, PL = Plumbing";
 					break;
 			}
-			OwnerCodeBox.Text = UserSettings.Owner();
+			OwnerCodeBox.Text = UserSettings.Owner;
 			DisciplineCodeBox.Text = code;
 			HeaderEyebrowText.Text = eyebrow;
 			DisciplineCodeBox.ToolTip = tooltip;
@@ -967,8 +967,8 @@ namespace PELBEZA.UI
 		{
 			// Visible() acts as the success flag on each notice; the prefix/suffix path sets it
 			// true on success and false on failure.
-			int success = results.Count(r => r.Visible());
-			int failed = results.Count(r => !r.Visible());
+			int success = results.Count(r => r.Visible);
+			int failed = results.Count(r => !r.Visible);
 
 			// Only the most recent run is kept for Export Log.
 			_lastRunResults = results;
@@ -1014,11 +1014,11 @@ namespace PELBEZA.UI
 					if (r.Items.Count == 0)
 					{
 						// The Success column is written as True or False.
-						sw.WriteLine($"\"{Csv(r.Title())}\",{r.Visible()},\"{Csv(r.Label())}\",,");
+						sw.WriteLine($"\"{Csv(r.Title)}\",{r.Visible},\"{Csv(r.Label)}\",,");
 						continue;
 					}
 					foreach (var (typeOld, typeNew) in r.Items)
-						sw.WriteLine($"\"{Csv(r.Title())}\",{r.Visible()},\"{Csv(r.Label())}\",\"{Csv(typeOld)}\",\"{Csv(typeNew)}\"");
+						sw.WriteLine($"\"{Csv(r.Title)}\",{r.Visible},\"{Csv(r.Label)}\",\"{Csv(typeOld)}\",\"{Csv(typeNew)}\"");
 				}
 			}
 			MessageBox.Show("Log exported.", "Done", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -1035,31 +1035,31 @@ namespace PELBEZA.UI
 				("Families", _allFamilies.Select(f =>
 				{
 					var row = new SheetWorkbook.ExportRow();
-					row.ElementId(f.FamilyId);
-					row.CategoryName(f.SelectedCategory?.CategoryName);
-					row.TypeName(f.OriginalName);
-					row.ExpectedValue(f.NewName);
-					row.IsMapped(f.IsMapped);
+					row.ElementId = f.FamilyId;
+					row.TypeName = f.SelectedCategory?.CategoryName;
+					row.ActualValue = f.OriginalName;
+					row.ExpectedValue = f.NewName;
+					row.IsCompliant = f.IsMapped;
 					return row;
 				}).ToList()),
 				("Types", _allTypes.Select(t =>
 				{
 					var row = new SheetWorkbook.ExportRow();
-					row.ElementId(t.TypeId);
-					row.CategoryName(t.SelectedCategory?.CategoryName);
-					row.TypeName(t.OriginalName);
-					row.ExpectedValue(t.NewName);
-					row.IsMapped(t.IsMapped);
+					row.ElementId = t.TypeId;
+					row.TypeName = t.SelectedCategory?.CategoryName;
+					row.ActualValue = t.OriginalName;
+					row.ExpectedValue = t.NewName;
+					row.IsCompliant = t.IsMapped;
 					return row;
 				}).ToList()),
 				("System Families", _allSystemTypes.Select(s =>
 				{
 					var row = new SheetWorkbook.ExportRow();
-					row.ElementId(s.TypeId);
-					row.CategoryName(s.SelectedCategory?.CategoryName);
-					row.TypeName(s.OriginalName);
-					row.ExpectedValue(s.NewName);
-					row.IsMapped(s.IsMapped);
+					row.ElementId = s.TypeId;
+					row.TypeName = s.SelectedCategory?.CategoryName;
+					row.ActualValue = s.OriginalName;
+					row.ExpectedValue = s.NewName;
+					row.IsCompliant = s.IsMapped;
 					return row;
 				}).ToList()),
 			};
@@ -1186,16 +1186,16 @@ namespace PELBEZA.UI
 								// made in the same session are kept.
 								item.RevitFamily.Name = prefix + item.RevitFamily.Name + suffix;
 								var entry = new ElementNotice();
-								entry.Title(item.OriginalName);
-								entry.Visible(true);
+								entry.Title = item.OriginalName;
+								entry.Visible = true;
 								results.Add(entry);
 							}
 							catch (Exception ex)
 							{
 								var entry = new ElementNotice();
-								entry.Title(item.OriginalName);
-								entry.Visible(false);
-								entry.Label(ex.Message);
+								entry.Title = item.OriginalName;
+								entry.Visible = false;
+								entry.Label = ex.Message;
 								results.Add(entry);
 							}
 						}
@@ -1210,16 +1210,16 @@ namespace PELBEZA.UI
 							{
 								item.RevitType.Name = prefix + item.RevitType.Name + suffix;
 								var entry = new ElementNotice();
-								entry.Title(item.OriginalName);
-								entry.Visible(true);
+								entry.Title = item.OriginalName;
+								entry.Visible = true;
 								results.Add(entry);
 							}
 							catch (Exception ex)
 							{
 								var entry = new ElementNotice();
-								entry.Title(item.OriginalName);
-								entry.Visible(false);
-								entry.Label(ex.Message);
+								entry.Title = item.OriginalName;
+								entry.Visible = false;
+								entry.Label = ex.Message;
 								results.Add(entry);
 							}
 						}
@@ -1234,16 +1234,16 @@ namespace PELBEZA.UI
 							{
 								item.RevitType.Name = prefix + item.RevitType.Name + suffix;
 								var entry = new ElementNotice();
-								entry.Title(item.OriginalName);
-								entry.Visible(true);
+								entry.Title = item.OriginalName;
+								entry.Visible = true;
 								results.Add(entry);
 							}
 							catch (Exception ex)
 							{
 								var entry = new ElementNotice();
-								entry.Title(item.OriginalName);
-								entry.Visible(false);
-								entry.Label(ex.Message);
+								entry.Title = item.OriginalName;
+								entry.Visible = false;
+								entry.Label = ex.Message;
 								results.Add(entry);
 							}
 						}
@@ -1258,8 +1258,8 @@ namespace PELBEZA.UI
 				}
 			}
 
-			int ok = results.Count(r => r.Visible());
-			int bad = results.Count(r => !r.Visible());
+			int ok = results.Count(r => r.Visible);
+			int bad = results.Count(r => !r.Visible);
 			_lastRunResults = results;
 			ExportLogButton.IsEnabled = true;
 			MessageBox.Show($"Done.\n\nRenamed: {ok}\nFailed: {bad}" + (bad > 0 ? "\n\nUse Export Log to see details." : ""),

@@ -637,7 +637,7 @@ namespace PELBEZA.UI
                 MessageBox.Show("Select one or more rows first.", "Show in Model", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            ItemsHintText.Text = ElementSelection.SelectElements(_uidoc, ids).Summary;
+            ItemsHintText.Text = ElementSelection.SelectElements(_uidoc, ids).Message;
         }
 
         private void SelectItems_Click(object sender, RoutedEventArgs e)

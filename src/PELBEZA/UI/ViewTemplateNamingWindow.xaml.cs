@@ -121,7 +121,7 @@ namespace PELBEZA.UI
             // The fallback uses the same "key — value" format, so SelectedDiscipline parses both
             // sources alike.
             if (items.Count == 0)
-                items = WorksetService.CurrentSettings()
+                items = WorksetService.CurrentSettings
                     .OrderBy(kvp => kvp.Key, StringComparer.OrdinalIgnoreCase)
                     .Select(kvp => kvp.Key + " — " + kvp.Value)
                     .ToList();
@@ -214,7 +214,7 @@ namespace PELBEZA.UI
             // Discipline guesses draw on every BetaLower segment's codes, or on the workset keys
             // when no schema is bound.
             List<string> codes = _schema == null
-                ? WorksetService.CurrentSettings().Keys.ToList()
+                ? WorksetService.CurrentSettings.Keys.ToList()
                 : _schema.Segments
                     .Where(s => NamingHelpers.ClassifySegment(s) == Grade.BetaLower)
                     .SelectMany(s => s.Values.Select(v => v.Code))
@@ -259,7 +259,7 @@ namespace PELBEZA.UI
                 // Pinned rows keep their hand-edited or transformed name.
                 if (r.IsManual) continue;
 
-                ReportSettings ctx = new ReportSettings();
+                WallSplitting.ReportSettings ctx = new WallSplitting.ReportSettings();
                 ctx.Title = Initiator;
                 ctx.Prefix = UserSettings.Owner;
                 // A row's own discipline wins; the combo value is used only when the row's is
