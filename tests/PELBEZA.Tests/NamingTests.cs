@@ -155,6 +155,23 @@ namespace PELBEZA.Tests
         }
 
         [Fact]
+        public void FineTuneRowsListTheTypesAndRenameThem()
+        {
+            var doc = new Document();
+            var wall = doc.AddElement(new WallType { Name = "Generic 200", Category = Category.GetCategory(doc, BuiltInCategory.OST_Walls) });
+            doc.AddElement(new WallType { Name = "No category" });
+            var catalog = new FineTuneCatalog();
+            var row = catalog.GetFineTuneRows(doc).Single();
+            Assert.Equal(wall.Id, row.TypeId);
+            Assert.Equal("Type", row.RowKind);
+
+            var (applied, errors) = catalog.ApplyTypeNames(doc, new List<(ElementId, string)> { (wall.Id, "WAL_200"), (new ElementId(999), "X") });
+            Assert.Equal(1, applied);
+            Assert.Single(errors);
+            Assert.Equal("WAL_200", wall.Name);
+        }
+
+        [Fact]
         public void ComplianceReportRoundTripsStatusesByElementId()
         {
             string path = Path.Combine(Path.GetTempPath(), "pelbeza-compliance-" + System.Guid.NewGuid().ToString("N") + ".xlsx");
