@@ -129,8 +129,8 @@ namespace PELBEZA.UI
 
                         // A warning is reported only when nothing was bound and Revit gave
                         // warnings; at most three are shown.
-                        if (res != null && res.CreatedCount() == 0 && res.Warnings().Count > 0)
-                            fittingNote = string.Join(Environment.NewLine, res.Warnings().Take(3).ToArray());
+                        if (res != null && res.CreatedCount == 0 && res.Warnings.Count > 0)
+                            fittingNote = string.Join(Environment.NewLine, res.Warnings.Take(3).ToArray());
                     }
                 }
             }
@@ -631,7 +631,7 @@ namespace PELBEZA.UI
                 return list;
             };
 
-            var builder = new ScheduleBuilder();
+            var builder = new WallSplitting.ScheduleBuilder();
             var sheets = new[]
             {
                 new Triple<BIC, Category, string>(BIC.OST_DuctCurves, Category.GetCategory(_doc, BIC.OST_DuctCurves), "Ducts"),

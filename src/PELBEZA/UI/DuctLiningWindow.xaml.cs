@@ -114,9 +114,9 @@ namespace PELBEZA.UI
 
                         // Reported as a problem only when nothing was created and Revit gave
                         // warnings. At most three warnings are shown.
-                        if (result != null && result.CreatedCount() == 0 && result.Warnings().Count > 0)
+                        if (result != null && result.CreatedCount == 0 && result.Warnings.Count > 0)
                         {
-                            fittingsIssue = string.Join(Environment.NewLine, result.Warnings().Take(3).ToArray());
+                            fittingsIssue = string.Join(Environment.NewLine, result.Warnings.Take(3).ToArray());
                         }
                     }
                 }

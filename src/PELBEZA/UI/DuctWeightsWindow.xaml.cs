@@ -152,14 +152,14 @@ namespace PELBEZA.UI
                 _loadingSheet = true;
                 try
                 {
-                    PressureClassCombo.ItemsSource = _weightService.PrimaryHeaders();
-                    if (_weightService.PrimaryHeaders().Count > 0)
+                    PressureClassCombo.ItemsSource = _weightService.PrimaryHeaders;
+                    if (_weightService.PrimaryHeaders.Count > 0)
                         PressureClassCombo.SelectedIndex = 0;
 
                     // The Modified/Standard dropdown only offers Modified when some
                     // modified data is actually loaded, and resets to Standard
                     // (index 0) on every file load.
-                    GaugeSourceCombo.ItemsSource = _weightService.HasSecondarySections()
+                    GaugeSourceCombo.ItemsSource = _weightService.HasSecondarySections
                         ? new[] { "Standard", "Modified" }
                         : (new[] { "Standard" });
                     // Index 0 is always "Standard", so each new file starts on the standard
@@ -170,7 +170,7 @@ namespace PELBEZA.UI
                     var overrideOptions = new List<string> { "Auto" };
                     // The keys are ints and are sorted numerically before being turned to text, so
                     // 8 comes before 10 in the list.
-                    overrideOptions.AddRange(_weightService.SecondaryValues().Keys
+                    overrideOptions.AddRange(_weightService.SecondaryValues.Keys
                         .OrderBy(g => g).Select(g => g.ToString()));
                     BsGaugeOverrideCombo.ItemsSource = overrideOptions;
                     BsGaugeOverrideCombo.SelectedIndex = 0;
@@ -185,7 +185,7 @@ namespace PELBEZA.UI
                     MessageBox.Show(string.Join(Environment.NewLine, warnings),
                         "Import warnings", MessageBoxButton.OK, MessageBoxImage.Warning);
 
-                if (!_weightService.HasData())
+                if (!_weightService.HasData)
                     MessageBox.Show(
                         "Couldn't find usable Gauge/GV/BS sheets in that file.",
                         "Load failed", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -958,7 +958,7 @@ namespace PELBEZA.UI
                 row.IsGalvanized = isGv;
                 if (isGv == null)
                     row.WeightStatusText = "Could not determine material from connected ducts or Type Name — set it manually";
-                else if (string.IsNullOrEmpty(pcName) || !_weightService.HasData())
+                else if (string.IsNullOrEmpty(pcName) || !_weightService.HasData)
                     row.WeightStatusText = "Load a weight sheet + pressure class (Ducts tab)";
                 else
                 {
@@ -1692,8 +1692,8 @@ namespace PELBEZA.UI
                 get
                 {
                     // Unknown material gives an empty gauge list.
-                    var src = IsGalvanized == false ? WeightServiceRef?.SecondaryValues().Keys
-                            : IsGalvanized == true ? WeightServiceRef?.PrimaryValues().Keys
+                    var src = IsGalvanized == false ? WeightServiceRef?.SecondaryValues.Keys
+                            : IsGalvanized == true ? WeightServiceRef?.PrimaryValues.Keys
                             : null;
                     return src?.OrderBy(g => g).ToList() ?? new List<int>();
                 }
@@ -1819,8 +1819,8 @@ namespace PELBEZA.UI
             {
                 get
                 {
-                    var src = IsGalvanized == false ? WeightServiceRef?.SecondaryValues().Keys
-                            : IsGalvanized == true ? WeightServiceRef?.PrimaryValues().Keys
+                    var src = IsGalvanized == false ? WeightServiceRef?.SecondaryValues.Keys
+                            : IsGalvanized == true ? WeightServiceRef?.PrimaryValues.Keys
                             : null;
                     return src?.OrderBy(g => g).ToList() ?? new List<int>();
                 }
