@@ -24,5 +24,7 @@ namespace Autodesk.Revit.DB
         }
         /// <summary>The same reference as seen inside the linked document (its linked element id becomes the element id).</summary>
         public Reference CreateReferenceInLink() => new Reference(LinkedElementId, ElementId.InvalidElementId) { GlobalPoint = GlobalPoint };
+        /// <summary>Stand-in only: the face or curve this reference points at, when a ray cast or a test sets it.</summary>
+        public GeometryObject GeometryObject { get; set; }
     }
 }
