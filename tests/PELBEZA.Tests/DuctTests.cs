@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.Linq;
+using Alignment;
+using App.Resources;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Mechanical;
+using ClosedXML.Excel;
+using PELBEZA.Models;
+using Xunit;
+using static PELBEZA.Tests.DuctTestModel;
+
+namespace PELBEZA.Tests
+{
+    public class DuctTests
+    {
+        private readonly DuctMetrics _metrics = new DuctMetrics();
+
+        [Fact]
+        public void WeightsComeFromTheDuctWallAreaOfEachShapeTimesTheUnitWeightOfItsGauge()
+        {
+            var doc = new Document();
+            var round = Duct(doc, ConnectorProfileType.Round, 1, 1, 10);
+            var rect = Duct(doc, ConnectorProfileType.Rectangular, 2, 1, 10);
+            var oval = Duct(doc, ConnectorProfileType.Oval, 2, 1, 10);
+            var box = doc.AddElement(new FamilyInstance { Name = "Plenum", ModelGeometry = Extrusion(ConnectorProfileType.Rectangular, XYZ.Zero, 1, 1, 1) });
+
+            Assert.Equal(new[] { DuctShapeKind.Round, DuctShapeKind.Rectangular, DuctShapeKind.Oval, DuctShapeKind.Unknown },
+                new Element[] { round, rect, oval, box }.Select(_metrics.GetShapeKind));
+
+            // The solid's faces less both end openings leave the duct wall: perimeter times length.
+            // An oval opening is counted as its width times height.
+            var r = _metrics.ComputeFreeArea(round);
+            Assert.Equal(10 * Math.PI, r.FreeArea, 0.01);
+            Assert.Equal(1, r.MaxSize, 9);
+            Assert.Equal(60, _metrics.ComputeFreeArea(rect).FreeArea, 6);
+            Assert.Equal(609.6, _metrics.GetMaxSizeMm(rect), 6);
+            double ovalCap = 1 * 1 + Math.PI / 4;
+            Assert.Equal(10 * (2 + Math.PI) + 2 * ovalCap - 2 * 2, _metrics.ComputeFreeArea(oval).FreeArea, 0.01);
+            // No connectors: the whole surface counts and there is no size to look up.
+            var b = _metrics.ComputeFreeArea(box);
+            Assert.Equal(6, b.FreeArea, 6);
+            Assert.Equal(0, b.MaxSize);
+
+            // Unit weights per gauge (kg/m²) come from the value sheets of the weight workbook.
+            string path = Path.Combine(TestEnvironment.NewFolder(), "weights.xlsx");
+            using (var wb = new XLWorkbook())
+            {
+                var gv = wb.AddWorksheet(StringTable.GetStringAt1494());
+                gv.Cell(1, 1).Value = "Gauge"; gv.Cell(1, 2).Value = "kg/m2";
+                gv.Cell(2, 1).Value = 24; gv.Cell(2, 2).Value = 5.0;
+                gv.Cell(3, 1).Value = "x"; gv.Cell(3, 2).Value = 9.0;
+                var bs = wb.AddWorksheet(StringTable.GetStringAt1495());
+                bs.Cell(1, 1).Value = "Gauge"; bs.Cell(2, 1).Value = 24; bs.Cell(2, 2).Value = 4.5;
+                wb.SaveAs(path);
+            }
+            var table = new SectionTable();
+            table.Load(path, out var problems);
+            Assert.Equal(5.0, table.GetLimit(true, 24));
+            Assert.Equal(4.5, table.GetLimit(false, 24));
+            Assert.Null(table.GetLimit(true, 22));
+            // Without a gauge sheet there is nothing to look a gauge up in.
+            Assert.False(table.HasData);
+            Assert.Single(problems);
+            Assert.Null(table.LookupSection(304.8, "Low"));
+
+            double kg = table.GetLimit(true, 24).Value * _metrics.ComputeFreeArea(rect).FreeArea * 0.092903;
+            Assert.Equal(27.8709, kg, 4);
+        }
+
+        [Fact]
+        public void InsulationAreaIsTheWholeOuterSurfaceOfTheExistingInsulation()
+        {
+            var doc = new Document();
+            var duct = Duct(doc, ConnectorProfileType.Rectangular, 2, 1, 10);
+            duct.AddParameter("System Name", StorageType.String, BuiltInParameter.RBS_SYSTEM_NAME_PARAM).Set("SA-1");
+            var insType = doc.AddElement(new DuctInsulationType { Name = "Wrap" });
+            var ins = DuctInsulation.Create(doc, duct.Id, insType.Id, 0.25);
+            ins.ModelGeometry = Extrusion(ConnectorProfileType.Rectangular, XYZ.Zero, 2.5, 1.5, 10);
+
+            Assert.Equal(ins.Id, InsulationLiningBase.GetInsulationIds(doc, duct.Id).Single());
+            Assert.Equal(DuctShapeKind.Unknown, _metrics.GetShapeKind(ins));
+            // Insulation has no connectors, so nothing is taken off: both ends and the outside.
+            Assert.Equal(2 * 2.5 * 1.5 + 2 * (2.5 + 1.5) * 10, _metrics.ComputeFreeArea(ins).FreeArea, 6);
+            Assert.Equal("SA-1", _metrics.ResolveName(duct));
+        }
+
+        [Fact]
+        public void LiningAreaLeavesOutTheFittingsOpeningsAndTheSystemNameIsFoundAcrossTheNetwork()
+        {
+            var doc = new Document();
+            var duct = Duct(doc, ConnectorProfileType.Rectangular, 2, 1, 10);
+            var fitting = doc.AddElement(new FamilyInstance { Name = "Transition", ModelGeometry = Extrusion(ConnectorProfileType.Rectangular, new XYZ(10, 0, 0), 2, 1, 2) });
+            fitting.MEPModel = new MechanicalFitting(fitting);
+            foreach (double x in new[] { 10.0, 12.0 })
+            {
+                var c = fitting.MEPModel.ConnectorManager.AddConnector(Domain.DomainHvac, ConnectorType.End, new XYZ(x, 0, 0));
+                c.Shape = ConnectorProfileType.Rectangular; c.Width = 2; c.Height = 1;
+            }
+            var next = Duct(doc, ConnectorProfileType.Round, 1, 1, 5, new XYZ(12, 0, 0));
+            duct.ConnectorManager.Lookup(1).ConnectTo(fitting.MEPModel.ConnectorManager.Lookup(0));
+            fitting.MEPModel.ConnectorManager.Lookup(1).ConnectTo(next.ConnectorManager.Lookup(0));
+
+            Assert.Equal(2 * (2 + 1) * 2, _metrics.ComputeFreeArea(fitting).FreeArea, 6);
+            Assert.Equal(new[] { duct.Id, next.Id }, _metrics.GetConnectedElements(fitting).Select(e => e.Id));
+            // Nothing in the network is named yet: the placeholder comes back.
+            Assert.Equal(StringTable.GetStringAt1493(), _metrics.ResolveName(duct));
+
+            next.AddParameter("System Name", StorageType.String, BuiltInParameter.RBS_SYSTEM_NAME_PARAM).Set("RA-2");
+            Assert.Equal("RA-2", _metrics.ResolveName(duct));
+        }
+    }
+}
