@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Alignment;
@@ -7,6 +8,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
 using ClosedXML.Excel;
 using PELBEZA.Models;
+using WallSplitting;
 using Xunit;
 using static PELBEZA.Tests.DuctTestModel;
 
@@ -108,6 +110,38 @@ namespace PELBEZA.Tests
 
             next.AddParameter("System Name", StorageType.String, BuiltInParameter.RBS_SYSTEM_NAME_PARAM).Set("RA-2");
             Assert.Equal("RA-2", _metrics.ResolveName(duct));
+        }
+        [Fact]
+        public void DuctScheduleGetsItsColumnsAndValuesAndANameOfItsOwn()
+        {
+            var doc = new Document();
+            var app = doc.Application;
+            var duct = Duct(doc, ConnectorProfileType.Rectangular, 2, 1, 10);
+            duct.AddParameter("Duct Area", StorageType.Double);
+            var fields = new List<ScheduleFieldSpec>
+            {
+                new ScheduleFieldSpec { Heading = "Shape", ParameterName = "Shape", DataType = SpecTypeId.String.Text },
+                new ScheduleFieldSpec { Heading = "Area (m2)", ParameterName = "Duct Area", IsBuiltIn = true },
+            };
+            var values = new Dictionary<ElementId, Dictionary<string, object>>
+            {
+                [duct.Id] = new Dictionary<string, object> { ["Shape"] = "Rectangular", ["Duct Area"] = 60.0 }
+            };
+            var builder = new WallSplitting.ScheduleBuilder();
+
+            var first = builder.CreateSchedule(doc, app, BuiltInCategory.OST_DuctCurves, "Ducts", fields, new List<Element> { duct }, values, out string error);
+            Assert.Null(error);
+            Assert.Equal("Ducts", first.Name);
+            Assert.Equal(60.0, duct.LookupParameter("Duct Area").AsDouble());
+            var headings = Enumerable.Range(0, first.Definition.GetFieldCount()).Select(i => first.Definition.GetField(i).ColumnHeading).ToList();
+            Assert.Equal(new[] { "Shape", "Area (m2)" }, headings);
+            Assert.Equal("Rectangular", duct.Parameters.Cast<Parameter>().Single(p => p.Definition.Name.EndsWith("Shape")).AsString());
+
+            var second = builder.CreateSchedule(doc, app, BuiltInCategory.OST_DuctCurves, "Ducts", fields, new List<Element> { duct }, values, out error);
+            Assert.Equal("Ducts" + StringTable.StringAt698() + "2", second.Name);
+            var replaced = builder.CreateSchedule(doc, app, BuiltInCategory.OST_DuctCurves, "Ducts", fields, new List<Element> { duct }, values, out error, true);
+            Assert.Equal("Ducts", replaced.Name);
+            Assert.Null(doc.GetElement(first.Id));
         }
     }
 }

@@ -1,8 +1,9 @@
 // Stand-in for the program's hidden string table (its values are not in this repo and are not
 // recovered): every member the code uses returns its own name. StringAt579 is parsed as a Guid
 // by RulesetStorage, so it returns a made-up Guid; GetStringAt1474 (the byte format of UpdateManager's
-// SHA-256 text) and StringAt463 (the round-trip date format of its stored times) return a format of
-// the form the code needs.
+// SHA-256 text), StringAt463 (the round-trip date format of its stored times) and StringAt699 (the
+// Guid format of temporary file names) return a format of the form the code needs; GetString3186 (the
+// empty shared parameter file written before definitions are added) is Revit's bare file header.
 namespace App.Resources
 {
     public static class StringTable
@@ -2405,7 +2406,7 @@ namespace App.Resources
         public static string GetString3183() => nameof(GetString3183);
         public static string GetString3184() => nameof(GetString3184);
         public static string GetString3185() => nameof(GetString3185);
-        public static string GetString3186() => nameof(GetString3186);
+        public static string GetString3186() => "*META\tVERSION\tMINVERSION\r\nMETA\t2\t1\r\n*GROUP\tID\tNAME\r\n*PARAM\tGUID\tNAME\tDATATYPE\tDATACATEGORY\tGROUP\tVISIBLE\tDESCRIPTION\tUSERMODIFIABLE\tHIDEONPROPERTIESPALETTE\r\n";
         public static string GetString3190() => nameof(GetString3190);
         public static string GetString3191() => nameof(GetString3191);
         public static string GetString3192() => nameof(GetString3192);
@@ -3956,7 +3957,7 @@ namespace App.Resources
         public static string StringAt696() => nameof(StringAt696);
         public static string StringAt697() => nameof(StringAt697);
         public static string StringAt698() => nameof(StringAt698);
-        public static string StringAt699() => nameof(StringAt699);
+        public static string StringAt699() => "N";
         public static string StringAt700() => nameof(StringAt700);
         public static string StringAt701() => nameof(StringAt701);
         public static string SummarySheetName() => nameof(SummarySheetName);
