@@ -143,5 +143,44 @@ namespace PELBEZA.Tests
             Assert.Equal("Ducts", replaced.Name);
             Assert.Null(doc.GetElement(first.Id));
         }
+        [Fact]
+        public void PickedAreaParameterIsCreatedInTheSharedFileAndBoundToDuctsThenFittings()
+        {
+            var doc = new Document();
+            var app = doc.Application;
+            var duct = Duct(doc, ConnectorProfileType.Rectangular, 2, 1, 10);
+            var service = new SharedParameterService();
+            string file = Path.Combine(TestEnvironment.NewFolder(), "shared.txt");
+            File.WriteAllText(file, StringTable.GetString3186());
+            service.SetSharedParameterFilename(app, file);
+
+            var definition = service.FindOrCreateSharedParameter(app, "PELBEZA", "Insulation Area", SpecTypeId.Area, out string error);
+            Assert.NotNull(definition);
+            Assert.Equal(definition.GUID, service.FindOrCreateSharedParameter(app, "PELBEZA", "Insulation Area", SpecTypeId.Area, out error).GUID);
+
+            ElementTally bound;
+            using (var t = new Transaction(doc, "bind"))
+            {
+                t.Start();
+                bound = service.BindParameters(doc, app, new[] { definition }, new[] { duct.Category }, true, GroupTypeId.Data);
+                t.Commit();
+            }
+            Assert.Equal(1, bound.CreatedCount);
+            Assert.NotNull(duct.LookupParameter("Insulation Area"));
+            var row = service.ReadSharedParameters(app, doc, out var notes).Single();
+            Assert.Equal(("PELBEZA", "Insulation Area", true), (row.GroupName, row.Name, row.AlreadyBound));
+
+            // Bound already: nothing new is made, and the fittings category joins the binding.
+            var fittings = Category.GetCategory(doc, BuiltInCategory.OST_DuctFitting);
+            var fitting = doc.AddElement(new FamilyInstance { Name = "Elbow", Category = fittings });
+            using (var t = new Transaction(doc, "bind again"))
+            {
+                t.Start();
+                Assert.Equal(0, service.BindParameters(doc, app, new[] { definition }, new[] { fittings }, true, GroupTypeId.Data).CreatedCount);
+                Assert.True(service.AddCategoryToBinding(doc, app, fittings, "Insulation Area", GroupTypeId.Data));
+                t.Commit();
+            }
+            Assert.NotNull(fitting.LookupParameter("Insulation Area"));
+        }
     }
 }
