@@ -2,7 +2,8 @@
 // recovered): every member the code uses returns its own name. StringAt579 is parsed as a Guid
 // by RulesetStorage, so it returns a made-up Guid; GetStringAt1474 (the byte format of UpdateManager's
 // SHA-256 text) and StringAt463 (the round-trip date format of its stored times) return a format of
-// the form the code needs.
+// the form the code needs. CachedString817 and CachedString1779 to CachedString1782 are parsed as
+// HTML colours by the workbook exporters, so they return made-up colours.
 namespace App.Resources
 {
     public static class StringTable
@@ -718,10 +719,10 @@ namespace App.Resources
         public static string CachedString1776() => nameof(CachedString1776);
         public static string CachedString1777() => nameof(CachedString1777);
         public static string CachedString1778() => nameof(CachedString1778);
-        public static string CachedString1779() => nameof(CachedString1779);
-        public static string CachedString1780() => nameof(CachedString1780);
-        public static string CachedString1781() => nameof(CachedString1781);
-        public static string CachedString1782() => nameof(CachedString1782);
+        public static string CachedString1779() => "#C0392B";
+        public static string CachedString1780() => "#B7791F";
+        public static string CachedString1781() => "#2E7D32";
+        public static string CachedString1782() => "#1565C0";
         public static string CachedString1783() => nameof(CachedString1783);
         public static string CachedString1784() => nameof(CachedString1784);
         public static string CachedString1785() => nameof(CachedString1785);
@@ -1029,7 +1030,7 @@ namespace App.Resources
         public static string CachedString814() => nameof(CachedString814);
         public static string CachedString815() => nameof(CachedString815);
         public static string CachedString816() => nameof(CachedString816);
-        public static string CachedString817() => nameof(CachedString817);
+        public static string CachedString817() => "#1F3A5F";
         public static string CachedString818() => nameof(CachedString818);
         public static string CachedString819() => nameof(CachedString819);
         public static string CachedString820() => nameof(CachedString820);

@@ -57,8 +57,8 @@ public partial class HealthCheckWindow : Window
         // The dropdowns read "All severities" and "All checks" before any run.
         UpdateFilterSummaries();
 
-        OriginatorBox.Text = UserSettings.Originator();
-        OwnerBox.Text = UserSettings.Owner();
+        OriginatorBox.Text = UserSettings.Originator;
+        OwnerBox.Text = UserSettings.Owner;
     }
 
     private void BackButton_Click(object sender, RoutedEventArgs e) => Close();
@@ -137,7 +137,7 @@ public partial class HealthCheckWindow : Window
             Notifier.ShowError("Health Check",
                 "The audit stopped partway. Nothing in the model was changed — try again, and if it repeats, send the log.",
                 ex, _doc);
-            FooterText.Text = "Failed: " + Notifier.LastMessage();
+            FooterText.Text = "Failed: " + Notifier.LastMessage;
         }
         finally
         {
@@ -769,11 +769,11 @@ public partial class HealthCheckWindow : Window
             return;
         }
         var shown = ElementSelection.SelectElements(_uiDoc, _selectedIssue.ElementIds);
-        FooterText.Text = shown.Message();
+        FooterText.Text = shown.Message;
         // The warning box appears only when nothing at all could be shown; a partial result is
         // reported in the footer only.
-        if (!shown.Succeeded() && shown.Shown() == 0)
-            MessageBox.Show(shown.Message(), "Show in Model", MessageBoxButton.OK, MessageBoxImage.Warning);
+        if (!shown.Succeeded && shown.Shown == 0)
+            MessageBox.Show(shown.Message, "Show in Model", MessageBoxButton.OK, MessageBoxImage.Warning);
     }
 
     private void SelectInRevit_Click(object sender, RoutedEventArgs e)

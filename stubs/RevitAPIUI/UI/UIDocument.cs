@@ -32,5 +32,7 @@ namespace Autodesk.Revit.UI
                 throw new Autodesk.Revit.Exceptions.ArgumentException("One or more of the elements cannot be shown.");
             ShownElementIds = elementIds.ToList();
         }
+        public View ActiveView => Document?.ActiveView;
+        public void RequestViewChange(View view) { if (view == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("view"); Document.ActiveView = view; }
     }
 }

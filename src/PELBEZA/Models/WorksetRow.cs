@@ -1,0 +1,16 @@
+namespace PELBEZA.Models
+{
+    /// <summary>
+    /// One user workset as read from the document.
+    /// </summary>
+    public class WorksetRow
+    {
+        public int WorksetIdValue { get; set; }
+        public string Name { get; set; }
+        public string OriginalName { get; set; }
+        public int ElementCount { get; set; }
+        public string Owner { get; set; }
+        public bool IsEditable { get; set; }
+        public bool IsOpen { get; set; }
+    }
+}
