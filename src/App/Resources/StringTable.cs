@@ -2,7 +2,7 @@
 // recovered): every member the code uses returns its own name. StringAt579 is parsed as a Guid
 // by RulesetStorage, so it returns a made-up Guid; GetStringAt1474 (the byte format of UpdateManager's
 // SHA-256 text) and StringAt463 (the round-trip date format of its stored times) return a format of
-// the form the code needs. CachedString817 and CachedString1779 to CachedString1782 are parsed as
+// the form the code needs. CachedString817, CachedString912 and CachedString1779 to CachedString1782 are parsed as
 // HTML colours by the workbook exporters, so they return made-up colours.
 namespace App.Resources
 {
@@ -1125,7 +1125,7 @@ namespace App.Resources
         public static string CachedString909() => nameof(CachedString909);
         public static string CachedString910() => nameof(CachedString910);
         public static string CachedString911() => nameof(CachedString911);
-        public static string CachedString912() => nameof(CachedString912);
+        public static string CachedString912() => "#2F3B4C";
         public static string CachedString913() => nameof(CachedString913);
         public static string CachedString914() => nameof(CachedString914);
         public static string CachedString915() => nameof(CachedString915);

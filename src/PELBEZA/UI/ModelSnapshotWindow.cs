@@ -121,12 +121,12 @@ namespace PELBEZA.UI
 
             if (!ok) { MessageBox.Show(err, "Could not capture", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
 
-            StatusText.Text = $"Captured {snap.ElementCount()} element(s), {snap.LevelCount()} level(s), {snap.DanglingCount()} open end(s), {snap.ProblemCount()} warning(s) → {Path.GetFileName(snap.Message)}";
+            StatusText.Text = $"Captured {snap.ElementCount} element(s), {snap.LevelCount} level(s), {snap.OpenEndCount} open end(s), {snap.WarningCount} warning(s) → {Path.GetFileName(snap.Message)}";
 
             MessageBox.Show(
                 $"Snapshot saved.\n\n" +
-                $"Elements  {snap.ElementCount()}\nLevels    {snap.LevelCount()}\n" +
-                $"Open ends {snap.DanglingCount()}\nWarnings  {snap.ProblemCount()}\n\n" +
+                $"Elements  {snap.ElementCount}\nLevels    {snap.LevelCount}\n" +
+                $"Open ends {snap.OpenEndCount}\nWarnings  {snap.WarningCount}\n\n" +
                 $"Now do your update. When it is done, come back here and use \"Compare to snapshot\" against this file.",
                 "PELBEZA — Model Snapshot", MessageBoxButton.OK, MessageBoxImage.Information);
         }
@@ -290,14 +290,14 @@ namespace PELBEZA.UI
             // Only listed when something actually failed.
             string bad = result.GetMessages().Count > 0
                 ? "\n\nCould not restore:\n  " + string.Join("\n  ", result.GetMessages()) +
-                  (result.Failed > result.GetMessages().Count ? $"\n  … and {result.Failed - result.GetMessages().Count} more" : "")
+                  (result.Failures > result.GetMessages().Count ? $"\n  … and {result.Failures - result.GetMessages().Count} more" : "")
                 : "";
 
             MessageBox.Show(
-                $"Levels put back    {result.Levels}\n" +
-                $"Elements put back  {result.Restored}\n" +
-                $"Already correct    {result.AlreadyCorrect}\n" +
-                $"Could not restore  {result.Failed}" + bad +
+                $"Levels put back    {result.LevelsFixed}\n" +
+                $"Elements put back  {result.ElementsMoved}\n" +
+                $"Already correct    {result.ElementsUnchanged}\n" +
+                $"Could not restore  {result.Failures}" + bad +
                 "\n\nCompare again to confirm.",
                 "PELBEZA — Restore", MessageBoxButton.OK, MessageBoxImage.Information);
 
@@ -311,14 +311,14 @@ namespace PELBEZA.UI
         {
             var change = ChangesGrid.SelectedItem as ModelAuditReport.DifferenceRecord;
             // Rows without a positive id have no element to select.
-            if (change == null || change.Id <= 0)
+            if (change == null || change.ItemId <= 0)
             {
                 MessageBox.Show("Click a row with an element id first.", "Nothing selected", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
             try
             {
-                var id = new ElementId((long)change.Id);
+                var id = new ElementId((long)change.ItemId);
                 var res = ElementSelection.SelectElements(_uidoc, new List<ElementId> { id });
                 StatusText.Text = res.Message;
                 // A box appears only when nothing was shown; a partial result goes to the status
@@ -350,7 +350,7 @@ namespace PELBEZA.UI
                 foreach (var c in _changes)
                     lines.Add(string.Join(",", new[]
                     {
-                        Csv(c.Kind), c.Id.ToString(), Csv(c.Category), Csv(c.Type),
+                        Csv(c.Kind), c.ItemId.ToString(), Csv(c.Category), Csv(c.Name),
                         Csv(c.Before), Csv(c.After),
                         c.Difference > 0 ? c.Difference.ToString("0.#") : ""
                     }));
