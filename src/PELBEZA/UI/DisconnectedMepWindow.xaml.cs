@@ -372,7 +372,7 @@ namespace PELBEZA.UI
             var ticked = TickedPairs();
             if (ticked.Count == 0) return;
             var ids = ticked.SelectMany(r => new[] { r.ElementA, r.ElementB }).Distinct().ToList();
-            PairStatusText.Text = ElementSelection.SelectElements(_uidoc, ids).Describe();
+            PairStatusText.Text = ElementSelection.SelectElements(_uidoc, ids).Message;
         }
 
         private void PairApply_Click(object sender, RoutedEventArgs e)
