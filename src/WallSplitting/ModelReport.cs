@@ -260,8 +260,8 @@ namespace WallSplitting
             string owner = StringTable.cv();
             // If a setting cannot be read, the placeholder is used and the health check still
             // runs.
-            try { originator = UserSettings.Originator() ?? StringTable.cv(); } catch { }
-            try { owner = UserSettings.Owner() ?? StringTable.cv(); } catch { }
+            try { originator = UserSettings.Originator ?? StringTable.cv(); } catch { }
+            try { owner = UserSettings.Owner ?? StringTable.cv(); } catch { }
 
             // The runner's progress messages reach the caller with a prefix. Empty messages are
             // dropped.
@@ -333,7 +333,7 @@ namespace WallSplitting
 
             // Records with the largest Scale come first, so the cap keeps those.
             List<ExportRecord> records = QuantityExporter.CollectEntries(doc, projectId, projectName)
-                .OrderByDescending(record => record.Scale())
+                .OrderByDescending(record => record.Scale)
                 .ToList();
 
             // The same cap rule as the disconnected snapshot applies: 0 or less means no cap.
@@ -351,23 +351,23 @@ namespace WallSplitting
             {
                 ExportRecord record = records[i];
                 writer.BeginObject();
-                writer.WriteNullableStringProperty(StringTable.GetTableString3886(), record.Category() ?? StringTable.cv());
-                writer.WriteNullableStringProperty(StringTable.GetString2670(), record.Description() ?? StringTable.cv());
-                writer.WriteNullableStringProperty(StringTable.GetTableString3887(), record.Prefix() ?? StringTable.cv());
-                writer.WriteNullableStringProperty(StringTable.GetString3210(), record.Suffix() ?? StringTable.cv());
-                writer.WriteNullableStringProperty(StringTable.aHy(), record.Footer() ?? StringTable.cv());
-                writer.WriteNullableStringProperty(StringTable.GetTableString3907(), record.Label() ?? StringTable.cv());
-                writer.WriteNullableStringProperty(StringTable.GetTableString3908(), record.Tooltip() ?? StringTable.cv());
-                writer.WriteNullableStringProperty(StringTable.GetString2662(), record.Owner() ?? StringTable.cv());
-                writer.WriteNullableStringProperty(StringTable.GetTableString3909(), record.Comment() ?? StringTable.cv());
-                writer.WriteNullableStringProperty(StringTable.GetTableString3910(), record.Status() ?? StringTable.cv());
-                writer.WriteNullableStringProperty(StringTable.CachedString1792(), record.Notes() ?? StringTable.cv());
-                writer.WriteNullableStringProperty(StringTable.GetTableString3911(), record.Code() ?? StringTable.cv());
-                writer.WriteNullableStringProperty(StringTable.GetTableString3912(), record.Reference() ?? StringTable.cv());
-                writer.WriteDoubleProperty(StringTable.GetTableString3913(), record.Scale());
-                writer.WriteLongProperty(StringTable.GetString2552(), (long)record.Count());
-                writer.WriteNullableStringProperty(StringTable.GetString2554(), record.Title() ?? StringTable.cv());
-                writer.WriteBoolProperty(StringTable.GetTableString3914(), record.IsEnabled());
+                writer.WriteNullableStringProperty(StringTable.GetTableString3886(), record.Category ?? StringTable.cv());
+                writer.WriteNullableStringProperty(StringTable.GetString2670(), record.Description ?? StringTable.cv());
+                writer.WriteNullableStringProperty(StringTable.GetTableString3887(), record.Prefix ?? StringTable.cv());
+                writer.WriteNullableStringProperty(StringTable.GetString3210(), record.Suffix ?? StringTable.cv());
+                writer.WriteNullableStringProperty(StringTable.aHy(), record.Footer ?? StringTable.cv());
+                writer.WriteNullableStringProperty(StringTable.GetTableString3907(), record.Label ?? StringTable.cv());
+                writer.WriteNullableStringProperty(StringTable.GetTableString3908(), record.Tooltip ?? StringTable.cv());
+                writer.WriteNullableStringProperty(StringTable.GetString2662(), record.Owner ?? StringTable.cv());
+                writer.WriteNullableStringProperty(StringTable.GetTableString3909(), record.Comment ?? StringTable.cv());
+                writer.WriteNullableStringProperty(StringTable.GetTableString3910(), record.Status ?? StringTable.cv());
+                writer.WriteNullableStringProperty(StringTable.CachedString1792(), record.Notes ?? StringTable.cv());
+                writer.WriteNullableStringProperty(StringTable.GetTableString3911(), record.Code ?? StringTable.cv());
+                writer.WriteNullableStringProperty(StringTable.GetTableString3912(), record.Reference ?? StringTable.cv());
+                writer.WriteDoubleProperty(StringTable.GetTableString3913(), record.Scale);
+                writer.WriteLongProperty(StringTable.GetString2552(), (long)record.Count);
+                writer.WriteNullableStringProperty(StringTable.GetString2554(), record.Title ?? StringTable.cv());
+                writer.WriteBoolProperty(StringTable.GetTableString3914(), record.IsEnabled);
                 writer.EndObject();
             }
             writer.EndArray();
