@@ -2,8 +2,8 @@
 // recovered): every member the code uses returns its own name. StringAt579 is parsed as a Guid
 // by RulesetStorage, so it returns a made-up Guid; GetStringAt1474 (the byte format of UpdateManager's
 // SHA-256 text) and StringAt463 (the round-trip date format of its stored times) return a format of
-// the form the code needs. CachedString817, CachedString912 and CachedString1779 to CachedString1782 are parsed as
-// HTML colours by the workbook exporters, so they return made-up colours.
+// the form the code needs. The members the workbook writers parse as HTML colours return made-up
+// colours.
 namespace App.Resources
 {
     public static class StringTable
@@ -806,8 +806,8 @@ namespace App.Resources
         public static string CachedString1863() => nameof(CachedString1863);
         public static string CachedString1864() => nameof(CachedString1864);
         public static string CachedString1865() => nameof(CachedString1865);
-        public static string CachedString1866() => nameof(CachedString1866);
-        public static string CachedString1867() => nameof(CachedString1867);
+        public static string CachedString1866() => "#DCE6F1";
+        public static string CachedString1867() => "#EEF2F7";
         public static string CachedString1868() => nameof(CachedString1868);
         public static string CachedString1873() => nameof(CachedString1873);
         public static string CachedString1874() => nameof(CachedString1874);
@@ -1031,8 +1031,8 @@ namespace App.Resources
         public static string CachedString815() => nameof(CachedString815);
         public static string CachedString816() => nameof(CachedString816);
         public static string CachedString817() => "#1F3A5F";
-        public static string CachedString818() => nameof(CachedString818);
-        public static string CachedString819() => nameof(CachedString819);
+        public static string CachedString818() => "#BFC7D1";
+        public static string CachedString819() => "#8A94A3";
         public static string CachedString820() => nameof(CachedString820);
         public static string CachedString821() => nameof(CachedString821);
         public static string CachedString822() => nameof(CachedString822);
@@ -1123,12 +1123,12 @@ namespace App.Resources
         public static string CachedString907() => nameof(CachedString907);
         public static string CachedString908() => nameof(CachedString908);
         public static string CachedString909() => nameof(CachedString909);
-        public static string CachedString910() => nameof(CachedString910);
+        public static string CachedString910() => "#F2F2F2";
         public static string CachedString911() => nameof(CachedString911);
-        public static string CachedString912() => "#2F3B4C";
-        public static string CachedString913() => nameof(CachedString913);
-        public static string CachedString914() => nameof(CachedString914);
-        public static string CachedString915() => nameof(CachedString915);
+        public static string CachedString912() => "#1F3A5F";
+        public static string CachedString913() => "#2E7D32";
+        public static string CachedString914() => "#C0392B";
+        public static string CachedString915() => "#8A94A3";
         public static string CachedString916() => nameof(CachedString916);
         public static string CachedString917() => nameof(CachedString917);
         public static string CachedString918() => nameof(CachedString918);

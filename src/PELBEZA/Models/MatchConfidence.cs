@@ -1,13 +1,10 @@
 namespace PELBEZA.Models
 {
-    /// <summary>
-    /// How an element or rule was matched: by category, by classification, by keyword, or only
-    /// by hand.
-    /// </summary>
+    /// <summary>How an element was matched to its target: by classification, category, keyword, or only by hand.</summary>
     public enum MatchConfidence
     {
-        Category,
         Classification,
+        Category,
         Keyword,
         Manual
     }

@@ -1,15 +1,13 @@
 namespace PELBEZA.Models
 {
-    /// <summary>
-    /// The workset packages the worksets window offers for MEP models.
-    /// </summary>
+    /// <summary>The mechanical workset packages of the package catalogue.</summary>
     public enum MechanicalPackage
     {
         Core,
         Hvac,
+        FireFighting,
         PlumbingCombined,
         PlumbingWaterSupply,
-        PlumbingDrainage,
-        FireFighting
+        PlumbingDrainage
     }
 }

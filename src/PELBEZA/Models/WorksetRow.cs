@@ -1,8 +1,6 @@
 namespace PELBEZA.Models
 {
-    /// <summary>
-    /// One user workset as read from the document.
-    /// </summary>
+    /// <summary>One user workset of the document as WorksetService lists it.</summary>
     public class WorksetRow
     {
         public int WorksetIdValue { get; set; }
