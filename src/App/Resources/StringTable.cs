@@ -2,8 +2,10 @@
 // recovered): every member the code uses returns its own name. StringAt579 is parsed as a Guid
 // by RulesetStorage, so it returns a made-up Guid; GetStringAt1474 (the byte format of UpdateManager's
 // SHA-256 text), StringAt463 (the round-trip date format of its stored times) and StringAt699 (the
-// Guid format of temporary file names) return a format of the form the code needs; GetString3186 (the
-// empty shared parameter file written before definitions are added) is Revit's bare file header.
+// Guid format of temporary file names) return a format of the form the code needs; GetString3186 and
+// GetStringAt1563-1568 (the empty shared parameter file written before definitions are added) are
+// Revit's bare file header. The members the workbook writers parse as HTML colours return made-up
+// colours.
 namespace App.Resources
 {
     public static class StringTable
@@ -720,9 +722,9 @@ namespace App.Resources
         public static string CachedString1777() => nameof(CachedString1777);
         public static string CachedString1778() => nameof(CachedString1778);
         public static string CachedString1779() => "#C0392B";
-        public static string CachedString1780() => nameof(CachedString1780);
-        public static string CachedString1781() => nameof(CachedString1781);
-        public static string CachedString1782() => nameof(CachedString1782);
+        public static string CachedString1780() => "#B7791F";
+        public static string CachedString1781() => "#2E7D32";
+        public static string CachedString1782() => "#1565C0";
         public static string CachedString1783() => nameof(CachedString1783);
         public static string CachedString1784() => nameof(CachedString1784);
         public static string CachedString1785() => nameof(CachedString1785);
