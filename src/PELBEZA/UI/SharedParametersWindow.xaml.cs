@@ -366,7 +366,7 @@ namespace PELBEZA.UI
         {
             // Marking the event handled stops the CheckBox from toggling itself. Its IsChecked is
             // bound OneWay, so the tick it shows follows only what this handler sets on the node.
-            var box = FindAncestorOrSelf<CheckBox>(e.OriginalSource as DependencyObject);
+            var box = GridCheckBoxes.FindAncestorOrSelf<CheckBox>(e.OriginalSource as DependencyObject);
             if (box == null) return;   // not a checkbox click
             e.Handled = true;
 
