@@ -499,8 +499,8 @@ namespace WallSplitting
         /// </summary>
         public int Total { get { return this.Failed + this.Skipped + this.Invalid + this.Unmatched + this.Unknown; } }
 
-        public List<string> GetErrors { get { return this.errors; } }
-        public List<string> GetWarnings { get { return this.warnings; } }
+        public List<string> GetErrors() { return this.errors; }
+        public List<string> GetWarnings() { return this.warnings; }
         public List<(Autodesk.Revit.DB.ElementId Id, string ParamName, string OldValue)> Details
         {
             get { return this.details; }

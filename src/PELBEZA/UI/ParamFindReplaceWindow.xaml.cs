@@ -365,7 +365,7 @@ namespace PELBEZA.UI
                 // status line.
                 var id = ElementSelection.ToElementId(long.Parse(row.ShowIdText));
                 StatusText.Text = ElementSelection.SelectElements(_uiDoc,
-                    new System.Collections.Generic.List<ElementId> { id }).Message();
+                    new System.Collections.Generic.List<ElementId> { id }).Message;
             }
             catch (Exception ex) { StatusText.Text = ex.Message; }
         }

@@ -362,29 +362,29 @@ namespace PELBEZA.UI
 
             // Skipped cells are grouped by why, with the counts up front.
             var reasons = new List<string>();
-            if (summary.Failed() > 0)
-                reasons.Add(summary.Failed() +
+            if (summary.Failed > 0)
+                reasons.Add(summary.Failed +
                     " row(s) had an Element ID cell that is not a whole number — don't edit that column");
-            if (summary.Skipped() > 0)
-                reasons.Add(summary.Skipped() + " row(s) name an element that is not in this model — the sheet was " +
+            if (summary.Skipped > 0)
+                reasons.Add(summary.Skipped + " row(s) name an element that is not in this model — the sheet was " +
                     "exported from a different model, or those elements have been deleted");
-            if (summary.Invalid() > 0)
-                reasons.Add(summary.Invalid() + " value(s) had nowhere to go — that element or Type does not carry " +
+            if (summary.Invalid > 0)
+                reasons.Add(summary.Invalid + " value(s) had nowhere to go — that element or Type does not carry " +
                     "the column's parameter");
-            if (summary.Unmatched() > 0)
-                reasons.Add(summary.Unmatched() + " value(s) are read-only in Revit — they can only be changed where " +
+            if (summary.Unmatched > 0)
+                reasons.Add(summary.Unmatched + " value(s) are read-only in Revit — they can only be changed where " +
                     "Revit computes them");
-            if (summary.Unknown() > 0)
-                reasons.Add(summary.Unknown() + " value(s) were refused by Revit — the detail is in the failures below");
+            if (summary.Unknown > 0)
+                reasons.Add(summary.Unknown + " value(s) were refused by Revit — the detail is in the failures below");
 
             var sb = new StringBuilder();
             // Each label is paired with the ImportSummary member on its own line. Keep the label
             // and the member together when editing or reordering.
             sb.Append("Import complete.\n\n")
-              .Append($"Rows read: {summary.Bound()}\n")
-              .Append($"Elements matched: {summary.AlreadyBound()}\n")
-              .Append($"Values changed: {summary.Rejected()}\n")
-              .Append($"Skipped: {summary.Total()}");
+              .Append($"Rows read: {summary.Bound}\n")
+              .Append($"Elements matched: {summary.AlreadyBound}\n")
+              .Append($"Values changed: {summary.Rejected}\n")
+              .Append($"Skipped: {summary.Total}");
             foreach (var r in reasons)
                 sb.Append("\n    ").Append(r);
             if (summary.GetErrors().Count > 0)

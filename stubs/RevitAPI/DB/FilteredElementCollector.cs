@@ -56,5 +56,6 @@ namespace Autodesk.Revit.DB
         public int GetElementCount() => _items.Count();
         public IEnumerator<Element> GetEnumerator() => _items.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public FilteredElementCollector WhereElementIsViewIndependent() => Where(e => e.OwnerViewId == ElementId.InvalidElementId);
     }
 }

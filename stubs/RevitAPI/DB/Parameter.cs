@@ -59,5 +59,6 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId GetUnitTypeId() => DisplayUnitTypeId ?? Autodesk.Revit.DB.UnitTypeId.Feet;
         /// <summary>Stand-in only: the unit a double value is shown in.</summary>
         public ForgeTypeId DisplayUnitTypeId { get; set; }
+        public bool SetValueString(string text) { switch (StorageType) { case StorageType.Double: return double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) && Set(d); case StorageType.Integer: return int.TryParse(text, out var i) && Set(i); case StorageType.String: return Set(text); default: return false; } }
     }
 }

@@ -32,5 +32,8 @@ namespace Autodesk.Revit.UI
                 throw new Autodesk.Revit.Exceptions.ArgumentException("One or more of the elements cannot be shown.");
             ShownElementIds = elementIds.ToList();
         }
+        public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
+        /// <summary>Stand-in only: the switch happens at once.</summary>
+        public void RequestViewChange(View view) { ActiveView = view; }
     }
 }
