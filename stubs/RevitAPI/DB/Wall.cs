@@ -19,5 +19,6 @@ namespace Autodesk.Revit.DB
         public ElementId StackedWallOwnerId { get; set; } = ElementId.InvalidElementId;
         public void Flip() { Flipped = !Flipped; Orientation = Orientation.Negate(); }
         public IList<ElementId> GetStackedWallMemberIds() => new List<ElementId>();
+        public static Wall Create(Document document, Curve curve, ElementId wallTypeId, ElementId levelId, double height, double offset, bool flip, bool structural) => CurveHostCreation.NewWall(document, curve, wallTypeId, levelId, height, offset, flip, structural);
     }
 }
