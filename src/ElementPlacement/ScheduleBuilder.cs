@@ -49,7 +49,7 @@ namespace ElementPlacement
             List<PELBEZA.Models.ScheduleFieldItem> fieldList = (fields ?? Enumerable.Empty<PELBEZA.Models.ScheduleFieldItem>()).ToList();
             if (fieldList.Count == 0)
             {
-                result.Names().Add(StringTable.GetString2617());
+                result.Names.Add(StringTable.GetString2617());
                 return result;
             }
 
@@ -72,14 +72,14 @@ namespace ElementPlacement
                         }
                         catch (Exception ex)
                         {
-                            result.Names().Add(string.Format(StringTable.GetString2619(), item.Name, ex.Message));
+                            result.Names.Add(string.Format(StringTable.GetString2619(), item.Name, ex.Message));
                         }
                     }
                     // If no field could be added, the whole transaction is rolled back so no empty
                     // schedule is left in the document.
                     if (fieldIds.Count == 0)
                     {
-                        result.Names().Add(StringTable.GetString2620());
+                        result.Names.Add(StringTable.GetString2620());
                         tx.RollBack();
                         return result;
                     }
@@ -106,18 +106,18 @@ namespace ElementPlacement
                         }
                         catch (Exception ex)
                         {
-                            result.Names().Add(string.Format(StringTable.GetString2621(), sortFieldName, ex.Message));
+                            result.Names.Add(string.Format(StringTable.GetString2621(), sortFieldName, ex.Message));
                         }
                     }
 
                     RenameSchedule(schedule, System.String.IsNullOrWhiteSpace(scheduleName) ? StringTable.GetString2622() : scheduleName, result);
-                    result.Revision(1);
-                    result.ElementIds().Add(schedule.Id);
+                    result.Revision = 1;
+                    result.ElementIds.Add(schedule.Id);
                     tx.Commit();
                 }
                 catch (Exception ex)
                 {
-                    result.Names().Add(StringTable.GetString2623() + ex.Message);
+                    result.Names.Add(StringTable.GetString2623() + ex.Message);
                     try { tx.RollBack(); } catch { }
                 }
             }
@@ -148,7 +148,7 @@ namespace ElementPlacement
 
             if (categoryFieldId == null)
             {
-                result.Names().Add(StringTable.GetString2624());
+                result.Names.Add(StringTable.GetString2624());
                 return;
             }
 
@@ -174,11 +174,11 @@ namespace ElementPlacement
                 }
                 catch (Exception ex)
                 {
-                    result.Names().Add(string.Format(StringTable.GetString2625(), categoryName, ex.Message));
+                    result.Names.Add(string.Format(StringTable.GetString2625(), categoryName, ex.Message));
                 }
             }
 
-            if (filterCount == 0) result.Names().Add(StringTable.GetString2626());
+            if (filterCount == 0) result.Names.Add(StringTable.GetString2626());
         }
 
         private static void RenameSchedule(ViewSchedule schedule, System.String name, RoutingState result)
@@ -191,7 +191,7 @@ namespace ElementPlacement
                 try { schedule.Name = name + StringTable.StringAt696() + attempt + StringTable.StringAt697(); return; } catch { }
             }
             // All 50 names were rejected, so the schedule keeps whatever name it already had.
-            result.Names().Add(StringTable.GetString2627());
+            result.Names.Add(StringTable.GetString2627());
         }
     }
 }

@@ -21,7 +21,7 @@ namespace PELBEZA.UI
         /// </summary>
         private readonly Document _doc;
         private readonly ScheduleService _service = new ScheduleService();
-        private readonly ScheduleBuilder _multi = new ScheduleBuilder();
+        private readonly ElementPlacement.ScheduleBuilder _multi = new ElementPlacement.ScheduleBuilder();
         private readonly SheetExporter _catService = new SheetExporter();
 
         private List<SheetCategoryItem> _allCats = new List<SheetCategoryItem>();
@@ -299,8 +299,8 @@ namespace PELBEZA.UI
                 return;
 
             var result = _multi.CreateFieldSchedule(_doc, chosen,
-                ScheduleBuilder.DefaultCategories, name_,
-                sortField, showTitle: true, showHeaders: true);
+                ElementPlacement.ScheduleBuilder.DefaultCategories, name_,
+                sortField, itemized: true, showTotals: true);
 
             // A Revision of 0 means nothing was created. In that case the first entry in Names, if
             // any, holds the reason.
