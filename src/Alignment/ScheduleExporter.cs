@@ -169,7 +169,7 @@ namespace Alignment
                         // this name, from any file or group, leaves the column untouched.
                         if (IsParameterBound(document, column.ParameterName))
                         {
-                            result.a(result.EndIndex() + 1);
+                            result.SetEndIndex(result.EndIndex() + 1);
                             continue;
                         }
 
@@ -182,7 +182,7 @@ namespace Alignment
                         // instance/type choice from this run win.
                         if (bindings.Insert(definition, binding, GroupTypeId.Data) || bindings.ReInsert(definition, binding, GroupTypeId.Data))
                         {
-                            result.A(result.StartIndex() + 1);
+                            result.SetStartIndex(result.StartIndex() + 1);
                         }
                         else
                         {
@@ -284,7 +284,7 @@ namespace Alignment
                     string rowKey = (row.Key ?? StringTable.cv()).Trim();
                     if (rowKey.Length == 0 || !elementsByKey.TryGetValue(rowKey, out var matched))
                     {
-                        result.d(result.Priority() + 1);
+                        result.SetPriority(result.Priority() + 1);
                         // At most 25 unmatched keys are kept, which keeps the report short.
                         if (rowKey.Length > 0 && result.Aliases().Count < 25) { result.Aliases().Add(rowKey); }
                         continue;
@@ -293,7 +293,7 @@ namespace Alignment
                     // This adds the number of matched elements per row. Two rows with the same key
                     // count the same elements twice, and the later row's values overwrite the
                     // earlier ones.
-                    result.c(result.Level() + matched.Count);
+                    result.SetLevel(result.Level() + matched.Count);
                     foreach (Element element in matched)
                     {
                         foreach (ScheduleColumn column in columns)
@@ -303,7 +303,7 @@ namespace Alignment
                             // element already holds.
                             if (!string.IsNullOrWhiteSpace(value) && TrySetValue(element, column, value!))
                             {
-                                result.D(result.Order() + 1);
+                                result.SetOrder(result.Order() + 1);
                             }
                         }
                     }
@@ -391,7 +391,7 @@ namespace Alignment
                     // View names must be unique in the document, because Revit rejects a duplicate
                     // name.
                     view.Name = MakeUniqueViewName(document, title);
-                    result.a(view.Name);
+                    result.SetTitle(view.Name);
 
                     IList<SchedulableField> fields = view.Definition.GetSchedulableFields();
                     // The key field goes in first, and ApplyColumnWidths relies on that by sizing
@@ -405,7 +405,7 @@ namespace Alignment
                         SchedulableField? field = fields.FirstOrDefault(candidate => { try { return string.Equals(candidate.GetName(document), column.ParameterName, StringComparison.OrdinalIgnoreCase); } catch { return false; } });
                         if (field == null) { result.Names().Add(StringTable.StringAt598() + column.ParameterName + StringTable.GetStringAt1582()); continue; }
 
-                        try { view.Definition.AddField(field).ColumnHeading = options.IsRequired() ? BuildHeading(column) : column.Heading; result.B(result.Row() + 1); }
+                        try { view.Definition.AddField(field).ColumnHeading = options.IsRequired() ? BuildHeading(column) : column.Heading; result.SetRow(result.Row() + 1); }
                         catch (Exception ex) { result.Names().Add(StringTable.StringAt598() + column.ParameterName + StringTable.GetStringAt1574() + FirstLine(ex.Message)); }
                     }
 
@@ -417,7 +417,7 @@ namespace Alignment
                     // Widths are applied after all fields are added, because the column indices
                     // depend on them.
                     ApplyColumnWidths(view, columns, schedule, result);
-                    result.A(view.Id);
+                    result.SetTargetId(view.Id);
                     transaction.Commit();
                 }
                 catch (Exception ex)
@@ -435,7 +435,7 @@ namespace Alignment
             int depth = parentPaths.Count == 0 ? 0 : parentPaths.Max(path => path.Count);
             if (depth <= 0) { return; }
 
-            result.A(StringTable.GetStringAt1586());
+            result.SetCaption(StringTable.GetStringAt1586());
         }
 
         private static void AddLimited(List<string> problems, string problem)
@@ -485,7 +485,7 @@ namespace Alignment
             }
 
             if (problems.Count > 0) { result.Names().Add(StringTable.GetStringAt1593() + string.Join(StringTable.CachedString946(), problems)); }
-            result.C(written);
+            result.SetSpan(written);
         }
 
         private static string DescribeTable(TableData table, int columnCount)

@@ -303,23 +303,21 @@ namespace PELBEZA.UI
 
             // The confirmation text below reads Filter, IsVisible, IsReadOnly and IsLocked back to
             // describe the build, so each must keep being set from the same control.
-            var options = new FilterOptions
-            {
-                IsEnabled = CreateParamsCheck.IsChecked == true,
-                Filter = StoreUserRadio.IsChecked == true
+            var options = new FilterOptions();
+            options.SetIsEnabled(CreateParamsCheck.IsChecked == true);
+            options.SetFilter(StoreUserRadio.IsChecked == true
                     ? ToneMode.Compact
-                    : ToneMode.Standard,
-                Label = SharedFileBox.Text,
-                Category = SelectedCategory,
-                IsVisible = InstanceCheck.IsChecked == true,
-                IsReadOnly = WriteValuesCheck.IsChecked == true,
-                IsLocked = CreateScheduleCheck.IsChecked == true,
-                IsRequired = BandedHeaderCheck.IsChecked == true,
-                Parameter = SelectedKeyParameter,
-                Description = ScheduleNameBox.Text,
-            };
+                    : ToneMode.Standard);
+            options.SetLabel(SharedFileBox.Text);
+            options.SetCategory(SelectedCategory);
+            options.SetIsVisible(InstanceCheck.IsChecked == true);
+            options.SetIsReadOnly(WriteValuesCheck.IsChecked == true);
+            options.SetIsLocked(CreateScheduleCheck.IsChecked == true);
+            options.SetIsRequired(BandedHeaderCheck.IsChecked == true);
+            options.SetParameter(SelectedKeyParameter);
+            options.SetDescription(ScheduleNameBox.Text);
 
-            string storing = options.Filter == ToneMode.Compact
+            string storing = options.Filter() == ToneMode.Compact
                 ? "your shared parameter file"
                 : "PELBEZA's own parameter file";
 
@@ -328,9 +326,9 @@ namespace PELBEZA.UI
                     "Build from '" + _current.SourceSheet + "'?\n\n" +
                     "  " + kept.Count + " parameter(s) in " + storing + "\n" +
                     "  bound to " + Categories[Math.Max(0, CategoryCombo.SelectedIndex)].Label +
-                    " as " + (options.IsVisible ? "instance" : "type") + " parameters\n" +
-                    (options.IsReadOnly ? "  values written onto matching equipment\n" : "") +
-                    (options.IsLocked ? "  a new schedule view\n" : "") +
+                    " as " + (options.IsVisible() ? "instance" : "type") + " parameters\n" +
+                    (options.IsReadOnly() ? "  values written onto matching equipment\n" : "") +
+                    (options.IsLocked() ? "  a new schedule view\n" : "") +
                     "\nEach step is a separate Revit undo.",
                     "Build in Revit",
                     MessageBoxButton.OKCancel, MessageBoxImage.Question)
@@ -359,18 +357,18 @@ namespace PELBEZA.UI
             }
 
             var lines = new List<string>();
-            if (r.StartIndex > 0)
-                lines.Add(r.StartIndex + " parameter(s) created");
-            if (r.EndIndex > 0)
-                lines.Add(r.EndIndex + " already existed");
-            if (r.Level > 0)
-                lines.Add(r.Level + " element(s) matched");
-            if (r.Order > 0)
-                lines.Add(r.Order + " value(s) written");
-            if (r.Row > 0)
-                lines.Add(r.Row + " schedule field(s) added");
-            if (!string.IsNullOrWhiteSpace(r.Title))
-                lines.Add("schedule: " + r.Title);
+            if (r.StartIndex() > 0)
+                lines.Add(r.StartIndex() + " parameter(s) created");
+            if (r.EndIndex() > 0)
+                lines.Add(r.EndIndex() + " already existed");
+            if (r.Level() > 0)
+                lines.Add(r.Level() + " element(s) matched");
+            if (r.Order() > 0)
+                lines.Add(r.Order() + " value(s) written");
+            if (r.Row() > 0)
+                lines.Add(r.Row() + " schedule field(s) added");
+            if (!string.IsNullOrWhiteSpace(r.Title()))
+                lines.Add("schedule: " + r.Title());
 
             // Only nonzero counts are listed. With none of them, the message says nothing was
             // changed, though unmatched rows or warnings can still follow.
@@ -379,35 +377,35 @@ namespace PELBEZA.UI
                 : string.Join("\n", lines);
             // Unmatched rows or any warning switch the dialog icon to Warning. At most 12
             // unmatched tags and 10 warnings are listed.
-            if (r.Priority > 0)
+            if (r.Priority() > 0)
             {
-                msg += "\n\n" + r.Priority +
+                msg += "\n\n" + r.Priority() +
                        " row(s) matched no placed equipment";
-                if (r.Aliases.Count > 0)
+                if (r.Aliases().Count > 0)
                     msg += ":\n  " + string.Join(", ",
-                                                 r.Aliases.Take(12));
+                                                 r.Aliases().Take(12));
                 msg += "\n\nThis schedules PLACED equipment, so each " +
                        "unit needs a family instance whose Mark is its tag.";
             }
-            if (!string.IsNullOrWhiteSpace(r.Caption))
-                msg += "\n\n" + r.Caption;
-            if (r.Names.Count > 0)
+            if (!string.IsNullOrWhiteSpace(r.Caption()))
+                msg += "\n\n" + r.Caption();
+            if (r.Names().Count > 0)
                 msg += "\n\nWarnings:\n  " +
-                       string.Join("\n  ", r.Names.Take(10));
+                       string.Join("\n  ", r.Names().Take(10));
 
             StatusText.Text = string.Join("  ·  ", lines);
             MessageBox.Show(msg, "Equipment schedule",
                             MessageBoxButton.OK,
-                            r.Names.Count > 0 || r.Priority > 0
+                            r.Names().Count > 0 || r.Priority() > 0
                                 ? MessageBoxImage.Warning
                                 : MessageBoxImage.Information);
 
             // Select what was built.
-            if (r.TargetId != null && r.TargetId != ElementId.InvalidElementId && _uidoc != null)
+            if (r.TargetId() != null && r.TargetId() != ElementId.InvalidElementId && _uidoc != null)
             {
                 // A failed selection is ignored, because the build has already finished and been
                 // reported.
-                try { ElementSelection.SelectElements(_uidoc, new List<ElementId>(){r.TargetId}); }
+                try { ElementSelection.SelectElements(_uidoc, new List<ElementId>(){r.TargetId()}); }
                 catch { }
             }
         }
