@@ -9,9 +9,9 @@ namespace CadWallImport
 {
     public class ElementCatalog
     {
-        public static readonly BuiltInCategory[] TargetCategories;
+        public static readonly BuiltInCategory[] TargetCategories = { BuiltInCategory.OST_DuctCurves, BuiltInCategory.OST_FlexDuctCurves, BuiltInCategory.OST_DuctFitting, BuiltInCategory.OST_DuctAccessory, BuiltInCategory.OST_DuctTerminal, BuiltInCategory.OST_DuctInsulations, BuiltInCategory.OST_DuctLinings, BuiltInCategory.OST_PipeCurves, BuiltInCategory.OST_FlexPipeCurves, BuiltInCategory.OST_PipeFitting, BuiltInCategory.OST_PipeAccessory, BuiltInCategory.OST_PipeInsulations, BuiltInCategory.OST_PlumbingFixtures, BuiltInCategory.OST_Sprinklers, BuiltInCategory.OST_MechanicalEquipment, BuiltInCategory.OST_CableTray, BuiltInCategory.OST_CableTrayFitting, BuiltInCategory.OST_Conduit, BuiltInCategory.OST_ConduitFitting };
 
-        public static readonly string[] ExcludedTerms;
+        public static readonly string[] ExcludedTerms = { "Type Name", StringTable.GetStringAt1466(), StringTable.GetStringAt1449(), StringTable.GetStringAt1467(), StringTable.CachedString919() };
 
         public string Title
         {

@@ -186,7 +186,7 @@ namespace PELBEZA.UI
                 if (string.IsNullOrEmpty(_paramName))
                 {
                     _paramName = null;
-                    ParamNameText.Text = "(target: create/choose '" + _bridge.ParameterName + "')";
+                    ParamNameText.Text = "(target: create/choose '" + _bridge.Format + "')";
                 }
             }
             catch (Exception ex)
@@ -205,7 +205,7 @@ namespace PELBEZA.UI
         /// </summary>
         private void UpdateIdMatchPill()
         {
-            if (!_bridge.HasElementIds)
+            if (!_bridge.HasMappings)
             {
                 IdMatchPill.Visibility = Visibility.Collapsed;
                 return;
@@ -216,7 +216,7 @@ namespace PELBEZA.UI
             // the bridge has id entries of its own. Otherwise it shows the warning colours.
             if (_idMatchAllowed || _bridge.HasIdEntries)
             {
-                IdMatchText.Text = $"{_bridge.IdEntryCount:N0} elements matched by id";
+                IdMatchText.Text = $"{_bridge.MappedCount:N0} elements matched by id";
                 IdMatchText.Foreground = (System.Windows.Media.Brush)FindResource("Accent");
                 IdMatchPill.Background = (System.Windows.Media.Brush)FindResource("AccentSoft");
             }
@@ -250,7 +250,7 @@ namespace PELBEZA.UI
             var cat = Category.GetCategory(_doc, ElementCatalog.TargetCategories[0]);
             // Before a bridge is loaded, or when it names no parameter, this fixed name is the
             // suggestion.
-            string suggested = _bridge.ParameterName ?? "QUANT_CostCode";
+            string suggested = _bridge.Format ?? "QUANT_CostCode";
 
             var win = new ParameterPickerWindow(
                 _doc,
@@ -404,7 +404,7 @@ namespace PELBEZA.UI
                         TypeName     = type,
                         SourceValue  = sourceValue,
                         CostCode     = match?.Code        ?? "",
-                        Division     = match?.Division    ?? "",
+                        Division     = match?.Group       ?? "",
                         Description  = match?.Description ?? "",
                         MatchedBy    = matchKind,
                         LengthM      = LengthMetres(el),
@@ -428,7 +428,7 @@ namespace PELBEZA.UI
         {
             // The channels are tried in order and the first hit wins. An Element ID match
             // therefore overrides any Type+Size or text match for the same element.
-            if (_bridge.HasElementIds)
+            if (_bridge.HasMappings)
             {
                 var byId = _bridge.FindElement(el, _idMatchAllowed);
                 if (byId != null)
