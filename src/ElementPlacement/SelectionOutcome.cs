@@ -26,5 +26,8 @@ namespace ElementPlacement
         public bool Succeeded { get; set; }
 
         public string Message { get; set; }
+
+        /// <summary>The outcome as one line for a status bar: the message set by SelectElements.</summary>
+        public string Summary() => Message ?? string.Empty;
     }
 }

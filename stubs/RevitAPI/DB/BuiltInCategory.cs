@@ -84,5 +84,11 @@ namespace Autodesk.Revit.DB
         OST_Welds = -2000077,
         OST_Windows = -2000078,
         OST_Materials = -2001000,
+        OST_DuctCurvesCenterLine = -2011001,
+        OST_PipeCurvesCenterLine = -2011002,
+        OST_FlexDuctCurvesCenterLine = -2011003,
+        OST_FlexPipeCurvesCenterLine = -2011004,
+        OST_DuctFittingCenterLine = -2011005,
+        OST_PipeFittingCenterLine = -2011006,
     }
 }

@@ -32,5 +32,8 @@ namespace Autodesk.Revit.UI
                 throw new Autodesk.Revit.Exceptions.ArgumentException("One or more of the elements cannot be shown.");
             ShownElementIds = elementIds.ToList();
         }
+        /// <summary>Stand-in only: the view last asked for by RequestViewChange (the switch happens after the command).</summary>
+        public View RequestedView { get; private set; }
+        public void RequestViewChange(View view) => RequestedView = view ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("view");
     }
 }

@@ -1,0 +1,143 @@
+using System.Collections.Generic;
+using System.Linq;
+using Alignment;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Mechanical;
+using PELBEZA.Models;
+using Xunit;
+
+namespace PELBEZA.Tests
+{
+    public class LevelsTests
+    {
+        private static Level AddLevel(Document doc, string name, double elevation)
+        {
+            var level = Level.Create(doc, elevation);
+            level.Name = name;
+            return level;
+        }
+
+        /// <summary>A point-placed family instance on a level, with its level and offset parameters.</summary>
+        private static FamilyInstance AddFixture(Document doc, Level level, double offset, double x = 1, BuiltInCategory cat = BuiltInCategory.OST_PlumbingFixtures)
+        {
+            var fi = doc.AddElement(new FamilyInstance { Category = Category.GetCategory(doc, cat), LevelId = level.Id, Location = new LocationPoint(new XYZ(x, 1, level.Elevation + offset)) });
+            fi.AddParameter("Level", StorageType.ElementId, BuiltInParameter.FAMILY_LEVEL_PARAM).Set(level.Id);
+            fi.AddParameter("Offset", StorageType.Double, BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM).Set(offset);
+            return fi;
+        }
+
+        [Fact]
+        public void CopyToLevelCopiesRehostsMovesWallTopsAndUndoRemovesTheCopies()
+        {
+            var doc = new Document();
+            var l1 = AddLevel(doc, "L1", 0); var l2 = AddLevel(doc, "L2", 10); var l3 = AddLevel(doc, "L3", 20);
+            var fixture = AddFixture(doc, l1, 2);
+            var wall = doc.AddElement(new Wall { Category = Category.GetCategory(doc, BuiltInCategory.OST_Walls), LevelId = l1.Id });
+            wall.AddParameter("Base", StorageType.ElementId, BuiltInParameter.WALL_BASE_CONSTRAINT).Set(l1.Id);
+            wall.AddParameter("Top", StorageType.ElementId, BuiltInParameter.WALL_HEIGHT_TYPE).Set(l2.Id);
+            var loose = doc.AddElement(new FamilyInstance { Category = Category.GetCategory(doc, BuiltInCategory.OST_GenericModel), LevelId = l1.Id });
+
+            var tools = new LevelElementTools();
+            var levels = tools.GetLevelItems(doc);
+            Assert.Equal(new[] { "L1", "L2", "L3" }, levels.Select(l => l.Name));
+            var index = tools.BuildElementIndex(doc);
+            var counts = tools.GetCategoryCounts(index, l1.Id, Phase.Start);
+            Assert.Equal(3, counts.Sum(c => c.Count));
+            var ids = tools.GetMatchingIds(index, l1.Id, new HashSet<string>(counts.Select(c => c.Name)), Phase.Start);
+            Assert.Equal(0, tools.CountMatchingElements(doc, index, ids, levels[0], levels[1], new XYZ(0, 0, 10)));
+
+            var result = tools.CopyElementsToLevel(doc, levels[0], levels[1], ids, true, XYZ.Zero, false, levels);
+
+            Assert.Equal(3, result.Height);
+            Assert.Equal(2, result.Depth);
+            Assert.Equal(1, result.Priority);
+            Assert.Equal(1, result.IndexByName["GenericModel"]);
+            Assert.Equal(1, result.Revision);
+            var copies = result.ElementIds.Select(doc.GetElement).ToList();
+            var fixtureCopy = copies.OfType<FamilyInstance>().Single(c => c.Category.Name == "PlumbingFixtures");
+            Assert.True(new XYZ(1, 1, 12).IsAlmostEqualTo(((LocationPoint)fixtureCopy.Location).Point, 1e-9));
+            Assert.Equal(l2.Id, fixtureCopy.get_Parameter(BuiltInParameter.FAMILY_LEVEL_PARAM).AsElementId());
+            Assert.Equal(2, fixtureCopy.get_Parameter(BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM).AsDouble(), 9);
+            var wallCopy = copies.OfType<Wall>().Single();
+            Assert.Equal(l2.Id, wallCopy.get_Parameter(BuiltInParameter.WALL_BASE_CONSTRAINT).AsElementId());
+            Assert.Equal(l3.Id, wallCopy.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE).AsElementId());
+            Assert.Equal(l2.Id, wall.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE).AsElementId());
+
+            // A second run would land on top of the first copy.
+            index = tools.BuildElementIndex(doc);
+            Assert.Equal(1, tools.CountMatchingElements(doc, index, ids, levels[0], levels[1], new XYZ(0, 0, 10)));
+
+            var (deleted, error) = tools.DeleteElements(doc, result.ElementIds);
+            Assert.Null(error);
+            Assert.Equal(3, deleted);
+            Assert.All(result.ElementIds, id => Assert.Null(doc.GetElement(id)));
+            Assert.NotNull(doc.GetElement(fixture.Id));
+        }
+
+        [Fact]
+        public void ConnectionWalkGrowsTheSelectionAndStaysOnTheSourceLevelWhenAsked()
+        {
+            var doc = new Document();
+            var l1 = AddLevel(doc, "L1", 0); var l2 = AddLevel(doc, "L2", 10);
+            var type = doc.AddElement(new DuctType { Name = "Round" });
+            Duct Add(Level l, double x) => Duct.Create(doc, null, type.Id, l.Id, new XYZ(x, 0, 1), new XYZ(x + 1, 0, 1));
+            var a = Add(l1, 0); var b = Add(l1, 1); var c = Add(l2, 2); var d = Add(l1, 3);
+            a.ConnectorManager.Lookup(1).ConnectTo(b.ConnectorManager.Lookup(0));
+            b.ConnectorManager.Lookup(1).ConnectTo(c.ConnectorManager.Lookup(0));
+            c.ConnectorManager.Lookup(1).ConnectTo(d.ConnectorManager.Lookup(0));
+            var tools = new LevelElementTools();
+
+            var stay = tools.CollectConnectedElements(doc, new List<ElementId> { a.Id }, 4, 100, l1.Id, true, out var added, out var cross).ToList();
+            Assert.Equal(new[] { a.Id, b.Id }, stay);
+            Assert.Equal(1, added);
+            Assert.Equal(1, cross);
+
+            var all = tools.CollectConnectedElements(doc, new List<ElementId> { a.Id }, 4, 100, l1.Id, false, out added, out cross).ToList();
+            Assert.Equal(new[] { a.Id, b.Id, c.Id, d.Id }, all);
+            Assert.Equal(3, added);
+
+            Assert.Equal(2, tools.CollectConnectedElements(doc, new List<ElementId> { a.Id }, 1, 100, l1.Id, false, out _, out _).Count());
+        }
+
+        [Fact]
+        public void ReassignByElevationKeepsTheHeightAndRefusesWhatItMustNot()
+        {
+            var doc = new Document();
+            var l1 = AddLevel(doc, "L1", 0); var l2 = AddLevel(doc, "L2", 10);
+            var high = AddFixture(doc, l1, 11);                      // sits on L2
+            var low = AddFixture(doc, l1, 3, 2);                     // sits on L1 already
+            var pinned = AddFixture(doc, l1, 12, 3); pinned.Pinned = true;
+            var grouped = AddFixture(doc, l1, 12, 4); grouped.GroupId = new ElementId(7);
+            var readOnly = AddFixture(doc, l1, 12, 5); readOnly.get_Parameter(BuiltInParameter.FAMILY_LEVEL_PARAM).IsReadOnly = true;
+            var noParam = doc.AddElement(new FamilyInstance { Category = Category.GetCategory(doc, BuiltInCategory.OST_GenericModel), LevelId = l1.Id, Location = new LocationPoint(new XYZ(0, 0, 12)) });
+            var centreline = AddFixture(doc, l1, 12, 6, BuiltInCategory.OST_DuctCurvesCenterLine);
+
+            var tools = new LevelElementTools();
+            var levels = tools.GetLevelItems(doc);
+            var index = tools.BuildElementIndex(doc);
+            tools.AssignLevels(doc, index, levels);
+            var target = index.Records.ToDictionary(r => r.Id, r => r.TargetLevelId);
+            Assert.Equal(l2.Id, target[high.Id]);
+            Assert.Equal(l1.Id, target[low.Id]);
+            Assert.Equal(new[] { high.Id, pinned.Id, grouped.Id, readOnly.Id, noParam.Id, centreline.Id },
+                tools.GetMatchingIds(index, l2.Id, new HashSet<string>(index.CategoryNames.Values), Phase.End));
+
+            var ids = index.Records.Select(r => r.Id).ToList();
+            var res = new LevelReassigner().ReassignLevels(doc, ids, id => target[id], levels);
+
+            Assert.Equal(7, res.Attempted);
+            Assert.Equal(1, res.Changed);
+            Assert.Equal(new[] { high.Id }, res.ChangedIds);
+            Assert.Equal(l2.Id, high.get_Parameter(BuiltInParameter.FAMILY_LEVEL_PARAM).AsElementId());
+            Assert.Equal(1, high.get_Parameter(BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM).AsDouble(), 9);
+            Assert.Equal(1, res.AlreadyThere);
+            Assert.Equal(1, res.RefusedPinned);
+            Assert.Equal(1, res.RefusedInGroup);
+            Assert.Equal(1, res.RefusedReadOnly);
+            Assert.Equal(1, res.RefusedNoLevelParam);
+            Assert.Equal(1, res.SkippedCentreline);
+            Assert.Equal(4, res.RefusedIds.Count);
+            Assert.Equal(l1.Id, pinned.get_Parameter(BuiltInParameter.FAMILY_LEVEL_PARAM).AsElementId());
+        }
+    }
+}
