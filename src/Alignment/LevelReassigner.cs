@@ -68,6 +68,12 @@ namespace Alignment
             try
             {
                 if (el?.Location is LocationPoint lp) return lp.Point;
+                if (el?.Location is LocationCurve lc && lc.Curve != null)
+                {
+                    XYZ a = lc.Curve.GetEndPoint(0), b = lc.Curve.GetEndPoint(1);
+                    return b.Z < a.Z ? b : a;
+                }
+                return el?.get_BoundingBox(null)?.Min;
             }
             catch { }
             return null;

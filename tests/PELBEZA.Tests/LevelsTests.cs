@@ -139,5 +139,46 @@ namespace PELBEZA.Tests
             Assert.Equal(4, res.RefusedIds.Count);
             Assert.Equal(l1.Id, pinned.get_Parameter(BuiltInParameter.FAMILY_LEVEL_PARAM).AsElementId());
         }
+
+        [Fact]
+        public void SnapshotRoundTripsThroughItsWorkbookAndFindsMovedUnchangedMissingAndLevelChanged()
+        {
+            var doc = new Document("Tower");
+            var l1 = AddLevel(doc, "L1", 0); var l2 = AddLevel(doc, "L2", 10);
+            var moved = AddFixture(doc, l1, 1, 1); var still = AddFixture(doc, l1, 1, 5);
+            var gone = AddFixture(doc, l1, 1, 9); var relevelled = AddFixture(doc, l1, 1, 13);
+            var pipe = doc.AddElement(new FamilyInstance { Category = Category.GetCategory(doc, BuiltInCategory.OST_PipeCurves), LevelId = l1.Id,
+                Location = new LocationCurve(Line.CreateBound(new XYZ(0, 0, 1), new XYZ(10, 0, 1))) });
+            var service = new PositionService();
+            Assert.Equal(new[] { "PipeCurves", "PlumbingFixtures" }, service.ListCategoryFilters(doc).Select(c => c.Name));
+            var ids = service.CollectIdsByCategory(doc, new HashSet<string> { "PlumbingFixtures", "PipeCurves" });
+            var path = System.IO.Path.Combine(TestEnvironment.NewFolder(), "snap.xlsx");
+            service.ExportToExcel(path, doc, service.ReadPositionRows(doc, ids), "5 rows");
+
+            ElementTransformUtils.MoveElement(doc, moved.Id, new XYZ(3.28084, 0, 0));
+            doc.Delete(gone.Id);
+            relevelled.LevelId = l2.Id;
+            ((LocationCurve)pipe.Location).Curve = Line.CreateBound(new XYZ(0, 0, 1), new XYZ(10, 5, 1));
+
+            var snap = service.ImportFromExcel(path);
+            Assert.Equal("Tower", snap.DocumentTitle);
+            Assert.Equal("5 rows", snap.Label);
+            var diffs = service.ComparePositions(doc, snap);
+            var byId = diffs.Where(d => d.Id != null).ToDictionary(d => d.Id, d => d);
+            Assert.Equal(PositionStatus.Missing, diffs[0].Status);
+            Assert.Equal(gone.Id.Value.ToString(), diffs[0].IdText);
+            Assert.Equal(PositionStatus.Moved, byId[moved.Id].Status);
+            Assert.Equal(1.0, byId[moved.Id].DistanceM, 3);
+            Assert.Equal(PositionStatus.Unchanged, byId[still.Id].Status);
+            Assert.Equal(PositionStatus.LevelChanged, byId[relevelled.Id].Status);
+            Assert.True(byId[pipe.Id].ShapeChanged);
+            Assert.False(byId[pipe.Id].CanRestore);
+
+            var (restored, skipped, _) = service.RestorePositions(doc, diffs);
+            Assert.Equal(1, restored);
+            Assert.Equal(0, skipped);
+            Assert.True(new XYZ(1, 1, 1).IsAlmostEqualTo(((LocationPoint)moved.Location).Point, 1e-6));
+            Assert.Equal(PositionStatus.Unchanged, service.ComparePositions(doc, snap).Single(d => d.Id == moved.Id).Status);
+        }
     }
 }
