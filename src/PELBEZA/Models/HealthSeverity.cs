@@ -1,7 +1,8 @@
 namespace PELBEZA.Models
 {
     /// <summary>
-    /// How serious a finding is, from least to most: callers take the greatest value as the worst.
+    /// Severity of a health finding. The order matters: a section reads as its greatest value,
+    /// and Pass is the zero value.
     /// </summary>
     public enum HealthSeverity
     {
