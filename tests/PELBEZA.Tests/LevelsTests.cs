@@ -180,5 +180,53 @@ namespace PELBEZA.Tests
             Assert.True(new XYZ(1, 1, 1).IsAlmostEqualTo(((LocationPoint)moved.Location).Point, 1e-6));
             Assert.Equal(PositionStatus.Unchanged, service.ComparePositions(doc, snap).Single(d => d.Id == moved.Id).Status);
         }
+
+        [Fact]
+        public void GridsAndLevelsOfALinkAreAlignedOntoTheHostsWithTheirOffset()
+        {
+            var host = new Document("Host");
+            var linked = new Document("Arch");
+            foreach (var d in new[] { host, linked })
+            {
+                d.AddElement(new Grid { Name = "A", Curve = Line.CreateBound(new XYZ(0, 0, 0), new XYZ(100, 0, 0)) });
+                d.AddElement(new Grid { Name = "1", Curve = Line.CreateBound(new XYZ(0, 0, 0), new XYZ(0, 100, 0)) });
+            }
+            AddLevel(host, "L0", 2); AddLevel(linked, "Ground", 0);
+            var type = host.AddElement(new RevitLinkType { Name = "Arch.rvt", LinkedDocument = linked });
+            var link = host.AddElement(new RevitLinkInstance { Name = "Arch.rvt", TypeId = type.Id, Pinned = true,
+                Location = new LocationPoint(new XYZ(10, 5, 0)) { Rotation = 0.3 } });
+
+            var info = RevitModelQueries.GetRevitLinks(host).Single();
+            Assert.True(info.IsLinkLoaded);
+            var linkDoc = RevitModelQueries.GetLinkDocument(host, info.IdText);
+            var t = RevitModelQueries.GetLinkTransform(host, info.IdText);
+            var hostGrids = RevitModelQueries.GetGridInfos(host, null);
+            var linkGrids = RevitModelQueries.GetGridInfos(linkDoc, t);
+            Assert.Equal(10, linkGrids[1].Line.Ax, 9);
+            var solve = AlignmentSolver.Solve(linkGrids[1].Line, linkGrids[0].Line, hostGrids[1].Line, hostGrids[0].Line,
+                RevitModelQueries.GetLevelInfos(linkDoc, t)[0].ElevationFeet, RevitModelQueries.GetLevelInfos(host, null)[0].ElevationFeet);
+            Assert.True(solve.Ok, solve.Problem);
+            Assert.Equal(-0.3, solve.AngleRadians, 9);
+            Assert.Equal(2, solve.ElevationDeltaFeet, 9);
+
+            var result = AlignmentApplier.Apply(host, info.IdText, solve, true, null);
+
+            Assert.False(result.RolledBack);
+            Assert.Equal(1, result.LevelsShifted);
+            Assert.NotEmpty(result.Warnings);
+            t = RevitModelQueries.GetLinkTransform(host, info.IdText);
+            var moved = RevitModelQueries.GetGridInfos(linkDoc, t);
+            foreach (var (h, l) in hostGrids.Zip(moved))
+            {
+                Assert.Equal(h.Line.Ax, l.Line.Ax, 6); Assert.Equal(h.Line.Ay, l.Line.Ay, 6);
+                Assert.Equal(h.Line.AngleRadians, l.Line.AngleRadians, 6);
+            }
+            Assert.Equal(2, RevitModelQueries.GetLevelInfos(linkDoc, t)[0].ElevationFeet, 9);
+
+            // Two parallel pairs give no pivot, and Apply refuses a failed solve without a change.
+            var bad = AlignmentSolver.Solve(hostGrids[0].Line, hostGrids[0].Line, hostGrids[1].Line, hostGrids[0].Line, null, null);
+            Assert.False(bad.Ok);
+            Assert.True(AlignmentApplier.Apply(host, info.IdText, bad, false, null).RolledBack);
+        }
     }
 }
