@@ -228,5 +228,35 @@ namespace PELBEZA.Tests
             Assert.False(bad.Ok);
             Assert.True(AlignmentApplier.Apply(host, info.IdText, bad, false, null).RolledBack);
         }
+
+        [Fact]
+        public void MirrorPlanMirrorsWhatItCanAndExcludesALockedAndALinkedElementWithTheReason()
+        {
+            var doc = new Document();
+            var l1 = AddLevel(doc, "L1", 0);
+            var a = AddFixture(doc, l1, 0, 1); var b = AddFixture(doc, l1, 0, 2);
+            var pinned = AddFixture(doc, l1, 0, 3); pinned.Pinned = true;
+            var link = doc.AddElement(new RevitLinkInstance { Name = "Arch.rvt", Location = new LocationPoint(new XYZ(4, 0, 0)) });
+
+            var plan = ElementPlacement.MirrorPlanner.BuildMirrorPlan(doc, new List<ElementId> { a.Id, b.Id, pinned.Id, link.Id }, true);
+            var reasons = plan.Items.ToDictionary(i => i.IdText, i => i.Exclude);
+            Assert.Equal(MirrorExcludeReason.None, reasons[a.Id.ToString()]);
+            Assert.Equal(MirrorExcludeReason.Locked, reasons[pinned.Id.ToString()]);
+            Assert.Equal(MirrorExcludeReason.LinkedFile, reasons[link.Id.ToString()]);
+            Assert.Equal(2, plan.ToMirror);
+
+            Assert.Null(ElementPlacement.MirrorPlanner.CreateMirrorPlane(new XYZ(5, 0, 0), new XYZ(5, 0, 0), out var refusal));
+            Assert.NotEmpty(refusal);
+            var plane = ElementPlacement.MirrorPlanner.CreateMirrorPlane(new XYZ(5, 0, 0), new XYZ(5, 10, 0), out refusal);
+
+            var result = ElementPlacement.MirrorPlanner.ApplyMirror(doc, plan, plane, true);
+
+            Assert.False(result.RolledBack, string.Join("; ", result.Failures));
+            Assert.Equal(2, result.Mirrored);
+            var xs = result.NewIdTexts.Select(t => ((LocationPoint)doc.GetElement(new ElementId(long.Parse(t))).Location).Point.X).OrderBy(x => x);
+            Assert.Equal(new[] { 8.0, 9.0 }, xs.Select(x => System.Math.Round(x, 6)));
+            Assert.Equal(1.0, ((LocationPoint)a.Location).Point.X, 9);
+            Assert.Equal(3.0, ((LocationPoint)pinned.Location).Point.X, 9);
+        }
     }
 }

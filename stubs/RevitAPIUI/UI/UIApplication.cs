@@ -18,5 +18,8 @@ namespace Autodesk.Revit.UI
             DialogBoxShowing?.Invoke(this, e);
             return e.OverriddenResult;
         }
+        /// <summary>Stand-in only: the command last posted (the host would run it after this command ends).</summary>
+        public RevitCommandId PostedCommand { get; private set; }
+        public void PostCommand(RevitCommandId commandId) => PostedCommand = commandId ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("commandId");
     }
 }

@@ -35,5 +35,8 @@ namespace Autodesk.Revit.UI.Selection
                     || (_document != null && _document.GetElement(r.ElementId) is Element e && selectionFilter.AllowElement(e)))
                 .ToList();
         }
+        /// <summary>Stand-in only: answers for the next PickPoint calls, oldest first.</summary>
+        public Queue<XYZ> QueuedPoints { get; } = new Queue<XYZ>();
+        public XYZ PickPoint(string statusPrompt) => QueuedPoints.Count > 0 ? QueuedPoints.Dequeue() : throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user aborted the pick operation.");
     }
 }
