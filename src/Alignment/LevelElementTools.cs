@@ -255,6 +255,16 @@ namespace Alignment
             List<LevelItem> sorted, int levelShift, CopyResult result)
         {
             var slot = LevelReassigner.FindSlot(copy);
+            if (slot == null && copy is MEPCurve curve && doc.GetElement(target.Id) is Level level)
+            {
+                // A duct or pipe without the level parameter takes its reference level directly.
+                var offset = (original as MEPCurve)?.LevelOffset
+                             ?? LevelReassignMath.CompensatedOffset(curve.LevelOffset, source.ElevationFeet, target.ElevationFeet);
+                curve.ReferenceLevel = level;
+                if (Math.Abs(curve.LevelOffset - offset) > 1e-9) { curve.LevelOffset = offset; result.Offset++; }
+                result.Depth++;
+                return;
+            }
             var levelParam = slot == null ? null : copy.get_Parameter(slot[0]);
             var offsetsBefore = slot == null ? null : slot.Skip(1).ToDictionary(b => b, b => copy.get_Parameter(b)?.AsDouble() ?? 0.0);
             if (levelParam == null || levelParam.IsReadOnly || !levelParam.Set(target.Id))

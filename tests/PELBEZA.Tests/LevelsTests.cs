@@ -96,6 +96,13 @@ namespace PELBEZA.Tests
             Assert.Equal(new[] { a.Id, b.Id, c.Id, d.Id }, all);
             Assert.Equal(3, added);
 
+            // Ducts without a level parameter take the target as their reference level.
+            var levels = tools.GetLevelItems(doc);
+            var copy = tools.CopyElementsToLevel(doc, levels[0], levels[1], new List<ElementId> { a.Id, b.Id }, true, XYZ.Zero, false, levels);
+            var copies = copy.ElementIds.Select(doc.GetElement).Cast<Duct>().ToList();
+            Assert.Equal(2, copy.Depth);
+            Assert.All(copies, c2 => Assert.Equal(l2.Id, c2.ReferenceLevel.Id));
+
             Assert.Equal(2, tools.CollectConnectedElements(doc, new List<ElementId> { a.Id }, 1, 100, l1.Id, false, out _, out _).Count());
         }
 
