@@ -19,6 +19,10 @@ public sealed class CostCodeCheck : IAuditCheck
     private readonly RunState runState = new RunState();
     internal const string CostCodeRuleKey = "costCode";
 
+    public string Key => CostCodeRuleKey;
+    public string Title => this.FindingTitle;
+    public string Family => "Codes";
+
     public string FindingTitle
     {
         get { return StringTable.StringAt4266(); }

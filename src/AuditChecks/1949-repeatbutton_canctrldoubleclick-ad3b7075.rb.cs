@@ -14,6 +14,9 @@ namespace AuditChecks;
 public sealed class ActivityIdCheck : IAuditCheck
 {
     internal const string ActivityIdRuleKey = "activityId";
+    public string Key => ActivityIdRuleKey;
+    public string Title => this.FindingTitle;
+    public string Family => "Codes";
     /// <summary>
     /// Shared by Run and Describe of this instance, so the description reflects the most recent
     /// run.

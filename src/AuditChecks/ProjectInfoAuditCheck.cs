@@ -22,6 +22,8 @@ namespace AuditChecks
         private static readonly BuiltInCategory[] _categories = new BuiltInCategory[0];
 
         public string Title { get { return StringTable.GetCachedString4565(); } }
+        public string Key { get { return "projectInfo"; } }
+        public string Family { get { return "Project"; } }
         public string Summary { get { return StringTable.GetTableString4056(); } }
         public string Guidance { get { return StringTable.GetCachedString4566(); } }
 

@@ -23,7 +23,7 @@ namespace AuditChecks2
 
         public override string Key { get { return StringTable.GetCachedString4648(); } }
         public override string Title { get { return StringTable.GetCachedString4647(); } }
-        public override string Group { get { return StringTable.GetTableString4063(); } }
+        public override string Family { get { return StringTable.GetTableString4063(); } }
         public override string Describe(AuditRuleset rules)
         {
             if (!string.IsNullOrEmpty(_described)) return _described;

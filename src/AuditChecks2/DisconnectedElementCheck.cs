@@ -27,8 +27,8 @@ namespace AuditChecks2
 
         public override string Key { get { return StringTable.GetStringAt1712(); } }
         public override string Title { get { return StringTable.GetCachedString4620(); } }
-        public override string Group { get { return StringTable.GetCachedString4621(); } }
-        public override IReadOnlyList<BuiltInCategory> Categories { get { return CheckedCategories; } }
+        public override string Family { get { return StringTable.GetCachedString4621(); } }
+        public override IReadOnlyList<BuiltInCategory> DefaultCategories { get { return CheckedCategories; } }
 
         /// <summary>
         /// This check needs no configuration, so it always reports itself as configured.

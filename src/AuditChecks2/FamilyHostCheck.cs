@@ -13,7 +13,7 @@ namespace AuditChecks2
         // =============================== Identity ================================
         public override string Key => StringTable.LoadString4810();
         public override string Title => StringTable.LoadString4811();
-        public override string Category => StringTable.LoadString4812();
+        public override string Family => StringTable.LoadString4812();
 
         // ================================ Config =================================
         public override bool IsConfigured(AuditRuleset ruleset, out string reason) { reason = null; return true; }

@@ -59,7 +59,7 @@ namespace AuditChecks2
 			}
 		}
 
-		public override string DisplayName
+		public override string Title
 		{
 			get
 			{
@@ -67,7 +67,7 @@ namespace AuditChecks2
 			}
 		}
 
-		public override string Category
+		public override string Family
 		{
 			get
 			{

@@ -21,7 +21,7 @@ namespace AuditChecks2
 
         public override string Title { get { return StringTable.LoadString4902(); } }
         public override string Key { get { return StringTable.LoadString4903(); } }
-        public override string Category { get { return StringTable.NamingCategoryText(); } }
+        public override string Family { get { return StringTable.NamingCategoryText(); } }
 
         public override string Describe(AuditRuleset ruleset)
         {
@@ -298,7 +298,7 @@ namespace AuditChecks2
 
         public override string Key { get { return StringTable.LoadString4937(); } }
         public override string Title { get { return "Element is inside the model envelope"; } }
-        public override string Category { get { return StringTable.LoadString4938(); } }
+        public override string Family { get { return StringTable.LoadString4938(); } }
 
         public override bool IsConfigured(AuditRuleset ruleset, out string reason)
         {
@@ -460,7 +460,7 @@ namespace AuditChecks2
 
         public override string Key { get { return StringTable.LoadString4960(); } }
         public override string Title { get { return "Element is inside its level range"; } }
-        public override string Category { get { return StringTable.LoadString4938(); } }
+        public override string Family { get { return StringTable.LoadString4938(); } }
 
         public override bool IsConfigured(AuditRuleset ruleset, out string reason)
         {

@@ -25,7 +25,7 @@ namespace AuditChecks2
 
         public override string Key { get { return StringTable.LoadString4855(); } }
         public override string Title { get { return StringTable.LoadString4856(); } }
-        public override string Group { get { return StringTable.J(); } }
+        public override string Family { get { return StringTable.J(); } }
 
         /// <summary>
         /// Before any run, lists the checks the ruleset turns on. After a run, it returns that

@@ -23,7 +23,7 @@ namespace AuditChecks2
 			}
 		}
 
-		public override string DisplayName
+		public override string Title
 		{
 			get
 			{
@@ -31,7 +31,7 @@ namespace AuditChecks2
 			}
 		}
 
-		public override string Category
+		public override string Family
 		{
 			get
 			{

@@ -133,7 +133,7 @@ internal static class CodeCheckHelpers
 
         // An unbound parameter gives a single parameter-level row instead of per-element rows. The
         // run still counts as completed, with ProcessedCount left at 0.
-        if (!filter.IsBoundToCategories())
+        if (!filter.IsBoundToCategories)
         {
             AuditFinding finding = writer.GetOrAddFinding(StringTable.GetTableString3989(), StringTable.StringAt598() + parameterName + StringTable.GetTableString3990(), SubjectKind.Parameter, severity);
             AuditRow parameterRow = new AuditRow

@@ -209,11 +209,11 @@ namespace Audit.Checks
                 // If the id cannot be read, the row is still written with id 0.
                 try { paramId = ElementSelection.ToIdValue(p.Id); }
                 catch { }
-                offending.Add(AuditRowFactory.Finding(SubjectKind.Parameter, paramId, name, GetParameterDisplayValue(p)));
+                offending.Add(AuditRowFactory.CreateRow(SubjectKind.Parameter, paramId, name, GetParameterDisplayValue(p)));
             }
 
             // Deterministic order for stable report diffs.
-            var ownerFinding = AuditRowFactory.Owner(finding, SubjectKind.Parameter);
+            var ownerFinding = AuditRowFactory.GetFinding(finding, SubjectKind.Parameter);
             foreach (var row in offending.OrderBy(r => r.SubjectText, StringComparer.Ordinal))
                 finding.AddRow(ownerFinding, row);
 
@@ -342,7 +342,7 @@ namespace Audit.Checks
             }
 
             // One datum row per value; lengths in mm.
-            var ownerFinding = AuditRowFactory.Owner(finding, SubjectKind.Datum);
+            var ownerFinding = AuditRowFactory.GetFinding(finding, SubjectKind.Datum);
             int emitted = 0;
             if (project.HasData)
             {
@@ -361,7 +361,7 @@ namespace Audit.Checks
         }
 
         private static int BasePointRow(AuditSectionWriter finding, AuditFinding ownerFinding, long id, string name, string value)
-            => finding.AddRow(ownerFinding, AuditRowFactory.Finding(SubjectKind.Datum, id, name, value)) ? 1 : 0;
+            => finding.AddRow(ownerFinding, AuditRowFactory.CreateRow(SubjectKind.Datum, id, name, value)) ? 1 : 0;
 
         // ── Coordinates against the expected values ─────────────────────────
         public static void ReportProjectBasePointNorth(AuditContext ctx, AuditSectionWriter finding)
@@ -552,9 +552,9 @@ namespace Audit.Checks
                 return;
             }
 
-            var ownerFinding = AuditRowFactory.Owner(finding, SubjectKind.Workset);
+            var ownerFinding = AuditRowFactory.GetFinding(finding, SubjectKind.Workset);
             foreach (var ws in worksets.OrderBy(w => w.Name, StringComparer.Ordinal))
-                finding.AddRow(ownerFinding, AuditRowFactory.Finding(SubjectKind.Workset, ws.Id.IntegerValue, ws.Name, StringTable.FallbackText()));
+                finding.AddRow(ownerFinding, AuditRowFactory.CreateRow(SubjectKind.Workset, ws.Id.IntegerValue, ws.Name, StringTable.FallbackText()));
             finding.SetCountOverride(worksets.Count);
         }
 
@@ -596,14 +596,14 @@ namespace Audit.Checks
                     counts[wsId] = c + 1;
             }
 
-            var ownerFinding = AuditRowFactory.Owner(finding, SubjectKind.Workset);
+            var ownerFinding = AuditRowFactory.GetFinding(finding, SubjectKind.Workset);
             int total = 0;
             // Rows are sorted by element count, largest first. Ties are sorted by ordinal name.
             foreach (var ws in worksets.OrderByDescending(w => counts[w.Id.IntegerValue]).ThenBy(w => w.Name, StringComparer.Ordinal))
             {
                 int count = counts[ws.Id.IntegerValue];
                 total += count;
-                var row = AuditRowFactory.Finding(SubjectKind.Workset, ws.Id.IntegerValue, ws.Name, StringTable.FallbackText());
+                var row = AuditRowFactory.CreateRow(SubjectKind.Workset, ws.Id.IntegerValue, ws.Name, StringTable.FallbackText());
                 row.MeasuredValue = count;
                 row.MeasuredUnit = StringTable.GetTableString3900();
                 finding.AddRow(ownerFinding, row);
@@ -676,6 +676,40 @@ namespace Audit.Checks
                 }
             }
             finding.SetCountOverride(count);
+        }
+
+        // ── The check list ──────────────────────────────────────────────────
+        // Every audit check of the add-in, in the order the audit runs them: the
+        // rule-based checks, then one check per registered model check definition.
+        public static List<IAuditCheck> BuiltInChecks()
+        {
+            var checks = new List<IAuditCheck>
+            {
+                new AuditChecks.ProjectInfoAuditCheck(),
+                new AuditChecks.CostCodeCheck(),
+                new AuditChecks.ActivityIdCheck(),
+                new AuditChecks2.NamingCheck(),
+                new AuditChecks2.NamingAuditCheck(),
+                new AuditChecks2.CoordinateAlignmentCheck(),
+                new AuditChecks2.EnvelopeCheck(),
+                new AuditChecks2.LevelBandCheck(),
+                new AuditChecks2.FamilyHostCheck(),
+                new AuditChecks2.DisconnectedElementCheck(),
+                new AuditChecks2.WarningCheck(),
+            };
+            foreach (McCheckDef def in CheckRegistry.AllChecks)
+                checks.Add(new AuditChecks2.McDefinitionCheck(def));
+            return checks;
+        }
+
+        // Checks by key; where two share a key, the first one listed wins.
+        public static Dictionary<string, IAuditCheck> IndexByKey(IEnumerable<IAuditCheck> checks)
+        {
+            var byKey = new Dictionary<string, IAuditCheck>(StringComparer.Ordinal);
+            foreach (IAuditCheck check in checks ?? Enumerable.Empty<IAuditCheck>())
+                if (check != null && check.Key != null && !byKey.ContainsKey(check.Key))
+                    byKey[check.Key] = check;
+            return byKey;
         }
     }
 }

@@ -68,14 +68,14 @@ public static class LinkAndImageAudits
     private static void AddVielfältigeElementtypen(
         AuditContext ctx, AuditSectionWriter g, IEnumerable<Element> items, Func<Element, bool> include)
     {
-        var grp = AuditRowFactory.CreateFinding(g, SubjectKind.Element);
+        var grp = AuditRowFactory.GetFinding(g, SubjectKind.Element);
         var weggelassene = new HashSet<long>();
         foreach (var element in items)
         {
             try
             {
                 if (element == null || !include(element)) continue;
-                AuditRowFactory.AddElement(g, grp, weggelassene, ctx.Doc, element);
+                AuditRowFactory.AddElementRow(g, grp, weggelassene, ctx.Doc, element);
             }
             catch { }
         }
@@ -86,7 +86,7 @@ public static class LinkAndImageAudits
 
     public static void AuditRevitLinkTypes(AuditContext ctx, AuditSectionWriter g)
     {
-        var grp = AuditRowFactory.CreateFinding(g, SubjectKind.Link);
+        var grp = AuditRowFactory.GetFinding(g, SubjectKind.Link);
         int count = 0;
 
         foreach (var element in new FilteredElementCollector(ctx.Doc).OfClass(typeof(RevitLinkType)))

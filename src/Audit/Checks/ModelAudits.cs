@@ -23,7 +23,7 @@ public static class ModelAudits
 
     public static void CountCategories(AuditContext ctx, AuditSectionWriter g)
     {
-        var grp = AuditRowFactory.CreateFinding(g, SubjectKind.Document);
+        var grp = AuditRowFactory.GetFinding(g, SubjectKind.Document);
         int count = 0;
 
         foreach (Category category in ctx.Doc.Settings.Categories)
@@ -78,11 +78,11 @@ public static class ModelAudits
 
     public static void CountDistinctElements(AuditContext ctx, AuditSectionWriter g)
     {
-        var grp = AuditRowFactory.CreateFinding(g, SubjectKind.Element);
+        var grp = AuditRowFactory.GetFinding(g, SubjectKind.Element);
         var seen = new HashSet<long>();
         foreach (Element element in new FilteredElementCollector(ctx.Doc).OfCategory(BuiltInCategory.OST_GenericModel).WhereElementIsNotElementType())
         {
-            AuditRowFactory.AddElement(g, grp, seen, ctx.Doc, element);
+            AuditRowFactory.AddElementRow(g, grp, seen, ctx.Doc, element);
         }
         g.SetCountOverride(seen.Count);
     }
@@ -90,7 +90,7 @@ public static class ModelAudits
     public static void CountDuplicateInstances(AuditContext ctx, AuditSectionWriter g)
     {
         FailureDefinitionId duplicateId = BuiltInFailures.OverlapFailures.DuplicateInstances;
-        var grp = AuditRowFactory.CreateFinding(g, SubjectKind.Element);
+        var grp = AuditRowFactory.GetFinding(g, SubjectKind.Element);
         var seen = new HashSet<long>();
 
         foreach (FailureMessage warning in ctx.Doc.GetWarnings())
@@ -116,7 +116,7 @@ public static class ModelAudits
                 Element element = ctx.Doc.GetElement(id);
                 // Failing elements that no longer resolve or have no category are skipped.
                 if (element != null && element.Category != null)
-                    AuditRowFactory.AddElement(g, grp, seen, ctx.Doc, element);
+                    AuditRowFactory.AddElementRow(g, grp, seen, ctx.Doc, element);
             }
         }
         // The count is the size of the set, not the number of warnings or failing elements.
@@ -125,7 +125,7 @@ public static class ModelAudits
 
     public static void CountMirroredInstances(AuditContext ctx, AuditSectionWriter g)
     {
-        var grp = AuditRowFactory.CreateFinding(g, SubjectKind.Element);
+        var grp = AuditRowFactory.GetFinding(g, SubjectKind.Element);
         var seen = new HashSet<long>();
         int visited = 0;
 
@@ -146,7 +146,7 @@ public static class ModelAudits
                 // In-place family instances are left out of the mirrored list.
                 if (instance.Symbol != null && instance.Symbol.Family != null && instance.Symbol.Family.IsInPlace) continue;
 
-                AuditRowFactory.AddElement(g, grp, seen, ctx.Doc, instance);
+                AuditRowFactory.AddElementRow(g, grp, seen, ctx.Doc, instance);
             }
             catch { }
         }

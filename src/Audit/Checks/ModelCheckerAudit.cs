@@ -32,12 +32,12 @@ namespace Audit.Checks
         // ── Imported CAD instances ───────────────────────────────────────
         public static void CountCategoryElements(AuditContext context, AuditSectionWriter writer)
         {
-            var finding = AuditRowFactory.A(writer, SubjectKind.Element);
+            var finding = AuditRowFactory.GetFinding(writer, SubjectKind.Element);
             var seen = new HashSet<long>();
             foreach (Element element in new FilteredElementCollector(context.Doc)
                 .OfCategory(BuiltInCategory.OST_ImportObjectStyles)
                 .WhereElementIsNotElementType())
-                AuditRowFactory.A(writer, finding, seen, context.Doc, element);
+                AuditRowFactory.AddElementRow(writer, finding, seen, context.Doc, element);
             // The count is the size of seen after the loop, not the number of elements the
             // collector returned.
             writer.SetCountOverride(seen.Count);
@@ -154,7 +154,7 @@ namespace Audit.Checks
                 return;
             }
             int datumWorksetId = datumWorkset.Id.IntegerValue;
-            var finding = AuditRowFactory.A(writer, SubjectKind.Element);
+            var finding = AuditRowFactory.GetFinding(writer, SubjectKind.Element);
             var seen = new HashSet<long>();
             int counter = 0;
             foreach (Element element in ElementCache.GetCachedElements(context))
@@ -172,7 +172,7 @@ namespace Audit.Checks
                     // elements placed on the datum workset. A failure on one element is ignored
                     // and the scan moves on.
                     if (element.WorksetId.IntegerValue != datumWorksetId || IsDatumElement(element)) continue;
-                    AuditRowFactory.A(writer, finding, seen, context.Doc, element);
+                    AuditRowFactory.AddElementRow(writer, finding, seen, context.Doc, element);
                 }
                 catch
                 {
@@ -190,7 +190,7 @@ namespace Audit.Checks
                 return;
             }
             int datumWorksetId = datumWorkset.Id.IntegerValue;
-            var finding = AuditRowFactory.A(writer, SubjectKind.Element);
+            var finding = AuditRowFactory.GetFinding(writer, SubjectKind.Element);
             var seen = new HashSet<long>();
             foreach (Element element in new FilteredElementCollector(context.Doc)
                 .OfClass(typeof(global::Autodesk.Revit.DB.Level))
@@ -202,7 +202,7 @@ namespace Audit.Checks
                     // Levels come first, then Grids. This loop does not poll cancel or budget,
                     // because it walks only the datum classes.
                     if (element.WorksetId.IntegerValue == datumWorksetId) continue;
-                    AuditRowFactory.A(writer, finding, seen, context.Doc, element);
+                    AuditRowFactory.AddElementRow(writer, finding, seen, context.Doc, element);
                 }
                 catch
                 {
@@ -316,7 +316,7 @@ namespace Audit.Checks
                 // 31 to 34, sends no update.
                 if (processed % 10 == 0) context.Progress(writer.GetSection().Title, 0, 0, processed, families.Count);
             }
-            var finding = AuditRowFactory.A(writer, SubjectKind.Element);
+            var finding = AuditRowFactory.GetFinding(writer, SubjectKind.Element);
             // Descending order puts the -1 entries last. Equal sizes are ordered by family name
             // with an ordinal comparison, so the row order is repeatable.
             foreach (var entry in sizes.OrderByDescending(p => p.Value)
@@ -324,7 +324,7 @@ namespace Audit.Checks
             {
                 string sizeText = entry.Value < 0 ? StringTable.StringAt4259()
                     : Formatting.FormatKilobytes(entry.Value);
-                writer.AddRow(finding, AuditRowFactory.A(SubjectKind.Element,
+                writer.AddRow(finding, AuditRowFactory.CreateRow(SubjectKind.Element,
                     ElementSelection.ToIdValue(entry.Key.Id), GetFamilyName(entry.Key), sizeText));
             }
             // The count covers every listed family, including unmeasured ones, while the result
@@ -625,10 +625,10 @@ namespace Audit.Checks
                 writer.MarkSkipped(StringTable.StringAt4271());
                 return;
             }
-            var finding = AuditRowFactory.A(writer, SubjectKind.Element);
+            var finding = AuditRowFactory.GetFinding(writer, SubjectKind.Element);
             var seen = new HashSet<long>();
             foreach (Element element in missingValues ? groups.ElementsWithEmptyValue[kind] : groups.ElementsWithValue[kind])
-                AuditRowFactory.A(writer, finding, seen, context.Doc, element);
+                AuditRowFactory.AddElementRow(writer, finding, seen, context.Doc, element);
             writer.SetCountOverride(seen.Count);
             // The note lists the kind's names in precedence order.
             writer.AddNote(StringTable.StringAt4272() + string.Join(StringTable.CachedString716(), groups.NamesByKind[kind]) + StringTable.StringAt434());

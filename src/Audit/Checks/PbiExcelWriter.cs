@@ -85,7 +85,7 @@ namespace Audit.Checks
         private static void WriteAudit(IXLWorksheet ws, PbiRun run)
         {
             HeaderRow(ws, SummaryHeaders);
-            PbiFile f = run.File;
+            PbiFileRow f = run.File;
 
             int pass  = run.Checks.Count(c => c.Result == "Pass");
             int warn  = run.Checks.Count(c => c.Result == "Fail");

@@ -71,7 +71,7 @@ namespace Audit.Checks
         // One row per element; the count is the number of distinct elements written.
         private static void ReportElements(AuditContext ctx, AuditSectionWriter finding, IEnumerable<SpatialElement> elements)
         {
-            var ownerFinding = AuditRowFactory.Owner(finding, SubjectKind.Element);
+            var ownerFinding = AuditRowFactory.GetFinding(finding, SubjectKind.Element);
             var seen = new HashSet<long>();
             foreach (SpatialElement element in elements)
                 AuditRowFactory.AddElementRow(finding, ownerFinding, seen, ctx.Doc, element);

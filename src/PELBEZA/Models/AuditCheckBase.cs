@@ -15,7 +15,7 @@ namespace PELBEZA.Models
         public abstract string Family { get; }
 
         public abstract string Describe(AuditRuleset rules);
-        public abstract void Run(AuditContext ctx, ResultSink sink);
+        public abstract void Run(AuditContext ctx, WallSplitting.AuditSectionWriter sink);
 
         public virtual IReadOnlyList<BuiltInCategory> DefaultCategories
         {

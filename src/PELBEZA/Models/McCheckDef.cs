@@ -16,7 +16,7 @@ namespace PELBEZA.Models
         public double? Goal { get; set; }
         public string Describe { get; set; }
         public TimeSpan? Budget { get; set; }
-        public Action<AuditContext, ResultSink> Collect { get; set; }
+        public Action<AuditContext, WallSplitting.AuditSectionWriter> Collect { get; set; }
 
         /// <summary>
         /// A shallow copy: Rule and the Collect delegate are the same references in the copy and

@@ -830,7 +830,7 @@ namespace PELBEZA.UI
                 Rules = _rules,
                 PbiFolder = folder,
                 RulesetTitle = _rules == null ? null : _rules.Title,
-                AddinVersion = UpdateManager.GetCurrentVersion(),
+                AddinVersion = UpdateManager.GetCurrentVersion,
                 OnProgress = ExportProgress
             });
             if (!ok) ExportPbiButton.IsEnabled = true;

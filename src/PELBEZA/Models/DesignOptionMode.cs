@@ -1,0 +1,9 @@
+namespace PELBEZA.Models
+{
+    public enum DesignOptionMode
+    {
+        MainModelAndPrimary,
+        MainModelOnly,
+        Everything
+    }
+}

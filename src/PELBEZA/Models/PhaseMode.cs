@@ -1,0 +1,8 @@
+namespace PELBEZA.Models
+{
+    public enum PhaseMode
+    {
+        AllPhases,
+        OnePhase
+    }
+}
