@@ -628,17 +628,17 @@ namespace Updater
             out string notice)
         {
             notice = null;
-            string storedJson = global::A.E.A(doc, out string readNotice);
+            string storedJson = CadWallImport.RulesetStorage.ReadRuleset(doc, out string readNotice);
             AuditRuleset ruleset = null;
             // The stored text is used when it parses. Otherwise the ruleset comes from
             // global::A.e.A.
             if (!string.IsNullOrEmpty(storedJson))
             {
-                ruleset = global::A.d.A(storedJson, out string parseNotice);
+                ruleset = CadWallImport.RulesetSerializer.Deserialize(storedJson, out string parseNotice);
             }
             if (ruleset == null)
             {
-                ruleset = global::A.e.A(doc, out MergeReport report);
+                ruleset = CadWallImport.AuditRulesetCache.BuildAuditRuleset(doc, out MergeReport report);
             }
             // ToDictionary throws if the stored map already holds two entries whose ids match
             // ignoring case.
@@ -675,7 +675,7 @@ namespace Updater
                 tx.Start();
                 // If the write reports failure, the transaction is rolled back and the model is
                 // left unchanged.
-                if (!global::A.E.A(doc, global::A.d.A(ruleset),
+                if (!CadWallImport.RulesetStorage.WriteRuleset(doc, CadWallImport.RulesetSerializer.Serialize(ruleset),
                     System.DateTime.UtcNow.ToString(LicenseStrings.EY()), out notice))
                 {
                     tx.RollBack();
@@ -692,7 +692,7 @@ namespace Updater
             {
                 // Any exception while reading gives an empty map, so a broken ruleset does not
                 // stop the audit.
-                return global::A.e.A(doc, out MergeReport report).WorksetMap
+                return CadWallImport.AuditRulesetCache.BuildAuditRuleset(doc, out MergeReport report).WorksetMap
                     ?? new List<WorksetMapEntry>();
             }
             catch

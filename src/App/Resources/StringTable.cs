@@ -3613,7 +3613,7 @@ namespace App.Resources
         public static string StringAt4285() => nameof(StringAt4285);
         public static string StringAt4286() => nameof(StringAt4286);
         public static string StringAt4287() => nameof(StringAt4287);
-        public static string StringAt4288() => nameof(StringAt4288);
+        public static string StringAt4288() => "en-US";
         public static string StringAt4289() => nameof(StringAt4289);
         public static string StringAt429() => nameof(StringAt429);
         public static string StringAt4290() => nameof(StringAt4290);

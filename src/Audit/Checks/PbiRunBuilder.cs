@@ -120,7 +120,8 @@ namespace Audit.Checks
                 // severity maps to Pass.
                 case AuditSeverity.Info:    return "NotRun";
                 case AuditSeverity.Warning:
-                case AuditSeverity.Error:   return "Fail";
+                case AuditSeverity.Error:
+                case AuditSeverity.Critical: return "Fail";
                 default:                    return "Pass";
             }
         }

@@ -1,0 +1,196 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Audit.Checks;
+using AuditChecks;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using CadWallImport;
+using ClosedXML.Excel;
+using PELBEZA.Models;
+using PELBEZA.UI;
+using WallSplitting;
+using Xunit;
+
+namespace PELBEZA.Tests
+{
+    public class AuditTests
+    {
+        // A project whose information carries Client = ACME and an empty Number; the rules expect
+        // another client (critical), a number (warning) and a Status parameter it lacks (info).
+        private static (Document doc, UIDocument uidoc, AuditRuleset rules) Project()
+        {
+            var doc = new Document("Audited", "");
+            var info = doc.ProjectInformation;
+            info.AddParameter("Client", StorageType.String).Set("ACME");
+            info.AddParameter("Number", StorageType.String).Set("");
+            var rules = AuditRuleset.Defaults();
+            rules.ProjectInfo.Add(new ExpectedValue { ParameterName = "Client", Expected = "Contoso", Severity = AuditSeverity.Critical });
+            rules.ProjectInfo.Add(new ExpectedValue { ParameterName = "Number", Severity = AuditSeverity.Warning });
+            rules.ProjectInfo.Add(new ExpectedValue { ParameterName = "Status", Severity = AuditSeverity.Info });
+            return (doc, new UIDocument(doc), rules);
+        }
+
+        private static AuditReply Send(UIDocument uidoc, AuditRequest request)
+        {
+            var handler = new AuditEventHandler(uidoc.Document);
+            AuditReply reply = null;
+            handler.Finished += (s, r) => reply = r;
+            Assert.True(handler.TrySetRequest(request));
+            Assert.False(handler.TrySetRequest(new AuditRequest()));
+            handler.Execute(new UIApplication(new Autodesk.Revit.ApplicationServices.Application()) { ActiveUIDocument = uidoc });
+            Assert.NotNull(reply);
+            return reply;
+        }
+
+        [Fact]
+        public void AuditOfTheBuiltInChecksGivesFindingsOfEachSeverityAndAScore()
+        {
+            var (doc, uidoc, rules) = Project();
+            var checks = AuditChecks3.BuiltInChecks();
+            Assert.Equal(checks.Count, AuditChecks3.IndexByKey(checks).Count);
+
+            AuditReport report = new AuditRunner().Run(doc, uidoc, rules, checks, null, null);
+
+            Assert.Equal(checks.Count, report.Sections.Count);
+            Assert.Empty(report.Sections.Where(s => s.Error != null).Select(s => s.Key + ": " + s.Error));
+            AuditSection info = report.Sections.Single(s => s.Key == "projectInfo");
+            Assert.Equal(new[] { AuditSeverity.Critical, AuditSeverity.Warning, AuditSeverity.Info },
+                info.Findings.Select(f => f.Severity).OrderByDescending(s => s));
+            Assert.Equal(new[] { FindingState.Malformed, FindingState.Empty, FindingState.NotBound },
+                info.Findings.Select(f => f.Rows.Single().State));
+            Assert.False(report.Sections.Single(s => s.Key == "costCode").IsConfigured);
+            Assert.Equal("Audited", report.Stamp.DocumentTitle);
+            Assert.False(report.Score.HasNothingToScore);
+            Assert.True(report.Score.Critical >= 1 && report.Score.Warning >= 1 && report.Score.Info >= 1);
+            Assert.InRange(report.Score.Value, 1, 99);
+        }
+
+        [Fact]
+        public void RulesetRoundTripsThroughJsonAndMergesCompanyUnderProject()
+        {
+            var rules = AuditRuleset.Defaults();
+            rules.Title = "Office";
+            rules.Checks.Add(new CheckToggle { Key = "costCode", Enabled = false, Severity = AuditSeverity.Error });
+            rules.Envelope.ToleranceMm = 2500;
+            rules.Coordinates.Expected.Enabled = true;
+            rules.ModelChecker.PbpAngle = new McExpectedValue { Value = 12.5, MustEqual = false };
+            rules.Scope.Categories.Add(new CategoryScope { BuiltInCategory = "OST_Walls", Display = "Walls" });
+            rules.ProjectInfo.Add(new ExpectedValue { ParameterName = "Client", Expected = "Contoso", MatchCase = true });
+
+            AuditRuleset back = RulesetSerializer.Deserialize(RulesetSerializer.Serialize(rules), out string error);
+            Assert.Null(error);
+            Assert.Equal("Office", back.Title);
+            Assert.False(back.IsCheckEnabled("costCode"));
+            Assert.Equal(AuditSeverity.Error, back.SeverityFor("costCode", AuditSeverity.Info));
+            Assert.Equal(2500, back.Envelope.ToleranceMm);
+            Assert.True(back.Coordinates.Expected.Enabled);
+            Assert.False(back.ModelChecker.PbpAngle.MustEqual);
+            Assert.Equal("OST_Walls", back.Scope.Categories.Single().BuiltInCategory);
+            Assert.True(back.ProjectInfo.Single().MatchCase);
+            Assert.Equal(2, back.Codes.Count);
+            Assert.Null(RulesetSerializer.Deserialize("{ not json", out error));
+            Assert.NotNull(error);
+
+            // Company file: check toggles and project info. Project (in the model): project info; its
+            // object blocks (envelope...) always win, being present in every stored ruleset.
+            string company = Path.Combine(TestEnvironment.NewFolder(), "rules.json");
+            Assert.True(AuditRulesetCache.TrySaveCompanyFile(rules, company, out error), error);
+            var doc = new Document();
+            var project = AuditRuleset.Defaults();
+            project.ProjectInfo.Add(new ExpectedValue { ParameterName = "Number" });
+            Assert.Equal("The rules are saved into this model.", Send(new UIDocument(doc),
+                new AuditRequest { Action = AuditAction.SaveProjectRules, RulesJson = RulesetSerializer.Serialize(project) }).Line);
+            try
+            {
+                AuditRuleset merged = AuditRulesetCache.BuildAuditRuleset(doc, out MergeReport merge);
+                Assert.True(merge.CompanyFileFound && merge.ProjectRulesFound);
+                Assert.Equal("Number", merged.ProjectInfo.Single().ParameterName);
+                Assert.Equal(10000, merged.Envelope.ToleranceMm);
+                Assert.False(merged.IsCheckEnabled("costCode"));
+                Assert.Equal(RuleBlockSource.Project, merged.BlockSource[global::App.Resources.StringTable.StringAt469()]);
+                Assert.Equal(RuleBlockSource.Company, merged.BlockSource[global::App.Resources.StringTable.StringAt464()]);
+                Assert.Equal(RuleBlockSource.Project, merged.BlockSource[global::App.Resources.StringTable.StringAt510()]);
+            }
+            finally
+            {
+                File.Delete(company);
+                AuditRulesetCache.ClearCompanyRuleset();
+            }
+        }
+
+        [Fact]
+        public void ProjectRulesAreKeptInAndClearedFromTheModel()
+        {
+            var doc = new Document();
+            var uidoc = new UIDocument(doc);
+            var rules = AuditRuleset.Defaults();
+            rules.Title = new string('x', 9000);
+            string json = RulesetSerializer.Serialize(rules);
+
+            Send(uidoc, new AuditRequest { Action = AuditAction.SaveProjectRules, RulesJson = json });
+            Assert.Equal(json, RulesetStorage.ReadRuleset(doc, out string failure));
+            Assert.Null(failure);
+            Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.ExtensibleStorage.DataStorage)).ToElements());
+            Assert.Equal(rules.Title, AuditRulesetCache.BuildAuditRuleset(doc, out MergeReport merge).Title);
+
+            AuditReply cleared = Send(uidoc, new AuditRequest { Action = AuditAction.ClearProjectRules });
+            Assert.Null(cleared.Error);
+            Assert.False(RulesetStorage.HasRuleset(doc));
+            Assert.False(AuditRulesetCache.BuildAuditRuleset(doc, out merge).Title == rules.Title);
+        }
+
+        [Fact]
+        public void PowerBiExportWritesItsWorkbook()
+        {
+            var (doc, uidoc, rules) = Project();
+            string folder = TestEnvironment.NewFolder();
+            AuditReply reply = Send(uidoc, new AuditRequest
+            {
+                Action = AuditAction.RunPowerBiExport, Rules = rules, PbiFolder = folder, RulesetTitle = "Office", AddinVersion = "1.0.0"
+            });
+            Assert.Null(reply.Error);
+            Assert.Equal(folder, Path.GetDirectoryName(reply.Path));
+            using (var wb = new XLWorkbook(reply.Path))
+            {
+                Assert.Equal(new[] { "Audit", "Audit_Checks", "Audit_Elements", "Audit_Locations", "Audit_Meta" }, wb.Worksheets.Select(w => w.Name));
+                var checks = wb.Worksheet("Audit_Checks");
+                var row = checks.RowsUsed().Skip(1).Single(r => r.Cell(12).GetString() == "projectInfo");
+                Assert.Equal("Fail", row.Cell(5).GetString());
+                string id = DeterministicGuid.ComputeNameBasedGuid("projectInfo");
+                Assert.Equal(id, row.Cell(2).GetString());
+                Assert.Equal(3, wb.Worksheet("Audit_Elements").RowsUsed().Count(r => r.Cell(1).GetString() == id));
+                Assert.Equal(AuditChecks3.BuiltInChecks().Count + 1, checks.RowsUsed().Count());
+                Assert.Equal("Office", wb.Worksheet("Audit").Cell(2, 4).GetString());
+            }
+            Assert.NotNull(Send(uidoc, new AuditRequest { Action = AuditAction.RunPowerBiExport, PbiFolder = Path.Combine(folder, "gone") }).Error);
+        }
+
+        [Fact]
+        public void FixesAreAppliedInOneTransactionAndRowsAreShownAndIsolated()
+        {
+            var (doc, uidoc, rules) = Project();
+            var checks = new List<IAuditCheck> { new ProjectInfoAuditCheck() };
+            AuditReport report = new AuditRunner().Run(doc, uidoc, rules, checks, null, null);
+            var rows = report.AllRows.Where(r => r.HasFix).ToList();
+            Assert.Single(rows);
+
+            AuditReply reply = Send(uidoc, new AuditRequest { Action = AuditAction.ApplyFixes, Rows = rows, Checks = AuditChecks3.IndexByKey(checks), Rules = rules });
+            Assert.Equal(1, reply.Fixed_);
+            Assert.Equal("Contoso", doc.ProjectInformation.LookupParameter("Client").AsString());
+
+            var wall = doc.AddElement(new Wall { Name = "W" });
+            var other = doc.AddElement(new Wall { Name = "Other" });
+            var view = doc.AddElement(new ViewPlan { Name = "Level 1" });
+            doc.ActiveView = view;
+            Assert.Null(Send(uidoc, new AuditRequest { Action = AuditAction.Show, IdValues = new List<long> { wall.Id.Value } }).Error);
+            Assert.Equal(new[] { wall.Id }, uidoc.Selection.GetElementIds());
+            Send(uidoc, new AuditRequest { Action = AuditAction.Isolate, IdValues = new List<long> { wall.Id.Value } });
+            Assert.True(other.IsHidden(view));
+            Assert.False(wall.IsHidden(view));
+            Send(uidoc, new AuditRequest { Action = AuditAction.ResetIsolation });
+            Assert.False(other.IsHidden(view));
+            Assert.NotNull(Send(uidoc, new AuditRequest { Action = AuditAction.Isolate, IdValues = new List<long> { 999999 } }).Error);
+        }
+    }
+}
