@@ -192,5 +192,38 @@ namespace PELBEZA.Tests
             Assert.False(other.IsHidden(view));
             Assert.NotNull(Send(uidoc, new AuditRequest { Action = AuditAction.Isolate, IdValues = new List<long> { 999999 } }).Error);
         }
+
+        [Fact]
+        public void CodeAndWarningChecksPassCleanModelsAndFlagBadOnes()
+        {
+            var doc = new Document();
+            var walls = Category.GetCategory(doc, BuiltInCategory.OST_Walls);
+            var set = new CategorySet();
+            set.Insert(walls);
+            doc.ParameterBindings.Insert(new InternalDefinition { Name = "BOQ" }, new InstanceBinding(set));
+            Wall Wall(string code) { var w = doc.AddElement(new Wall { Name = code, Category = walls }); w.AddParameter("BOQ", StorageType.String).Set(code); return w; }
+            var good = Wall("XY-12");
+            var rules = AuditRuleset.Defaults();
+            CodeRule rule = rules.Code("costCode") ?? rules.Codes[0];
+            rule.Enabled = true;
+            rule.Parameter = new ParameterRef { Name = "BOQ" };
+            rule.Format = CodeFormatInference.Infer("AB-01", null);
+            rule.Categories.Add(new CategoryScope { BuiltInCategory = "OST_Walls", Display = "Walls" });
+            var checks = new List<IAuditCheck> { new CostCodeCheck(), new AuditChecks2.WarningCheck() };
+            var runner = new AuditRunner();
+
+            AuditReport clean = runner.Run(doc, new UIDocument(doc), rules, checks, null, null);
+            Assert.All(clean.Sections, s => Assert.True(s.Ran && s.Findings.Count == 0, s.Key));
+            Assert.Equal(100, clean.Score.Value);
+
+            var bad = Wall("12345");
+            doc.AddWarning(new FailureMessage(new FailureDefinitionId(System.Guid.NewGuid()), FailureSeverity.Warning, "Walls overlap").SetFailingElements(new[] { good.Id, bad.Id }));
+            doc.AddWarning(new FailureMessage(new FailureDefinitionId(System.Guid.NewGuid()), FailureSeverity.Warning, "Room not enclosed").SetFailingElement(bad.Id));
+            AuditReport flagged = runner.Run(doc, new UIDocument(doc), rules, checks, null, null);
+            Assert.Equal(new[] { bad.Id.Value }, flagged.Sections[0].Findings.SelectMany(f => f.Rows).Select(r => r.ElemIdValue));
+            Assert.Equal(FindingState.Malformed, flagged.Sections[0].Findings.Single().Rows.Single().State);
+            Assert.Equal(new[] { 2, 1 }, flagged.Sections[1].Findings.Select(f => f.Rows.Count));
+            Assert.Equal(0, flagged.Score.Value);
+        }
     }
 }

@@ -2,7 +2,9 @@
 // recovered): every member the code uses returns its own name. StringAt579 is parsed as a Guid
 // by RulesetStorage, so it returns a made-up Guid; GetStringAt1474 (the byte format of UpdateManager's
 // SHA-256 text) and StringAt463 (the round-trip date format of its stored times) return a format of
-// the form the code needs.
+// the form the code needs; StringAt4288 (the fixed culture of the audit's texts, read into a
+// CultureInfo in static fields) returns a culture name and GetCachedString2206 (the Guid format of
+// the warning check's keys) a Guid format.
 namespace App.Resources
 {
     public static class StringTable
@@ -1330,7 +1332,7 @@ namespace App.Resources
         public static string GetCachedString2194() => nameof(GetCachedString2194);
         public static string GetCachedString2195() => nameof(GetCachedString2195);
         public static string GetCachedString2197() => nameof(GetCachedString2197);
-        public static string GetCachedString2206() => nameof(GetCachedString2206);
+        public static string GetCachedString2206() => "D";
         public static string GetCachedString2208() => nameof(GetCachedString2208);
         public static string GetCachedString2212() => nameof(GetCachedString2212);
         public static string GetCachedString2213() => nameof(GetCachedString2213);
