@@ -5,69 +5,56 @@ using System.Text.Json;
 
 namespace WallSplitting
 {
-    /// <summary>Writes JSON text, one token at a time; ToString returns what was written.</summary>
-    public sealed class JsonWriter
+    /// <summary>
+    /// Builds a JSON text in memory, one token at a time, over System.Text.Json's writer.
+    /// ToString returns the text written so far.
+    /// </summary>
+    public class JsonWriter
     {
-        private readonly MemoryStream _stream = new MemoryStream();
-        private readonly Utf8JsonWriter _writer;
+        private readonly MemoryStream stream = new MemoryStream();
+        private readonly Utf8JsonWriter writer;
 
         public JsonWriter(bool indented)
         {
-            _writer = new Utf8JsonWriter(_stream, new JsonWriterOptions
-            {
-                Indented = indented,
-                Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
-            });
+            writer = new Utf8JsonWriter(stream, new JsonWriterOptions { Indented = indented, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
         }
 
-        public void BeginObject() { _writer.WriteStartObject(); }
-        public void EndObject() { _writer.WriteEndObject(); }
-        public void BeginArray() { _writer.WriteStartArray(); }
-        public void EndArray() { _writer.WriteEndArray(); }
+        public JsonWriter BeginObject() { writer.WriteStartObject(); return this; }
 
-        public JsonWriter WriteName(string name)
-        {
-            _writer.WritePropertyName(name ?? "");
-            return this;
-        }
+        public JsonWriter EndObject() { writer.WriteEndObject(); return this; }
 
-        public void WriteString(string value)
-        {
-            if (value == null) _writer.WriteNullValue(); else _writer.WriteStringValue(value);
-        }
+        public JsonWriter BeginArray() { writer.WriteStartArray(); return this; }
 
-        public void WriteLong(long value) { _writer.WriteNumberValue(value); }
+        public JsonWriter EndArray() { writer.WriteEndArray(); return this; }
 
+        public JsonWriter WriteName(string name) { writer.WritePropertyName(name); return this; }
+
+        public void WriteLong(long value) => writer.WriteNumberValue(value);
+
+        public void WriteLongProperty(string name, long value) => writer.WriteNumber(name, value);
+
+        public void WriteDoubleProperty(string name, double value) => writer.WriteNumber(name, value);
+
+        public void WriteBoolProperty(string name, bool value) => writer.WriteBoolean(name, value);
+
+        /// <summary>A null value is written as JSON null.</summary>
         public void WriteNullableStringProperty(string name, string value)
         {
-            WriteName(name);
-            WriteString(value);
-        }
-
-        public void WriteLongProperty(string name, long value)
-        {
-            WriteName(name);
-            _writer.WriteNumberValue(value);
-        }
-
-        public void WriteBoolProperty(string name, bool value)
-        {
-            WriteName(name);
-            _writer.WriteBooleanValue(value);
-        }
-
-        /// <summary>NaN and infinities have no JSON form and are written as null.</summary>
-        public void WriteDoubleProperty(string name, double value)
-        {
-            WriteName(name);
-            if (double.IsNaN(value) || double.IsInfinity(value)) _writer.WriteNullValue();
-            else _writer.WriteNumberValue(value);
+            if (value == null) writer.WriteNull(name);
+            else writer.WriteString(name, value);
         }
 
         public override string ToString()
         {
-            _writer.Flush();
-            return Encoding.UTF8.GetString(_stream.ToArray());
+            writer.Flush();
+            return Encoding.UTF8.GetString(stream.ToArray());
+        }
+
+        /// <summary>A string value (an array item); null is written as JSON null.</summary>
+        public void WriteString(string value)
+        {
+            if (value == null) writer.WriteNullValue();
+            else writer.WriteStringValue(value);
         }
     }
 }

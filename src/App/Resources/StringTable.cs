@@ -1,10 +1,14 @@
 // Stand-in for the program's hidden string table (its values are not in this repo and are not
 // recovered): every member the code uses returns its own name. StringAt579 is parsed as a Guid
 // by RulesetStorage, so it returns a made-up Guid; GetStringAt1474 (the byte format of UpdateManager's
-// SHA-256 text) and StringAt463 (the round-trip date format of its stored times) return a format of
-// the form the code needs; StringAt4288 (the fixed culture of the audit's texts, read into a
-// CultureInfo in static fields) returns a culture name and GetCachedString2206 (the Guid format of
-// the warning check's keys) a Guid format.
+// SHA-256 text), StringAt463 (the round-trip date format of its stored times) and StringAt699 (the
+// Guid format of temporary file names) return a format of the form the code needs; GetString3186 and
+// GetStringAt1563-1568 (the empty shared parameter file written before definitions are added) are
+// Revit's bare file header. The members the workbook writers parse as HTML colours return made-up
+// colours.
+// StringAt4288 (the fixed culture of the audit's texts, read into a CultureInfo in static fields)
+// returns a culture name and GetCachedString2206 (the Guid format of the warning check's keys) a
+// Guid format.
 namespace App.Resources
 {
     public static class StringTable
@@ -721,9 +725,9 @@ namespace App.Resources
         public static string CachedString1777() => nameof(CachedString1777);
         public static string CachedString1778() => nameof(CachedString1778);
         public static string CachedString1779() => "#C0392B";
-        public static string CachedString1780() => nameof(CachedString1780);
-        public static string CachedString1781() => nameof(CachedString1781);
-        public static string CachedString1782() => nameof(CachedString1782);
+        public static string CachedString1780() => "#B7791F";
+        public static string CachedString1781() => "#2E7D32";
+        public static string CachedString1782() => "#1565C0";
         public static string CachedString1783() => nameof(CachedString1783);
         public static string CachedString1784() => nameof(CachedString1784);
         public static string CachedString1785() => nameof(CachedString1785);
@@ -2407,7 +2411,7 @@ namespace App.Resources
         public static string GetString3183() => nameof(GetString3183);
         public static string GetString3184() => nameof(GetString3184);
         public static string GetString3185() => nameof(GetString3185);
-        public static string GetString3186() => nameof(GetString3186);
+        public static string GetString3186() => "*META\tVERSION\tMINVERSION\r\nMETA\t2\t1\r\n*GROUP\tID\tNAME\r\n*PARAM\tGUID\tNAME\tDATATYPE\tDATACATEGORY\tGROUP\tVISIBLE\tDESCRIPTION\tUSERMODIFIABLE\tHIDEONPROPERTIESPALETTE\r\n";
         public static string GetString3190() => nameof(GetString3190);
         public static string GetString3191() => nameof(GetString3191);
         public static string GetString3192() => nameof(GetString3192);
@@ -2520,14 +2524,14 @@ namespace App.Resources
         public static string GetString3299() => nameof(GetString3299);
         public static string GetString3300() => nameof(GetString3300);
         public static string GetString3301() => nameof(GetString3301);
-        public static string GetString3302() => nameof(GetString3302);
-        public static string GetString3303() => nameof(GetString3303);
-        public static string GetString3304() => nameof(GetString3304);
-        public static string GetString3305() => nameof(GetString3305);
-        public static string GetString3306() => nameof(GetString3306);
-        public static string GetString3307() => nameof(GetString3307);
-        public static string GetString3308() => nameof(GetString3308);
-        public static string GetString3309() => nameof(GetString3309);
+        public static string GetString3302() => "#F2F2F2"; // made-up value of the parsed form: an HTML colour
+        public static string GetString3303() => "#E3EEF9"; // made-up value of the parsed form: an HTML colour
+        public static string GetString3304() => "#E8F5E9"; // made-up value of the parsed form: an HTML colour
+        public static string GetString3305() => "#FFF4E0"; // made-up value of the parsed form: an HTML colour
+        public static string GetString3306() => "#FCE4EC"; // made-up value of the parsed form: an HTML colour
+        public static string GetString3307() => "#EDE7F6"; // made-up value of the parsed form: an HTML colour
+        public static string GetString3308() => "#E0F7FA"; // made-up value of the parsed form: an HTML colour
+        public static string GetString3309() => "#F9FBE7"; // made-up value of the parsed form: an HTML colour
         public static string GetString3310() => nameof(GetString3310);
         public static string GetString3311() => nameof(GetString3311);
         public static string GetString3312() => nameof(GetString3312);
@@ -2820,12 +2824,12 @@ namespace App.Resources
         public static string GetStringAt1560() => nameof(GetStringAt1560);
         public static string GetStringAt1561() => nameof(GetStringAt1561);
         public static string GetStringAt1562() => nameof(GetStringAt1562);
-        public static string GetStringAt1563() => nameof(GetStringAt1563);
-        public static string GetStringAt1564() => nameof(GetStringAt1564);
-        public static string GetStringAt1565() => nameof(GetStringAt1565);
-        public static string GetStringAt1566() => nameof(GetStringAt1566);
-        public static string GetStringAt1567() => nameof(GetStringAt1567);
-        public static string GetStringAt1568() => nameof(GetStringAt1568);
+        public static string GetStringAt1563() => "# This is a Revit shared parameter file."; // made-up value of the parsed form: a Revit shared parameter file header
+        public static string GetStringAt1564() => "# Do not edit manually."; // made-up value of the parsed form: a Revit shared parameter file header
+        public static string GetStringAt1565() => "*META\tVERSION\tMINVERSION"; // made-up value of the parsed form: a Revit shared parameter file header
+        public static string GetStringAt1566() => "META\t2\t1"; // made-up value of the parsed form: a Revit shared parameter file header
+        public static string GetStringAt1567() => "*GROUP\tID\tNAME"; // made-up value of the parsed form: a Revit shared parameter file header
+        public static string GetStringAt1568() => "*PARAM\tGUID\tNAME\tDATATYPE\tDATACATEGORY\tGROUP\tVISIBLE\tDESCRIPTION\tUSERMODIFIABLE\tHIDEWHENNOVALUE"; // made-up value of the parsed form: a Revit shared parameter file header
         public static string GetStringAt1569() => nameof(GetStringAt1569);
         public static string GetStringAt1570() => nameof(GetStringAt1570);
         public static string GetStringAt1571() => nameof(GetStringAt1571);
@@ -3958,7 +3962,7 @@ namespace App.Resources
         public static string StringAt696() => nameof(StringAt696);
         public static string StringAt697() => nameof(StringAt697);
         public static string StringAt698() => nameof(StringAt698);
-        public static string StringAt699() => nameof(StringAt699);
+        public static string StringAt699() => "N";
         public static string StringAt700() => nameof(StringAt700);
         public static string StringAt701() => nameof(StringAt701);
         public static string SummarySheetName() => nameof(SummarySheetName);
