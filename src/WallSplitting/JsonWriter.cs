@@ -49,5 +49,12 @@ namespace WallSplitting
             writer.Flush();
             return Encoding.UTF8.GetString(stream.ToArray());
         }
+
+        /// <summary>A string value (an array item); null is written as JSON null.</summary>
+        public void WriteString(string value)
+        {
+            if (value == null) writer.WriteNullValue();
+            else writer.WriteStringValue(value);
+        }
     }
 }

@@ -6,6 +6,9 @@
 // GetStringAt1563-1568 (the empty shared parameter file written before definitions are added) are
 // Revit's bare file header. The members the workbook writers parse as HTML colours return made-up
 // colours.
+// StringAt4288 (the fixed culture of the audit's texts, read into a CultureInfo in static fields)
+// returns a culture name and GetCachedString2206 (the Guid format of the warning check's keys) a
+// Guid format.
 namespace App.Resources
 {
     public static class StringTable
@@ -1333,7 +1336,7 @@ namespace App.Resources
         public static string GetCachedString2194() => nameof(GetCachedString2194);
         public static string GetCachedString2195() => nameof(GetCachedString2195);
         public static string GetCachedString2197() => nameof(GetCachedString2197);
-        public static string GetCachedString2206() => nameof(GetCachedString2206);
+        public static string GetCachedString2206() => "D";
         public static string GetCachedString2208() => nameof(GetCachedString2208);
         public static string GetCachedString2212() => nameof(GetCachedString2212);
         public static string GetCachedString2213() => nameof(GetCachedString2213);
@@ -3616,7 +3619,7 @@ namespace App.Resources
         public static string StringAt4285() => nameof(StringAt4285);
         public static string StringAt4286() => nameof(StringAt4286);
         public static string StringAt4287() => nameof(StringAt4287);
-        public static string StringAt4288() => nameof(StringAt4288);
+        public static string StringAt4288() => "en-US";
         public static string StringAt4289() => nameof(StringAt4289);
         public static string StringAt429() => nameof(StringAt429);
         public static string StringAt4290() => nameof(StringAt4290);
