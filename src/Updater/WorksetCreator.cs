@@ -194,7 +194,7 @@ namespace Updater
             }
         }
 
-        public Dictionary<string, int> WorksetIdsByName(Document doc)
+        public Dictionary<string, int> GetWorksetIdsByName(Document doc)
         {
             // Keys ignore case, so if two names differ only by case, the later one overwrites the
             // earlier. Read errors leave a partial or empty map.
@@ -222,7 +222,7 @@ namespace Updater
             return map;
         }
 
-        public Dictionary<int, string> WorksetNamesById(Document doc)
+        public Dictionary<int, string> GetWorksetNamesById(Document doc)
         {
             var map = new Dictionary<int, string>();
             try
@@ -253,7 +253,7 @@ namespace Updater
         /// wins. A title holding tokens of several disciplines therefore resolves to the earliest
         /// branch.
         /// </summary>
-        public static string GuessPackageFromTitle(Document? doc)
+        public static string ClassifyByTitle(Document? doc)
         {
             string title;
             try

@@ -6,6 +6,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using awa;
 using ClosedXML.Excel;
+using ElementPlacement;
 using PELBEZA.Models;
 
 namespace Updater
@@ -13,9 +14,9 @@ namespace Updater
     // Workset map: groups the model's editable elements, records a target
     // workset per group in the model, moves the elements there and exchanges
     // the map through an Excel workbook.
-    public static class WorksetMapper
+    public static class WorksetMapService
     {
-        public static List<Autodesk.Revit.DB.Workset> LoadWorksets(Document doc)
+        public static List<Autodesk.Revit.DB.Workset> Worksets(Document doc)
         {
             // Any failure while collecting gives an empty list rather than an exception.
             try
@@ -33,7 +34,7 @@ namespace Updater
 
         // Every editable, non-view-specific element grouped by kind and key,
         // each with the worksets those elements are actually on today.
-        public static List<WorksetMapRow> BuildWorksetMap(Document doc, IList<WorksetMapEntry> savedMap, out string notice)
+        public static List<WorksetMapRow> Read(Document doc, IList<WorksetMapEntry> savedMap, out string notice)
         {
             notice = null;
             Dictionary<string, WorksetMapRow> rows = new Dictionary<string, WorksetMapRow>(
@@ -46,7 +47,7 @@ namespace Updater
                 return new List<WorksetMapRow>();
             }
 
-            List<Autodesk.Revit.DB.Workset> userWorksets = LoadWorksets(doc);
+            List<Autodesk.Revit.DB.Workset> userWorksets = Worksets(doc);
             var wsById = userWorksets.ToDictionary(
                 w => w.Id.IntegerValue, w => w.Name);
             var categoryNames = new Dictionary<string, HashSet<string>>(
@@ -93,7 +94,7 @@ namespace Updater
                         rows[id] = row;
                         categoryNames[id] = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
                     }
-                    row.ElementIds.Add(ElementIdHelper.A(element.Id));
+                    row.ElementIds.Add(ElementSelection.ToIdValue(element.Id));
                     row.CurrentWorksets.Add(worksetId);
                     categoryNames[id].Add(elementCategory.Name);
                 }
@@ -198,7 +199,7 @@ namespace Updater
             }
             // Elements in these categories are grouped by their system type name. Without one,
             // they fall back to the category name plus a suffix.
-            if (System.Array.IndexOf(ModelCategories, ElementIdHelper.A(category.Id)) >= 0)
+            if (System.Array.IndexOf(ModelCategories, ElementSelection.ToIdValue(category.Id)) >= 0)
             {
                 string typeName = ResolveElementLabel(doc, element);
                 kind = string.IsNullOrEmpty(typeName) ? LicenseStrings.hk() : LicenseStrings.ajj();
@@ -299,8 +300,8 @@ namespace Updater
         };
 
         /// <summary>
-        /// These are the column headings in the order written by ExportWorksetReport.
-        /// ReadWorksetMapFromExcel finds the first, second and fourth by name, so changing those
+        /// These are the column headings in the order written by Export.
+        /// Import finds the first, second and fourth by name, so changing those
         /// breaks import of earlier workbooks.
         /// </summary>
         private static readonly string[] WorkbookHeaders = new[]
@@ -309,55 +310,55 @@ namespace Updater
             LicenseStrings.jg(), LicenseStrings.ajU(), LicenseStrings.aju()
         };
 
-        public sealed class SyncTally
+        public sealed class WorksetPlan
         {
             // Elements that will be moved to their target.
-            public int SharedMovedCount;
+            public int Movable;
             // Already where the map places them; never touched.
-            public int AlreadyOnTarget;
+            public int AlreadyRight;
 
             // Elements in rows the map leaves blank.
-            public int UnmappedCount;
+            public int Unmapped;
             // Elements in rows whose target names no workset in this file.
-            public int MissingTargetCount;
+            public int UnknownTargets;
 
             // Element id and target workset id, in row order.
-            public readonly List<KeyValuePair<long, int>> PendingMoves =
+            public readonly List<KeyValuePair<long, int>> ByTarget =
                 new List<KeyValuePair<long, int>>();
 
             // Distinct target names with no matching workset in this file.
-            public readonly List<string> MissingTargets =
+            public readonly List<string> UnknownWorksets =
                 new List<string>();
         }
 
         public sealed class MoveResult
         {
-            public int FailedCount;
-            public bool GroupFailed;
+            public int Moved;
+            public bool RolledBack;
 
-            public int MovedCount
+            public int NotMoved()
             {
-                get { return MovedIds.Count; }
+                return RefusedIds.Count;
             }
 
             public void RecordFailure(string reason, long elementId)
             {
                 int count;
-                ReasonCounts[reason] = ReasonCounts.TryGetValue(reason, out count) ? count + 1 : 1;
-                MovedIds.Add(elementId);
+                Refused[reason] = Refused.TryGetValue(reason, out count) ? count + 1 : 1;
+                RefusedIds.Add(elementId);
             }
 
-            public readonly Dictionary<string, int> ReasonCounts =
+            public readonly Dictionary<string, int> Refused =
                 new Dictionary<string, int>(
                     System.StringComparer.Ordinal);
 
-            public readonly List<long> MovedIds = new List<long>();
+            public readonly List<long> RefusedIds = new List<long>();
         }
 
-        public static SyncTally TallyWorksetMoves(
+        public static WorksetPlan Plan(
             IList<WorksetMapRow> rows, IList<Autodesk.Revit.DB.Workset> userWorksets)
         {
-            SyncTally plan = new SyncTally();
+            WorksetPlan plan = new WorksetPlan();
             Dictionary<string, int> worksetIdByName =
                 new Dictionary<string, int>(
                     System.StringComparer.OrdinalIgnoreCase);
@@ -371,7 +372,7 @@ namespace Updater
             {
                 if (!row.IsMapped)
                 {
-                    plan.UnmappedCount += row.Elements;
+                    plan.Unmapped += row.Elements;
                     // Say why, at the row, while the inventory is on screen.
                     row.Status = LicenseStrings.ajk();
                     continue;
@@ -381,30 +382,30 @@ namespace Updater
                 // match.
                 if (!worksetIdByName.TryGetValue(row.Target.Trim(), out targetId))
                 {
-                    plan.MissingTargetCount += row.Elements;
+                    plan.UnknownTargets += row.Elements;
                     // Each missing name is listed once, even when several rows point to it.
-                    if (!plan.MissingTargets.Contains(row.Target))
+                    if (!plan.UnknownWorksets.Contains(row.Target))
                     {
-                        plan.MissingTargets.Add(row.Target);
+                        plan.UnknownWorksets.Add(row.Target);
                     }
                     row.Status = LicenseStrings.ajL();
                     continue;
                 }
                 int wrong = 0;
-                // ElementIds and CurrentWorksets are filled together in BuildWorksetMap, so the
+                // ElementIds and CurrentWorksets are filled together in Read, so the
                 // same index refers to the same element in both lists.
                 for (int i = 0; i < row.ElementIds.Count; i++)
                 {
                     if (row.CurrentWorksets[i] == targetId)
                     {
-                        plan.AlreadyOnTarget++;
+                        plan.AlreadyRight++;
                         continue;
                     }
-                    plan.PendingMoves.Add(new KeyValuePair<long, int>(
+                    plan.ByTarget.Add(new KeyValuePair<long, int>(
                         row.ElementIds[i], targetId));
                     wrong++;
                 }
-                plan.SharedMovedCount += wrong;
+                plan.Movable += wrong;
                 // State the finding where the user is already looking, rather
                 // than requiring them to open a second window to learn it.
                 row.Status = wrong == 0
@@ -414,7 +415,7 @@ namespace Updater
             return plan;
         }
 
-        public static MoveResult MoveElementsToWorksets(Document doc,
+        public static MoveResult Apply(Document doc,
             IList<KeyValuePair<long, int>> workable,
             System.Action<int, int> progress = null)
         {
@@ -436,7 +437,7 @@ namespace Updater
                     // If the checkout status cannot be read, the exception is swallowed and the
                     // element is still queued, so the write itself decides whether it moves.
                     if (WorksharingUtils.GetCheckoutStatus(
-                        doc, ElementIdHelper.A(pair.Key), out string holder)
+                        doc, ElementSelection.ToElementId(pair.Key), out string holder)
                             == CheckoutStatus.OwnedByOtherUser)
                     {
                         stats.RecordFailure(LicenseStrings.ajb()
@@ -476,14 +477,14 @@ namespace Updater
                 // move.
                 if (tg.Assimilate() != TransactionStatus.Committed)
                 {
-                    stats.GroupFailed = true;
+                    stats.RolledBack = true;
                 }
             }
 
-            if (stats.GroupFailed)
+            if (stats.RolledBack)
             {
                 // Nothing landed: report zero placed.
-                stats.FailedCount = 0;
+                stats.Moved = 0;
             }
             return stats;
         }
@@ -499,7 +500,7 @@ namespace Updater
             string failure;
             if (WriteElements(doc, chunk, out failure))
             {
-                stats.FailedCount += chunk.Count;
+                stats.Moved += chunk.Count;
                 return;
             }
             if (chunk.Count == 1)
@@ -534,7 +535,7 @@ namespace Updater
                 {
                     foreach (KeyValuePair<long, int> pair in chunk)
                     {
-                        Element e = doc.GetElement(ElementIdHelper.A(pair.Key));
+                        Element e = doc.GetElement(ElementSelection.ToElementId(pair.Key));
                         if (e == null)
                         {
                             // An id that no longer resolves to an element is passed over without
@@ -623,7 +624,7 @@ namespace Updater
 
         // Stores the mapped rows in the model's ruleset: mapped rows replace
         // their entry, unmapped rows drop it.
-        public static bool BuildWorksetMap(Document doc,
+        public static bool Save(Document doc,
             IList<WorksetMapRow> rows,
             out string notice)
         {
@@ -686,7 +687,7 @@ namespace Updater
         }
 
         // The map saved in this model; empty when none can be read.
-        public static List<WorksetMapEntry> LoadSavedWorksetMap(Document doc)
+        public static List<WorksetMapEntry> Definitions(Document doc)
         {
             try
             {
@@ -701,7 +702,7 @@ namespace Updater
             }
         }
 
-        public static void ExportWorksetReport(IList<WorksetMapRow> rows,
+        public static void Export(IList<WorksetMapRow> rows,
             IList<string> worksetNames, string path)
         {
             using (XLWorkbook workbook = new XLWorkbook())
@@ -745,7 +746,7 @@ namespace Updater
             }
         }
 
-        public static List<WorksetMapEntry> ReadWorksetMapFromExcel(string path)
+        public static List<WorksetMapEntry> Import(string path)
         {
             List<WorksetMapEntry> entries = new List<WorksetMapEntry>();
             using (XLWorkbook workbook = new XLWorkbook(path))

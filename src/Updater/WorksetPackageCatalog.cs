@@ -10,7 +10,7 @@ namespace Updater
     /// <summary>
     /// Built-in workset packages, one per mechanical discipline plus the shared core package.
     /// </summary>
-    public static class WorksetPackageCatalog
+    public static class PackageCatalog
     {
         private const string DcwDiscipline = "Domestic Cold Water";
         private const string DhwDiscipline = "Domestic Hot Water";
@@ -67,7 +67,7 @@ namespace Updater
         /// independent instances. A package left out here can never be returned by
         /// FindPackageDefinition.
         /// </summary>
-        public static List<PackageDefinition> AllPackages()
+        public static List<PackageDefinition> BuiltInPackages()
         {
             return new List<PackageDefinition>
             {
@@ -82,11 +82,11 @@ namespace Updater
 
         /// <summary>
         /// Builds the whole catalog on each call and returns the first definition whose Package
-        /// matches. Returns null when the value has no entry in AllPackages.
+        /// matches. Returns null when the value has no entry in BuiltInPackages.
         /// </summary>
         public static PackageDefinition? FindPackageDefinition(Package package)
         {
-            foreach (var definition in AllPackages())
+            foreach (var definition in BuiltInPackages())
             {
                 if (definition.Package == package)
                 {

@@ -1,5 +1,6 @@
 using System.Linq;
 using App.Resources;
+using Updater;
 
 namespace WallSplitting;
 
@@ -427,9 +428,9 @@ public class WorksetPlanner
                 global::ElementPlacement.ElementSelection.ToIdValue(r.ElemId), r.TargetWorksetIdValue));
         }
 
-        var tr = WorksetMapService.A(doc, pairs, null);
+        var tr = WorksetMapService.Apply(doc, pairs, null);
 
-        if (tr.PreemptedByUserTransaction)
+        if (tr.RolledBack)
             warnings.Add(StringTable.aJL());
         if (skippedMissing > 0)
             warnings.Add(skippedMissing.ToString(StringTable.CachedString955()) + StringTable.aJl());
@@ -437,10 +438,10 @@ public class WorksetPlanner
             warnings.Add(skippedLocked.ToString(StringTable.CachedString955()) + StringTable.aJM());
         // At most ten other failures are reported, most frequent first, each as its count followed
         // by its key.
-        foreach (var o in tr.OtherFailures.OrderByDescending(k => k.Value).Take(10))
+        foreach (var o in tr.Refused.OrderByDescending(k => k.Value).Take(10))
             warnings.Add(o.Value.ToString(StringTable.CachedString955()) + StringTable.aJm() + o.Key);
 
-        return (tr.ResultCount, warnings, tr.ResultElemIds);
+        return (tr.Moved, warnings, tr.RefusedIds);
     }
 
     private static readonly System.Collections.Generic.Dictionary<string, string> ClassificationAliases =

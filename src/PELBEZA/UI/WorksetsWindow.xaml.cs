@@ -11,6 +11,7 @@ using Alignment;
 using ElementPlacement;
 using WallSplitting;
 using PELBEZA.Models;
+using Updater;
 
 namespace PELBEZA.UI
 {
@@ -502,7 +503,7 @@ namespace PELBEZA.UI
         private string PkgDiscipline => PkgDisciplineBox?.Text?.Trim() ?? "";
 
         private string NameFor(WorksetDefinition def) =>
-            WorksetCreator.JoinNameParts(PkgInitiator, PkgDiscipline, def.Description);
+            WorksetCreator.JoinNonEmptyParts(PkgInitiator, PkgDiscipline, def.Description);
 
         private void LoadPackageItems()
         {
@@ -689,10 +690,10 @@ namespace PELBEZA.UI
                 return;
             }
 
-            int created = results.Count(r => r.Status() == WorksetCreator.WorksetStatus.Created);
-            int qualified = results.Count(r => r.Status() == WorksetCreator.WorksetStatus.Renamed);
-            int alreadyThere = results.Count(r => r.Status() == WorksetCreator.WorksetStatus.Skipped);
-            int failed = results.Count(r => r.Status() == WorksetCreator.WorksetStatus.Failed);
+            int created = results.Count(r => r.Status == WorksetCreator.WorksetStatus.Created);
+            int qualified = results.Count(r => r.Status == WorksetCreator.WorksetStatus.Renamed);
+            int alreadyThere = results.Count(r => r.Status == WorksetCreator.WorksetStatus.Existing);
+            int failed = results.Count(r => r.Status == WorksetCreator.WorksetStatus.Failed);
 
             var lines = new List<string> { $"Created {created:N0} workset(s)." };
             if (qualified > 0)
@@ -706,8 +707,8 @@ namespace PELBEZA.UI
             }
             if (failed > 0)
             {
-                lines.Add("Failed:\n" + string.Join("\n", results.Where(r => r.Status() == WorksetCreator.WorksetStatus.Failed)
-                    .Select(r => "    " + r.TargetName() + " — " + r.ErrorMessage()).Take(10)));
+                lines.Add("Failed:\n" + string.Join("\n", results.Where(r => r.Status == WorksetCreator.WorksetStatus.Failed)
+                    .Select(r => "    " + r.WorksetName + " — " + r.Message).Take(10)));
             }
 
             UpdatePackageSummary();
@@ -732,16 +733,16 @@ namespace PELBEZA.UI
             {
                 // Results are matched back to rows by source description, case-sensitive. Unticked
                 // rows have no result and keep their current name and status.
-                var result = results.FirstOrDefault(r => string.Equals(r.SourceName(), item.Definition.Description, StringComparison.Ordinal));
+                var result = results.FirstOrDefault(r => string.Equals(r.Description, item.Definition.Description, StringComparison.Ordinal));
                 if (result == null)
                 {
                     continue;
                 }
                 // A colliding name may have been folded into a different one. The row takes the
                 // real name so the plan targets the workset that actually exists.
-                item.Name = result.TargetName();
-                item.WorksetIdValue = result.WorksetId();
-                item.StatusText = result.Status() == WorksetCreator.WorksetStatus.Failed ? "failed: " + result.ErrorMessage() : result.StatusLabel();
+                item.Name = result.WorksetName;
+                item.WorksetIdValue = result.WorksetId;
+                item.StatusText = result.Status == WorksetCreator.WorksetStatus.Failed ? "failed: " + result.Message : result.StatusLabel;
             }
             // Reloads the Workset Naming grid and the Assign Elements dropdowns so the new
             // worksets appear there.
@@ -1163,9 +1164,9 @@ namespace PELBEZA.UI
                         throw new InvalidOperationException(createError);
                     }
                     // Collisions created under a different name count as created.
-                    int created = results.Count(r => r.Status() == WorksetCreator.WorksetStatus.Created
-                        || r.Status() == WorksetCreator.WorksetStatus.Renamed);
-                    int createFailed = results.Count(r => r.Status() == WorksetCreator.WorksetStatus.Failed);
+                    int created = results.Count(r => r.Status == WorksetCreator.WorksetStatus.Created
+                        || r.Status == WorksetCreator.WorksetStatus.Renamed);
+                    int createFailed = results.Count(r => r.Status == WorksetCreator.WorksetStatus.Failed);
                     steps.Add($"3 · Created {created:N0} workset(s)"
                         + (createFailed > 0 ? $", {createFailed} failed" : "") + ".");
 
@@ -1346,7 +1347,7 @@ namespace PELBEZA.UI
 
             // Each entry reads "CODE — name". SelectedDisciplineCode relies on the em dash to cut
             // the code back out.
-            DisciplineCombo.ItemsSource = WorksetService.CurrentSettings()
+            DisciplineCombo.ItemsSource = WorksetService.CurrentSettings
                 .OrderBy(kvp => kvp.Key, StringComparer.OrdinalIgnoreCase)
                 .Select(kvp => kvp.Key + " — " + kvp.Value)
                 .ToList();
@@ -1401,7 +1402,7 @@ namespace PELBEZA.UI
                 }
                 var parts = (row.Name ?? "").Split('-');
                 if (parts.Length >= 3 && string.Equals(parts[0].Trim(), initiator, StringComparison.OrdinalIgnoreCase)
-                    && WorksetService.CurrentSettings().ContainsKey(parts[1].Trim().ToUpperInvariant()))
+                    && WorksetService.CurrentSettings.ContainsKey(parts[1].Trim().ToUpperInvariant()))
                 {
                     row.Discipline = parts[1].Trim().ToUpperInvariant();
                 }
