@@ -40,7 +40,7 @@ public static class CadWallBuilder
         Autodesk.Revit.DB.Level baseLevel = doc.GetElement(baseLevelId) as Autodesk.Revit.DB.Level;
         // BlockOnly has no other level to place on. Without a readable base level the empty
         // summary is returned.
-        if (baseLevel == null && elevationMode == WallElevationMode.BlockOnly) return result;
+        if (baseLevel == null && elevationMode == WallElevationMode.Offsets) return result;
 
         double baseLevelElev = 0.0;
         if (baseLevel != null)

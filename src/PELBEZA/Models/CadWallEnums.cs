@@ -8,19 +8,12 @@ namespace PELBEZA.Models
     public enum CadLabelSource
     {
         Detailed,
-        Combined
+        Combined,
+        MultiLeader,
+        LeaderWithText,
+        LooseText
     }
 
 
 
-    /// <summary>What will happen to this row, decided BEFORE anything is built.</summary>
-    public enum WallElevationMode
-    {
-        /// <summary>
-        /// Only CreateLevels makes CadWallRow.ConstraintText show the level pair. Any other mode
-        /// shows the base offset.
-        /// </summary>
-        CreateLevels,     // the wall runs between a base level and a top level
-        SetOffset         // the wall is placed at a base offset
-    }
 }
