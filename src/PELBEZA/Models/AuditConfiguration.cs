@@ -43,7 +43,8 @@ namespace PELBEZA.Models
     {
         None,
         Overhang,
-        ExtendJoin
+        ExtendJoin,
+        Refuse
     }
     /// <summary>
     /// None is the first member, so an unset StrayKind reads as None.
