@@ -73,8 +73,8 @@ namespace CadWallImport
                 }
             }
 
-            preview.Summary.FitRmsMm = preview.Source.WidthMillimeters();
-            preview.Summary.FitMaxMm = preview.Source.HeightMillimeters();
+            preview.Summary.FitRmsMm = preview.Source.WidthMillimeters;
+            preview.Summary.FitMaxMm = preview.Source.HeightMillimeters;
             preview.Summary.FitPairsUsed = preview.Source.WholeUnits;
             preview.Summary.FitPairsOffered = preview.Source.FractionUnits;
 
@@ -91,7 +91,7 @@ namespace CadWallImport
                     // Label points go through the same transform as the wall segments so they stay
                     // aligned with the registered geometry. This must happen before MatchLabels
                     // below, and it overwrites the coordinates in sr.Labels in place.
-                    var registered=preview.Source.Units.A(new Geometry2D.Point2D(lbl.Points[i].X, lbl.Points[i].Y));
+                    var registered=preview.Source.Units.Apply(new Geometry2D.Point2D(lbl.Points[i].X, lbl.Points[i].Y));
                     lbl.Points[i].X = registered.X;
                     lbl.Points[i].Y = registered.Y;
                 }
@@ -138,7 +138,7 @@ namespace CadWallImport
             // The project base point Z is used only for the ProjectBasePoint datum. Otherwise the
             // anchor is 0. HeightOffset is then added: Z 1.0 ft plus offset 0.5 ft gives 1.5 ft,
             // and a label bottom of 0 m becomes BottomFeet 1.5.
-            if (options.ElevationDatum == WallElevationDatum.ProjectBasePoint)
+            if (options.ElevationDatum == CadElevationDatum.ProjectBasePoint)
             {
                 try
                 {
@@ -149,7 +149,7 @@ namespace CadWallImport
             }
             preview.Elevation = baseAnchorForBasePoint + options.HeightOffset;
 
-            string anchorLabel = options.ElevationDatum != WallElevationDatum.ProjectBasePoint
+            string anchorLabel = options.ElevationDatum != CadElevationDatum.ProjectBasePoint
                 ? StringTable.CachedString767()
                 : StringTable.CachedString768() + (baseAnchorForBasePoint * 0.3048).ToString(StringTable.StringAt679()) + StringTable.CachedString769();
             // Offsets within 1e-9 ft count as zero, and the marker text is left out.
@@ -198,8 +198,8 @@ namespace CadWallImport
                 {
                     if (row.Tone != CadRowTone.Blocked)
                     {
-                        var bi = preview.Level.A(row.BottomFeet, LevelFactory.DefaultTolerance);
-                        var ti = preview.Level.A(row.TopFeet, LevelFactory.DefaultTolerance);
+                        var bi = preview.Level.FindNearest(row.BottomFeet, LevelFactory.DefaultTolerance);
+                        var ti = preview.Level.FindNearest(row.TopFeet, LevelFactory.DefaultTolerance);
                         // A row whose elevation finds no level within the tolerance gets the
                         // fallback name instead of null.
                         row.BaseLevelName = bi == null ? StringTable.StringAt672() : bi.Name;

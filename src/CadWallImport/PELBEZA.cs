@@ -541,7 +541,7 @@ public class ViewNameResolver
 /// </summary>
 public sealed class LengthValue
 {
-  public global::Alignment.Geometry2D.SimilarityTransform Units = global::Alignment.Geometry2D.SimilarityTransform.Identity();
+  public global::Alignment.Geometry2D.SimilarityTransform Units = global::Alignment.Geometry2D.SimilarityTransform.Identity;
   public bool IsSet;
   public string Label;
   public int WholeUnits;

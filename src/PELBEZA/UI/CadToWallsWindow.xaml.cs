@@ -637,17 +637,17 @@ namespace PELBEZA.UI
             }
 
             if (_plan.Level != null)
-                PlanText.Text += "  ·  levels: " + _plan.Level.CreatedCount()
-                    + " to create, " + _plan.Level.ReusedCount() + " reused";
+                PlanText.Text += "  ·  levels: " + _plan.Level.UnlinkedCount()
+                    + " to create, " + _plan.Level.LinkedCount() + " reused";
 
             DatumHint.Text = "Measured " + _plan.Footer + ".";
 
             FitText.Text = _plan.Source == null ? ""
-                : (_plan.Source.Manual ? "Manual calibration. " : "")
-                + _plan.Source.Describe() + "  ·  "
-                + _plan.Source.PointsWithMatch + " of " + _plan.Source.PointsTested + " points matched  ·  "
-                + "RMS " + _plan.Source.RmsErrorMetres().ToString("0.#") + " mm, worst "
-                + _plan.Source.MaxErrorMetres().ToString("0.#") + " mm"
+                : (_plan.Source.IsSecondary ? "Manual calibration. " : "")
+                + _plan.Source.ToString() + "  ·  "
+                + _plan.Source.WholeUnits + " of " + _plan.Source.FractionUnits + " points matched  ·  "
+                + "RMS " + _plan.Source.WidthMillimeters.ToString("0.#") + " mm, worst "
+                + _plan.Source.HeightMillimeters.ToString("0.#") + " mm"
                 + (string.IsNullOrEmpty(_plan.Heading) ? "" : "  ·  layers via " + _plan.Heading);
 
             StatusText.Text = ready > 0
