@@ -362,7 +362,7 @@ namespace CadWallImport
                             best = AlongToLabel(labels, along + proj);
                         }
 
-                        along += otherSeg.Length();
+                        along += otherSeg.Length;
                     }
                 }
             }
@@ -449,11 +449,11 @@ namespace CadWallImport
                 // An arc whose chord is under 15% of its length is close to a full circle. It is
                 // cut into two halves so each row has endpoints well apart. For example, a 10 ft
                 // arc with a 1 ft chord qualifies.
-                if (seg != null && seg.IsArc && seg.Length() > Geometry2D.FiftyMillimetersInFeet && (seg.Start - seg.End).Length() < seg.Length() * 0.15 && seg.IsArc)
+                if (seg != null && seg.IsArc && seg.Length > Geometry2D.FiftyMillimetersInFeet && (seg.Start - seg.End).Length < seg.Length * 0.15 && seg.IsArc)
                 {
-                    double midOffset = seg.Length() * 0.5;
+                    double midOffset = seg.Length * 0.5;
                     Geometry2D.PathSegment first = Geometry2D.TrimSegment(seg, 0.0, midOffset);
-                    Geometry2D.PathSegment second = Geometry2D.TrimSegment(seg, midOffset, seg.Length());
+                    Geometry2D.PathSegment second = Geometry2D.TrimSegment(seg, midOffset, seg.Length);
                     if (first != null && second != null)
                     {
                         splitSegments.Add(first);
@@ -470,7 +470,7 @@ namespace CadWallImport
             for (int s = 0; s < segmentCountSplit; s++)
             {
                 Geometry2D.PathSegment segment = splitSegments[s];
-                double segLen = segment.Length();
+                double segLen = segment.Length;
                 for (int li = 0; li < labels.Count; li++)
                 {
                     // The overlap between the label interval and this segment is taken in
@@ -577,15 +577,15 @@ namespace CadWallImport
                 // An arc whose radius exceeds 40 times its length is marked as straight. For
                 // example, a 2 ft piece with a 100 ft radius counts as straight. RadiusFeet still
                 // stores the radius.
-                var nearlyStraight = seg.IsArc && seg.Radius > seg.Length() * 40.0;
+                var nearlyStraight = seg.IsArc && seg.Radius > seg.Length * 40.0;
                 row.IsArc = seg.IsArc && !nearlyStraight;
                 row.AX = seg.Start.X;
                 row.AY = seg.Start.Y;
                 row.BX = seg.End.X;
                 row.BY = seg.End.Y;
                 row.RadiusFeet = seg.Radius;
-                row.LengthFeet = seg.Length();
-                var mid = seg.PointAtDistance(seg.Length() * 0.5);
+                row.LengthFeet = seg.Length;
+                var mid = seg.PointAtDistance(seg.Length * 0.5);
                 row.MidX = mid.X;
                 row.MidY = mid.Y;
             }

@@ -149,7 +149,7 @@ namespace CadWallImport
             if (segment.IsArc && segment.Radius > 1e-9)
             {
                 var offset = point - segment.Center;
-                double length = offset.Length();
+                double length = offset.Length;
                 if (length > 1e-12)
                     point = segment.Center + offset * (segment.Radius / length);
             }

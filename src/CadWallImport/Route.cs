@@ -35,7 +35,7 @@ namespace CadWallImport
         {
             double total = 0;
             for (int i = 0; i < Segments.Count; i++)
-                total += Segments[i].Length();
+                total += Segments[i].Length;
 
             return total;
         }

@@ -239,7 +239,7 @@ namespace CadWallImport
             {
                 if (!segment.IsArc)
                 {
-                    double length = segment.Length();
+                    double length = segment.Length;
                     if (!(length < 1E-09))
                     {
                         int bin = (int)(Geometry2D.NormalizeToPi(Geometry2D.Angle(segment.End - segment.Start)) / binWidth);
@@ -285,7 +285,7 @@ namespace CadWallImport
             HashSet<long> usedEnds = new HashSet<long>();
             foreach (Geometry2D.PathSegment sourceSegment in source)
             {
-                double scaledLength = sourceSegment.Length() * transform.Scale;
+                double scaledLength = sourceSegment.Length * transform.Scale;
                 if (!(scaledLength < 1E-09))
                 {
                     double sourceAngle = Geometry2D.Angle(transform.ApplyRotation(sourceSegment.End - sourceSegment.Start));
@@ -300,7 +300,7 @@ namespace CadWallImport
                         for (int index = 0; index < target.Count; index++)
                         {
                             Geometry2D.PathSegment targetSegment = target[index];
-                            double targetLength = targetSegment.Length();
+                            double targetLength = targetSegment.Length;
                             // Lengths must agree within 2% of the longer one. For example, a
                             // scaled length of 10 ft accepts targets from about 9.8 to 10.2 ft.
                             if (!(targetLength < 1E-09) && !(Math.Abs(targetLength - scaledLength) > Math.Max(scaledLength, targetLength) * LengthTolerance))
@@ -594,7 +594,7 @@ namespace CadWallImport
                     // segment. When two segments tie, the earlier one is kept.
                     offset = travelled + along;
                 }
-                travelled += segment.Length();
+                travelled += segment.Length;
             }
             // A route with no segments returns MaxValue, which is larger than any search radius,
             // so it is never matched.

@@ -123,18 +123,18 @@ namespace WallSplitting
 
                 var direction = strand.EndPoint - strand.StartPoint;
                 // A zero-length strand has no direction, so its ends never take part.
-                if (direction.Length() < 0.000000001)
+                if (direction.Length < 0.000000001)
                     continue;
 
                 // Only ends flagged as linked become endpoints. Side 0 is the start, side 1 the
                 // end.
                 if (strand.HasStartLink)
                     endpoints.Add(new Endpoint
-                        { StrandIndex = index, Side = 0, Position = strand.StartPoint, Direction = direction.Normalized(), Neighbors = strand.StartNeighbors });
+                        { StrandIndex = index, Side = 0, Position = strand.StartPoint, Direction = direction.Normalized, Neighbors = strand.StartNeighbors });
 
                 if (strand.HasEndLink)
                     endpoints.Add(new Endpoint
-                        { StrandIndex = index, Side = 1, Position = strand.EndPoint, Direction = (direction * -1.0).Normalized(), Neighbors = strand.EndNeighbors });
+                        { StrandIndex = index, Side = 1, Position = strand.EndPoint, Direction = (direction * -1.0).Normalized, Neighbors = strand.EndNeighbors });
             }
 
             var parents = new int[endpoints.Count];
@@ -339,7 +339,7 @@ namespace WallSplitting
             var farEnd = side == 0 ? strand.SecondSide : strand.FirstSide;
             var direction = (side == 0 ? strand.FirstSide : strand.SecondSide) - farEnd;
             var offset = point - farEnd;
-            if (offset.Length() < Stitcher.MinDirectionLength)
+            if (offset.Length < Stitcher.MinDirectionLength)
                 return false;
 
             return Geometry2D.Dot(direction, offset) > 0.0;
