@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using Autodesk.Revit.DB;
 
 namespace PELBEZA.Tests
 {
@@ -34,6 +35,18 @@ namespace PELBEZA.Tests
                 if (bulges != null && bulges[i] != 0) parts.AddRange(new[] { "42", N(bulges[i]) });
             }
             return string.Join("|", parts);
+        }
+
+        // A rectangle of walls (feet) on a level at elevation 0, 10 ft high, 1 ft thick.
+        public static List<Wall> Room(Document doc, double width, double depth, out Level level)
+        {
+            level = doc.AddElement(new Level { Name = "L0", Elevation = 0 });
+            var type = doc.AddElement(new WallType { Name = "W1", Width = 1.0 });
+            var corners = new[] { new XYZ(0, 0, 0), new XYZ(width, 0, 0), new XYZ(width, depth, 0), new XYZ(0, depth, 0) };
+            var walls = new List<Wall>();
+            for (int i = 0; i < 4; i++)
+                walls.Add(Wall.Create(doc, Autodesk.Revit.DB.Line.CreateBound(corners[i], corners[(i + 1) % 4]), type.Id, level.Id, 10, 0, false, false));
+            return walls;
         }
 
         public static string N(double value) => value.ToString(CultureInfo.InvariantCulture);

@@ -1,6 +1,10 @@
 using System.IO;
 using System.Linq;
+using System.Collections.Generic;
 using Alignment;
+using Autodesk.Revit.DB;
+using PELBEZA.Models;
+using WallSplitting;
 using Xunit;
 
 namespace PELBEZA.Tests
@@ -51,6 +55,82 @@ namespace PELBEZA.Tests
             CadImportResult result = CadReader.Read(broken);
             Assert.False(result.Loaded);
             Assert.NotNull(result.ErrorMessage);
+        }
+    
+        [Fact]
+        public void FloorFromWallsFindsTheEnclosureAndFillsIt()
+        {
+            var doc = new Document();
+            var walls = WallsTestData.Room(doc, 20, 10, out Level level);
+            var floorType = doc.AddElement(new FloorType { Name = "Slab" });
+            var report = new EnclosureReport();
+
+            var rows = EnclosureBuilder.BuildEnclosures(doc, walls, WallEdgeMode.InnerFaces, 0, report);
+            var row = Assert.Single(rows);
+            Assert.False(report.AnyRefusal);
+            Assert.Equal(19 * 9, row.AreaSqFt, 6);
+            Assert.Equal(10, row.TopZ, 6);
+            Assert.Equal(4, row.WallIds.Count);
+            Assert.Equal(200, EnclosureBuilder.BuildEnclosures(doc, walls, WallEdgeMode.Centrelines, 0, report)[0].AreaSqFt, 6);
+
+            var floor = Floor.Create(doc, new List<CurveLoop> { row.FloorLoop }, floorType.Id, row.TopLevelId);
+            floor.ModelBoundingBox = new BoundingBoxXYZ { Min = new XYZ(0, 0, 9), Max = new XYZ(20, 10, 10) };
+            FloorFiller.FillEnclosureRows(doc, rows, FloorFiller.FillMode.SearchFloors, 0, report);
+            Assert.Equal(9, row.FillDepth, 6);
+            FloorFiller.FillEnclosureRows(doc, rows, FloorFiller.FillMode.Direct, 0.5, report);
+            Assert.Equal(9.5, row.FillDepth, 6);
+
+            var fillReport = new EnclosureReport();
+            FloorFiller.CreateFills(doc, rows, floorType, ElementId.InvalidElementId, fillReport);
+            Assert.Equal(1, fillReport.FillsCreated);
+            var fill = new FilteredElementCollector(doc).OfClass(typeof(Floor)).Cast<Floor>().Single(f => f.Id != floor.Id);
+            Assert.Equal(9.5, ((FloorType)doc.GetElement(fill.GetTypeId())).GetCompoundStructure().GetWidth(), 6);
+            Assert.Equal(9.5, fill.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).AsDouble(), 6);
+        }
+
+        [Fact]
+        public void EnclosureRefusesBranchesTooFewWallsAndCollapsedOffsets()
+        {
+            var doc = new Document();
+            var walls = WallsTestData.Room(doc, 20, 10, out Level level);
+            var spur = Wall.Create(doc, Line.CreateBound(new XYZ(20, 0, 0), new XYZ(30, 0, 0)), walls[0].GetTypeId(), level.Id, 10, 0, false, false);
+            var report = new EnclosureReport();
+            Assert.Empty(EnclosureBuilder.BuildEnclosures(doc, new List<Wall>(walls) { spur }, WallEdgeMode.Centrelines, 0, report));
+            Assert.Equal(1, report.OpenRing);
+
+            report = new EnclosureReport();
+            Assert.Empty(EnclosureBuilder.BuildEnclosures(doc, walls.GetRange(0, 2), WallEdgeMode.Centrelines, 0, report));
+            Assert.Equal(1, report.TooFewWalls);
+
+            // Three walls of the four: the open ends are bridged.
+            Assert.Equal(200, EnclosureBuilder.BuildEnclosures(doc, walls.GetRange(0, 3), WallEdgeMode.Centrelines, 0, new EnclosureReport())[0].AreaSqFt, 6);
+
+            report = new EnclosureReport();
+            Assert.Empty(EnclosureBuilder.BuildEnclosures(doc, walls, WallEdgeMode.InnerFaces, 6, report));
+            Assert.Equal(1, report.OffsetCollapsed);
+        }
+
+        [Fact]
+        public void RangeMathKeepsCutsOffDoorsAndFindsPiecesBetweenObstructions()
+        {
+            var costs = new List<RangeMath.CostSegment> { new RangeMath.CostSegment(0, 0.5, 10), new RangeMath.CostSegment(0.5, 1, 12) };
+            var moved = RangeMath.BuildAssignments(costs, new List<double[]> { new[] { 0.45, 0.52 } }, 0.1, out int cutsMoved, out int cutsDropped);
+            Assert.Equal((1, 0), (cutsMoved, cutsDropped));
+            Assert.Equal(0.52, moved[0].End, 9);
+
+            var dropped = RangeMath.BuildAssignments(costs, new List<double[]> { new[] { 0.05, 0.95 } }, 0.1, out cutsMoved, out cutsDropped);
+            Assert.Equal((0, 1), (cutsMoved, cutsDropped));
+            var single = Assert.Single(dropped);
+            Assert.Equal(10, single.Cost);
+
+            var gaps = RangeMath.FindGaps(new List<RangeMath.Interval> { new RangeMath.Interval(0.3, 0.4), new RangeMath.Interval(0.38, 0.5), new RangeMath.Interval(0.97, 1.0) }, 0.05, out int short1);
+            Assert.Equal(new[] { (0.0, 0.3), (0.5, 0.97) }, gaps.ConvertAll(g => (g.Start, g.End)));
+            Assert.Equal(0, short1);
+            Assert.Single(RangeMath.FindGaps(new List<RangeMath.Interval> { new RangeMath.Interval(0.02, 0.5) }, 0.05, out int short2));
+            Assert.Equal(1, short2);
+
+            Assert.True(RangeMath.RangesOverlap(0.2, 0.3, 0.1, 0.3, 0.001));
+            Assert.False(RangeMath.RangesOverlap(0.2, 0.4, 0.1, 0.3, 0.001));
         }
     }
 }

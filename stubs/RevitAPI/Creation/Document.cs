@@ -59,5 +59,8 @@ namespace Autodesk.Revit.Creation
 
         public ReferencePlane NewReferencePlane(XYZ bubbleEnd, XYZ freeEnd, XYZ cutVec, View pView) =>
             _document.AddElement(new ReferencePlane { BubbleEnd = bubbleEnd, FreeEnd = freeEnd, CutVector = cutVec });
+
+        public ModelCurve NewModelCurve(Autodesk.Revit.DB.Curve geometryCurve, SketchPlane sketchPlane) =>
+            _document.AddElement(new ModelCurve { GeometryCurve = geometryCurve, SketchPlane = sketchPlane });
     }
 }

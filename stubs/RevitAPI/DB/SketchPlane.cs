@@ -10,5 +10,10 @@ namespace Autodesk.Revit.DB
 
         public static SketchPlane Create(Document document, Reference planarFaceReference) =>
             document.AddElement(new SketchPlane { DatumId = planarFaceReference.ElementId });
+
+        public Plane Plane { get; set; }
+
+        public static SketchPlane Create(Document document, Plane plane) =>
+            document.AddElement(new SketchPlane { Plane = plane });
     }
 }
