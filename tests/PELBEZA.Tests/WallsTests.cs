@@ -3,6 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using Alignment;
 using Autodesk.Revit.DB;
+using CadWallImport;
 using PELBEZA.Models;
 using WallSplitting;
 using Xunit;
@@ -131,6 +132,38 @@ namespace PELBEZA.Tests
 
             Assert.True(RangeMath.RangesOverlap(0.2, 0.3, 0.1, 0.3, 0.001));
             Assert.False(RangeMath.RangesOverlap(0.2, 0.4, 0.1, 0.3, 0.001));
+        }
+    
+        [Fact]
+        public void CadLinesOnTheWallLayerBecomeRunsWithAFilletAndShortRunsAreDropped()
+        {
+            string path = WallsTestData.Dxf(
+                WallsTestData.Line("WALLS", 0, 0, 10, 0), WallsTestData.Line("WALLS", 10, 0, 10, 8),
+                WallsTestData.Line("WALLS", 0, 0.5, 9.5, 0.5), WallsTestData.Line("WALLS", 9.5, 0.5, 9.5, 8),
+                WallsTestData.Line("WALLS", 20, 0, 20.3, 0), WallsTestData.Line("WALLS", 20, 0.5, 20.3, 0.5),
+                WallsTestData.Line("NOTES", 0, 0.25, 10, 0.25));
+            CadImportResult read = CadReader.ReadDocument(path, "walls", null);
+            Assert.Equal(6, read.Segments.Count);
+
+            var summary = new CadPlanSummary();
+            List<Route> runs = RunBuilder.BuildRunsWithLeftovers(read.Segments, new FilletSettings(), summary, 0);
+            Assert.Equal((3, 1, 1, 0), (summary.PairsFound, summary.RunsBuilt, summary.TooShort, summary.UnpairedFaces));
+            Route run = Assert.Single(runs);
+            Assert.Equal(0.5, run.Width, 6);
+            Assert.Equal(2, run.Segments.Count);
+
+            FilletPlanner.BuildFillets(runs, new WallDefaults(), summary);
+            Assert.Equal(0, summary.CornersOpen);
+            Assert.Equal((9.75, 0.25), (run.Segments[0].End.X, run.Segments[0].End.Y));
+            Assert.Equal((9.75, 0.25), (run.Segments[1].Start.X, run.Segments[1].Start.Y));
+            Assert.Equal(9.75 + 7.75, run.Length(), 6);
+
+            // With a wall type width, a line left without a partner is built as a one-line wall.
+            read.Segments.Add(Geometry2D.CreateLine(9, 0, new Geometry2D.Point2D(0, 20), new Geometry2D.Point2D(6, 20), "9"));
+            summary = new CadPlanSummary();
+            runs = RunBuilder.BuildRunsWithLeftovers(read.Segments, new FilletSettings(), summary, 0.4);
+            Assert.Equal((1, 1, 2), (summary.UnpairedFaces, summary.CenterlineOnlyRuns, summary.RunsBuilt));
+            Assert.Equal(0.4, runs.Single(r => r.UseAngleTolerance).Width, 6);
         }
     }
 }
