@@ -165,5 +165,24 @@ namespace PELBEZA.Tests
             Assert.Equal((1, 1, 2), (summary.UnpairedFaces, summary.CenterlineOnlyRuns, summary.RunsBuilt));
             Assert.Equal(0.4, runs.Single(r => r.UseAngleTolerance).Width, 6);
         }
+    
+        [Fact]
+        public void SkirtingRowsComeFromTheTypeSweepWithAPlanPerWallOfTheType()
+        {
+            var doc = new Document();
+            var walls = WallsTestData.Room(doc, 20, 10, out Level level);
+            var type = (WallType)doc.GetElement(walls[0].GetTypeId());
+            var structure = CompoundStructure.CreateSimpleCompoundStructure(new List<CompoundStructureLayer> { new CompoundStructureLayer(1.0, MaterialFunctionAssignment.Structure, ElementId.InvalidElementId) });
+            structure.AddWallSweep(new WallSweepInfo(WallSweepType.Sweep, false) { Id = 1, Distance = 0 });
+            type.SetCompoundStructure(structure);
+
+            var report = new SkirtingReport();
+            var rows = SkirtingRowBuilder.BuildRows(doc, walls.GetRange(0, 1), report);
+            var row = Assert.Single(rows);
+            Assert.Equal(1, row.WallCount);
+            Assert.Equal("W1", row.HostTypeName);
+            Assert.Equal(4, row.Plans.Count);
+            Assert.Single(row.Plans, p => p.Host.Selected);
+        }
     }
 }
