@@ -1,8 +1,11 @@
 // Stand-in for the program's hidden string table (its values are not in this repo and are not
 // recovered): every member the code uses returns its own name. StringAt579 is parsed as a Guid
 // by RulesetStorage, so it returns a made-up Guid; GetStringAt1474 (the byte format of UpdateManager's
-// SHA-256 text) and StringAt463 (the round-trip date format of its stored times) return a format of
-// the form the code needs.
+// SHA-256 text), StringAt463 (the round-trip date format of its stored times) and StringAt699 (the
+// Guid format of temporary file names) return a format of the form the code needs; GetString3186 and
+// GetStringAt1563-1568 (the empty shared parameter file written before definitions are added) are
+// Revit's bare file header. The members the workbook writers parse as HTML colours return made-up
+// colours.
 namespace App.Resources
 {
     public static class StringTable
@@ -718,10 +721,10 @@ namespace App.Resources
         public static string CachedString1776() => nameof(CachedString1776);
         public static string CachedString1777() => nameof(CachedString1777);
         public static string CachedString1778() => nameof(CachedString1778);
-        public static string CachedString1779() => nameof(CachedString1779);
-        public static string CachedString1780() => nameof(CachedString1780);
-        public static string CachedString1781() => nameof(CachedString1781);
-        public static string CachedString1782() => nameof(CachedString1782);
+        public static string CachedString1779() => "#C0392B";
+        public static string CachedString1780() => "#B7791F";
+        public static string CachedString1781() => "#2E7D32";
+        public static string CachedString1782() => "#1565C0";
         public static string CachedString1783() => nameof(CachedString1783);
         public static string CachedString1784() => nameof(CachedString1784);
         public static string CachedString1785() => nameof(CachedString1785);
@@ -805,8 +808,8 @@ namespace App.Resources
         public static string CachedString1863() => nameof(CachedString1863);
         public static string CachedString1864() => nameof(CachedString1864);
         public static string CachedString1865() => nameof(CachedString1865);
-        public static string CachedString1866() => nameof(CachedString1866);
-        public static string CachedString1867() => nameof(CachedString1867);
+        public static string CachedString1866() => "#DCE6F1";
+        public static string CachedString1867() => "#EEF2F7";
         public static string CachedString1868() => nameof(CachedString1868);
         public static string CachedString1873() => nameof(CachedString1873);
         public static string CachedString1874() => nameof(CachedString1874);
@@ -1029,9 +1032,9 @@ namespace App.Resources
         public static string CachedString814() => nameof(CachedString814);
         public static string CachedString815() => nameof(CachedString815);
         public static string CachedString816() => nameof(CachedString816);
-        public static string CachedString817() => nameof(CachedString817);
-        public static string CachedString818() => nameof(CachedString818);
-        public static string CachedString819() => nameof(CachedString819);
+        public static string CachedString817() => "#1F3A5F";
+        public static string CachedString818() => "#BFC7D1";
+        public static string CachedString819() => "#8A94A3";
         public static string CachedString820() => nameof(CachedString820);
         public static string CachedString821() => nameof(CachedString821);
         public static string CachedString822() => nameof(CachedString822);
@@ -1122,12 +1125,12 @@ namespace App.Resources
         public static string CachedString907() => nameof(CachedString907);
         public static string CachedString908() => nameof(CachedString908);
         public static string CachedString909() => nameof(CachedString909);
-        public static string CachedString910() => nameof(CachedString910);
+        public static string CachedString910() => "#F2F2F2";
         public static string CachedString911() => nameof(CachedString911);
-        public static string CachedString912() => nameof(CachedString912);
-        public static string CachedString913() => nameof(CachedString913);
-        public static string CachedString914() => nameof(CachedString914);
-        public static string CachedString915() => nameof(CachedString915);
+        public static string CachedString912() => "#1F3A5F";
+        public static string CachedString913() => "#2E7D32";
+        public static string CachedString914() => "#C0392B";
+        public static string CachedString915() => "#8A94A3";
         public static string CachedString916() => nameof(CachedString916);
         public static string CachedString917() => nameof(CachedString917);
         public static string CachedString918() => nameof(CachedString918);
@@ -2405,7 +2408,7 @@ namespace App.Resources
         public static string GetString3183() => nameof(GetString3183);
         public static string GetString3184() => nameof(GetString3184);
         public static string GetString3185() => nameof(GetString3185);
-        public static string GetString3186() => nameof(GetString3186);
+        public static string GetString3186() => "*META\tVERSION\tMINVERSION\r\nMETA\t2\t1\r\n*GROUP\tID\tNAME\r\n*PARAM\tGUID\tNAME\tDATATYPE\tDATACATEGORY\tGROUP\tVISIBLE\tDESCRIPTION\tUSERMODIFIABLE\tHIDEONPROPERTIESPALETTE\r\n";
         public static string GetString3190() => nameof(GetString3190);
         public static string GetString3191() => nameof(GetString3191);
         public static string GetString3192() => nameof(GetString3192);
@@ -3956,7 +3959,7 @@ namespace App.Resources
         public static string StringAt696() => nameof(StringAt696);
         public static string StringAt697() => nameof(StringAt697);
         public static string StringAt698() => nameof(StringAt698);
-        public static string StringAt699() => nameof(StringAt699);
+        public static string StringAt699() => "N";
         public static string StringAt700() => nameof(StringAt700);
         public static string StringAt701() => nameof(StringAt701);
         public static string SummarySheetName() => nameof(SummarySheetName);
