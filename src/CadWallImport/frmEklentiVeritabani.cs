@@ -119,7 +119,7 @@ namespace CadWallImport
             // appears only in the message.
             if (result.WidthFeet > MaxResidual)
             {
-                result.Label = StringTable.StringAt655() + Environment.NewLine + Environment.NewLine + StringTable.StringAt656() + result.WidthMillimeters().ToString(StringTable.StringAt643()) + StringTable.StringAt657() + result.HeightMillimeters().ToString(StringTable.StringAt643()) + StringTable.StringAt658() + (MaxResidual * 304.8).ToString(StringTable.StringAt659()) + StringTable.StringAt660() + result.WholeUnits + StringTable.StringAt661() + result.FractionUnits + StringTable.StringAt662() + Environment.NewLine + Environment.NewLine + StringTable.StringAt663() + Environment.NewLine + Environment.NewLine + StringTable.StringAt654();
+                result.Label = StringTable.StringAt655() + Environment.NewLine + Environment.NewLine + StringTable.StringAt656() + result.WidthMillimeters.ToString(StringTable.StringAt643()) + StringTable.StringAt657() + result.HeightMillimeters.ToString(StringTable.StringAt643()) + StringTable.StringAt658() + (MaxResidual * 304.8).ToString(StringTable.StringAt659()) + StringTable.StringAt660() + result.WholeUnits + StringTable.StringAt661() + result.FractionUnits + StringTable.StringAt662() + Environment.NewLine + Environment.NewLine + StringTable.StringAt663() + Environment.NewLine + Environment.NewLine + StringTable.StringAt654();
                 return result;
             }
             // IsSet becomes true only here, after the mirror, pair-count and residual checks have
