@@ -184,5 +184,36 @@ namespace PELBEZA.Tests
             Assert.Equal(4, row.Plans.Count);
             Assert.Single(row.Plans, p => p.Host.Selected);
         }
+    
+        [Fact]
+        public void WallSplitIntoPiecesAndAStraddlingDoorIsRefused()
+        {
+            var doc = new Document();
+            var walls = WallsTestData.Room(doc, 20, 10, out Level level);
+            var pieces = new List<WallPieceSpec> { new WallPieceSpec { T0 = 0, T1 = 0.4, UnconnectedHeight = 10 }, new WallPieceSpec { T0 = 0.6, T1 = 1, UnconnectedHeight = 8 } };
+            var report = new WallSplitReport();
+            using (var t = new Transaction(doc, "split"))
+            {
+                t.Start();
+                var created = WallSplitter2.SplitWall(doc, walls[0], pieces, report);
+                Assert.Equal(2, created.Count);
+                Assert.Null(doc.GetElement(walls[0].Id));
+                var lengths = created.Select(id => ((LocationCurve)doc.GetElement(id).Location).Curve.Length).ToList();
+                Assert.Equal(new[] { 8.0, 8.0 }, lengths.Select(l => System.Math.Round(l, 6)));
+                Assert.Equal(8, doc.GetElement(created[1]).get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble(), 6);
+
+                // A door across the cut between two pieces, with straddling refused.
+                var symbol = doc.AddElement(new FamilySymbol { Name = "Door" });
+                symbol.Activate();
+                var door = doc.Create.NewFamilyInstance(new XYZ(10, 10, 0), symbol, walls[2], level, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+                door.ModelBoundingBox = new BoundingBoxXYZ { Min = new XYZ(9, 9.5, 0), Max = new XYZ(11, 10.5, 7) };
+                var refused = new WallSplitReport();
+                pieces = new List<WallPieceSpec> { new WallPieceSpec { T0 = 0, T1 = 0.5, UnconnectedHeight = 10 }, new WallPieceSpec { T0 = 0.5, T1 = 1, UnconnectedHeight = 10 } };
+                Assert.Empty(WallSplitter2.SplitWall(doc, walls[2], pieces, refused));
+                Assert.Equal(1, refused.RefusedInsertInCut);
+                Assert.NotNull(doc.GetElement(walls[2].Id));
+                t.RollBack();
+            }
+        }
     }
 }
