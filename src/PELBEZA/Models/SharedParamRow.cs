@@ -2,7 +2,9 @@ using Autodesk.Revit.DB;
 
 namespace PELBEZA.Models
 {
-    /// <summary>One definition of the shared parameter file, flattened with its group.</summary>
+    /// <summary>
+    /// One definition of the shared parameter file, flattened with its group name.
+    /// </summary>
     public class SharedParamRow
     {
         public string GroupName { get; set; }
