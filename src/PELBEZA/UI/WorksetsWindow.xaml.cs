@@ -646,7 +646,7 @@ namespace PELBEZA.UI
             }
 
             // Only ticked rows not yet in the model are counted for the prompt. All ticked
-            // definitions are still passed on below, and the existing ones come back as Skipped.
+            // definitions are still passed on below, and the existing ones come back as Existing.
             var toCreate = _packageItems.Where(i => i.IsSelected && i.WorksetIdValue < 0).ToList();
             bool qualify = QualifyCollisionsCheck.IsChecked == true;
 
