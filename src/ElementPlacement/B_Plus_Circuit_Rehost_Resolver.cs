@@ -66,7 +66,7 @@ namespace ElementPlacement
             }
 
             // Parameter names are matched case-insensitively.
-            HashSet<string> flaggedNames = new HashSet<string>(filter.NonBlankTerms, System.StringComparer.OrdinalIgnoreCase);
+            HashSet<string> flaggedNames = new HashSet<string>(filter.NonBlankTerms(), System.StringComparer.OrdinalIgnoreCase);
             Dictionary<string, ProgressInfo> parameterStats = new Dictionary<string, ProgressInfo>(System.StringComparer.OrdinalIgnoreCase);
             // Each pair holds the new instance id and its source id, in that order.
             List<KeyValuePair<ElementId, ElementId>> placed = new List<KeyValuePair<ElementId, ElementId>>();

@@ -81,9 +81,9 @@ namespace ElementPlacement
         {
             PendingRecord info = new PendingRecord();
             // When there are no items, the method returns before any view is created or changed.
-            if (doc == null || project == null || family == null || family.ItemCount() == 0)
+            if (doc == null || project == null || family == null || family.ItemCount == 0)
             {
-                info.Label(StringTable.GetString3044());
+                info.Label = StringTable.GetString3044();
                 return info;
             }
             // Defaults replace null settings so the reads below cannot throw.
@@ -94,12 +94,12 @@ namespace ElementPlacement
             Autodesk.Revit.DB.View3D v3 = GetOrCreate3DView(doc);
             if (v3 == null)
             {
-                info.Label(StringTable.GetString3045());
+                info.Label = StringTable.GetString3045();
                 return info;
             }
             // The view id is recorded before any view change, so the caller gets it even when
             // later steps fail.
-            info.SourceId(v3.Id);
+            info.SourceId = v3.Id;
 
             // ---- Section box around the rehost region ----
             try
@@ -113,10 +113,10 @@ namespace ElementPlacement
                 {
                     v3.SetSectionBox(box);
                     v3.IsSectionBoxActive = true;
-                    info.IsEnabled(true);
+                    info.IsEnabled = true;
                 }
             }
-            catch { info.IsEnabled(false); }
+            catch { info.IsEnabled = false; }
 
             // ---- Clear any existing temp hide / isolate state first ----
             try
@@ -137,31 +137,31 @@ namespace ElementPlacement
                 {
                     System.Collections.Generic.List<Autodesk.Revit.DB.ElementId> isolateIds
                         = new System.Collections.Generic.List<Autodesk.Revit.DB.ElementId>();
-                    if (family.Stamp() != 0L)
+                    if (family.Stamp != 0L)
                     {
-                        AddId(isolateIds, ElementSelection.ToElementId(family.Stamp()));
+                        AddId(isolateIds, ElementSelection.ToElementId(family.Stamp));
                     }
                     else
                     {
                         // Walls mode isolates walls; every other mode isolates ceilings.
                         AddCategory(doc, isolateIds,
-                            project.Mode() == PELBEZA.Models.RehostMode.Walls
+                            project.Mode == PELBEZA.Models.RehostMode.Walls
                                 ? Autodesk.Revit.DB.BuiltInCategory.OST_Walls
                                 : Autodesk.Revit.DB.BuiltInCategory.OST_Ceilings);
                     }
                     // The links category is always included, so linked geometry stays visible
                     // inside the isolation.
                     AddCategory(doc, isolateIds, Autodesk.Revit.DB.BuiltInCategory.OST_RvtLinks);
-                    foreach (PlacementRequest request in family.Items())
+                    foreach (PlacementRequest request in family.Items)
                     {
-                        AddId(isolateIds, ElementSelection.ToElementId(request.HostElementId()));
+                        AddId(isolateIds, ElementSelection.ToElementId(request.HostElementId));
                     }
                     // Isolation is applied only with a non-empty list; otherwise the flag stays
                     // unset.
                     if (isolateIds.Count > 0)
                     {
                         v3.IsolateCategoriesTemporary(isolateIds);
-                        info.IsHidden(true);
+                        info.IsHidden = true;
                     }
 
                     // Hide every linked-model instance except the source link.
@@ -173,7 +173,7 @@ namespace ElementPlacement
                             = new Autodesk.Revit.DB.FilteredElementCollector(doc)
                                 .OfClass(typeof(Autodesk.Revit.DB.RevitLinkInstance))
                                 .Cast<Autodesk.Revit.DB.RevitLinkInstance>()
-                                .Where(link => !(ElementSelection.ToIdValue(link.Id) == ElementSelection.ToIdValue(family.SourceId())))
+                                .Where(link => !(ElementSelection.ToIdValue(link.Id) == ElementSelection.ToIdValue(family.SourceId)))
                                 .Where(link =>
                                 {
                                     // A link that throws here counts as not hideable and stays
@@ -190,7 +190,7 @@ namespace ElementPlacement
                     }
                     catch { }
                 }
-                catch { info.IsHidden(false); }
+                catch { info.IsHidden = false; }
             }
 
             // Optionally hide the floor category in the view.
@@ -204,14 +204,14 @@ namespace ElementPlacement
                     if (floorCat != null && v3.CanCategoryBeHidden(floorCat.Id))
                     {
                         v3.HideCategoryTemporary(floorCat.Id);
-                        info.IsLocked(true);
+                        info.IsLocked = true;
                     }
                 }
-                catch { info.IsLocked(false); }
+                catch { info.IsLocked = false; }
             }
 
-            info.Level(family.ItemCount());
-            info.IsSelected(true);
+            info.Level = family.ItemCount;
+            info.IsSelected = true;
             return info;
         }
 
@@ -226,10 +226,10 @@ namespace ElementPlacement
             double mnX = double.MaxValue, mnY = double.MaxValue, mnZ = double.MaxValue;
             double mxX = double.MinValue, mxY = double.MinValue, mxZ = double.MinValue;
             int count = 0;
-            foreach (PlacementRequest a in family.Items())
+            foreach (PlacementRequest a in family.Items)
             {
                 Autodesk.Revit.DB.XYZ[] endpts = new Autodesk.Revit.DB.XYZ[] {
-                    a.FacingDirection(), a.Location()
+                    a.FacingDirection, a.Location
                 };
                 foreach (Autodesk.Revit.DB.XYZ pt in endpts)
                 {
@@ -249,7 +249,7 @@ namespace ElementPlacement
 
             // Only the first non-null normal across all placements decides the axes. Later
             // placements facing another way do not change the clearances.
-            Autodesk.Revit.DB.XYZ dir = family.Items().Select(a => a.Normal())
+            Autodesk.Revit.DB.XYZ dir = family.Items.Select(a => a.Normal)
                 .FirstOrDefault(d => d != null)
                 ?? Autodesk.Revit.DB.XYZ.BasisZ;
             double absX = System.Math.Abs(dir.X);

@@ -421,12 +421,12 @@ namespace ElementPlacement
             bool includeExtra, ElementId linkFilterId)
         {
             RehostPlan plan = new RehostPlan();
-            plan.Mode(mode);
-            plan.Ratio(toleranceMm);
+            plan.Mode = mode;
+            plan.Ratio = toleranceMm;
             // Priority starts at the requested id count and is replaced once targets are known,
             // then again after the scan.
-            plan.Priority(ids == null ? 0 : ids.Count);
-            if (doc == null) { plan.Title(StringTable.StringAt701()); return plan; }
+            plan.Priority = ids == null ? 0 : ids.Count;
+            if (doc == null) { plan.Title = StringTable.StringAt701(); return plan; }
 
             // A null or empty id list means the whole model.
             bool wholeModel = ids == null || ids.Count == 0;
@@ -447,8 +447,8 @@ namespace ElementPlacement
             }
             // Evidence-only ids are appended to targets but left out of this count. For example,
             // 40 targets with 12 wall-hosted evidence ids give 28.
-            plan.Priority(targets.Count - evidenceOnly.Count);
-            if (targets.Count == 0) { plan.Title(StringTable.GetString2987()); return plan; }
+            plan.Priority = targets.Count - evidenceOnly.Count;
+            if (targets.Count == 0) { plan.Title = StringTable.GetString2987(); return plan; }
 
             BuiltInCategory hostCategory = mode == RehostMode.Ceilings
                 ? BuiltInCategory.OST_Ceilings : BuiltInCategory.OST_Walls;
@@ -473,16 +473,16 @@ namespace ElementPlacement
             {
                 view = FindBestView3D(doc, hostCategory);
             }
-            if (view == null) { plan.Title(StringTable.GetString2989()); return plan; }
-            plan.Options(DescribeView(doc, view, hostCategory));
+            if (view == null) { plan.Title = StringTable.GetString2989(); return plan; }
+            plan.Options = DescribeView(doc, view, hostCategory);
 
             // A non-null stop reason ends the scan before any ray is cast, with the view report
             // appended to the title.
-            string stopReason = plan.Options().DescribeMode(mode);
+            string stopReason = plan.Options.DescribeMode(mode);
             if (stopReason != null)
             {
-                plan.Title(stopReason + System.Environment.NewLine + System.Environment.NewLine
-                    + plan.Options().BuildReport());
+                plan.Title = stopReason + System.Environment.NewLine + System.Environment.NewLine
+                    + plan.Options.BuildReport();
                 return plan;
             }
             List<ElementId> counted = new List<ElementId>();
@@ -560,7 +560,7 @@ namespace ElementPlacement
                     PlacementRequest placement = FindPlacement(doc, hostIntersector, instance, location.Point, mode, toleranceFt, linkFilterId, out report);
                     if (isEvidence)
                     {
-                        RehostChoice evidenceChoice = report.Choice();
+                        RehostChoice evidenceChoice = report.Choice;
                         // && binds tighter than ||. An evidence row is kept when it is embedded
                         // and has a placement, or when it is buried deep whatever the placement.
                         // Every other evidence row is dropped without a row.
@@ -575,19 +575,19 @@ namespace ElementPlacement
                     }
                     if (placement == null)
                     {
-                        RehostChoice choice = report.Choice();
+                        RehostChoice choice = report.Choice;
                         // An already-seated fixture gets a hidden informational row with its
                         // distance in mm instead of a placement.
                         if (choice != null && choice.Ok && choice.AlreadyHosted)
                         {
-                            List<ElementInfo> sections = plan.Sections();
+                            List<ElementInfo> sections = plan.Sections;
                             ElementInfo row = new ElementInfo();
-                            row.ElementId(id);
-                            row.Name(DescribeElement(instance));
-                            row.Label(instance.Category != null ? instance.Category.Name : StringTable.UnknownLabel());
-                            row.Category(StringTable.GetString2998());
-                            row.Kind(StringTable.GetString2999() + (choice.ProximityFt * FeetToMm).ToString(StringTable.CachedString955()) + StringTable.GetString3000());
-                            row.IsHidden(true);
+                            row.ElementId = id;
+                            row.Name = DescribeElement(instance);
+                            row.Label = instance.Category != null ? instance.Category.Name : StringTable.UnknownLabel();
+                            row.Category = StringTable.GetString2998();
+                            row.Kind = StringTable.GetString2999() + (choice.ProximityFt * FeetToMm).ToString(StringTable.CachedString955()) + StringTable.GetString3000();
+                            row.IsHidden = true;
                             sections.Add(row);
                         }
                         else if (choice != null && choice.BuriedDeep)
@@ -603,7 +603,7 @@ namespace ElementPlacement
                             string detail = report.Describe(resolved, toleranceMm);
                             // Only when no ray hit anything at all is the broad surface search
                             // used to name another nearby surface.
-                            if (report.TotalCount() == 0)
+                            if (report.TotalCount == 0)
                             {
                                 string otherHost = DescribeOtherHost(doc, surfaceIntersector, instance, location.Point, resolved, toleranceFt);
                                 if (otherHost != null)
@@ -620,24 +620,24 @@ namespace ElementPlacement
             }
 
             // The final count covers non-evidence ids plus kept evidence.
-            plan.Priority(counted.Count);
-            plan.Categories().AddRange(SummarizeCategoriesByMode(doc, counted, mode));
+            plan.Priority = counted.Count;
+            plan.Categories.AddRange(SummarizeCategoriesByMode(doc, counted, mode));
             GroupPlacements(plan, placements);
 
             // Evidence roll-up across the batch, only when no link filter is applied.
             if (linkFilterId == ElementId.InvalidElementId)
             {
-                List<Pair<string, int>> evidenceCounts = plan.Records()
-                    .Where(g => !string.IsNullOrEmpty(g.Note()))
-                    .GroupBy(g => g.Note(), StringComparer.OrdinalIgnoreCase)
-                    .Select(grp => new Pair<string, int>(grp.Key, grp.Sum(g => g.ItemCount())))
+                List<Pair<string, int>> evidenceCounts = plan.Records
+                    .Where(g => !string.IsNullOrEmpty(g.Note))
+                    .GroupBy(g => g.Note, StringComparer.OrdinalIgnoreCase)
+                    .Select(grp => new Pair<string, int>(grp.Key, grp.Sum(g => g.ItemCount)))
                     .OrderByDescending(p => p.Second())
                     .ToList();
                 if (evidenceCounts.Count > 1)
                 {
-                    plan.Notes(StringTable.GetString3004() + evidenceCounts.Count.ToString() + StringTable.GetString3005()
+                    plan.Notes = StringTable.GetString3004() + evidenceCounts.Count.ToString() + StringTable.GetString3005()
                         + string.Join(StringTable.CachedString716(), evidenceCounts.Select(p => p.First() + StringTable.StringAt696() + p.Second().ToString() + StringTable.StringAt697()))
-                        + StringTable.GetString3006());
+                        + StringTable.GetString3006();
                 }
             }
             return plan;
@@ -720,10 +720,10 @@ namespace ElementPlacement
                 if (wallNormal != null) { castPoint = origin + wallNormal * (5.0 / FeetToMm); }
             }
             RehostReport newReport = new RehostReport();
-            newReport.Indices(new int[directions.Count]);
-            newReport.Flags(new bool[directions.Count]);
-            newReport.Direction(origin);
-            newReport.Comment(GetHostLevelName(instance));
+            newReport.Indices = new int[directions.Count];
+            newReport.Flags = new bool[directions.Count];
+            newReport.Direction = origin;
+            newReport.Comment = GetHostLevelName(instance);
             report = newReport;
             GetCurrentHost(doc, instance, out ElementId currentLinkId, out ElementId currentHostId);
             for (int rayIndex = 0; rayIndex < directions.Count; rayIndex++)
@@ -731,10 +731,10 @@ namespace ElementPlacement
                 XYZ direction = directions[rayIndex];
                 IList<ReferenceWithContext> hits = null;
                 try { hits = intersector.Find(castPoint, direction); }
-                catch (Exception ex) { report.Flags()[rayIndex] = true; report.Reason(ex.Message); }
+                catch (Exception ex) { report.Flags[rayIndex] = true; report.Reason = ex.Message; }
                 if (hits == null) { continue; }
                 // Indices holds the raw hit count per ray, before link and category filtering.
-                report.Indices()[rayIndex] = hits.Count;
+                report.Indices[rayIndex] = hits.Count;
                 foreach (ReferenceWithContext hit in hits)
                 {
                     Reference reference = null;
@@ -746,11 +746,11 @@ namespace ElementPlacement
                     // (invalid link id), are tallied in TooFarCount and skipped.
                     if (linkFilterId != ElementId.InvalidElementId && ElementSelection.ToIdValue(linkId) != ElementSelection.ToIdValue(linkFilterId))
                     {
-                        report.TooFarCount(report.TooFarCount() + 1);
+                        report.TooFarCount = report.TooFarCount + 1;
                         continue;
                     }
                     // Hits of other categories are tallied in BackFaceCount and skipped.
-                    if (!IsHostCategory(doc, linkId, elementId, mode)) { report.BackFaceCount(report.BackFaceCount() + 1); continue; }
+                    if (!IsHostCategory(doc, linkId, elementId, mode)) { report.BackFaceCount = report.BackFaceCount + 1; continue; }
                     RehostCandidate candidate = new RehostCandidate
                     {
                         ProximityFt = proximity,
@@ -766,8 +766,8 @@ namespace ElementPlacement
                     candidate.FaceAreaSqFt = faceArea;
                     // A face whose normal could not be read marks the report pending. Offset keeps
                     // the largest known normal dot seen.
-                    if (!normalKnown) { report.IsPending(true); }
-                    if (normalKnown && normalDot > report.Offset()) { report.Offset(normalDot); }
+                    if (!normalKnown) { report.IsPending = true; }
+                    if (normalKnown && normalDot > report.Offset) { report.Offset = normalDot; }
                     candidates.Add(candidate);
                     // hitPoints stays index-aligned with candidates, so the solver's WinnerIndex
                     // selects both the candidate and its reference and point. The point is
@@ -789,12 +789,12 @@ namespace ElementPlacement
             }
             if (candidates.Count > 0)
             {
-                report.Distance(nearestProximity * FeetToMm);
-                report.Detail(nearestDetail);
+                report.Distance = nearestProximity * FeetToMm;
+                report.Detail = nearestDetail;
             }
 
             RehostChoice choice = RehostSolver.Choose(candidates, mode, toleranceFt);
-            report.Choice(choice);
+            report.Choice = choice;
             // Already-hosted and failed choices produce no placement. The report still carries the
             // choice so the caller can classify the row.
             if (!choice.Ok || choice.AlreadyHosted) { return null; }
@@ -853,34 +853,34 @@ namespace ElementPlacement
             RevitLinkInstance link = choice.LinkInstanceId == 0 ? null
                 : GetElementSafe(doc, linkElementId) as RevitLinkInstance;
             PlacementRequest request = new PlacementRequest();
-            request.SourceId(instance.Id);
-            request.FamilyName(DescribeElement(instance));
-            request.TypeName(instance.Category != null ? instance.Category.Name : StringTable.CachedString992());
+            request.SourceId = instance.Id;
+            request.FamilyName = DescribeElement(instance);
+            request.TypeName = instance.Category != null ? instance.Category.Name : StringTable.CachedString992();
             // HostElementId receives the fixture's category id, or 0 when it has no category.
-            request.HostElementId(instance.Category != null ? ElementSelection.ToIdValue(instance.Category.Id) : 0);
-            request.HostId(choice.LinkInstanceId == 0 ? ElementId.InvalidElementId : linkElementId);
+            request.HostElementId = instance.Category != null ? ElementSelection.ToIdValue(instance.Category.Id) : 0;
+            request.HostId = choice.LinkInstanceId == 0 ? ElementId.InvalidElementId : linkElementId;
             // LevelId receives the chosen target element id and is read back in GroupPlacements as
             // the group's TargetId.
-            request.LevelId(ElementSelection.ToElementId(choice.TargetElementId));
-            request.PanelId(GetTargetCategoryId(doc, link, ElementSelection.ToElementId(choice.TargetElementId)));
-            request.Ordinal(ElementSelection.ToIdValue(instance.GetTypeId()));
-            request.Comments(instance.Symbol != null ? instance.Symbol.FamilyName + StringTable.CachedString983() + instance.Symbol.Name : StringTable.UnknownLabel());
-            request.SystemName(DescribeTarget(doc, link, ElementSelection.ToElementId(choice.TargetElementId)));
-            request.Description(link == null ? StringTable.GetString3025() : GetLinkName(link));
-            request.StableReference(ToStableReference(doc, winnerReference));
-            request.Location(winnerPoint);
-            request.FacingDirection(origin);
-            request.ReferenceDirection(GetHandOrientation(instance));
-            request.Normal(winnerDirection);
-            request.Offset(choice.ProximityFt * FeetToMm);
+            request.LevelId = ElementSelection.ToElementId(choice.TargetElementId);
+            request.PanelId = GetTargetCategoryId(doc, link, ElementSelection.ToElementId(choice.TargetElementId));
+            request.Ordinal = ElementSelection.ToIdValue(instance.GetTypeId());
+            request.Comments = instance.Symbol != null ? instance.Symbol.FamilyName + StringTable.CachedString983() + instance.Symbol.Name : StringTable.UnknownLabel();
+            request.SystemName = DescribeTarget(doc, link, ElementSelection.ToElementId(choice.TargetElementId));
+            request.Description = link == null ? StringTable.GetString3025() : GetLinkName(link);
+            request.StableReference = ToStableReference(doc, winnerReference);
+            request.Location = winnerPoint;
+            request.FacingDirection = origin;
+            request.ReferenceDirection = GetHandOrientation(instance);
+            request.Normal = winnerDirection;
+            request.Offset = choice.ProximityFt * FeetToMm;
             // IsEnabled is true when the current host face resolves to an element, or cannot be
             // resolved at all.
-            request.IsEnabled(IsHostedOnElementFace(instance));
-            request.IsValid(IsWorkPlaneBased(instance));
+            request.IsEnabled = IsHostedOnElementFace(instance);
+            request.IsValid = IsWorkPlaneBased(instance);
             // An ambiguous choice is still placed, but it flags its whole group in
             // GroupPlacements.
-            request.IsExcluded(choice.Ambiguous);
-            request.Tag(note);
+            request.IsExcluded = choice.Ambiguous;
+            request.Tag = note;
             return request;
         }
 
@@ -1043,31 +1043,31 @@ namespace ElementPlacement
                 if (!groups.TryGetValue(placement.GetGroupKey(), out group))
                 {
                     group = new ElementSet2();
-                    group.Title(placement.GetGroupKey());
-                    group.SourceId(placement.HostId());
-                    group.TargetId(placement.LevelId());
-                    group.Code(placement.SystemName());
-                    group.Stamp(placement.PanelId());
-                    group.Description(placement.Comments());
-                    group.Note(placement.Description());
+                    group.Title = placement.GetGroupKey();
+                    group.SourceId = placement.HostId;
+                    group.TargetId = placement.LevelId;
+                    group.Code = placement.SystemName;
+                    group.Stamp = placement.PanelId;
+                    group.Description = placement.Comments;
+                    group.Note = placement.Description;
                     groups[placement.GetGroupKey()] = group;
                 }
-                group.Items().Add(placement);
+                group.Items.Add(placement);
                 // One ambiguous placement sets IsValid on its whole group.
-                if (placement.IsExcluded())
+                if (placement.IsExcluded)
                 {
-                    group.IsValid(true);
+                    group.IsValid = true;
                 }
             }
             // Largest groups come first, then groups by target id, then by title in ordinal order.
             // Numbers start at 1.
-            List<ElementSet2> ordered = groups.Values.OrderByDescending(g => g.ItemCount())
-                .ThenBy(g => ElementSelection.ToIdValue(g.TargetId()))
-                .ThenBy(g => g.Title(), StringComparer.Ordinal).ToList();
+            List<ElementSet2> ordered = groups.Values.OrderByDescending(g => g.ItemCount)
+                .ThenBy(g => ElementSelection.ToIdValue(g.TargetId))
+                .ThenBy(g => g.Title, StringComparer.Ordinal).ToList();
             for (int i = 0; i < ordered.Count; i++)
             {
-                ordered[i].Number(i + 1);
-                plan.Records().Add(ordered[i]);
+                ordered[i].Number = i + 1;
+                plan.Records.Add(ordered[i]);
             }
         }
 
@@ -1150,57 +1150,57 @@ namespace ElementPlacement
         private static RehostSummary DescribeView(Document doc, View3D view, BuiltInCategory category)
         {
             RehostSummary summary = new RehostSummary();
-            try { summary.Title(view.Name); } catch { summary.Title(StringTable.CachedString991()); }
-            try { summary.IsReady(view.IsSectionBoxActive); } catch { }
-            try { summary.IsArchived(view.IsTemporaryHideIsolateActive()); } catch { }
+            try { summary.Title = view.Name; } catch { summary.Title = StringTable.CachedString991(); }
+            try { summary.IsReady = view.IsSectionBoxActive; } catch { }
+            try { summary.IsArchived = view.IsTemporaryHideIsolateActive(); } catch { }
             try
             {
                 if (view.ViewTemplateId != null && view.ViewTemplateId != ElementId.InvalidElementId)
                 {
                     Element template = doc.GetElement(view.ViewTemplateId);
-                    summary.Footer(template != null ? template.Name : null);
+                    summary.Footer = template != null ? template.Name : null;
                 }
             }
             catch { }
             try
             {
                 Category hostCategory = Category.GetCategory(doc, category);
-                if (hostCategory != null) { summary.IsLocked(view.GetCategoryHidden(hostCategory.Id)); }
+                if (hostCategory != null) { summary.IsLocked = view.GetCategoryHidden(hostCategory.Id); }
             }
             catch { }
             try
             {
                 Category linkCategory = Category.GetCategory(doc, BuiltInCategory.OST_RvtLinks);
-                if (linkCategory != null) { summary.IsComplete(view.GetCategoryHidden(linkCategory.Id)); }
+                if (linkCategory != null) { summary.IsComplete = view.GetCategoryHidden(linkCategory.Id); }
             }
             catch { }
             try
             {
                 List<RevitLinkInstance> links = new FilteredElementCollector(doc)
                     .OfClass(typeof(RevitLinkInstance)).Cast<RevitLinkInstance>().ToList();
-                summary.WarningCount(links.Count);
+                summary.WarningCount = links.Count;
                 foreach (RevitLinkInstance link in links)
                 {
                     Document linkDoc = null;
                     try { linkDoc = link.GetLinkDocument(); } catch { }
                     string linkName = GetLinkName(link);
-                    if (linkDoc == null) { summary.Warnings().Add(linkName); continue; }
-                    summary.ErrorCount(summary.ErrorCount() + 1);
-                    try { if (link.IsHidden(view)) { summary.Errors().Add(linkName); } } catch { }
+                    if (linkDoc == null) { summary.Warnings.Add(linkName); continue; }
+                    summary.ErrorCount = summary.ErrorCount + 1;
+                    try { if (link.IsHidden(view)) { summary.Errors.Add(linkName); } } catch { }
                     try
                     {
                         int count = new FilteredElementCollector(linkDoc).OfCategory(category)
                             .WhereElementIsNotElementType().GetElementCount();
-                        summary.Counts()[linkName] = count;
+                        summary.Counts[linkName] = count;
                     }
-                    catch { summary.Counts()[linkName] = 0; }
+                    catch { summary.Counts[linkName] = 0; }
                 }
             }
             catch { }
             try
             {
-                summary.ExtraCount(new FilteredElementCollector(doc).OfCategory(category)
-                    .WhereElementIsNotElementType().GetElementCount());
+                summary.ExtraCount = new FilteredElementCollector(doc).OfCategory(category)
+                    .WhereElementIsNotElementType().GetElementCount();
             }
             catch { }
             return summary;
@@ -1208,13 +1208,13 @@ namespace ElementPlacement
 
         private static void AddExcluded(RehostPlan plan, Element element, ElementId id, string reason, string detail)
         {
-            List<ElementInfo> sections = plan.Sections();
+            List<ElementInfo> sections = plan.Sections;
             ElementInfo row = new ElementInfo();
-            row.ElementId(id);
-            row.Name(element != null ? DescribeElement(element) : StringTable.GetString2418() + ElementSelection.ToIdText(id));
-            row.Label(element != null && element.Category != null ? element.Category.Name : StringTable.UnknownLabel());
-            row.Category(reason);
-            row.Kind(detail);
+            row.ElementId = id;
+            row.Name = element != null ? DescribeElement(element) : StringTable.GetString2418() + ElementSelection.ToIdText(id);
+            row.Label = element != null && element.Category != null ? element.Category.Name : StringTable.UnknownLabel();
+            row.Category = reason;
+            row.Kind = detail;
             sections.Add(row);
         }
 

@@ -32,27 +32,6 @@ namespace PELBEZA.UI
     //                      up. Closing the panel by hand runs it too.
     // ─────────────────────────────────────────────────────────────────────
 
-    /// <summary>What the designer asked the walkthrough to do next.</summary>
-    public enum RehostStepAction
-    {
-        /// <summary>
-        /// Stage the next group WITHOUT verifying first.
-        /// </summary>
-        StageFirst,
-
-        /// <summary>
-        /// The everyday button: check the group that was just worked on,
-        /// requeue anything the model undid, then stage the next group.
-        /// </summary>
-        VerifyThenStage,
-
-        /// <summary>Move on without doing anything to the current group.</summary>
-        SkipThenStage,
-
-        /// <summary>End the walkthrough — close the scratch view and tidy up.</summary>
-        Finish
-    }
-
     /// <summary>The next step the walkthrough wants doing.</summary>
     public sealed class RehostStepRequest
     {
@@ -168,7 +147,7 @@ namespace PELBEZA.UI
             {
                 // Without a plan the queue stays empty, so the first staging press finishes
                 // straight away.
-                for (int i = 0; i < plan.Records().Count; i++) _queue.Add(i);
+                for (int i = 0; i < plan.Records.Count; i++) _queue.Add(i);
             }
         }
 
@@ -302,14 +281,14 @@ namespace PELBEZA.UI
                     // Example: 4 matched and 1 unmatched gives Verified 4, Requeued 1 and
                     // VerifiedTotal up by 4. The group's index goes to the back of the queue if it
                     // has not been retried before.
-                    _verifiedTotal += check.MatchedCount();
-                    reply.Verified = check.MatchedCount();
-                    reply.Requeued = check.UnmatchedCount();
-                    reply.Line = check.BuildSummary();
+                    _verifiedTotal += check.MatchedCount;
+                    reply.Verified = check.MatchedCount;
+                    reply.Requeued = check.UnmatchedCount;
+                    reply.Line = check.BuildSummary;
 
                     // The first flagged check turns IsVerbose on for the rest of the run. The
                     // options object is shared, so every later staging sees it.
-                    if (check.IsFlagged() && !_options.IsVerbose)
+                    if (check.IsFlagged && !_options.IsVerbose)
                     {
                         _options.IsVerbose = true;
                         reply.Line += "  Hiding the link's floors from here on.";
@@ -317,13 +296,13 @@ namespace PELBEZA.UI
 
                     // A group is requeued at most once, keyed by its Number. After a second failed
                     // check it is reported and left.
-                    if (check.UnmatchedCount() > 0 && !_requeuedOnce.Contains(done.Number()))
+                    if (check.UnmatchedCount > 0 && !_requeuedOnce.Contains(done.Number))
                     {
-                        _requeuedOnce.Add(done.Number());
+                        _requeuedOnce.Add(done.Number);
                         _queue.Add(_cursor); // come back once it has been retried
                         reply.Line += "  It will come round again at the end.";
                     }
-                    else if (check.UnmatchedCount() > 0)
+                    else if (check.UnmatchedCount > 0)
                     {
                         reply.Line += "  Already retried once — left as it is.";
                     }
@@ -361,18 +340,18 @@ namespace PELBEZA.UI
             PendingRecord result;
             // Commit only when ShowRehostView reports a selection. Otherwise the rollback leaves
             // the model as it was, and the result's label goes back as the error.
-            using (var tx = new Transaction(doc, "PELBEZA - Rehost stage group " + group.Number()))
+            using (var tx = new Transaction(doc, "PELBEZA - Rehost stage group " + group.Number))
             {
                 tx.Start();
                 result = ViewHelpers.ShowRehostView(doc, _plan, group, _options);
 
-                if (result.IsSelected()) tx.Commit();
+                if (result.IsSelected) tx.Commit();
                 else tx.RollBack();
             }
 
-            if (!result.IsSelected())
+            if (!result.IsSelected)
             {
-                reply.Error = result.Label();
+                reply.Error = result.Label;
                 return;
             }
 
@@ -383,19 +362,19 @@ namespace PELBEZA.UI
                 // This runs after the transaction has closed, because Revit will not change the
                 // active view of a document while it is being modified. Failures here are ignored,
                 // and the group stays staged either way.
-                var view = doc.GetElement(result.SourceId()) as View3D;
+                var view = doc.GetElement(result.SourceId) as View3D;
                 if (view != null) uidoc.ActiveView = view;
             }
             catch { }
 
             try
             {
-                uidoc.Selection.SetElementIds(group.GetElementIds());
+                uidoc.Selection.SetElementIds(group.GetElementIds);
             }
             catch { }
 
             reply.Ok = true;
-            reply.HeaderLine = group.BuildMessage(_plan.Records().Count);
+            reply.HeaderLine = group.BuildMessage(_plan.Records.Count);
             reply.HintLine = group.GetStatusText();
         }
 
@@ -485,8 +464,8 @@ namespace PELBEZA.UI
         {
             // An out-of-range index or a missing plan gives null, which Run reports as an invalid
             // group.
-            if (_plan == null || index < 0 || index >= _plan.Records().Count) return null;
-            return _plan.Records()[index];
+            if (_plan == null || index < 0 || index >= _plan.Records.Count) return null;
+            return _plan.Records[index];
         }
 
         private int RemainingCount()
@@ -541,9 +520,9 @@ namespace PELBEZA.UI
                 try { if (uidoc.ActiveView != null) _handler.PreviousViewId = uidoc.ActiveView.Id; }
                 catch { }
 
-                HeaderText.Text = plan.Records().Count == 0
+                HeaderText.Text = plan.Records.Count == 0
                     ? "Nothing to do"
-                    : plan.Records().Count + (plan.Records().Count == 1 ? " group" : " groups") + " to work through";
+                    : plan.Records.Count + (plan.Records.Count == 1 ? " group" : " groups") + " to work through";
             }
 
             _watchdog = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };

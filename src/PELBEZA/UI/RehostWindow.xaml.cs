@@ -380,17 +380,17 @@ namespace PELBEZA.UI
                     maxMm.ToString("0", System.Globalization.CultureInfo.InvariantCulture));
 
                 // A non-empty title ends the run here, and Start stays disabled.
-                if (!string.IsNullOrEmpty(Plan.Title()))
+                if (!string.IsNullOrEmpty(Plan.Title))
                 {
-                    StatusText.Text = Plan.Title();
+                    StatusText.Text = Plan.Title;
                     StartButton.IsEnabled = false;
                     return;
                 }
 
                 // The category picker should reflect what the scope actually contains.
-                if (_categories.Count == 0 && Plan.Categories().Count > 0)
+                if (_categories.Count == 0 && Plan.Categories.Count > 0)
                 {
-                    _categories = Plan.Categories();
+                    _categories = Plan.Categories;
                     ApplyDiscipline(_categories);
                     CategoryList.ItemsSource = _categories;
                 }
@@ -398,15 +398,15 @@ namespace PELBEZA.UI
                 FillGrids(Plan);
 
                 StatusText.Text = Plan.Describe();
-                if (!string.IsNullOrEmpty(Plan.Notes())) StatusText.Text += Environment.NewLine + "⚠  " + Plan.Notes();
+                if (!string.IsNullOrEmpty(Plan.Notes)) StatusText.Text += Environment.NewLine + "⚠  " + Plan.Notes;
 
-                if (Plan.Options() != null)
+                if (Plan.Options != null)
                 {
-                    StatusText.Text += Environment.NewLine + Plan.Options().Summary();
+                    StatusText.Text += Environment.NewLine + Plan.Options.BuildReport();
                 }
 
                 // Start is enabled only when the plan has at least one group.
-                StartButton.IsEnabled = Plan.Records().Count > 0;
+                StartButton.IsEnabled = Plan.Records.Count > 0;
                 StartButton.Content = RebuildCheck.IsChecked == true ? "Rebuild now" : "Start picking";
             }
             catch (Exception ex)
@@ -428,13 +428,13 @@ namespace PELBEZA.UI
         /// </summary>
         private static string NoteFor(ElementSet2 g)
         {
-            string wall = g.Items()
-                .Select(f => f.Tag())
+            string wall = g.Items
+                .Select(f => f.Tag)
                 .FirstOrDefault(n => !string.IsNullOrEmpty(n));
 
             if (!string.IsNullOrEmpty(wall)) return wall;
             // This fallback applies only when no fixture in the group gave a reason.
-            if (g.IsValid()) return "Another face was within 10 mm";
+            if (g.IsValid) return "Another face was within 10 mm";
             return "";
         }
 
@@ -442,27 +442,27 @@ namespace PELBEZA.UI
         {
             // Empty groups show a blank distance because Average throws on an empty sequence. For
             // example, offsets of 120 and 80 show as "100 mm".
-            List<RehostGroupRow> groups = plan.Records().Select(g => new RehostGroupRow
+            List<RehostGroupRow> groups = plan.Records.Select(g => new RehostGroupRow
             {
-                Step = g.Number(),
-                Target = string.IsNullOrEmpty(g.Description())
-                    ? g.Code()
-                    : g.Description() + "  →  " + g.Code(),
-                Fixtures = g.ItemCount(),
-                Source = g.Note(),
-                Distance = g.Items().Count > 0
-                    ? g.Items().Average(f => f.Offset()).ToString("N0") + " mm" : "",
+                Step = g.Number,
+                Target = string.IsNullOrEmpty(g.Description)
+                    ? g.Code
+                    : g.Description + "  →  " + g.Code,
+                Fixtures = g.ItemCount,
+                Source = g.Note,
+                Distance = g.Items.Count > 0
+                    ? g.Items.Average(f => f.Offset).ToString("N0") + " mm" : "",
                 Status = "Waiting",
                 Note = NoteFor(g),
             }).ToList();
 
             // Handed-back rows reuse the group row type. Target holds the fixture name and Status
             // holds the reason, matching the bindings of the second grid.
-            List<RehostGroupRow> hand = plan.Sections().Select(r => new RehostGroupRow
+            List<RehostGroupRow> hand = plan.Sections.Select(r => new RehostGroupRow
             {
-                Target = r.Name(),
-                Source = r.Label(),
-                Status = r.Category() + " — " + r.Kind(),
+                Target = r.Name,
+                Source = r.Label,
+                Status = r.Category + " — " + r.Kind,
             }).ToList();
 
             GroupGrid.ItemsSource = groups;
@@ -474,8 +474,8 @@ namespace PELBEZA.UI
             if (!_isInitialized || Plan == null) return;
             List<RehostGroupRow> rows = GroupGrid.SelectedItems.Cast<object>().OfType<RehostGroupRow>().ToList();
             // Rows are matched back to groups by step number.
-            _highlight = Plan.Records().Where(g => rows.Any(r => r.Step == g.Number()))
-                .SelectMany(g => g.GetElementIds()).ToList();
+            _highlight = Plan.Records.Where(g => rows.Any(r => r.Step == g.Number))
+                .SelectMany(g => g.GetElementIds).ToList();
             HighlightButton.IsEnabled = _highlight.Count > 0;
         }
 
@@ -485,8 +485,8 @@ namespace PELBEZA.UI
             List<RehostGroupRow> rows = RefusalGrid.SelectedItems.Cast<object>().OfType<RehostGroupRow>().ToList();
             // Rows are matched back by name. If two handed-back fixtures share a name, picking
             // either row highlights both.
-            _highlight = Plan.Sections().Where(r => rows.Any(row => row.Target == r.Name()))
-                .Select(r => r.ElementId()).ToList();
+            _highlight = Plan.Sections.Where(r => rows.Any(row => row.Target == r.Name))
+                .Select(r => r.ElementId).ToList();
             HighlightButton.IsEnabled = _highlight.Count > 0;
         }
 
@@ -521,13 +521,13 @@ namespace PELBEZA.UI
 
             // The number of faces in the prompt is the count of distinct source and target key
             // pairs, not the number of groups.
-            int linkCount = Plan.Records()
-                .Select(g => RehostSolver.GroupKey(ElementSelection.ToIdValue(g.SourceId()),
-                    ElementSelection.ToIdValue(g.TargetId())))
+            int linkCount = Plan.Records
+                .Select(g => RehostSolver.GroupKey(ElementSelection.ToIdValue(g.SourceId),
+                    ElementSelection.ToIdValue(g.TargetId)))
                 .Distinct().Count();
 
             MessageBoxResult confirm = MessageBox.Show(
-                "Rebuild " + Plan.GetTotalSize().ToString("N0") + " fixture(s) onto " + linkCount.ToString("N0") + " face(s)?"
+                "Rebuild " + Plan.GetTotalSize.ToString("N0") + " fixture(s) onto " + linkCount.ToString("N0") + " face(s)?"
                 + Environment.NewLine + Environment.NewLine
                 + "Each one is deleted and rebuilt, so every rebuilt fixture gets a new Element ID and any tag aimed "
                 + "at the old one is orphaned. Parameters and circuits are copied, read back, and anything that does "
@@ -547,7 +547,7 @@ namespace PELBEZA.UI
                 Mouse.OverrideCursor = null;
 
                 StatusText.Text = report.Summarize();
-                _highlight = report.Windows() > 0 ? report.FloorIds() : report.LevelIds();
+                _highlight = report.Windows > 0 ? report.FloorIds : report.LevelIds;
                 HighlightButton.IsEnabled = _highlight.Count > 0;
                 // After a rebuild, only a fresh Analyse can enable Start again.
                 StartButton.IsEnabled = false;
