@@ -18,7 +18,7 @@ namespace ElementPlacement
     /// matching elements from a document, and renames them. Each rename returns a notice instead of
     /// throwing.
     /// </summary>
-    public class CategoryMapper
+    public partial class CategoryMapper
     {
         private static readonly BuiltInCategory[] StandardCategories;
         private static readonly BuiltInCategory[] StandardAltCategories;

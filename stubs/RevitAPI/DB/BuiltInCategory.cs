@@ -90,5 +90,8 @@ namespace Autodesk.Revit.DB
         OST_FlexPipeCurvesCenterLine = -2011004,
         OST_DuctFittingCenterLine = -2011005,
         OST_PipeFittingCenterLine = -2011006,
+        OST_Furniture = -2000080,
+        OST_Stairs = -2000120,
+        OST_PipingSystem = -2008043,
     }
 }

@@ -20,5 +20,16 @@ namespace Autodesk.Revit.DB
         public bool IsSimilarType(ElementId typeId) => Document?.GetElement(typeId) is ElementType t && t.GetType() == GetType();
         public ICollection<ElementId> GetSimilarTypes() =>
             Document == null ? new List<ElementId>() : Document.AllElements.OfType<ElementType>().Where(t => t.GetType() == GetType() && t.Category?.Id == Category?.Id).Select(t => t.Id).ToList();
+        /// <summary>Renaming to a name another type of the same kind (and family) holds throws, as in Revit.</summary>
+        public override string Name
+        {
+            get => base.Name;
+            set
+            {
+                if (Document != null && value != base.Name && Document.AllElements.OfType<ElementType>().Any(t => t != this && t.GetType() == GetType() && t.Name == value && t.Category?.Id == Category?.Id && (t as FamilySymbol)?.Family == (this as FamilySymbol)?.Family))
+                    throw new Autodesk.Revit.Exceptions.ArgumentException("The name " + value + " is already in use.");
+                base.Name = value;
+            }
+        }
     }
 }
