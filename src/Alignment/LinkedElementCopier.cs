@@ -458,9 +458,9 @@ namespace Alignment
                     // label and copying continues.
                     List<XYZ> samples = LocationTransforms.SampleElementPoints(link.LinkDocument, sourceIds, 200);
                     report.Parameters = LocationTransforms.CompareDocumentPlacement(document, link.LinkDocument, transform, samples);
-                    if (report.Parameters.Succeeded && !report.Parameters.IsConsistent)
+                    if (report.Parameters.IsAligned && !report.Parameters.IsDistanceOnly)
                     {
-                        report.Labels.Add(report.Parameters.Warning);
+                        report.Labels.Add(report.Parameters.BuildDescription);
                     }
                 }
                 catch (Exception ex)
@@ -505,7 +505,7 @@ namespace Alignment
                 ? new List<ElementId>()
                 : isolatedIds.Where(id => id != null).Distinct().ToList();
             report.PassCount = isolated.Count;
-            ElementGrouper.GroupingResult grouping = ElementGrouper.GroupElements(link.LinkDocument, sourceIds, groupSize, isolated, splitLimit);
+            CadWallImport.ElementGrouper.GroupingResult grouping = CadWallImport.ElementGrouper.GroupElements(link.LinkDocument, sourceIds, groupSize, isolated, splitLimit);
             // SkippedCount receives the number of batches. ProcessedCount and TotalCount receive
             // the grouping's split figures.
             report.SkippedCount = grouping.Groups.Count;
@@ -774,9 +774,9 @@ namespace Alignment
                     try
                     {
                         report.Mapping = new TypeSwapper().SwapElementTypes(document, link.LinkDocument, pairs, report.ElementIds);
-                        if (!string.IsNullOrEmpty(report.Mapping.ErrorMessage))
+                        if (!string.IsNullOrEmpty(report.Mapping.ErrorMessage()))
                         {
-                            report.Labels.Add(StringTable.CachedString2055() + report.Mapping.ErrorMessage);
+                            report.Labels.Add(StringTable.CachedString2055() + report.Mapping.ErrorMessage());
                         }
                     }
                     catch (Exception ex)
@@ -875,17 +875,17 @@ namespace Alignment
                 {
                     try
                     {
-                        var parameterStats = new ElementStats().Collect(document, report.ElementIds);
-                        report.Updated = parameterStats.Checked;
-                        report.Created = parameterStats.Adjusted;
-                        foreach (KeyValuePair<string, int> pair in parameterStats.CountsByCategory)
+                        var parameterStats = new ElementStats().HostToModelLevels(document, report.ElementIds);
+                        report.Updated = parameterStats.ScannedCount;
+                        report.Created = parameterStats.HostedCount;
+                        foreach (KeyValuePair<string, int> pair in parameterStats.LevelCounts)
                         {
                             report.ColumnAliases[pair.Key] = pair.Value;
                         }
-                        if (parameterStats.MismatchCount > 0)
+                        if (parameterStats.UnhandledCount > 0)
                         {
-                            report.Labels.Add(parameterStats.MismatchCount.ToString(StringTable.CachedString955()) + StringTable.CachedString2059() + StringTable.CachedString2060()
-                                + string.Join(StringTable.CachedString1875(), parameterStats.MismatchesByName
+                            report.Labels.Add(parameterStats.UnhandledCount.ToString(StringTable.CachedString955()) + StringTable.CachedString2059() + StringTable.CachedString2060()
+                                + string.Join(StringTable.CachedString1875(), parameterStats.UnhandledCategoryCounts
                                     .OrderByDescending(pair => pair.Value)
                                     .Select(pair => pair.Key + StringTable.GetStringAt1420() + pair.Value.ToString(StringTable.CachedString955()))));
                         }
@@ -1150,7 +1150,7 @@ namespace Alignment
                 try
                 {
                     // Compares against every requested source, not only the copied ones.
-                    report.Project = RoutingComparison.CompareDocuments(document, link.LinkDocument, sourceIds);
+                    report.Settings = RoutingComparison.CompareDocuments(document, link.LinkDocument, sourceIds);
                 }
                 catch (Exception ex)
                 {
@@ -1160,7 +1160,7 @@ namespace Alignment
                 {
                     if (report.Options != null && report.Options.Records.Count > 0)
                     {
-                        report.Dimensions = DimensionCreator.CreateDimensions(report.Options.Records, siteTransform, 5d, 8, 40);
+                        report.Families = DimensionCreator.CreateDimensions(report.Options.Records, siteTransform, 5d, 8, 40);
                     }
                 }
                 catch (Exception ex)
@@ -1192,7 +1192,7 @@ namespace Alignment
                             {
                             }
                         }
-                        report.Families = ConnectionAnalyzer.BuildReport(
+                        report.Project = ConnectionAnalyzer.BuildReport(
                             ConnectionAnalyzer.FindConnectedPairs(link.LinkDocument, sourceIds, transform),
                             ConnectionAnalyzer.FindConnectedPairs(document, targets, Transform.Identity),
                             matched);

@@ -83,105 +83,105 @@ namespace CadWallImport
             text.AppendLine();
             text.AppendLine(StringTable.CachedString1122());
             text.AppendLine(StringTable.CachedString1123());
-            text.AppendLine(StringTable.CachedString1124() + (state.IsValid() ? StringTable.CachedString1017() : StringTable.CachedString1125()));
-            text.AppendLine(StringTable.CachedString1126() + state.ScanIndex().ToString(intFormat));
-            text.AppendLine(StringTable.CachedString1127() + state.RetryCount().ToString(intFormat));
-            if (state.SkippedCount() > 0)
+            text.AppendLine(StringTable.CachedString1124() + (state.IsValid ? StringTable.CachedString1017() : StringTable.CachedString1125()));
+            text.AppendLine(StringTable.CachedString1126() + state.ScanIndex.ToString(intFormat));
+            text.AppendLine(StringTable.CachedString1127() + state.RetryCount.ToString(intFormat));
+            if (state.SkippedCount > 0)
             {
-                text.AppendLine(StringTable.CachedString1128() + state.SkippedCount().ToString(intFormat) + (string.IsNullOrEmpty(state.SourcePath()) ? StringTable.EmptyText() : StringTable.CachedString1129() + state.SourcePath()));
-                if (state.ProcessedCount() > 0)
+                text.AppendLine(StringTable.CachedString1128() + state.SkippedCount.ToString(intFormat) + (string.IsNullOrEmpty(state.SourcePath) ? StringTable.EmptyText() : StringTable.CachedString1129() + state.SourcePath));
+                if (state.ProcessedCount > 0)
                 {
                     text.AppendLine(
-                        StringTable.CachedString1130() + state.ProcessedCount().ToString(intFormat) + StringTable.CachedString1131() + state.TotalCount().ToString(intFormat) +
+                        StringTable.CachedString1130() + state.ProcessedCount.ToString(intFormat) + StringTable.CachedString1131() + state.TotalCount.ToString(intFormat) +
                         StringTable.CachedString1132());
                 }
 
-                if (state.ErrorCount() > 0)
+                if (state.ErrorCount > 0)
                 {
                     text.AppendLine(
-                        StringTable.CachedString1133() + state.ErrorCount().ToString(intFormat) + StringTable.CachedString1134() + state.WarningCount().ToString(intFormat) + StringTable.CachedString1135());
+                        StringTable.CachedString1133() + state.ErrorCount.ToString(intFormat) + StringTable.CachedString1134() + state.WarningCount.ToString(intFormat) + StringTable.CachedString1135());
                 }
 
-                if (state.FailCount() > 0)
+                if (state.FailCount > 0)
                 {
-                    text.AppendLine(StringTable.CachedString1136() + state.FailCount().ToString(intFormat) + StringTable.CachedString1137() + StringTable.CachedString1138());
+                    text.AppendLine(StringTable.CachedString1136() + state.FailCount.ToString(intFormat) + StringTable.CachedString1137() + StringTable.CachedString1138());
                 }
             }
 
             text.AppendLine();
             // Inside this block, comparison is non-null and has processed at least one element, so
             // the calls below on it need no null checks.
-            if (state.IsValid() && state.Options() != null && state.Options().ProcessedCount() > 0)
+            if (state.IsValid && state.Options != null && state.Options.ProcessedCount > 0)
             {
-                ElementComparer.ComparisonReport comparison = state.Options();
+                ElementComparer.ComparisonReport comparison = state.Options;
                 text.AppendLine(StringTable.CachedString1139());
                 text.AppendLine(StringTable.CachedString1140());
-                text.AppendLine(comparison.IsUnchanged() ? StringTable.CachedString1142() : StringTable.CachedString1141());
+                text.AppendLine(comparison.IsUnchanged ? StringTable.CachedString1142() : StringTable.CachedString1141());
                 text.AppendLine();
-                text.AppendLine(StringTable.CachedString1143() + comparison.ProcessedCount().ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1144() + 1d.ToString(doubleFormat) + StringTable.CachedString1145() + comparison.UnchangedCount().ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1146() + comparison.MovedCount().ToString(intFormat) + StringTable.CachedString1147() + comparison.MaxAlongRun().ToString(doubleFormat) + StringTable.StringAt644());
-                if (state.UniqueIds().Count > 0)
+                text.AppendLine(StringTable.CachedString1143() + comparison.ProcessedCount.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1144() + 1d.ToString(doubleFormat) + StringTable.CachedString1145() + comparison.UnchangedCount.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1146() + comparison.MovedCount.ToString(intFormat) + StringTable.CachedString1147() + comparison.MaxAlongRun.ToString(doubleFormat) + StringTable.StringAt644());
+                if (state.UniqueIds.Count > 0)
                 {
                     var allowedMoved = 0;
                     // Records can be null or empty even when moves were counted. In that case
                     // allowedMoved stays 0 and the else branch prints the count of unique ids
                     // instead.
-                    if (comparison.Records() != null && comparison.Records().Count > 0)
+                    if (comparison.Records != null && comparison.Records.Count > 0)
                     {
                         // Ids are converted with ElementSelection.ToIdValue so they compare
                         // against record.TypeKey() as longs. Only records of the one change kind
                         // checked below are counted.
-                        var allowedIds = new HashSet<long>(state.UniqueIds().Select(id => ElementSelection.ToIdValue(id)));
-                        allowedMoved = comparison.Records()
-                            .Count(record => record.ChangeKind() == StringTable.CachedString972() && allowedIds.Contains(record.TypeKey()));
+                        var allowedIds = new HashSet<long>(state.UniqueIds.Select(id => ElementSelection.ToIdValue(id)));
+                        allowedMoved = comparison.Records
+                            .Count(record => record.ChangeKind == StringTable.CachedString972() && allowedIds.Contains(record.TypeKey));
                     }
 
                     if (allowedMoved > 0)
                     {
                         // The second number is the moves that were not in the allowed set. For
                         // example, 12 moved with 9 allowed prints 9 and 3.
-                        text.AppendLine(StringTable.CachedString1148() + allowedMoved.ToString(intFormat) + StringTable.CachedString1149() + (comparison.MovedCount() - allowedMoved).ToString(intFormat) + StringTable.CachedString1150());
+                        text.AppendLine(StringTable.CachedString1148() + allowedMoved.ToString(intFormat) + StringTable.CachedString1149() + (comparison.MovedCount - allowedMoved).ToString(intFormat) + StringTable.CachedString1150());
                     }
                     else
                     {
-                        text.AppendLine(StringTable.CachedString1151() + state.UniqueIds().Count.ToString(intFormat) + StringTable.CachedString1152());
+                        text.AppendLine(StringTable.CachedString1151() + state.UniqueIds.Count.ToString(intFormat) + StringTable.CachedString1152());
                     }
                 }
 
-                text.AppendLine(StringTable.CachedString1153() + comparison.LargeMoveCount().ToString(intFormat) + StringTable.CachedString1147() + comparison.MaxLargeMove().ToString(intFormat) + StringTable.CachedString1154());
-                text.AppendLine(StringTable.CachedString1155() + comparison.MaxMoveDistance().ToString(doubleFormat) + StringTable.CachedString1156() + StringTable.CachedString1157());
+                text.AppendLine(StringTable.CachedString1153() + comparison.LargeMoveCount.ToString(intFormat) + StringTable.CachedString1147() + comparison.MaxLargeMove.ToString(intFormat) + StringTable.CachedString1154());
+                text.AppendLine(StringTable.CachedString1155() + comparison.MaxMoveDistance.ToString(doubleFormat) + StringTable.CachedString1156() + StringTable.CachedString1157());
                 // The vertical-shift line appears only when the largest vertical shift exceeds the
                 // largest move distance by more than 1. A shift equal to the distance plus 1 is
                 // not reported.
-                if (comparison.MaxVerticalShift() > comparison.MaxMoveDistance() + 1d)
+                if (comparison.MaxVerticalShift > comparison.MaxMoveDistance + 1d)
                 {
-                    text.AppendLine(StringTable.CachedString1158() + comparison.MaxVerticalShift().ToString(doubleFormat) + StringTable.CachedString1156() + StringTable.CachedString1159() + comparison.SlopeChangedCount().ToString(intFormat) + StringTable.CachedString1160());
+                    text.AppendLine(StringTable.CachedString1158() + comparison.MaxVerticalShift.ToString(doubleFormat) + StringTable.CachedString1156() + StringTable.CachedString1159() + comparison.SlopeChangedCount.ToString(intFormat) + StringTable.CachedString1160());
                 }
 
                 // This prints when either the largest slope difference is above 1 or at least one
                 // slope changed sign. The sign-flip suffix appears only in the second case.
-                if (comparison.MaxSlopeDifference() > 1d || comparison.SlopeSignCount() > 0)
+                if (comparison.MaxSlopeDifference > 1d || comparison.SlopeSignCount > 0)
                 {
-                    text.AppendLine(StringTable.CachedString1161() + comparison.MaxSlopeDifference().ToString(doubleFormat) + StringTable.StringAt644() + (comparison.SlopeSignCount() > 0 ? StringTable.CachedString1162() + comparison.SlopeSignCount().ToString(intFormat) + StringTable.CachedString1163() : StringTable.EmptyText()));
+                    text.AppendLine(StringTable.CachedString1161() + comparison.MaxSlopeDifference.ToString(doubleFormat) + StringTable.StringAt644() + (comparison.SlopeSignCount > 0 ? StringTable.CachedString1162() + comparison.SlopeSignCount.ToString(intFormat) + StringTable.CachedString1163() : StringTable.EmptyText()));
                     text.AppendLine(StringTable.CachedString1164());
                     text.AppendLine(StringTable.CachedString1165());
                     text.AppendLine(StringTable.CachedString1166());
                 }
 
-                if (comparison.ParamChangedCount() > 0 || comparison.LabelChangedCount() > 0)
+                if (comparison.ParamChangedCount > 0 || comparison.LabelChangedCount > 0)
                 {
                     text.AppendLine();
-                    text.AppendLine(StringTable.CachedString1167() + comparison.ParamChangedCount().ToString(intFormat) + StringTable.CachedString1147() + comparison.MaxParamDifference().ToString(intFormat) + StringTable.CachedString1168());
-                    if (comparison.LabelChangedCount() > 0)
+                    text.AppendLine(StringTable.CachedString1167() + comparison.ParamChangedCount.ToString(intFormat) + StringTable.CachedString1147() + comparison.MaxParamDifference.ToString(intFormat) + StringTable.CachedString1168());
+                    if (comparison.LabelChangedCount > 0)
                     {
-                        text.AppendLine(StringTable.CachedString1169() + comparison.LabelChangedCount().ToString(intFormat));
+                        text.AppendLine(StringTable.CachedString1169() + comparison.LabelChangedCount.ToString(intFormat));
                     }
 
                     // Cursor is printed only when positive, so a zero value leaves no line.
-                    if (state.Cursor() > 0)
+                    if (state.Cursor > 0)
                     {
-                        text.AppendLine(StringTable.CachedString1170() + state.Cursor().ToString(intFormat));
+                        text.AppendLine(StringTable.CachedString1170() + state.Cursor.ToString(intFormat));
                     }
 
                     text.AppendLine(StringTable.CachedString1171());
@@ -189,16 +189,16 @@ namespace CadWallImport
                     text.AppendLine(StringTable.CachedString1173());
                     text.AppendLine(StringTable.CachedString1174());
                     text.AppendLine(StringTable.CachedString1175());
-                    foreach (var line in comparison.ParameterLog())
+                    foreach (var line in comparison.ParameterLog)
                     {
                         text.AppendLine(StringTable.CachedString1176() + line);
                     }
                 }
 
                 // A connection summary with no source connections is treated as absent.
-                if (state.Project() != null && state.Project().SourceCount > 0)
+                if (state.Project != null && state.Project.SourceCount > 0)
                 {
-                    ConnectionAnalyzer.ConnectionSummary connections = state.Project();
+                    ConnectionAnalyzer.ConnectionSummary connections = state.Project;
                     text.AppendLine();
                     text.AppendLine(
                         StringTable.CachedString1177() + connections.SourceCount.ToString(intFormat) + StringTable.CachedString1178() + connections.ExistingCount.ToString(intFormat) + StringTable.CachedString1179());
@@ -246,28 +246,28 @@ namespace CadWallImport
                         text.AppendLine(StringTable.CachedString1187() + record.FromElementId + StringTable.CachedString1188() + record.FromConnectedId + StringTable.CachedString1189() + record.FromCategory + StringTable.StringAt698() + record.FromSize + (string.IsNullOrEmpty(record.ExistingFromSize) || record.ExistingFromSize == record.FromSize ? StringTable.EmptyText() : StringTable.CachedString1190() + record.ExistingFromSize) + StringTable.CachedString716() + record.FromLabel + StringTable.CachedString1191() + StringTable.CachedString1192() + record.ToElementId + StringTable.CachedString1188() + record.ToConnectedId + StringTable.CachedString1189() + record.ToCategory + StringTable.StringAt698() + record.ToSize + (string.IsNullOrEmpty(record.ExistingToSize) || record.ExistingToSize == record.ToSize ? StringTable.EmptyText() : StringTable.CachedString1190() + record.ExistingToSize) + StringTable.CachedString716() + record.ToLabel + StringTable.CachedString1193() + record.StatusMessage);
                     }
 
-                    if (!string.IsNullOrEmpty(state.ProjectName()))
+                    if (!string.IsNullOrEmpty(state.ProjectName))
                     {
-                        text.AppendLine(StringTable.CachedString1194() + state.ProjectName());
+                        text.AppendLine(StringTable.CachedString1194() + state.ProjectName);
                     }
                 }
 
-                if (state.Mapping() != null)
+                if (state.Mapping != null)
                 {
                     // The swap block appears only when there was at least one candidate or one
                     // swap. Skipped, missing, locked and failed lines each appear only when
                     // non-zero.
-                    if (state.Mapping().CandidateCount() > 0 ||
-                        state.Mapping().SwappedCount() > 0)
+                    if (state.Mapping.MismatchCount() > 0 ||
+                        state.Mapping.SwappedCount() > 0)
                     {
-                        TypeSwapper.SwapReport swaps = state.Mapping();
+                        TypeSwapper.SwapReport swaps = state.Mapping;
                         text.AppendLine();
                         text.AppendLine(
-                            StringTable.CachedString1195() + swaps.SwappedCount().ToString(intFormat) + StringTable.StringAt661() + swaps.CandidateCount().ToString(intFormat) + StringTable.CachedString1196());
-                        if (swaps.SkippedCount() > 0)
+                            StringTable.CachedString1195() + swaps.SwappedCount().ToString(intFormat) + StringTable.StringAt661() + swaps.MismatchCount().ToString(intFormat) + StringTable.CachedString1196());
+                        if (swaps.InvalidTypeCount() > 0)
                         {
                             text.AppendLine(
-                                StringTable.CachedString1197() + swaps.SkippedCount().ToString(intFormat) + StringTable.CachedString1198() +
+                                StringTable.CachedString1197() + swaps.InvalidTypeCount().ToString(intFormat) + StringTable.CachedString1198() +
                                 StringTable.CachedString1199());
                         }
 
@@ -276,9 +276,9 @@ namespace CadWallImport
                             text.AppendLine(StringTable.CachedString1200() + swaps.MissingTypeCount().ToString(intFormat));
                         }
 
-                        if (swaps.LockedCount() > 0)
+                        if (swaps.RolledBackCount() > 0)
                         {
-                            text.AppendLine(StringTable.CachedString1201() + swaps.LockedCount().ToString(intFormat));
+                            text.AppendLine(StringTable.CachedString1201() + swaps.RolledBackCount().ToString(intFormat));
                         }
 
                         if (swaps.FailedCount() > 0)
@@ -306,26 +306,26 @@ namespace CadWallImport
                     }
                 }
 
-                if (state.Parameters() != null)
+                if (state.Parameters != null)
                 {
                     text.AppendLine();
                     text.AppendLine(StringTable.CachedString1207());
-                    text.AppendLine(StringTable.CachedString784() + state.Parameters().Summary());
+                    text.AppendLine(StringTable.CachedString784() + state.Parameters.BuildDescription);
                     // The offset lines appear only when adjustments exist. The skew lines need
                     // skewed runs as well.
-                    if (state.Parameters().HasAdjustments())
+                    if (state.Parameters.HasDifferences)
                     {
-                        if (state.Parameters().HasSkewedRuns())
+                        if (state.Parameters.AngleDegrees > LocationTransforms.CoordinateComparison.MaxAngleTolerance)
                         {
                             text.AppendLine(
-                                StringTable.CachedString1208() + state.Parameters().MaxSkewAngle().ToString(StringTable.CachedString1209()) + StringTable.StringAt644() + StringTable.CachedString1210() + state.Parameters().SkewedCount().ToString(intFormat) + StringTable.CachedString1211());
+                                StringTable.CachedString1208() + state.Parameters.AngleDegrees.ToString(StringTable.CachedString1209()) + StringTable.StringAt644() + StringTable.CachedString1210() + state.Parameters.PointCount.ToString(intFormat) + StringTable.CachedString1211());
                             text.AppendLine(StringTable.CachedString1212());
                             text.AppendLine(StringTable.CachedString1213());
                             text.AppendLine(StringTable.CachedString1214());
                         }
 
                         text.AppendLine(
-                            StringTable.CachedString1215() + state.Parameters().MaxOffset().ToString(StringTable.CachedString1209()) + StringTable.StringAt644() + StringTable.CachedString1216() + state.Parameters().OffsetRatio().ToString(StringTable.CachedString1217()) + StringTable.CachedString1218());
+                            StringTable.CachedString1215() + state.Parameters.MaxDeviation.ToString(StringTable.CachedString1209()) + StringTable.StringAt644() + StringTable.CachedString1216() + state.Parameters.DistanceMm.ToString(StringTable.CachedString1217()) + StringTable.CachedString1218());
                         text.AppendLine(StringTable.CachedString1219());
                         text.AppendLine(StringTable.CachedString1220());
                         text.AppendLine(StringTable.CachedString1221());
@@ -333,21 +333,21 @@ namespace CadWallImport
                 }
 
                 // A routing result with no entries is skipped like a null one.
-                if (state.Settings() != null && state.Settings().Entries.Count > 0)
+                if (state.Settings != null && state.Settings.Entries.Count > 0)
                 {
-                    RoutingComparison.ComparisonResult routing = state.Settings();
+                    RoutingComparison.ComparisonResult routing = state.Settings;
                     text.AppendLine();
                     text.AppendLine(StringTable.CachedString1222());
                     // The instance total suffix is left off when the total is zero or negative.
-                    text.AppendLine(StringTable.CachedString1223() + routing.MatchedCount().ToString(intFormat) + (routing.TotalInstances() <= 0 ? StringTable.EmptyText() : StringTable.CachedString1224() + routing.TotalInstances().ToString(intFormat) + StringTable.CachedString1225()));
-                    text.AppendLine(StringTable.CachedString1226() + routing.UnmatchedCount().ToString(intFormat));
-                    text.AppendLine(StringTable.CachedString1227() + routing.MismatchedCount().ToString(intFormat) + StringTable.CachedString1198() + StringTable.CachedString1228());
-                    text.AppendLine(StringTable.CachedString784() + routing.Summary());
+                    text.AppendLine(StringTable.CachedString1223() + routing.MatchedCount.ToString(intFormat) + (routing.TotalInstances <= 0 ? StringTable.EmptyText() : StringTable.CachedString1224() + routing.TotalInstances.ToString(intFormat) + StringTable.CachedString1225()));
+                    text.AppendLine(StringTable.CachedString1226() + routing.UnmatchedCount.ToString(intFormat));
+                    text.AppendLine(StringTable.CachedString1227() + routing.MismatchedCount.ToString(intFormat) + StringTable.CachedString1198() + StringTable.CachedString1228());
+                    text.AppendLine(StringTable.CachedString784() + routing.Summary);
                     // At most 10 matched types with warnings are listed, most instances first,
                     // each with up to 6 warnings. Unmatched types follow, the first 6 in entry
                     // order.
                     foreach (RoutingComparison.TypeComparison entry in routing.Entries
-                                .Where(item => item.IsMatched && item.HasWarnings())
+                                .Where(item => item.IsMatched && item.HasWarnings)
                                 .OrderByDescending(item => item.InstanceCount)
                                 .Take(10))
                     {
@@ -366,10 +366,10 @@ namespace CadWallImport
                     }
                 }
 
-                if (comparison.TopMessages().Count > 0)
+                if (comparison.TopMessages.Count > 0)
                 {
                     text.AppendLine(StringTable.CachedString1234());
-                    foreach (string message in comparison.TopMessages())
+                    foreach (string message in comparison.TopMessages)
                     {
                         text.AppendLine(StringTable.CachedString1176() + message);
                     }
@@ -377,34 +377,34 @@ namespace CadWallImport
 
                 // Epoch controls whether the suffix appears, but the suffix prints Anchor and
                 // Mark, not Epoch.
-                text.AppendLine(StringTable.CachedString1235() + comparison.AddedCount().ToString(intFormat) + (state.Epoch() <= 0 ? StringTable.EmptyText() : StringTable.CachedString1162() + state.Anchor().ToString(intFormat) + StringTable.CachedString1236() + StringTable.CachedString1237() + state.Mark().ToString(intFormat)));
-                if (state.Alpha() > 0)
+                text.AppendLine(StringTable.CachedString1235() + comparison.AddedCount.ToString(intFormat) + (state.Epoch <= 0 ? StringTable.EmptyText() : StringTable.CachedString1162() + state.Anchor.ToString(intFormat) + StringTable.CachedString1236() + StringTable.CachedString1237() + state.Mark.ToString(intFormat)));
+                if (state.Alpha > 0)
                 {
-                    text.AppendLine(StringTable.CachedString1238() + state.Alpha().ToString(intFormat) + StringTable.CachedString1198() + StringTable.CachedString1239());
+                    text.AppendLine(StringTable.CachedString1238() + state.Alpha.ToString(intFormat) + StringTable.CachedString1198() + StringTable.CachedString1239());
                 }
 
-                text.AppendLine(StringTable.CachedString1240() + comparison.NoLocationCount().ToString(intFormat) + StringTable.CachedString1241());
-                text.AppendLine(StringTable.CachedString1242() + comparison.UnmatchedCount().ToString(intFormat) + StringTable.CachedString1243());
+                text.AppendLine(StringTable.CachedString1240() + comparison.NoLocationCount.ToString(intFormat) + StringTable.CachedString1241());
+                text.AppendLine(StringTable.CachedString1242() + comparison.UnmatchedCount.ToString(intFormat) + StringTable.CachedString1243());
                 // This block opens when either Tag or Bits is positive. Inside it, Marker, Kind
                 // and Bits each print only when positive.
-                if (state.Tag() > 0 || state.Bits() > 0)
+                if (state.Tag > 0 || state.Bits > 0)
                 {
                     text.AppendLine();
                     text.AppendLine(
-                        StringTable.CachedString1244() + state.Tag().ToString(intFormat) + StringTable.CachedString1210() + state.Code().ToString(intFormat) + StringTable.CachedString1245() + state.Mode().ToString(intFormat) + StringTable.CachedString1246());
-                    if (state.Marker() > 0)
+                        StringTable.CachedString1244() + state.Tag.ToString(intFormat) + StringTable.CachedString1210() + state.Code.ToString(intFormat) + StringTable.CachedString1245() + state.Mode.ToString(intFormat) + StringTable.CachedString1246());
+                    if (state.Marker > 0)
                     {
-                        text.AppendLine(StringTable.CachedString1247() + state.Marker().ToString(intFormat));
+                        text.AppendLine(StringTable.CachedString1247() + state.Marker.ToString(intFormat));
                     }
 
-                    if (state.Kind() > 0)
+                    if (state.Kind > 0)
                     {
-                        text.AppendLine(StringTable.CachedString1248() + state.Kind().ToString(intFormat));
+                        text.AppendLine(StringTable.CachedString1248() + state.Kind.ToString(intFormat));
                     }
 
-                    if (state.Bits() > 0)
+                    if (state.Bits > 0)
                     {
-                        text.AppendLine(StringTable.CachedString1249() + state.Bits().ToString(intFormat));
+                        text.AppendLine(StringTable.CachedString1249() + state.Bits.ToString(intFormat));
                     }
 
                     text.AppendLine(StringTable.CachedString1250());
@@ -415,46 +415,46 @@ namespace CadWallImport
                     text.AppendLine(StringTable.CachedString1255());
                     text.AppendLine(StringTable.CachedString1256());
                     text.AppendLine(StringTable.CachedString1257());
-                    AppendCounts(text, StringTable.CachedString1258(), state.RenameMap());
+                    AppendCounts(text, StringTable.CachedString1258(), state.RenameMap);
                     // At most 20 warnings are listed. With 27 warnings, 20 are printed and the
                     // next line reports 7 of 27.
-                    foreach (string warning in state.Warnings().Take(20))
+                    foreach (string warning in state.Warnings.Take(20))
                     {
                         text.AppendLine(StringTable.CachedString1176() + warning);
                     }
 
-                    if (state.Warnings().Count > 20)
+                    if (state.Warnings.Count > 20)
                     {
                         text.AppendLine(
-                            StringTable.CachedString1259() + (state.Warnings().Count - 20).ToString(intFormat) + StringTable.CachedString1260() + state.Warnings().Count.ToString(intFormat));
+                            StringTable.CachedString1259() + (state.Warnings.Count - 20).ToString(intFormat) + StringTable.CachedString1260() + state.Warnings.Count.ToString(intFormat));
                     }
                 }
 
-                AppendCounts(text, StringTable.CachedString1261(), comparison.ParameterNameCounts());
-                AppendCounts(text, StringTable.CachedString1262(), comparison.MovedCategoryCounts());
-                if (comparison.LargeMoveLines().Count > 0)
+                AppendCounts(text, StringTable.CachedString1261(), comparison.ParameterNameCounts);
+                AppendCounts(text, StringTable.CachedString1262(), comparison.MovedCategoryCounts);
+                if (comparison.LargeMoveLines.Count > 0)
                 {
                     text.AppendLine(StringTable.CachedString1263());
-                    foreach (string line in comparison.LargeMoveLines())
+                    foreach (string line in comparison.LargeMoveLines)
                     {
                         text.AppendLine(StringTable.CachedString1176() + line);
                     }
                 }
 
-                if (comparison.MovedLines().Count > 0)
+                if (comparison.MovedLines.Count > 0)
                 {
                     text.AppendLine(StringTable.CachedString1264());
-                    foreach (string line in comparison.MovedLines())
+                    foreach (string line in comparison.MovedLines)
                     {
                         text.AppendLine(StringTable.CachedString1176() + line);
                     }
                 }
 
-                AppendCounts(text, StringTable.CachedString1265(), comparison.LargeMoveCategoryCounts());
-                if (comparison.SlopeLines().Count > 0)
+                AppendCounts(text, StringTable.CachedString1265(), comparison.LargeMoveCategoryCounts);
+                if (comparison.SlopeLines.Count > 0)
                 {
                     text.AppendLine(StringTable.CachedString1266());
-                    foreach (string line in comparison.SlopeLines())
+                    foreach (string line in comparison.SlopeLines)
                     {
                         text.AppendLine(StringTable.CachedString1176() + line);
                     }
@@ -464,22 +464,22 @@ namespace CadWallImport
                 text.AppendLine(StringTable.CachedString1267());
                 // SignFlipped chooses between a single summary line and the full parameter
                 // breakdown.
-                if (!comparison.SignFlipped())
+                if (!comparison.SignFlipped)
                 {
                     text.AppendLine(StringTable.CachedString1268());
                 }
                 else
                 {
-                    text.AppendLine(StringTable.CachedString1269() + comparison.ComparedCount().ToString(intFormat));
-                    text.AppendLine(StringTable.CachedString1270() + comparison.ParameterLogCount().ToString(intFormat));
-                    text.AppendLine(StringTable.CachedString1271() + comparison.ElementsWithParamChanges().ToString(intFormat));
+                    text.AppendLine(StringTable.CachedString1269() + comparison.ComparedCount.ToString(intFormat));
+                    text.AppendLine(StringTable.CachedString1270() + comparison.ParameterLogCount.ToString(intFormat));
+                    text.AppendLine(StringTable.CachedString1271() + comparison.ElementsWithParamChanges.ToString(intFormat));
                     text.AppendLine(StringTable.CachedString1272());
                     text.AppendLine(StringTable.CachedString1273());
-                    AppendCounts(text, StringTable.CachedString1274(), comparison.ParameterChangeTallies());
-                    if (comparison.ParameterLines().Count > 0)
+                    AppendCounts(text, StringTable.CachedString1274(), comparison.ParameterChangeTallies);
+                    if (comparison.ParameterLines.Count > 0)
                     {
                         text.AppendLine(StringTable.CachedString1275());
-                        foreach (string line in comparison.ParameterLines())
+                        foreach (string line in comparison.ParameterLines)
                         {
                             text.AppendLine(StringTable.CachedString1276() + line);
                         }
@@ -491,102 +491,102 @@ namespace CadWallImport
 
             // This block depends only on IsValid, not on Options, so it is written even when the
             // comparison block above was skipped.
-            if (state.IsValid())
+            if (state.IsValid)
             {
                 text.AppendLine(StringTable.CachedString1277());
                 text.AppendLine(StringTable.CachedString1278());
-                text.AppendLine(StringTable.CachedString1279() + state.Zeta().ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1280() + state.Eta().ToString(intFormat) + StringTable.CachedString1281());
-                text.AppendLine(StringTable.CachedString1282() + state.Theta().ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1283() + state.Phase().ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1279() + state.Zeta.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1280() + state.Eta.ToString(intFormat) + StringTable.CachedString1281());
+                text.AppendLine(StringTable.CachedString1282() + state.Theta.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1283() + state.Phase.ToString(intFormat));
                 text.AppendLine(
-                    StringTable.CachedString1284() + state.Step().ToString(intFormat) + StringTable.CachedString1147() + state.Scale().ToString(intFormat) + StringTable.StringAt644());
-                text.AppendLine(StringTable.CachedString1285() + state.Batch().ToString(intFormat) + StringTable.CachedString1198() + StringTable.CachedString1286());
-                text.AppendLine(StringTable.CachedString1287() + state.Chunk().ToString(intFormat));
+                    StringTable.CachedString1284() + state.Step.ToString(intFormat) + StringTable.CachedString1147() + state.Scale.ToString(intFormat) + StringTable.StringAt644());
+                text.AppendLine(StringTable.CachedString1285() + state.Batch.ToString(intFormat) + StringTable.CachedString1198() + StringTable.CachedString1286());
+                text.AppendLine(StringTable.CachedString1287() + state.Chunk.ToString(intFormat));
                 // Printed when either Slot or Tier is positive. The first value is Batch minus
                 // Slot; for example, a Batch of 50 with a Slot of 8 prints 42.
-                if (state.Slot() > 0 || state.Tier() > 0)
+                if (state.Slot > 0 || state.Tier > 0)
                 {
-                    text.AppendLine(StringTable.CachedString1288() + (state.Batch() - state.Slot()).ToString(intFormat));
+                    text.AppendLine(StringTable.CachedString1288() + (state.Batch - state.Slot).ToString(intFormat));
                     text.AppendLine(
-                        StringTable.CachedString1289() + state.Slot().ToString(intFormat) + StringTable.CachedString1210() + state.Bucket().ToString(intFormat) +
+                        StringTable.CachedString1289() + state.Slot.ToString(intFormat) + StringTable.CachedString1210() + state.Bucket.ToString(intFormat) +
                         StringTable.CachedString1290());
-                    if (state.Tier() > 0)
+                    if (state.Tier > 0)
                     {
-                        text.AppendLine(StringTable.CachedString1291() + state.Tier().ToString(intFormat));
+                        text.AppendLine(StringTable.CachedString1291() + state.Tier.ToString(intFormat));
                     }
                 }
 
-                if (state.Queue() > 0)
+                if (state.Queue > 0)
                 {
-                    text.AppendLine(StringTable.CachedString1292() + state.Queue().ToString(intFormat) + StringTable.CachedString1293());
+                    text.AppendLine(StringTable.CachedString1292() + state.Queue.ToString(intFormat) + StringTable.CachedString1293());
                 }
 
-                if (state.Group() > 0)
+                if (state.Group > 0)
                 {
                     text.AppendLine();
                     // Step is printed again here, the same value as in the line above.
                     text.AppendLine(
-                        StringTable.CachedString1294() + state.Group().ToString(intFormat) + StringTable.CachedString1295() + StringTable.CachedString1296() + state.Step().ToString(intFormat) + StringTable.CachedString1297());
-                    text.AppendLine(StringTable.CachedString1298() + state.Cluster().ToString(intFormat));
-                    if (state.Lane() > 0)
+                        StringTable.CachedString1294() + state.Group.ToString(intFormat) + StringTable.CachedString1295() + StringTable.CachedString1296() + state.Step.ToString(intFormat) + StringTable.CachedString1297());
+                    text.AppendLine(StringTable.CachedString1298() + state.Cluster.ToString(intFormat));
+                    if (state.Lane > 0)
                     {
-                        text.AppendLine(StringTable.CachedString1299() + state.Lane().ToString(intFormat) + StringTable.CachedString1198() + StringTable.CachedString1300());
+                        text.AppendLine(StringTable.CachedString1299() + state.Lane.ToString(intFormat) + StringTable.CachedString1198() + StringTable.CachedString1300());
                     }
 
-                    if (state.Pool() > 0)
+                    if (state.Pool > 0)
                     {
-                        text.AppendLine(StringTable.CachedString1291() + state.Pool().ToString(intFormat));
+                        text.AppendLine(StringTable.CachedString1291() + state.Pool.ToString(intFormat));
                     }
 
                     text.AppendLine(StringTable.CachedString1301());
                 }
 
-                AppendCounts(text, StringTable.CachedString1302(), state.Counters());
-                if (state.Notes().Count > 0)
+                AppendCounts(text, StringTable.CachedString1302(), state.Counters);
+                if (state.Notes.Count > 0)
                 {
                     text.AppendLine(StringTable.CachedString1303());
-                    foreach (string note in state.Notes())
+                    foreach (string note in state.Notes)
                     {
                         text.AppendLine(StringTable.CachedString1176() + note);
                     }
                 }
 
                 text.AppendLine();
-                text.AppendLine(StringTable.CachedString1304() + state.Inserted().ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1305() + state.Deleted().ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1306() + state.Merged().ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1307() + state.Renamed().ToString(intFormat));
-                AppendCounts(text, StringTable.CachedString1308(), state.TypeCodes());
+                text.AppendLine(StringTable.CachedString1304() + state.Inserted.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1305() + state.Deleted.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1306() + state.Merged.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1307() + state.Renamed.ToString(intFormat));
+                AppendCounts(text, StringTable.CachedString1308(), state.TypeCodes);
                 text.AppendLine();
-                if (state.Delta() > 0)
+                if (state.Delta > 0)
                 {
-                    text.AppendLine(StringTable.CachedString1309() + state.Delta().ToString(intFormat) + StringTable.CachedString1310() + StringTable.CachedString1311());
+                    text.AppendLine(StringTable.CachedString1309() + state.Delta.ToString(intFormat) + StringTable.CachedString1310() + StringTable.CachedString1311());
                 }
 
-                text.AppendLine(StringTable.CachedString1312() + state.MaxDepth().ToString(intFormat) + StringTable.CachedString1313());
+                text.AppendLine(StringTable.CachedString1312() + state.MaxDepth.ToString(intFormat) + StringTable.CachedString1313());
                 // The tolerance line appears only when MaxDepth is positive.
-                if (state.MaxDepth() > 0)
+                if (state.MaxDepth > 0)
                 {
-                    text.AppendLine(StringTable.CachedString1314() + state.Tolerance().ToString(doubleFormat) + StringTable.CachedString1315());
+                    text.AppendLine(StringTable.CachedString1314() + state.Tolerance.ToString(doubleFormat) + StringTable.CachedString1315());
                 }
 
                 text.AppendLine();
-                text.AppendLine(StringTable.CachedString1316() + state.Mismatched().ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1317() + state.Flags().ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1318() + state.Version().ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1319() + state.Ratio().ToString(doubleFormat) + StringTable.StringAt680());
-                text.AppendLine(StringTable.CachedString1320() + state.Elapsed().ToString(doubleFormat) + StringTable.StringAt680());
+                text.AppendLine(StringTable.CachedString1316() + state.Mismatched.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1317() + state.Flags.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1318() + state.Version.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1319() + state.Ratio.ToString(doubleFormat) + StringTable.StringAt680());
+                text.AppendLine(StringTable.CachedString1320() + state.Elapsed.ToString(doubleFormat) + StringTable.StringAt680());
                 text.AppendLine(StringTable.CachedString1321());
-                AppendCounts(text, StringTable.CachedString1322(), state.Keywords());
+                AppendCounts(text, StringTable.CachedString1322(), state.Keywords);
                 // At most 200 pending ids are written, joined on one line.
-                if (state.PendingIds().Count > 0)
+                if (state.PendingIds.Count > 0)
                 {
                     text.AppendLine(StringTable.CachedString1323());
                     text.AppendLine(
                         StringTable.CachedString1176() + string.Join(
                             StringTable.CachedString716(),
-                            state.PendingIds()
+                            state.PendingIds
                                 .Take(200)
                                 .Select(id => ElementSelection.ToIdText(id))));
                 }
@@ -594,20 +594,20 @@ namespace CadWallImport
                 text.AppendLine();
                 text.AppendLine(StringTable.CachedString1324());
                 text.AppendLine(StringTable.CachedString1325());
-                text.AppendLine(StringTable.CachedString1326() + state.Level().ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1327() + state.Offset().ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1328() + state.Stride().ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1329() + state.Padding().ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1330() + state.Margin().ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1326() + state.Level.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1327() + state.Offset.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1328() + state.Stride.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1329() + state.Padding.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1330() + state.Margin.ToString(intFormat));
                 // The detail lines, and the whole enabled block, are written only when Margin is
                 // positive. IsEnabled adds its lines on top of that.
-                if (state.Margin() > 0)
+                if (state.Margin > 0)
                 {
-                    text.AppendLine(StringTable.CachedString1331() + state.Gap().ToString(intFormat));
-                    text.AppendLine(StringTable.CachedString1332() + state.Left().ToString(intFormat));
-                    text.AppendLine(StringTable.CachedString1333() + state.Top().ToString(intFormat));
-                    text.AppendLine(StringTable.CachedString1334() + state.Right().ToString(intFormat));
-                    if (state.IsEnabled())
+                    text.AppendLine(StringTable.CachedString1331() + state.Gap.ToString(intFormat));
+                    text.AppendLine(StringTable.CachedString1332() + state.Left.ToString(intFormat));
+                    text.AppendLine(StringTable.CachedString1333() + state.Top.ToString(intFormat));
+                    text.AppendLine(StringTable.CachedString1334() + state.Right.ToString(intFormat));
+                    if (state.IsEnabled)
                     {
                         text.AppendLine();
                         text.AppendLine(StringTable.CachedString1335());
@@ -621,32 +621,32 @@ namespace CadWallImport
                         // example, 3 + 2 of 10 prints 5 and 10. The Generation suffix appears only
                         // when Generation is positive.
                         text.AppendLine(
-                            StringTable.CachedString1341() + (state.Attempts() + state.Beta()).ToString(intFormat) + StringTable.StringAt661() + state.Level().ToString(intFormat)
-                            + (state.Generation() <= 0 ? StringTable.EmptyText() : StringTable.CachedString1210() + state.Generation().ToString(intFormat) + StringTable.CachedString1342()));
-                        text.AppendLine(StringTable.CachedString1343() + state.BatchSize().ToString(intFormat));
-                        text.AppendLine(StringTable.CachedString1332() + state.Priority().ToString(intFormat) + StringTable.CachedString1344());
-                        text.AppendLine(StringTable.CachedString1333() + state.Weight().ToString(intFormat) + StringTable.CachedString1345());
-                        text.AppendLine(StringTable.CachedString1334() + state.Rank().ToString(intFormat) + StringTable.CachedString1346());
-                        text.AppendLine(StringTable.CachedString1347() + state.Score().ToString(intFormat));
-                        text.AppendLine(StringTable.CachedString1348() + state.Sequence().ToString(intFormat));
-                        text.AppendLine(StringTable.CachedString1349() + state.Revision().ToString(intFormat));
-                        if (state.NameIndex().Count > 0)
+                            StringTable.CachedString1341() + (state.Attempts + state.Beta).ToString(intFormat) + StringTable.StringAt661() + state.Level.ToString(intFormat)
+                            + (state.Generation <= 0 ? StringTable.EmptyText() : StringTable.CachedString1210() + state.Generation.ToString(intFormat) + StringTable.CachedString1342()));
+                        text.AppendLine(StringTable.CachedString1343() + state.BatchSize.ToString(intFormat));
+                        text.AppendLine(StringTable.CachedString1332() + state.Priority.ToString(intFormat) + StringTable.CachedString1344());
+                        text.AppendLine(StringTable.CachedString1333() + state.Weight.ToString(intFormat) + StringTable.CachedString1345());
+                        text.AppendLine(StringTable.CachedString1334() + state.Rank.ToString(intFormat) + StringTable.CachedString1346());
+                        text.AppendLine(StringTable.CachedString1347() + state.Score.ToString(intFormat));
+                        text.AppendLine(StringTable.CachedString1348() + state.Sequence.ToString(intFormat));
+                        text.AppendLine(StringTable.CachedString1349() + state.Revision.ToString(intFormat));
+                        if (state.NameIndex.Count > 0)
                         {
                             text.AppendLine();
                             text.AppendLine(StringTable.CachedString1350());
                             // Every NameIndex entry is listed with no cap, and counts are padded
                             // to width 6. Messages are listed only when NameIndex is not empty,
                             // and at most 24 of them.
-                            foreach (KeyValuePair<string, int> pair in state.NameIndex()
+                            foreach (KeyValuePair<string, int> pair in state.NameIndex
                                         .OrderByDescending(item => item.Value))
                             {
                                 text.AppendLine(StringTable.CachedString1230() + pair.Value.ToString(intFormat).PadLeft(6) + StringTable.CachedString1198() + pair.Key);
                             }
 
-                            if (state.Messages().Count > 0)
+                            if (state.Messages.Count > 0)
                             {
                                 text.AppendLine(StringTable.CachedString1351());
-                                foreach (string message in state.Messages().Take(24))
+                                foreach (string message in state.Messages.Take(24))
                                 {
                                     text.AppendLine(StringTable.CachedString1230() + message);
                                 }
@@ -654,35 +654,35 @@ namespace CadWallImport
                         }
                     }
 
-                    text.AppendLine(StringTable.CachedString1352() + state.Checkpoint().ToString(intFormat) + StringTable.CachedString1353());
-                    text.AppendLine(StringTable.CachedString1354() + state.Found().ToString(intFormat) + StringTable.CachedString1355());
-                    text.AppendLine(StringTable.CachedString1356() + state.Skipped().ToString(intFormat) + StringTable.CachedString1357());
+                    text.AppendLine(StringTable.CachedString1352() + state.Checkpoint.ToString(intFormat) + StringTable.CachedString1353());
+                    text.AppendLine(StringTable.CachedString1354() + state.Found.ToString(intFormat) + StringTable.CachedString1355());
+                    text.AppendLine(StringTable.CachedString1356() + state.Skipped.ToString(intFormat) + StringTable.CachedString1357());
                     text.AppendLine(StringTable.CachedString1358());
                 }
 
-                text.AppendLine(StringTable.CachedString1359() + state.LoadedCount().ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1360() + state.FirstRow().ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1361() + state.Epsilon().ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1362() + state.Height().ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1359() + state.LoadedCount.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1360() + state.FirstRow.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1361() + state.Epsilon.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1362() + state.Height.ToString(intFormat));
                 text.AppendLine();
-                if (state.Families() != null && state.Families().Count > 0)
+                if (state.Families != null && state.Families.Count > 0)
                 {
-                    var placed = DimensionCreator.CountPlaced(state.Families());
+                    var placed = DimensionCreator.CountPlaced(state.Families);
                     // With no comparison, expected equals placed, so the shortfall line at the
                     // next check never appears. Otherwise every record counts except those of the
                     // excluded change kind that are not vertical flips.
-                    var expected = state.Options() == null
+                    var expected = state.Options == null
                         ? placed
-                        : state.Options()
-                            .Records()
-                            .Count(record => record.ChangeKind() != StringTable.CachedString973() || record.IsVerticalFlip());
+                        : state.Options
+                            .Records
+                            .Count(record => record.ChangeKind != StringTable.CachedString973() || record.IsVerticalFlip);
                     // The mode is read from the first family only and shown for all of them. Count
                     // is above zero here, so index 0 exists.
-                    var groupedMode = state.Families()[0].UsesGrouping();
+                    var groupedMode = state.Families[0].UsesGrouping();
                     text.AppendLine();
                     text.AppendLine(StringTable.CachedString1363() + (groupedMode ? StringTable.CachedString1365() : StringTable.CachedString1364()));
                     text.AppendLine(
-                        StringTable.CachedString784() + state.Families().Count.ToString(intFormat) + StringTable.CachedString1366() + placed.ToString(intFormat) + StringTable.CachedString1367() +
+                        StringTable.CachedString784() + state.Families.Count.ToString(intFormat) + StringTable.CachedString1366() + placed.ToString(intFormat) + StringTable.CachedString1367() +
                         expected.ToString(intFormat) + StringTable.StringAt698() + StringTable.CachedString1368());
                     if (placed < expected)
                     {
@@ -693,14 +693,14 @@ namespace CadWallImport
                     // Families are numbered from 1 in list order. The number is printed without
                     // intFormat.
                     var index = 1;
-                    foreach (DimensionCreator.FamilyRecord family in state.Families())
+                    foreach (DimensionCreator.FamilyRecord family in state.Families)
                     {
                         text.AppendLine(
                             StringTable.CachedString784() + index.ToString() + StringTable.CachedString1372() +
-                            family.InstanceCount().ToString(intFormat) + StringTable.CachedString1373() + StringTable.CachedString1374() +
-                            family.Location().X.ToString(doubleFormat) + StringTable.CachedString1375() +
-                            family.Location().Y.ToString(doubleFormat) + StringTable.CachedString1198() + StringTable.CachedString1376() +
-                            family.Location().Z.ToString(doubleFormat) + StringTable.CachedString1377() +
+                            family.Count.ToString(intFormat) + StringTable.CachedString1373() + StringTable.CachedString1374() +
+                            family.Centre.X.ToString(doubleFormat) + StringTable.CachedString1375() +
+                            family.Centre.Y.ToString(doubleFormat) + StringTable.CachedString1198() + StringTable.CachedString1376() +
+                            family.Centre.Z.ToString(doubleFormat) + StringTable.CachedString1377() +
                             family.Rotation().ToString(intFormat) + StringTable.StringAt644());
                         text.AppendLine(
                             StringTable.CachedString1378() + family.Width().ToString(doubleFormat) +
@@ -734,14 +734,14 @@ namespace CadWallImport
 
                 text.AppendLine(StringTable.CachedString1383());
                 text.AppendLine(StringTable.CachedString1384());
-                if (state.SystemRenames().Count > 0)
+                if (state.SystemRenames.Count > 0)
                 {
                     text.AppendLine(
-                        StringTable.CachedString1385() + state.Column().ToString(intFormat) +
-                        StringTable.StringAt661() + state.SystemRenames().Count.ToString(intFormat) + StringTable.CachedString1386());
+                        StringTable.CachedString1385() + state.Column.ToString(intFormat) +
+                        StringTable.StringAt661() + state.SystemRenames.Count.ToString(intFormat) + StringTable.CachedString1386());
                     // The header counts all rename rows. The grouped lines cover only rows that
                     // were not renamed, grouped by reason, most frequent reason first.
-                    foreach (IGrouping<string, SystemRenameRow> group in state.SystemRenames()
+                    foreach (IGrouping<string, SystemRenameRow> group in state.SystemRenames
                                  .Where(row => !row.Renamed)
                                  .GroupBy(row => row.Reason)
                                  .OrderByDescending(item => item.Count()))
@@ -751,32 +751,32 @@ namespace CadWallImport
                 }
                 else
                 {
-                    text.AppendLine(StringTable.CachedString1385() + state.Column().ToString(intFormat));
+                    text.AppendLine(StringTable.CachedString1385() + state.Column.ToString(intFormat));
                 }
 
-                text.AppendLine(StringTable.CachedString1388() + state.Width().ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1389() + state.Updated().ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1390() + state.Created().ToString(intFormat));
-                AppendCounts(text, StringTable.CachedString1391(), state.ColumnAliases());
+                text.AppendLine(StringTable.CachedString1388() + state.Width.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1389() + state.Updated.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1390() + state.Created.ToString(intFormat));
+                AppendCounts(text, StringTable.CachedString1391(), state.ColumnAliases);
                 text.AppendLine();
                 text.AppendLine(StringTable.CachedString1392());
                 text.AppendLine(StringTable.CachedString1278());
-                text.AppendLine(StringTable.CachedString1393() + state.Kappa().ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1394() + state.Iota().ToString(intFormat));
-                text.AppendLine(StringTable.GetStringAt1395() + state.Lambda().ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1393() + state.Kappa.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1394() + state.Iota.ToString(intFormat));
+                text.AppendLine(StringTable.GetStringAt1395() + state.Lambda.ToString(intFormat));
                 text.AppendLine();
-                AppendCopyResult(text, state.Job());
+                AppendCopyResult(text, state.Job);
             }
 
             // The failure section is always written, with a placeholder when there are none.
             // ReadLatestReportIds parses this section.
-            AppendFailures(text, state.Failures());
-            if (state.Labels().Count > 0)
+            AppendFailures(text, state.Failures);
+            if (state.Labels.Count > 0)
             {
                 text.AppendLine(StringTable.GetStringAt1396());
                 text.AppendLine(StringTable.GetStringAt1397());
                 // Each label is followed by a blank line, so multi-line labels stay separated.
-                foreach (string label in state.Labels())
+                foreach (string label in state.Labels)
                 {
                     text.AppendLine(label);
                     text.AppendLine();
@@ -800,56 +800,56 @@ namespace CadWallImport
             var intFormat = StringTable.CachedString955();
             text.AppendLine(StringTable.GetStringAt1398());
             text.AppendLine(StringTable.GetStringAt1399());
-            if (result.Aborted())
+            if (result.Aborted)
             {
-                text.AppendLine(StringTable.GetStringAt1400() + result.ErrorMessage());
+                text.AppendLine(StringTable.GetStringAt1400() + result.ErrorMessage);
                 text.AppendLine();
                 return;
             }
 
-            text.AppendLine(StringTable.GetStringAt1401() + result.CopiedCount().ToString(intFormat));
-            text.AppendLine(StringTable.GetStringAt1402() + result.TotalMatched().ToString(intFormat));
-            text.AppendLine(StringTable.GetStringAt1403() + result.BuiltInMatched().ToString(intFormat));
-            text.AppendLine(StringTable.GetStringAt1404() + result.SharedMatched().ToString(intFormat));
-            text.AppendLine(StringTable.GetStringAt1405() + result.NameMatched().ToString(intFormat));
-            text.AppendLine(StringTable.GetStringAt1406() + result.UnsupportedBuiltIn().ToString(intFormat));
-            text.AppendLine(StringTable.GetStringAt1407() + result.ExcludedCount().ToString(intFormat));
-            text.AppendLine(StringTable.GetStringAt1408() + result.ElementIdSkipped().ToString(intFormat));
-            text.AppendLine(StringTable.GetStringAt1409() + result.TypeMismatch().ToString(intFormat));
-            text.AppendLine(StringTable.GetStringAt1410() + result.ConditionalSkipped().ToString(intFormat));
-            text.AppendLine(StringTable.GetStringAt1411() + result.AmbiguousMatches().ToString(intFormat));
-            text.AppendLine(StringTable.GetStringAt1412() + result.ReadOnlySkipped().ToString(intFormat));
-            text.AppendLine(StringTable.GetStringAt1413() + result.NotFound().ToString(intFormat));
-            text.AppendLine(StringTable.GetStringAt1414() + result.Failed().ToString(intFormat));
-            text.AppendLine(StringTable.GetStringAt1415() + result.BatchFailures().ToString(intFormat));
-            text.AppendLine(StringTable.GetStringAt1416() + result.AmbiguousKeyCount().ToString(intFormat));
-            if (result.CopiedParameterNames().Count > 0)
+            text.AppendLine(StringTable.GetStringAt1401() + result.CopiedCount.ToString(intFormat));
+            text.AppendLine(StringTable.GetStringAt1402() + result.TotalMatched.ToString(intFormat));
+            text.AppendLine(StringTable.GetStringAt1403() + result.BuiltInMatched.ToString(intFormat));
+            text.AppendLine(StringTable.GetStringAt1404() + result.SharedMatched.ToString(intFormat));
+            text.AppendLine(StringTable.GetStringAt1405() + result.NameMatched.ToString(intFormat));
+            text.AppendLine(StringTable.GetStringAt1406() + result.UnsupportedBuiltIn.ToString(intFormat));
+            text.AppendLine(StringTable.GetStringAt1407() + result.ExcludedCount.ToString(intFormat));
+            text.AppendLine(StringTable.GetStringAt1408() + result.ElementIdSkipped.ToString(intFormat));
+            text.AppendLine(StringTable.GetStringAt1409() + result.TypeMismatch.ToString(intFormat));
+            text.AppendLine(StringTable.GetStringAt1410() + result.ConditionalSkipped.ToString(intFormat));
+            text.AppendLine(StringTable.GetStringAt1411() + result.AmbiguousMatches.ToString(intFormat));
+            text.AppendLine(StringTable.GetStringAt1412() + result.ReadOnlySkipped.ToString(intFormat));
+            text.AppendLine(StringTable.GetStringAt1413() + result.NotFound.ToString(intFormat));
+            text.AppendLine(StringTable.GetStringAt1414() + result.Failed.ToString(intFormat));
+            text.AppendLine(StringTable.GetStringAt1415() + result.BatchFailures.ToString(intFormat));
+            text.AppendLine(StringTable.GetStringAt1416() + result.AmbiguousKeyCount.ToString(intFormat));
+            if (result.CopiedParameterNames.Count > 0)
             {
                 text.AppendLine();
                 text.AppendLine(StringTable.GetStringAt1417());
                 // OrderBy on strings uses the default culture-aware comparer, so the order can
                 // differ between machines with different cultures.
-                foreach (string name in result.CopiedParameterNames().OrderBy(item => item))
+                foreach (string name in result.CopiedParameterNames.OrderBy(item => item))
                 {
                     text.AppendLine(StringTable.CachedString784() + name);
                 }
             }
 
-            if (result.UnmatchedNames().Count > 0)
+            if (result.UnmatchedNames.Count > 0)
             {
                 text.AppendLine();
                 text.AppendLine(StringTable.GetStringAt1418());
-                foreach (string name in result.UnmatchedNames().OrderBy(item => item))
+                foreach (string name in result.UnmatchedNames.OrderBy(item => item))
                 {
                     text.AppendLine(StringTable.CachedString784() + name);
                 }
             }
 
-            if (result.ParameterCounts().Count > 0)
+            if (result.ParameterCounts.Count > 0)
             {
                 text.AppendLine();
                 text.AppendLine(StringTable.GetStringAt1419());
-                foreach (KeyValuePair<string, int> pair in result.ParameterCounts()
+                foreach (KeyValuePair<string, int> pair in result.ParameterCounts
                             .OrderByDescending(item => item.Value))
                 {
                     text.AppendLine(StringTable.CachedString784() + pair.Key + StringTable.GetStringAt1420() + pair.Value.ToString(intFormat));

@@ -93,7 +93,7 @@ namespace CadWallImport
 			// Keeps records whose change kind is not CachedString973 or that are vertical flips.
 			// Flips come first, then larger deviations; the key is max(MinDistance,
 			// |MaxDistance|), so MinDistance 3 with MaxDistance -5 sorts on 5.
-			var issuePipes = allPipes.Where(p => p.ChangeKind() != StringTable.CachedString973() || p.IsVerticalFlip()).OrderByDescending(p => p.IsVerticalFlip()).ThenByDescending(p => Math.Max(p.MinDistance(), Math.Abs(p.MaxDistance()))).ToList();
+			var issuePipes = allPipes.Where(p => p.ChangeKind != StringTable.CachedString973() || p.IsVerticalFlip).OrderByDescending(p => p.IsVerticalFlip).ThenByDescending(p => Math.Max(p.MinDistance, Math.Abs(p.MaxDistance))).ToList();
 			var ws = workbook.Worksheets.Add(StringTable.CachedString1001());
 
 			// This list can be empty even when the input is not; the sheet then holds only a
@@ -120,31 +120,31 @@ namespace CadWallImport
 		private static void AddSummarySheet(XLWorkbook workbook, IList<ElementComparer.ElementRecord> allPipes)
 		{
 			var ws = workbook.Worksheets.Add(StringTable.CachedString1003());
-			var problemPipes = allPipes.Where(p => p.IsCurveBased()).ToList();
+			var problemPipes = allPipes.Where(p => p.IsCurveBased).ToList();
 			// This is a subset of the curve-based records, so its count never exceeds the count in
 			// the row above it.
-			var oversizedPipes = problemPipes.Where(p => p.HasSlopeChange()).ToList();
+			var oversizedPipes = problemPipes.Where(p => p.HasSlopeChange).ToList();
 			var rows = new List<KeyValuePair<string, object>>();
 			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1004(), allPipes.Count));
 			// Only these four change kinds are counted, so a record with any other value appears
 			// in none of these rows.
-			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1005(), allPipes.Count(p => p.ChangeKind() == StringTable.CachedString973())));
-			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1006(), allPipes.Count(p => p.ChangeKind() == StringTable.CachedString972())));
-			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1007(), allPipes.Count(p => p.ChangeKind() == StringTable.CachedString974())));
-			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1008(), allPipes.Count(p => p.ChangeKind() == StringTable.CachedString971())));
+			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1005(), allPipes.Count(p => p.ChangeKind == StringTable.CachedString973())));
+			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1006(), allPipes.Count(p => p.ChangeKind == StringTable.CachedString972())));
+			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1007(), allPipes.Count(p => p.ChangeKind == StringTable.CachedString974())));
+			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1008(), allPipes.Count(p => p.ChangeKind == StringTable.CachedString971())));
 			// The blank value is skipped when writing, so column B stays empty on spacer rows.
 			rows.Add(new KeyValuePair<string, object>(StringTable.Blank(), StringTable.Blank()));	// spacer row
 			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1009(), problemPipes.Count));
 			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1010(), oversizedPipes.Count));
-			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1011(), allPipes.Count(p => p.IsReversed())));
-			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1012(), allPipes.Count(p => p.IsVerticalFlip())));
+			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1011(), allPipes.Count(p => p.IsReversed)));
+			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1012(), allPipes.Count(p => p.IsVerticalFlip)));
 			rows.Add(new KeyValuePair<string, object>(StringTable.Blank(), StringTable.Blank()));	// spacer row
-			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1013(), allPipes.Count == 0 ? 0.0 : Math.Round(allPipes.Max(p => p.MinDistance()), 1)));
-			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1014(), allPipes.Count == 0 ? 0.0 : Math.Round(allPipes.Max(p => p.AngleDelta()), 1)));
+			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1013(), allPipes.Count == 0 ? 0.0 : Math.Round(allPipes.Max(p => p.MinDistance), 1)));
+			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1014(), allPipes.Count == 0 ? 0.0 : Math.Round(allPipes.Max(p => p.AngleDelta), 1)));
 			// Uses the absolute value, so a MaxDistance of -7.26 reports 7.3.
-			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1015(), allPipes.Count == 0 ? 0.0 : Math.Round(allPipes.Max(p => Math.Abs(p.MaxDistance())), 1)));
+			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1015(), allPipes.Count == 0 ? 0.0 : Math.Round(allPipes.Max(p => Math.Abs(p.MaxDistance)), 1)));
 			// Max throws on an empty sequence, so 0.0 is written when no record is curve-based.
-			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1016(), problemPipes.Count == 0 ? 0.0 : Math.Round(problemPipes.Max(p => p.VerticalOffset()), 1)));
+			rows.Add(new KeyValuePair<string, object>(StringTable.CachedString1016(), problemPipes.Count == 0 ? 0.0 : Math.Round(problemPipes.Max(p => p.VerticalOffset), 1)));
 
 			int r = 1;
 			foreach (var pair in rows)
@@ -166,52 +166,52 @@ namespace CadWallImport
 		{
 			int c = 1;
 
-			ws.Cell(currentRow, c++).Value = pipe.ElementKey();
+			ws.Cell(currentRow, c++).Value = pipe.ElementKey;
 			// A TypeKey of 0 is left blank. Other keys are written as text, not as numbers.
-			ws.Cell(currentRow, c++).Value = pipe.TypeKey() == 0L ? StringTable.Blank() : pipe.TypeKey().ToString();
-			ws.Cell(currentRow, c++).Value = pipe.CategoryName();
-			ws.Cell(currentRow, c++).Value = pipe.FamilyTypeName();
-			ws.Cell(currentRow, c++).Value = pipe.ChangeKind();
+			ws.Cell(currentRow, c++).Value = pipe.TypeKey == 0L ? StringTable.Blank() : pipe.TypeKey.ToString();
+			ws.Cell(currentRow, c++).Value = pipe.CategoryName;
+			ws.Cell(currentRow, c++).Value = pipe.FamilyTypeName;
+			ws.Cell(currentRow, c++).Value = pipe.ChangeKind;
 			// The cast to object gives both branches one type. Transformed coordinates use 3
 			// decimals, while other coordinates use 2.
-			ws.Cell(currentRow, c++).Value = XLCellValue.FromObject(pipe.HasTransform() ? (object)Round3(pipe.TransformedX()) : StringTable.Blank());
-			ws.Cell(currentRow, c++).Value = XLCellValue.FromObject(pipe.HasTransform() ? (object)Round3(pipe.TransformedY()) : StringTable.Blank());
-			ws.Cell(currentRow, c++).Value = XLCellValue.FromObject(pipe.HasTransform() ? (object)Round3(pipe.TransformedZ()) : StringTable.Blank());
-			ws.Cell(currentRow, c++).Value = pipe.IsCurveBased() ? StringTable.CachedString1017() : StringTable.Blank();
-			ws.Cell(currentRow, c++).Value = pipe.HasSlopeChange() ? StringTable.CachedString1017() : StringTable.Blank();
-			ws.Cell(currentRow, c++).Value = pipe.IsReversed() ? StringTable.CachedString1018() : StringTable.Blank();
-			ws.Cell(currentRow, c++).Value = pipe.IsVerticalFlip() ? StringTable.CachedString1019() : StringTable.Blank();
-			ws.Cell(currentRow, c++).Value = Round2(pipe.StartX());
-			ws.Cell(currentRow, c++).Value = Round2(pipe.StartY());
-			ws.Cell(currentRow, c++).Value = Round2(pipe.StartZ());
-			ws.Cell(currentRow, c++).Value = Round2(pipe.EndX());
-			ws.Cell(currentRow, c++).Value = Round2(pipe.EndY());
-			ws.Cell(currentRow, c++).Value = Round2(pipe.EndZ());
-			ws.Cell(currentRow, c++).Value = Round2(pipe.OtherStartX());
-			ws.Cell(currentRow, c++).Value = Round2(pipe.OtherStartY());
-			ws.Cell(currentRow, c++).Value = Round2(pipe.OtherStartZ());
-			ws.Cell(currentRow, c++).Value = Round2(pipe.OtherEndX());
-			ws.Cell(currentRow, c++).Value = Round2(pipe.OtherEndY());
-			ws.Cell(currentRow, c++).Value = Round2(pipe.OtherEndZ());
+			ws.Cell(currentRow, c++).Value = XLCellValue.FromObject(pipe.HasTransform ? (object)Round3(pipe.TransformedX) : StringTable.Blank());
+			ws.Cell(currentRow, c++).Value = XLCellValue.FromObject(pipe.HasTransform ? (object)Round3(pipe.TransformedY) : StringTable.Blank());
+			ws.Cell(currentRow, c++).Value = XLCellValue.FromObject(pipe.HasTransform ? (object)Round3(pipe.TransformedZ) : StringTable.Blank());
+			ws.Cell(currentRow, c++).Value = pipe.IsCurveBased ? StringTable.CachedString1017() : StringTable.Blank();
+			ws.Cell(currentRow, c++).Value = pipe.HasSlopeChange ? StringTable.CachedString1017() : StringTable.Blank();
+			ws.Cell(currentRow, c++).Value = pipe.IsReversed ? StringTable.CachedString1018() : StringTable.Blank();
+			ws.Cell(currentRow, c++).Value = pipe.IsVerticalFlip ? StringTable.CachedString1019() : StringTable.Blank();
+			ws.Cell(currentRow, c++).Value = Round2(pipe.StartX);
+			ws.Cell(currentRow, c++).Value = Round2(pipe.StartY);
+			ws.Cell(currentRow, c++).Value = Round2(pipe.StartZ);
+			ws.Cell(currentRow, c++).Value = Round2(pipe.EndX);
+			ws.Cell(currentRow, c++).Value = Round2(pipe.EndY);
+			ws.Cell(currentRow, c++).Value = Round2(pipe.EndZ);
+			ws.Cell(currentRow, c++).Value = Round2(pipe.OtherStartX);
+			ws.Cell(currentRow, c++).Value = Round2(pipe.OtherStartY);
+			ws.Cell(currentRow, c++).Value = Round2(pipe.OtherStartZ);
+			ws.Cell(currentRow, c++).Value = Round2(pipe.OtherEndX);
+			ws.Cell(currentRow, c++).Value = Round2(pipe.OtherEndY);
+			ws.Cell(currentRow, c++).Value = Round2(pipe.OtherEndZ);
 			
 			// Records of change kind CachedString971 get 0.0 deltas. For the rest, OtherStartX
 			// 12.5 minus StartX 10.004 gives Round2(2.496) = 2.5.
-			bool correct = pipe.ChangeKind() != StringTable.CachedString971();
-			ws.Cell(currentRow, c++).Value = correct ? Round2(pipe.OtherStartX() - pipe.StartX()) : 0.0;
-			ws.Cell(currentRow, c++).Value = correct ? Round2(pipe.OtherStartY() - pipe.StartY()) : 0.0;
-			ws.Cell(currentRow, c++).Value = correct ? Round2(pipe.OtherStartZ() - pipe.StartZ()) : 0.0;
-			ws.Cell(currentRow, c++).Value = correct ? Round2(pipe.OtherEndX() - pipe.EndX()) : 0.0;
-			ws.Cell(currentRow, c++).Value = correct ? Round2(pipe.OtherEndY() - pipe.EndY()) : 0.0;
-			ws.Cell(currentRow, c++).Value = correct ? Round2(pipe.OtherEndZ() - pipe.EndZ()) : 0.0;
+			bool correct = pipe.ChangeKind != StringTable.CachedString971();
+			ws.Cell(currentRow, c++).Value = correct ? Round2(pipe.OtherStartX - pipe.StartX) : 0.0;
+			ws.Cell(currentRow, c++).Value = correct ? Round2(pipe.OtherStartY - pipe.StartY) : 0.0;
+			ws.Cell(currentRow, c++).Value = correct ? Round2(pipe.OtherStartZ - pipe.StartZ) : 0.0;
+			ws.Cell(currentRow, c++).Value = correct ? Round2(pipe.OtherEndX - pipe.EndX) : 0.0;
+			ws.Cell(currentRow, c++).Value = correct ? Round2(pipe.OtherEndY - pipe.EndY) : 0.0;
+			ws.Cell(currentRow, c++).Value = correct ? Round2(pipe.OtherEndZ - pipe.EndZ) : 0.0;
 
-			ws.Cell(currentRow, c++).Value = Round2(pipe.MinDistance());
-			ws.Cell(currentRow, c++).Value = Round2(pipe.AngleDelta());
-			ws.Cell(currentRow, c++).Value = Round2(pipe.StartZDelta());
-			ws.Cell(currentRow, c++).Value = Round2(pipe.OtherZDelta());
-			ws.Cell(currentRow, c++).Value = Round2(pipe.MaxDistance());
-			ws.Cell(currentRow, c++).Value = Round2(pipe.DistanceAlongAxis());
-			ws.Cell(currentRow, c++).Value = Round2(pipe.HeightDelta());
-			ws.Cell(currentRow, c++).Value = Round2(pipe.VerticalOffset());
+			ws.Cell(currentRow, c++).Value = Round2(pipe.MinDistance);
+			ws.Cell(currentRow, c++).Value = Round2(pipe.AngleDelta);
+			ws.Cell(currentRow, c++).Value = Round2(pipe.StartZDelta);
+			ws.Cell(currentRow, c++).Value = Round2(pipe.OtherZDelta);
+			ws.Cell(currentRow, c++).Value = Round2(pipe.MaxDistance);
+			ws.Cell(currentRow, c++).Value = Round2(pipe.DistanceAlongAxis);
+			ws.Cell(currentRow, c++).Value = Round2(pipe.HeightDelta);
+			ws.Cell(currentRow, c++).Value = Round2(pipe.VerticalOffset);
 		}
 		#endregion
 

@@ -182,20 +182,20 @@ namespace ElementPlacement
             // Reordering one side requires reordering the other.
             for (int column = 0; column < Headers.Length; column++) { sheet.Cell(1, column + 1).Value = Headers[column]; }
             int rowIndex = 2;
-            foreach (LinkedElementCopier.PlacementRow row in rows.OrderByDescending(item => item.E()))
+            foreach (LinkedElementCopier.PlacementRow row in rows.OrderByDescending(item => item.DistanceMeters))
             {
                 int column = 1;
-                sheet.Cell(rowIndex, column++).Value = row.A();
-                sheet.Cell(rowIndex, column++).Value = row.F();
-                sheet.Cell(rowIndex, column++).Value = row.e();
-                sheet.Cell(rowIndex, column++).Value = row.E();
-                sheet.Cell(rowIndex, column++).Value = row.a();
-                sheet.Cell(rowIndex, column++).Value = row.B();
-                sheet.Cell(rowIndex, column++).Value = row.b();
-                sheet.Cell(rowIndex, column++).Value = row.C();
-                sheet.Cell(rowIndex, column++).Value = row.c();
-                sheet.Cell(rowIndex, column++).Value = row.Note();
-                sheet.Cell(rowIndex, column++).Value = row.Extra();
+                sheet.Cell(rowIndex, column++).Value = row.ElementIdValue;
+                sheet.Cell(rowIndex, column++).Value = row.Origin;
+                sheet.Cell(rowIndex, column++).Value = row.MatchStatus;
+                sheet.Cell(rowIndex, column++).Value = row.DistanceMeters;
+                sheet.Cell(rowIndex, column++).Value = row.Category;
+                sheet.Cell(rowIndex, column++).Value = row.FamilyType;
+                sheet.Cell(rowIndex, column++).Value = row.Workset;
+                sheet.Cell(rowIndex, column++).Value = row.SystemName;
+                sheet.Cell(rowIndex, column++).Value = row.X;
+                sheet.Cell(rowIndex, column++).Value = row.Note;
+                sheet.Cell(rowIndex, column++).Value = row.Extra;
                 rowIndex++;
             }
 
@@ -212,14 +212,14 @@ namespace ElementPlacement
             // Groups by b(). Column 2 counts rows whose e() equals the cached string and column 3
             // counts the rest, so together they give the group size. Groups with the most
             // non-matching rows come first.
-            foreach (var group in rows.GroupBy(item => item.b()).OrderByDescending(items => items.Count(item => item.e() != StringTable.GetCachedString2117())))
+            foreach (var group in rows.GroupBy(item => item.Workset).OrderByDescending(items => items.Count(item => item.MatchStatus != StringTable.GetCachedString2117())))
             {
                 sheet.Cell(rowIndex, 1).Value = group.Key;
-                sheet.Cell(rowIndex, 2).Value = group.Count(item => item.e() == StringTable.GetCachedString2117());
-                sheet.Cell(rowIndex, 3).Value = group.Count(item => item.e() != StringTable.GetCachedString2117());
+                sheet.Cell(rowIndex, 2).Value = group.Count(item => item.MatchStatus == StringTable.GetCachedString2117());
+                sheet.Cell(rowIndex, 3).Value = group.Count(item => item.MatchStatus != StringTable.GetCachedString2117());
                 // The largest E() in the group is rounded to two decimals, e.g. 3.14159 gives
                 // 3.14.
-                sheet.Cell(rowIndex, 4).Value = Math.Round(group.Max(item => item.E()), 2);
+                sheet.Cell(rowIndex, 4).Value = Math.Round(group.Max(item => item.DistanceMeters), 2);
                 rowIndex++;
             }
 

@@ -96,7 +96,7 @@ namespace PELBEZA.UI
             CategoryList.ItemsSource = _categories;
             // Read once here and again after each copy. A workset created in between by other
             // means is not seen until then.
-            if (_doc != null) _hostWorksets = LinkedElementCopier.HostWorksetNames(_doc);
+            if (_doc != null) _hostWorksets = LinkedElementCopier.GetWorksetNameSet(_doc);
 
             // The combo holds ints, so NetworkHops reads SelectedItem as int. The default 6 must
             // stay in this list, and 6 is also the fallback when nothing is selected.
@@ -923,7 +923,7 @@ namespace PELBEZA.UI
             ShowButton.IsEnabled = _lastCopied.Count > 0;
             // Refreshed because the run may have created worksets. The workset status would
             // otherwise keep offering to create them.
-            _hostWorksets = LinkedElementCopier.HostWorksetNames(_doc);
+            _hostWorksets = LinkedElementCopier.GetWorksetNameSet(_doc);
             // Re-read because the run may have recorded new failing families.
             ShowOffenders();
 
@@ -970,7 +970,7 @@ namespace PELBEZA.UI
             // shared coordinates were read and the link is not in place.
             if (result.Parameters != null && result.Parameters.IsAligned
                 && !result.Parameters.IsDistanceOnly)
-                report += "\n\n⚠ " + result.Parameters.BuildDescription();
+                report += "\n\n⚠ " + result.Parameters.BuildDescription;
 
             var audit = result.Options;
             if (result.IsValid && audit != null && audit.ProcessedCount > 0)
@@ -1236,7 +1236,7 @@ namespace PELBEZA.UI
             // Written before WriteReport, so ProjectName, or a note that the sheet failed, is
             // already on result when the report file is made.
             if (CoordinateSheetCheck.IsChecked == true && result.Project != null
-                && result.Project.Rows.Count > 0)
+                && result.Project.Records.Count > 0)
             {
                 string wrote2;
                 result.ProjectName = LedgerExcelExporter.ExportLedgerToExcel(result.Project,
@@ -1506,7 +1506,7 @@ namespace PELBEZA.UI
             double worst;
             try
             {
-                found = LinkedElementCopier.BackToLink(_doc, picked, link.LinkDocument,
+                found = LinkedElementCopier.MatchToLinkElements(_doc, picked, link.LinkDocument,
                     link.Transform, 5.0, out unmatched);
             }
             catch (Exception ex)
@@ -1528,7 +1528,7 @@ namespace PELBEZA.UI
                     // Only the first five are described, to keep the message short. The count of
                     // the rest is given below.
                     answered = string.Join("\n\n", picked.Take(5).Select(id =>
-                        LinkedElementCopier.DescribeBinding(_doc, id, link, AtLinkPositionRadio.IsChecked == true)));
+                        LinkedElementCopier.DescribeElement(_doc, id, link, AtLinkPositionRadio.IsChecked == true)));
                 }
                 finally { Mouse.OverrideCursor = null; }
                 MessageBox.Show(
@@ -1621,7 +1621,7 @@ namespace PELBEZA.UI
             Mouse.OverrideCursor = Cursors.Wait;
             int learned, total;
             string report;
-            try { learned = LinkedElementCopier.LearnIsolationsFromLastRun(_doc, link, AtLinkPositionRadio.IsChecked == true, out report, out total); }
+            try { learned = LinkedElementCopier.AddMissingFromReport(_doc, link, AtLinkPositionRadio.IsChecked == true, out report, out total); }
             finally { Mouse.OverrideCursor = null; }
 
             // With nothing new learned, the message tells apart three cases: no report yet,
@@ -1715,7 +1715,7 @@ namespace PELBEZA.UI
             // An element that has in fact arrived is never fetched again — doing so puts a
             // second copy on top of the first.
             int deferred;
-            retry = LinkedElementCopier.NotYetArrived(_doc, link.LinkDocument, retry,
+            retry = LinkedElementCopier.FilterAlreadyPresent(_doc, link.LinkDocument, retry,
                 result.ElementIds, expected, out deferred);
             if (deferred > 0)
             {
@@ -1787,7 +1787,7 @@ namespace PELBEZA.UI
                     var present = new List<ElementId>(result.ElementIds);
                     present.AddRange(second.ElementIds);
                     int arrived;
-                    rebuild = LinkedElementCopier.NotYetArrived(_doc, link.LinkDocument, rebuild,
+                    rebuild = LinkedElementCopier.FilterAlreadyPresent(_doc, link.LinkDocument, rebuild,
                         present, expected, out arrived);
                     if (arrived > 0)
                     {
@@ -1803,7 +1803,7 @@ namespace PELBEZA.UI
                     Mouse.OverrideCursor = Cursors.Wait;
                     try
                     {
-                        _service.BuildFromGeometry(_doc, link, rebuild, atLinkPosition, matchWorksets,
+                        _service.PlaceFromLink(_doc, link, rebuild, atLinkPosition, matchWorksets,
                             carryParameters, result);
                     }
                     finally { Mouse.OverrideCursor = null; }
@@ -2094,7 +2094,7 @@ namespace PELBEZA.UI
             finally { Mouse.OverrideCursor = null; }
 
             var detail = new StringBuilder();
-            detail.AppendLine(res.BuildDescription());
+            detail.AppendLine(res.BuildDescription);
             // Here IsAligned false means shared coordinates could not be read. IsDistanceOnly true
             // means the link sits where they put it, as the footer below spells out.
             if (res.IsAligned)
@@ -2299,14 +2299,14 @@ namespace PELBEZA.UI
             }
 
             var detail = new StringBuilder();
-            detail.AppendLine("Copies found in this model : " + res.CopiesFound.ToString("N0"));
-            detail.AppendLine("Paired to their originals  : " + res.CopiesPaired.ToString("N0"));
-            detail.AppendLine("Joints the link has        : " + res.JointsExpected.ToString("N0"));
+            detail.AppendLine("Copies found in this model : " + res.LinkedElementCount.ToString("N0"));
+            detail.AppendLine("Paired to their originals  : " + res.MappedPairCount.ToString("N0"));
+            detail.AppendLine("Joints the link has        : " + res.ConnectionCount.ToString("N0"));
             detail.AppendLine();
-            detail.AppendLine("Joined now                 : " + res.Joined.ToString("N0") + " of " + res.JointsExpected.ToString("N0"));
-            detail.AppendLine("  made by this pass        : " + res.JoinedByUs.ToString("N0")
-                + (res.PortsPulled > 0 ? "   (" + res.PortsPulled.ToString("N0") + " needed a port pulled into place first)" : ""));
-            detail.AppendLine("  still not joined         : " + res.StillUnjoined.ToString("N0"));
+            detail.AppendLine("Joined now                 : " + res.ConnectedCount.ToString("N0") + " of " + res.ConnectionCount.ToString("N0"));
+            detail.AppendLine("  made by this pass        : " + (res.ConnectedCount - res.AlreadyConnectedCount).ToString("N0")
+                + (res.ExtendedCount > 0 ? "   (" + res.ExtendedCount.ToString("N0") + " needed a port pulled into place first)" : ""));
+            detail.AppendLine("  still not joined         : " + res.UnresolvedCount.ToString("N0"));
 
             if (res.Plan != null)
             {
@@ -2325,12 +2325,12 @@ namespace PELBEZA.UI
             }
 
             detail.AppendLine();
-            detail.AppendLine("Systems named from the link: " + res.SystemsMatchedByPair.ToString("N0") + " of " + res.SystemsFound.ToString("N0"));
+            detail.AppendLine("Systems named from the link: " + res.RenamedSystemCount.ToString("N0") + " of " + res.RenameRowCount.ToString("N0"));
             foreach (var g in res.RenameRows.Where(x => !x.Renamed).GroupBy(x => x.Reason ?? "").OrderByDescending(g => g.Count()).Take(5))
                 detail.AppendLine("  left alone — " + g.Key + " : " + g.Count().ToString("N0"));
 
-            FooterText.Text = "Re-join: " + res.Joined.ToString("N0") + " of " + res.JointsExpected.ToString("N0") + " joined, "
-                + res.StillUnjoined.ToString("N0") + " not.";
+            FooterText.Text = "Re-join: " + res.ConnectedCount.ToString("N0") + " of " + res.ConnectionCount.ToString("N0") + " joined, "
+                + res.UnresolvedCount.ToString("N0") + " not.";
             MessageBox.Show(detail.ToString(), "Re-join the copies", MessageBoxButton.OK, MessageBoxImage.Information);
 
             // The hand-fix elements are selected only after the message is closed. A failure to
@@ -2517,9 +2517,9 @@ namespace PELBEZA.UI
                 sb.AppendLine("  Riser fittings found out of place before repair : "
                     + result.Group.ToString("N0")
                     + "   (" + result.Pool.ToString("N0") + " still wrong after both attempts)");
-            if (result.Mapping != null && result.Mapping.Checked > 0)
-                sb.AppendLine("  Wrong type fixed  : " + result.Mapping.Remapped.ToString("N0")
-                    + " of " + result.Mapping.Checked.ToString("N0"));
+            if (result.Mapping != null && result.Mapping.MismatchCount() > 0)
+                sb.AppendLine("  Wrong type fixed  : " + result.Mapping.SwappedCount().ToString("N0")
+                    + " of " + result.Mapping.MismatchCount().ToString("N0"));
             if (audit.LabelChangedCount > 0)
                 sb.AppendLine("  still wrong type  : " + audit.LabelChangedCount.ToString("N0"));
             if (result.Beta > 0 || result.Gamma > 0)
@@ -2558,7 +2558,7 @@ namespace PELBEZA.UI
             LinkedElementCopier.ProximityReport scan;
             // The 1.0 pairs with "within a metre" in the messages below. The placement follows the
             // radio choice.
-            try { scan = LinkedElementCopier.FindOrphans(_doc, link,
+            try { scan = LinkedElementCopier.BuildProximityReport(_doc, link,
                 AtLinkPositionRadio.IsChecked == true, 1.0); }
             finally { Mouse.OverrideCursor = null; }
 
@@ -2572,7 +2572,7 @@ namespace PELBEZA.UI
             string wrote;
             string worksheet = SummaryExporter.ExportSummary(scan.Rows,
                 ReportWriter.ReportFolder(), DateTime.Now.ToString("yyyy-MM-dd_HHmmss"), out wrote);
-            scan.Worksheet = worksheet;
+            scan.Matched = worksheet;
 
             string worksheetNote = string.IsNullOrEmpty(worksheet)
                 ? "\n\nThe full list could not be written: " + wrote
@@ -2632,7 +2632,7 @@ namespace PELBEZA.UI
             // Nothing to select until a run has reported misplaced copies.
             if (_misplaced.Count == 0) return;
             var scan = ElementSelection.SelectElements(_uidoc, _misplaced);
-            FooterText.Text = scan.Breakdown;
+            FooterText.Text = scan.Summary();
         }
 
         private void OpenLog_Click(object sender, RoutedEventArgs e)
@@ -2655,7 +2655,7 @@ namespace PELBEZA.UI
             // Nothing to select until a run has committed copies.
             if (_lastCopied.Count == 0) return;
             var scan = ElementSelection.SelectElements(_uidoc, _lastCopied);
-            FooterText.Text = scan.Breakdown;
+            FooterText.Text = scan.Summary();
         }
 
         private void Undo_Click(object sender, RoutedEventArgs e)

@@ -156,5 +156,7 @@ namespace Autodesk.Revit.DB
         public void Export(string folder, string name, NavisworksExportOptions options) { if (string.IsNullOrEmpty(folder) || string.IsNullOrEmpty(name)) throw new Autodesk.Revit.Exceptions.ArgumentException("The folder or name is empty."); RecordedCalls.Add("Export NWC " + System.IO.Path.Combine(folder, name)); System.IO.Directory.CreateDirectory(folder); System.IO.File.WriteAllText(System.IO.Path.Combine(folder, name.EndsWith(".nwc", StringComparison.OrdinalIgnoreCase) ? name : name + ".nwc"), "NWC export placeholder: " + Title + ", scope " + (options?.ExportScope.ToString() ?? "Model") + "\n"); }
     
         public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
+        /// <summary>Loads this family document into the target as a family of its name; one of that name already there is kept (the options are asked, as a reload changes nothing here).</summary>
+        public Family LoadFamily(Document targetDocument, IFamilyLoadOptions familyLoadOptions) { if (!IsFamilyDocument || targetDocument == null) throw new Autodesk.Revit.Exceptions.ArgumentException("This is not a family document, or there is no target."); var found = targetDocument.AllElements.OfType<Family>().FirstOrDefault(f => f.Name == Title); bool overwrite; if (found != null && familyLoadOptions != null) familyLoadOptions.OnFamilyFound(false, out overwrite); return found ?? targetDocument.AddElement(new Family { Name = Title }); }
 }
 }
