@@ -1,0 +1,219 @@
+using System.IO;
+using System.Linq;
+using System.Collections.Generic;
+using Alignment;
+using Autodesk.Revit.DB;
+using CadWallImport;
+using PELBEZA.Models;
+using WallSplitting;
+using Xunit;
+
+namespace PELBEZA.Tests
+{
+    public class WallsTests
+    {
+        [Fact]
+        public void CadReaderReadsLayersHeaderAndTheChosenLayersGeometry()
+        {
+            string path = WallsTestData.Dxf(
+                WallsTestData.Polyline("Walls", new double[] { 0, 0, 10, 0, 10, 5, 0, 5 }, new double[] { 0, 1, 0, 0 }),
+                WallsTestData.Line("walls", 20, 0, 30, 0),
+                WallsTestData.Line("WALLS", 40, 0, 40, 0),
+                WallsTestData.Line("Notes", 0, 0, 1, 1),
+                "0|ARC|5|3C|8|Notes|10|0|20|0|30|0|40|2|50|0|51|90");
+
+            CadImportResult layersOnly = CadReader.Read(path);
+            Assert.True(layersOnly.Loaded);
+            Assert.Equal("AutoCad2000", layersOnly.AcadVersion);
+            Assert.Equal("Millimeters", layersOnly.InsertionUnits);
+            Assert.Empty(layersOnly.Segments);
+            Assert.Equal(new[] { "Walls", "Notes", "0", "EMPTY" }, layersOnly.Layers.Select(l => l.Name));
+            Assert.Equal(new[] { 3, 2, 0, 0 }, layersOnly.Layers.Select(l => l.Count));
+
+            CadImportResult walls = CadReader.ReadDocument(path, "WALLS", null);
+            Assert.Equal(1, walls.PolylineCount);
+            // Four closed polyline edges (one a bulge arc) and one line; the zero-length line is dropped.
+            Assert.Equal(5, walls.Segments.Count);
+            var arc = walls.Segments.Single(s => s.IsArc);
+            Assert.Equal(5.0, arc.End.Y - arc.Start.Y, 6);
+            Assert.Equal(2.5, arc.Radius, 6);
+            Assert.Equal(10.0, walls.Segments.Last().Length, 6);
+
+            CadImportResult notes = CadReader.ReadDocument(path, "Notes", null);
+            Assert.Equal(2, notes.Segments.Count);
+            Assert.Equal(2.0, notes.Segments.Single(s => s.IsArc).Radius, 6);
+        }
+
+        [Fact]
+        public void CadReaderReportsMissingAndMalformedFiles()
+        {
+            string missing = Path.Combine(TestEnvironment.NewFolder(), "none.dxf");
+            Assert.False(CadReader.Read(missing).Loaded);
+            Assert.NotNull(CadReader.Read(missing).ErrorMessage);
+
+            string broken = Path.Combine(TestEnvironment.NewFolder(), "broken.dxf");
+            File.WriteAllText(broken, "SECTION\nnot a group code\n");
+            CadImportResult result = CadReader.Read(broken);
+            Assert.False(result.Loaded);
+            Assert.NotNull(result.ErrorMessage);
+        }
+    
+        [Fact]
+        public void FloorFromWallsFindsTheEnclosureAndFillsIt()
+        {
+            var doc = new Document();
+            var walls = WallsTestData.Room(doc, 20, 10, out Level level);
+            var floorType = doc.AddElement(new FloorType { Name = "Slab" });
+            var report = new EnclosureReport();
+
+            var rows = EnclosureBuilder.BuildEnclosures(doc, walls, WallEdgeMode.InnerFaces, 0, report);
+            var row = Assert.Single(rows);
+            Assert.False(report.AnyRefusal);
+            Assert.Equal(19 * 9, row.AreaSqFt, 6);
+            Assert.Equal(10, row.TopZ, 6);
+            Assert.Equal(4, row.WallIds.Count);
+            Assert.Equal(200, EnclosureBuilder.BuildEnclosures(doc, walls, WallEdgeMode.Centrelines, 0, report)[0].AreaSqFt, 6);
+
+            var floor = Floor.Create(doc, new List<CurveLoop> { row.FloorLoop }, floorType.Id, row.TopLevelId);
+            floor.ModelBoundingBox = new BoundingBoxXYZ { Min = new XYZ(0, 0, 9), Max = new XYZ(20, 10, 10) };
+            FloorFiller.FillEnclosureRows(doc, rows, FloorFiller.FillMode.SearchFloors, 0, report);
+            Assert.Equal(9, row.FillDepth, 6);
+            FloorFiller.FillEnclosureRows(doc, rows, FloorFiller.FillMode.Direct, 0.5, report);
+            Assert.Equal(9.5, row.FillDepth, 6);
+
+            var fillReport = new EnclosureReport();
+            FloorFiller.CreateFills(doc, rows, floorType, ElementId.InvalidElementId, fillReport);
+            Assert.Equal(1, fillReport.FillsCreated);
+            var fill = new FilteredElementCollector(doc).OfClass(typeof(Floor)).Cast<Floor>().Single(f => f.Id != floor.Id);
+            Assert.Equal(9.5, ((FloorType)doc.GetElement(fill.GetTypeId())).GetCompoundStructure().GetWidth(), 6);
+            Assert.Equal(9.5, fill.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).AsDouble(), 6);
+        }
+
+        [Fact]
+        public void EnclosureRefusesBranchesTooFewWallsAndCollapsedOffsets()
+        {
+            var doc = new Document();
+            var walls = WallsTestData.Room(doc, 20, 10, out Level level);
+            var spur = Wall.Create(doc, Line.CreateBound(new XYZ(20, 0, 0), new XYZ(30, 0, 0)), walls[0].GetTypeId(), level.Id, 10, 0, false, false);
+            var report = new EnclosureReport();
+            Assert.Empty(EnclosureBuilder.BuildEnclosures(doc, new List<Wall>(walls) { spur }, WallEdgeMode.Centrelines, 0, report));
+            Assert.Equal(1, report.OpenRing);
+
+            report = new EnclosureReport();
+            Assert.Empty(EnclosureBuilder.BuildEnclosures(doc, walls.GetRange(0, 2), WallEdgeMode.Centrelines, 0, report));
+            Assert.Equal(1, report.TooFewWalls);
+
+            // Three walls of the four: the open ends are bridged.
+            Assert.Equal(200, EnclosureBuilder.BuildEnclosures(doc, walls.GetRange(0, 3), WallEdgeMode.Centrelines, 0, new EnclosureReport())[0].AreaSqFt, 6);
+
+            report = new EnclosureReport();
+            Assert.Empty(EnclosureBuilder.BuildEnclosures(doc, walls, WallEdgeMode.InnerFaces, 6, report));
+            Assert.Equal(1, report.OffsetCollapsed);
+        }
+
+        [Fact]
+        public void RangeMathKeepsCutsOffDoorsAndFindsPiecesBetweenObstructions()
+        {
+            var costs = new List<RangeMath.CostSegment> { new RangeMath.CostSegment(0, 0.5, 10), new RangeMath.CostSegment(0.5, 1, 12) };
+            var moved = RangeMath.BuildAssignments(costs, new List<double[]> { new[] { 0.45, 0.52 } }, 0.1, out int cutsMoved, out int cutsDropped);
+            Assert.Equal((1, 0), (cutsMoved, cutsDropped));
+            Assert.Equal(0.52, moved[0].End, 9);
+
+            var dropped = RangeMath.BuildAssignments(costs, new List<double[]> { new[] { 0.05, 0.95 } }, 0.1, out cutsMoved, out cutsDropped);
+            Assert.Equal((0, 1), (cutsMoved, cutsDropped));
+            var single = Assert.Single(dropped);
+            Assert.Equal(10, single.Cost);
+
+            var gaps = RangeMath.FindGaps(new List<RangeMath.Interval> { new RangeMath.Interval(0.3, 0.4), new RangeMath.Interval(0.38, 0.5), new RangeMath.Interval(0.97, 1.0) }, 0.05, out int short1);
+            Assert.Equal(new[] { (0.0, 0.3), (0.5, 0.97) }, gaps.ConvertAll(g => (g.Start, g.End)));
+            Assert.Equal(0, short1);
+            Assert.Single(RangeMath.FindGaps(new List<RangeMath.Interval> { new RangeMath.Interval(0.02, 0.5) }, 0.05, out int short2));
+            Assert.Equal(1, short2);
+
+            Assert.True(RangeMath.RangesOverlap(0.2, 0.3, 0.1, 0.3, 0.001));
+            Assert.False(RangeMath.RangesOverlap(0.2, 0.4, 0.1, 0.3, 0.001));
+        }
+    
+        [Fact]
+        public void CadLinesOnTheWallLayerBecomeRunsWithAFilletAndShortRunsAreDropped()
+        {
+            string path = WallsTestData.Dxf(
+                WallsTestData.Line("WALLS", 0, 0, 10, 0), WallsTestData.Line("WALLS", 10, 0, 10, 8),
+                WallsTestData.Line("WALLS", 0, 0.5, 9.5, 0.5), WallsTestData.Line("WALLS", 9.5, 0.5, 9.5, 8),
+                WallsTestData.Line("WALLS", 20, 0, 20.3, 0), WallsTestData.Line("WALLS", 20, 0.5, 20.3, 0.5),
+                WallsTestData.Line("NOTES", 0, 0.25, 10, 0.25));
+            CadImportResult read = CadReader.ReadDocument(path, "walls", null);
+            Assert.Equal(6, read.Segments.Count);
+
+            var summary = new CadPlanSummary();
+            List<Route> runs = RunBuilder.BuildRunsWithLeftovers(read.Segments, new FilletSettings(), summary, 0);
+            Assert.Equal((3, 1, 1, 0), (summary.PairsFound, summary.RunsBuilt, summary.TooShort, summary.UnpairedFaces));
+            Route run = Assert.Single(runs);
+            Assert.Equal(0.5, run.Width, 6);
+            Assert.Equal(2, run.Segments.Count);
+
+            FilletPlanner.BuildFillets(runs, new WallDefaults(), summary);
+            Assert.Equal(0, summary.CornersOpen);
+            Assert.Equal((9.75, 0.25), (run.Segments[0].End.X, run.Segments[0].End.Y));
+            Assert.Equal((9.75, 0.25), (run.Segments[1].Start.X, run.Segments[1].Start.Y));
+            Assert.Equal(9.75 + 7.75, run.Length(), 6);
+
+            // With a wall type width, a line left without a partner is built as a one-line wall.
+            read.Segments.Add(Geometry2D.CreateLine(9, 0, new Geometry2D.Point2D(0, 20), new Geometry2D.Point2D(6, 20), "9"));
+            summary = new CadPlanSummary();
+            runs = RunBuilder.BuildRunsWithLeftovers(read.Segments, new FilletSettings(), summary, 0.4);
+            Assert.Equal((1, 1, 2), (summary.UnpairedFaces, summary.CenterlineOnlyRuns, summary.RunsBuilt));
+            Assert.Equal(0.4, runs.Single(r => r.UseAngleTolerance).Width, 6);
+        }
+    
+        [Fact]
+        public void SkirtingRowsComeFromTheTypeSweepWithAPlanPerWallOfTheType()
+        {
+            var doc = new Document();
+            var walls = WallsTestData.Room(doc, 20, 10, out Level level);
+            var type = (WallType)doc.GetElement(walls[0].GetTypeId());
+            var structure = CompoundStructure.CreateSimpleCompoundStructure(new List<CompoundStructureLayer> { new CompoundStructureLayer(1.0, MaterialFunctionAssignment.Structure, ElementId.InvalidElementId) });
+            structure.AddWallSweep(new WallSweepInfo(WallSweepType.Sweep, false) { Id = 1, Distance = 0 });
+            type.SetCompoundStructure(structure);
+
+            var report = new SkirtingReport();
+            var rows = SkirtingRowBuilder.BuildRows(doc, walls.GetRange(0, 1), report);
+            var row = Assert.Single(rows);
+            Assert.Equal(1, row.WallCount);
+            Assert.Equal("W1", row.HostTypeName);
+            Assert.Equal(4, row.Plans.Count);
+            Assert.Single(row.Plans, p => p.Host.Selected);
+        }
+    
+        [Fact]
+        public void WallSplitIntoPiecesAndAStraddlingDoorIsRefused()
+        {
+            var doc = new Document();
+            var walls = WallsTestData.Room(doc, 20, 10, out Level level);
+            var pieces = new List<WallPieceSpec> { new WallPieceSpec { T0 = 0, T1 = 0.4, UnconnectedHeight = 10 }, new WallPieceSpec { T0 = 0.6, T1 = 1, UnconnectedHeight = 8 } };
+            var report = new WallSplitReport();
+            using (var t = new Transaction(doc, "split"))
+            {
+                t.Start();
+                var created = WallSplitter2.SplitWall(doc, walls[0], pieces, report);
+                Assert.Equal(2, created.Count);
+                Assert.Null(doc.GetElement(walls[0].Id));
+                var lengths = created.Select(id => ((LocationCurve)doc.GetElement(id).Location).Curve.Length).ToList();
+                Assert.Equal(new[] { 8.0, 8.0 }, lengths.Select(l => System.Math.Round(l, 6)));
+                Assert.Equal(8, doc.GetElement(created[1]).get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble(), 6);
+
+                // A door across the cut between two pieces, with straddling refused.
+                var symbol = doc.AddElement(new FamilySymbol { Name = "Door" });
+                symbol.Activate();
+                var door = doc.Create.NewFamilyInstance(new XYZ(10, 10, 0), symbol, walls[2], level, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+                door.ModelBoundingBox = new BoundingBoxXYZ { Min = new XYZ(9, 9.5, 0), Max = new XYZ(11, 10.5, 7) };
+                var refused = new WallSplitReport();
+                pieces = new List<WallPieceSpec> { new WallPieceSpec { T0 = 0, T1 = 0.5, UnconnectedHeight = 10 }, new WallPieceSpec { T0 = 0.5, T1 = 1, UnconnectedHeight = 10 } };
+                Assert.Empty(WallSplitter2.SplitWall(doc, walls[2], pieces, refused));
+                Assert.Equal(1, refused.RefusedInsertInCut);
+                Assert.NotNull(doc.GetElement(walls[2].Id));
+                t.RollBack();
+            }
+        }
+    }
+}
