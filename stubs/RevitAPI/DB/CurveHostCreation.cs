@@ -34,6 +34,7 @@ namespace Autodesk.Revit.DB
             };
             floor.AddParameter("Level", StorageType.ElementId, BuiltInParameter.LEVEL_PARAM).Set(levelId);
             floor.AddParameter("Height Offset From Level", StorageType.Double, BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).Set(0.0);
+            floor.ModelGeometry = SlabGeometry(document, profile, floorTypeId, true);
             return document.AddElement(floor);
         }
     
@@ -43,7 +44,16 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The ceiling boundary must be closed loops.");
             var ceiling = new Ceiling { LevelId = levelId, TypeId = ceilingTypeId, Category = Category.GetCategory(document, BuiltInCategory.OST_Ceilings) };
             ceiling.AddParameter("Level", StorageType.ElementId, BuiltInParameter.LEVEL_PARAM).Set(levelId);
+            ceiling.ModelGeometry = SlabGeometry(document, profile, ceilingTypeId, false);
             return document.AddElement(ceiling);
+        }
+
+        /// <summary>The profile extruded by the thickness of the type's layers, down for a floor and up for a ceiling; null when the type has no layers.</summary>
+        internal static GeometryElement SlabGeometry(Document document, IList<CurveLoop> profile, ElementId typeId, bool down)
+        {
+            double thickness = (document.GetElement(typeId) as HostObjAttributes)?.GetCompoundStructure()?.GetWidth() ?? 0.0;
+            if (thickness <= 0) return null;
+            return new GeometryElement(new GeometryObject[] { GeometryCreationUtilities.CreateExtrusionGeometry(profile, down ? XYZ.BasisZ.Negate() : XYZ.BasisZ, thickness) });
         }
 }
 }
