@@ -87,14 +87,19 @@ namespace PELBEZA.Tests
             doc.AddElement(new RoofBase { Category = Category.GetCategory(doc, BuiltInCategory.OST_Roofs), ModelGeometry = Box(12, -5, 15, 25, 5, 16) });
             Wall Make(double x0, double y, double x1) => Wall.Create(doc, Line.CreateBound(new XYZ(x0, y, 0), new XYZ(x1, y, 0)), type.Id, level.Id, 10, 0, false, false);
             var walls = new List<Wall> { Make(0, 0, 20), Make(0, 20, 10), Make(30, 0, 40) };
+            // A door across the change of height, at 11.5 to 13 ft: the cut at 12 ft moves off it (to 11.5 ft less the probe spacing).
+            var symbol = doc.AddElement(new FamilySymbol { Name = "Door" });
+            symbol.Activate();
+            doc.Create.NewFamilyInstance(new XYZ(12.25, 0, 0), symbol, walls[0], level, StructuralType.NonStructural).ModelBoundingBox = new BoundingBoxXYZ { Min = new XYZ(11.5, -0.5, 0), Max = new XYZ(13, 0.5, 7) };
 
             var choices = new SyncChoices { ModelSource = WallSplitter.GetModelSources(doc)[0], AttachTarget = WallSplitter.GetAttachTargets()[3] };
             var report = WallSplitter.SplitWalls(doc, walls, choices);
             Assert.False(report.RolledBack);
             Assert.Equal((1, 1, 1), (report.WallsSplit, report.WallsRaisedInPlace, report.NoTargetAbove));
+            Assert.Equal((1, 1, 1), (report.CutsMovedOffDoors, report.StraddleFellBack, report.InsertsRehosted));
             Assert.Equal(new[] { walls[2].Id }, report.RefusedIds);
             var pieces = report.CreatedIds.Select(id => (Wall)doc.GetElement(id)).ToList();
-            Assert.Equal(new[] { 12.0, 8.0 }, pieces.Select(w => System.Math.Round(((LocationCurve)w.Location).Curve.Length, 3)));
+            Assert.Equal(new[] { 11.5 - WallSplitter2.ProbeSpacing, 8.5 + WallSplitter2.ProbeSpacing }.Select(l => System.Math.Round(l, 3)), pieces.Select(w => System.Math.Round(((LocationCurve)w.Location).Curve.Length, 3)));
             Assert.Equal(new[] { 12.0, 15.0 }, pieces.Select(w => System.Math.Round(w.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble(), 3)));
             Assert.Equal(12, walls[1].get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble(), 3);
             Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(View3D)).ToElements());
