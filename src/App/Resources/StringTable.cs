@@ -382,7 +382,7 @@ namespace App.Resources
         public static string CachedString1098() => nameof(CachedString1098);
         public static string CachedString1099() => nameof(CachedString1099);
         public static string CachedString1100() => nameof(CachedString1100);
-        public static string CachedString1101() => nameof(CachedString1101);
+        public static string CachedString1101() => "8b3f2a6c-1d4e-4f70-a5b9-6c2e0d7f9a13"; // made-up value of the parsed form: the link-record schema Guid
         public static string CachedString1102() => nameof(CachedString1102);
         public static string CachedString1103() => nameof(CachedString1103);
         public static string CachedString1104() => nameof(CachedString1104);
@@ -1217,7 +1217,7 @@ namespace App.Resources
         public static string CachedString996() => nameof(CachedString996);
         public static string CachedString997() => nameof(CachedString997);
         public static string CachedString998() => nameof(CachedString998);
-        public static string CachedString999() => nameof(CachedString999);
+        public static string CachedString999() => ".xlsx"; // made-up value of the parsed form: the workbook file extension ClosedXML saves by
         public static string CategoryChecksGroup() => nameof(CategoryChecksGroup);
         public static string CategoryRowDetail() => nameof(CategoryRowDetail);
         public static string D() => nameof(D);
