@@ -25,7 +25,7 @@ namespace PELBEZA.UI
             InitializeComponent();
             Icon = AppIcon.Source;
             // The catalog is read into a list once, and every search filters that copy.
-            _all = new List<ToolEntry>(ToolCatalog.ToolList());
+            _all = new List<ToolEntry>(ToolCatalog.ToolList);
             // Called directly because Search_Changed ignores changes until _isInitialized is set.
             Apply("");
 
