@@ -59,7 +59,7 @@ namespace PELBEZA.Models
         /// Handler exceptions are swallowed, so setting Status or Detail never throws back into the
         /// code that updates them.
         /// </summary>
-        void Raise(string name) { try { if (PropertyChanged != null) PropertyChanged(this, new PropertyChangedEventArgs(name)); } catch { } }
+        protected void Raise(string name) { try { if (PropertyChanged != null) PropertyChanged(this, new PropertyChangedEventArgs(name)); } catch { } }
 
         public override string ToString() { return FileName; }
     }
