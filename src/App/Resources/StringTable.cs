@@ -4,7 +4,8 @@
 // SHA-256 text), StringAt463 (the round-trip date format of its stored times) and StringAt699 (the
 // Guid format of temporary file names) return a format of the form the code needs; GetString3186 and
 // GetStringAt1563-1568 (the empty shared parameter file written before definitions are added) are
-// Revit's bare file header. The members the workbook writers parse as HTML colours return made-up
+// Revit's bare file header; CachedString1101 (a schema Guid) and CachedString999 (the workbook file
+// extension ClosedXML saves by) are made up too. The members the workbook writers parse as HTML colours return made-up
 // colours.
 // StringAt4288 (the fixed culture of the audit's texts, read into a CultureInfo in static fields)
 // returns a culture name and GetCachedString2206 (the Guid format of the warning check's keys) a
@@ -382,7 +383,7 @@ namespace App.Resources
         public static string CachedString1098() => nameof(CachedString1098);
         public static string CachedString1099() => nameof(CachedString1099);
         public static string CachedString1100() => nameof(CachedString1100);
-        public static string CachedString1101() => "8b3f2a6c-1d4e-4f70-a5b9-6c2e0d7f9a13"; // made-up value of the parsed form: the link-record schema Guid
+        public static string CachedString1101() => "8b3f2a6c-1d4e-4f70-a5b9-6c2e0d7f9a13";
         public static string CachedString1102() => nameof(CachedString1102);
         public static string CachedString1103() => nameof(CachedString1103);
         public static string CachedString1104() => nameof(CachedString1104);
@@ -1217,7 +1218,7 @@ namespace App.Resources
         public static string CachedString996() => nameof(CachedString996);
         public static string CachedString997() => nameof(CachedString997);
         public static string CachedString998() => nameof(CachedString998);
-        public static string CachedString999() => ".xlsx"; // made-up value of the parsed form: the workbook file extension ClosedXML saves by
+        public static string CachedString999() => ".xlsx";
         public static string CategoryChecksGroup() => nameof(CategoryChecksGroup);
         public static string CategoryRowDetail() => nameof(CategoryRowDetail);
         public static string D() => nameof(D);
