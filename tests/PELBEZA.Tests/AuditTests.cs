@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
+using App.Resources;
 using Audit.Checks;
 using AuditChecks;
 using Autodesk.Revit.DB;
@@ -224,6 +226,74 @@ namespace PELBEZA.Tests
             Assert.Equal(FindingState.Malformed, flagged.Sections[0].Findings.Single().Rows.Single().State);
             Assert.Equal(new[] { 2, 1 }, flagged.Sections[1].Findings.Select(f => f.Rows.Count));
             Assert.Equal(0, flagged.Score.Value);
+        }
+
+        [Fact]
+        public void ReportIsExportedToAWorkbookWithSummaryFindingsAndBaseline()
+        {
+            var (doc, uidoc, rules) = Project();
+            var checks = AuditChecks3.BuiltInChecks();
+            AuditReport report = new AuditRunner().Run(doc, uidoc, rules, checks, null, null);
+            string path = Path.Combine(TestEnvironment.NewFolder(), "audit.xlsx");
+            ReportExporter.Export(report, rules, path);
+
+            using (var wb = new XLWorkbook(path))
+            {
+                Assert.Equal(new[] { StringTable.CachedString1003(), StringTable.CachedString1765(), StringTable.CachedString1773() }, wb.Worksheets.Select(w => w.Name));
+                var summary = wb.Worksheet(1);
+                Assert.Equal("Audited", summary.Cell(3, 2).GetString());
+                Assert.Equal(report.Score.Headline, summary.Cell(6, 2).GetString());
+                Assert.Equal(checks.Count, summary.Column(4).CellsUsed().Count(c => c.DataType == XLDataType.Number));
+                var findings = wb.Worksheet(2);
+                Assert.Equal(report.AllRows.Count() + 1, findings.RowsUsed().Count());
+                var critical = findings.RowsUsed().Single(r => r.Cell(3).GetString() == "Critical");
+                Assert.Equal(new[] { "Malformed", "ACME", "Contoso" }, new[] { critical.Cell(4), critical.Cell(11), critical.Cell(12) }.Select(c => c.GetString()));
+                var baseline = wb.Worksheet(3);
+                Assert.Equal(report.Score.Value, baseline.Cell(5, 2).GetValue<int>());
+                Assert.Contains(baseline.RowsUsed().Skip(1), r => r.Cell(1).GetString() == "projectInfo" && r.Cell(3).GetString() == "Critical");
+            }
+            Assert.Throws<System.ArgumentNullException>(() => ReportExporter.Export(null, rules, path + "2"));
+            Assert.False(File.Exists(path + "2"));
+        }
+
+        [Fact]
+        public void ModelCheckerRulesAreLoadedFromTheirXmlFile()
+        {
+            // The file's element and attribute names are hidden strings: the test writes them through
+            // the same stand-in members the loader reads.
+            XElement Check(string name, bool exact, params XElement[] criteria) => new XElement(StringTable.Bn(),
+                new XAttribute(StringTable.GetCachedString4619(), name), new XAttribute(StringTable.GetCachedString4615(), StringTable.GetCachedString4616()),
+                new XAttribute(StringTable.StringAt4353(), exact ? StringTable.StringAt4354() : "no"), criteria);
+            XElement Criterion(string kind, string type, string value) => new XElement(StringTable.StringAt4352(),
+                new XAttribute(StringTable.CachedString800(), kind), new XAttribute(StringTable.StringAt4337(), type), new XAttribute(StringTable.StringAt4333(), value));
+            XElement Container(string flag, params XElement[] checks) => new XElement(StringTable.StringAt4328(), new XAttribute(StringTable.GetCachedString4613(), flag), checks);
+            var xml = new XElement("Root",
+                Container("on",
+                    Check(StringTable.GetTableString4062(), true, Criterion("k", StringTable.StringAt4329(), "12.5")),
+                    Check(StringTable.StringAt4066(), false, Criterion("k", StringTable.StringAt4330(), "-3")),
+                    Check(StringTable.StringAt4069(), false, Criterion("k", StringTable.StringAt4331(), "n/a")),
+                    Check(StringTable.StringAt4149(), false, Criterion(StringTable.GetStringAt1542(), StringTable.StringAt439(), " Shared Levels ")),
+                    Check(StringTable.StringAt4219(), false, Criterion(StringTable.GetStringAt1618(), "BOQ Code", ""))),
+                Container("x" + StringTable.GetCachedString4614(), Check(StringTable.StringAt4072(), true, Criterion("k", StringTable.StringAt4332(), "90"))));
+            string path = Path.Combine(TestEnvironment.NewFolder(), "checker.xml");
+            xml.Save(path);
+
+            ModelCheckerRules rules = ModelCheckerRulesLoader.LoadRules(path, out List<string> notes);
+            Assert.Equal("checker.xml", rules.SourceFile);
+            Assert.Equal((12.5, true), (rules.PbpNorthSouth.Value, rules.PbpNorthSouth.MustEqual));
+            Assert.Equal((-3.0, false), (rules.PbpEastWest.Value, rules.PbpEastWest.MustEqual));
+            Assert.Null(rules.PbpElevation);
+            Assert.Null(rules.PbpAngle);
+            Assert.Equal("Shared Levels", rules.DatumWorksetName);
+            Assert.Equal("BOQ Code", rules.BoqCodeParameter);
+            Assert.Equal(4, notes.Count);
+            Assert.Contains("Shared Levels", ModelCheckerRulesLoader.DescribeRules(rules));
+
+            File.WriteAllText(path, "<Root><unclosed></Root>");
+            Assert.ThrowsAny<System.Xml.XmlException>(() => ModelCheckerRulesLoader.LoadRules(path, out notes));
+            File.WriteAllText(path, "<Root/>");
+            ModelCheckerRulesLoader.LoadRules(path, out notes);
+            Assert.Equal(new[] { StringTable.StringAt4336() }, notes);
         }
     }
 }
