@@ -167,6 +167,63 @@ namespace PELBEZA.Tests
         }
     
         [Fact]
+        public void CadRunsPlannedAgainstTheLinkBecomeWallsOnTheHostLevelOrOnCreatedLevels()
+        {
+            var outer = new double[] { 0, 0, 20, 0, 20, 10, 0, 10 };
+            var inner = new[] { 0.5, 0.5, 19.5, 0.5, 19.5, 9.5, 0.5, 9.5 };
+            var doc = new Document();
+            var link = doc.AddElement(new ImportInstance());
+            var curves = new List<GeometryObject>();
+            var dxf = new List<string>();
+            foreach (var xy in new[] { outer, inner })
+                for (int i = 0; i < 4; i++)
+                {
+                    int j = (i + 1) % 4;
+                    dxf.Add(WallsTestData.Line("WALLS", xy[2 * i], xy[2 * i + 1], xy[2 * j], xy[2 * j + 1]));
+                    curves.Add(Line.CreateBound(new XYZ(xy[2 * i], xy[2 * i + 1], 0), new XYZ(xy[2 * j], xy[2 * j + 1], 0)));
+                }
+            link.ModelGeometry = new GeometryElement(curves);
+            var level = doc.AddElement(new Level { Name = "L1", Elevation = 2 });
+            var type = doc.AddElement(new WallType { Name = "W", Width = 0.5 });
+            var options = new PlanOptions { Document = doc, SourceId = link.Id.Value, ViewName = WallsTestData.Dxf(dxf.ToArray()), LevelName = "WALLS", FamilyName = "TEXT",
+                BaseLevelId = type.Id, TopLevelId = level.Id, MinRunLength = 0.2, MaxRunLength = 2 };
+
+            options.SourceId = level.Id.Value;
+            Assert.False(CadWallImporter.BuildReport(options).IsSummary);
+            options.SourceId = link.Id.Value;
+            ResultItem plan = CadWallImporter.BuildReport(options);
+            Assert.True(plan.IsSummary, plan.Label);
+            // One run of four pieces round the room. The level-text pattern is a hidden string here, so no tag is read and every row waits blocked.
+            Assert.Equal((1, 1), (plan.Summary.RunsBuilt, plan.Summary.RunsWithNoLabel));
+            Assert.Equal(new[] { 19.25, 9.5, 19.5, 9.25 }, plan.Rows.Select(r => System.Math.Round(r.LengthFeet, 6)));
+            Assert.All(plan.Rows, r => Assert.Equal((CadRowTone.Blocked, false, 0.5), (r.Tone, r.Include, r.ThicknessFeet)));
+            Assert.Equal(0, CadWallBuilder.BuildWalls(doc, plan.Rows, type.Id, level.Id, false, WallElevationMode.Offsets, "", plan.Elevation).LinkIndex);
+
+            // The values a tag (bottom 3 ft, top 12 ft) gives each row over this level, as the importer writes them.
+            foreach (var r in plan.Rows)
+            {
+                (r.BottomFeet, r.TopFeet, r.HeightFeet, r.BaseOffsetFeet, r.Tone) = (3, 12, 9, 1, CadRowTone.Ready);
+                r.Include = true;
+            }
+            Assert.Equal(0, CadWallBuilder.BuildWalls(doc, plan.Rows, type.Id, ElementId.InvalidElementId, false, WallElevationMode.Offsets, "", 0).LinkIndex);
+            CadImportSummary onLevel = CadWallBuilder.BuildWalls(doc, plan.Rows, type.Id, level.Id, false, WallElevationMode.Offsets, "", plan.Elevation);
+            // Four walls, joined at the three corners the run turns; the location line is set on each.
+            Assert.Equal((4, 3, 0), (onLevel.LinkIndex, onLevel.FaceCount, onLevel.SkippedPolyCount));
+            var walls = onLevel.ElementIds.Select(id => (Wall)doc.GetElement(id)).ToList();
+            Assert.Equal(plan.Rows.Select(r => System.Math.Round(r.LengthFeet, 6)), walls.Select(w => System.Math.Round(((LocationCurve)w.Location).Curve.Length, 6)));
+            Assert.Equal(new XYZ(19.75, 0.25, 2).ToString(), ((LocationCurve)walls[0].Location).Curve.GetEndPoint(1).ToString());
+            Assert.All(walls, w => Assert.Equal((level.Id, 1.0, 9.0), (w.LevelId, w.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).AsDouble(), w.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble())));
+
+            CadImportSummary onNewLevels = CadWallBuilder.BuildWalls(doc, plan.Rows, type.Id, ElementId.InvalidElementId, false, WallElevationMode.CreateLevels, "CAD ", plan.Elevation);
+            Assert.Equal((4, 2), (onNewLevels.LinkIndex, onNewLevels.ErrorCount));
+            var levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().Where(l => l.Id != level.Id).OrderBy(l => l.Elevation).ToList();
+            Assert.Equal(new[] { 3.0, 12.0 }, levels.Select(l => l.Elevation));
+            // Each wall stands on the level made at its bottom, full height, with no base offset.
+            Assert.All(onNewLevels.ElementIds.Select(id => (Wall)doc.GetElement(id)), w => Assert.Equal((levels[0].Id, 3.0, 0.0, 9.0), (w.LevelId,
+                ((LocationCurve)w.Location).Curve.GetEndPoint(0).Z, w.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).AsDouble(), w.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble())));
+        }
+    
+        [Fact]
         public void SkirtingRowsComeFromTheTypeSweepWithAPlanPerWallOfTheType()
         {
             var doc = new Document();

@@ -19,6 +19,7 @@ namespace Autodesk.Revit.DB
             wall.AddParameter("Base Offset", StorageType.Double, BuiltInParameter.WALL_BASE_OFFSET).Set(offset);
             wall.AddParameter("Base Constraint", StorageType.ElementId, BuiltInParameter.WALL_BASE_CONSTRAINT).Set(levelId);
             wall.AddParameter("Structural", StorageType.Integer, BuiltInParameter.WALL_STRUCTURAL_SIGNIFICANT).Set(structural ? 1 : 0);
+            wall.AddParameter("Location Line", StorageType.Integer, BuiltInParameter.WALL_KEY_REF_PARAM).Set(0);
             return document.AddElement(wall);
         }
 
