@@ -13,7 +13,7 @@ namespace Alignment
     /// </summary>
     public class DisconnectedFinder
     {
-        private static readonly BuiltInCategory[] _scanCategories = new[]
+        internal static readonly BuiltInCategory[] _scanCategories = new[]
         {
             BuiltInCategory.OST_PipeCurves,
             BuiltInCategory.OST_DuctCurves,
