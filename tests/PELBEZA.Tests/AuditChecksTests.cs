@@ -33,23 +33,7 @@ namespace PELBEZA.Tests
         public void NamingChecksPassSchemaNamesAndFlagOthers()
         {
             // One naming sheet (Building-Type-Floor with allowed codes) for levels and, rebound through the exported index, for model files.
-            string source = Path.Combine(TestEnvironment.NewFolder(), "standard.xlsx");
-            using (var wb = new XLWorkbook())
-            {
-                foreach (string sheet in new[] { "Level Names", "Model file names" })
-                {
-                    var ws = wb.Worksheets.Add(sheet);
-                    string[][] rows =
-                    {
-                        new[] { "Site", "S1", "S2", "S3" }, new[] { "Building", "Building", "Type", "Floor" },
-                        new[] { "Level", "XX", "XXX", "X00" }, new[] { "", "B1", "FFL", "L01" }, new[] { "", "B2", "SSL", "L02" },
-                    };
-                    for (int r = 0; r < rows.Length; r++)
-                        for (int c = 0; c < 4; c++) ws.Cell(r + 2, c + 1).Value = rows[r][c];
-                    ws.Cell(8, 1).Value = "B1-FFL-L01";
-                }
-                wb.SaveAs(source);
-            }
+            string source = NamingTests.WriteSchemaWorkbook("Level Names", "Model file names");
             NamingSchemaSet set = new NamingSchemaReader().ReadWorkbook(source);
             set.Schemas.Single(s => s.SourceSheet == "Model file names").Target = SchemaTarget.ModelFiles;
             string standard = Path.ChangeExtension(source, ".bound.xlsx");

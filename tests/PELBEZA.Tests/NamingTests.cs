@@ -17,21 +17,25 @@ namespace PELBEZA.Tests
     {
         // A naming-standard sheet: title, the Site/Building/Level header block, the allowed codes
         // below it (column A blank) and an example name in column A.
-        private static string WriteSchemaWorkbook()
+        /// <summary>A naming-schema workbook: each sheet a Building-Type-Floor schema with its allowed codes.</summary>
+        internal static string WriteSchemaWorkbook(params string[] sheets)
         {
-            string path = Path.Combine(Path.GetTempPath(), "pelbeza-naming-" + System.Guid.NewGuid().ToString("N") + ".xlsx");
+            string path = Path.Combine(TestEnvironment.NewFolder(), "standard.xlsx");
             using (var wb = new XLWorkbook())
             {
-                var ws = wb.Worksheets.Add("Level Names");
-                ws.Cell(1, 1).Value = "Level naming";
-                string[][] rows =
+                foreach (string sheet in sheets.Length == 0 ? new[] { "Level Names" } : sheets)
                 {
-                    new[] { "Site", "S1", "S2", "S3" }, new[] { "Building", "Building", "Type", "Floor" },
-                    new[] { "Level", "XX", "XXX", "X00" }, new[] { "", "B1", "FFL", "L01" }, new[] { "", "B2", "SSL", "L02" },
-                };
-                for (int r = 0; r < rows.Length; r++)
-                    for (int c = 0; c < 4; c++) ws.Cell(r + 2, c + 1).Value = rows[r][c];
-                ws.Cell(8, 1).Value = "B1-FFL-L01";
+                    var ws = wb.Worksheets.Add(sheet);
+                    ws.Cell(1, 1).Value = "Level naming";
+                    string[][] rows =
+                    {
+                        new[] { "Site", "S1", "S2", "S3" }, new[] { "Building", "Building", "Type", "Floor" },
+                        new[] { "Level", "XX", "XXX", "X00" }, new[] { "", "B1", "FFL", "L01" }, new[] { "", "B2", "SSL", "L02" },
+                    };
+                    for (int r = 0; r < rows.Length; r++)
+                        for (int c = 0; c < 4; c++) ws.Cell(r + 2, c + 1).Value = rows[r][c];
+                    ws.Cell(8, 1).Value = "B1-FFL-L01";
+                }
                 wb.SaveAs(path);
             }
             return path;
