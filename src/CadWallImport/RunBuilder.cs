@@ -139,6 +139,12 @@ namespace CadWallImport
                         break;
                     }
                 }
+                // A chain whose tail comes back to its head closes a ring. FilletPlanner only joins
+                // consecutive segments, so the closing corner is joined here at the lines' crossing.
+                Geometry2D.PathSegment first = chain.Segments[0], last = chain.Segments[chain.Segments.Count - 1];
+                if (chain.Segments.Count > 2 && Geometry2D.Distance(last.End, first.Start) <= Math.Max(settings.SearchDistance, 2 * chain.Width)
+                    && Geometry2D.IntersectLines(last.Start, last.End, first.Start, first.End, out Geometry2D.Point2D corner))
+                    last.End = first.Start = corner;
                 chains.Add(chain);
             }
             return chains;

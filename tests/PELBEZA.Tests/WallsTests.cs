@@ -193,9 +193,9 @@ namespace PELBEZA.Tests
             options.SourceId = link.Id.Value;
             ResultItem plan = CadWallImporter.BuildReport(options);
             Assert.True(plan.IsSummary, plan.Label);
-            // One run of four pieces round the room. The level-text pattern is a hidden string here, so no tag is read and every row waits blocked.
+            // One closed run of four pieces round the room. The level-text pattern is a hidden string here, so no tag is read and every row waits blocked.
             Assert.Equal((1, 1), (plan.Summary.RunsBuilt, plan.Summary.RunsWithNoLabel));
-            Assert.Equal(new[] { 19.25, 9.5, 19.5, 9.25 }, plan.Rows.Select(r => System.Math.Round(r.LengthFeet, 6)));
+            Assert.Equal(new[] { 19.5, 9.5, 19.5, 9.5 }, plan.Rows.Select(r => System.Math.Round(r.LengthFeet, 6)));
             Assert.All(plan.Rows, r => Assert.Equal((CadRowTone.Blocked, false, 0.5), (r.Tone, r.Include, r.ThicknessFeet)));
             Assert.Equal(0, CadWallBuilder.BuildWalls(doc, plan.Rows, type.Id, level.Id, false, WallElevationMode.Offsets, "", plan.Elevation).LinkIndex);
 
@@ -206,9 +206,12 @@ namespace PELBEZA.Tests
                 r.Include = true;
             }
             Assert.Equal(0, CadWallBuilder.BuildWalls(doc, plan.Rows, type.Id, ElementId.InvalidElementId, false, WallElevationMode.Offsets, "", 0).LinkIndex);
-            CadImportSummary onLevel = CadWallBuilder.BuildWalls(doc, plan.Rows, type.Id, level.Id, false, WallElevationMode.Offsets, "", plan.Elevation);
-            // Four walls, joined at the three corners the run turns; the location line is set on each.
-            Assert.Equal((4, 3, 0), (onLevel.LinkIndex, onLevel.FaceCount, onLevel.SkippedPolyCount));
+            var slab = doc.AddElement(new FloorType { Name = "Slab" });
+            CadImportSummary onLevel = CadWallBuilder.BuildWalls(doc, plan.Rows, type.Id, level.Id, false, WallElevationMode.Offsets, "", plan.Elevation, false, 0, null, true, slab.Id);
+            // Four walls, joined at the four corners of the closed run, the location line set on each; the room gets a floor at the wall top.
+            Assert.Equal((4, 4, 0, 1), (onLevel.LinkIndex, onLevel.FaceCount, onLevel.SkippedPolyCount, onLevel.MeshCount));
+            var floor = new FilteredElementCollector(doc).OfClass(typeof(Floor)).Cast<Floor>().Single();
+            Assert.Equal(10, floor.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).AsDouble(), 6);
             var walls = onLevel.ElementIds.Select(id => (Wall)doc.GetElement(id)).ToList();
             Assert.Equal(plan.Rows.Select(r => System.Math.Round(r.LengthFeet, 6)), walls.Select(w => System.Math.Round(((LocationCurve)w.Location).Curve.Length, 6)));
             Assert.Equal(new XYZ(19.75, 0.25, 2).ToString(), ((LocationCurve)walls[0].Location).Curve.GetEndPoint(1).ToString());
