@@ -9,7 +9,7 @@ namespace WallSplitting
 {
     /// <summary>
     /// Workset Cleanup — lists user worksets that may be removed and deletes the selected ones.
-    /// Deleting a workset removes elements still assigned to it together with the workset; the whole
+    /// Deleting a workset moves elements still assigned to it to the caller's leftovers workset; the whole
     /// operation runs in one Transaction Group.
     /// </summary>
     public static class WorksetCleaner
@@ -64,7 +64,7 @@ namespace WallSplitting
                     // Ask Revit up front whether the workset can be deleted.
                     try
                     {
-                        var settings = new DeleteWorksetSettings(DeleteWorksetOption.DeleteAllElements, active.Id);
+                        var settings = new DeleteWorksetSettings(DeleteWorksetOption.MoveElementsToWorkset, active.Id);
                         if (!WorksetTable.CanDeleteWorkset(doc, ws.Id, settings))
                         {
                             row.CanDelete = false;
@@ -99,8 +99,8 @@ namespace WallSplitting
         public static Dictionary<int, int> CountElementsByWorkset(Document doc)
         {
             var dict = new Dictionary<int, int>();
-            // Both instances and element types are counted, since deleting a workset takes both
-            // with it. A failing pass is skipped and leaves its counts out.
+            // Both instances and element types are counted, since deleting a workset moves both
+            // off it. A failing pass is skipped and leaves its counts out.
             foreach (var isType in new[] { false, true })
             {
                 try
@@ -126,8 +126,8 @@ namespace WallSplitting
         // ------------------------------------------------------------------------------------------ delete
 
         /// <summary>
-        /// Deletes the rows marked for deletion together with their elements. If the active workset is among
-        /// them, activeWorksetId becomes the active workset first.
+        /// Deletes the rows marked for deletion, moving their elements to activeWorksetId. If the active workset
+        /// is among them, activeWorksetId becomes the active workset first.
         /// </summary>
         public static DeletionSummary DeleteWorksets(Document doc, IList<OldWorksetRow> rows, int activeWorksetId)
         {
@@ -161,7 +161,7 @@ namespace WallSplitting
                 foreach (var row in sel)
                 {
                     var wsId = new WorksetId(row.IdValue);
-                    var settings = new DeleteWorksetSettings(DeleteWorksetOption.DeleteAllElements, new WorksetId(activeWorksetId));
+                    var settings = new DeleteWorksetSettings(DeleteWorksetOption.MoveElementsToWorkset, new WorksetId(activeWorksetId));
                     try
                     {
                         // Checked again with the caller's activeWorksetId, which may differ from

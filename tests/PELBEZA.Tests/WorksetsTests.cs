@@ -111,41 +111,45 @@ namespace PELBEZA.Tests
             creator.CreateWorksets(new Document(), defs, "ORG", "ME", hvac.Title, false, out error);
             Assert.Equal(LicenseStrings.qj(), error);
 
+            // The window plans with the name each row holds: the qualified one Create wrote on it, else NameFor.
             var table = doc.GetWorksetTable();
             var duct = On(doc, new Duct(), BuiltInCategory.OST_DuctCurves, table.GetWorkset(table.GetActiveWorksetId()));
             var planner = new WorksetPlanner();
             var (rows, summary) = planner.PlanAssignments(doc, defs,
-                d => WorksetCreator.JoinNonEmptyParts("ORG", "ME", d.Description), creator.GetWorksetNamesById(doc), ids);
+                d => d == defs[0] ? renamed[0].WorksetName : WorksetCreator.JoinNonEmptyParts("ORG", "ME", d.Description),
+                creator.GetWorksetNamesById(doc), creator.GetWorksetIdsByName(doc));
             Assert.Equal(1, summary.Matched);
-            Assert.Equal(ductsName, rows.Single().TargetWorkset);
+            Assert.Equal(renamed[0].WorksetName, rows.Single().TargetWorkset);
             var (moved, warnings, refused) = planner.BuildReport(doc, rows);
             Assert.Equal((1, 0, 0), (moved, warnings.Count, refused.Count));
-            Assert.Equal(ids[ductsName], duct.WorksetId.IntegerValue);
+            Assert.Equal(renamed[0].WorksetId, duct.WorksetId.IntegerValue);
         }
 
         [Fact]
-        public void CleanupListsEmptyWorksetsTickedAndDeletesThemButNotThoseOthersHold()
+        public void CleanupListsEmptyWorksetsTickedAndDeletesThemMovingWhatTheyHoldButNotThoseOthersHold()
         {
             var doc = Workshared();
             var table = doc.GetWorksetTable();
             var kept = table.GetWorkset(table.GetActiveWorksetId());
+            var leftovers = table.Add("Leftovers", WorksetKind.UserWorkset);
             var empty = table.Add("Old empty", WorksetKind.UserWorkset);
             var full = table.Add("Old full", WorksetKind.UserWorkset);
             var held = table.Add("Held", WorksetKind.UserWorkset);
             held.Owner = "someone else";
-            On(doc, new Wall(), BuiltInCategory.OST_Walls, full);
-            On(doc, new Wall(), BuiltInCategory.OST_Walls, full);
+            var ducts = Enumerable.Range(0, 3).Select(_ => On(doc, new Duct(), BuiltInCategory.OST_DuctCurves, full)).ToList();
 
-            var rows = WorksetCleaner.GetWorksetRows(doc, new[] { kept.Name });
+            var rows = WorksetCleaner.GetWorksetRows(doc, new[] { kept.Name, leftovers.Name });
             Assert.Equal(new[] { "Old full", "Held", "Old empty" }, rows.Select(r => r.Name));
-            Assert.Equal((false, "2" + PELBEZA.Resources.Strings.Worksets_StatusSuffixElements), (rows[0].IsSelected, rows[0].Status));
+            Assert.Equal((false, "3" + PELBEZA.Resources.Strings.Worksets_StatusSuffixElements), (rows[0].IsSelected, rows[0].Status));
             Assert.False(rows[1].CanDelete);
             Assert.True(rows[2].IsSelected);
 
-            var done = WorksetCleaner.DeleteWorksets(doc, rows, kept.Id.IntegerValue);
-            Assert.Equal((1, 0), (done.DeletedCount, done.ElementCount));
+            rows[0].IsSelected = true;   // ticked by hand in the cleanup window
+            var done = WorksetCleaner.DeleteWorksets(doc, rows, leftovers.Id.IntegerValue);
+            Assert.Equal((2, 3), (done.DeletedCount, done.ElementCount));
             var left = new FilteredWorksetCollector(doc).OfKind(WorksetKind.UserWorkset).Select(w => w.Name);
-            Assert.Equal(new[] { kept.Name, "Old full", "Held" }, left);
+            Assert.Equal(new[] { kept.Name, "Leftovers", "Held" }, left);
+            Assert.All(ducts, d => Assert.Equal(leftovers.Id, doc.GetElement(d.Id)?.WorksetId));
         }
     }
 }

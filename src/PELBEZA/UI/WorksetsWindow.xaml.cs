@@ -803,9 +803,10 @@ namespace PELBEZA.UI
         {
             var worksetNames = _packageService.GetWorksetNamesById(_doc);
             var existing = _packageService.GetWorksetIdsByName(_doc);
-            // NameFor is passed in so the planner builds target names exactly as the package list
-            // shows them.
-            var (rows, summary) = _assignService.PlanAssignments(_doc, TickedDefinitions(), NameFor, worksetNames, existing);
+            // Each row's own name is passed in (a qualified one after Create), so the planner targets
+            // the workset the package list shows; NameFor stands in when a row has none.
+            var (rows, summary) = _assignService.PlanAssignments(_doc, TickedDefinitions(),
+                d => _packageItems.FirstOrDefault(i => i.Definition == d)?.Name is string n && n.Length > 0 ? n : NameFor(d), worksetNames, existing);
             _plan = rows;
             _planSummary = summary;
             ApplyPlanFilter();
