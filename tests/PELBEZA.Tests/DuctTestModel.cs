@@ -19,6 +19,19 @@ namespace PELBEZA.Tests
             return duct;
         }
 
+        // A Duct Fittings instance along X, w by h and length long, with a rectangular connector at each end.
+        public static FamilyInstance Fitting(Document doc, XYZ start, double w, double h, double length)
+        {
+            var fitting = doc.AddElement(new FamilyInstance { Name = "Transition", Category = Category.GetCategory(doc, BuiltInCategory.OST_DuctFitting), ModelGeometry = Extrusion(ConnectorProfileType.Rectangular, start, w, h, length) });
+            fitting.MEPModel = new MechanicalFitting(fitting);
+            foreach (double x in new[] { start.X, start.X + length })
+            {
+                var c = fitting.MEPModel.ConnectorManager.AddConnector(Domain.DomainHvac, ConnectorType.End, new XYZ(x, start.Y, start.Z));
+                c.Shape = ConnectorProfileType.Rectangular; c.Width = w; c.Height = h;
+            }
+            return fitting;
+        }
+
         public static GeometryElement Extrusion(ConnectorProfileType shape, XYZ start, double w, double h, double length) =>
             new GeometryElement(new GeometryObject[]
             {

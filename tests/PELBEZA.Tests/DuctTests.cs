@@ -92,13 +92,7 @@ namespace PELBEZA.Tests
         {
             var doc = new Document();
             var duct = Duct(doc, ConnectorProfileType.Rectangular, 2, 1, 10);
-            var fitting = doc.AddElement(new FamilyInstance { Name = "Transition", ModelGeometry = Extrusion(ConnectorProfileType.Rectangular, new XYZ(10, 0, 0), 2, 1, 2) });
-            fitting.MEPModel = new MechanicalFitting(fitting);
-            foreach (double x in new[] { 10.0, 12.0 })
-            {
-                var c = fitting.MEPModel.ConnectorManager.AddConnector(Domain.DomainHvac, ConnectorType.End, new XYZ(x, 0, 0));
-                c.Shape = ConnectorProfileType.Rectangular; c.Width = 2; c.Height = 1;
-            }
+            var fitting = Fitting(doc, new XYZ(10, 0, 0), 2, 1, 2);
             var next = Duct(doc, ConnectorProfileType.Round, 1, 1, 5, new XYZ(12, 0, 0));
             duct.ConnectorManager.Lookup(1).ConnectTo(fitting.MEPModel.ConnectorManager.Lookup(0));
             fitting.MEPModel.ConnectorManager.Lookup(1).ConnectTo(next.ConnectorManager.Lookup(0));
@@ -144,43 +138,59 @@ namespace PELBEZA.Tests
             Assert.Null(doc.GetElement(first.Id));
         }
         [Fact]
-        public void PickedAreaParameterIsCreatedInTheSharedFileAndBoundToDuctsThenFittings()
+        public void AreaParameterPickedForDuctsJoinsFittingsSoInsulationAndLiningApplyWriteBoth()
         {
             var doc = new Document();
             var app = doc.Application;
             var duct = Duct(doc, ConnectorProfileType.Rectangular, 2, 1, 10);
+            var fitting = Fitting(doc, new XYZ(10, 0, 0), 2, 1, 2);
             var service = new SharedParameterService();
             string file = Path.Combine(TestEnvironment.NewFolder(), "shared.txt");
             File.WriteAllText(file, StringTable.GetString3186());
             service.SetSharedParameterFilename(app, file);
-
-            var definition = service.FindOrCreateSharedParameter(app, "PELBEZA", "Insulation Area", SpecTypeId.Area, out string error);
-            Assert.NotNull(definition);
-            Assert.Equal(definition.GUID, service.FindOrCreateSharedParameter(app, "PELBEZA", "Insulation Area", SpecTypeId.Area, out error).GUID);
-
-            ElementTally bound;
-            using (var t = new Transaction(doc, "bind"))
-            {
-                t.Start();
-                bound = service.BindParameters(doc, app, new[] { definition }, new[] { duct.Category }, true, GroupTypeId.Data);
-                t.Commit();
-            }
-            Assert.Equal(1, bound.CreatedCount);
-            Assert.NotNull(duct.LookupParameter("Insulation Area"));
-            var row = service.ReadSharedParameters(app, doc, out var notes).Single();
-            Assert.Equal(("PELBEZA", "Insulation Area", true), (row.GroupName, row.Name, row.AlreadyBound));
-
-            // Bound already: nothing new is made, and the fittings category joins the binding.
+            var ducts = Category.GetCategory(doc, BuiltInCategory.OST_DuctCurves);
             var fittings = Category.GetCategory(doc, BuiltInCategory.OST_DuctFitting);
-            var fitting = doc.AddElement(new FamilyInstance { Name = "Elbow", Category = fittings });
-            using (var t = new Transaction(doc, "bind again"))
+
+            // Bind as ParameterPickerWindow does, or add the category to the binding already there.
+            bool Bind(IEnumerable<ExternalDefinition> defs, Category category, string name)
             {
-                t.Start();
-                Assert.Equal(0, service.BindParameters(doc, app, new[] { definition }, new[] { fittings }, true, GroupTypeId.Data).CreatedCount);
-                Assert.True(service.AddCategoryToBinding(doc, app, fittings, "Insulation Area", GroupTypeId.Data));
-                t.Commit();
+                using (var t = new Transaction(doc, "bind"))
+                {
+                    t.Start();
+                    bool bound = service.BindParameters(doc, app, defs, new[] { category }, true, GroupTypeId.Data).CreatedCount > 0
+                        || service.AddCategoryToBinding(doc, app, category, name, GroupTypeId.Data);
+                    t.Commit();
+                    return bound;
+                }
             }
-            Assert.NotNull(fitting.LookupParameter("Insulation Area"));
+            foreach (string name in new[] { "Duct Insulation Area", "Duct Liner Area" })
+            {
+                // The picker creates the parameter in the shared file and binds it to Ducts; the
+                // window then reads it back from the file by name and adds Duct Fittings.
+                var definition = service.FindOrCreateSharedParameter(app, "PELBEZA", name, SpecTypeId.Area, out string error);
+                Assert.Equal(definition.GUID, service.FindOrCreateSharedParameter(app, "PELBEZA", name, SpecTypeId.Area, out error).GUID);
+                Assert.True(Bind(new[] { definition }, ducts, name));
+                var row = service.ReadSharedParameters(app, doc, out var notes).Single(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
+                Assert.True(row.AlreadyBound);
+                Assert.True(Bind(new[] { row.Definition }, fittings, name));
+            }
+
+            // Lining Apply: each ticked row gets its own measured area.
+            foreach (var e in new Element[] { duct, fitting })
+                Assert.True(e.LookupParameter("Duct Liner Area").Set(_metrics.ComputeFreeArea(e).FreeArea));
+            // Insulation Apply: each host gets the area of its insulation.
+            var insType = doc.AddElement(new DuctInsulationType { Name = "Wrap" });
+            DuctInsulation.Create(doc, duct.Id, insType.Id, 0.25).ModelGeometry = Extrusion(ConnectorProfileType.Rectangular, XYZ.Zero, 2.5, 1.5, 10);
+            DuctInsulation.Create(doc, fitting.Id, insType.Id, 0.25).ModelGeometry = Extrusion(ConnectorProfileType.Rectangular, new XYZ(10, 0, 0), 2.5, 1.5, 2);
+            foreach (var e in new Element[] { duct, fitting })
+            {
+                var ins = doc.GetElement(InsulationLiningBase.GetInsulationIds(doc, e.Id).First());
+                Assert.True(e.LookupParameter("Duct Insulation Area").Set(_metrics.ComputeFreeArea(ins).FreeArea));
+            }
+
+            Assert.Equal(new[] { 60.0, 12.0 }, new Element[] { duct, fitting }.Select(e => Math.Round(e.LookupParameter("Duct Liner Area").AsDouble(), 6)));
+            Assert.Equal(new[] { 2 * 2.5 * 1.5 + 2 * 4 * 10.0, 2 * 2.5 * 1.5 + 2 * 4 * 2.0 },
+                new Element[] { duct, fitting }.Select(e => Math.Round(e.LookupParameter("Duct Insulation Area").AsDouble(), 6)));
         }
     }
 }

@@ -125,11 +125,14 @@ namespace PELBEZA.UI
                         t.Start();
                         var res = harvester.BindParameters(_doc, _app, selected, new List<Category> { fittings },
                                                  true, GroupTypeId.Data);
+                        // The picker has already bound it to Ducts, so fittings join that binding.
+                        bool bound = res.CreatedCount > 0
+                            || harvester.AddCategoryToBinding(_doc, _app, fittings, _areaParamName, GroupTypeId.Data);
                         t.Commit();
 
                         // A warning is reported only when nothing was bound and Revit gave
                         // warnings; at most three are shown.
-                        if (res != null && res.CreatedCount == 0 && res.Warnings.Count > 0)
+                        if (!bound && res.Warnings.Count > 0)
                             fittingNote = string.Join(Environment.NewLine, res.Warnings.Take(3).ToArray());
                     }
                 }

@@ -110,11 +110,14 @@ namespace PELBEZA.UI
                             new Category[] { fittingsCategory },
                             true,
                             GroupTypeId.Data);
+                        // The picker has already bound it to Ducts, so fittings join that binding.
+                        bool bound = result.CreatedCount > 0
+                            || nr.AddCategoryToBinding(_doc, _app, fittingsCategory, _areaParamName, GroupTypeId.Data);
                         t.Commit();
 
-                        // Reported as a problem only when nothing was created and Revit gave
+                        // Reported as a problem only when nothing was bound and Revit gave
                         // warnings. At most three warnings are shown.
-                        if (result != null && result.CreatedCount == 0 && result.Warnings.Count > 0)
+                        if (!bound && result.Warnings.Count > 0)
                         {
                             fittingsIssue = string.Join(Environment.NewLine, result.Warnings.Take(3).ToArray());
                         }
