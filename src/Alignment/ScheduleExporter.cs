@@ -258,7 +258,7 @@ namespace Alignment
             // elements. Several elements may share a key, and each of them receives the row's
             // values.
             var elementsByKey = new Dictionary<string, List<Element>>(StringComparer.OrdinalIgnoreCase);
-            // Only instances are collected; type elements never take row values.
+            // Only instances are collected; a type takes row values through its instances.
             foreach (Element element in new FilteredElementCollector(document).OfCategory(options.Category()).WhereElementIsNotElementType())
             {
                 string? key = ReadKey(element, options.Parameter());
@@ -322,7 +322,8 @@ namespace Alignment
         {
             try
             {
-                Parameter? parameter = element.LookupParameter(column.ParameterName);
+                // A type-bound parameter is not on the instance, so it is written on the element's type.
+                Parameter? parameter = element.LookupParameter(column.ParameterName) ?? element.Document.GetElement(element.GetTypeId())?.LookupParameter(column.ParameterName);
                 if (parameter == null || parameter.IsReadOnly) { return false; }
                 switch (parameter.StorageType)
                 {
@@ -362,7 +363,8 @@ namespace Alignment
         {
             try
             {
-                Parameter? parameter = element.get_Parameter(keyParameter);
+                // A type parameter such as Type Mark is read from the element's type.
+                Parameter? parameter = element.get_Parameter(keyParameter) ?? element.Document.GetElement(element.GetTypeId())?.get_Parameter(keyParameter);
                 // AsString gives null for non-text storage, so such elements get no key and are
                 // never matched.
                 return parameter == null ? null : parameter.AsString();

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Autodesk.Revit.DB;
+using ClosedXML.Excel;
 
 namespace PELBEZA.Tests
 {
@@ -16,6 +17,22 @@ namespace PELBEZA.Tests
         }
 
         public static string TempFile(string extension) => Path.Combine(TestEnvironment.Root, Guid.NewGuid().ToString("N") + extension);
+
+        /// <summary>A manufacturer's equipment schedule workbook: a title row, a header and three units (AHU-1, AHU-2, AHU-9).</summary>
+        public static string EquipmentWorkbook()
+        {
+            string path = TempFile(".xlsx");
+            using (var book = new XLWorkbook())
+            {
+                var sheet = book.Worksheets.Add("AHU");
+                sheet.Cell(1, 1).Value = "Air handling units";
+                string[][] cells = { new[] { "Tag", "Airflow", "Fans", "Model" }, new[] { "AHU-1", "1.5", "2", "X1" }, new[] { "AHU-2", "2.25", "4", "X2" }, new[] { "AHU-9", "3", "1", "X9" } };
+                for (int r = 0; r < cells.Length; r++)
+                    for (int c = 0; c < 4; c++) sheet.Cell(r + 2, c + 1).Value = cells[r][c];
+                book.SaveAs(path);
+            }
+            return path;
+        }
 
         /// <summary>A shared parameter file with one group holding the given text parameters.</summary>
         public static string SharedParameterFile(string group, params string[] names)

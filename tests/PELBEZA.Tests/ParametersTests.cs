@@ -178,18 +178,7 @@ namespace PELBEZA.Tests
         [Fact]
         public void EquipmentScheduleWorkbookIsReadAndBuiltOntoTheEquipment()
         {
-            string path = TempFile(".xlsx");
-            using (var book = new XLWorkbook())
-            {
-                var sheet = book.Worksheets.Add("AHU");
-                sheet.Cell(1, 1).Value = "Air handling units";
-                string[][] cells = { new[] { "Tag", "Airflow", "Fans", "Model" }, new[] { "AHU-1", "1.5", "2", "X1" }, new[] { "AHU-2", "2.25", "4", "X2" }, new[] { "AHU-9", "3", "1", "X9" } };
-                for (int r = 0; r < cells.Length; r++)
-                    for (int c = 0; c < 4; c++) sheet.Cell(r + 2, c + 1).Value = cells[r][c];
-                book.SaveAs(path);
-            }
-
-            EquipmentScheduleDef def = new ScheduleImporter().ImportWorkbook(path).Schedules.Single();
+            EquipmentScheduleDef def = new ScheduleImporter().ImportWorkbook(EquipmentWorkbook()).Schedules.Single();
             Assert.Equal(4, def.Columns.Count);
             Assert.Equal(new[] { ScheduleValueKind.Text, ScheduleValueKind.Number, ScheduleValueKind.Integer, ScheduleValueKind.Text }, def.Columns.Select(c => c.Kind));
             Assert.Equal(new[] { "AHU-1", "AHU-2", "AHU-9" }, def.Rows.Select(r => r.Key));
@@ -215,6 +204,51 @@ namespace PELBEZA.Tests
             Assert.Equal(4, ahu2.LookupParameter(def.Columns[2].ParameterName).AsInteger());
             Assert.Equal("AHU schedule", doc.GetElement(result.TargetId()).Name);
             Assert.Equal(4, new Alignment.ScheduleExporter().Export(doc, def, options).EndIndex());
+        }
+
+        /// <summary>Options as the window sets them: the user's shared parameter file, values written, no schedule view.</summary>
+        private static FilterOptions WindowOptions(Document doc, bool instanceParameters, BuiltInParameter key)
+        {
+            var options = new FilterOptions();
+            options.SetIsEnabled(true);
+            options.SetFilter(ToneMode.Compact);
+            options.SetLabel(doc.Application.SharedParametersFilename = SharedParameterFile("Other"));
+            options.SetCategory(BuiltInCategory.OST_MechanicalEquipment);
+            options.SetIsVisible(instanceParameters);
+            options.SetIsReadOnly(true);
+            options.SetIsLocked(false);
+            options.SetParameter(key);
+            return options;
+        }
+
+        [Fact]
+        public void EquipmentScheduleMatchesUnitsByTheirTypeMark()
+        {
+            EquipmentScheduleDef def = new ScheduleImporter().ImportWorkbook(EquipmentWorkbook()).Schedules.Single();
+            var doc = new Document();
+            var type = Add(doc, new FamilySymbol(), BuiltInCategory.OST_MechanicalEquipment);
+            type.AddParameter("Type Mark", StorageType.String, BuiltInParameter.ALL_MODEL_TYPE_MARK).Set("AHU-2");
+            var units = new[] { Add(doc, new FamilyInstance { TypeId = type.Id }, BuiltInCategory.OST_MechanicalEquipment), Add(doc, new FamilyInstance { TypeId = type.Id }, BuiltInCategory.OST_MechanicalEquipment) };
+
+            ElementGroup result = new Alignment.ScheduleExporter().Export(doc, def, WindowOptions(doc, true, BuiltInParameter.ALL_MODEL_TYPE_MARK));
+            Assert.Equal((2, 8, 2), (result.Level(), result.Order(), result.Priority()));
+            Assert.All(units, u => Assert.Equal("X2", u.LookupParameter(def.Columns[3].ParameterName).AsString()));
+        }
+
+        [Fact]
+        public void EquipmentScheduleWritesTypeParametersOntoTheTypes()
+        {
+            EquipmentScheduleDef def = new ScheduleImporter().ImportWorkbook(EquipmentWorkbook()).Schedules.Single();
+            var doc = new Document();
+            var type = Add(doc, new FamilySymbol(), BuiltInCategory.OST_MechanicalEquipment);
+            var unit = Add(doc, new FamilyInstance { TypeId = type.Id }, BuiltInCategory.OST_MechanicalEquipment);
+            unit.AddParameter("Mark", StorageType.String, BuiltInParameter.ALL_MODEL_MARK).Set("AHU-1");
+
+            ElementGroup result = new Alignment.ScheduleExporter().Export(doc, def, WindowOptions(doc, false, BuiltInParameter.ALL_MODEL_MARK));
+            Assert.Equal((1, 4), (result.Level(), result.Order()));
+            Assert.Null(unit.LookupParameter(def.Columns[3].ParameterName));
+            Assert.Equal("X1", type.LookupParameter(def.Columns[3].ParameterName).AsString());
+            Assert.Equal(1.5, type.LookupParameter(def.Columns[1].ParameterName).AsDouble());
         }
 
         [Fact]
