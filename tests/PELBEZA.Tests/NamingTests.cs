@@ -79,6 +79,32 @@ namespace PELBEZA.Tests
         }
 
         [Fact]
+        public void UnrecognisedSheetsReadAsUnboundAndClaimNoTool()
+        {
+            NamingSchemaSet read = new NamingSchemaReader().ReadWorkbook(WriteSchemaWorkbook("Type Names", "Appendix", "Notes"));
+            // The schema window counts and clash-checks as bound every schema whose target is not None.
+            Assert.Equal(new[] { "Type Names" }, read.Schemas.Where(s => s.Target != SchemaTarget.None).Select(s => s.SourceSheet));
+        }
+
+        [Fact]
+        public void FineTuningProposesTypeNamesFromALoadedTypesConvention()
+        {
+            Assert.True(NamingSchemaStore.TryLoad(WriteSchemaWorkbook("Type Names"), out string error), error);
+            try
+            {
+                // As the fine-tuning preview builds a type row's proposal (family names unticked).
+                NamingSchema schema = NamingHelpers.LoadSchema(false, false, "AR");
+                Assert.Equal("Type Names", schema?.SourceSheet);
+                var fields = new WallSplitting.ReportSettings { Title = "ORG", Prefix = "OWN", Suffix = "AR", Separator = "DOR", Footer = "Doors",
+                    Replacements = NamingHelpers.BuildSegmentMap(schema, "L01-B2-SSL") };
+                fields.Header = NamingHelpers.NormalizeTextWith(schema, "L01-B2-SSL", fields);
+                Assert.Equal("B2-SSL-L01", NamingHelpers.ComposeName(schema, fields));
+                Assert.Null(NamingHelpers.LoadSchema(false, true, "AR"));
+            }
+            finally { NamingSchemaStore.Unload(); }
+        }
+
+        [Fact]
         public void LevelsGetProposedNamesByElevationAndAreRenamed()
         {
             LevelNamer.ResetTables();

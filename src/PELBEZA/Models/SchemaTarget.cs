@@ -4,17 +4,17 @@ namespace PELBEZA.Models
     public enum SchemaTarget
     {
         None,
-        Unassigned,
+        Unassigned = None,
         Levels,
         Worksets,
         Views,
         ViewTemplates,
         Sheets,
-        NewView,
-        NewSheet,
         Annotations,
         Families,
+        NewSheet = Families,
         Types,
+        NewView = Types,
         Materials,
         ModelFiles
     }

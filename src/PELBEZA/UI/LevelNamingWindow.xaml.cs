@@ -203,9 +203,10 @@ namespace PELBEZA.UI
 
         private static bool IsClash(LevelNameRow r)
         {
-            // A clash is recognised only by StatusText starting with "CLASH" (ordinal,
-            // case-sensitive), so this depends on the exact text ComputeProposedNames writes.
-            return r.StatusText != null && r.StatusText.StartsWith("CLASH", StringComparison.Ordinal);
+            // A clash is recognised by StatusText starting with "CLASH" or with the "DUPLICATE"
+            // ComputeProposedNames writes (ordinal, case-sensitive), so this depends on its exact text.
+            return r.StatusText != null && (r.StatusText.StartsWith("CLASH", StringComparison.Ordinal)
+                || r.StatusText.StartsWith("DUPLICATE", StringComparison.Ordinal));
         }
 
         private static bool ClashOrBlank(LevelNameRow r)

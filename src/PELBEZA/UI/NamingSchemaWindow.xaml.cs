@@ -26,9 +26,9 @@ namespace PELBEZA.UI
         {
             InitializeComponent();
             Icon = AppIcon.Source;
-            // Every enum value, None included, feeds the Applies-To combo box. It is filled before
-            // DataContext is set so the binding finds it populated.
-            TargetOptions = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Cast<SchemaTarget>(System.Enum.GetValues(typeof(SchemaTarget))));
+            // Every enum value, None included, feeds the Applies-To combo box, once each (aliases
+            // share a value). It is filled before DataContext is set so the binding finds it populated.
+            TargetOptions = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Cast<SchemaTarget>(System.Enum.GetValues(typeof(SchemaTarget)))));
             DataContext = this;
             // This is set before Bind, so the selection events Bind raises by swapping ItemsSource
             // reach the handlers.
