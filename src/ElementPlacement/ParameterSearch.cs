@@ -259,9 +259,9 @@ namespace ElementPlacement
             try
             {
                 string n = e.Name;
-                return string.IsNullOrEmpty(n) ? "(unnamed, id " + ElementSelection.ToIdText(e.Id) : n;
+                return string.IsNullOrEmpty(n) ? "(unnamed, id " + ElementSelection.ToIdText(e.Id) + ")" : n;
             }
-            catch { return "(unnamed, id " + ElementSelection.ToIdText(e.Id); }
+            catch { return "(unnamed, id " + ElementSelection.ToIdText(e.Id) + ")"; }
         }
 
         private static string ElementCategoryName(Element e)

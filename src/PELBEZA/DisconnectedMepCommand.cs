@@ -3,7 +3,8 @@ using WallSplitting;
 namespace PELBEZA;
 
 /// <summary>
-/// Opens the Disconnected MEP window as a modeless window.
+/// Opens the Disconnected MEP window as a modal dialog, so its Isolate and Connect
+/// transactions run inside Revit's API context.
 /// </summary>
 [Transaction(TransactionMode.Manual)]
 [Regeneration(RegenerationOption.Manual)]
@@ -20,9 +21,7 @@ public class DisconnectedMepCommand : IExternalCommand
         try
         {
             var win = new UI.DisconnectedMepWindow(uidoc);
-            // Show is modeless: Execute returns Succeeded at once, and the window remains open
-            // after the command ends.
-            win.Show();
+            win.ShowDialog();
             return Result.Succeeded;
         }
         catch (Exception ex)

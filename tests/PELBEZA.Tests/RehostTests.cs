@@ -44,12 +44,13 @@ namespace PELBEZA.Tests
         }
 
         [Fact]
-        public void Walkthrough_stages_each_group_verifies_the_rehosted_one_and_requeues_the_other()
+        public void Walkthrough_stages_each_group_verifies_the_rehosted_ones_and_requeues_the_rest_counting_each_fixture_once()
         {
             var m = new RehostTestModel();
             var onWall = m.Fixture(new XYZ(5, 1, 4), XYZ.BasisY);
+            var onWall2 = m.Fixture(new XYZ(8, 1, 4), XYZ.BasisY);
             var underCeiling = m.Fixture(new XYZ(5, 5, 8), -XYZ.BasisZ);
-            RehostPlan plan = RehostScanner.BuildRehostReport(m.Doc, new List<ElementId> { onWall.Id, underCeiling.Id }, RehostMode.Auto, 3000, null);
+            RehostPlan plan = RehostScanner.BuildRehostReport(m.Doc, new List<ElementId> { onWall.Id, onWall2.Id, underCeiling.Id }, RehostMode.Auto, 3000, null);
             var uidoc = new UIDocument(m.Doc);
             var uiapp = new UIApplication(null) { ActiveUIDocument = uidoc };
             var handler = new RehostStepHandler(m.Doc, plan, null);
@@ -65,14 +66,14 @@ namespace PELBEZA.Tests
             Assert.True(Step(RehostStepAction.StageFirst).Ok);
             var view = (View3D)m.Doc.ActiveView;
             Assert.True(view.IsSectionBoxActive);
-            Assert.Equal(new[] { onWall.Id.Value }, uidoc.Selection.GetElementIds().Select(id => id.Value));
+            Assert.Equal(new[] { onWall.Id.Value, onWall2.Id.Value }, uidoc.Selection.GetElementIds().Select(id => id.Value));
 
-            // The designer picks the planned wall face as the fixture's new host.
-            onWall.HostFace = new Reference(m.Wall);
-            ((LocationPoint)onWall.Location).Point = plan.Records[0].Items[0].Location;
+            // The designer picks the planned wall face as the new host of one wall fixture only.
+            void Rehost(FamilyInstance f, int i) { f.HostFace = new Reference(m.Wall); ((LocationPoint)f.Location).Point = plan.Records[0].Items[i].Location; }
+            Rehost(onWall, 0);
             RehostStepReply next = Step(RehostStepAction.VerifyThenStage);
             Assert.Equal(1, next.Verified);
-            Assert.Equal(0, next.Requeued);
+            Assert.Equal(1, next.Requeued);
             Assert.Equal(new[] { underCeiling.Id.Value }, uidoc.Selection.GetElementIds().Select(id => id.Value));
 
             // The ceiling fixture was left where it was: it comes round once more.
@@ -80,9 +81,15 @@ namespace PELBEZA.Tests
             Assert.Equal(1, next.Requeued);
             Assert.False(next.Done);
 
+            // The wall group comes round again; its second check counts only the newly verified fixture.
+            Rehost(onWall2, 1);
+            next = Step(RehostStepAction.VerifyThenStage);
+            Assert.Equal(2, next.Verified);
+            Assert.Equal(0, next.Requeued);
+
             next = Step(RehostStepAction.Finish);
             Assert.True(next.Done);
-            Assert.Equal(1, next.VerifiedTotal);
+            Assert.Equal(2, next.VerifiedTotal);
             Assert.Null(m.Doc.GetElement(view.Id));
         }
 

@@ -23,14 +23,14 @@ namespace PELBEZA.Models
 
             if (!TryIntersect(hostA, hostB, out r.PivotX, out r.PivotY))
             {
-                r.Problem = "The two host grids you picked are parallel — they do not cross, so there is no single point to pivot around. Pick two that actually intersect.";
+                r.Problem = "The two grids you picked in the linked model are parallel and do not cross.";
                 return r;
             }
 
             double tx, ty;
             if (!TryIntersect(targetA, targetB, out tx, out ty))
             {
-                r.Problem = "The two grids you picked in the linked model are parallel and do not cross.";
+                r.Problem = "The two host grids you picked are parallel — they do not cross, so there is no single point to pivot around. Pick two that actually intersect.";
                 return r;
             }
 

@@ -780,8 +780,8 @@ namespace PELBEZA.UI
             try
             {
                 ReportExporter.Export(_report, _rules, dialog.FileName);
-                // The remembered export directory is taken from the chosen file's folder.
-                UserSettings.SetFilePath("exportDir", dialog.FileName);
+                // The chosen file's folder is remembered as the export directory.
+                UserSettings.SetValue("exportDir", System.IO.Path.GetDirectoryName(dialog.FileName));
                 Say("Exported. Every row carries its element id, so the sheet can be clicked back into Revit.");
             }
             catch (Exception ex)

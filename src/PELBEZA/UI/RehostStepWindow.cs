@@ -104,9 +104,10 @@ namespace PELBEZA.UI
         /// </summary>
         private readonly System.Collections.Generic.List<int> _queue = new System.Collections.Generic.List<int>();
         /// <summary>
-        /// Numbers of groups already requeued, which limits each group to one extra pass.
+        /// Numbers of groups already requeued, which limits each group to one extra pass, each with
+        /// the fixtures its first check already counted.
         /// </summary>
-        private readonly System.Collections.Generic.HashSet<int> _requeuedOnce = new System.Collections.Generic.HashSet<int>();
+        private readonly System.Collections.Generic.Dictionary<int, int> _requeuedOnce = new System.Collections.Generic.Dictionary<int, int>();
 
         /// <summary>
         /// This is -1 until the first group is staged. Verify and skip touch no group while it is
@@ -280,8 +281,9 @@ namespace PELBEZA.UI
 
                     // Example: 4 matched and 1 unmatched gives Verified 4, Requeued 1 and
                     // VerifiedTotal up by 4. The group's index goes to the back of the queue if it
-                    // has not been retried before.
-                    _verifiedTotal += check.MatchedCount;
+                    // has not been retried before. Its second check adds only the newly verified.
+                    _requeuedOnce.TryGetValue(done.Number, out int counted);
+                    _verifiedTotal += check.MatchedCount - counted;
                     reply.Verified = check.MatchedCount;
                     reply.Requeued = check.UnmatchedCount;
                     reply.Line = check.BuildSummary;
@@ -296,9 +298,9 @@ namespace PELBEZA.UI
 
                     // A group is requeued at most once, keyed by its Number. After a second failed
                     // check it is reported and left.
-                    if (check.UnmatchedCount > 0 && !_requeuedOnce.Contains(done.Number))
+                    if (check.UnmatchedCount > 0 && !_requeuedOnce.ContainsKey(done.Number))
                     {
-                        _requeuedOnce.Add(done.Number);
+                        _requeuedOnce.Add(done.Number, check.MatchedCount);
                         _queue.Add(_cursor); // come back once it has been retried
                         reply.Line += "  It will come round again at the end.";
                     }
