@@ -20,9 +20,29 @@ namespace Alignment
         /// removes categories even when model-type. FlaggedCategories is the set tested by
         /// HasCategoryNamed and ContainsBuiltInCategory.
         /// </summary>
-        private static readonly BuiltInCategory[] ExtraModelCategories;
-        private static readonly BuiltInCategory[] ExcludedCategories;
-        private static readonly BuiltInCategory[] FlaggedCategories;
+        private static readonly BuiltInCategory[] ExtraModelCategories = new BuiltInCategory[] { };
+        private static readonly BuiltInCategory[] ExcludedCategories = new BuiltInCategory[] { };
+        private static readonly BuiltInCategory[] FlaggedCategories = new BuiltInCategory[]
+        {
+            BuiltInCategory.OST_DuctCurves,
+            BuiltInCategory.OST_FlexDuctCurves,
+            BuiltInCategory.OST_DuctTerminal,
+            BuiltInCategory.OST_DuctFitting,
+            BuiltInCategory.OST_DuctAccessory,
+            BuiltInCategory.OST_FabricationDuctwork,
+            BuiltInCategory.OST_PipeCurves,
+            BuiltInCategory.OST_FlexPipeCurves,
+            BuiltInCategory.OST_PipeFitting,
+            BuiltInCategory.OST_PipeAccessory,
+            BuiltInCategory.OST_FabricationPipework,
+            BuiltInCategory.OST_Sprinklers,
+            BuiltInCategory.OST_MechanicalEquipment,
+            BuiltInCategory.OST_PlumbingFixtures,
+            BuiltInCategory.OST_Conduit,
+            BuiltInCategory.OST_ConduitFitting,
+            BuiltInCategory.OST_CableTray,
+            BuiltInCategory.OST_CableTrayFitting
+        };
 
         public const int MaxSearchDepth = 6;
         public const int TimeoutMs = 60000;

@@ -69,6 +69,34 @@ namespace PELBEZA.Tests
             Assert.True(File.Exists(ReportWriter.WriteReport(report, "Link", "Host", DateTime.Now, TimeSpan.FromSeconds(1), "at link")));
         }
 
+        // Copy_Click's two scopes with the window's defaults: ticked categories go through Resolve
+        // (ids by name, MEP check, network walk), a pasted id grows along its network first.
+        [Fact]
+        public void TickedCategoriesAndAPastedPipeResolveToTheJoinedNetworkAndCopyAtTheLinkPosition()
+        {
+            var host = new Document("Host");
+            var link = Link(out var ids);
+            var linkDoc = link.LinkDocument;
+            var service = new LinkedElementCopier();
+            var ticked = new HashSet<string>(service.GetCategoryCounts(linkDoc).Select(c => c.Name)
+                .Where(n => n == linkDoc.GetElement(ids[0]).Category.Name), StringComparer.OrdinalIgnoreCase);
+
+            var pasted = LinkedElementCopier.SelectIdsFromText(linkDoc, ids[0].Value.ToString(), out _);
+            Assert.True(LinkedElementCopier.ContainsBuiltInCategory(linkDoc, pasted));
+            Assert.Equal(ids, service.ExpandNetwork(linkDoc, new HashSet<string>(), pasted, 6, 60000).Ids.OrderBy(i => i.Value));
+
+            Assert.True(LinkedElementCopier.HasCategoryNamed(linkDoc, ticked));
+            var resolved = service.ExpandNetwork(linkDoc, ticked, service.GetIdsByCategoryName(linkDoc, ticked), 6, 60000).Ids;
+            Assert.True(LinkedElementCopier.ContainsBuiltInCategory(linkDoc, resolved));
+            Assert.Empty(new TypeCollisionFinder().FindTypeCollisions(host, linkDoc, resolved));
+            Level.Create(host, 0);
+            ReportState report = service.RunCopy(host, link, resolved, true, false, false, true, true, true, true, 500, null, 25, false, false, false);
+
+            Assert.True(report.IsValid, string.Join("; ", report.Labels));
+            var starts = report.ElementIds.Select(id => ((LocationCurve)host.GetElement(id).Location).Curve.GetEndPoint(0));
+            Assert.Equal(new[] { 10.0, 20.0 }, starts.Select(p => p.X).OrderBy(x => x));
+        }
+
         [Fact]
         public void RejoinPairsTheLinksJointsOntoTheRecordedCopies()
         {
