@@ -9,8 +9,9 @@ namespace CadWallImport
     /// <summary>
     /// Turns the two face lines of each drawn wall into a centreline run. Two straight lines pair
     /// when they are parallel (AngleTolerance), MinFilletRadius..MaxFilletRadius apart (the wall
-    /// thickness range) and overlap by RadiusRatio of the shorter one. Centrelines of one
-    /// thickness whose ends meet become one run, so FilletPlanner can close its corners.
+    /// thickness range) and overlap by RadiusRatio of the shorter one; two arcs pair the same way
+    /// when they share a centre (SnapDistance), giving an arc at the mean radius. Centrelines of
+    /// one thickness whose ends meet become one run, so FilletPlanner can close its corners.
     /// </summary>
     public static class RunBuilder
     {
@@ -20,31 +21,31 @@ namespace CadWallImport
             if (segments == null || segments.Count == 0) return runs;
             if (settings == null) settings = new FilletSettings();
 
-            List<Geometry2D.PathSegment> lines = segments.Where(s => !s.IsArc && s.Length > Geometry2D.OneMillimeterInFeet).ToList();
+            List<Geometry2D.PathSegment> faces = segments.Where(s => s.Length > Geometry2D.OneMillimeterInFeet).ToList();
             List<Tuple<int, int, double>> candidates = new List<Tuple<int, int, double>>();
-            for (int i = 0; i < lines.Count; i++)
-                for (int j = i + 1; j < lines.Count; j++)
-                    if (TryPair(lines[i], lines[j], settings, out double gap)) candidates.Add(Tuple.Create(i, j, gap));
+            for (int i = 0; i < faces.Count; i++)
+                for (int j = i + 1; j < faces.Count; j++)
+                    if (TryPair(faces[i], faces[j], settings, out double gap)) candidates.Add(Tuple.Create(i, j, gap));
 
             // The closest pairs are taken first; each line pairs once.
-            bool[] used = new bool[lines.Count];
+            bool[] used = new bool[faces.Count];
             List<Route> pieces = new List<Route>();
             foreach (Tuple<int, int, double> pair in candidates.OrderBy(c => c.Item3))
             {
                 if (used[pair.Item1] || used[pair.Item2]) continue;
                 used[pair.Item1] = used[pair.Item2] = true;
                 if (summary != null) summary.PairsFound++;
-                pieces.Add(Centreline(lines[pair.Item1], lines[pair.Item2], pair.Item3));
+                pieces.Add(Centreline(faces[pair.Item1], faces[pair.Item2], pair.Item3));
             }
 
             // A line left without a partner is a wall drawn as one line when a wall type width is
-            // known; it is built as a centreline of that width.
-            for (int i = 0; i < lines.Count; i++)
+            // known; it is built as a centreline of that width. An arc left alone is only counted.
+            for (int i = 0; i < faces.Count; i++)
             {
                 if (used[i]) continue;
                 if (summary != null) summary.UnpairedFaces++;
-                if (wallTypeWidthFeet <= 0) continue;
-                Route single = Piece(lines[i].Start, lines[i].End, wallTypeWidthFeet, lines[i].Label);
+                if (wallTypeWidthFeet <= 0 || faces[i].IsArc) continue;
+                Route single = Piece(Geometry2D.CreateLine(0, 0, faces[i].Start, faces[i].End, faces[i].Label), wallTypeWidthFeet);
                 single.UseAngleTolerance = true;
                 if (summary != null) summary.CenterlineOnlyRuns++;
                 pieces.Add(single);
@@ -68,6 +69,14 @@ namespace CadWallImport
         private static bool TryPair(Geometry2D.PathSegment first, Geometry2D.PathSegment second, FilletSettings settings, out double gap)
         {
             gap = 0;
+            if (first.IsArc != second.IsArc) return false;
+            if (first.IsArc)
+            {
+                gap = Math.Abs(first.Radius - second.Radius);
+                Geometry2D.ArcOverlap(first, second, out double ratio);
+                return Geometry2D.Distance(first.Center, second.Center) <= settings.SnapDistance
+                    && gap >= settings.MinFilletRadius && gap <= settings.MaxFilletRadius && ratio >= settings.RadiusRatio;
+            }
             Geometry2D.Point2D direction = (first.End - first.Start).Normalized;
             Geometry2D.Point2D other = (second.End - second.Start).Normalized;
             if (Math.Abs(Geometry2D.Cross(direction, other)) > Math.Sin(settings.AngleTolerance)) return false;
@@ -88,22 +97,37 @@ namespace CadWallImport
 
         private static Route Centreline(Geometry2D.PathSegment first, Geometry2D.PathSegment second, double gap)
         {
-            Overlap(first, second, out double from, out double to);
-            Geometry2D.Point2D direction = (first.End - first.Start).Normalized;
-            Geometry2D.Point2D normal = direction.Perpendicular;
-            // Half the gap towards the second line.
-            double side = Geometry2D.Dot(second.MidPoint - first.Start, normal) >= 0 ? 0.5 : -0.5;
-            Geometry2D.Point2D shift = normal * (gap * side);
-            Route piece = Piece(first.Start + direction * from + shift, first.Start + direction * to + shift, gap, first.Label);
+            Geometry2D.PathSegment centre;
+            if (first.IsArc)
+            {
+                // The stretch of the first arc that the second covers, taken out to the mean radius.
+                Geometry2D.ClosestPointOnPath(second.Start, first, out double distance, out double a);
+                Geometry2D.ClosestPointOnPath(second.End, first, out distance, out double b);
+                Geometry2D.PathSegment covered = Geometry2D.TrimSegment(first, Math.Min(a, b), Math.Max(a, b));
+                double scale = (first.Radius + second.Radius) * 0.5 / first.Radius;
+                centre = new Geometry2D.PathSegment { IsArc = true, Center = first.Center, Radius = first.Radius * scale, Clockwise = first.Clockwise, Label = first.Label,
+                    Start = first.Center + (covered.Start - first.Center) * scale, End = first.Center + (covered.End - first.Center) * scale };
+            }
+            else
+            {
+                Overlap(first, second, out double from, out double to);
+                Geometry2D.Point2D direction = (first.End - first.Start).Normalized;
+                Geometry2D.Point2D normal = direction.Perpendicular;
+                // Half the gap towards the second line.
+                double side = Geometry2D.Dot(second.MidPoint - first.Start, normal) >= 0 ? 0.5 : -0.5;
+                Geometry2D.Point2D shift = normal * (gap * side);
+                centre = Geometry2D.CreateLine(0, 0, first.Start + direction * from + shift, first.Start + direction * to + shift, first.Label);
+            }
+            Route piece = Piece(centre, gap);
             if (!string.IsNullOrEmpty(second.Label) && !piece.Labels.Contains(second.Label)) piece.Labels.Add(second.Label);
             return piece;
         }
 
-        private static Route Piece(Geometry2D.Point2D start, Geometry2D.Point2D end, double width, string label)
+        private static Route Piece(Geometry2D.PathSegment centre, double width)
         {
             Route piece = new Route { Width = width };
-            piece.Segments.Add(Geometry2D.CreateLine(0, 0, start, end, label));
-            if (!string.IsNullOrEmpty(label)) piece.Labels.Add(label);
+            piece.Segments.Add(centre);
+            if (!string.IsNullOrEmpty(centre.Label)) piece.Labels.Add(centre.Label);
             return piece;
         }
 
@@ -152,7 +176,10 @@ namespace CadWallImport
 
         private static Geometry2D.PathSegment Reversed(Geometry2D.PathSegment segment)
         {
-            return Geometry2D.CreateLine(segment.GroupId, segment.ItemId, segment.End, segment.Start, segment.Label);
+            if (!segment.IsArc) return Geometry2D.CreateLine(segment.GroupId, segment.ItemId, segment.End, segment.Start, segment.Label);
+            // An arc keeps its circle and runs the other way round it.
+            return new Geometry2D.PathSegment { GroupId = segment.GroupId, ItemId = segment.ItemId, IsArc = true, Start = segment.End, End = segment.Start,
+                Center = segment.Center, Radius = segment.Radius, Clockwise = !segment.Clockwise, Label = segment.Label };
         }
     }
 }

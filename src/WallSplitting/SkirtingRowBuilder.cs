@@ -1951,9 +1951,9 @@ namespace WallSplitting
 
           // hosts moved back by the piece width so the new wall takes the skirting's place
           HashSet<long> movedHosts = new HashSet<long>();
-          // Hosts are moved only in the AsTheSweepWas fit, so movedHosts stays empty for every
+          // Hosts are moved only in the HostMovesBack fit, so movedHosts stays empty for every
           // other fit.
-          if(fit == SkirtingFit.AsTheSweepWas)
+          if(fit == SkirtingFit.HostMovesBack)
           {
             Dictionary<long, List<SweepPiece>> piecesByHost = new Dictionary<long, List<SweepPiece>>();
             foreach(SkirtingRow row in included)
@@ -2286,8 +2286,8 @@ namespace WallSplitting
           {
             bool hostMoved = movedHosts.Contains(ElementSelection.ToIdValue(sweepPiece.SweepPlan.Host.HostId));
             // In AsTheSweepWas, a wall is joined into its host only when the measured piece
-            // reached past the host face by more than OverlapTolerance. In the other fits
-            // movedHosts is always empty, so every new wall is joined.
+            // reached past the host face by more than OverlapTolerance. In the other fits a wall
+            // is joined unless its host was set back (movedHosts is empty outside HostMovesBack).
             bool embed = fit == SkirtingFit.AsTheSweepWas
                 ? sweepPiece.SweepPieceData.OverlapFeet > OverlapTolerance
                 : !hostMoved;

@@ -20,7 +20,7 @@ namespace PELBEZA.Tests
                 WallsTestData.Line("walls", 20, 0, 30, 0),
                 WallsTestData.Line("WALLS", 40, 0, 40, 0),
                 WallsTestData.Line("Notes", 0, 0, 1, 1),
-                "0|ARC|5|3C|8|Notes|10|0|20|0|30|0|40|2|50|0|51|90");
+                WallsTestData.Arc("Notes", 0, 0, 2, 0, 90));
 
             CadImportResult layersOnly = CadReader.Read(path);
             Assert.True(layersOnly.Loaded);
@@ -169,28 +169,13 @@ namespace PELBEZA.Tests
         [Fact]
         public void CadRunsPlannedAgainstTheLinkBecomeWallsOnTheHostLevelOrOnCreatedLevels()
         {
-            var outer = new double[] { 0, 0, 20, 0, 20, 10, 0, 10 };
-            var inner = new[] { 0.5, 0.5, 19.5, 0.5, 19.5, 9.5, 0.5, 9.5 };
             var doc = new Document();
-            var link = doc.AddElement(new ImportInstance());
-            var curves = new List<GeometryObject>();
-            var dxf = new List<string>();
-            foreach (var xy in new[] { outer, inner })
-                for (int i = 0; i < 4; i++)
-                {
-                    int j = (i + 1) % 4;
-                    dxf.Add(WallsTestData.Line("WALLS", xy[2 * i], xy[2 * i + 1], xy[2 * j], xy[2 * j + 1]));
-                    curves.Add(Line.CreateBound(new XYZ(xy[2 * i], xy[2 * i + 1], 0), new XYZ(xy[2 * j], xy[2 * j + 1], 0)));
-                }
-            link.ModelGeometry = new GeometryElement(curves);
-            var level = doc.AddElement(new Level { Name = "L1", Elevation = 2 });
-            var type = doc.AddElement(new WallType { Name = "W", Width = 0.5 });
-            var options = new PlanOptions { Document = doc, SourceId = link.Id.Value, ViewName = WallsTestData.Dxf(dxf.ToArray()), LevelName = "WALLS", FamilyName = "TEXT",
-                BaseLevelId = type.Id, TopLevelId = level.Id, MinRunLength = 0.2, MaxRunLength = 2 };
+            var options = WallsTestData.CadPlan(doc, Room);
+            var (type, level, link) = ((WallType)doc.GetElement(options.BaseLevelId), (Level)doc.GetElement(options.TopLevelId), options.SourceId);
 
             options.SourceId = level.Id.Value;
             Assert.False(CadWallImporter.BuildReport(options).IsSummary);
-            options.SourceId = link.Id.Value;
+            options.SourceId = link;
             ResultItem plan = CadWallImporter.BuildReport(options);
             Assert.True(plan.IsSummary, plan.Label);
             // One closed run of four pieces round the room. The level-text pattern is a hidden string here, so no tag is read and every row waits blocked.
@@ -226,15 +211,35 @@ namespace PELBEZA.Tests
                 ((LocationCurve)w.Location).Curve.GetEndPoint(0).Z, w.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).AsDouble(), w.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble())));
         }
     
+        // The faces of a room 20 by 10 ft with walls 0.5 ft thick.
+        static readonly double[][] Room = { new double[] { 0, 0, 20, 0, 20, 10, 0, 10, 0, 0 }, new[] { 0.5, 0.5, 19.5, 0.5, 19.5, 9.5, 0.5, 9.5, 0.5, 0.5 } };
+
+        [Fact]
+        public void CadCurvedWallDrawnAsTwoConcentricArcsIsBuiltAsAnArcWall()
+        {
+            var doc = new Document();
+            // Below the room, a quarter-round wall 0.6 ft thick that a straight one runs on from (the arc joins its run back to front), and an arc with no partner.
+            var options = WallsTestData.CadPlan(doc, Room.Append(new double[] { 5, -20, 5, -25 }).Append(new[] { 5.6, -20, 5.6, -25 }).ToArray(),
+                new double[] { 0, -20, 5, 0, 90 }, new double[] { 0, -20, 5.6, 0, 90 }, new double[] { 60, 0, 3, 0, 90 });
+            ResultItem plan = CadWallImporter.BuildReport(options);
+            Assert.True(plan.IsSummary, plan.Label);
+            Assert.Equal((6, 2, 1), (plan.Summary.PairsFound, plan.Summary.RunsBuilt, plan.Summary.UnpairedFaces));
+            CadWallRow row = Assert.Single(plan.Rows, r => r.IsArc);
+            Assert.Equal((5.3, 0.6, System.Math.Round(5.3 * System.Math.PI / 2, 6)), (System.Math.Round(row.RadiusFeet, 6), System.Math.Round(row.ThicknessFeet, 6), System.Math.Round(row.LengthFeet, 6)));
+
+            (row.BottomFeet, row.TopFeet, row.HeightFeet, row.BaseOffsetFeet, row.Tone, row.Include) = (3, 12, 9, 1, CadRowTone.Ready, true);
+            CadImportSummary built = CadWallBuilder.BuildWalls(doc, plan.Rows, options.BaseLevelId, options.TopLevelId, false, WallElevationMode.Offsets, "", plan.Elevation);
+            var arc = Assert.IsType<Arc>(((LocationCurve)doc.GetElement(built.ElementIds.Single()).Location).Curve);
+            Assert.Equal((0.0, -20.0, 5.3), (System.Math.Round(arc.Center.X, 6), System.Math.Round(arc.Center.Y, 6), System.Math.Round(arc.Radius, 6)));
+        }
+
         [Fact]
         public void SkirtingRowsComeFromTheTypeSweepWithAPlanPerWallOfTheType()
         {
             var doc = new Document();
             var walls = WallsTestData.Room(doc, 20, 10, out Level level);
             var type = (WallType)doc.GetElement(walls[0].GetTypeId());
-            var structure = CompoundStructure.CreateSimpleCompoundStructure(new List<CompoundStructureLayer> { new CompoundStructureLayer(1.0, MaterialFunctionAssignment.Structure, ElementId.InvalidElementId) });
-            structure.AddWallSweep(new WallSweepInfo(WallSweepType.Sweep, false) { Id = 1, Distance = 0 });
-            type.SetCompoundStructure(structure);
+            WallsTestData.AddSweep(type, ElementId.InvalidElementId);
 
             var report = new SkirtingReport();
             var rows = SkirtingRowBuilder.BuildRows(doc, walls.GetRange(0, 1), report);
@@ -243,6 +248,32 @@ namespace PELBEZA.Tests
             Assert.Equal("W1", row.HostTypeName);
             Assert.Equal(4, row.Plans.Count);
             Assert.Single(row.Plans, p => p.Host.Selected);
+        }
+
+        [Fact]
+        public void SkirtingFromSweepSetsTheHostsBackOnlyWhenTheWallIsSetBack()
+        {
+            double t = Geometry2D.MmToFeet(18);
+            // The wall along y = 0 has its faces 0.5 ft either side and the sweep on its +Y face.
+            foreach (var (fit, hostY, skirtingY) in new[] { (SkirtingFit.HostMovesBack, -t, 0.5 - t / 2), (SkirtingFit.RecessIntoWall, 0, 0.5 - t / 2), (SkirtingFit.AsTheSweepWas, 0, 0.5 + t / 2) })
+            {
+                var doc = new Document();
+                var walls = WallsTestData.Room(doc, 20, 10, out Level level);
+                var family = doc.AddElement(new Family { Name = "Skirting" });
+                Document sketch = doc.EditFamily(family);
+                sketch.AddElement(new CurveElement { GeometryCurve = Line.CreateBound(XYZ.Zero, new XYZ(t, 0, 0)) });
+                sketch.AddElement(new CurveElement { GeometryCurve = Line.CreateBound(new XYZ(t, 0, 0), new XYZ(t, 0.3, 0)) });
+                WallsTestData.AddSweep((WallType)doc.GetElement(walls[0].GetTypeId()), doc.AddElement(new FamilySymbol { Name = "18", Family = family }).Id);
+
+                // As the window does: the rows listed, the row (sized from its profile) ticked, then converted with the fit chosen.
+                var rows = SkirtingRowBuilder.BuildRows(doc, new List<Wall>(), new SkirtingReport());
+                rows[0].Include = true;
+                var report = new SkirtingReport();
+                SkirtingRowBuilder.ApplySweeps(doc, rows.Where(r => r.Include && !r.Blocked).ToList(), false, fit, report);
+                Assert.Equal((4, fit == SkirtingFit.HostMovesBack ? 4 : 0), (report.WallsCreated, report.HostsMovedBack));
+                Assert.Equal(hostY, ((LocationCurve)walls[0].Location).Curve.GetEndPoint(0).Y, 6);
+                Assert.Equal(skirtingY, report.CreatedIds.Select(id => ((LocationCurve)doc.GetElement(id).Location).Curve.Evaluate(0.5, true).Y).Single(y => y < 1), 6);
+            }
         }
     
         [Fact]
