@@ -22,7 +22,7 @@ namespace Alignment
         /// </summary>
         private static readonly BuiltInCategory[] ExtraModelCategories = new BuiltInCategory[] { };
         private static readonly BuiltInCategory[] ExcludedCategories = new BuiltInCategory[] { };
-        private static readonly BuiltInCategory[] FlaggedCategories = new BuiltInCategory[]
+        internal static readonly BuiltInCategory[] FlaggedCategories = new BuiltInCategory[]
         {
             BuiltInCategory.OST_DuctCurves,
             BuiltInCategory.OST_FlexDuctCurves,

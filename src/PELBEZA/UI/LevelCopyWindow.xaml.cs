@@ -31,27 +31,7 @@ namespace PELBEZA.UI
         // ---------------- state -------------------------------------------------
 
         /// <summary>Categories the MEP buttons tick.</summary>
-        private static readonly BuiltInCategory[] MepCategories =
-        {
-            BuiltInCategory.OST_DuctCurves,
-            BuiltInCategory.OST_FlexDuctCurves,
-            BuiltInCategory.OST_DuctTerminal,
-            BuiltInCategory.OST_DuctFitting,
-            BuiltInCategory.OST_DuctAccessory,
-            BuiltInCategory.OST_FabricationDuctwork,
-            BuiltInCategory.OST_PipeCurves,
-            BuiltInCategory.OST_FlexPipeCurves,
-            BuiltInCategory.OST_PipeFitting,
-            BuiltInCategory.OST_PipeAccessory,
-            BuiltInCategory.OST_FabricationPipework,
-            BuiltInCategory.OST_Sprinklers,
-            BuiltInCategory.OST_MechanicalEquipment,
-            BuiltInCategory.OST_PlumbingFixtures,
-            BuiltInCategory.OST_Conduit,
-            BuiltInCategory.OST_ConduitFitting,
-            BuiltInCategory.OST_CableTray,
-            BuiltInCategory.OST_CableTrayFitting
-        };
+        private static readonly BuiltInCategory[] MepCategories = Alignment.LinkedElementCopier.FlaggedCategories;
 
         // --- Change Level ---------------------------------------------------
 
