@@ -235,7 +235,7 @@ namespace PELBEZA.UI
             try
             {
                 WorksetMapService.Export(_mapRows, _mapWorksets.Select(w => w.Name).ToList(), dlg.FileName);
-                UserSettings.SetFilePath("exportDir", dlg.FileName);
+                UserSettings.SetValue("exportDir", System.IO.Path.GetDirectoryName(dlg.FileName));
                 MapSummaryText.Text = "Exported " + _mapRows.Count.ToString() + " rows. Fill Target Workset and import it back.";
             }
             catch (Exception ex)
