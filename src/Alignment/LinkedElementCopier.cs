@@ -169,9 +169,10 @@ namespace Alignment
                 Dictionary<string, string> systemNames = SystemRenamer.BuildNameMap(link.LinkDocument, sources, transform);
                 ConnectorPairFinder.PairingStatistics stats = new ConnectorPairFinder().RunPairing(document, linkedIds, connections, mapping.ElementPairs);
                 result.Plan = stats;
-                // ConnectedCount includes connections that were already in place.
+                // The pairing counts joints made by this pass as AlreadyConnectedCount and joints
+                // already in place as ConnectedCount; the result holds the total and those in place.
                 result.ConnectedCount = stats.ConnectedCount + stats.AlreadyConnectedCount;
-                result.AlreadyConnectedCount = stats.AlreadyConnectedCount;
+                result.AlreadyConnectedCount = stats.ConnectedCount;
                 result.ExtendedCount = stats.ExtendedCount;
                 result.UnresolvedCount = stats.UnresolvedCount;
                 result.CopiedIds = stats.TouchedElementIds.ToList();

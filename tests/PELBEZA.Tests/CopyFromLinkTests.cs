@@ -103,6 +103,9 @@ namespace PELBEZA.Tests
             var host = new Document("Host");
             var link = Link(out var ids);
             var copies = Copy(host, link, ids).ElementIds.Select(id => (Pipe)host.GetElement(id)).ToList();
+            // The window shows ConnectedCount - AlreadyConnectedCount as "made by this pass".
+            LinkedElementCopier.CopyResult intact = new LinkedElementCopier().CopyFromLink(host, link, ids, link.Transform);
+            Assert.Equal(new[] { 1, 0 }, new[] { intact.ConnectedCount, intact.ConnectedCount - intact.AlreadyConnectedCount });
             End(copies[0], new XYZ(20, 0, 0)).DisconnectFrom(End(copies[1], new XYZ(20, 0, 0)));
 
             LinkedElementCopier.CopyResult result = new LinkedElementCopier().CopyFromLink(host, link, ids, link.Transform);
@@ -111,7 +114,7 @@ namespace PELBEZA.Tests
             Assert.Equal(2, result.LinkedElementCount);
             Assert.Equal(2, result.MappedPairCount);
             Assert.Equal(1, result.ConnectionCount);
-            Assert.Equal(1, result.ConnectedCount);
+            Assert.Equal(new[] { 1, 1 }, new[] { result.ConnectedCount, result.ConnectedCount - result.AlreadyConnectedCount });
             Assert.True(End(copies[0], new XYZ(20, 0, 0)).IsConnected);
         }
 
