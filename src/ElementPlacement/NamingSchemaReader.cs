@@ -621,7 +621,7 @@ namespace ElementPlacement
             if (name.Contains("material")) return SchemaTarget.Materials;
             if (name.Contains("type")) return SchemaTarget.Types;
             if (name.Contains("familia") || name.Contains("families")) return SchemaTarget.Families;
-            if (name.Contains("model file") || name.Contains("fitxer")) return SchemaTarget.Unassigned;
+            if (name.Contains("model file") || name.Contains("fitxer")) return SchemaTarget.ModelFiles;
 
             if (name.Contains("family") || name.Contains("families")) return SchemaTarget.Families;
 

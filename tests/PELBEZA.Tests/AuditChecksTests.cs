@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using App.Resources;
 using Audit.Checks;
@@ -8,7 +7,6 @@ using AuditChecks2;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
-using ClosedXML.Excel;
 using ElementPlacement;
 using PELBEZA.Models;
 using WallSplitting;
@@ -32,18 +30,8 @@ namespace PELBEZA.Tests
         [Fact]
         public void NamingChecksPassSchemaNamesAndFlagOthers()
         {
-            // One naming sheet (Building-Type-Floor with allowed codes) for levels and, rebound through the exported index, for model files.
-            string source = NamingTests.WriteSchemaWorkbook("Level Names", "Model file names");
-            NamingSchemaSet set = new NamingSchemaReader().ReadWorkbook(source);
-            set.Schemas.Single(s => s.SourceSheet == "Model file names").Target = SchemaTarget.ModelFiles;
-            string standard = Path.ChangeExtension(source, ".bound.xlsx");
-            new NamingWorkbookExporter().ExportToFile(standard, set);
-            using (var wb = new XLWorkbook(standard))
-            {
-                foreach (var sheet in new XLWorkbook(source).Worksheets) sheet.CopyTo(wb, sheet.Name);
-                wb.Save();
-            }
-            Assert.True(NamingSchemaStore.TryLoad(standard, out string error), error);
+            // One naming sheet (Building-Type-Floor with allowed codes) for levels and one, bound by its sheet name, for model files.
+            Assert.True(NamingSchemaStore.TryLoad(NamingTests.WriteSchemaWorkbook("Level Names", "Model File Naming"), out string error), error);
             try
             {
                 var rules = AuditRuleset.Defaults();
