@@ -234,6 +234,32 @@ namespace PELBEZA.Tests
         }
 
         [Fact]
+        public void CadQuarterRoundRoomKeepsItsArcOnItsCircleInEveryDrawingOrder()
+        {
+            // Below the room, a quarter-round room about (0, -20): two straight walls 200 mm thick along the axes, a curved one of centreline radius 3000 mm.
+            double t = Geometry2D.MmToFeet(200), r = Geometry2D.MmToFeet(3000), ri = r - t / 2, ro = r + t / 2, xi = System.Math.Sqrt(ri * ri - t * t), a = System.Math.Asin(t / ri);
+            double[] outer = { 0, -20, ro, -20, 0, ro - 20 }, inner = { t, t - 20, xi, t - 20, t, xi - 20 };
+            // Each face a closed polyline from each of its corners, either way round; the arc leaves corner 1 for corner 2 (bulge tan of a quarter of its angle).
+            for (int from = 0; from < 3; from++)
+                foreach (int way in new[] { 1, 2 })
+                {
+                    int[] k = { from, (from + way) % 3, (from + 2 * way) % 3 };
+                    string Face(double[] xy, double angle) => WallsTestData.Polyline("WALLS", k.SelectMany(i => new[] { xy[2 * i], xy[2 * i + 1] }).ToArray(), k.Select(i => i == way ? (3 - 2 * way) * System.Math.Tan(angle / 4) : 0).ToArray());
+                    var doc = new Document();
+                    var options = WallsTestData.CadPlan(doc, Room.Append(new[] { 0, ro - 20, 0, -20, ro, -20 }).Append(new[] { t, xi - 20, t, t - 20, xi, t - 20 }).ToArray(),
+                        new double[] { 0, -20, ro, 0, 90 }, new double[] { 0, -20, ri, a * 180 / System.Math.PI, 90 - a * 180 / System.Math.PI });
+                    options.ViewName = WallsTestData.Dxf(WallsTestData.Polyline("WALLS", Room[0], null), WallsTestData.Polyline("WALLS", Room[1], null), Face(outer, System.Math.PI / 2), Face(inner, System.Math.PI / 2 - 2 * a));
+                    ResultItem plan = CadWallImporter.BuildReport(options);
+                    Assert.True(plan.IsSummary, plan.Label);
+                    var rows = plan.Rows.Where(row => row.AY < 0).ToList();
+                    Assert.Equal((3, 1), (rows.Count, rows.Count(row => row.IsArc)));
+                    // Every end lies on the centreline circle, or at the straight walls' corner.
+                    Assert.All(rows.SelectMany(row => new[] { new XYZ(row.AX, row.AY + 20, 0), new XYZ(row.BX, row.BY + 20, 0) }),
+                        p => Assert.True(System.Math.Abs(p.GetLength() - r) < 1e-6 || p.IsAlmostEqualTo(new XYZ(t / 2, t / 2, 0), 1e-6), $"{from} {way} {p}"));
+                }
+        }
+
+        [Fact]
         public void SkirtingRowsComeFromTheTypeSweepWithAPlanPerWallOfTheType()
         {
             var doc = new Document();
