@@ -103,7 +103,7 @@ namespace CadWallImport
                 segment.Clockwise = !segment.Clockwise;
         }
 
-        private static bool TryFindCorner(Geometry2D.PathSegment first, Geometry2D.PathSegment second, out Geometry2D.Point2D corner)
+        internal static bool TryFindCorner(Geometry2D.PathSegment first, Geometry2D.PathSegment second, out Geometry2D.Point2D corner)
         {
             // The out value is meaningless when false is returned.
             corner = new Geometry2D.Point2D(0, 0);

@@ -168,21 +168,11 @@ namespace CadWallImport
                 // lines' crossing, or on an arc's circle where the other piece crosses it.
                 Geometry2D.PathSegment first = chain.Segments[0], last = chain.Segments[chain.Segments.Count - 1];
                 if (chain.Segments.Count > 2 && Geometry2D.Distance(last.End, first.Start) <= Math.Max(settings.SearchDistance, 2 * chain.Width)
-                    && Corner(last, first, out Geometry2D.Point2D corner))
+                    && FilletPlanner.TryFindCorner(last, first, out Geometry2D.Point2D corner))
                     last.End = first.Start = corner;
                 chains.Add(chain);
             }
             return chains;
-        }
-
-        // As FilletPlanner's TryFindCorner: the crossing nearest the gap between last's end and first's start.
-        private static bool Corner(Geometry2D.PathSegment last, Geometry2D.PathSegment first, out Geometry2D.Point2D corner)
-        {
-            if (!last.IsArc && !first.IsArc) return Geometry2D.IntersectLines(last.Start, last.End, first.Start, first.End, out corner);
-            Geometry2D.Point2D hint = (last.End + first.Start) * 0.5;
-            Geometry2D.PathSegment arc = last.IsArc ? last : first, other = last.IsArc ? first : last;
-            return (other.IsArc ? Geometry2D.IntersectCircles(arc.Center, arc.Radius, other.Center, other.Radius, hint, out corner, out _)
-                : Geometry2D.IntersectLineCircle(other.Start, other.End, arc.Center, arc.Radius, hint, out corner, out _)) > 0;
         }
 
         private static Geometry2D.PathSegment Reversed(Geometry2D.PathSegment segment)
