@@ -133,7 +133,7 @@ namespace PELBEZA.UI
 
                 FileText.Text = Path.GetFileName(dlg.FileName) + " — " +
                                 _set.Schedules.Count + " sheet(s)";
-                UserSettings.SetFilePath("exportDir", dlg.FileName);
+                UserSettings.SetValue("exportDir", System.IO.Path.GetDirectoryName(dlg.FileName));
 
                 ShowSelected();
             }

@@ -831,7 +831,7 @@ public partial class HealthCheckWindow : Window
         {
             _service.ExportToExcel(_report, dialog.FileName);
             // The folder is remembered only after a successful write.
-            UserSettings.SetFilePath("exportDir", dialog.FileName);
+            UserSettings.SetValue("exportDir", System.IO.Path.GetDirectoryName(dialog.FileName));
             MessageBox.Show(
                 "Wrote:\n" + dialog.FileName + "\n\n"
                 + "Keep this file — loading it back into \"Compared to a previous run\" after the "

@@ -973,7 +973,7 @@ namespace PELBEZA.UI
                 var rows = _positions.ReadPositionRows(_doc, ids);
                 _positions.ExportToExcel(dlg.FileName, _doc, rows, $"{cats.Count} categories");
                 // The folder is remembered only after the export succeeds.
-                UserSettings.SetFilePath("exportDir", dlg.FileName);
+                UserSettings.SetValue("exportDir", System.IO.Path.GetDirectoryName(dlg.FileName));
 
                 FooterText.Text = $"Recorded {rows.Count:N0} element position(s).";
                 MessageBox.Show($"Recorded {rows.Count:N0} element position(s).\n\n{dlg.FileName}\n\n" +
