@@ -17,6 +17,8 @@ namespace Alignment
         {
             BuiltInCategory.OST_PipeCurves,
             BuiltInCategory.OST_DuctCurves,
+            BuiltInCategory.OST_FlexPipeCurves,
+            BuiltInCategory.OST_FlexDuctCurves,
             BuiltInCategory.OST_CableTray,
             BuiltInCategory.OST_Conduit,
             BuiltInCategory.OST_PipeFitting,

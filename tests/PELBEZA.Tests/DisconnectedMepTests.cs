@@ -44,6 +44,16 @@ namespace PELBEZA.Tests
         }
 
         [Fact]
+        public void FlexRunWithOpenEndsIsFound()
+        {
+            var doc = new Document("MEP");
+            var type = doc.AddElement(new PipeType { Name = "Flex", Category = Category.GetCategory(doc, BuiltInCategory.OST_FlexPipeCurves) });
+            AddPipe(doc, type, 0, 10, 0.1).Category = type.Category;
+
+            Assert.Equal(2, Assert.Single(new DisconnectedFinder().FindDisconnected(doc)).OpenEnds);
+        }
+
+        [Fact]
         public void SizeMismatchIsReportedNotJoinedUnlessAllowed()
         {
             var doc = new Document("MEP");
