@@ -56,7 +56,7 @@ namespace Alignment
 
             public int TotalCount
             {
-                // Walls and Inserts never share an id, because step 3 skips ids already in Walls.
+                // Inserts never share an id with Walls or Floors, because step 3 skips those ids.
                 get { return Walls.Count + Floors.Count + Views.Count + Inserts.Count; }
             }
 
@@ -178,9 +178,9 @@ namespace Alignment
                     continue;
                 }
 
-                // The host-owned list is checked first. Because of the else-if, an element
-                // matching both lists lands only in Walls.
-                bool isHostOwned = ElementMatchesLevel(el, levelParamsHostOwned, levelIdValue);
+                // The host-owned check leaves out the generic parameters, so an element that
+                // names its level only through them lands in Floors.
+                bool isHostOwned = ElementMatchesLevel(el, levelParamsHostOwned.Except(levelParamsGeneric).ToArray(), levelIdValue);
 
                 if (isHostOwned)
                 {
@@ -218,10 +218,10 @@ namespace Alignment
             }
 
             // 3) Inserturile prinse de host-owned walls (usi/ferestre/panouri)
-            var seen = new HashSet<long>(result.Walls.Select(ElementSelection.ToIdValue));
+            var seen = new HashSet<long>(result.Walls.Concat(result.Floors).Select(ElementSelection.ToIdValue));
 
-            // The set is seeded with the host-owned ids, so an insert already counted in Walls is
-            // not added again. Inserts shared by several walls are added only once.
+            // The set is seeded with the Walls and Floors ids, so an insert already counted there
+            // is not added again. Inserts shared by several walls are added only once.
             foreach (var wid in wallsForInserts)
             {
                 var wall = doc.GetElement(wid) as Wall;

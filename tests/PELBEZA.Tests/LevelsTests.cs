@@ -189,6 +189,23 @@ namespace PELBEZA.Tests
         }
 
         [Fact]
+        public void LevelDependentsKeepHostsApartFromLevelledFamiliesAndCountEachOnce()
+        {
+            var doc = new Document();
+            var l1 = AddLevel(doc, "L1", 0);
+            var wall = doc.AddElement(new Wall { Category = Category.GetCategory(doc, BuiltInCategory.OST_Walls), LevelId = l1.Id });
+            wall.AddParameter("Base", StorageType.ElementId, BuiltInParameter.WALL_BASE_CONSTRAINT).Set(l1.Id);
+            AddFixture(doc, l1, 0, cat: BuiltInCategory.OST_Doors).Host = wall;
+            AddFixture(doc, l1, 0);
+
+            var result = new ElementGrouper().Collect(doc, l1.Id, "L1");
+            Assert.Equal(new[] { wall.Id }, result.Walls);
+            Assert.Equal(2, result.Floors.Count);
+            Assert.Empty(result.Inserts);
+            Assert.Equal(3, result.TotalCount);
+        }
+
+        [Fact]
         public void GridsAndLevelsOfALinkAreAlignedOntoTheHostsWithTheirOffset()
         {
             var host = new Document("Host");
