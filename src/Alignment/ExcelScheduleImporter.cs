@@ -171,11 +171,11 @@ namespace Alignment
             foreach (var merged in sheet.MergedRanges)
             {
                 var address = merged.RangeAddress;
-                // A merge in the first column spanning two or more rows, starting within
-                // MaxHeaderRows of headerFirst, ends the header at its last row. The first such
+                // A merge in the first column spanning two or more rows, starting on
+                // headerFirst, ends the header at its last row. The first such
                 // merge found wins, and the row scan below is skipped.
                 if (address.FirstAddress.ColumnNumber == firstColumn && address.LastAddress.ColumnNumber == firstColumn
-                    && address.FirstAddress.RowNumber >= headerFirst && address.LastAddress.RowNumber > address.FirstAddress.RowNumber
+                    && address.FirstAddress.RowNumber == headerFirst && address.LastAddress.RowNumber > address.FirstAddress.RowNumber
                     && address.FirstAddress.RowNumber <= headerFirst + MaxHeaderRows)
                     return address.LastAddress.RowNumber;
             }

@@ -204,6 +204,11 @@ namespace PELBEZA.Tests
             Assert.Equal(4, ahu2.LookupParameter(def.Columns[2].ParameterName).AsInteger());
             Assert.Equal("AHU schedule", doc.GetElement(result.TargetId()).Name);
             Assert.Equal(4, new Alignment.ScheduleExporter().Export(doc, def, options).EndIndex());
+
+            // Two data rows sharing a merged first cell stay data rows; the header ends above them.
+            string merged = EquipmentWorkbook();
+            using (var book = new XLWorkbook(merged)) { book.Worksheet(1).Range("A4:A5").Merge(); book.Save(); }
+            Assert.Equal(new[] { "AHU-1", "AHU-2", "AHU-2" }, new ScheduleImporter().ImportWorkbook(merged).Schedules.Single().Rows.Select(r => r.Key));
         }
 
         /// <summary>Options as the window sets them: the user's shared parameter file, values written, no schedule view.</summary>
@@ -291,5 +296,6 @@ namespace PELBEZA.Tests
             using (var book = new XLWorkbook(takeOff))
                 Assert.Contains(book.Worksheet(StringTable.SummarySheetName()).Column(13).CellsUsed(), c => c.GetString() == "23-31");
         }
+
     }
 }
