@@ -313,14 +313,18 @@ namespace Alignment
             double firstSweep = first.SweepAngle;
             double secondSweep = second.SweepAngle;
 
-            // Moves the second lower bound to within (−π, π] of the first so both intervals are
-            // compared on the same turn. For example, 350° against 10° becomes −10°.
-            secondLower = firstLower + WrapToSignedPi(secondLower - firstLower);
+            // Moves the second lower bound to within [0, 2π) above the first so both intervals are
+            // compared on the same turn. For example, −10° against 10° becomes 350°.
+            secondLower = firstLower + WrapToTwoPi(secondLower - firstLower);
 
             double lower = Math.Max(firstLower, secondLower);
             double overlap = Math.Min(firstLower + firstSweep, secondLower + secondSweep) - lower;
             if (overlap < 0.0)
                 overlap = 0.0;
+            // The part of the second interval that runs past a full turn overlaps the first from its start.
+            double wrapped = Math.Min(firstSweep, secondLower - firstLower - 2.0 * Math.PI + secondSweep);
+            if (wrapped > 0.0)
+                overlap += wrapped;
 
             double shorter = Math.Min(firstSweep, secondSweep);
             ratio = shorter < 1e-12 ? 0.0 : overlap / shorter;

@@ -231,6 +231,10 @@ namespace PELBEZA.Tests
             CadImportSummary built = CadWallBuilder.BuildWalls(doc, plan.Rows, options.BaseLevelId, options.TopLevelId, false, WallElevationMode.Offsets, "", plan.Elevation);
             var arc = Assert.IsType<Arc>(((LocationCurve)doc.GetElement(built.ElementIds.Single()).Location).Curve);
             Assert.Equal((0.0, -20.0, 5.3), (System.Math.Round(arc.Center.X, 6), System.Math.Round(arc.Center.Y, 6), System.Math.Round(arc.Radius, 6)));
+
+            // Faces that share only the far end of a long arc pair too: the outer face three quarters round, the inner one from 200 degrees.
+            ResultItem late = CadWallImporter.BuildReport(WallsTestData.CadPlan(new Document(), Room, new double[] { 0, -20, 5.6, 0, 270 }, new double[] { 0, -20, 5, 200, 270 }));
+            Assert.Equal((5, 0, System.Math.Round(5.3 * System.Math.PI * 70 / 180, 6)), (late.Summary.PairsFound, late.Summary.UnpairedFaces, System.Math.Round(Assert.Single(late.Rows, r => r.IsArc).LengthFeet, 6)));
         }
 
         [Fact]
