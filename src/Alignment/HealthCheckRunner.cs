@@ -340,9 +340,17 @@ namespace Alignment
                     }
                     catch { }
                 }
+                // Schedules sit on sheets as schedule instances, which GetAllPlacedViews does not list.
+                // A titleblock's revision schedule does not make its sheet non-empty.
+                var sheetsWithSchedules = new HashSet<ElementId>();
+                try
+                {
+                    foreach (var scheduleInstance in new FilteredElementCollector(document).OfClass(typeof(ScheduleSheetInstance)).Cast<ScheduleSheetInstance>()) { placedViewIds.Add(scheduleInstance.ScheduleId); if (!scheduleInstance.IsTitleblockRevisionSchedule) sheetsWithSchedules.Add(scheduleInstance.OwnerViewId); }
+                }
+                catch { }
 
                 // Views never placed on a sheet.
-                var views = new FilteredElementCollector(document).OfClass(typeof(Autodesk.Revit.DB.View)).Cast<Autodesk.Revit.DB.View>().Where(v => { try { return !v.IsTemplate && !(v is ViewSheet); } catch { return false; } }).ToList();
+                var views = new FilteredElementCollector(document).OfClass(typeof(Autodesk.Revit.DB.View)).Cast<Autodesk.Revit.DB.View>().Where(v => { try { return !v.IsTemplate && !(v is ViewSheet) && v.ViewType != ViewType.ProjectBrowser && v.ViewType != ViewType.SystemBrowser && v.ViewType != ViewType.Internal && v.ViewType != ViewType.Undefined; } catch { return false; } }).ToList();
                 var unplaced = views.Where(v => !placedViewIds.Contains(v.Id)).ToList();
                 if (unplaced.Count > 0)
                 {
@@ -377,8 +385,8 @@ namespace Alignment
                 }
                 catch { }
 
-                // Sheets with no placed views.
-                var emptySheets = sheets.Where(s => { try { return s.GetAllPlacedViews().Count == 0; } catch { return false; } }).ToList();
+                // Sheets with no placed views and no schedules.
+                var emptySheets = sheets.Where(s => { try { return s.GetAllPlacedViews().Count == 0 && !sheetsWithSchedules.Contains(s.Id); } catch { return false; } }).ToList();
                 if (emptySheets.Count > 0)
                 {
                     var issue = new HealthIssue { Title = StringTable.CachedString1759(), Detail = string.Join(StringTable.CachedString982(), emptySheets.Take(6).Select(s => GetElementName(s))), Count = emptySheets.Count, Severity = HealthSeverity.Info };
