@@ -34,6 +34,8 @@ namespace Alignment
 
         private static Dictionary<string, string> values;
 
+        private static bool loadFailed;
+
         private static string SettingsDirectory
         {
             get
@@ -381,20 +383,16 @@ namespace Alignment
 
         private static void EnsureLoaded()
         {
-            if (values != null)
+            if (values != null && !loadFailed)
             {
                 return;
             }
-            // Assigned before reading, so a failed read leaves an empty set. The file is not read
-            // again while the process runs.
-            values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            // Read into a separate set. A failed read is retried on the next access, and the file
+            // is not rewritten until a read succeeds; values set meanwhile then go over the file's.
+            Dictionary<string, string> loaded = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             try
             {
-                if (!File.Exists(SettingsFilePath))
-                {
-                    return;
-                }
-                string[] array = File.ReadAllLines(SettingsFilePath, Encoding.UTF8);
+                string[] array = File.Exists(SettingsFilePath) ? File.ReadAllLines(SettingsFilePath, Encoding.UTF8) : new string[0];
                 foreach (string text in array)
                 {
                     // Only lines whose very first character is '#' are skipped, so an indented '#'
@@ -407,18 +405,42 @@ namespace Alignment
                         // earlier one.
                         if (num > 0)
                         {
-                            values[text.Substring(0, num).Trim()] = text.Substring(num + 1).Trim();
+                            loaded[text.Substring(0, num).Trim()] = text.Substring(num + 1).Trim();
                         }
                     }
                 }
             }
             catch
             {
+                if (values == null)
+                {
+                    values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                }
+                loadFailed = true;
+                return;
+            }
+            bool pending = values != null && values.Count > 0;
+            if (pending)
+            {
+                foreach (KeyValuePair<string, string> item in values)
+                {
+                    loaded[item.Key] = item.Value;
+                }
+            }
+            values = loaded;
+            loadFailed = false;
+            if (pending)
+            {
+                Save();
             }
         }
 
         private static void Save()
         {
+            if (loadFailed)
+            {
+                return;
+            }
             try
             {
                 Directory.CreateDirectory(SettingsDirectory);

@@ -32,6 +32,23 @@ namespace PELBEZA.Tests
         }
 
         [Fact]
+        public void SettingsFileHeldOpenAtStartIsReadLaterAndLosesNoValue()
+        {
+            UserSettings.SetValue("first", "1");
+            string path = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), StringTable.d(), StringTable.CachedString1801());
+            // A new session: the settings are read again from the file.
+            typeof(UserSettings).GetField("values", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.Equal("", UserSettings.GetValue("first"));
+                UserSettings.SetValue("second", "2");
+            }
+            Assert.Equal("1", UserSettings.GetValue("first"));
+            Assert.Contains("first=1", File.ReadAllLines(path));
+            Assert.Contains("second=2", File.ReadAllLines(path));
+        }
+
+        [Fact]
         public void GateRegistersLockedToolsAndTheBypassCoversEveryTool()
         {
             // RequireSubscription itself opens a WPF window for a registered tool, so the rules it
