@@ -532,9 +532,12 @@ namespace Alignment
         {
             if (column == 0)
                 return 0;
-            // Parsed from cell text with invariant culture. An absent column or non-numeric text
-            // becomes 0.
-            return double.TryParse(row.Cell(column).GetString().Trim(),
+            // Numeric cells are read as numbers; other cells are parsed from text with invariant
+            // culture. An absent column or non-numeric text becomes 0.
+            global::ClosedXML.Excel.IXLCell numberCell = row.Cell(column);
+            if (numberCell.DataType == global::ClosedXML.Excel.XLDataType.Number)
+                return numberCell.GetDouble();
+            return double.TryParse(numberCell.GetString().Trim(),
                 System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var value) ? value : 0;
         }
 

@@ -189,6 +189,23 @@ namespace PELBEZA.Tests
         }
 
         [Fact]
+        public void SnapshotTakenOnACommaDecimalMachineReadsBackItsOwnCoordinates()
+        {
+            var doc = new Document("Tower");
+            var fixture = AddFixture(doc, AddLevel(doc, "L1", 0), 1);
+            var service = new PositionService();
+            var path = System.IO.Path.Combine(TestEnvironment.NewFolder(), "snap.xlsx");
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                service.ExportToExcel(path, doc, service.ReadPositionRows(doc, new List<ElementId> { fixture.Id }), "");
+                Assert.Equal(PositionStatus.Unchanged, service.ComparePositions(doc, service.ImportFromExcel(path)).Single().Status);
+            }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        }
+
+        [Fact]
         public void LevelDependentsKeepHostsApartFromLevelledFamiliesAndCountEachOnce()
         {
             var doc = new Document();
