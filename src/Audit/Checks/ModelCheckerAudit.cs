@@ -35,7 +35,7 @@ namespace Audit.Checks
             var finding = AuditRowFactory.GetFinding(writer, SubjectKind.Element);
             var seen = new HashSet<long>();
             foreach (Element element in new FilteredElementCollector(context.Doc)
-                .OfCategory(BuiltInCategory.OST_ImportObjectStyles)
+                .OfClass(typeof(ImportInstance))
                 .WhereElementIsNotElementType())
                 AuditRowFactory.AddElementRow(writer, finding, seen, context.Doc, element);
             // The count is the size of seen after the loop, not the number of elements the
