@@ -140,7 +140,7 @@ public static class CadWallBuilder
                     result.MeshHoleCount = 0;
                     result.MeshSkipCount = 0;
                     result.ElementIds.Clear();
-                    foreach (CadWallRow row in rows) row.CreatedIdValues.Clear();
+                    foreach (CadWallRow row in rows) if (row != null) row.CreatedIdValues.Clear();
                     try { tg.RollBack(); } catch { }
                     foreach (string s in collector.Messages) result.Messages.Add(s);
                     return result;
