@@ -26,6 +26,10 @@ namespace CadWallImport
             BuiltInCategory.OST_FlexPipeCurves,
             BuiltInCategory.OST_PipeFitting,
             BuiltInCategory.OST_PipeAccessory,
+            BuiltInCategory.OST_CableTray,
+            BuiltInCategory.OST_CableTrayFitting,
+            BuiltInCategory.OST_Conduit,
+            BuiltInCategory.OST_ConduitFitting,
         };
 
         private static readonly BuiltInCategory[] EquipmentCategories = new[]
