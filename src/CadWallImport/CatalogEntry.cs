@@ -2,8 +2,7 @@ namespace CadWallImport
 {
     /// <summary>
     /// One catalog row. ElementCatalog stores FamilyKey and TypeKey already passed through
-    /// NormalizeKey. Key is normalized only when it falls back to Name; a key read from the key
-    /// column is only trimmed.
+    /// NormalizeKey, and so is Key, whether read from the key column or taken from Name.
     /// </summary>
     public class CatalogEntry
     {

@@ -285,7 +285,7 @@ namespace CadWallImport
                 }
 
                 string text2 = ((nameColumn > 0) ? row.Cell(nameColumn).GetString() : StringTable.cv());
-                string text3 = ((keyColumn > 0) ? row.Cell(keyColumn).GetString().Trim() : StringTable.cv());
+                string text3 = ((keyColumn > 0) ? NormalizeKey(row.Cell(keyColumn).GetString()) : StringTable.cv());
                 if (string.IsNullOrWhiteSpace(text3))
                 {
                     text3 = NormalizeKey(text2);

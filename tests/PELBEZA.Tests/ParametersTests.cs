@@ -297,5 +297,22 @@ namespace PELBEZA.Tests
                 Assert.Contains(book.Worksheet(StringTable.SummarySheetName()).Column(13).CellsUsed(), c => c.GetString() == "23-31");
         }
 
+        [Fact]
+        public void ACatalogKeyWrittenInCapitalsIsFoundByName()
+        {
+            string path = TempFile(".xlsx");
+            using (var book = new XLWorkbook())
+            {
+                var sheet = book.Worksheets.Add("Codes");
+                sheet.Cell(1, 1).Value = StringTable.GetStringAt1450();
+                sheet.Cell(1, 2).Value = StringTable.GetStringAt1447();
+                sheet.Cell(2, 1).Value = "23-31";
+                sheet.Cell(2, 2).Value = "Supply Duct";
+                book.SaveAs(path);
+            }
+            var catalog = new ElementCatalog();
+            catalog.ReadWorkbook(path);
+            Assert.Equal("23-31", catalog.FindByName("Supply Duct")?.Code);
+        }
     }
 }
