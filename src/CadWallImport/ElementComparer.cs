@@ -1373,8 +1373,9 @@ public static class ElementComparer
 	}
 
 	/// <summary>
-	/// Other storage types and read failures count as equal, so they never log a change. Doubles
-	/// are equal within 1e-9 internal units.
+	/// Element ids belong to one document, so they compare by the name they show. Other storage
+	/// types and read failures count as equal, so they never log a change. Doubles are equal
+	/// within 1e-9 internal units.
 	/// </summary>
 	private static bool ValuesEqual(Parameter first, Parameter second)
 	{
@@ -1392,6 +1393,8 @@ public static class ElementComparer
 				return first.AsInteger() == second.AsInteger();
 			case StorageType.String:
 				return string.Equals(first.AsString() ?? StringTable.cv(), second.AsString() ?? StringTable.cv(), StringComparison.Ordinal);
+			case StorageType.ElementId:
+				return string.Equals(first.AsValueString(), second.AsValueString(), StringComparison.Ordinal);
 			default:
 				return true;
 			}
@@ -1441,6 +1444,8 @@ public static class ElementComparer
 				// AsValueString uses the document's display units; the raw internal value is the
 				// fallback.
 				return parameter.AsValueString() ?? parameter.AsDouble().ToString(StringTable.CachedString996());
+			case StorageType.ElementId:
+				return parameter.AsValueString() ?? StringTable.cv();
 			}
 		}
 		catch
