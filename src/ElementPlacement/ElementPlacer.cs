@@ -392,7 +392,7 @@ namespace ElementPlacement
             if (系统类型 == null) return null;
 
             // Uses the system type whose classification matches. Otherwise it takes the first
-            // indexed one, or InvalidElementId if the target has none.
+            // indexed one of the same kind, or InvalidElementId if the target has none.
             ElementId 系统类型Id = 查找管理器或借用类型(目标管道管理器索引, 信息.SystemName, 系统类型);
 
             if (系统类型 is PipeType)
@@ -475,8 +475,13 @@ namespace ElementPlacement
                 // double is skipped by the helper.
                 设置参数值(目标元素, BuiltInParameter.RBS_PIPE_DIAMETER_PARAM, 信息.Diameter);
                 设置参数值(目标元素, BuiltInParameter.RBS_CURVE_DIAMETER_PARAM, 信息.Diameter);
-                设置参数值(目标元素, BuiltInParameter.RBS_START_OFFSET_PARAM, 信息.FirstOffset);
-                设置参数值(目标元素, BuiltInParameter.RBS_END_OFFSET_PARAM, 信息.SecondOffset);
+                // Curve endpoints already carry the transformed heights, so offsets are not
+                // written to pipes or ducts.
+                if (!信息.IsCurve)
+                {
+                    设置参数值(目标元素, BuiltInParameter.RBS_START_OFFSET_PARAM, 信息.FirstOffset);
+                    设置参数值(目标元素, BuiltInParameter.RBS_END_OFFSET_PARAM, 信息.SecondOffset);
+                }
             }
             catch { }
         }
@@ -644,7 +649,7 @@ namespace ElementPlacement
                     }
                 }
             }
-            if (管理器索引.Count > 0) return 管理器索引.Values.First();
+            if (管理器索引.Count > 0) return 管理器索引.Values.FirstOrDefault(id => (系统类型.Document.GetElement(id) is MechanicalSystemType) == (系统类型 is DuctType)) ?? ElementId.InvalidElementId;
             return ElementId.InvalidElementId;
         }
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Alignment;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using CadWallImport;
 using ClosedXML.Excel;
@@ -95,6 +96,25 @@ namespace PELBEZA.Tests
             Assert.True(report.IsValid, string.Join("; ", report.Labels));
             var starts = report.ElementIds.Select(id => ((LocationCurve)host.GetElement(id).Location).Curve.GetEndPoint(0));
             Assert.Equal(new[] { 10.0, 20.0 }, starts.Select(p => p.X).OrderBy(x => x));
+        }
+
+        // Placing instead of copying: a duct with no matching system classification takes the
+        // target's mechanical system type, not the piping one indexed first.
+        [Fact]
+        public void APlacedDuctTakesAMechanicalSystemTypeWhenItsClassificationMatchesNone()
+        {
+            var link = new Document("Link");
+            var duct = Duct.Create(link, ElementId.InvalidElementId, link.AddElement(new DuctType { Name = "Rect", FamilyName = "Duct" }).Id, ElementId.InvalidElementId, new XYZ(0, 5, 0), new XYZ(10, 5, 0));
+            var host = new Document("Host");
+            Level.Create(host, 0);
+            host.AddElement(new DuctType { Name = "Rect", FamilyName = "Duct" });
+            host.AddElement(new PipingSystemType { Name = "Water", SystemClassification = MEPSystemClassification.DomesticColdWater });
+            var air = host.AddElement(new MechanicalSystemType { Name = "Air", SystemClassification = MEPSystemClassification.SupplyAir });
+
+            ElementPlacer.PlacementResult placed = new ElementPlacer().PlaceElements(host, link, new List<ElementId> { duct.Id }, Transform.Identity, false);
+
+            Assert.Equal(1, placed.CreatedLineCount);
+            Assert.Equal(air.Id, host.GetElement(placed.CreatedElementIds[0]).get_Parameter(BuiltInParameter.RBS_DUCT_SYSTEM_TYPE_PARAM).AsElementId());
         }
 
         [Fact]
