@@ -57,7 +57,7 @@ namespace ElementPlacement
                 // the column with the largest diagonal for numerical stability.
                 if (System.Math.Abs(PI - angle) < HALF_TURN_TOLERANCE)
                 {
-                    double xx = colX.X + 1.0, yy = colY.Y + 1.0, zz = colZ.Z + 1.0;
+                    double xx = 2.0 * (colX.X + 1.0), yy = 2.0 * (colY.Y + 1.0), zz = 2.0 * (colZ.Z + 1.0);
                     if (xx >= yy && xx >= zz)
                         axis = new XYZ(xx, colY.X + colX.Y, colZ.X + colX.Z);
                     else if (yy >= zz)
