@@ -238,7 +238,7 @@ namespace ElementPlacement
         }
 
         /// <summary>
-        /// Yeni kopyanin aynalanma durumu kaynagin tersi degilse, kopya kendi el yonune gore aynalanir.
+        /// Yeni kopyanin aynalanma durumu kaynagin tersi degilse, kopya kendi yuz (facing) yonune gore aynalanir.
         /// Aynalama sonrasi konum kayarsa aynalama geri alinir.
         /// </summary>
         private static void AlignMirrorOrientation(
@@ -255,11 +255,11 @@ namespace ElementPlacement
                 XYZ mirrorOrigin = GetElementCenter(mirrored);
                 if (mirrorOrigin == null)
                     return;
-                XYZ handDir = mirrored.HandOrientation;
-                if (handDir == null || handDir.GetLength() < ON_DUZLEM_TOLERANSI)
+                XYZ facingDir = mirrored.FacingOrientation;
+                if (facingDir == null || facingDir.GetLength() < ON_DUZLEM_TOLERANSI)
                     return;
 
-                Plane mirrorPlane = Plane.CreateByNormalAndOrigin(handDir.Normalize(), mirrorOrigin);
+                Plane mirrorPlane = Plane.CreateByNormalAndOrigin(facingDir.Normalize(), mirrorOrigin);
                 // With false, the element itself is mirrored in place and no copy is made.
                 ElementTransformUtils.MirrorElements(
                     doc, new List<ElementId> { mirrored.Id }, mirrorPlane, false);
@@ -387,11 +387,11 @@ namespace ElementPlacement
             ref View view,
             ref bool ilkDuzlemOlusturuldu)
         {
-            // Copies whose reflected host planes coincide share one reference plane. Only planes
-            // created in this run are reused.
+            // Copies whose reflected host planes coincide and face the same way share one reference
+            // plane. Only planes created in this run are reused.
             foreach (var kv in cache)
             {
-                if (IsSamePlane(kv.Key, planeRef))
+                if (IsSamePlane(kv.Key, planeRef) && kv.Key.Normal.DotProduct(planeRef.Normal) > 0)
                     return kv.Value;
             }
 
