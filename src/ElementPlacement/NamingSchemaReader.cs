@@ -270,18 +270,19 @@ namespace ElementPlacement
 
             // Locate the header row: near the top, with "Name" among its cells.
             int headerRow = -1;
-            for (int r = rowA; r <= Math.Min(rowB, rowA + 8); r++)
+            for (int r = rowA; headerRow < 0 && r <= Math.Min(rowB, rowA + 8); r++)
                 for (int ci = 1; ci <= colMax; ci++)
                     if (Clean(ws.Cell(r, ci).GetString()).IndexOf("Name", StringComparison.OrdinalIgnoreCase) >= 0)
                     { headerRow = r; break; }
             if (headerRow < 0) return null;
 
-            int hMajor = FindHeader(ws, headerRow, colMax, "Name");
+            int hMajor = FindHeader(ws, headerRow, colMax, "Major", "Name");
             int hMinor = FindHeader(ws, headerRow, colMax, "Minor");
             int hSub = FindHeader(ws, headerRow, colMax, "SubMinor", "Submin");
             int hName = FindHeader(ws, headerRow, colMax, "Sheet/View Name");
             int hNotes = FindHeader(ws, headerRow, colMax, "Note");
             if (hName < 0) return null;
+            if (hMajor == hName) hMajor = -1;                    // no separate major group column
             if (hMinor == hSub) hMinor = -1;                     // single vertical heading
 
             var plan = new BrowserPlan

@@ -87,6 +87,24 @@ namespace PELBEZA.Tests
         }
 
         [Fact]
+        public void BrowserPlanSheetIsReadBelowItsHeaderWithItsMajorGroups()
+        {
+            string path = Path.Combine(TestEnvironment.NewFolder(), "browser.xlsx");
+            using (var wb = new XLWorkbook())
+            {
+                var ws = wb.Worksheets.Add("VIEWS");
+                ws.Cell(1, 1).Value = "Browser organisation";
+                string[][] rows = { new[] { "Major Group", "Minor Group", "SubMinor Group", "Sheet/View Name" },
+                    new[] { "10-AR", "Plans", "20-Lighting", "Ground Plan" }, new[] { "", "", "", "Room Names Plan" } };
+                for (int r = 0; r < rows.Length; r++)
+                    for (int c = 0; c < 4; c++) ws.Cell(r + 2, c + 1).Value = rows[r][c];
+                wb.SaveAs(path);
+            }
+            BrowserPlan plan = new NamingSchemaReader().ReadWorkbook(path).BrowserPlans.Single();
+            Assert.Equal(new[] { ("10-AR", "Ground Plan"), ("10-AR", "Room Names Plan") }, plan.Rows.Select(r => (r.MajorGroup, r.ViewName)));
+        }
+
+        [Fact]
         public void FineTuningProposesTypeNamesFromALoadedTypesConvention()
         {
             Assert.True(NamingSchemaStore.TryLoad(WriteSchemaWorkbook("Type Names"), out string error), error);
