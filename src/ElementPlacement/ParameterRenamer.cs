@@ -220,7 +220,7 @@ namespace ElementPlacement
                 if (!guidToName.TryGetValue(guid, out newName)) continue;
                 string current = cells[2];
                 if (string.Equals(current, newName, StringComparison.Ordinal)) continue;
-                if (existing.Contains(newName))
+                if (!string.Equals(current, newName, StringComparison.OrdinalIgnoreCase) && existing.Contains(newName))
                 {
                     warnings.Add($"Could not rename '{current}' to '{newName}': name already used" + " by another parameter - file row skipped.");
                     continue;
