@@ -152,7 +152,7 @@ namespace ElementPlacement
                 return;
             }
 
-            int filterCount = 0;
+            List<System.String> categoryNames = new List<System.String>();
             foreach (BuiltInCategory category in categoryList)
             {
                 System.String categoryName;
@@ -166,10 +166,28 @@ namespace ElementPlacement
                 // Categories that do not resolve to a named category in this document are skipped
                 // without a message.
                 if (string.IsNullOrWhiteSpace(categoryName)) continue;
+                categoryNames.Add(categoryName);
+            }
 
+            // Schedule filters are combined with AND, so equality filters for two or more
+            // categories would match nothing. Two or more categories are kept instead by a
+            // not-equal filter for each other model category that has elements in the document.
+            ScheduleFilterType filterType = ScheduleFilterType.Equal;
+            if (categoryNames.Count > 1)
+            {
+                filterType = ScheduleFilterType.NotEqual;
+                categoryNames = new FilteredElementCollector(doc).WhereElementIsNotElementType()
+                    .Select(e => e.Category).Where(c => c != null && c.CategoryType == CategoryType.Model).Select(c => c.Name)
+                    .Where(n => !string.IsNullOrWhiteSpace(n)).Except(categoryNames, StringComparer.OrdinalIgnoreCase).ToList();
+                if (categoryNames.Count == 0) return;
+            }
+
+            int filterCount = 0;
+            foreach (System.String categoryName in categoryNames)
+            {
                 try
                 {
-                    definition.AddFilter(new ScheduleFilter(categoryFieldId, ScheduleFilterType.Equal, categoryName));
+                    definition.AddFilter(new ScheduleFilter(categoryFieldId, filterType, categoryName));
                     filterCount++;
                 }
                 catch (Exception ex)
