@@ -20,7 +20,7 @@ namespace ElementPlacement
         /// </summary>
         private static readonly BuiltInCategory[] HVAC_BICS = new BuiltInCategory[]
         {
-            BuiltInCategory.OST_DuctTerminal, BuiltInCategory.OST_DuctAccessory,
+            BuiltInCategory.OST_DuctTerminal, BuiltInCategory.OST_DuctAccessory, BuiltInCategory.OST_DuctFitting,
             BuiltInCategory.OST_FabricationDuctwork, BuiltInCategory.OST_FlexDuctCurves,
             BuiltInCategory.OST_DuctCurves, BuiltInCategory.OST_DuctSystem,
             BuiltInCategory.OST_PipeCurves, BuiltInCategory.OST_FabricationPipework,

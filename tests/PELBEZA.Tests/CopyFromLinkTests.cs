@@ -98,6 +98,20 @@ namespace PELBEZA.Tests
             Assert.Equal(new[] { 10.0, 20.0 }, starts.Select(p => p.X).OrderBy(x => x));
         }
 
+        // MEP scope: a duct fitting's family type that the host also holds is a type collision.
+        [Fact]
+        public void ADuctFittingTypeTheHostAlsoHoldsIsFoundAsATypeCollision()
+        {
+            var link = new Document("Link");
+            var elbow = link.AddElement(new FamilySymbol { Name = "Standard", Family = link.AddElement(new Family { Name = "Elbow" }) });
+            var fitting = link.AddElement(new FamilyInstance { Symbol = elbow, Category = Category.GetCategory(link, BuiltInCategory.OST_DuctFitting) });
+            var host = new Document("Host");
+            host.AddElement(new FamilySymbol { Name = "Standard", Family = host.AddElement(new Family { Name = "Elbow" }) });
+
+            var collision = Assert.Single(new TypeCollisionFinder().FindTypeCollisions(host, link, new List<ElementId> { fitting.Id }));
+            Assert.Equal(("Elbow", "Standard"), (collision.FamilyName, collision.TypeName));
+        }
+
         // Placing instead of copying: a duct with no matching system classification takes the
         // target's mechanical system type, not the piping one indexed first.
         [Fact]
