@@ -177,6 +177,14 @@ namespace PELBEZA.Models
             // last part. With "-" then "/", "M-01/A" gives M, 01, A, but "M-01" gives only M, 01.
             for (int g = 0; g < seps.Count; g++)
             {
+                if (seps[g].Length == 0)
+                {
+                    var sec = _sections[g];
+                    if (sec.LengthMode != LengthMode.Exact || from + sec.MinLength > value.Length) break;
+                    result.Add(value.Substring(from, sec.MinLength));
+                    from += sec.MinLength;
+                    continue;
+                }
                 int idx = value.IndexOf(seps[g], from, System.StringComparison.Ordinal);
                 if (idx < 0) break;
                 result.Add(value.Substring(from, idx - from));
