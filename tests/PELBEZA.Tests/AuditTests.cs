@@ -229,6 +229,18 @@ namespace PELBEZA.Tests
         }
 
         [Fact]
+        public void CodeFormatSplitsABlankGapByLengthAndHoldsEveryPatternOptionToTheWholeSection()
+        {
+            var format = new CodeFormat { Separator = "" };
+            format.Sections.Add(new CodeSection { Index = 1, Kind = SectionKind.Letters, SeparatorAfter = "-" });
+            format.Sections.Add(new CodeSection { Index = 2, Kind = SectionKind.Digits, LengthMode = LengthMode.Exact, MinLength = 2 });
+            format.Sections.Add(new CodeSection { Index = 3, Kind = SectionKind.Pattern, PatternText = "C|ZONE1", MatchCase = true });
+            CompiledCodeFormat compiled = format.Compile(out _);
+            Assert.Equal(CodeMatchOutcome.Match, compiled.Match("AB-01C").Outcome);
+            Assert.NotEqual(CodeMatchOutcome.Match, compiled.Match("AB-01CX").Outcome);
+        }
+
+        [Fact]
         public void ReportIsExportedToAWorkbookWithSummaryFindingsAndBaseline()
         {
             var (doc, uidoc, rules) = Project();

@@ -303,12 +303,9 @@ namespace PELBEZA.Models
 
         internal static string Anchor(string pattern)
         {
-            string p = pattern ?? "";
-            // Anchors are added only where missing, so the pattern has to match the whole section:
-            // "[A-Z]{2}" becomes "^[A-Z]{2}$".
-            if (!p.StartsWith("^")) p = "^" + p;
-            if (!p.EndsWith("$")) p = p + "$";
-            return p;
+            // The pattern is grouped and then anchored, so every alternative has to match the whole
+            // section: "[A-Z]{2}" becomes "^(?:[A-Z]{2})$".
+            return "^(?:" + (pattern ?? "") + ")$";
         }
 
         public override string ToString()
