@@ -298,6 +298,20 @@ namespace PELBEZA.Tests
         }
 
         [Fact]
+        public void SortAndFilterSetToNoneStayNoneWhenTheFieldsChange()
+        {
+            var tab = new CategoryScheduleTab();
+            foreach (string name in new[] { "Mark", "Model" }) tab.Fields.Add(new ScheduleFieldItem { Name = name, IsSelected = true });
+            tab.SortLevels.Add(new ScheduleSortLevel { FieldName = "(none)" });
+            tab.Filters.Add(new ScheduleFilterRow { FieldName = "(none)" });
+            tab.SortLevels.Add(new ScheduleSortLevel { FieldName = "Model" });
+            tab.Fields[1].IsSelected = false;
+            tab.RefreshFieldOptions();
+            Assert.Equal(new[] { "(none)", "Mark" }, tab.SortLevels.Select(l => l.FieldName));
+            Assert.Equal("(none)", tab.Filters.Single().FieldName);
+        }
+
+        [Fact]
         public void ACatalogKeyWrittenInCapitalsIsFoundByName()
         {
             string path = TempFile(".xlsx");

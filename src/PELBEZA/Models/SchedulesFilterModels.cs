@@ -246,11 +246,11 @@ namespace PELBEZA.Models
             // A sort level or filter whose field is no longer selected moves to the first selected
             // field. When no field is selected, it becomes null.
             foreach (var lvl in SortLevels)
-                if (lvl.FieldName == null || !selected.Contains(lvl.FieldName))
+                if (lvl.FieldName != "(none)" && (lvl.FieldName == null || !selected.Contains(lvl.FieldName)))
                     lvl.FieldName = System.Linq.Enumerable.FirstOrDefault(selected);
 
             foreach (var flt in Filters)
-                if (flt.FieldName == null || !selected.Contains(flt.FieldName))
+                if (flt.FieldName != "(none)" && (flt.FieldName == null || !selected.Contains(flt.FieldName)))
                     flt.FieldName = System.Linq.Enumerable.FirstOrDefault(selected);
         }
 
