@@ -864,7 +864,7 @@ namespace PELBEZA.UI
                     var ws = workbook.Worksheets.First();
                     // An empty sheet gives 1, so the row loop below does not run.
                     var lastRow = ws.LastRowUsed()?.RowNumber() ?? 1;
-                    int colOriginal = -1, colSegment = -1, colMajor = -1, colMid = -1, colNewName = -1;
+                    int colOriginal = -1, colSegment = -1, colMajor = -1, colMid = -1, colNewName = -1, colType = -1;
                     var headerRow = ws.Row(1);
                     int lastCol = headerRow.LastCellUsed()?.Address.ColumnNumber ?? 0;
                     for (int c = 1; c <= lastCol; c++)
@@ -873,6 +873,7 @@ namespace PELBEZA.UI
                         // repeats, the later column wins.
                         var h = ws.Cell(1, c).GetString().Trim().ToLowerInvariant();
                         if (h == "originalname") colOriginal = c;
+                        else if (h == "viewtype") colType = c;
                         else if (h == "levelsegment") colSegment = c;
                         else if (h == "majorabbr") colMajor = c;
                         else if (h == "subminorabbr") colMid = c;
@@ -886,14 +887,17 @@ namespace PELBEZA.UI
                         return;
                     }
                     // Rows match views by original name, ignoring case, not by ElementId, so a
-                    // view renamed since the export is skipped. If two views differ only by case,
-                    // ToDictionary throws and the outer catch reports a failed import.
-                    var byName = _allViews.ToDictionary(v => v.OriginalName, v => v, StringComparer.OrdinalIgnoreCase);
+                    // view renamed since the export is skipped. Views sharing a name are told apart
+                    // by the ViewType column when present, else the first one is used.
+                    var byName = _allViews.GroupBy(v => v.OriginalName, StringComparer.OrdinalIgnoreCase)
+                        .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
                     for (int r = 2; r <= lastRow; r++)
                     {
                         string origName = ws.Cell(r, colOriginal).GetString().Trim();
                         if (string.IsNullOrWhiteSpace(origName)) continue;
-                        if (!byName.TryGetValue(origName, out var vi)) { skipped++; skippedNames.Add(origName); continue; }
+                        if (!byName.TryGetValue(origName, out var matches)) { skipped++; skippedNames.Add(origName); continue; }
+                        string typeName = colType > 0 ? ws.Cell(r, colType).GetString().Trim() : "";
+                        var vi = matches.FirstOrDefault(m => string.Equals(m.ViewTypeName, typeName, StringComparison.OrdinalIgnoreCase)) ?? matches[0];
                         string seg = ws.Cell(r, colSegment).GetString().Trim();
                         // A blank cell never clears a value; only non-empty cells overwrite.
                         if (!string.IsNullOrWhiteSpace(seg)) vi.LevelSegment = seg;
