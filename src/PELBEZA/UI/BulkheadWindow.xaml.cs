@@ -258,18 +258,16 @@ public partial class BulkheadWindow : Window
 
                     foreach(Curve rawEdge in edges)
                     {
-                        XYZ mid = rawEdge.Evaluate(0.5, true);
                         XYZ dir = rawEdge.GetEndPoint(1) - rawEdge.GetEndPoint(0);
                         dir = new XYZ(dir.X, dir.Y, 0.0);
                         // Edges with no length in plan have no direction for a wall. They are
                         // skipped without being counted.
                         if(dir.GetLength() < 0.000001) continue;
                         dir = dir.Normalize();
-                        // Perpendicular to the edge in plan, flipped so it points away from the
-                        // centre of the ceiling's bounding box.
+                        // Perpendicular to the edge in plan, pointing away from the ceiling's
+                        // material: the edges follow the downward face, so seen from above the
+                        // ceiling lies to the right of every edge, inner loops included.
                         XYZ outward = new XYZ(-dir.Y, dir.X, 0.0);
-                        XYZ probe = new XYZ(mid.X - cc.X, mid.Y - cc.Y, 0.0);
-                        if(outward.DotProduct(probe) < 0.0) outward = outward.Negate();
 
                         double bZ = cbz;
                         double tZ = ctz;
@@ -539,7 +537,7 @@ public partial class BulkheadWindow : Window
             foreach(Edge edge in loop)
             {
                 // Edges that cannot be turned into curves are skipped one at a time.
-                try { edges.Add(edge.AsCurve()); }
+                try { edges.Add(edge.AsCurveFollowingFace(lowest)); }
                 catch { }
             }
         }
