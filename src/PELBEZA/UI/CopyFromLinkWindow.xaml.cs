@@ -2148,7 +2148,7 @@ namespace PELBEZA.UI
                 // Resolve may expand the network already and also sets _expansion and _mepInvolved
                 // as side effects.
                 ids = Resolve(link, ticked);
-                if (KeepNetwork && LinkedElementCopier.ContainsBuiltInCategory(link.LinkDocument, ids))
+                if (_expansion == null && KeepNetwork && LinkedElementCopier.ContainsBuiltInCategory(link.LinkDocument, ids))
                     ids = _service.ExpandNetwork(link.LinkDocument, ticked, ids, NetworkHops(), 60000).Ids;
             }
             else
