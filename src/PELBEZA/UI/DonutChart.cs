@@ -102,13 +102,13 @@ namespace PELBEZA.UI
         private static void AddRing(Canvas canvas, double cx, double cy,
                                     double outer, double inner, Color color)
         {
-            // Plain Ellipse stroked: stroke center sits at the radius
-            // we pass; stroke extends outward by half + inward by half.
+            // Plain Ellipse stroked: WPF draws the stroke inside the
+            // ellipse bounds, running inward from the radius we pass.
             // We want a donut whose outer edge is at `outer` and inner
-            // edge at `inner`, so the stroke center is at midway and
+            // edge at `inner`, so the bounds radius is `outer` and
             // the stroke thickness equals outer - inner.
-            double radius = (outer + inner) / 2.0;
-            // With outer 57 and inner 38.76, the radius is 47.88 and the thickness is 18.24, so
+            double radius = outer;
+            // With outer 57 and inner 38.76, the radius is 57 and the thickness is 18.24, so
             // the stroke spans exactly 38.76 to 57.
             var ring = new Ellipse
             {
