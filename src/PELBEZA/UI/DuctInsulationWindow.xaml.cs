@@ -418,7 +418,7 @@ namespace PELBEZA.UI
             {
                 // Invariant culture is tried before the current culture. !(parsed > 0) rejects
                 // zero, negatives and NaN, since NaN compares false.
-                if (!(double.TryParse(raw, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var parsed)
+                if (!(double.TryParse(raw, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var parsed)
                        || double.TryParse(raw, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out parsed))
                     || !(parsed > 0))
                 {
