@@ -836,7 +836,8 @@ namespace PELBEZA.UI
         private void UndoDuctsButton_Click(object sender, RoutedEventArgs e)
         {
             RestoreDoubleSnapshot(_ductsUndoSnapshot, UndoDuctsButton);
-            _ductsUndoSnapshot = new List<(ElementId, string, double)>();
+            if (!UndoDuctsButton.IsEnabled)
+                _ductsUndoSnapshot = new List<(ElementId, string, double)>();
         }
 
         // ---------- Fittings ----------
@@ -1553,14 +1554,21 @@ namespace PELBEZA.UI
 
         private void UndoFittingsButton_Click(object sender, RoutedEventArgs e)
         {
-            // The text snapshot is restored first, in its own transaction and without a
-            // confirmation prompt. The numeric values follow in a separate transaction, so Revit's
-            // undo list shows two entries.
+            // The numeric values are restored first, after the confirmation prompt. The text
+            // snapshot follows in a separate transaction, so Revit's undo list shows two entries.
+            if (_fittingsUndoSnapshot.Count > 0)
+            {
+                RestoreDoubleSnapshot(_fittingsUndoSnapshot, UndoFittingsButton);
+                if (UndoFittingsButton.IsEnabled) return;
+            }
+            else if (MessageBox.Show($"This will restore {_fittingsDuctTypeUndo.Count} parameter value(s).\n\nContinue?",
+                "Confirm Undo", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                return;
+
             RestoreStringSnapshot(_fittingsDuctTypeUndo);
             _fittingsDuctTypeUndo = new List<(ElementId, string, string)>();
-
-            RestoreDoubleSnapshot(_fittingsUndoSnapshot, UndoFittingsButton);
             _fittingsUndoSnapshot = new List<(ElementId, string, double)>();
+            UndoFittingsButton.IsEnabled = false;
         }
 
         private void RestoreStringSnapshot(List<(ElementId Id, string ParamName, string Value)> snap)
