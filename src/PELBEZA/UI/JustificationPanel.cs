@@ -204,7 +204,7 @@ namespace PELBEZA.UI
         {
             InitializeComponent();
             // A null UIDocument leaves the panel with no document; no levels or types are loaded
-            // and Rebuild is never called.
+            // and no elements are collected.
             _doc = uiDoc != null ? uiDoc.Document : null;
             _spec = spec ?? DisciplineSpec.Pipes();
             // _loading suppresses the change handlers fired while LoadStaticInputs sets the
@@ -399,7 +399,7 @@ namespace PELBEZA.UI
             var cats = WantedCategories();
             // With every category unchecked, no elements are collected, and the grid and counts go
             // to zero.
-            if (cats.Count == 0) return new List<Element>();
+            if (cats.Count == 0 || _doc == null) return new List<Element>();
 
             FilteredElementCollector coll;
             // If no collector can be built for the active view, the whole project is collected
@@ -1132,7 +1132,18 @@ namespace PELBEZA.UI
                                     Parameter lp = LevelParamOf(el, true);
                                     // The result of Set is not checked, so this element still
                                     // counts as restored.
-                                    if (lp != null) lp.Set(u.OldLevel);
+                                    if (lp != null)
+                                    {
+                                        double? zPrev = ElemZ(el);
+                                        lp.Set(u.OldLevel);
+                                        if (zPrev != null)
+                                        {
+                                            _doc.Regenerate();
+                                            double? zNow = ElemZ(el);
+                                            if (zNow != null && Math.Abs(zNow.Value - zPrev.Value) > Tol)
+                                                ElementTransformUtils.MoveElement(_doc, el.Id, new XYZ(0, 0, zPrev.Value - zNow.Value));
+                                        }
+                                    }
                                 }
                             }
                             restored++;
