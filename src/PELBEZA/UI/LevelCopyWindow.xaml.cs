@@ -838,7 +838,11 @@ namespace PELBEZA.UI
             ShowButton.IsEnabled = created.Count > 0;
             // The index is rebuilt only when something was created, so the next category counts
             // include the new copies.
-            if (created.Count > 0) _index = _levels.BuildElementIndex(_doc);
+            if (created.Count > 0)
+            {
+                _index = _levels.BuildElementIndex(_doc);
+                _rlGeometryResolved = false;
+            }
 
             FooterText.Text = $"Copied {copied:N0} element(s) onto {targets.Count} level(s)." +
                               (keptSource > 0 ? $" {keptSource:N0} kept the source level." : "");
@@ -896,6 +900,7 @@ namespace PELBEZA.UI
                 FooterText.Text = $"Deleted {deleted:N0} element(s).";
                 // Rebuilt so the source-level counts no longer include the deleted copies.
                 _index = _levels.BuildElementIndex(_doc);
+                _rlGeometryResolved = false;
                 UpdateDashboard();
             }
             finally { Mouse.OverrideCursor = null; }
