@@ -368,7 +368,8 @@ namespace PELBEZA.UI
             selectIds.AddRange(result.GapOriginalIdTexts);
             selectIds.AddRange(result.RunEndOriginalIdTexts);
             // The new copies are selected only when not one id was flagged.
-            if (selectIds.Count == 0) selectIds.AddRange(result.NewIdTexts);
+            bool anyFlagged = selectIds.Count > 0;
+            if (!anyFlagged) selectIds.AddRange(result.NewIdTexts);
             // This is null rather than empty when there is nothing at all to select, not even a
             // new copy.
             RefusedIdTexts = selectIds.Count > 0
@@ -532,10 +533,13 @@ namespace PELBEZA.UI
             if (result.SystemsNamed > 0)
                 report = report + Environment.NewLine + result.SystemsNamed
                     + " copied system(s) named to match the originals.";
-            // The closing sentence depends only on UnjoinedIdTexts.
+            // The closing sentence depends on UnjoinedIdTexts and on whether any id was flagged.
             if (result.UnjoinedIdTexts.Count > 0)
                 report = report + Environment.NewLine + Environment.NewLine
                     + "Press OK and the copies standing at an open joint are SELECTED in the model.";
+            else if (anyFlagged)
+                report = report + Environment.NewLine + Environment.NewLine
+                    + "Press OK and the elements flagged above are SELECTED in the model.";
             else
                 report = report + Environment.NewLine + Environment.NewLine
                     + "Nothing measured as wrong. Press OK and ALL " + result.NewIdTexts.Count
