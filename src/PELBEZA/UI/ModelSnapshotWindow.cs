@@ -352,7 +352,7 @@ namespace PELBEZA.UI
                     {
                         Csv(c.Kind), c.ItemId.ToString(), Csv(c.Category), Csv(c.Name),
                         Csv(c.Before), Csv(c.After),
-                        c.Difference > 0 ? c.Difference.ToString("0.#") : ""
+                        c.Difference > 0 ? c.Difference.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) : ""
                     }));
                 // Encoding.UTF8 writes a byte-order mark, which lets spreadsheet tools recognise
                 // the file as UTF-8.
