@@ -200,23 +200,23 @@ namespace PELBEZA.UI
             _allSystemTypes = _familyService.GetTypesByDiscipline(_doc, _discipline)   .Select(p => new SystemTypeItem(p.Item1, p.Item2, () => disciplineCode, () => ownerCode, isExtended, isArch)).ToList();
 
             // BuildCategoryItems must run first because ApplyCategoryScope reads the ticks it
-            // restores. The category guesses below loop only over the scoped lists, so they apply
-            // only to items in scope at scan time.
+            // restores. The category guesses below loop over every scanned item, so items in
+            // categories ticked later already carry their guess.
             BuildCategoryItems();
             ApplyCategoryScope();
 
             // Guess each item's category from its leading code, the same rule for all three kinds.
-            foreach (var item in _families)
+            foreach (var item in _allFamilies)
             {
                 string code = _familyService.GetFamilyCategoryName(item.RevitFamily, _discipline);
                 AssignIfMatch(code, c => item.SelectedCategory = c);
             }
-            foreach (var item in _types)
+            foreach (var item in _allTypes)
             {
                 string code = _familyService.GetSymbolCategoryName(item.RevitType, _discipline);
                 AssignIfMatch(code, c => item.SelectedCategory = c);
             }
-            foreach (var item in _systemTypes)
+            foreach (var item in _allSystemTypes)
             {
                 string code = _familyService.LookupTypeName(item.SystemKind, _discipline);
                 AssignIfMatch(code, c => item.SelectedCategory = c);
@@ -731,7 +731,7 @@ namespace PELBEZA.UI
             int compliant = _families.Count(f => f.IsQaCompliant) + _types.Count(t => t.IsQaCompliant) + _systemTypes.Count(s => s.IsQaCompliant);
             // Needs-rename counts only mapped items that are not compliant.
             int needs     = _families.Count(f => f.IsMapped && !f.IsQaCompliant) + _types.Count(t => t.IsMapped && !t.IsQaCompliant) + _systemTypes.Count(s => s.IsMapped && !s.IsQaCompliant);
-            int unmapped  = _families.Count(f => !f.IsMapped)                    + _types.Count(t => !t.IsMapped)                    + _systemTypes.Count(s => !s.IsMapped);
+            int unmapped  = _families.Count(f => !f.IsMapped && !f.IsQaCompliant) + _types.Count(t => !t.IsMapped && !t.IsQaCompliant) + _systemTypes.Count(s => !s.IsMapped && !s.IsQaCompliant);
             int total     = compliant + needs + unmapped;
 
             var slices = new List<(double value, Color color)>
@@ -850,21 +850,21 @@ namespace PELBEZA.UI
                     Label = "Families",
                     Compliant = _families.Count(f => f.IsQaCompliant),
                     NeedsRename = _families.Count(f => f.IsMapped && !f.IsQaCompliant),
-                    Unmapped    = _families.Count(f => !f.IsMapped),
+                    Unmapped    = _families.Count(f => !f.IsMapped && !f.IsQaCompliant),
                 },
                 new BreakdownRow
                 {
                     Label = "Types",
                     Compliant = _types.Count(t => t.IsQaCompliant),
                     NeedsRename = _types.Count(t => t.IsMapped && !t.IsQaCompliant),
-                    Unmapped    = _types.Count(t => !t.IsMapped),
+                    Unmapped    = _types.Count(t => !t.IsMapped && !t.IsQaCompliant),
                 },
                 new BreakdownRow
                 {
                     Label = "System Families",
                     Compliant = _systemTypes.Count(s => s.IsQaCompliant),
                     NeedsRename = _systemTypes.Count(s => s.IsMapped && !s.IsQaCompliant),
-                    Unmapped    = _systemTypes.Count(s => !s.IsMapped),
+                    Unmapped    = _systemTypes.Count(s => !s.IsMapped && !s.IsQaCompliant),
                 },
             };
             BreakdownGrid.ItemsSource = null;   // force refresh
