@@ -296,6 +296,9 @@ namespace PELBEZA.UI
             // loads.
             if (HasPendingChanges() && !ConfirmDiscard())
             {
+                _isInitialized = false;
+                PanelPicker.SelectedIndex = _schedules.IndexOf(_view);
+                _isInitialized = true;
                 return;
             }
             LoadPanel(_schedules[idx]);
