@@ -87,6 +87,9 @@ namespace PELBEZA.Tests
             Assert.Equal(2, next.Verified);
             Assert.Equal(0, next.Requeued);
 
+            // A request whose event Revit refused is withdrawn: the slot frees and the request never runs.
+            Assert.True(handler.TrySetRequest(new RehostStepRequest { Action = RehostStepAction.SkipThenStage }));
+            handler.CancelRequest();
             next = Step(RehostStepAction.Finish);
             Assert.True(next.Done);
             Assert.Equal(2, next.VerifiedTotal);

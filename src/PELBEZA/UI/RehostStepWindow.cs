@@ -118,8 +118,8 @@ namespace PELBEZA.UI
 
         private RehostStepRequest _pending;
         /// <summary>
-        /// Claimed by TrySetRequest and released only in Execute, so at most one request is pending
-        /// or running.
+        /// Claimed by TrySetRequest and released in Execute, or by CancelRequest when Revit refuses
+        /// the raised event, so at most one request is pending or running.
         /// </summary>
         private bool _inFlight;
 
@@ -176,6 +176,19 @@ namespace PELBEZA.UI
                 _pending = request;
                 _inFlight = true;
                 return true;
+            }
+        }
+
+        /// <summary>
+        /// Withdraws a request whose external event Revit would not take,
+        /// freeing the in-flight slot for the next press.
+        /// </summary>
+        internal void CancelRequest()
+        {
+            lock (_gate)
+            {
+                _pending = null;
+                _inFlight = false;
             }
         }
 
@@ -579,6 +592,7 @@ namespace PELBEZA.UI
             var status = _event.Raise();
             if (status != ExternalEventRequest.Accepted)
             {
+                _handler.CancelRequest();
                 _busy = false;
                 SetButtons(true);
                 ResultText.Text = "Revit would not take the request (" + status +
