@@ -181,11 +181,11 @@ namespace WallSplitting
             writer.WriteName(StringTable.StringAt523()).BeginArray();
             try
             {
-                // A model that is not workshared gets an empty array here. Only view worksets are
+                // A model that is not workshared gets an empty array here. Only user worksets are
                 // listed, in name order.
                 if (doc.IsWorkshared)
                 {
-                    var worksets = new FilteredWorksetCollector(doc).OfKind(WorksetKind.ViewWorkset)
+                    var worksets = new FilteredWorksetCollector(doc).OfKind(WorksetKind.UserWorkset)
                         .ToWorksets()
                         .OrderBy(workset => workset.Name)
                         .ToList();
