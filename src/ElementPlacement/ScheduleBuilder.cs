@@ -87,7 +87,7 @@ namespace ElementPlacement
                     definition.IsItemized = itemized;
                     // A failure to set the grand-total flags is ignored; the schedule is still
                     // built.
-                    try { definition.ShowGrandTotalTitle = showTotals; definition.ShowGrandTotalCount = showTotals; } catch { }
+                    try { definition.ShowGrandTotal = showTotals; definition.ShowGrandTotalTitle = showTotals; definition.ShowGrandTotalCount = showTotals; } catch { }
 
                     AddCategoryFilters(doc, definition, categories, result);
 

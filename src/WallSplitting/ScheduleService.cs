@@ -92,6 +92,7 @@ namespace WallSplitting
                         // 4. Grand totals
                         try
                         {
+                            def.ShowGrandTotal = tab.GrandTotal;
                             def.ShowGrandTotalTitle = tab.GrandTotal;
                             def.ShowGrandTotalCount = tab.GrandTotal;
                         }
@@ -294,6 +295,12 @@ namespace WallSplitting
                 {
                     if (!(doc.GetElement(id) is ViewSchedule sched)) continue;
                     var wsName = SanitiseSheetName(sched.Name);
+                    var baseName = wsName;
+                    for (var n = 2; wb.Worksheets.Any(w => string.Equals(w.Name, wsName, StringComparison.OrdinalIgnoreCase)); n++)
+                    {
+                        var tag = "_" + n;
+                        wsName = (baseName.Length + tag.Length > 31 ? baseName.Substring(0, 31 - tag.Length) : baseName) + tag;
+                    }
                     // Each schedule becomes one worksheet, named after the schedule.
                     var ws = wb.Worksheets.Add(wsName);
 

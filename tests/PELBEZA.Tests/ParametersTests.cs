@@ -176,6 +176,30 @@ namespace PELBEZA.Tests
         }
 
         [Fact]
+        public void ScheduleOfSeveralCategoriesListsOnlyTheirElementsAndExportsBesideALikeNamedOne()
+        {
+            var doc = new Document();
+            string categoryField = StringTable.CachedString800();
+            Add(doc, new FamilyInstance(), BuiltInCategory.OST_MechanicalEquipment, (categoryField, Category.GetCategory(doc, BuiltInCategory.OST_MechanicalEquipment).Name), ("Mark", "AHU-1"));
+            Add(doc, new Autodesk.Revit.DB.Mechanical.Duct(), BuiltInCategory.OST_DuctCurves, (categoryField, Category.GetCategory(doc, BuiltInCategory.OST_DuctCurves).Name), ("Mark", "D-1"));
+            Add(doc, new Wall(), BuiltInCategory.OST_Walls, (categoryField, Category.GetCategory(doc, BuiltInCategory.OST_Walls).Name), ("Mark", "W-1"));
+            var builder = new ElementPlacement.ScheduleBuilder();
+            List<ScheduleFieldItem> fields = builder.GetSchedulableFields(doc).Where(f => f.Name != "Category").ToList();
+            var ids = new[] { "Mechanical schedule of the ground floor", "Mechanical schedule of the ground floor (2)" }
+                .Select(name => builder.CreateFieldSchedule(doc, fields, null, name, "Mark").ElementIds.Single()).ToList();
+
+            var schedule = (ViewSchedule)doc.GetElement(ids[0]);
+            Assert.Equal(new[] { "AHU-1", "D-1" }, Enumerable.Range(1, schedule.GetTableData().GetSectionData(SectionType.Body).NumberOfRows - 1)
+                .Select(r => schedule.GetCellText(SectionType.Body, r, 1)));
+
+            // Excel keeps 31 characters of a sheet name, which these two schedules share.
+            string path = TempFile(".xlsx");
+            new ScheduleService().ExportToExcel(doc, ids, path);
+            using (var book = new XLWorkbook(path))
+                Assert.Equal(2, book.Worksheets.Count);
+        }
+
+        [Fact]
         public void EquipmentScheduleWorkbookIsReadAndBuiltOntoTheEquipment()
         {
             EquipmentScheduleDef def = new ScheduleImporter().ImportWorkbook(EquipmentWorkbook()).Schedules.Single();
