@@ -255,11 +255,11 @@ namespace WallSplitting
         foreach(ElementId hostId in hostIds)
         {
           // A wall carrying only instance sweeps has not been collected yet. With a selection,
-          // only selected walls are added here, unlike type rows.
+          // an unselected wall is added here with Selected false, as in type rows.
           if(!hosts.TryGetValue(ElementSelection.ToIdValue(hostId), out SkirtingHost sweepHost))
           {
             Wall hostWall = doc.GetElement(hostId) as Wall;
-            if(hostWall == null || hasSelection && !selectedIds.Contains(ElementSelection.ToIdValue(hostId)))
+            if(hostWall == null)
             {
               continue;
             }
@@ -1918,6 +1918,7 @@ namespace WallSplitting
       FailureCollector failures = new FailureCollector();
       List<SweepPiece> created = new List<SweepPiece>();
       Dictionary<string, ElementId> typeCache = new Dictionary<string, ElementId>();
+      Dictionary<ElementId, XYZ> hostMoves = new Dictionary<ElementId, XYZ>();
 
       // Two transactions run in one group. The first builds and joins the new walls. The second
       // edits types, parks hosts and deletes sweeps, once it is known which walls really exist.
@@ -2037,6 +2038,7 @@ namespace WallSplitting
                   // below are placed against where the host stood, not where it now is.
                   ElementTransformUtils.MoveElement(doc, host.HostId, move);
                   movedHosts.Add(pair.Key);
+                  hostMoves[host.HostId] = move;
                   report.HostsMovedBack++;
                 }
                 catch(Exception ex)
@@ -2561,6 +2563,26 @@ namespace WallSplitting
               {
                 report.Note(StringTable.GetString3361() + ErrorMessages.SummarizeException(ex));
               }
+            }
+          }
+
+          // A moved host that keeps none of its new walls returns to where it stood.
+          foreach(KeyValuePair<ElementId, XYZ> moved in hostMoves)
+          {
+            bool kept = created.Any(p => p.SweepPlan.Host.HostId == moved.Key && p.IsCreated
+                && !unwound.Contains(ElementSelection.ToIdValue(p.CreatedWallId)));
+            if(kept)
+            {
+              continue;
+            }
+            try
+            {
+              ElementTransformUtils.MoveElement(doc, moved.Key, moved.Value.Negate());
+              report.HostsMovedBack--;
+            }
+            catch(Exception ex)
+            {
+              report.Note(StringTable.GetString3345() + ErrorMessages.SummarizeException(ex));
             }
           }
 

@@ -305,6 +305,54 @@ namespace PELBEZA.Tests
                 Assert.Equal(skirtingY, report.CreatedIds.Select(id => ((LocationCurve)doc.GetElement(id).Location).Curve.Evaluate(0.5, true).Y).Single(y => y < 1), 6);
             }
         }
+
+        [Fact]
+        public void SkirtingHostSetBackReturnsWhenItsTypeIsNotConverted()
+        {
+            // As above, set back, with one wall selected and converted alone; another wall of the type is in a group, so the type stays.
+            double t = Geometry2D.MmToFeet(18);
+            var doc = new Document();
+            var walls = WallsTestData.Room(doc, 20, 10, out Level level);
+            walls[2].GroupId = new ElementId(7);
+            var family = doc.AddElement(new Family { Name = "Skirting" });
+            Document sketch = doc.EditFamily(family);
+            sketch.AddElement(new CurveElement { GeometryCurve = Line.CreateBound(XYZ.Zero, new XYZ(t, 0, 0)) });
+            sketch.AddElement(new CurveElement { GeometryCurve = Line.CreateBound(new XYZ(t, 0, 0), new XYZ(t, 0.3, 0)) });
+            WallsTestData.AddSweep((WallType)doc.GetElement(walls[0].GetTypeId()), doc.AddElement(new FamilySymbol { Name = "18", Family = family }).Id);
+
+            var rows = SkirtingRowBuilder.BuildRows(doc, walls.GetRange(0, 1), new SkirtingReport());
+            rows[0].Include = true;
+            var report = new SkirtingReport();
+            SkirtingRowBuilder.ApplySweeps(doc, rows, true, SkirtingFit.HostMovesBack, report);
+            Assert.Equal((1, 0, 0.0), (report.TypesNotConverted, report.HostsMovedBack, ((LocationCurve)walls[0].Location).Curve.GetEndPoint(0).Y));
+        }
+
+        [Fact]
+        public void SkirtingInstanceSweepOverASelectedAndAnUnselectedWallIsConvertedWhole()
+        {
+            double t = Geometry2D.MmToFeet(18);
+            foreach (bool selectedOnly in new[] { true, false })
+            {
+                // One placed sweep along the inner faces of the walls on y = 0 and x = 20; only the first is selected.
+                var doc = new Document();
+                var walls = WallsTestData.Room(doc, 20, 10, out Level level);
+                Solid Box(double x0, double y0, double x1, double y1) => GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { CurveLoop.Create(new List<Curve> {
+                    Line.CreateBound(new XYZ(x0, y0, 0), new XYZ(x1, y0, 0)), Line.CreateBound(new XYZ(x1, y0, 0), new XYZ(x1, y1, 0)),
+                    Line.CreateBound(new XYZ(x1, y1, 0), new XYZ(x0, y1, 0)), Line.CreateBound(new XYZ(x0, y1, 0), new XYZ(x0, y0, 0)) }) }, XYZ.BasisZ, 0.3);
+                var sweep = doc.AddElement(new WallSweep { TypeId = doc.AddElement(new ElementType { Name = "Base" }).Id,
+                    ModelGeometry = new GeometryElement(new GeometryObject[] { Box(1, 0.5, 19, 0.5 + t), Box(19.5 - t, 1, 19.5, 9) }) });
+                sweep.AddWall(walls[0].Id);
+                sweep.AddWall(walls[1].Id);
+
+                var rows = SkirtingRowBuilder.BuildRows(doc, walls.GetRange(0, 1), new SkirtingReport());
+                var row = Assert.Single(rows);
+                row.Include = true;
+                var report = new SkirtingReport();
+                SkirtingRowBuilder.ApplySweeps(doc, rows, selectedOnly, SkirtingFit.AsTheSweepWas, report);
+                // The unselected wall keeps the sweep when only selected walls convert; otherwise both walls get their skirting.
+                Assert.Equal((selectedOnly, selectedOnly ? 0 : 2), (doc.GetElement(sweep.Id) != null, report.CreatedIds.Count(id => doc.GetElement(id) != null)));
+            }
+        }
     
         [Fact]
         public void WallSplitIntoPiecesAndAStraddlingDoorIsRefused()
