@@ -137,7 +137,7 @@ namespace WallSplitting
  // has neither a TopZ nor its own unconnected height.
  if (!double.IsNaN(piece.TopZ)) { if (SetWallLevelAndHeight(newWall, levels, piece.TopZ, pieceHeight)) topsConstrained++; else topsRefused++; }
  else if (piece.UnconnectedHeight <= 0 && topConstraintId != null && topConstraintId != ElementId.InvalidElementId) { SetElementId(newWall, BuiltInParameter.WALL_HEIGHT_TYPE, topConstraintId); SetDouble(newWall, BuiltInParameter.WALL_TOP_OFFSET, topOffset); }
- SetInteger(newWall, BuiltInParameter.WALL_ATTR_ROOM_BOUNDING, roomBounding); SetElementId(newWall, BuiltInParameter.PHASE_DEMOLISHED, phaseDemolished); SetElementId(newWall, BuiltInParameter.PHASE_CREATED, phaseCreated);
+ SetInteger(newWall, BuiltInParameter.WALL_ATTR_ROOM_BOUNDING, roomBounding); SetElementId(newWall, BuiltInParameter.PHASE_CREATED, phaseCreated); SetElementId(newWall, BuiltInParameter.PHASE_DEMOLISHED, phaseDemolished);
  if (!string.IsNullOrEmpty(comments)) SetString(newWall, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, comments);
  if (worksetId >= 0) SetInteger(newWall, BuiltInParameter.ELEM_PARTITION_PARAM, worksetId);
  newWalls.Add(newWall); }
