@@ -48,12 +48,15 @@ namespace Alignment
             foreach (IXLRow row in sheet.RowsUsed().Skip(1))
             {
                 string keyText = row.Cell(1).GetString().Trim();
-                string valueText = row.Cell(2).GetString().Trim();
+                IXLCell valueCell = row.Cell(2);
+                string valueText = valueCell.GetString().Trim();
                 // Rows whose key or value does not parse are dropped, and a repeated key keeps the
-                // later row's value. Invariant culture makes the point the decimal separator.
+                // later row's value. Numeric cells are read as numbers; text is parsed with
+                // invariant culture, which makes the point the decimal separator.
+                double value = 0;
                 if (int.TryParse(keyText, NumberStyles.Any, CultureInfo.InvariantCulture, out int key)
-                    && double.TryParse(valueText, NumberStyles.Any, CultureInfo.InvariantCulture, out double value))
-                    values[key] = value;
+                    && (valueCell.DataType == XLDataType.Number || double.TryParse(valueText, NumberStyles.Any, CultureInfo.InvariantCulture, out value)))
+                    values[key] = valueCell.DataType == XLDataType.Number ? valueCell.GetDouble() : value;
             }
             return values;
         }

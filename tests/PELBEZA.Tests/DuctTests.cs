@@ -65,6 +65,11 @@ namespace PELBEZA.Tests
             Assert.False(table.HasData);
             Assert.Single(problems);
             Assert.Null(table.LookupSection(304.8, "Low"));
+            // A comma-decimal machine reads the number cells as the same numbers.
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try { var local = new SectionTable(); local.Load(path, out _); Assert.Equal(4.5, local.GetLimit(false, 24)); }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
 
             double kg = table.GetLimit(true, 24).Value * _metrics.ComputeFreeArea(rect).FreeArea * 0.092903;
             Assert.Equal(27.8709, kg, 4);
