@@ -189,6 +189,40 @@ namespace PELBEZA.Tests
         }
 
         [Fact]
+        public void SnapshotTakenOnACommaDecimalMachineReadsBackItsOwnCoordinates()
+        {
+            var doc = new Document("Tower");
+            var fixture = AddFixture(doc, AddLevel(doc, "L1", 0), 1);
+            var service = new PositionService();
+            var path = System.IO.Path.Combine(TestEnvironment.NewFolder(), "snap.xlsx");
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                service.ExportToExcel(path, doc, service.ReadPositionRows(doc, new List<ElementId> { fixture.Id }), "");
+                Assert.Equal(PositionStatus.Unchanged, service.ComparePositions(doc, service.ImportFromExcel(path)).Single().Status);
+            }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        }
+
+        [Fact]
+        public void LevelDependentsKeepHostsApartFromLevelledFamiliesAndCountEachOnce()
+        {
+            var doc = new Document();
+            var l1 = AddLevel(doc, "L1", 0);
+            var wall = doc.AddElement(new Wall { Category = Category.GetCategory(doc, BuiltInCategory.OST_Walls), LevelId = l1.Id });
+            wall.AddParameter("Base", StorageType.ElementId, BuiltInParameter.WALL_BASE_CONSTRAINT).Set(l1.Id);
+            AddFixture(doc, l1, 0, cat: BuiltInCategory.OST_Doors).Host = wall;
+            AddFixture(doc, l1, 0);
+
+            var result = new ElementGrouper().Collect(doc, l1.Id, "L1");
+            Assert.Equal(new[] { wall.Id }, result.Walls);
+            Assert.Equal(2, result.Floors.Count);
+            Assert.Empty(result.Inserts);
+            Assert.Equal(3, result.TotalCount);
+        }
+
+        [Fact]
         public void GridsAndLevelsOfALinkAreAlignedOntoTheHostsWithTheirOffset()
         {
             var host = new Document("Host");

@@ -176,6 +176,30 @@ namespace PELBEZA.Tests
         }
 
         [Fact]
+        public void ScheduleOfSeveralCategoriesListsOnlyTheirElementsAndExportsBesideALikeNamedOne()
+        {
+            var doc = new Document();
+            string categoryField = StringTable.CachedString800();
+            Add(doc, new FamilyInstance(), BuiltInCategory.OST_MechanicalEquipment, (categoryField, Category.GetCategory(doc, BuiltInCategory.OST_MechanicalEquipment).Name), ("Mark", "AHU-1"));
+            Add(doc, new Autodesk.Revit.DB.Mechanical.Duct(), BuiltInCategory.OST_DuctCurves, (categoryField, Category.GetCategory(doc, BuiltInCategory.OST_DuctCurves).Name), ("Mark", "D-1"));
+            Add(doc, new Wall(), BuiltInCategory.OST_Walls, (categoryField, Category.GetCategory(doc, BuiltInCategory.OST_Walls).Name), ("Mark", "W-1"));
+            var builder = new ElementPlacement.ScheduleBuilder();
+            List<ScheduleFieldItem> fields = builder.GetSchedulableFields(doc).Where(f => f.Name != "Category").ToList();
+            var ids = new[] { "Mechanical schedule of the ground floor", "Mechanical schedule of the ground floor (2)" }
+                .Select(name => builder.CreateFieldSchedule(doc, fields, null, name, "Mark").ElementIds.Single()).ToList();
+
+            var schedule = (ViewSchedule)doc.GetElement(ids[0]);
+            Assert.Equal(new[] { "AHU-1", "D-1" }, Enumerable.Range(1, schedule.GetTableData().GetSectionData(SectionType.Body).NumberOfRows - 1)
+                .Select(r => schedule.GetCellText(SectionType.Body, r, 1)));
+
+            // Excel keeps 31 characters of a sheet name, which these two schedules share.
+            string path = TempFile(".xlsx");
+            new ScheduleService().ExportToExcel(doc, ids, path);
+            using (var book = new XLWorkbook(path))
+                Assert.Equal(2, book.Worksheets.Count);
+        }
+
+        [Fact]
         public void EquipmentScheduleWorkbookIsReadAndBuiltOntoTheEquipment()
         {
             EquipmentScheduleDef def = new ScheduleImporter().ImportWorkbook(EquipmentWorkbook()).Schedules.Single();
@@ -204,6 +228,11 @@ namespace PELBEZA.Tests
             Assert.Equal(4, ahu2.LookupParameter(def.Columns[2].ParameterName).AsInteger());
             Assert.Equal("AHU schedule", doc.GetElement(result.TargetId()).Name);
             Assert.Equal(4, new Alignment.ScheduleExporter().Export(doc, def, options).EndIndex());
+
+            // Two data rows sharing a merged first cell stay data rows; the header ends above them.
+            string merged = EquipmentWorkbook();
+            using (var book = new XLWorkbook(merged)) { book.Worksheet(1).Range("A4:A5").Merge(); book.Save(); }
+            Assert.Equal(new[] { "AHU-1", "AHU-2", "AHU-2" }, new ScheduleImporter().ImportWorkbook(merged).Schedules.Single().Rows.Select(r => r.Key));
         }
 
         /// <summary>Options as the window sets them: the user's shared parameter file, values written, no schedule view.</summary>
@@ -290,6 +319,38 @@ namespace PELBEZA.Tests
             QuantityExporter.ExportWorkbook(takeOff, doc, records, ElementCatalog.ExcludedTerms[0], "Cost Code");
             using (var book = new XLWorkbook(takeOff))
                 Assert.Contains(book.Worksheet(StringTable.SummarySheetName()).Column(13).CellsUsed(), c => c.GetString() == "23-31");
+        }
+
+        [Fact]
+        public void SortAndFilterSetToNoneStayNoneWhenTheFieldsChange()
+        {
+            var tab = new CategoryScheduleTab();
+            foreach (string name in new[] { "Mark", "Model" }) tab.Fields.Add(new ScheduleFieldItem { Name = name, IsSelected = true });
+            tab.SortLevels.Add(new ScheduleSortLevel { FieldName = "(none)" });
+            tab.Filters.Add(new ScheduleFilterRow { FieldName = "(none)" });
+            tab.SortLevels.Add(new ScheduleSortLevel { FieldName = "Model" });
+            tab.Fields[1].IsSelected = false;
+            tab.RefreshFieldOptions();
+            Assert.Equal(new[] { "(none)", "Mark" }, tab.SortLevels.Select(l => l.FieldName));
+            Assert.Equal("(none)", tab.Filters.Single().FieldName);
+        }
+
+        [Fact]
+        public void ACatalogKeyWrittenInCapitalsIsFoundByName()
+        {
+            string path = TempFile(".xlsx");
+            using (var book = new XLWorkbook())
+            {
+                var sheet = book.Worksheets.Add("Codes");
+                sheet.Cell(1, 1).Value = StringTable.GetStringAt1450();
+                sheet.Cell(1, 2).Value = StringTable.GetStringAt1447();
+                sheet.Cell(2, 1).Value = "23-31";
+                sheet.Cell(2, 2).Value = "Supply Duct";
+                book.SaveAs(path);
+            }
+            var catalog = new ElementCatalog();
+            catalog.ReadWorkbook(path);
+            Assert.Equal("23-31", catalog.FindByName("Supply Duct")?.Code);
         }
     }
 }
