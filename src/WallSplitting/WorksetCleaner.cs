@@ -82,7 +82,7 @@ namespace WallSplitting
                 {
                     row.Status = elementCount == 0
                         ? Resources.Strings.Worksets_StatusEmpty
-                        : elementCount.ToString(Culture.Invariant) + Resources.Strings.Worksets_StatusSuffixElements;
+                        : elementCount.ToString(System.Globalization.CultureInfo.InvariantCulture) + Resources.Strings.Worksets_StatusSuffixElements;
                     // Only empty worksets start selected, so worksets that still hold elements
                     // must be ticked by hand.
                     row.IsSelected = elementCount == 0;
