@@ -5,7 +5,7 @@ using ClosedXML.Excel;
 
 namespace PELBEZA.Tests
 {
-    /// <summary>In-memory models and files for the parameters part's tests.</summary>
+    /// <summary>In-memory models and files for the parameter tests.</summary>
     internal static class ParametersModel
     {
         public static T Add<T>(Document doc, T element, BuiltInCategory category, params (string Name, string Value)[] texts) where T : Element
