@@ -22,19 +22,19 @@ namespace AuditChecks2
         {
             // Until Run has passed its document check, no counts exist and a fixed text is
             // returned instead.
-            if (!iuc)
+            if (!hasRun)
             {
                 return StringTable.LoadString4813();
             }
             string format = StringTable.CachedString955();
             // The counts appear in this order: family instances, instances needing a host, no
             // host, deleted host, linked host, orphaned nested.
-            return StringTable.GetTableString3982() + iud.ToString(format)
-                 + StringTable.LoadString4814() + iue.ToString(format)
-                 + StringTable.LoadString4815() + iuf.ToString(format)
-                 + StringTable.LoadString4816() + iug.ToString(format)
-                 + StringTable.LoadString4817() + iuh.ToString(format)
-                 + StringTable.LoadString4818() + iui.ToString(format)
+            return StringTable.GetTableString3982() + instanceCount.ToString(format)
+                 + StringTable.LoadString4814() + needsHostCount.ToString(format)
+                 + StringTable.LoadString4815() + noHostCount.ToString(format)
+                 + StringTable.LoadString4816() + deletedHostCount.ToString(format)
+                 + StringTable.LoadString4817() + linkedHostCount.ToString(format)
+                 + StringTable.LoadString4818() + orphanedNestedCount.ToString(format)
                  + StringTable.LoadString4819();
         }
 
@@ -49,8 +49,8 @@ namespace AuditChecks2
 
             // These are reset on every run that reaches this point, so Describe reports only the
             // latest run. Runs that skip for lack of a document leave them unchanged.
-            iuc = true;
-            iud = iue = iuf = iug = iuh = iui = 0;
+            hasRun = true;
+            instanceCount = needsHostCount = noHostCount = deletedHostCount = linkedHostCount = orphanedNestedCount = 0;
 
             var doc = context.Doc;
             var elements = ElementScope.CollectInScopeElements(doc, context.Scope, out AuditScopeStats stats);
@@ -102,7 +102,7 @@ namespace AuditChecks2
                     continue;
                 }
 
-                iud++;
+                instanceCount++;
                 // Nested instances are sorted out before any host check. An instance with a parent
                 // always continues from this branch, so its own host is never inspected.
                 var parent = GetSuperComponent(fi);
@@ -112,7 +112,7 @@ namespace AuditChecks2
                     // longer returns it by id.
                     if (!IsAlive(doc, parent))
                     {
-                        iui++;
+                        orphanedNestedCount++;
                         AddOrphanedNestedFinding(sink, doc, fi, severity);
                     }
                     else
@@ -129,7 +129,7 @@ namespace AuditChecks2
                 // looked up, so it is the denominator for the no-host and deleted-host counts.
                 if (needsHost)
                 {
-                    iue++;
+                    needsHostCount++;
                 }
 
                 Element host = GetHost(fi);
@@ -139,7 +139,7 @@ namespace AuditChecks2
                 {
                     if (needsHost)
                     {
-                        iuf++;
+                        noHostCount++;
                         AddNoHostFinding(sink, doc, fi, placement, severity);
                     }
                     continue;
@@ -149,7 +149,7 @@ namespace AuditChecks2
                 // have a host.
                 if (!IsAlive(doc, host))
                 {
-                    iug++;
+                    deletedHostCount++;
                     AddHostDeletedFinding(sink, doc, fi, severity);
                     continue;
                 }
@@ -158,7 +158,7 @@ namespace AuditChecks2
                 // total checked before the closing note.
                 if (host is RevitLinkInstance link)
                 {
-                    iuh++;
+                    linkedHostCount++;
                     AddLinkedHostFinding(sink, doc, fi, link);
                 }
             }
@@ -181,7 +181,7 @@ namespace AuditChecks2
             }
             // The closing note appears only when at least one defect was found: no host, deleted
             // host or orphaned nested.
-            if (iuf + iug + iui > 0)
+            if (noHostCount + deletedHostCount + orphanedNestedCount > 0)
             {
                 sink.AddNote(StringTable.LoadString4825());
             }
