@@ -8,73 +8,73 @@ namespace WallSplitting
 {
     public class ViewTemplateService
     {
-        public System.Collections.Generic.List<PELBEZA.Models.ViewTemplateRow> GetTemplateRows(Autodesk.Revit.DB.Document aa)
+        public System.Collections.Generic.List<PELBEZA.Models.ViewTemplateRow> GetTemplateRows(Autodesk.Revit.DB.Document doc)
         {
-            System.Collections.Generic.List<PELBEZA.Models.ViewTemplateRow> ab = new System.Collections.Generic.List<PELBEZA.Models.ViewTemplateRow>();
-            if (aa == null) return ab;
-            List<Autodesk.Revit.DB.View> ac = (from Autodesk.Revit.DB.View v in new FilteredElementCollector(aa).OfClass(typeof(Autodesk.Revit.DB.View))
+            System.Collections.Generic.List<PELBEZA.Models.ViewTemplateRow> rows = new System.Collections.Generic.List<PELBEZA.Models.ViewTemplateRow>();
+            if (doc == null) return rows;
+            List<Autodesk.Revit.DB.View> views = (from Autodesk.Revit.DB.View v in new FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.View))
                         select v).ToList();
-            Dictionary<long, int> ad = new Dictionary<long, int>();
-            Dictionary<long, List<int>> ae = new Dictionary<long, List<int>>();
-            foreach (Autodesk.Revit.DB.View ag in ac)
+            Dictionary<long, int> usedByCount = new Dictionary<long, int>();
+            Dictionary<long, List<int>> scalesByTemplate = new Dictionary<long, List<int>>();
+            foreach (Autodesk.Revit.DB.View view in views)
             {
                 try
                 {
-                    if (ag.IsTemplate) continue;
-                    long ah = global::ElementPlacement.ElementSelection.ToIdValue(ag.ViewTemplateId);
+                    if (view.IsTemplate) continue;
+                    long templateId = global::ElementPlacement.ElementSelection.ToIdValue(view.ViewTemplateId);
                     // Non-positive ids are skipped, so views without a template are not counted.
-                    if (ah <= 0) continue;
-                    int ai;
+                    if (templateId <= 0) continue;
+                    int count;
                     // Counted before the scale check, so views without a readable scale still add
                     // to UsedBy.
-                    ad[ah] = ad.TryGetValue(ah, out ai) ? ai + 1 : 1;
-                    int aj = ViewTemplateService.GetScale(ag);
-                    if (aj <= 0) continue;
-                    List<int> ak;
-                    if (!ae.TryGetValue(ah, out ak))
+                    usedByCount[templateId] = usedByCount.TryGetValue(templateId, out count) ? count + 1 : 1;
+                    int scale = ViewTemplateService.GetScale(view);
+                    if (scale <= 0) continue;
+                    List<int> scales;
+                    if (!scalesByTemplate.TryGetValue(templateId, out scales))
                     {
-                        ak = new List<int>();
-                        ae[ah] = ak;
+                        scales = new List<int>();
+                        scalesByTemplate[templateId] = scales;
                     }
-                    ak.Add(aj);
+                    scales.Add(scale);
                 }
                 catch { }
             }
             // Runs after the first loop, because every template row needs the complete usage
             // counts and scales.
-            foreach (Autodesk.Revit.DB.View al in ac)
+            foreach (Autodesk.Revit.DB.View template in views)
             {
                 try
                 {
-                    if (!al.IsTemplate) continue;
-                    long am = global::ElementPlacement.ElementSelection.ToIdValue(al.Id);
-                    int an;
+                    if (!template.IsTemplate) continue;
+                    long templateId = global::ElementPlacement.ElementSelection.ToIdValue(template.Id);
+                    int usedBy;
                     // Templates that no view uses keep the default count of 0.
-                    ad.TryGetValue(am, out an);
-                    string ao;
-                    string ap;
-                    ViewTemplateService.ResolveScale(al, am, ae, out ao, out ap);
-                    ab.Add(new PELBEZA.Models.ViewTemplateRow
+                    usedByCount.TryGetValue(templateId, out usedBy);
+                    string scale;
+                    string scaleSource;
+                    ViewTemplateService.ResolveScale(template, templateId, scalesByTemplate, out scale, out scaleSource);
+                    rows.Add(new PELBEZA.Models.ViewTemplateRow
                     {
-                        ViewId = al.Id,
-                        Name = ((Element)al).Name,
-                        OriginalName = ((Element)al).Name,
-                        ViewTypeName = ViewTemplateService.GetViewTypeName(al),
-                        UsedBy = an,
-                        Scale = ao,
-                        ScaleSource = ap,
+                        ViewId = template.Id,
+                        Name = ((Element)template).Name,
+                        OriginalName = ((Element)template).Name,
+                        ViewTypeName = ViewTemplateService.GetViewTypeName(template),
+                        UsedBy = usedBy,
+                        Scale = scale,
+                        ScaleSource = scaleSource,
                     });
                 }
                 catch { }
             }
-            return ab.OrderBy((PELBEZA.Models.ViewTemplateRow r) => r.Name, StringComparer.OrdinalIgnoreCase).ToList();
+            return rows.OrderBy((PELBEZA.Models.ViewTemplateRow r) => r.Name, StringComparer.OrdinalIgnoreCase).ToList();
         }
 
-        private static string GetViewTypeName(Autodesk.Revit.DB.View aa)
+        private static string GetViewTypeName(Autodesk.Revit.DB.View view)
         {
             try
             {
-                return aa.ViewType.ToString();
+                return view.ViewType.ToString();
             }
             catch
             {
@@ -82,11 +82,11 @@ namespace WallSplitting
             }
         }
 
-        private static int GetScale(Autodesk.Revit.DB.View aa)
+        private static int GetScale(Autodesk.Revit.DB.View view)
         {
             try
             {
-                return aa.Scale;
+                return view.Scale;
             }
             catch
             {
@@ -99,183 +99,183 @@ namespace WallSplitting
         /// the views assigned to it. For example, views at 100, 50 and 100 give an empty Scale and
         /// the source "mixed (1:50/1:100)".
         /// </summary>
-        private static void ResolveScale(Autodesk.Revit.DB.View aa, long ab, Dictionary<long, List<int>> ac, out string ad, out string ae)
+        private static void ResolveScale(Autodesk.Revit.DB.View template, long templateId, Dictionary<long, List<int>> scalesByTemplate, out string scale, out string scaleSource)
         {
-            ad = "";
-            ae = "";
-            bool af = false;
+            scale = "";
+            scaleSource = "";
+            bool templateControlsScale = false;
             try
             {
-                var ag = aa.GetNonControlledTemplateParameterIds();
+                var nonControlledIds = template.GetNonControlledTemplateParameterIds();
                 // Scale is taken from the template only when id -1005150 is absent from its
                 // non-controlled list, or the list is null; an exception falls back to the views.
-                af = (ag == null || !ag.Any((ElementId ah) => global::ElementPlacement.ElementSelection.ToIdValue(ah) == -1005150L));
+                templateControlsScale = (nonControlledIds == null || !nonControlledIds.Any((ElementId parameterId) => global::ElementPlacement.ElementSelection.ToIdValue(parameterId) == -1005150L));
             }
             catch
             {
-                af = false;
+                templateControlsScale = false;
             }
-            if (af)
+            if (templateControlsScale)
             {
-                int ai = ViewTemplateService.GetScale(aa);
-                if (ai > 0)
+                int templateScale = ViewTemplateService.GetScale(template);
+                if (templateScale > 0)
                 {
-                    ad = ViewTemplateService.FormatScale(ai);
-                    ae = "View";
+                    scale = ViewTemplateService.FormatScale(templateScale);
+                    scaleSource = "View";
                     return;
                 }
             }
-            List<int> aj;
-            if (!ac.TryGetValue(ab, out aj) || aj.Count == 0)
+            List<int> viewScales;
+            if (!scalesByTemplate.TryGetValue(templateId, out viewScales) || viewScales.Count == 0)
             {
                 // Stays empty when the template controls scale but has no positive scale and no
                 // views; otherwise reports "(no scale rule)".
-                ae = af ? "" : "(no scale rule)";
+                scaleSource = templateControlsScale ? "" : "(no scale rule)";
                 return;
             }
-            List<int> ak = (from int r in aj.Distinct<int>()
-                            select r).ToList();
-            if (ak.Count == 1)
+            List<int> distinctScales = (from int r in viewScales.Distinct<int>()
+                                        select r).ToList();
+            if (distinctScales.Count == 1)
             {
-                ad = ViewTemplateService.FormatScale(ak[0]);
-                ae = "Views using this";
+                scale = ViewTemplateService.FormatScale(distinctScales[0]);
+                scaleSource = "Views using this";
                 return;
             }
-            ae = "mixed (" + string.Join("/", (from int r in ak
-                                              orderby r
-                                              select r).Select(ViewTemplateService.FormatScale)) + ")";
+            scaleSource = "mixed (" + string.Join("/", (from int r in distinctScales
+                                                       orderby r
+                                                       select r).Select(ViewTemplateService.FormatScale)) + ")";
         }
 
-        private static string FormatScale(int aa)
+        private static string FormatScale(int scale)
         {
-            if (aa > 0)
+            if (scale > 0)
             {
-                return "1:" + aa;
+                return "1:" + scale;
             }
             return "";
         }
 
-        public static string MatchFirstCandidate(string aa, IEnumerable<string> ab)
+        public static string MatchFirstCandidate(string name, IEnumerable<string> candidates)
         {
-            if (string.IsNullOrWhiteSpace(aa) || ab == null)
+            if (string.IsNullOrWhiteSpace(name) || candidates == null)
             {
                 return "";
             }
-            foreach (string ad in ab)
+            foreach (string candidate in candidates)
             {
                 // The candidate must be a whole token, bounded by the start or end of the name, an
                 // underscore, a space or a hyphen, compared ignoring case. "A_FLOOR PLAN" matches
                 // "floor" but "FLOORS" would not. The first match in order wins.
-                if (!string.IsNullOrWhiteSpace(ad) && System.Text.RegularExpressions.Regex.IsMatch(aa, "(^|[_ \\-])" + System.Text.RegularExpressions.Regex.Escape(ad.Trim()) + "($|[_ \\-])", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                if (!string.IsNullOrWhiteSpace(candidate) && System.Text.RegularExpressions.Regex.IsMatch(name, "(^|[_ \\-])" + System.Text.RegularExpressions.Regex.Escape(candidate.Trim()) + "($|[_ \\-])", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                 {
-                    return ad.Trim();
+                    return candidate.Trim();
                 }
             }
             return "";
         }
 
-        public System.ValueTuple<int, System.Collections.Generic.List<string>> RenameViews(Autodesk.Revit.DB.Document aa, System.Collections.Generic.List<System.ValueTuple<Autodesk.Revit.DB.ElementId, string>> changes)
+        public System.ValueTuple<int, System.Collections.Generic.List<string>> RenameViews(Autodesk.Revit.DB.Document doc, System.Collections.Generic.List<System.ValueTuple<Autodesk.Revit.DB.ElementId, string>> changes)
         {
-            int ab = 0;
-            System.Collections.Generic.List<string> ac = new System.Collections.Generic.List<string>();
-            if (aa == null || changes == null || changes.Count == 0) return new System.ValueTuple<int, System.Collections.Generic.List<string>>(0, ac);
+            int renamed = 0;
+            System.Collections.Generic.List<string> messages = new System.Collections.Generic.List<string>();
+            if (doc == null || changes == null || changes.Count == 0) return new System.ValueTuple<int, System.Collections.Generic.List<string>>(0, messages);
 
-            using (Autodesk.Revit.DB.Transaction ad = new Autodesk.Revit.DB.Transaction(aa, "PELBEZA.seal: rename view templates"))
+            using (Autodesk.Revit.DB.Transaction transaction = new Autodesk.Revit.DB.Transaction(doc, "PELBEZA.seal: rename view templates"))
             {
-                ad.Start();
-                System.Collections.Generic.List<System.ValueTuple<Autodesk.Revit.DB.View, string, string>> ae = new System.Collections.Generic.List<System.ValueTuple<Autodesk.Revit.DB.View, string, string>>();
-                foreach (System.ValueTuple<Autodesk.Revit.DB.ElementId, string> ar in changes)
+                transaction.Start();
+                System.Collections.Generic.List<System.ValueTuple<Autodesk.Revit.DB.View, string, string>> pending = new System.Collections.Generic.List<System.ValueTuple<Autodesk.Revit.DB.View, string, string>>();
+                foreach (System.ValueTuple<Autodesk.Revit.DB.ElementId, string> change in changes)
                 {
-                    Autodesk.Revit.DB.ElementId ah = ar.Item1;
-                    string ai = ar.Item2;
-                    Autodesk.Revit.DB.View aj = null;
-                    try { aj = aa.GetElement(ah) as Autodesk.Revit.DB.View; } catch { }
-                    if (aj == null)
+                    Autodesk.Revit.DB.ElementId id = change.Item1;
+                    string newName = change.Item2;
+                    Autodesk.Revit.DB.View view = null;
+                    try { view = doc.GetElement(id) as Autodesk.Revit.DB.View; } catch { }
+                    if (view == null)
                     {
                         // Covers both ids that no longer resolve and elements that are not views.
-                        ac.Add("Skipped an element that is no longer a view template.");
+                        messages.Add("Skipped an element that is no longer a view template.");
                     }
                     else
                     {
-                        string ak = ((Autodesk.Revit.DB.Element)aj).Name;
+                        string oldName = ((Autodesk.Revit.DB.Element)view).Name;
                         // Names that are already identical (case-sensitive) are neither renamed
                         // nor counted.
-                        if (string.Equals(ak, ai, StringComparison.Ordinal))
+                        if (string.Equals(oldName, newName, StringComparison.Ordinal))
                         {
                             continue;
                         }
                         try
                         {
-                            ((Autodesk.Revit.DB.Element)aj).Name = ai;
-                            ab++;
+                            ((Autodesk.Revit.DB.Element)view).Name = newName;
+                            renamed++;
                         }
                         catch
                         {
-                            ae.Add((aj, ai, ak));
+                            pending.Add((view, newName, oldName));
                         }
                     }
                 }
                 // Renames that failed in the first pass are retried only after every other rename
                 // has been applied, so a swap such as A to B and B to A can succeed once one name
                 // is freed.
-                List<System.ValueTuple<Autodesk.Revit.DB.View, string, string>> af = new List<System.ValueTuple<Autodesk.Revit.DB.View, string, string>>();
-                foreach (System.ValueTuple<Autodesk.Revit.DB.View, string, string> am in ae)
+                List<System.ValueTuple<Autodesk.Revit.DB.View, string, string>> freed = new List<System.ValueTuple<Autodesk.Revit.DB.View, string, string>>();
+                foreach (System.ValueTuple<Autodesk.Revit.DB.View, string, string> entry in pending)
                 {
                     // Each failed view first takes a temporary name of "__PELBEZA_TMP_" plus 8 hex
                     // digits, which releases its old name for another entry in the same batch.
                     try
                     {
-                        ((Autodesk.Revit.DB.Element)am.Item1).Name = "__PELBEZA_TMP_" + global::System.Guid.NewGuid().ToString("N").Substring(0, 8);
-                        af.Add(am);
+                        ((Autodesk.Revit.DB.Element)entry.Item1).Name = "__PELBEZA_TMP_" + global::System.Guid.NewGuid().ToString("N").Substring(0, 8);
+                        freed.Add(entry);
                     }
                     catch
                     {
-                        ac.Add("Could not free the name '" + am.Item3 + "' (needed by another tie in this apply); '" + am.Item2 + "' was skipped.");
+                        messages.Add("Could not free the name '" + entry.Item3 + "' (needed by another tie in this apply); '" + entry.Item2 + "' was skipped.");
                     }
                 }
                 // If the final rename still fails, the old name is put back; if that also fails,
                 // the report gives whatever name the view now has, which may be the temporary one.
-                foreach (System.ValueTuple<Autodesk.Revit.DB.View, string, string> ao in af)
+                foreach (System.ValueTuple<Autodesk.Revit.DB.View, string, string> entry in freed)
                 {
                     try
                     {
-                        ((Autodesk.Revit.DB.Element)ao.Item1).Name = ao.Item2;
-                        ab++;
+                        ((Autodesk.Revit.DB.Element)entry.Item1).Name = entry.Item2;
+                        renamed++;
                     }
-                    catch (System.Exception ap)
+                    catch (System.Exception ex)
                     {
-                        string aq;
+                        string restoredName;
                         try
                         {
-                            ((Autodesk.Revit.DB.Element)ao.Item1).Name = ao.Item3;
-                            aq = ao.Item3;
+                            ((Autodesk.Revit.DB.Element)entry.Item1).Name = entry.Item3;
+                            restoredName = entry.Item3;
                         }
                         catch
                         {
-                            aq = ((Autodesk.Revit.DB.Element)ao.Item1).Name;
+                            restoredName = ((Autodesk.Revit.DB.Element)entry.Item1).Name;
                         }
-                        ac.Add("'" + ao.Item3 + "' -> '" + ao.Item2 + "' could not be applied (" + ViewTemplateService.FirstLine(ap.Message) + "), restored to '" + aq + "'.");
+                        messages.Add("'" + entry.Item3 + "' -> '" + entry.Item2 + "' could not be applied (" + ViewTemplateService.FirstLine(ex.Message) + "), restored to '" + restoredName + "'.");
                     }
                 }
                 // Commits even when entries were skipped, so applied renames are kept and skipped
                 // ones only appear in the returned messages.
-                ad.Commit();
+                transaction.Commit();
             }
-            return new System.ValueTuple<int, System.Collections.Generic.List<string>>(ab, ac);
+            return new System.ValueTuple<int, System.Collections.Generic.List<string>>(renamed, messages);
         }
 
-        private static string FirstLine(string aa)
+        private static string FirstLine(string text)
         {
-            if (string.IsNullOrEmpty(aa))
+            if (string.IsNullOrEmpty(text))
             {
                 return "";
             }
-            int ab = aa.IndexOfAny(new char[]
+            int breakAt = text.IndexOfAny(new char[]
             {
                 '\r',
                 '\n'
             });
-            return ((ab < 0) ? aa : aa.Substring(0, ab)).Trim();
+            return ((breakAt < 0) ? text : text.Substring(0, breakAt)).Trim();
         }
     }
 }
