@@ -147,26 +147,26 @@ namespace ElementPlacement
             // code are skipped, not listed empty.
             return mappings.OrderBy(mapping => mapping.CategoryName).ToList();
         }
-        public static bool IsCategoryMatch(string keyword, string disciplineTitle, string wordKey)
+        public static bool IsCategoryMatch(string disciplineTitle, string code, string wordKey)
         {
-            if (string.IsNullOrWhiteSpace(keyword))
+            if (string.IsNullOrWhiteSpace(disciplineTitle))
             {
                 return false;
             }
             EnsureLookup();
-            string trimmedKeyword = keyword.Trim();
-            // If disciplineTitle is a key in DisciplineLookup, that set alone decides the result,
-            // and wordKey is ignored even when the set lacks the keyword.
-            if (!string.IsNullOrWhiteSpace(disciplineTitle) &&
-                DisciplineLookup.TryGetValue(disciplineTitle.Trim(), out HashSet<string> disciplineMatches))
+            string trimmedTitle = disciplineTitle.Trim();
+            // If code is a key in DisciplineLookup, that set alone decides the result,
+            // and wordKey is ignored even when the set lacks the title.
+            if (!string.IsNullOrWhiteSpace(code) &&
+                DisciplineLookup.TryGetValue(code.Trim(), out HashSet<string> disciplineMatches))
             {
-                return disciplineMatches.Contains(trimmedKeyword);
+                return disciplineMatches.Contains(trimmedTitle);
             }
             // Keys and title sets use OrdinalIgnoreCase, so matching ignores case. Only
             // surrounding whitespace is trimmed from the inputs.
             return !string.IsNullOrWhiteSpace(wordKey) &&
                    WordLookup.TryGetValue(wordKey.Trim(), out HashSet<string> wordMatches) &&
-                   wordMatches.Contains(trimmedKeyword);
+                   wordMatches.Contains(trimmedTitle);
         }
         private static void EnsureLookup()
         {
