@@ -275,7 +275,7 @@ namespace WallSplitting
                     {
                         // Bounds are stored in feet and multiplied by 0.3048 to show metres.
                         string boundsText = MinBound != null && MaxBound != null
-                            ? StringTable.GetCachedString4523() + (MinBound.X * 0.3048).ToString(StringTable.GetCachedString4524()) + StringTable.GetCachedString4525() + (MinBound.Y * 0.3048).ToString(StringTable.GetCachedString4524()) + StringTable.GetCachedString4526() + (MinBound.Z * 0.3048).ToString(StringTable.GetCachedString4524()) + StringTable.GetCachedString4527() + (MaxBound.X * 0.3048).ToString(StringTable.GetCachedString4524()) + StringTable.GetCachedString4525() + (MaxBound.Y * 0.3048).ToString(StringTable.GetCachedString4524()) + StringTable.GetCachedString4526() + (MaxBound.Z * 0.3048).ToString(StringTable.GetCachedString4524()) + StringTable.GetCachedString4528()
+                            ? StringTable.GetCachedString4523() + (MinBound.X * MetersPerFoot).ToString(StringTable.GetCachedString4524()) + StringTable.GetCachedString4525() + (MinBound.Y * MetersPerFoot).ToString(StringTable.GetCachedString4524()) + StringTable.GetCachedString4526() + (MinBound.Z * MetersPerFoot).ToString(StringTable.GetCachedString4524()) + StringTable.GetCachedString4527() + (MaxBound.X * MetersPerFoot).ToString(StringTable.GetCachedString4524()) + StringTable.GetCachedString4525() + (MaxBound.Y * MetersPerFoot).ToString(StringTable.GetCachedString4524()) + StringTable.GetCachedString4526() + (MaxBound.Z * MetersPerFoot).ToString(StringTable.GetCachedString4524()) + StringTable.GetCachedString4528()
                             : StringTable.DefaultText();
                         string locationText = PointCount > 1 ? StringTable.GetCachedString4529() + PointCount.ToString(StringTable.CachedString955()) + StringTable.GetCachedString4530() + (string.IsNullOrEmpty(ElementName) ? StringTable.DefaultText() : StringTable.GetCachedString4531() + ElementName + StringTable.GetCachedString4532()) + StringTable.StringAt434() : StringTable.DefaultText();
 
@@ -298,9 +298,9 @@ namespace WallSplitting
                     // This is reached only when IsDistanceOnly is false after a transform check,
                     // so at least one limit is exceeded. The last branch therefore covers the
                     // angle-only case.
-                    string detail = DistanceMm > 1.0 && AngleDegrees > 0.001
+                    string detail = DistanceMm > MaxDistanceTolerance && AngleDegrees > MaxAngleTolerance
                         ? StringTable.GetCachedString4543() + DistanceMm.ToString(StringTable.CachedString976()) + StringTable.GetCachedString4544() + AngleDegrees.ToString(StringTable.GetCachedString4524()) + StringTable.CachedString1218()
-                        : DistanceMm > 1.0
+                        : DistanceMm > MaxDistanceTolerance
                             ? StringTable.GetCachedString4543() + DistanceMm.ToString(StringTable.CachedString976()) + StringTable.StringAt644()
                             : StringTable.GetCachedString4542() + AngleDegrees.ToString(StringTable.GetCachedString4524()) + StringTable.CachedString1218();
                     return StringTable.GetCachedString4545() + detail + StringTable.GetCachedString4546();
@@ -368,7 +368,7 @@ namespace WallSplitting
                         catch { continue; }
                         if (linkPoint == null || hostPoint == null) continue;
                         if (firstLinkPoint == null) { firstLinkPoint = linkPoint; firstHostPoint = hostPoint; }
-                        double distance = linkPoint.DistanceTo(hostPoint) * 304.8;
+                        double distance = linkPoint.DistanceTo(hostPoint) * MillimetersPerFoot;
                         if (distance > maxDistance) maxDistance = distance;
                         count++;
                     }
@@ -425,7 +425,7 @@ namespace WallSplitting
                         comparison.Placement = placement;
 
                         // Origin mesafesi milimetreye cevrilir (MaxDistanceTolerance=1mm ile dogrudan karsilastirilir)
-                        comparison.DistanceMm = placement.Origin.DistanceTo(referenceTransform.Origin) * 304.8;
+                        comparison.DistanceMm = placement.Origin.DistanceTo(referenceTransform.Origin) * MillimetersPerFoot;
                         // Rotation drift: BasisX/Y/Z kolonlarının en büyük deg sapması.
                         double angle = 0.0;
                         // Takes the largest angle over the three axes. A pure rotation about Z
@@ -454,8 +454,8 @@ namespace WallSplitting
             // transform distance and angle are ignored. Otherwise both the origin distance and the
             // axis angle must be within limits.
             comparison.IsDistanceOnly = comparison.HasDifferences
-                ? comparison.MaxDeviation <= 1.0                                        // cross-file match: max origin <= MaxDistanceTolerance
-                : comparison.DistanceMm <= 1.0 && comparison.AngleDegrees <= 0.001;     // same-file drift: origin <= MaxDistanceTolerance, rot <= MaxAngleTolerance
+                ? comparison.MaxDeviation <= CoordinateComparison.MaxDistanceTolerance      // cross-file match: max origin
+                : comparison.DistanceMm <= CoordinateComparison.MaxDistanceTolerance && comparison.AngleDegrees <= CoordinateComparison.MaxAngleTolerance; // same-file drift: origin and rotation
             comparison.IsAligned = true;
             return comparison;
         }
