@@ -112,7 +112,7 @@ namespace ElementPlacement
 						{
 							Id = ToInt(level.Id),
 							LevelName = level.Name ?? StringTable.cv(),
-							Elevation = Math.Round(level.Elevation * 304.8, 2)
+							Elevation = Math.Round(level.Elevation * MillimetersPerFoot, 2)
 						});
 					}
 					catch
@@ -419,11 +419,11 @@ namespace ElementPlacement
 						list.Add(added);
 						continue;
 					}
-					// The model and snapshot are both in millimetres, so the 1.0 threshold equals
-					// Tolerance. For example, 3000.00 against 3001.50 differs by 1.5 and is
+					// The model and snapshot are both in millimetres, as is Tolerance.
+					// For example, 3000.00 against 3001.50 differs by 1.5 and is
 					// reported.
 					double difference = Math.Abs(level.Elevation - snapshot.Item2);
-					if (difference > 1.0)
+					if (difference > Tolerance)
 					{
 						DifferenceRecord moved = new DifferenceRecord();
 						moved.Kind = StringTable.GetString2518();
@@ -685,11 +685,11 @@ namespace ElementPlacement
 						{
 							continue;
 						}
-						if (Math.Abs(level.Elevation * 304.8 - item.Value) > 1.0)
+						if (Math.Abs(level.Elevation * MillimetersPerFoot - item.Value) > Tolerance)
 						{
 							// Snapshot values are millimetres and Revit expects feet: 3048 mm
 							// becomes 10 ft.
-							level.Elevation = item.Value / 304.8;
+							level.Elevation = item.Value / MillimetersPerFoot;
 							log.LevelsFixed++;
 						}
 					}
@@ -793,7 +793,7 @@ namespace ElementPlacement
 
 		private static XYZ ToXyz(double x, double y, double z)
 		{
-			return new XYZ(x / 304.8, y / 304.8, z / 304.8);
+			return new XYZ(x / MillimetersPerFoot, y / MillimetersPerFoot, z / MillimetersPerFoot);
 		}
 
 		private static ElementId ToElementId(int id)
@@ -893,7 +893,7 @@ namespace ElementPlacement
 		/// </summary>
 		private static double ToMillimeters(double feet)
 		{
-			return Math.Round(feet * 304.8, 2);
+			return Math.Round(feet * MillimetersPerFoot, 2);
 		}
 
 		private static string GetDocumentTitle(Document doc)
