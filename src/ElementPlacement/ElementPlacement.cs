@@ -208,7 +208,7 @@ namespace ElementPlacement
             match.IsMeasured = measuredOnFace;
             // Converts feet to millimetres for display. When nothing was measured, double.MaxValue
             // * 304.8 overflows, so Distance reads as positive infinity.
-            match.Distance = distance * 304.8;
+            match.Distance = distance * MillimetersPerFoot;
 
             // This note and the misalignment note are set under disjoint conditions, so neither
             // overwrites the other.
@@ -220,7 +220,7 @@ namespace ElementPlacement
             // Matched items never keep a note.
             if (match.IsMatched)
             {
-                match.Note = (string)null;
+                match.Note = null;
             }
 
             return match;
@@ -294,7 +294,7 @@ namespace ElementPlacement
                             measuredOnFace = true;
                             // This is the only path that sets measuredOnFace. The comparison is
                             // against the 10 mm tolerance in feet.
-                            return distance <= 0.03280839895013123;
+                            return distance <= ToleranceFeet;
                         }
                     }
                 }
@@ -314,7 +314,7 @@ namespace ElementPlacement
                     // whatever length request.Normal has.
                     XYZ normal = request.Normal.Normalize();
                     distance = System.Math.Abs((location - request.Location).DotProduct(normal));
-                    return distance <= 0.03280839895013123;
+                    return distance <= ToleranceFeet;
                 }
             }
             catch
