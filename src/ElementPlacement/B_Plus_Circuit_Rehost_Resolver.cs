@@ -253,9 +253,9 @@ namespace ElementPlacement
                     double deviation = DistanceToPoint(created, request.Location);
                     // Tolerance is 1 cm expressed in feet. A miss of 0.05 ft is stored as 15.24
                     // mm, and LiftCapacity keeps the largest miss seen.
-                    if (deviation > 0.03280839895013123)
+                    if (deviation > CentimeterInFeet)
                     {
-                        double deviationMm = deviation * 304.8;
+                        double deviationMm = deviation * MillimetersPerFoot;
                         if (deviationMm > summary.LiftCapacity)
                             summary.LiftCapacity = deviationMm;
                         subTransaction.RollBack();
