@@ -302,7 +302,7 @@ public class ClearanceResolver
 				return null;
 			}
 			XYZ offset = cached.Point - current.Point;
-			if (!(offset.GetLength() <= 0.0016404199475065617))
+			if (!(offset.GetLength() <= Tolerance))
 			{
 				return offset;
 			}
@@ -314,13 +314,13 @@ public class ClearanceResolver
 		}
 		XYZ startOffset = cached.StartPoint - current.StartPoint;
 		XYZ endOffset = cached.EndPoint - current.EndPoint;
-		if (startOffset.GetLength() <= 0.0016404199475065617 && endOffset.GetLength() <= 0.0016404199475065617)
+		if (startOffset.GetLength() <= Tolerance && endOffset.GetLength() <= Tolerance)
 		{
 			return null;
 		}
 		// The two ends moved by different amounts, so the curve was reshaped rather than shifted
 		// and one move cannot restore it.
-		if ((startOffset - endOffset).GetLength() > 0.0016404199475065617)
+		if ((startOffset - endOffset).GetLength() > Tolerance)
 		{
 			unmovable = true;
 			return null;
