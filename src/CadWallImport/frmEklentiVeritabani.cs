@@ -14,13 +14,13 @@ namespace CadWallImport
     public static class PlanMatcher
     {
         /// <summary>
-        /// This equals the literal 8 used in Match for both the segment-count check and the pair
-        /// floor.
+        /// The fewest segments Match accepts on each side, and the floor on the number of matched
+        /// pairs.
         /// </summary>
         public const int MinSampleCount = 8;
 
         /// <summary>
-        /// This equals the literal 0.6 used in Match for the share of endpoints that must pair.
+        /// The share of source endpoints that Match needs to pair.
         /// </summary>
         public const double MinOverlapRatio = 0.6;
 
@@ -33,9 +33,9 @@ namespace CadWallImport
             LengthValue result = new LengthValue();
             int sourceCount = ((source == null) ? 0 : source.Count);
             int targetCount = ((target == null) ? 0 : target.Count);
-            if (sourceCount < 8 || targetCount < 8)
+            if (sourceCount < MinSampleCount || targetCount < MinSampleCount)
             {
-                result.Label = StringTable.StringAt645() + Environment.NewLine + Environment.NewLine + StringTable.StringAt646() + sourceCount + StringTable.StringAt647() + targetCount + StringTable.StringAt648() + 8 + StringTable.StringAt649() + Environment.NewLine + Environment.NewLine + StringTable.StringAt650();
+                result.Label = StringTable.StringAt645() + Environment.NewLine + Environment.NewLine + StringTable.StringAt646() + sourceCount + StringTable.StringAt647() + targetCount + StringTable.StringAt648() + MinSampleCount + StringTable.StringAt649() + Environment.NewLine + Environment.NewLine + StringTable.StringAt650();
                 return result;
             }
             double sourceSpread = Geometry2D.WeightedSpread(source);
@@ -109,8 +109,8 @@ namespace CadWallImport
             // At least 8 pairs are needed, or 60% of all source endpoints if that is more. For
             // example, 40 segments give 80 endpoints, so 48 pairs are needed. The minimum of 8
             // segments gives 16 endpoints and needs 10 pairs.
-            double requiredPairs = Math.Max(8.0, (double)result.FractionUnits * 0.6);
-            if ((double)result.WholeUnits < requiredPairs)
+            double requiredPairs = Math.Max(MinSampleCount, result.FractionUnits * MinOverlapRatio);
+            if (result.WholeUnits < requiredPairs)
             {
                 result.Label = BuildTooFewPairsMessage(result);
                 return result;
