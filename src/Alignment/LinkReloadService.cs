@@ -1540,24 +1540,22 @@ namespace Alignment
 
             try
             {
-                // The key literal must stay equal to LinkReloadRecentAccKey, and ';' and '|' must
-                // stay equal to EntrySeparator and FieldSeparator.
                 foreach (
                     string entry
                     in
                     UserSettings.GetValue(
-                        "linkReloadRecentAcc",
+                        LinkReloadRecentAccKey,
                         ""
                     )
                     .Split(
-                        new[] { ';' },
+                        new[] { EntrySeparator },
                         StringSplitOptions
                             .RemoveEmptyEntries
                     )
                 )
                 {
                     string[] parts =
-                        entry.Split('|');
+                        entry.Split(FieldSeparator);
                     // An entry needs all five fields plus a project and a folder id. Other entries
                     // are dropped silently.
                     if (parts.Length >= 5 &&
@@ -1644,24 +1642,24 @@ namespace Alignment
 
                 StringBuilder builder =
                     new StringBuilder();
-                // Keeps the newest 8, matching MaxRecentFolders. With 8 stored entries, adding a
+                // Keeps the newest MaxRecentFolders. With that many stored entries, adding a
                 // new folder drops the oldest one.
                 foreach (
                     AccFolderRef folder
                     in
                     folders.Take(
-                        8
+                        MaxRecentFolders
                     )
                 )
                 {
                     if (builder.Length > 0)
                     {
-                        builder.Append(';');
+                        builder.Append(EntrySeparator);
                     }
 
                     builder.Append(CleanRecentField(folder.HubId))
                         .Append(
-                            '|'
+                            FieldSeparator
                         )
                         .Append(
                             CleanRecentField(
@@ -1669,13 +1667,13 @@ namespace Alignment
                             )
                         )
                         .Append(
-                            '|'
+                            FieldSeparator
                         )
                         .Append(
                             CleanRecentField(folder.FolderId)
                         )
                         .Append(
-                            '|'
+                            FieldSeparator
                         )
                         .Append(
                             CleanRecentField(
@@ -1683,7 +1681,7 @@ namespace Alignment
                             )
                         )
                         .Append(
-                            '|'
+                            FieldSeparator
                         )
                         .Append(
                             CleanRecentField(
@@ -1695,7 +1693,7 @@ namespace Alignment
                 // The write is wrapped with the rest in a catch that ignores errors, so a failed
                 // save leaves the old list in place.
                 UserSettings.SetValue(
-                    "linkReloadRecentAcc",
+                    LinkReloadRecentAccKey,
                     builder.ToString()
                 );
             }
@@ -1708,8 +1706,8 @@ namespace Alignment
         {
             // Separators are replaced by spaces so no field can split an entry or a record.
             return (value ?? string.Empty)
-                .Replace('|', ' ')
-                .Replace(';', ' ')
+                .Replace(FieldSeparator, ' ')
+                .Replace(EntrySeparator, ' ')
                 .Trim();
         }
 
