@@ -520,7 +520,7 @@ public static partial class QuantityExporter
 			// comma, even before the first id. For example, with 29995 characters written, a
 			// 5-character id gives 29995 + 5 + 1 = 30001, so the list stops there. Later ids are
 			// not tried.
-			if (stringBuilder.Length + text.Length + 1 > 30000)
+			if (stringBuilder.Length + text.Length + 1 > MaxIdListLength)
 			{
 				truncated = true;
 				break;
@@ -568,7 +568,7 @@ public static partial class QuantityExporter
 	{
 		HashSet<ElementId> visited = new HashSet<ElementId> { start.Id };
 		List<Element> frontier = new List<Element> { start };
-		for (int depth = 0; depth < 6 && frontier.Count > 0; depth++)
+		for (int depth = 0; depth < MaxSearchDepth && frontier.Count > 0; depth++)
 		{
 			List<Element> next = new List<Element>();
 			ExportRecord best = null;
