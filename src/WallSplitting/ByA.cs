@@ -216,7 +216,7 @@ namespace WallSplitting
                 {
                     try
                     {
-                        PostJson(endpoint, body, 10000);
+                        PostJson(endpoint, body, RequestTimeoutMs);
                         counts = null;
                         break;
                     }
@@ -313,7 +313,7 @@ namespace WallSplitting
         {
             try
             {
-                return ParseUpdateInfo(DownloadString(url, 10000));
+                return ParseUpdateInfo(DownloadString(url, RequestTimeoutMs));
             }
             catch { return null; }
         }
@@ -378,7 +378,7 @@ namespace WallSplitting
                 DeleteDirectory(folder);
                 Directory.CreateDirectory(folder);
                 string filePath = Path.Combine(folder, StringTable.aHZ());
-                DownloadFile(assetUrl, filePath, 300000);
+                DownloadFile(assetUrl, filePath, DownloadTimeoutMs);
                 FileInfo file = new FileInfo(filePath);
                 if (!file.Exists)
                 {
