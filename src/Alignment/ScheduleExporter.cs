@@ -466,7 +466,7 @@ namespace Alignment
                         int right = Math.Min(end + firstColumn, columnCount - 1);
                         if (left < columnCount)
                         {
-                            string text = key.Substring(key.LastIndexOf('\u001F') + 1);
+                            string text = key.Substring(key.LastIndexOf(SegmentSeparator) + 1);
                             if (right > left)
                             {
                                 try { section.MergeCells(new TableMergedCell(row, left, row, right)); } catch (Exception ex) { AddLimited(problems, StringTable.GetStringAt1587() + row.ToString() + StringTable.GetStringAt1588() + left.ToString() + StringTable.StringAt544() + right.ToString() + StringTable.D() + FirstLine(ex.Message)); }
@@ -524,7 +524,7 @@ namespace Alignment
         {
             int offset = depth - path.Count;
             int index = level - offset;
-            return index < 0 || index >= path.Count ? StringTable.cv() : string.Join('\u001F'.ToString(), path.Take(index + 1));
+            return index < 0 || index >= path.Count ? StringTable.cv() : string.Join(SegmentSeparator.ToString(), path.Take(index + 1));
         }
 
         private static void AddBuiltInField(ViewSchedule view, IList<SchedulableField> fields, BuiltInParameter parameter, string heading)
