@@ -17,7 +17,7 @@ namespace Alignment
         private static readonly object SyncRoot = new object();
 
         /// <summary>
-        /// The trimming loop in Append uses the literal 500, so both values must change together.
+        /// The most entries the log keeps; Append removes the oldest beyond this.
         /// </summary>
         private const int MaxEntries = 500;
 
@@ -87,7 +87,7 @@ namespace Alignment
                     // New entries are added at the end, so document order is oldest first. With
                     // 503 entries, indices 0 to 2 are removed, leaving the newest 500.
                     List<XElement> list = document.Root.Elements(StringTable.CachedString1785()).ToList();
-                    for (int i = 0; i < list.Count - 500; i++)
+                    for (int i = 0; i < list.Count - MaxEntries; i++)
                         list[i].Remove();
                     string tempPath = LogFilePath + StringTable.CachedString1786();
                     // The full document is written to a side file first, so a failed save leaves
