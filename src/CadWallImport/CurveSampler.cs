@@ -113,7 +113,7 @@ namespace CadWallImport
             {
                 return false;
             }
-            return System.Math.Abs(first - second) > 0.05;
+            return System.Math.Abs(first - second) > ValueTolerance;
         }
 
         /// <summary>
@@ -160,7 +160,7 @@ namespace CadWallImport
                 {
                     continue;
                 }
-                if (merged.Count > 0 && System.Math.Abs(merged[merged.Count - 1].Value - segment.Value) <= 0.05)
+                if (merged.Count > 0 && System.Math.Abs(merged[merged.Count - 1].Value - segment.Value) <= ValueTolerance)
                 {
                     CurveSegment last = merged[merged.Count - 1];
                     merged[merged.Count - 1] = new CurveSegment(last.Start, segment.End, last.Value);
