@@ -715,7 +715,7 @@ namespace CadWallImport
                 XYZ delta = target - movingConnector.Origin;
                 // Moves under about 0.2 mm (1/1524 ft) are skipped. The final coincidence check
                 // uses the same tolerance, so a skipped move still passes it.
-                if (delta.GetLength() > 1.0 / 1524.0)
+                if (delta.GetLength() > ConnectTolerance)
                 {
                     try
                     {
@@ -746,7 +746,7 @@ namespace CadWallImport
                 return false;
             }
             // ConnectTo is only attempted once both origins coincide within about 0.2 mm.
-            if (movingConnector.Origin.DistanceTo(anchorConnector.Origin) > 1.0 / 1524.0)
+            if (movingConnector.Origin.DistanceTo(anchorConnector.Origin) > ConnectTolerance)
             {
                 reason = StringTable.CachedString964();
                 return false;
