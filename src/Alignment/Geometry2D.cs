@@ -18,7 +18,7 @@ namespace Alignment
         /// </summary>
         public static double MmToFeet(double millimeters) // 毫米 → 英尺
         {
-            return millimeters / 304.8;
+            return millimeters / MillimetersPerFoot;
         }
 
         public static double Dot(Point2D first, Point2D second)
