@@ -255,7 +255,7 @@ namespace PELBEZA.UI
                     .Cast<Level>()
                     .OrderBy(l => l.ProjectElevation)
                     .Select(l => new LevelItem { Id = l.Id, Name = l.Name, Elevation = l.ProjectElevation,
-                                                 Display = l.Name + "   (" + (l.ProjectElevation * 0.3048).ToString("0.###") + " m)" })
+                                                 Display = l.Name + "   (" + (l.ProjectElevation * Ft2M).ToString("0.###") + " m)" })
                     .ToList();
             }
             LevelCombo.ItemsSource = _levels;
