@@ -47,8 +47,7 @@ namespace WallSplitting
 
 		public static void ApplySettings(Dictionary<string, string> rules)
 		{
-			bool flag = rules == null || rules.Count == 0;
-			if (!flag)
+			if (rules != null && rules.Count != 0)
 			{
 				// Null or empty rules leave the current settings untouched. Otherwise the rules
 				// are copied with case-insensitive keys, which stay in force until ResetSettings
@@ -80,9 +79,8 @@ namespace WallSplitting
 		public List<WorksetRow> GetWorksetRows(Document doc)
 		{
 			List<WorksetRow> list = new List<WorksetRow>();
-			bool flag = !this.IsDocumentWorkshared(doc);
 			List<WorksetRow> result;
-			if (flag)
+			if (!this.IsDocumentWorkshared(doc))
 			{
 				result = list;
 			}
@@ -115,7 +113,7 @@ namespace WallSplitting
 					{
 					}
 				}
-				result = list.OrderBy((WorksetRow r) => r.Name, StringComparer.OrdinalIgnoreCase).ToList<WorksetRow>();
+				result = list.OrderBy((WorksetRow r) => r.Name, StringComparer.OrdinalIgnoreCase).ToList();
 			}
 			return result;
 		}
@@ -132,8 +130,8 @@ namespace WallSplitting
 					try
 					{
 						int integerValue = element.WorksetId.IntegerValue;
-						int num;
-						dictionary[integerValue] = (dictionary.TryGetValue(integerValue, out num) ? (num + 1) : 1);
+						int count;
+						dictionary[integerValue] = (dictionary.TryGetValue(integerValue, out count) ? (count + 1) : 1);
 					}
 					catch
 					{
@@ -152,72 +150,67 @@ namespace WallSplitting
 		/// </summary>
 		public ValueTuple<int, List<string>> RenameWorksets(Document doc, List<ValueTuple<int, string>> changes)
 		{
-			int num = 0;
+			int renamed = 0;
 			List<string> list = new List<string>();
 			using (Transaction transaction = new Transaction(doc, StringTable.GetTableString3841()))
 			{
 				transaction.Start();
 				foreach (ValueTuple<int, string> valueTuple in changes)
 				{
-					int item = valueTuple.Item1;
-					string item2 = valueTuple.Item2;
+					int worksetIdValue = valueTuple.Item1;
+					string newName = valueTuple.Item2;
 					try
 					{
-						WorksetId worksetId = new WorksetId(item);
+						WorksetId worksetId = new WorksetId(worksetIdValue);
 						Workset workset = doc.GetWorksetTable().GetWorkset(worksetId);
-						bool flag = workset == null;
-						if (flag)
+						if (workset == null)
 						{
-							list.Add(StringTable.GetTableString3842() + item.ToString() + StringTable.GetStringAt1674());
+							list.Add(StringTable.GetTableString3842() + worksetIdValue.ToString() + StringTable.GetStringAt1674());
 						}
 						else
 						{
 							// The ordinal comparison means a change of letter case alone still
 							// counts as a rename. An identical name is skipped without being
 							// counted or reported.
-							bool flag2 = string.Equals(workset.Name, item2, StringComparison.Ordinal);
-							if (!flag2)
+							if (!string.Equals(workset.Name, newName, StringComparison.Ordinal))
 							{
-								bool flag3 = !workset.IsEditable;
-								if (flag3)
+								if (!workset.IsEditable)
 								{
 									list.Add(StringTable.StringAt598() + workset.Name + StringTable.GetTableString3843() + (string.IsNullOrWhiteSpace(workset.Owner) ? StringTable.CachedString1962() : workset.Owner) + StringTable.GetString3258());
 								}
 								else
 								{
-									WorksetTable.RenameWorkset(doc, worksetId, item2);
-									num++;
+									WorksetTable.RenameWorkset(doc, worksetId, newName);
+									renamed++;
 								}
 							}
 						}
 					}
 					catch (Exception ex)
 					{
-						list.Add(StringTable.GetStringAt1675() + item2 + StringTable.GetStringAt1574() + ex.Message);
+						list.Add(StringTable.GetStringAt1675() + newName + StringTable.GetStringAt1574() + ex.Message);
 					}
 				}
 				// Commits even after failed entries, so earlier successful renames in the same
 				// batch still apply.
 				transaction.Commit();
 			}
-			return new ValueTuple<int, List<string>>(num, list);
+			return (renamed, list);
 		}
 
 		public WorksetRow CreateWorkset(Document doc, string name, out string error)
 		{
 			error = null;
 			name = (name ?? StringTable.cv()).Trim();
-			bool flag = string.IsNullOrEmpty(name);
 			WorksetRow result;
-			if (flag)
+			if (string.IsNullOrEmpty(name))
 			{
 				error = StringTable.GetTableString3844();
 				result = null;
 			}
 			else
 			{
-				bool flag2 = !this.IsDocumentWorkshared(doc);
-				if (flag2)
+				if (!this.IsDocumentWorkshared(doc))
 				{
 					error = StringTable.CachedString1731();
 					result = null;
@@ -228,8 +221,7 @@ namespace WallSplitting
 					{
 						// Uniqueness is checked before any transaction is opened, so a duplicate
 						// name never starts one.
-						bool flag3 = !WorksetTable.IsWorksetNameUnique(doc, name);
-						if (flag3)
+						if (!WorksetTable.IsWorksetNameUnique(doc, name))
 						{
 							error = StringTable.GetTableString3845() + name + StringTable.GetTableString3846();
 							result = null;
@@ -267,9 +259,8 @@ namespace WallSplitting
 		public List<WorksetElementRow> GetWorksetElementRows(Document doc, Dictionary<int, string> wsNames)
 		{
 			List<WorksetElementRow> list = new List<WorksetElementRow>();
-			bool flag = !this.IsDocumentWorkshared(doc);
 			List<WorksetElementRow> result;
-			if (flag)
+			if (!this.IsDocumentWorkshared(doc))
 			{
 				result = list;
 			}
@@ -279,8 +270,7 @@ namespace WallSplitting
 				{
 					try
 					{
-						bool flag2 = element == null;
-						if (!flag2)
+						if (element != null)
 						{
 							Category category;
 							try
@@ -293,45 +283,39 @@ namespace WallSplitting
 							}
 							// Elements without a category or a category name are left out of the
 							// list.
-							bool flag3 = category == null || string.IsNullOrWhiteSpace(category.Name);
-							if (!flag3)
+							if (category != null && !string.IsNullOrWhiteSpace(category.Name))
 							{
 								// Elements that have no workset parameter cannot be assigned to a
 								// workset, so they are left out.
 								Parameter parameter = element.get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM);
-								bool flag4 = parameter == null;
-								if (!flag4)
+								if (parameter != null)
 								{
 									int integerValue = element.WorksetId.IntegerValue;
-									string text;
-									// An id missing from wsNames leaves text null, and the row
-									// then gets the fallback string.
-									wsNames.TryGetValue(integerValue, out text);
+									string worksetName;
+									// An id missing from wsNames leaves worksetName null, and the
+									// row then gets the fallback string.
+									wsNames.TryGetValue(integerValue, out worksetName);
 									string type = StringTable.cv();
-									string text2 = StringTable.cv();
+									string familyName = StringTable.cv();
 									try
 									{
-										Element element2 = doc.GetElement(element.GetTypeId());
-										ElementType elementType = element2 as ElementType;
-										bool flag5 = elementType != null;
-										if (flag5)
+										ElementType elementType = doc.GetElement(element.GetTypeId()) as ElementType;
+										if (elementType != null)
 										{
 											type = elementType.Name;
-											text2 = (elementType.FamilyName ?? StringTable.cv());
+											familyName = (elementType.FamilyName ?? StringTable.cv());
 										}
 									}
 									catch
 									{
 									}
-									string text3 = StringTable.cv();
+									string levelName = StringTable.cv();
 									try
 									{
-										Element element3 = doc.GetElement(element.LevelId);
-										Level level = element3 as Level;
-										bool flag6 = level != null;
-										if (flag6)
+										Level level = doc.GetElement(element.LevelId) as Level;
+										if (level != null)
 										{
-											text3 = level.Name;
+											levelName = level.Name;
 										}
 									}
 									catch
@@ -341,11 +325,11 @@ namespace WallSplitting
 									{
 										ElemId = element.Id,
 										CategoryName = category.Name,
-										FamilyName = text2,
+										FamilyName = familyName,
 										TypeName = (string.IsNullOrEmpty(type) ? WorksetService.GetElementName(element) : type),
-										LevelName = text3,
+										LevelName = levelName,
 										CurrentWorksetIdValue = integerValue,
-										CurrentWorkset = (text ?? StringTable.cv()),
+										CurrentWorkset = (worksetName ?? StringTable.cv()),
 										IsEditable = !parameter.IsReadOnly
 									});
 								}
@@ -359,7 +343,7 @@ namespace WallSplitting
 				result = list.OrderBy((WorksetElementRow r) => r.CategoryName, StringComparer.OrdinalIgnoreCase)
 					.ThenBy((WorksetElementRow r) => r.FamilyName, StringComparer.OrdinalIgnoreCase)
 					.ThenBy((WorksetElementRow r) => r.TypeName, StringComparer.OrdinalIgnoreCase)
-					.ToList<WorksetElementRow>();
+					.ToList();
 			}
 			return result;
 		}
@@ -384,9 +368,9 @@ namespace WallSplitting
 		/// </summary>
 		public ValueTuple<int, List<string>> MoveElementsToWorkset(Document doc, List<ElementId> ids, int wsId)
 		{
-			int num = 0;
+			int moved = 0;
 			List<string> list = new List<string>();
-			int num2 = 0;
+			int unmovable = 0;
 			Dictionary<string, int> dictionary = new Dictionary<string, int>();
 			using (Transaction transaction = new Transaction(doc, StringTable.GetTableString3848()))
 			{
@@ -396,26 +380,23 @@ namespace WallSplitting
 					try
 					{
 						Element element = doc.GetElement(elementId);
-						bool flag = element == null;
-						if (!flag)
+						if (element != null)
 						{
 							// Elements already on the target workset are skipped and appear
 							// neither in the moved count nor in the report.
-							bool flag2 = element.WorksetId.IntegerValue == wsId;
-							if (!flag2)
+							if (element.WorksetId.IntegerValue != wsId)
 							{
 								Parameter parameter = element.get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM);
 								// A missing or read-only workset parameter is only counted here
 								// and reported once as a total, not per element.
-								bool flag3 = parameter == null || parameter.IsReadOnly;
-								if (flag3)
+								if (parameter == null || parameter.IsReadOnly)
 								{
-									num2++;
+									unmovable++;
 								}
 								else
 								{
 									parameter.Set(wsId);
-									num++;
+									moved++;
 								}
 							}
 						}
@@ -423,27 +404,26 @@ namespace WallSplitting
 					catch (Exception ex)
 					{
 						string message = ex.Message;
-						int num3;
+						int seen;
 						// Failures are grouped by exception message, so one error repeated over
 						// many elements becomes a single counted line.
-						dictionary[message] = (dictionary.TryGetValue(message, out num3) ? (num3 + 1) : 1);
+						dictionary[message] = (dictionary.TryGetValue(message, out seen) ? (seen + 1) : 1);
 					}
 				}
 				// Commits even when some elements failed, so every successful move in this batch
 				// is kept.
 				transaction.Commit();
 			}
-			bool flag4 = num2 > 0;
-			if (flag4)
+			if (unmovable > 0)
 			{
-				list.Add(num2.ToString() + StringTable.GetTableString3849());
+				list.Add(unmovable.ToString() + StringTable.GetTableString3849());
 			}
 			// Only the ten most frequent failure messages are reported, largest count first.
 			foreach (KeyValuePair<string, int> keyValuePair in dictionary.OrderByDescending((KeyValuePair<string, int> kv) => kv.Value).Take(10))
 			{
 				list.Add(keyValuePair.Value.ToString() + StringTable.GetTableString3850() + keyValuePair.Key);
 			}
-			return new ValueTuple<int, List<string>>(num, list);
+			return (moved, list);
 		}
 
 		public WorksetService()
