@@ -97,18 +97,17 @@ public sealed class AuditSectionWriter
             return auditFinding;
         }
 
-        AuditFinding auditFinding1 = new AuditFinding();
-        auditFinding1.Key = key;
-        auditFinding1.Title = title;
-        auditFinding1.Subject = subject;
-        auditFinding1.Severity = severity;
-        auditFinding1.RowCap = this.rowCap;
-        AuditFinding auditFinding2 = auditFinding1;
+        AuditFinding created = new AuditFinding();
+        created.Key = key;
+        created.Title = title;
+        created.Subject = subject;
+        created.Severity = severity;
+        created.RowCap = this.rowCap;
         // The lookup and the section's list are filled together, so the section keeps findings in
         // first-seen order with one entry per key.
-        this.findingsByKey[key] = auditFinding2;
-        this.section.Findings.Add(auditFinding2);
-        return auditFinding2;
+        this.findingsByKey[key] = created;
+        this.section.Findings.Add(created);
+        return created;
     }
 
     public bool AddRow(AuditFinding finding, AuditRow row)
@@ -120,8 +119,7 @@ public sealed class AuditSectionWriter
 
         if (row.ElemIdValue == 0L && Array.IndexOf<SubjectKind>(AuditSectionWriter.subjectsWithoutElement, row.Subject) < 0)
         {
-            int num = this.GetUnmatchedSubjectCount();
-            this.SetUnmatchedSubjectCount(num + 1);
+            this.SetUnmatchedSubjectCount(this.GetUnmatchedSubjectCount() + 1);
             return false;
         }
 
@@ -136,23 +134,21 @@ public sealed class AuditSectionWriter
         // SeenTotal counts every row offered, including ones the finding then refuses.
         ++finding.SeenTotal;
         int count = finding.Rows.Count;
-        bool flag = finding.Add(row);
-        if (!flag)
+        bool added = finding.Add(row);
+        if (!added)
         {
             // A refusal that left the row count unchanged on a finding already marked truncated
             // counts as truncation. Any other refusal counts as a rejection.
             if (finding.Rows.Count == count && finding.RowsTruncated)
             {
-                int num = this.GetTruncatedRowCount();
-                this.SetTruncatedRowCount(num + 1);
-                return flag;
+                this.SetTruncatedRowCount(this.GetTruncatedRowCount() + 1);
+                return added;
             }
 
-            int num1 = this.GetRejectedRowCount();
-            this.SetRejectedRowCount(num1 + 1);
+            this.SetRejectedRowCount(this.GetRejectedRowCount() + 1);
         }
 
-        return flag;
+        return added;
     }
 
     public void AddNote(string note)
@@ -167,10 +163,7 @@ public sealed class AuditSectionWriter
 
     public void SetCountOverride(double count)
     {
-        AuditSection auditSection = this.section;
-        double num1 = count;
-        double num2 = num1;
-        auditSection.CountOverride = new double?(num2);
+        this.section.CountOverride = count;
     }
 
     public void SetResultMessage(string message)
