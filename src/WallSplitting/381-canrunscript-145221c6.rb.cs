@@ -24,14 +24,14 @@ internal static class GeometryMath
       // Near-zero vectors have no direction and yield 0 degrees.
       if (length1 < 1.0000000000000001E-12 || length2 < 1.0000000000000001E-12)
         return 0.0;
-      double num1 = first.DotProduct(second) / (length1 * length2);
+      double cosine = first.DotProduct(second) / (length1 * length2);
       // Rounding can push the ratio just past ±1, where Math.Acos returns NaN.
-      if (num1 > 1.0)
-        num1 = 1.0;
-      if (num1 < -1.0)
-        num1 = -1.0;
-      double num2 = Math.Acos(num1);
-      return num2 * 180.0 / Math.PI;
+      if (cosine > GeometryMath.UnitCosine)
+        cosine = GeometryMath.UnitCosine;
+      if (cosine < -GeometryMath.UnitCosine)
+        cosine = -GeometryMath.UnitCosine;
+      double radians = Math.Acos(cosine);
+      return radians * 180.0 / Math.PI;
     }
 
     public static double GetMaxAxisAngle(Transform first, Transform second)
@@ -46,19 +46,19 @@ internal static class GeometryMath
       if (transform == null || transform.Origin == null)
         return false;
       // Near identity means the origin is within 1 mm and every axis is within 0.001 degrees.
-      return transform.Origin.GetLength() * 304.8 <= 1.0 && GeometryMath.GetMaxAxisAngle(transform, Transform.Identity) <= GeometryMath.IdentityTolerance;
+      return transform.Origin.GetLength() * GeometryMath.FeetToMillimetres <= 1.0 && GeometryMath.GetMaxAxisAngle(transform, Transform.Identity) <= GeometryMath.IdentityTolerance;
     }
 
     public static double GetAngleDifference(double first, double second)
     {
       // Result lies in (-180, 180]. For example, 350 and 10 give -20, and 10 and 360 give 10,
       // since C# % keeps the dividend's sign.
-      double num = (first - second) % 360.0;
-      if (num > 180.0)
-        num -= 360.0;
-      if (num <= -180.0)
-        num += 360.0;
-      return num;
+      double delta = (first - second) % 360.0;
+      if (delta > 180.0)
+        delta -= 360.0;
+      if (delta <= -180.0)
+        delta += 360.0;
+      return delta;
     }
 
     public static string ToHumanText(double value)
