@@ -86,8 +86,8 @@ namespace AuditChecks2
                 result.MarkNotConfigured(StringTable.LoadString4859());
                 return;
             }
-            List<SchemaCheck> list = BuildChecks(namingRules);
-            if (list.Count == 0)
+            List<SchemaCheck> checks = BuildChecks(namingRules);
+            if (checks.Count == 0)
             {
                 result.MarkNotConfigured(StringTable.LoadString4860());
                 return;
@@ -95,118 +95,116 @@ namespace AuditChecks2
             // If the meaning map cannot be built, an empty case-insensitive map is used.
             // LookupDomain then returns null for every category, and families and types are
             // checked against the target's base schema.
-            Dictionary<string, string> dictionary = null;
+            Dictionary<string, string> meaningMap = null;
             try
             {
-                dictionary = NamingHelpers.BuildMeaningMap(cachedNamingSet);
+                meaningMap = NamingHelpers.BuildMeaningMap(cachedNamingSet);
             }
             catch
             {
             }
-            if (dictionary == null)
+            if (meaningMap == null)
             {
-                dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                meaningMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             }
             // A null set means no category filter. Only the family and type collectors use it.
             // Views, templates, sheets, levels, materials and worksets are collected whatever the
             // scope.
-            HashSet<long> hashSet = BuildScopeIds(ctx.Scope);
-            List<string> list2 = new List<string>();
-            // num counts names actually parsed against a schema. num2 counts only rows that AddRow
-            // accepted, so a row the writer refuses is not counted as flagged.
-            int num = 0;
-            int num2 = 0;
-            for (int i = 0; i < list.Count; i++)
+            HashSet<long> scopeIds = BuildScopeIds(ctx.Scope);
+            List<string> examined = new List<string>();
+            // flagged counts only rows that AddRow accepted, not rows the writer refuses.
+            int namesChecked = 0;
+            int flagged = 0;
+            for (int i = 0; i < checks.Count; i++)
             {
-                SchemaCheck target = list[i];
+                SchemaCheck target = checks[i];
                 // Cancellation and budget are checked before each target and before each name. The
                 // summary written on these paths is marked as partial.
                 if (ctx.Cancelled)
                 {
                     result.MarkCancelled();
-                    SetSummary(list2, num, num2, asserted: true);
+                    SetSummary(examined, namesChecked, flagged, asserted: true);
                     return;
                 }
                 if (ctx.OverBudget)
                 {
                     result.MarkSkipped(StringTable.LoadString4862() + target.Label.ToLowerInvariant() + StringTable.LoadString4863());
-                    SetSummary(list2, num, num2, asserted: true);
+                    SetSummary(examined, namesChecked, flagged, asserted: true);
                     return;
                 }
                 // A target with no published schema gets a note and is skipped. The remaining
                 // targets still run.
-                NamingSchema item = NamingSchemaStore.GetSchema(target.Target);
-                if (item == null)
+                NamingSchema baseSchema = NamingSchemaStore.GetSchema(target.Target);
+                if (baseSchema == null)
                 {
                     result.AddNote(StringTable.LoadString4864() + target.Target.ToString() + StringTable.LoadString4865() + target.Label.ToLowerInvariant() + StringTable.LoadString4866());
                     continue;
                 }
                 List<ElementEntry> prepared;
-                string empty;
+                string collectNote;
                 try
                 {
                     // A collector failure only skips its own target. Its message is shortened so
                     // that a long exception text cannot fill the note.
-                    prepared = target.Collect(doc, hashSet, out empty);
+                    prepared = target.Collect(doc, scopeIds, out collectNote);
                 }
                 catch (Exception ex)
                 {
                     result.AddNote(target.Label + StringTable.LoadString4867() + Shorten(ex.Message));
                     continue;
                 }
-                if (!string.IsNullOrEmpty(empty))
+                if (!string.IsNullOrEmpty(collectNote))
                 {
-                    result.AddNote(empty);
+                    result.AddNote(collectNote);
                 }
                 if (prepared.Count == 0)
                 {
                     continue;
                 }
                 int count = prepared.Count;
-                // num3 counts every entry visited, including blank names. num4 counts entries
-                // passed over because their schema has no separator.
-                int num3 = 0;
-                int num4 = 0;
-                foreach (ElementEntry item2 in prepared)
+                // visited includes blank names.
+                int visited = 0;
+                int noSeparator = 0;
+                foreach (ElementEntry entry in prepared)
                 {
                     if (ctx.Cancelled)
                     {
                         result.MarkCancelled();
-                        SetSummary(list2, num, num2, asserted: true);
+                        SetSummary(examined, namesChecked, flagged, asserted: true);
                         return;
                     }
                     if (ctx.OverBudget)
                     {
-                        result.MarkSkipped(StringTable.GetTableString3999() + num.ToString(StringTable.CachedString955()) + StringTable.LoadString4868() + target.Label.ToLowerInvariant() + StringTable.LoadString4869());
-                        SetSummary(list2, num, num2, asserted: true);
+                        result.MarkSkipped(StringTable.GetTableString3999() + namesChecked.ToString(StringTable.CachedString955()) + StringTable.LoadString4868() + target.Label.ToLowerInvariant() + StringTable.LoadString4869());
+                        SetSummary(examined, namesChecked, flagged, asserted: true);
                         return;
                     }
-                    num3++;
+                    visited++;
                     // Progress is reported every 500 entries, and once more after the target
                     // finishes, to limit callback overhead on large models.
-                    if (num3 % 500 == 0)
+                    if (visited % 500 == 0)
                     {
-                        ctx.Progress(Title, i, list.Count, num3, count);
+                        ctx.Progress(Title, i, checks.Count, visited, count);
                     }
-                    // Blank names are skipped before num is incremented, so they count as visited
-                    // but not as checked.
-                    if (string.IsNullOrWhiteSpace(item2.Name))
+                    // Blank names are skipped before namesChecked is incremented, so they count as
+                    // visited but not as checked.
+                    if (string.IsNullOrWhiteSpace(entry.Name))
                     {
                         continue;
                     }
-                    NamingSchema namingSchema = item;
+                    NamingSchema namingSchema = baseSchema;
                     // For families and types, a schema published for the category's domain
                     // replaces the base schema. When no domain or domain schema is found, the base
                     // schema stays in use.
                     if (target.UsesCategoryDomain)
                     {
-                        string text = LookupDomain(item2.CategoryName, dictionary);
-                        if (!string.IsNullOrEmpty(text))
+                        string domain = LookupDomain(entry.CategoryName, meaningMap);
+                        if (!string.IsNullOrEmpty(domain))
                         {
-                            NamingSchema namingSchema2 = NamingSchemaStore.GetSchemaFor(target.Target, text);
-                            if (namingSchema2 != null)
+                            NamingSchema domainSchema = NamingSchemaStore.GetSchemaFor(target.Target, domain);
+                            if (domainSchema != null)
                             {
-                                namingSchema = namingSchema2;
+                                namingSchema = domainSchema;
                             }
                         }
                     }
@@ -214,26 +212,26 @@ namespace AuditChecks2
                     // and reported as one note per target, not as individual findings.
                     if (string.IsNullOrEmpty(namingSchema.Separator))
                     {
-                        num4++;
+                        noSeparator++;
                         continue;
                     }
-                    num++;
-                    if (!namingSchema.TryParse(item2.Name, out var segmentValues))
+                    namesChecked++;
+                    if (!namingSchema.TryParse(entry.Name, out var segmentValues))
                     {
                         // Counts parts with the same separator to explain the mismatch. For
                         // example, "A_B" with separator "_" gives 2 parts, against the schema's
                         // SegmentCount.
-                        int num5 = CountParts(item2.Name, namingSchema.Separator);
+                        int partCount = CountParts(entry.Name, namingSchema.Separator);
                         // The finding key depends only on the target, so all malformed names of
                         // one target are grouped under a single finding.
                         AuditFinding finding = result.GetOrAddFinding(StringTable.GetTableString4011() + target.Target.ToString(), target.Label + StringTable.LoadString4870(), target.Subject, severity);
-                        AuditRow row = CreateRow(doc, item2, target, namingSchema, severity, FindingState.Malformed);
-                        row.FoundValue = item2.Name;
+                        AuditRow row = CreateRow(doc, entry, target, namingSchema, severity, FindingState.Malformed);
+                        row.FoundValue = entry.Name;
                         row.ExpectedValue = namingSchema.Pattern;
-                        row.Reason = StringTable.StringAt598() + item2.Name + StringTable.GetString2633() + num5 + StringTable.LoadString4871() + ((num5 == 1) ? StringTable.cv() : StringTable.GetString2895()) + StringTable.LoadString4872() + namingSchema.Separator + StringTable.LoadString4873() + DescribeSchema(namingSchema) + StringTable.LoadString4874() + namingSchema.SegmentCount + StringTable.StringAt434();
+                        row.Reason = StringTable.StringAt598() + entry.Name + StringTable.GetString2633() + partCount + StringTable.LoadString4871() + ((partCount == 1) ? StringTable.cv() : StringTable.GetString2895()) + StringTable.LoadString4872() + namingSchema.Separator + StringTable.LoadString4873() + DescribeSchema(namingSchema) + StringTable.LoadString4874() + namingSchema.SegmentCount + StringTable.StringAt434();
                         if (result.AddRow(finding, row))
                         {
-                            num2++;
+                            flagged++;
                         }
                         continue;
                     }
@@ -251,48 +249,48 @@ namespace AuditChecks2
                         // The segment number is 1-based. The schema's own Index is used when it is
                         // positive, otherwise the position plus one. For example, the third
                         // segment with Index 0 is numbered 3.
-                        int num6 = ((namingSegment.Index > 0) ? namingSegment.Index : (j + 1));
-                        string text2 = (string.IsNullOrWhiteSpace(namingSegment.Name) ? (StringTable.LoadString4875() + num6) : namingSegment.Name);
+                        int segmentNumber = ((namingSegment.Index > 0) ? namingSegment.Index : (j + 1));
+                        string segmentName = (string.IsNullOrWhiteSpace(namingSegment.Name) ? (StringTable.LoadString4875() + segmentNumber) : namingSegment.Name);
                         // The key includes the segment number, so each segment of each target gets
                         // its own finding. One name can therefore add a row to several findings.
-                        AuditFinding finding2 = result.GetOrAddFinding(StringTable.GetTableString4008() + target.Target.ToString() + StringTable.CachedString990() + num6, target.Label + StringTable.GetStringAt1606() + text2 + StringTable.LoadString4876(), target.Subject, severity);
-                        AuditRow row2 = CreateRow(doc, item2, target, namingSchema, severity, FindingState.NotInVocabulary);
-                        row2.Subject2 = text2;
+                        AuditFinding finding2 = result.GetOrAddFinding(StringTable.GetTableString4008() + target.Target.ToString() + StringTable.CachedString990() + segmentNumber, target.Label + StringTable.GetStringAt1606() + segmentName + StringTable.LoadString4876(), target.Subject, severity);
+                        AuditRow row2 = CreateRow(doc, entry, target, namingSchema, severity, FindingState.NotInVocabulary);
+                        row2.Subject2 = segmentName;
                         row2.FoundValue = segmentValues[j];
                         row2.ExpectedValue = DescribeVocabulary(namingSegment);
-                        row2.Evidence = item2.Name;
+                        row2.Evidence = entry.Name;
                         // A blank segment value gets a different explanation, one that does not
                         // quote the empty value.
-                        row2.Reason = (string.IsNullOrWhiteSpace(segmentValues[j]) ? (StringTable.LoadString4877() + num6 + StringTable.LoadString4878() + item2.Name + StringTable.LoadString4883() + DescribeSchema(namingSchema) + StringTable.LoadString4884() + namingSegment.Values.Count + StringTable.LoadString4885() + text2 + StringTable.StringAt434()) : (StringTable.LoadString4877() + num6 + StringTable.LoadString4878() + item2.Name + StringTable.LoadString4879() + segmentValues[j] + StringTable.LoadString4880() + namingSegment.Values.Count + StringTable.LoadString4881() + DescribeSchema(namingSchema) + StringTable.LoadString4882() + text2 + StringTable.StringAt434()));
+                        row2.Reason = (string.IsNullOrWhiteSpace(segmentValues[j]) ? (StringTable.LoadString4877() + segmentNumber + StringTable.LoadString4878() + entry.Name + StringTable.LoadString4883() + DescribeSchema(namingSchema) + StringTable.LoadString4884() + namingSegment.Values.Count + StringTable.LoadString4885() + segmentName + StringTable.StringAt434()) : (StringTable.LoadString4877() + segmentNumber + StringTable.LoadString4878() + entry.Name + StringTable.LoadString4879() + segmentValues[j] + StringTable.LoadString4880() + namingSegment.Values.Count + StringTable.LoadString4881() + DescribeSchema(namingSchema) + StringTable.LoadString4882() + segmentName + StringTable.StringAt434()));
                         if (result.AddRow(finding2, row2))
                         {
-                            num2++;
+                            flagged++;
                         }
                     }
                 }
-                if (num4 > 0)
+                if (noSeparator > 0)
                 {
-                    result.AddNote(num4.ToString(StringTable.CachedString955()) + StringTable.StringAt698() + target.Label.ToLowerInvariant() + StringTable.LoadString4886());
+                    result.AddNote(noSeparator.ToString(StringTable.CachedString955()) + StringTable.StringAt698() + target.Label.ToLowerInvariant() + StringTable.LoadString4886());
                 }
-                ctx.Progress(Title, i, list.Count, num3, count);
+                ctx.Progress(Title, i, checks.Count, visited, count);
                 // The examined-count label is added only for targets that got through the loop.
                 // Targets skipped for a missing schema, a collector failure or no entries are left
                 // out.
-                list2.Add(target.Label.ToLowerInvariant() + StringTable.StringAt696() + num3.ToString(StringTable.CachedString955()) + StringTable.StringAt697());
+                examined.Add(target.Label.ToLowerInvariant() + StringTable.StringAt696() + visited.ToString(StringTable.CachedString955()) + StringTable.StringAt697());
             }
-            SetSummary(list2, num, num2, asserted: false);
+            SetSummary(examined, namesChecked, flagged, asserted: false);
         }
 
-        private void SetSummary(List<string> examined, int targets, int flagged, bool asserted)
+        private void SetSummary(List<string> examined, int namesChecked, int flagged, bool asserted)
         {
             // Nothing examined and nothing checked produces a fixed message instead of a summary
             // with empty lists.
-            if (examined.Count == 0 && targets == 0)
+            if (examined.Count == 0 && namesChecked == 0)
             {
                 lastSummary = StringTable.LoadString4887();
                 return;
             }
-            lastSummary = StringTable.GetTableString3982() + targets.ToString(StringTable.CachedString955()) + StringTable.LoadString4888() + JoinNames(examined) + StringTable.LoadString4889() + flagged.ToString(StringTable.CachedString955()) + StringTable.LoadString4890() + (asserted ? StringTable.LoadString4891() : StringTable.StringAt434());
+            lastSummary = StringTable.GetTableString3982() + namesChecked.ToString(StringTable.CachedString955()) + StringTable.LoadString4888() + JoinNames(examined) + StringTable.LoadString4889() + flagged.ToString(StringTable.CachedString955()) + StringTable.LoadString4890() + (asserted ? StringTable.LoadString4891() : StringTable.StringAt434());
         }
 
         /// <summary>
