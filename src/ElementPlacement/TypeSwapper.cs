@@ -19,14 +19,14 @@ namespace ElementPlacement
             {
                 // Holds the id values of target elements to include. If filterIds is null, or none
                 // of its ids convert, the set stays empty and every pair is considered.
-                var hashSet = new HashSet<long>();
+                var allowedIds = new HashSet<long>();
                 if (filterIds != null)
                 {
                     foreach (var current in filterIds)
                     {
                         try
                         {
-                            hashSet.Add(ElementSelection.ToIdValue(current));
+                            allowedIds.Add(ElementSelection.ToIdValue(current));
                         }
                         catch
                         {
@@ -34,8 +34,8 @@ namespace ElementPlacement
                     }
                 }
 
-                var dictionary1 = BuildTypeLookup(targetDocument);
-                var dictionary2 =
+                var typeLookup = BuildTypeLookup(targetDocument);
+                var candidatesByType =
                     new Dictionary<ElementId, List<SwapCandidate>>();
                 // Key is the source element id and Value is the target element id.
                 foreach (var keyValuePair in pairs.ElementPairs)
@@ -43,76 +43,76 @@ namespace ElementPlacement
                     // Every pair is counted as processed, including pairs later skipped for a
                     // missing element, the filter or equal types.
                     report.SetProcessedCount(report.ProcessedCount() + 1);
-                    Element element1;
+                    Element source;
                     try
                     {
-                        element1 = sourceDocument.GetElement(keyValuePair.Key);
+                        source = sourceDocument.GetElement(keyValuePair.Key);
                     }
                     catch
                     {
                         continue;
                     }
 
-                    Element element2;
+                    Element target;
                     try
                     {
-                        element2 = targetDocument.GetElement(keyValuePair.Value);
+                        target = targetDocument.GetElement(keyValuePair.Value);
                     }
                     catch
                     {
                         continue;
                     }
 
-                    if (element1 != null && element2 != null)
+                    if (source != null && target != null)
                     {
-                        if (hashSet.Count > 0)
+                        if (allowedIds.Count > 0)
                         {
-                            long num;
+                            long targetId;
                             try
                             {
-                                num = ElementSelection.ToIdValue(element2.Id);
+                                targetId = ElementSelection.ToIdValue(target.Id);
                             }
                             catch
                             {
                                 continue;
                             }
 
-                            if (!hashSet.Contains(num))
+                            if (!allowedIds.Contains(targetId))
                                 continue;
                         }
 
-                        var str1 = GetTypeKey(element1);
-                        var str2 = GetTypeKey(element2);
+                        var sourceTypeKey = GetTypeKey(source);
+                        var targetTypeKey = GetTypeKey(target);
                         // The comparison here is ordinal and case-sensitive, while the type lookup
                         // ignores case. Names that differ only in letter case therefore count as a
                         // mismatch, and the lookup can still find a match for them.
-                        if (!string.IsNullOrEmpty(str1) && !string.IsNullOrEmpty(str2) &&
-                            !string.Equals(str1, str2, StringComparison.Ordinal))
+                        if (!string.IsNullOrEmpty(sourceTypeKey) && !string.IsNullOrEmpty(targetTypeKey) &&
+                            !string.Equals(sourceTypeKey, targetTypeKey, StringComparison.Ordinal))
                         {
                             report.SetMismatchCount(report.MismatchCount() + 1);
-                            ElementId Id;
+                            ElementId typeId;
                             // The source's family and type name has no type in the target
                             // document.
-                            if (!dictionary1.TryGetValue(str1, out Id))
+                            if (!typeLookup.TryGetValue(sourceTypeKey, out typeId))
                             {
                                 report.SetMissingTypeCount(report.MissingTypeCount() + 1);
-                                AddMessage(report, StringTable.CachedString989() + str1 + StringTable.GetString2407());
+                                AddMessage(report, StringTable.CachedString989() + sourceTypeKey + StringTable.GetString2407());
                             }
                             else
                             {
-                                bool flag;
+                                bool valid;
                                 try
                                 {
                                     // If the validity check throws, the type is treated as not
                                     // valid for this element.
-                                    flag = element2.IsValidType(Id);
+                                    valid = target.IsValidType(typeId);
                                 }
                                 catch
                                 {
-                                    flag = false;
+                                    valid = false;
                                 }
 
-                                if (!flag)
+                                if (!valid)
                                 {
                                     report.SetInvalidTypeCount(report.InvalidTypeCount() + 1);
                                 }
@@ -122,11 +122,11 @@ namespace ElementPlacement
                                     // then gets one activation check and one transaction, and a
                                     // rollback affects only its own group.
                                     List<SwapCandidate> candidates;
-                                    if (!dictionary2.TryGetValue(Id, out candidates))
-                                        dictionary2[Id] = candidates = new List<SwapCandidate>();
+                                    if (!candidatesByType.TryGetValue(typeId, out candidates))
+                                        candidatesByType[typeId] = candidates = new List<SwapCandidate>();
                                     candidates.Add(new SwapCandidate
                                     {
-                                        TargetId = element2.Id, CurrentTypeName = str2, SourceTypeName = str1
+                                        TargetId = target.Id, CurrentTypeName = targetTypeKey, SourceTypeName = sourceTypeKey
                                     });
                                 }
                             }
@@ -134,9 +134,9 @@ namespace ElementPlacement
                     }
                 }
 
-                if (dictionary2.Count == 0)
+                if (candidatesByType.Count == 0)
                     return report;
-                foreach (var current in dictionary2)
+                foreach (var current in candidatesByType)
                 {
                     var candidates = current.Value;
                     if (candidates.Count != 0)
@@ -178,7 +178,7 @@ namespace ElementPlacement
                             // the rollback.
                             handlingOptions.SetClearAfterRollback(true);
                             transaction.SetFailureHandlingOptions(handlingOptions);
-                            var num = 0;
+                            var changed = 0;
                             try
                             {
                                 // A failing element is skipped, and the rest of the group is still
@@ -191,7 +191,7 @@ namespace ElementPlacement
                                         if (element != null)
                                         {
                                             element.ChangeTypeId(current.Key);
-                                            ++num;
+                                            ++changed;
                                         }
                                     }
                                     catch
@@ -204,15 +204,15 @@ namespace ElementPlacement
                                 // HasErrors decides the outcome.
                                 targetDocument.Regenerate();
                                 // Swaps count only if the commit succeeded and no error-severity
-                                // failure was seen. num counts only the elements whose
+                                // failure was seen. changed counts only the elements whose
                                 // ChangeTypeId did not throw.
                                 if (transaction.Commit() == TransactionStatus.Committed &&
                                     !queuedFailuresHandler.HasErrors())
                                 {
-                                    report.SetSwappedCount(report.SwappedCount() + num);
+                                    report.SetSwappedCount(report.SwappedCount() + changed);
                                     var key = sourceTypeName + StringTable.GetString2410() + currentTypeName + StringTable.StringAt697();
-                                    int num1;
-                                    report.SwapCounts()[key] = report.SwapCounts().TryGetValue(key, out num1) ? num1 + num : num;
+                                    int swappedBefore;
+                                    report.SwapCounts()[key] = report.SwapCounts().TryGetValue(key, out swappedBefore) ? swappedBefore + changed : changed;
                                 }
                                 else if (queuedFailuresHandler.HasErrors())
                                 {
