@@ -220,16 +220,16 @@ public static partial class CloudModelHelper
 			{
 				return -1;
 			}
-			int num = 0;
+			int linkCount = 0;
 			foreach (ElementId allExternalFileReferenceId in transmissionData.GetAllExternalFileReferenceIds())
 			{
 				ExternalFileReference lastSavedReferenceData = transmissionData.GetLastSavedReferenceData(allExternalFileReferenceId);
 				if (lastSavedReferenceData != null && lastSavedReferenceData.ExternalFileReferenceType == ExternalFileReferenceType.RevitLink)
 				{
-					num++;
+					linkCount++;
 				}
 			}
-			return num;
+			return linkCount;
 		}
 		catch
 		{
@@ -264,14 +264,14 @@ public static partial class CloudModelHelper
 				FileInfo fileInfo = new FileInfo(item);
 				// 1048576 is 1024 × 1024, so 5,242,880 bytes gives 5 before formatting. The
 				// invariant culture keeps the output the same in every locale.
-				cloudUploadRow.SizeText = ((!fileInfo.Exists) ? StringTable.CachedString877() : ((double)fileInfo.Length / 1048576.0).ToString(StringTable.StringAt643(), CultureInfo.InvariantCulture) + StringTable.CachedString878());
+				cloudUploadRow.SizeText = ((!fileInfo.Exists) ? StringTable.CachedString877() : (fileInfo.Length / 1048576.0).ToString(StringTable.StringAt643(), CultureInfo.InvariantCulture) + StringTable.CachedString878());
 			}
 			catch
 			{
 				cloudUploadRow.SizeText = StringTable.StringAt672();
 			}
-			int num = CountExternalReferences(item);
-			cloudUploadRow.LinkText = ((num < 0) ? StringTable.StringAt672() : num.ToString(CultureInfo.InvariantCulture));
+			int linkCount = CountExternalReferences(item);
+			cloudUploadRow.LinkText = ((linkCount < 0) ? StringTable.StringAt672() : linkCount.ToString(CultureInfo.InvariantCulture));
 			cloudUploadRow.KindText = ReadFileInfoSummary(item).GetStatusText();
 			list.Add(cloudUploadRow);
 		}
@@ -503,30 +503,28 @@ public static partial class CloudModelHelper
 		List<CloudDestination> list = new List<CloudDestination>();
 		try
 		{
-			string text = UserSettings.GetValue(StringTable.CachedString904(), StringTable.cv());
-			if (string.IsNullOrWhiteSpace(text))
+			string stored = UserSettings.GetValue(StringTable.CachedString904(), StringTable.cv());
+			if (string.IsNullOrWhiteSpace(stored))
 			{
 				return list;
 			}
-			char[] separator = new char[1] { ';' };
-			string[] array = text.Split(separator, StringSplitOptions.None);
-			foreach (string text2 in array)
+			string[] entries = stored.Split(new char[1] { EntrySeparator }, StringSplitOptions.None);
+			foreach (string entry in entries)
 			{
-				if (string.IsNullOrWhiteSpace(text2))
+				if (string.IsNullOrWhiteSpace(entry))
 				{
 					continue;
 				}
-				char[] separator2 = new char[1] { '|' };
-				string[] array2 = text2.Split(separator2, StringSplitOptions.None);
-				if (array2.Length >= 5)
+				string[] fields = entry.Split(new char[1] { FieldSeparator }, StringSplitOptions.None);
+				if (fields.Length >= 5)
 				{
 					CloudDestination cloudDestination = new CloudDestination
 					{
-						Name = array2[0],
-						AccountId = ParseGuidOrEmpty(array2[1]),
-						ProjectId = ParseGuidOrEmpty(array2[2]),
-						FolderId = array2[3],
-						Region = (string.IsNullOrWhiteSpace(array2[4]) ? StringTable.StringAt456() : array2[4])
+						Name = fields[0],
+						AccountId = ParseGuidOrEmpty(fields[1]),
+						ProjectId = ParseGuidOrEmpty(fields[2]),
+						FolderId = fields[3],
+						Region = (string.IsNullOrWhiteSpace(fields[4]) ? StringTable.StringAt456() : fields[4])
 					};
 					if (cloudDestination.IsComplete)
 					{
@@ -556,13 +554,13 @@ public static partial class CloudModelHelper
 				{
 					if (stringBuilder.Length > 0)
 					{
-						stringBuilder.Append(';');
+						stringBuilder.Append(EntrySeparator);
 					}
-					stringBuilder.Append(Sanitize(item.Name)).Append('|').Append(item.AccountId).Append('|')
+					stringBuilder.Append(Sanitize(item.Name)).Append(FieldSeparator).Append(item.AccountId).Append(FieldSeparator)
 						.Append(item.ProjectId)
-						.Append('|')
+						.Append(FieldSeparator)
 						.Append(Sanitize(item.FolderId))
-						.Append('|')
+						.Append(FieldSeparator)
 						.Append(Sanitize(item.Region));
 				}
 			}
@@ -579,6 +577,6 @@ public static partial class CloudModelHelper
 	/// </summary>
 	private static string Sanitize(string value)
 	{
-		return (value ?? StringTable.cv()).Replace('|', ' ').Replace(';', ' ').Trim();
+		return (value ?? StringTable.cv()).Replace(FieldSeparator, ' ').Replace(EntrySeparator, ' ').Trim();
 	}
 }
