@@ -165,7 +165,7 @@ namespace CadWallImport
                 this.ReadSheet(mainSheet, list, false);
                 // The extra sheet only adds rows that carry id mappings. It is skipped when it
                 // resolves to the main sheet, which would otherwise be read twice.
-                if (workbook.TryGetWorksheet(StringTable.CachedString1000(), out var extraSheet) && (object)extraSheet != (object)mainSheet)
+                if (workbook.TryGetWorksheet(StringTable.CachedString1000(), out var extraSheet) && extraSheet != mainSheet)
                 {
                     this.ReadSheet(extraSheet, list, true);
                 }
@@ -183,21 +183,21 @@ namespace CadWallImport
 
             foreach (IXLRow item in worksheet.RowsUsed(XLCellsUsedOptions.AllContents).Skip(1))
             {
-                string text = item.Cell(1).GetString().Trim().ToLowerInvariant();
-                string text2 = item.Cell(2).GetString().Trim();
+                string key = item.Cell(1).GetString().Trim().ToLowerInvariant();
+                string value = item.Cell(2).GetString().Trim();
                 // Format changes only on a non-blank value. Title and the source project id accept
                 // a blank value.
-                if (text == StringTable.StringAt470() && !string.IsNullOrWhiteSpace(text2))
+                if (key == StringTable.StringAt470() && !string.IsNullOrWhiteSpace(value))
                 {
-                    this.Format = text2;
+                    this.Format = value;
                 }
-                else if (text == StringTable.GetStringAt1445())
+                else if (key == StringTable.GetStringAt1445())
                 {
-                    this.Title = text2;
+                    this.Title = value;
                 }
-                else if (text == StringTable.GetStringAt1446())
+                else if (key == StringTable.GetStringAt1446())
                 {
-                    this.SourceProjectId = text2;
+                    this.SourceProjectId = value;
                 }
             }
         }
@@ -278,84 +278,83 @@ namespace CadWallImport
 
             foreach (IXLRow row in worksheet.RowsUsed(XLCellsUsedOptions.AllContents).Skip(1))
             {
-                string text = row.Cell(codeColumn).GetString().Trim();
-                if (string.IsNullOrWhiteSpace(text))
+                string code = row.Cell(codeColumn).GetString().Trim();
+                if (string.IsNullOrWhiteSpace(code))
                 {
                     continue;
                 }
 
-                string text2 = ((nameColumn > 0) ? row.Cell(nameColumn).GetString() : StringTable.cv());
-                string text3 = ((keyColumn > 0) ? NormalizeKey(row.Cell(keyColumn).GetString()) : StringTable.cv());
-                if (string.IsNullOrWhiteSpace(text3))
+                string name = ((nameColumn > 0) ? row.Cell(nameColumn).GetString() : StringTable.cv());
+                string key = ((keyColumn > 0) ? NormalizeKey(row.Cell(keyColumn).GetString()) : StringTable.cv());
+                if (string.IsNullOrWhiteSpace(key))
                 {
-                    text3 = NormalizeKey(text2);
+                    key = NormalizeKey(name);
                 }
 
                 CatalogEntry entry = new CatalogEntry();
-                entry.Name = text2;
-                entry.Key = text3;
+                entry.Name = name;
+                entry.Key = key;
                 entry.Group = (groupColumn > 0) ? row.Cell(groupColumn).GetString().Trim() : StringTable.cv();
-                entry.Code = text;
+                entry.Code = code;
                 entry.Description = (descriptionColumn > 0) ? row.Cell(descriptionColumn).GetString() : StringTable.cv();
                 entry.FamilyKey = (familyColumn > 0) ? NormalizeKey(row.Cell(familyColumn).GetString()) : StringTable.cv();
                 entry.TypeKey = (typeColumn > 0) ? NormalizeKey(row.Cell(typeColumn).GetString()) : StringTable.cv();
-                CatalogEntry entry2 = entry;
-                bool flag = false;
+                bool mapped = false;
                 // Id mappings are registered before the mappedOnly and empty-key checks. A row can
                 // therefore map ids even when it is never listed or indexed by key. A later row
                 // overwrites an earlier row's id; keys below keep the first row.
                 if (idColumn > 0)
                 {
-                    flag = AddIdMapping(row.Cell(idColumn).GetString(), entry2) || flag;
+                    mapped = AddIdMapping(row.Cell(idColumn).GetString(), entry) || mapped;
                 }
                 if (idListColumn > 0)
                 {
-                    flag = AddIdMappings(row.Cell(idListColumn).GetString(), entry2) || flag;
+                    mapped = AddIdMappings(row.Cell(idListColumn).GetString(), entry) || mapped;
                 }
 
                 if (uniqueIdColumn > 0)
                 {
-                    string text4 = row.Cell(uniqueIdColumn).GetString().Trim();
-                    if (text4.Length > 0)
+                    string uniqueId = row.Cell(uniqueIdColumn).GetString().Trim();
+                    if (uniqueId.Length > 0)
                     {
-                        entriesByUniqueId[text4] = entry2;
-                        flag = true;
+                        entriesByUniqueId[uniqueId] = entry;
+                        mapped = true;
                     }
                 }
 
-                if (mappedOnly && !flag)
+                if (mappedOnly && !mapped)
                 {
                     continue;
                 }
 
                 // A keyless row is listed only if it carries a mapping, and it is never reachable
                 // through FindByName or FindByFamilyAndType.
-                if (string.IsNullOrEmpty(text3))
+                if (string.IsNullOrEmpty(key))
                 {
-                    if (flag)
+                    if (mapped)
                     {
-                        entries.Add(entry2);
+                        entries.Add(entry);
                     }
 
                     continue;
                 }
 
-                entries.Add(entry2);
+                entries.Add(entry);
                 // First row wins for a duplicate key, so EntryCount counts distinct keys and can
                 // be smaller than the returned list.
-                if (!this.entriesByKey.ContainsKey(text3))
+                if (!this.entriesByKey.ContainsKey(key))
                 {
-                    this.entriesByKey[text3] = entry2;
+                    this.entriesByKey[key] = entry;
                 }
 
-                if (entry2.FamilyKey.Length > 0)
+                if (entry.FamilyKey.Length > 0)
                 {
                     // The composite key joins family and type with the same separator
                     // FindByFamilyAndType uses. The first row per family and type wins.
-                    string text5 = entry2.FamilyKey + StringTable.CachedString771() + (entry2.TypeKey ?? string.Empty);
-                    if (!this.entriesByFamilyType.ContainsKey(text5))
+                    string familyTypeKey = entry.FamilyKey + StringTable.CachedString771() + (entry.TypeKey ?? string.Empty);
+                    if (!this.entriesByFamilyType.ContainsKey(familyTypeKey))
                     {
-                        this.entriesByFamilyType[text5] = entry2;
+                        this.entriesByFamilyType[familyTypeKey] = entry;
                     }
                 }
             }
