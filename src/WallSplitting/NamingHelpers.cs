@@ -82,7 +82,7 @@ namespace WallSplitting
             {
                 Grade grade = NamingHelpers.ClassifySegment(segment);
                 return grade == Grade.DeltaLower || grade == Grade.Epsilon || grade == Grade.EpsilonLower || grade == Grade.Alpha;
-            }).ToList<NamingSegment>();
+            }).ToList();
         }
 
         public static string ComposeName(NamingSchema schema, ReportSettings settings)
@@ -146,19 +146,19 @@ namespace WallSplitting
                 return false;
             }
 
-            string[] array = schema.Example.Split(new string[]{schema.Separator}, StringSplitOptions.None);
-            if (array.Length != schema.Segments.Count)
+            string[] parts = schema.Example.Split(new string[]{schema.Separator}, StringSplitOptions.None);
+            if (parts.Length != schema.Segments.Count)
             {
                 return false;
             }
 
-            int num = segment.Index - 1;
-            if (num < 0 || num >= array.Length)
+            int index = segment.Index - 1;
+            if (index < 0 || index >= parts.Length)
             {
                 return false;
             }
 
-            string token = array[num].Trim();
+            string token = parts[index].Trim();
             if (token.Length == 0)
             {
                 return false;
