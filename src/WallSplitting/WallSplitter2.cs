@@ -12,7 +12,7 @@ namespace WallSplitting
 {
     public static class WallSplitter2
     {
-        public static List<Level> GetLevels(Document doc) { try { return (from level in new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>() where level != null && level.IsValidObject orderby level.ProjectElevation select level).ToList<Level>(); } catch { return new List<Level>(); } }
+        public static List<Level> GetLevels(Document doc) { try { return (from level in new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>() where level != null && level.IsValidObject orderby level.ProjectElevation select level).ToList(); } catch { return new List<Level>(); } }
 
         /// <summary>
         /// Expects levels sorted by ascending elevation, as GetLevels returns them. It picks the
@@ -91,7 +91,7 @@ namespace WallSplitting
             try { if (wall.IsStackedWallMember || wall.IsStackedWall) {
                 report.RefusedStacked++; report.RefusedIds.Add(wallId); return result; } }
             catch { }
-            List<WallPieceSpec> pieces = (from spec in (IEnumerable<WallPieceSpec>)pieceSpecs where spec != null && spec.T1 - spec.T0 > 1e-06 orderby spec.T0 select spec).ToList<WallPieceSpec>(); if (pieces.Count == 0) { report.RefusedNoPiece++; report.RefusedIds.Add(wallId); return result; }
+            List<WallPieceSpec> pieces = (from spec in pieceSpecs where spec != null && spec.T1 - spec.T0 > 1e-06 orderby spec.T0 select spec).ToList(); if (pieces.Count == 0) { report.RefusedNoPiece++; report.RefusedIds.Add(wallId); return result; }
             ElementId wallTypeId = wall.WallType.Id; ElementId baseLevelId = ReadElementId(wall, BuiltInParameter.WALL_BASE_CONSTRAINT); Level baseLevel = doc.GetElement(baseLevelId) as Level; if (baseLevel == null) { report.RefusedNoCurve++; report.Note("bičić 'Level' ne postoji u projektu."); report.RefusedIds.Add(wallId); return result; }
             double baseElevation = baseLevel.ProjectElevation; double baseOffset = ReadDouble(wall, BuiltInParameter.WALL_BASE_OFFSET, 0.0); bool flipped = false; try { flipped = wall.Flipped; } catch { }
             bool structural = ReadInteger(wall, BuiltInParameter.WALL_STRUCTURAL_SIGNIFICANT, 0) == 1; int locationLine = ReadInteger(wall, BuiltInParameter.WALL_KEY_REF_PARAM, -1); ElementId topConstraintId = ReadElementId(wall, BuiltInParameter.WALL_HEIGHT_TYPE);
@@ -179,7 +179,7 @@ namespace WallSplitting
  sub.Commit();
  report.DoorsAcrossSplit += plans.Count; report.VoidCutsRestored += voidCutsRestored; report.VoidCutsLost += voidCutsLost;
  report.LocationLineNotSet += locationLineFailures; report.TopsConstrained += topsConstrained; report.TopRefused += topsRefused; foreach (Wall pieceWall in newWalls) { if (pieceWall != null) result.Add(pieceWall.Id); } report.WallsSplit++;
- report.PiecesCreated += result.Count; report.InsertsRehosted += inserts.Count; report.InsertsLeftAlone += insertsLeftAlone; report.CreatedIds.AddRange((IEnumerable<ElementId>)result); return result; }
+ report.PiecesCreated += result.Count; report.InsertsRehosted += inserts.Count; report.InsertsLeftAlone += insertsLeftAlone; report.CreatedIds.AddRange(result); return result; }
  catch (Exception ex) { try { sub.RollBack(); } catch { } report.RefusedCreate++; report.RefusedIds.Add(wallId); if (report.FirstError.Length == 0) report.FirstError = ErrorMessages.SummarizeException(ex); return new List<ElementId>(); } }
         }
 
