@@ -1110,15 +1110,15 @@ namespace Alignment
                             }
                             report.Messages.Clear();
                             report.Messages.AddRange(retry.ReasonList);
-                            // Only these two outcomes trigger a re-comparison. Beta and Gamma are
-                            // set only in that case.
+                            // Only these two outcomes trigger a re-comparison. SettledJoints and
+                            // BridgedJoints are set only in that case.
                             if (retry.AlreadyConnectedCount > 0 || retry.OutOfRangeCount > 0)
                             {
                                 AddNewRoutingElements(document, existingIds, report);
                                 report.Options = ElementComparer.CompareDocuments(document, report.ElementIds, link.LinkDocument, sourceIds, transform, copyParameters, compare, siteTransform);
                                 int movedAfter = report.Options.MovedCount + report.Options.LargeMoveCount;
-                                report.Beta = retry.AlreadyConnectedCount;
-                                report.Gamma = retry.OutOfRangeCount;
+                                report.SettledJoints = retry.AlreadyConnectedCount;
+                                report.BridgedJoints = retry.OutOfRangeCount;
                                 if (movedAfter > movedBefore)
                                 {
                                     report.Labels.Add(StringTable.GetCachedString2072()
@@ -2759,7 +2759,8 @@ namespace Alignment
 
         /// <summary>
         /// Appends host routing elements created since the snapshot and not already listed,
-        /// whatever step created them. Delta accumulates the count over repeated calls.
+        /// whatever step created them. RoutingElementsCreated accumulates the count over repeated
+        /// calls.
         /// </summary>
         private static void AddNewRoutingElements(Document document, HashSet<long> existingIds, ReportState report)
         {
@@ -2798,7 +2799,7 @@ namespace Alignment
                     return;
                 }
                 report.ElementIds.AddRange(added);
-                report.Delta = report.Delta + added.Count;
+                report.RoutingElementsCreated = report.RoutingElementsCreated + added.Count;
             }
             catch
             {

@@ -144,12 +144,12 @@ namespace Alignment
         /// including with null.
         /// </summary>
         public List<CadWallImport.DimensionCreator.FamilyRecord> Families { get; set; } = new List<CadWallImport.DimensionCreator.FamilyRecord>();
-        public int Alpha { get; set; }
-        public int Beta { get; set; }
-        public int Gamma { get; set; }
+        public int ArrivedAfterAll { get; set; }
+        public int SettledJoints { get; set; }
+        public int BridgedJoints { get; set; }
         public List<PELBEZA.Models.SystemRenameRow> SystemRenames { get; } = new List<PELBEZA.Models.SystemRenameRow>();
         public Dictionary<string, int> RenameMap { get; } = new Dictionary<string, int>(System.StringComparer.OrdinalIgnoreCase);
-        public int Delta { get; set; }
+        public int RoutingElementsCreated { get; set; }
         public double Scale { get; set; }
         public Dictionary<string, int> Counters { get; } = new Dictionary<string, int>(System.StringComparer.OrdinalIgnoreCase);
         public List<string> Notes { get; } = new List<string>();

@@ -378,9 +378,9 @@ namespace CadWallImport
                 // Epoch controls whether the suffix appears, but the suffix prints Anchor and
                 // Mark, not Epoch.
                 text.AppendLine(StringTable.CachedString1235() + comparison.AddedCount.ToString(intFormat) + (state.Epoch <= 0 ? StringTable.EmptyText() : StringTable.CachedString1162() + state.Anchor.ToString(intFormat) + StringTable.CachedString1236() + StringTable.CachedString1237() + state.Mark.ToString(intFormat)));
-                if (state.Alpha > 0)
+                if (state.ArrivedAfterAll > 0)
                 {
-                    text.AppendLine(StringTable.CachedString1238() + state.Alpha.ToString(intFormat) + StringTable.CachedString1198() + StringTable.CachedString1239());
+                    text.AppendLine(StringTable.CachedString1238() + state.ArrivedAfterAll.ToString(intFormat) + StringTable.CachedString1198() + StringTable.CachedString1239());
                 }
 
                 text.AppendLine(StringTable.CachedString1240() + comparison.NoLocationCount.ToString(intFormat) + StringTable.CachedString1241());
@@ -559,9 +559,9 @@ namespace CadWallImport
                 text.AppendLine(StringTable.CachedString1307() + state.Renamed.ToString(intFormat));
                 AppendCounts(text, StringTable.CachedString1308(), state.TypeCodes);
                 text.AppendLine();
-                if (state.Delta > 0)
+                if (state.RoutingElementsCreated > 0)
                 {
-                    text.AppendLine(StringTable.CachedString1309() + state.Delta.ToString(intFormat) + StringTable.CachedString1310() + StringTable.CachedString1311());
+                    text.AppendLine(StringTable.CachedString1309() + state.RoutingElementsCreated.ToString(intFormat) + StringTable.CachedString1310() + StringTable.CachedString1311());
                 }
 
                 text.AppendLine(StringTable.CachedString1312() + state.MaxDepth.ToString(intFormat) + StringTable.CachedString1313());
@@ -617,11 +617,11 @@ namespace CadWallImport
                         text.AppendLine();
                         text.AppendLine(StringTable.CachedString1339());
                         text.AppendLine(StringTable.CachedString1340());
-                        // The first value is Attempts plus Beta and the second is Level. For
+                        // The first value is Attempts plus SettledJoints and the second is Level. For
                         // example, 3 + 2 of 10 prints 5 and 10. The Generation suffix appears only
                         // when Generation is positive.
                         text.AppendLine(
-                            StringTable.CachedString1341() + (state.Attempts + state.Beta).ToString(intFormat) + StringTable.StringAt661() + state.Level.ToString(intFormat)
+                            StringTable.CachedString1341() + (state.Attempts + state.SettledJoints).ToString(intFormat) + StringTable.StringAt661() + state.Level.ToString(intFormat)
                             + (state.Generation <= 0 ? StringTable.EmptyText() : StringTable.CachedString1210() + state.Generation.ToString(intFormat) + StringTable.CachedString1342()));
                         text.AppendLine(StringTable.CachedString1343() + state.BatchSize.ToString(intFormat));
                         text.AppendLine(StringTable.CachedString1332() + state.Priority.ToString(intFormat) + StringTable.CachedString1344());

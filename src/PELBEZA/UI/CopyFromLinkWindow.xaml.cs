@@ -1076,10 +1076,10 @@ namespace PELBEZA.UI
                             ? "\nNot attempted or not found: " + result.Margin.ToString("N0")
                               + "   (a MID-RUN snapshot — see below for the finished model)"
                             : "")
-                        + (result.Beta > 0 || result.Gamma > 0
-                            ? "\nMade once geometry settled onto exact coordinates: " + result.Beta.ToString("N0")
-                              + (result.Gamma > 0
-                                 ? "  (+" + result.Gamma.ToString("N0") + " bridged)"
+                        + (result.SettledJoints > 0 || result.BridgedJoints > 0
+                            ? "\nMade once geometry settled onto exact coordinates: " + result.SettledJoints.ToString("N0")
+                              + (result.BridgedJoints > 0
+                                 ? "  (+" + result.BridgedJoints.ToString("N0") + " bridged)"
                                  : "")
                             : "");
 
@@ -1228,7 +1228,7 @@ namespace PELBEZA.UI
             MisplacedButton.IsEnabled = _misplaced.Count > 0;
 
             // The fetch runs before the sheets and the report file are written, so second-pass
-            // figures (Epoch, Mark, Tag, Alpha) and the extra copied ids appear in both.
+            // figures (Epoch, Mark, Tag, ArrivedAfterAll) and the extra copied ids appear in both.
             FetchMissing(result, link, ids, atLink, matchWorksets, allowDisconnect,
                 rehostToLevel, carryParameters, removeMisplaced, restoreGeometry,
                 ref report);
@@ -1719,8 +1719,8 @@ namespace PELBEZA.UI
                 result.ElementIds, expected, out deferred);
             if (deferred > 0)
             {
-                // BottomLine reports Alpha as "had arrived after all".
-                result.Alpha = deferred;
+                // BottomLine reports ArrivedAfterAll as "had arrived after all".
+                result.ArrivedAfterAll = deferred;
                 report += "\n\n" + deferred.ToString("N0") + " element(s) counted as MISSING had in fact "
                     + "arrived — they landed too far from the original for the audit to match them. "
                     + "They were NOT fetched again; doing so is what put a second pipe on top of the first.";
@@ -1793,7 +1793,7 @@ namespace PELBEZA.UI
                     {
                         // Added to, not overwritten, so the bottom line counts late arrivals from
                         // both the first and the second check.
-                        result.Alpha = result.Alpha + arrived;
+                        result.ArrivedAfterAll = result.ArrivedAfterAll + arrived;
                         report += "\n  " + arrived.ToString("N0") + " more had arrived on the second pass and were not "
                             + "rebuilt on top of themselves.";
                     }
@@ -2464,8 +2464,8 @@ namespace PELBEZA.UI
             if (result.IsEnabled)
             {
                 // Joints joined counts those made during the run (Attempts) plus those made once
-                // geometry settled (Beta), out of the Level joints in the link.
-                sb.AppendLine("  Joints joined     : " + (result.Attempts + result.Beta).ToString("N0")
+                // geometry settled (SettledJoints), out of the Level joints in the link.
+                sb.AppendLine("  Joints joined     : " + (result.Attempts + result.SettledJoints).ToString("N0")
                     + " of " + result.Level.ToString("N0")
                     + "   (" + result.BatchSize.ToString("N0") + " not joined)");
                 sb.AppendLine("    of those, truly missing : " + result.Priority.ToString("N0")
@@ -2484,8 +2484,8 @@ namespace PELBEZA.UI
             sb.AppendLine("  STILL MISSING     : " + afterFetch.ToString("N0")
                 + (result.Epoch > 0 || result.Tag > 0
                     ? "   (the " + audit.AddedCount.ToString("N0") + " above is BEFORE the fetch and the rebuild)" : ""));
-            if (result.Alpha > 0)
-                sb.AppendLine("  had arrived after all : " + result.Alpha.ToString("N0")
+            if (result.ArrivedAfterAll > 0)
+                sb.AppendLine("  had arrived after all : " + result.ArrivedAfterAll.ToString("N0")
                     + "   — NOT fetched again, which is what used to duplicate them");
             if (result.Tag > 0)
                 sb.AppendLine("  built from geometry   : " + result.Tag.ToString("N0"));
@@ -2522,10 +2522,10 @@ namespace PELBEZA.UI
                     + " of " + result.Mapping.MismatchCount().ToString("N0"));
             if (audit.LabelChangedCount > 0)
                 sb.AppendLine("  still wrong type  : " + audit.LabelChangedCount.ToString("N0"));
-            if (result.Beta > 0 || result.Gamma > 0)
+            if (result.SettledJoints > 0 || result.BridgedJoints > 0)
                 sb.AppendLine("  joints made once geometry settled : "
-                    + result.Beta.ToString("N0")
-                    + (result.Gamma > 0 ? "   (+" + result.Gamma.ToString("N0") + " bridged)" : ""));
+                    + result.SettledJoints.ToString("N0")
+                    + (result.BridgedJoints > 0 ? "   (+" + result.BridgedJoints.ToString("N0") + " bridged)" : ""));
             if (result.SystemRenames.Count > 0)
                 sb.AppendLine("  Systems named     : " + result.Column.ToString("N0")
                     + " of " + result.SystemRenames.Count.ToString("N0") + " the copies now sit on");
