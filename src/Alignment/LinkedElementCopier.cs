@@ -873,10 +873,10 @@ namespace Alignment
                     report.Checkpoint = stats.UnsupportedCount;
                     report.Found = stats.OutOfScopeCount;
                     report.Skipped = stats.ErrorCount;
-                    report.Left = stats.NotFoundCount;
-                    report.Top = stats.AmbiguousCount;
-                    report.Right = stats.BlockedCount;
-                    report.Epsilon = stats.OutOfRangeCount;
+                    report.NotFound = stats.NotFoundCount;
+                    report.OutOfRange = stats.AmbiguousCount;
+                    report.Ambiguous = stats.BlockedCount;
+                    report.FirstPassBridged = stats.OutOfRangeCount;
                     // UniqueIds collects modified ids from this pairing and from the retry below.
                     foreach (ElementId id in stats.ModifiedElementIds)
                     {
@@ -1089,12 +1089,12 @@ namespace Alignment
                             ConnectorPairFinder.PairingStatistics retry = new ConnectorPairFinder().RunPairing(document, report.ElementIds, remainingConnections, pairs.ElementPairs);
                             report.Attempts = retry.ConnectedCount;
                             report.BatchSize = retry.UnresolvedCount;
-                            report.Priority = retry.NotFoundCount;
+                            report.RetryNotFound = retry.NotFoundCount;
                             report.Weight = retry.AmbiguousCount;
                             report.Rank = retry.BlockedCount;
                             report.Score = retry.UnsupportedCount;
                             report.Sequence = retry.OutOfScopeCount;
-                            report.Revision = retry.ErrorCount;
+                            report.RetryErrors = retry.ErrorCount;
                             report.Generation = retry.ExtendedCount;
                             foreach (ElementId id in retry.ModifiedElementIds)
                             {

@@ -46,18 +46,18 @@ namespace Alignment
         public int Padding { get; set; }
         public int Margin { get; set; }
         public int Gap { get; set; }
-        public int Left { get; set; }
-        public int Top { get; set; }
-        public int Right { get; set; }
+        public int NotFound { get; set; }
+        public int OutOfRange { get; set; }
+        public int Ambiguous { get; set; }
         public bool IsEnabled { get; set; }
         public int Attempts { get; set; }
         public int BatchSize { get; set; }
-        public int Priority { get; set; }
+        public int RetryNotFound { get; set; }
         public int Weight { get; set; }
         public int Rank { get; set; }
         public int Score { get; set; }
         public int Sequence { get; set; }
-        public int Revision { get; set; }
+        public int RetryErrors { get; set; }
         /// <summary>
         /// This uses an ordinal comparer, so keys are case-sensitive here, unlike ColumnAliases,
         /// TypeCodes, RenameMap, Counters and Keywords.
@@ -153,7 +153,7 @@ namespace Alignment
         public double Scale { get; set; }
         public Dictionary<string, int> Counters { get; } = new Dictionary<string, int>(System.StringComparer.OrdinalIgnoreCase);
         public List<string> Notes { get; } = new List<string>();
-        public int Epsilon { get; set; }
+        public int FirstPassBridged { get; set; }
         public int Zeta { get; set; }
         public int Eta { get; set; }
         public int Theta { get; set; }

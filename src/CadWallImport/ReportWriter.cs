@@ -604,9 +604,9 @@ namespace CadWallImport
                 if (state.Margin > 0)
                 {
                     text.AppendLine(StringTable.CachedString1331() + state.Gap.ToString(intFormat));
-                    text.AppendLine(StringTable.CachedString1332() + state.Left.ToString(intFormat));
-                    text.AppendLine(StringTable.CachedString1333() + state.Top.ToString(intFormat));
-                    text.AppendLine(StringTable.CachedString1334() + state.Right.ToString(intFormat));
+                    text.AppendLine(StringTable.CachedString1332() + state.NotFound.ToString(intFormat));
+                    text.AppendLine(StringTable.CachedString1333() + state.OutOfRange.ToString(intFormat));
+                    text.AppendLine(StringTable.CachedString1334() + state.Ambiguous.ToString(intFormat));
                     if (state.IsEnabled)
                     {
                         text.AppendLine();
@@ -624,12 +624,12 @@ namespace CadWallImport
                             StringTable.CachedString1341() + (state.Attempts + state.SettledJoints).ToString(intFormat) + StringTable.StringAt661() + state.Level.ToString(intFormat)
                             + (state.Generation <= 0 ? StringTable.EmptyText() : StringTable.CachedString1210() + state.Generation.ToString(intFormat) + StringTable.CachedString1342()));
                         text.AppendLine(StringTable.CachedString1343() + state.BatchSize.ToString(intFormat));
-                        text.AppendLine(StringTable.CachedString1332() + state.Priority.ToString(intFormat) + StringTable.CachedString1344());
+                        text.AppendLine(StringTable.CachedString1332() + state.RetryNotFound.ToString(intFormat) + StringTable.CachedString1344());
                         text.AppendLine(StringTable.CachedString1333() + state.Weight.ToString(intFormat) + StringTable.CachedString1345());
                         text.AppendLine(StringTable.CachedString1334() + state.Rank.ToString(intFormat) + StringTable.CachedString1346());
                         text.AppendLine(StringTable.CachedString1347() + state.Score.ToString(intFormat));
                         text.AppendLine(StringTable.CachedString1348() + state.Sequence.ToString(intFormat));
-                        text.AppendLine(StringTable.CachedString1349() + state.Revision.ToString(intFormat));
+                        text.AppendLine(StringTable.CachedString1349() + state.RetryErrors.ToString(intFormat));
                         if (state.NameIndex.Count > 0)
                         {
                             text.AppendLine();
@@ -662,7 +662,7 @@ namespace CadWallImport
 
                 text.AppendLine(StringTable.CachedString1359() + state.LoadedCount.ToString(intFormat));
                 text.AppendLine(StringTable.CachedString1360() + state.FirstRow.ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1361() + state.Epsilon.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1361() + state.FirstPassBridged.ToString(intFormat));
                 text.AppendLine(StringTable.CachedString1362() + state.Height.ToString(intFormat));
                 text.AppendLine();
                 if (state.Families != null && state.Families.Count > 0)

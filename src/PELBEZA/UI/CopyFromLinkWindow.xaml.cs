@@ -2468,7 +2468,7 @@ namespace PELBEZA.UI
                 sb.AppendLine("  Joints joined     : " + (result.Attempts + result.SettledJoints).ToString("N0")
                     + " of " + result.Level.ToString("N0")
                     + "   (" + result.BatchSize.ToString("N0") + " not joined)");
-                sb.AppendLine("    of those, truly missing : " + result.Priority.ToString("N0")
+                sb.AppendLine("    of those, truly missing : " + result.RetryNotFound.ToString("N0")
                         + "   · wrong ports : " + result.Weight.ToString("N0")
                         + "   · too alike to pick : " + result.Rank.ToString("N0"));
                 if (result.NameIndex.Count > 0)
