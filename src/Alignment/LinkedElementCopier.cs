@@ -780,9 +780,9 @@ namespace Alignment
                     try
                     {
                         pairs = ElementCopier.BuildMapping(link.LinkDocument, copiedSources, document, report.ElementIds, transform);
-                        report.Zeta = pairs.ElementPairs.Count - pairs.Level;
-                        report.Eta = pairs.Level;
-                        report.Theta = pairs.StartIndex;
+                        report.PairsByKey = pairs.ElementPairs.Count - pairs.Level;
+                        report.PairsByPosition = pairs.Level;
+                        report.UnpairedSources = pairs.StartIndex;
                     }
                     catch (Exception ex)
                     {

@@ -154,9 +154,9 @@ namespace Alignment
         public Dictionary<string, int> Counters { get; } = new Dictionary<string, int>(System.StringComparer.OrdinalIgnoreCase);
         public List<string> Notes { get; } = new List<string>();
         public int FirstPassBridged { get; set; }
-        public int Zeta { get; set; }
-        public int Eta { get; set; }
-        public int Theta { get; set; }
+        public int PairsByKey { get; set; }
+        public int PairsByPosition { get; set; }
+        public int UnpairedSources { get; set; }
         public Dictionary<string, int> Keywords { get; } = new Dictionary<string, int>(System.StringComparer.OrdinalIgnoreCase);
         public ElementCopier.CopyResult Job { get; set; }
         public int Iota { get; set; }

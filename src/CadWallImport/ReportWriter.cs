@@ -495,9 +495,9 @@ namespace CadWallImport
             {
                 text.AppendLine(StringTable.CachedString1277());
                 text.AppendLine(StringTable.CachedString1278());
-                text.AppendLine(StringTable.CachedString1279() + state.Zeta.ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1280() + state.Eta.ToString(intFormat) + StringTable.CachedString1281());
-                text.AppendLine(StringTable.CachedString1282() + state.Theta.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1279() + state.PairsByKey.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1280() + state.PairsByPosition.ToString(intFormat) + StringTable.CachedString1281());
+                text.AppendLine(StringTable.CachedString1282() + state.UnpairedSources.ToString(intFormat));
                 text.AppendLine(StringTable.CachedString1283() + state.Phase.ToString(intFormat));
                 text.AppendLine(
                     StringTable.CachedString1284() + state.Step.ToString(intFormat) + StringTable.CachedString1147() + state.Scale.ToString(intFormat) + StringTable.StringAt644());
