@@ -2899,15 +2899,15 @@ namespace Alignment
         }
 
         /// <summary>
-        /// Clears the workset outcome: IsComplete, and the Kappa, Iota and Lambda counts. Passing
-        /// null adds no label.
+        /// Clears the workset outcome: IsComplete, and the WorksetsKept, WorksetsCreated and
+        /// LeftOnActiveWorkset counts. Passing null adds no label.
         /// </summary>
         private static void ResetWorksetState(ReportState report, string message)
         {
             report.IsComplete = false;
-            report.Kappa = 0;
-            report.Iota = 0;
-            report.Lambda = 0;
+            report.WorksetsKept = 0;
+            report.WorksetsCreated = 0;
+            report.LeftOnActiveWorkset = 0;
             if (!string.IsNullOrEmpty(message))
             {
                 report.Labels.Add(message);
@@ -3230,7 +3230,7 @@ namespace Alignment
             Dictionary<string, string> worksetByKey = BuildWorksetMap(linkDocument, transform, categories);
             if (worksetByKey.Count == 0)
             {
-                report.Lambda = report.ElementIds.Count;
+                report.LeftOnActiveWorkset = report.ElementIds.Count;
                 report.Labels.Add(StringTable.GetCachedString2127());
                 return;
             }
@@ -3275,7 +3275,7 @@ namespace Alignment
                     // Already on the right workset counts as done, without writing the parameter.
                     if (element.WorksetId.IntegerValue == worksetId.IntegerValue)
                     {
-                        report.Kappa = report.Kappa + 1;
+                        report.WorksetsKept = report.WorksetsKept + 1;
                         continue;
                     }
                     Parameter parameter = element.get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM);
@@ -3286,7 +3286,7 @@ namespace Alignment
                     }
                     if (parameter.Set(worksetId.IntegerValue))
                     {
-                        report.Kappa = report.Kappa + 1;
+                        report.WorksetsKept = report.WorksetsKept + 1;
                     }
                     else
                     {
@@ -3298,9 +3298,9 @@ namespace Alignment
                     unresolved++;
                 }
             }
-            // Lambda counts every element left without its workset: unmatched, read-only or
-            // outside the sources' worksets.
-            report.Lambda = unresolved + readOnly + outside;
+            // LeftOnActiveWorkset counts every element left without its workset: unmatched,
+            // read-only or outside the sources' worksets.
+            report.LeftOnActiveWorkset = unresolved + readOnly + outside;
             if (outside > 0)
             {
                 report.Labels.Add(outside.ToString(StringTable.CachedString955()) + StringTable.GetCachedString2128() + StringTable.GetCachedString2129());
@@ -3451,8 +3451,8 @@ namespace Alignment
 
         /// <summary>
         /// Returns the host's name-to-id map, including worksets created here. Blank names are
-        /// skipped. A name that is not unique among all worksets is reported, not created. Iota
-        /// counts creations.
+        /// skipped. A name that is not unique among all worksets is reported, not created.
+        /// WorksetsCreated counts creations.
         /// </summary>
         private static Dictionary<string, WorksetId> EnsureWorksets(Document document, IEnumerable<string> names, ReportState report)
         {
@@ -3473,7 +3473,7 @@ namespace Alignment
                     }
                     Workset workset = Workset.Create(document, name);
                     worksets[workset.Name] = workset.Id;
-                    report.Iota = report.Iota + 1;
+                    report.WorksetsCreated = report.WorksetsCreated + 1;
                 }
                 catch (Exception ex)
                 {

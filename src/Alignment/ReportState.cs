@@ -159,9 +159,9 @@ namespace Alignment
         public int UnpairedSources { get; set; }
         public Dictionary<string, int> Keywords { get; } = new Dictionary<string, int>(System.StringComparer.OrdinalIgnoreCase);
         public ElementCopier.CopyResult Job { get; set; }
-        public int Iota { get; set; }
-        public int Kappa { get; set; }
-        public int Lambda { get; set; }
+        public int WorksetsCreated { get; set; }
+        public int WorksetsKept { get; set; }
+        public int LeftOnActiveWorkset { get; set; }
         public bool IsComplete { get; set; }
     }
 }

@@ -761,9 +761,9 @@ namespace CadWallImport
                 text.AppendLine();
                 text.AppendLine(StringTable.CachedString1392());
                 text.AppendLine(StringTable.CachedString1278());
-                text.AppendLine(StringTable.CachedString1393() + state.Kappa.ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1394() + state.Iota.ToString(intFormat));
-                text.AppendLine(StringTable.GetStringAt1395() + state.Lambda.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1393() + state.WorksetsKept.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1394() + state.WorksetsCreated.ToString(intFormat));
+                text.AppendLine(StringTable.GetStringAt1395() + state.LeftOnActiveWorkset.ToString(intFormat));
                 text.AppendLine();
                 AppendCopyResult(text, state.Job);
             }

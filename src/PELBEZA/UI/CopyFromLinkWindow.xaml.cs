@@ -938,8 +938,8 @@ namespace PELBEZA.UI
                 FooterText.Text = "Copied " + result.RetryCount.ToString("N0") + " of "
                     + result.ScanIndex.ToString("N0") + " element(s) into " + _doc.Title + "."
                     + (result.IsComplete
-                        ? " " + result.Kappa.ToString("N0") + " kept their workset"
-                          + (result.Iota > 0 ? ", " + result.Iota.ToString("N0")
+                        ? " " + result.WorksetsKept.ToString("N0") + " kept their workset"
+                          + (result.WorksetsCreated > 0 ? ", " + result.WorksetsCreated.ToString("N0")
                              + " workset(s) created" : "") + "."
                         : "");
             }
@@ -1214,10 +1214,10 @@ namespace PELBEZA.UI
             }
 
             if (result.IsComplete && result.IsValid)
-                report += "\n\nWorksets kept: " + result.Kappa.ToString("N0")
-                    + "\nWorksets created here: " + result.Iota.ToString("N0")
-                    + (result.Lambda > 0
-                        ? "\nLeft on the active workset: " + result.Lambda.ToString("N0")
+                report += "\n\nWorksets kept: " + result.WorksetsKept.ToString("N0")
+                    + "\nWorksets created here: " + result.WorksetsCreated.ToString("N0")
+                    + (result.LeftOnActiveWorkset > 0
+                        ? "\nLeft on the active workset: " + result.LeftOnActiveWorkset.ToString("N0")
                         : "");
 
             if (result.Labels.Count > 0)
