@@ -43,23 +43,23 @@ namespace Alignment
             /// <summary>The new elements.</summary>
             public List<ElementId> ElementIds { get; } = new List<ElementId>();
             /// <summary>Elements copied.</summary>
-            public int Height { get; set; }
+            public int Copied { get; set; }
             /// <summary>Copies put on the target level.</summary>
-            public int Depth { get; set; }
+            public int Rehosted { get; set; }
             /// <summary>Re-hosted copies whose offset had to be corrected to stay in place.</summary>
-            public int Offset { get; set; }
+            public int OffsetFixed { get; set; }
             /// <summary>Copies that kept the source level (no settable level parameter).</summary>
-            public int Priority { get; set; }
+            public int KeptSource { get; set; }
             /// <summary>Walls whose top constraint moved up with them.</summary>
-            public int Revision { get; set; }
+            public int TopsMoved { get; set; }
             /// <summary>Copies put back on their original's workset.</summary>
-            public int Start { get; set; }
+            public int WorksetsKept { get; set; }
             /// <summary>Copies left on the active workset.</summary>
-            public int Limit { get; set; }
+            public int OnActiveWorkset { get; set; }
             /// <summary>Copies that kept the source level, by category name.</summary>
-            public Dictionary<string, int> IndexByName { get; } = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            public Dictionary<string, int> KeptSourceByCategory { get; } = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             /// <summary>Notes for the report.</summary>
-            public List<string> Names { get; } = new List<string>();
+            public List<string> Notes { get; } = new List<string>();
         }
 
         public List<LevelItem> GetLevelItems(Document doc)
@@ -228,7 +228,7 @@ namespace Alignment
                 {
                     var copies = ElementTransformUtils.CopyElements(doc, ids, translation);
                     result.ElementIds.AddRange(copies);
-                    result.Height = copies.Count;
+                    result.Copied = copies.Count;
                     foreach (var copyId in copies)
                     {
                         var copy = doc.GetElement(copyId);
@@ -244,8 +244,8 @@ namespace Alignment
                 {
                     if (t.HasStarted()) t.RollBack();
                     result.ElementIds.Clear();
-                    result.Height = 0;
-                    result.Names.Add(ex.Message);
+                    result.Copied = 0;
+                    result.Notes.Add(ex.Message);
                 }
             }
             return result;
@@ -261,20 +261,20 @@ namespace Alignment
                 var offset = (original as MEPCurve)?.LevelOffset
                              ?? LevelReassignMath.CompensatedOffset(curve.LevelOffset, source.ElevationFeet, target.ElevationFeet);
                 curve.ReferenceLevel = level;
-                if (Math.Abs(curve.LevelOffset - offset) > 1e-9) { curve.LevelOffset = offset; result.Offset++; }
-                result.Depth++;
+                if (Math.Abs(curve.LevelOffset - offset) > 1e-9) { curve.LevelOffset = offset; result.OffsetFixed++; }
+                result.Rehosted++;
                 return;
             }
             var levelParam = slot == null ? null : copy.get_Parameter(slot[0]);
             var offsetsBefore = slot == null ? null : slot.Skip(1).ToDictionary(b => b, b => copy.get_Parameter(b)?.AsDouble() ?? 0.0);
             if (levelParam == null || levelParam.IsReadOnly || !levelParam.Set(target.Id))
             {
-                result.Priority++;
+                result.KeptSource++;
                 var name = copy.Category?.Name ?? "(none)";
-                result.IndexByName[name] = result.IndexByName.TryGetValue(name, out var n) ? n + 1 : 1;
+                result.KeptSourceByCategory[name] = result.KeptSourceByCategory.TryGetValue(name, out var n) ? n + 1 : 1;
                 return;
             }
-            result.Depth++;
+            result.Rehosted++;
 
             // A copy sits as high above the target as its original above the source: the
             // original's offsets are what the copy needs. Without a traced original, the offsets
@@ -288,7 +288,7 @@ namespace Alignment
                            ?? LevelReassignMath.CompensatedOffset(offsetsBefore[bip], source.ElevationFeet, target.ElevationFeet);
                 if (Math.Abs(p.AsDouble() - want) > 1e-9 && p.Set(want)) corrected = true;
             }
-            if (corrected) result.Offset++;
+            if (corrected) result.OffsetFixed++;
 
             // A wall's top constraint moves up by as many levels as the wall itself.
             var top = copy is Wall ? copy.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE) : null;
@@ -296,9 +296,9 @@ namespace Alignment
             var topIndex = sorted.FindIndex(l => l.Id == top.AsElementId());
             if (topIndex < 0) return;
             var newTop = topIndex + levelShift;
-            if (newTop >= 0 && newTop < sorted.Count && top.Set(sorted[newTop].Id)) result.Revision++;
-            else if (result.Names.Count < 20)
-                result.Names.Add(ElementSelection.ToIdText(copy.Id) + ": no level " + Math.Abs(levelShift) + " above its top constraint, so the top was left as it is.");
+            if (newTop >= 0 && newTop < sorted.Count && top.Set(sorted[newTop].Id)) result.TopsMoved++;
+            else if (result.Notes.Count < 20)
+                result.Notes.Add(ElementSelection.ToIdText(copy.Id) + ": no level " + Math.Abs(levelShift) + " above its top constraint, so the top was left as it is.");
         }
 
         private static void KeepWorkset(Element copy, Element original, CopyResult result)
@@ -306,9 +306,9 @@ namespace Alignment
             var p = copy.get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM);
             if (original != null && p != null && (p.AsInteger() == original.WorksetId.IntegerValue
                     || (!p.IsReadOnly && p.Set(original.WorksetId.IntegerValue))))
-                result.Start++;
+                result.WorksetsKept++;
             else
-                result.Limit++;
+                result.OnActiveWorkset++;
         }
 
         /// <summary>Deletes the elements; returns how many went, and the error when Revit refused.</summary>

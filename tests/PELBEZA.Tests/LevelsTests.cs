@@ -48,11 +48,11 @@ namespace PELBEZA.Tests
 
             var result = tools.CopyElementsToLevel(doc, levels[0], levels[1], ids, true, XYZ.Zero, false, levels);
 
-            Assert.Equal(3, result.Height);
-            Assert.Equal(2, result.Depth);
-            Assert.Equal(1, result.Priority);
-            Assert.Equal(1, result.IndexByName["GenericModel"]);
-            Assert.Equal(1, result.Revision);
+            Assert.Equal(3, result.Copied);
+            Assert.Equal(2, result.Rehosted);
+            Assert.Equal(1, result.KeptSource);
+            Assert.Equal(1, result.KeptSourceByCategory["GenericModel"]);
+            Assert.Equal(1, result.TopsMoved);
             var copies = result.ElementIds.Select(doc.GetElement).ToList();
             var fixtureCopy = copies.OfType<FamilyInstance>().Single(c => c.Category.Name == "PlumbingFixtures");
             Assert.True(new XYZ(1, 1, 12).IsAlmostEqualTo(((LocationPoint)fixtureCopy.Location).Point, 1e-9));
@@ -100,7 +100,7 @@ namespace PELBEZA.Tests
             var levels = tools.GetLevelItems(doc);
             var copy = tools.CopyElementsToLevel(doc, levels[0], levels[1], new List<ElementId> { a.Id, b.Id }, true, XYZ.Zero, false, levels);
             var copies = copy.ElementIds.Select(doc.GetElement).Cast<Duct>().ToList();
-            Assert.Equal(2, copy.Depth);
+            Assert.Equal(2, copy.Rehosted);
             Assert.All(copies, c2 => Assert.Equal(l2.Id, c2.ReferenceLevel.Id));
 
             Assert.Equal(2, tools.CollectConnectedElements(doc, new List<ElementId> { a.Id }, 1, 100, l1.Id, false, out _, out _).Count());

@@ -805,18 +805,18 @@ namespace PELBEZA.UI
                     created.AddRange(result.ElementIds);
                     // Each result field is added to the counter named on its left, and the report
                     // below prints those counters.
-                    copied += result.Height;
-                    rehosted += result.Depth;
-                    offsetFixed += result.Offset;
-                    keptSource += result.Priority;
-                    topsMoved += result.Revision;
-                    worksetsKept += result.Start;
-                    activeWorkset += result.Limit;
+                    copied += result.Copied;
+                    rehosted += result.Rehosted;
+                    offsetFixed += result.OffsetFixed;
+                    keptSource += result.KeptSource;
+                    topsMoved += result.TopsMoved;
+                    worksetsKept += result.WorksetsKept;
+                    activeWorkset += result.OnActiveWorkset;
 
-                    foreach (var kv in result.IndexByName)
+                    foreach (var kv in result.KeptSourceByCategory)
                         notRehosted[kv.Key] = notRehosted.TryGetValue(kv.Key, out var n) ? n + kv.Value : kv.Value;
 
-                    foreach (var note in result.Names)
+                    foreach (var note in result.Notes)
                         notes.Add(target.Name + ": " + note);
                 }
             }
