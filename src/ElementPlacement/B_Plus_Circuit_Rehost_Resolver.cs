@@ -80,8 +80,8 @@ namespace ElementPlacement
 
                 foreach (PlacementRequest request in requests)
                 {
-                    // Width counts every request, including those skipped or rolled back.
-                    summary.Width++;
+                    // Requested counts every request, including those skipped or rolled back.
+                    summary.Requested++;
                     ElementId newId = PlaceInstance(doc, request, filter, flaggedNames, parameterStats, summary);
                     if (newId != ElementId.InvalidElementId)
                         placed.Add(new KeyValuePair<ElementId, ElementId>(newId, request.SourceId));
@@ -103,7 +103,7 @@ namespace ElementPlacement
                     surviving.Add(pair);
             }
 
-            summary.Height = surviving.Count;
+            summary.Placed = surviving.Count;
             foreach (KeyValuePair<ElementId, ElementId> pair in surviving)
                 summary.LevelIds.Add(pair.Key);
 
@@ -130,7 +130,7 @@ namespace ElementPlacement
                         try
                         {
                             doc.Delete(pair.Value);
-                            summary.Depth++;
+                            summary.OriginalsDeleted++;
                         }
                         catch
                         {

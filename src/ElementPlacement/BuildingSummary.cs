@@ -8,11 +8,11 @@ namespace ElementPlacement
 {
     public sealed class BuildingSummary
     {
-        public int Width { get; set; }
+        public int Requested { get; set; }
 
-        public int Height { get; set; }
+        public int Placed { get; set; }
 
-        public int Depth { get; set; }
+        public int OriginalsDeleted { get; set; }
 
         public int Bedrooms { get; set; }
 
@@ -74,11 +74,11 @@ namespace ElementPlacement
 
         public string Summarize()
         {
-            // The size paragraph is always first and always present, even when all three
-            // dimensions are zero.
+            // The count paragraph is always first and always present, even when all three
+            // counts are zero.
             List<string> aa = new List<string>
             {
-                string.Format(App.Resources.StringTable.GetString2914(), Width, Height, Depth)
+                string.Format(App.Resources.StringTable.GetString2914(), Requested, Placed, OriginalsDeleted)
             };
 
             List<string> ab = new List<string>();

@@ -34,7 +34,7 @@ namespace PELBEZA.Tests
 
             BuildingSummary summary = FixturePlacer.PlaceFamilyInstances(m.Doc, plan, new NameFilter());
 
-            Assert.Equal(2, summary.Height);
+            Assert.Equal(2, summary.Placed);
             Assert.Null(m.Doc.GetElement(onWall.Id));
             Assert.Null(m.Doc.GetElement(underCeiling.Id));
             var rebuilt = summary.LevelIds.Select(id => (FamilyInstance)m.Doc.GetElement(id)).ToList();
