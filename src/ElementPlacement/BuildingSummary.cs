@@ -76,66 +76,66 @@ namespace ElementPlacement
         {
             // The count paragraph is always first and always present, even when all three
             // counts are zero.
-            List<string> aa = new List<string>
+            List<string> paragraphs = new List<string>
             {
                 string.Format(App.Resources.StringTable.GetString2914(), Requested, Placed, OriginalsDeleted)
             };
 
-            List<string> ab = new List<string>();
+            List<string> roomCounts = new List<string>();
             if (Bedrooms > 0)
-                ab.Add(Bedrooms + App.Resources.StringTable.GetString2915());
+                roomCounts.Add(Bedrooms + App.Resources.StringTable.GetString2915());
             if (Bathrooms > 0)
-                ab.Add(Bathrooms + App.Resources.StringTable.GetString2916());
+                roomCounts.Add(Bathrooms + App.Resources.StringTable.GetString2916());
             if (Kitchens > 0)
-                ab.Add(Kitchens + App.Resources.StringTable.GetString2917());
+                roomCounts.Add(Kitchens + App.Resources.StringTable.GetString2917());
             if (Balconies > 0)
-                ab.Add(Balconies + App.Resources.StringTable.GetString2918());
+                roomCounts.Add(Balconies + App.Resources.StringTable.GetString2918());
             if (Terraces > 0)
-                ab.Add(Terraces + App.Resources.StringTable.GetString2919());
+                roomCounts.Add(Terraces + App.Resources.StringTable.GetString2919());
             if (Garages > 0)
-                ab.Add(Garages + App.Resources.StringTable.GetString2920());
+                roomCounts.Add(Garages + App.Resources.StringTable.GetString2920());
             if (Sheds > 0)
-                ab.Add(Sheds + App.Resources.StringTable.GetString2921());
+                roomCounts.Add(Sheds + App.Resources.StringTable.GetString2921());
             // Lift capacity appears only together with a positive lift count. It is formatted with
             // a pattern from the string table.
             if (Lifts > 0)
-                ab.Add(Lifts + App.Resources.StringTable.GetString2922() + LiftCapacity.ToString(App.Resources.StringTable.CachedString955()) + App.Resources.StringTable.GetString2923());
+                roomCounts.Add(Lifts + App.Resources.StringTable.GetString2922() + LiftCapacity.ToString(App.Resources.StringTable.CachedString955()) + App.Resources.StringTable.GetString2923());
             if (Towers > 0)
-                ab.Add(Towers + App.Resources.StringTable.GetString2924());
+                roomCounts.Add(Towers + App.Resources.StringTable.GetString2924());
             if (Storeys > 0)
-                ab.Add(Storeys + App.Resources.StringTable.GetString2925());
+                roomCounts.Add(Storeys + App.Resources.StringTable.GetString2925());
             if (Lobbies > 0)
-                ab.Add(Lobbies + App.Resources.StringTable.GetString2926());
+                roomCounts.Add(Lobbies + App.Resources.StringTable.GetString2926());
             if (Atriums > 0)
-                ab.Add(Atriums + App.Resources.StringTable.GetString2927());
+                roomCounts.Add(Atriums + App.Resources.StringTable.GetString2927());
             // The room sentence is added only when at least one count above is positive. Zero or
             // negative counts are left out.
-            if (ab.Count > 0)
-                aa.Add(App.Resources.StringTable.GetString2928() + string.Join(App.Resources.StringTable.CachedString716(), ab) + App.Resources.StringTable.StringAt434());
+            if (roomCounts.Count > 0)
+                paragraphs.Add(App.Resources.StringTable.GetString2928() + string.Join(App.Resources.StringTable.CachedString716(), roomCounts) + App.Resources.StringTable.StringAt434());
             if (Windows > 0)
-                aa.Add(App.Resources.StringTable.GetString2929() + Windows + App.Resources.StringTable.GetString2930());
+                paragraphs.Add(App.Resources.StringTable.GetString2929() + Windows + App.Resources.StringTable.GetString2930());
             if (Skylights > 0)
-                aa.Add(Skylights + App.Resources.StringTable.GetString2931());
+                paragraphs.Add(Skylights + App.Resources.StringTable.GetString2931());
 
             // Active parts show done over total, whether or not anything remains.
-            List<ProgressInfo> ac = Parts.Where(part => part.IsActive).ToList();
-            if (ac.Count > 0)
-                aa.Add(App.Resources.StringTable.GetString2932() + string.Join(App.Resources.StringTable.CachedString716(), ac.Select(part => part.Label + App.Resources.StringTable.StringAt698() + part.Done + App.Resources.StringTable.StringAt641() + part.Total)) + App.Resources.StringTable.StringAt434());
+            List<ProgressInfo> activeParts = Parts.Where(part => part.IsActive).ToList();
+            if (activeParts.Count > 0)
+                paragraphs.Add(App.Resources.StringTable.GetString2932() + string.Join(App.Resources.StringTable.CachedString716(), activeParts.Select(part => part.Label + App.Resources.StringTable.StringAt698() + part.Done + App.Resources.StringTable.StringAt641() + part.Total)) + App.Resources.StringTable.StringAt434());
 
             // Only parts with work left are listed, largest remainder first and capped at six.
             // LINQ's ordering is stable, so ties keep their order in Parts. Remainders 0, 3, 9
             // give 9 then 3.
-            List<ProgressInfo> ad = Parts.Where(part => part.Remaining > 0).OrderByDescending(part => part.Remaining).Take(6).ToList();
-            if (ad.Count > 0)
-                aa.Add(App.Resources.StringTable.GetString2933() + string.Join(App.Resources.StringTable.CachedString716(), ad.Select(part => part.Label + App.Resources.StringTable.StringAt696() + part.Remaining + App.Resources.StringTable.StringAt661() + part.Total + App.Resources.StringTable.StringAt697())) + App.Resources.StringTable.StringAt434());
+            List<ProgressInfo> partsRemaining = Parts.Where(part => part.Remaining > 0).OrderByDescending(part => part.Remaining).Take(6).ToList();
+            if (partsRemaining.Count > 0)
+                paragraphs.Add(App.Resources.StringTable.GetString2933() + string.Join(App.Resources.StringTable.CachedString716(), partsRemaining.Select(part => part.Label + App.Resources.StringTable.StringAt696() + part.Remaining + App.Resources.StringTable.StringAt661() + part.Total + App.Resources.StringTable.StringAt697())) + App.Resources.StringTable.StringAt434());
 
             // Only the first five notes are shown. Any further notes are dropped from the text
             // without mention.
             if (Notes.Count > 0)
-                aa.Add(App.Resources.StringTable.GetString2934() + string.Join(App.Resources.StringTable.StringAt640(), Notes.Take(5)));
+                paragraphs.Add(App.Resources.StringTable.GetString2934() + string.Join(App.Resources.StringTable.StringAt640(), Notes.Take(5)));
 
-            // Each entry in aa becomes its own paragraph, with a blank line between entries.
-            return string.Join(Environment.NewLine + Environment.NewLine, aa);
+            // Each entry in paragraphs becomes its own paragraph, with a blank line between entries.
+            return string.Join(Environment.NewLine + Environment.NewLine, paragraphs);
         }
     }
 }
