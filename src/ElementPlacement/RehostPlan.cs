@@ -23,7 +23,7 @@ namespace ElementPlacement
 
         public System.Collections.Generic.List<PELBEZA.Models.RehostCategoryItem> Categories { get; private set; }
 
-        public int Priority { get; set; }
+        public int Scanned { get; set; }
 
         public RehostSummary Options { get; set; }
 
@@ -50,10 +50,10 @@ namespace ElementPlacement
         /// </summary>
         public string Describe()
         {
-            // The resource format string receives Priority, total items, record count and section
+            // The resource format string receives Scanned, total items, record count and section
             // count as {0} to {3}, in that order.
             return string.Format(App.Resources.StringTable.GetString2986(),
-                Priority, GetTotalSize, Records.Count, Sections.Count);
+                Scanned, GetTotalSize, Records.Count, Sections.Count);
         }
     }
 }

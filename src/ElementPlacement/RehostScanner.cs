@@ -423,9 +423,9 @@ namespace ElementPlacement
             RehostPlan plan = new RehostPlan();
             plan.Mode = mode;
             plan.Ratio = toleranceMm;
-            // Priority starts at the requested id count and is replaced once targets are known,
+            // Scanned starts at the requested id count and is replaced once targets are known,
             // then again after the scan.
-            plan.Priority = ids == null ? 0 : ids.Count;
+            plan.Scanned = ids == null ? 0 : ids.Count;
             if (doc == null) { plan.Title = StringTable.StringAt701(); return plan; }
 
             // A null or empty id list means the whole model.
@@ -447,7 +447,7 @@ namespace ElementPlacement
             }
             // Evidence-only ids are appended to targets but left out of this count. For example,
             // 40 targets with 12 wall-hosted evidence ids give 28.
-            plan.Priority = targets.Count - evidenceOnly.Count;
+            plan.Scanned = targets.Count - evidenceOnly.Count;
             if (targets.Count == 0) { plan.Title = StringTable.GetString2987(); return plan; }
 
             BuiltInCategory hostCategory = mode == RehostMode.Ceilings
@@ -620,7 +620,7 @@ namespace ElementPlacement
             }
 
             // The final count covers non-evidence ids plus kept evidence.
-            plan.Priority = counted.Count;
+            plan.Scanned = counted.Count;
             plan.Categories.AddRange(SummarizeCategoriesByMode(doc, counted, mode));
             GroupPlacements(plan, placements);
 
