@@ -3110,9 +3110,10 @@ namespace Alignment
         }
 
         /// <summary>
-        /// Preview of workset assignment without changing anything. Timeout is the link's workset
-        /// count. Depth counts sources on a known user workset and Offset counts the rest. Priority
-        /// counts names the host already has, and Tags lists names the host lacks.
+        /// Preview of workset assignment without changing anything. LinkWorksetCount is the link's
+        /// workset count. OnUserWorkset counts sources on a known user workset and NotOnUserWorkset
+        /// counts the rest. ExistingWorksets counts names the host already has, and
+        /// WorksetsToCreate lists names the host lacks.
         /// </summary>
         public ScanOptions BuildWorksetPlan(Document document, Document linkDocument, List<ElementId> sourceIds)
         {
@@ -3120,7 +3121,7 @@ namespace Alignment
             (bool ok, string message, int count) = CheckWorkshared(document, linkDocument);
             plan.IsEnabled = ok;
             plan.Label = message;
-            plan.Timeout = count;
+            plan.LinkWorksetCount = count;
             if (!ok || sourceIds == null)
             {
                 return plan;
@@ -3140,16 +3141,16 @@ namespace Alignment
                     if (linkWorksets.TryGetValue(element.WorksetId.IntegerValue, out name))
                     {
                         used.Add(name);
-                        plan.Depth = plan.Depth + 1;
+                        plan.OnUserWorkset = plan.OnUserWorkset + 1;
                     }
                     else
                     {
-                        plan.Offset = plan.Offset + 1;
+                        plan.NotOnUserWorkset = plan.NotOnUserWorkset + 1;
                     }
                 }
                 catch
                 {
-                    plan.Offset = plan.Offset + 1;
+                    plan.NotOnUserWorkset = plan.NotOnUserWorkset + 1;
                 }
             }
             HashSet<string> hostNames = new HashSet<string>(GetWorksetsByName(document).Keys, StringComparer.OrdinalIgnoreCase);
@@ -3157,11 +3158,11 @@ namespace Alignment
             {
                 if (hostNames.Contains(name))
                 {
-                    plan.Priority = plan.Priority + 1;
+                    plan.ExistingWorksets = plan.ExistingWorksets + 1;
                 }
                 else
                 {
-                    plan.Tags.Add(name);
+                    plan.WorksetsToCreate.Add(name);
                 }
             }
             return plan;

@@ -14,11 +14,11 @@ namespace Alignment
         /// </summary>
         private string label = StringTable.cv();
         private bool isEnabled;
-        private int timeout;
-        private int priority;
-        private readonly List<string> tags = new();
-        private int depth;
-        private int offset;
+        private int linkWorksetCount;
+        private int existingWorksets;
+        private readonly List<string> worksetsToCreate = new();
+        private int onUserWorkset;
+        private int notOnUserWorkset;
 
         public bool IsEnabled
         {
@@ -32,36 +32,36 @@ namespace Alignment
             set { label = value; }
         }
 
-        public int Timeout
+        public int LinkWorksetCount
         {
-            get { return timeout; }
-            set { timeout = value; }
+            get { return linkWorksetCount; }
+            set { linkWorksetCount = value; }
         }
 
-        public int Priority
+        public int ExistingWorksets
         {
-            get { return priority; }
-            set { priority = value; }
+            get { return existingWorksets; }
+            set { existingWorksets = value; }
         }
 
         /// <summary>
         /// Never null and never replaced; callers edit this same list in place.
         /// </summary>
-        public List<string> Tags
+        public List<string> WorksetsToCreate
         {
-            get { return tags; }
+            get { return worksetsToCreate; }
         }
 
-        public int Depth
+        public int OnUserWorkset
         {
-            get { return depth; }
-            set { depth = value; }
+            get { return onUserWorkset; }
+            set { onUserWorkset = value; }
         }
 
-        public int Offset
+        public int NotOnUserWorkset
         {
-            get { return offset; }
-            set { offset = value; }
+            get { return notOnUserWorkset; }
+            set { notOnUserWorkset = value; }
         }
     }
 }

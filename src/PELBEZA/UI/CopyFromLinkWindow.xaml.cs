@@ -1294,25 +1294,25 @@ namespace PELBEZA.UI
             try { plan = _service.BuildWorksetPlan(_doc, link.LinkDocument, ids); }
             catch { return ""; }
             if (!plan.IsEnabled) return "";
-            if (plan.Depth == 0)
+            if (plan.OnUserWorkset == 0)
                 return "\n\nWorksets: nothing ticked is on a user workset in the link, so the copies land "
                     + "on your active workset.";
 
             var parts = new List<string>();
-            if (plan.Priority > 0) parts.Add(plan.Priority + " already here");
-            if (plan.Tags.Count > 0) parts.Add(plan.Tags.Count + " to create");
+            if (plan.ExistingWorksets > 0) parts.Add(plan.ExistingWorksets + " already here");
+            if (plan.WorksetsToCreate.Count > 0) parts.Add(plan.WorksetsToCreate.Count + " to create");
 
-            var lines = "\n\nWorksets: " + plan.Depth.ToString("N0") + " element(s) keep theirs "
+            var lines = "\n\nWorksets: " + plan.OnUserWorkset.ToString("N0") + " element(s) keep theirs "
                 + "(" + string.Join(", ", parts) + ").";
 
-            if (plan.Tags.Count > 0)
+            if (plan.WorksetsToCreate.Count > 0)
                 lines += "\nOnly these worksets will be CREATED in " + _doc.Title
                     + " — the ones the categories you ticked sit on, and nothing else from the link:"
-                    + "\n  " + string.Join("\n  ", plan.Tags.Take(15))
-                    + (plan.Tags.Count > 15 ? "\n  … and " + (plan.Tags.Count - 15) + " more" : "");
+                    + "\n  " + string.Join("\n  ", plan.WorksetsToCreate.Take(15))
+                    + (plan.WorksetsToCreate.Count > 15 ? "\n  … and " + (plan.WorksetsToCreate.Count - 15) + " more" : "");
 
-            if (plan.Offset > 0)
-                lines += "\n" + plan.Offset.ToString("N0") + " element(s) aren't on a user workset in "
+            if (plan.NotOnUserWorkset > 0)
+                lines += "\n" + plan.NotOnUserWorkset.ToString("N0") + " element(s) aren't on a user workset in "
                     + "the link and land on your active workset.";
 
             return lines;
