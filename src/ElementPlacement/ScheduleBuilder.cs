@@ -111,7 +111,7 @@ namespace ElementPlacement
                     }
 
                     RenameSchedule(schedule, System.String.IsNullOrWhiteSpace(scheduleName) ? StringTable.GetString2622() : scheduleName, result);
-                    result.Revision = 1;
+                    result.Created = 1;
                     result.ElementIds.Add(schedule.Id);
                     tx.Commit();
                 }

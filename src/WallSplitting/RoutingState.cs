@@ -4,11 +4,11 @@ using Autodesk.Revit.DB;
 namespace WallSplitting
 {
     /// <summary>
-    /// Holds a revision number with lists of names and element ids.
+    /// Holds a created count with lists of names and element ids.
     /// </summary>
     public class RoutingState
     {
-        public int Revision { get; set; }
+        public int Created { get; set; }
         /// <summary>
         /// Get-only, so callers change the list in place.
         /// </summary>

@@ -193,9 +193,9 @@ namespace WallSplitting
                                 result.Names.Add(StringTable.StringAt598() + desiredName + StringTable.GetString3199());
                         }
 
-                        // Revision counts only the schedules that reached this point. ElementIds
+                        // Created counts only the schedules that reached this point. ElementIds
                         // lists the same schedules.
-                        result.Revision++;
+                        result.Created++;
                         result.ElementIds.Add(schedule.Id);
                     }
                     catch (Exception ex)

@@ -163,11 +163,11 @@ namespace PELBEZA.Tests
             Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(ViewSchedule)).ToElements());
 
             RoutingState none = builder.CreateFieldSchedule(doc, new ScheduleFieldItem[0], null, "Empty");
-            Assert.Equal(0, none.Revision);
+            Assert.Equal(0, none.Created);
             Assert.Single(none.Names);
 
             RoutingState made = builder.CreateFieldSchedule(doc, fields.Skip(1), new BuiltInCategory[0], "Equipment", "Mark");
-            Assert.Equal(1, made.Revision);
+            Assert.Equal(1, made.Created);
             var schedule = (ViewSchedule)doc.GetElement(made.ElementIds.Single());
             Assert.Equal("Equipment", schedule.Name);
             ScheduleDefinition definition = schedule.Definition;

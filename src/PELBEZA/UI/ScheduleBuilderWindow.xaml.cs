@@ -302,9 +302,9 @@ namespace PELBEZA.UI
                 ElementPlacement.ScheduleBuilder.DefaultCategories, name_,
                 sortField, itemized: true, showTotals: true);
 
-            // A Revision of 0 means nothing was created. In that case the first entry in Names, if
+            // A Created of 0 means nothing was created. In that case the first entry in Names, if
             // any, holds the reason.
-            if (result.Revision == 0)
+            if (result.Created == 0)
             {
                 MultiCatStatus.Text = result.Names.Count > 0
                     ? result.Names[0]
@@ -685,8 +685,8 @@ namespace PELBEZA.UI
 
             RefreshExisting();
 
-            // Revision is reported as the number created, out of the tabs that were valid.
-            string msg = $"Created: {result.Revision} of {valid.Count}";
+            // Created is reported out of the tabs that were valid.
+            string msg = $"Created: {result.Created} of {valid.Count}";
             if (result.Names.Count > 0)
                 msg += "\n\nWarnings:\n" + string.Join("\n", result.Names);
             System.Windows.MessageBox.Show(msg, "Schedules created", System.Windows.MessageBoxButton.OK,
