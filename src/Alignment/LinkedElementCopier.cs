@@ -780,9 +780,9 @@ namespace Alignment
                     try
                     {
                         pairs = ElementCopier.BuildMapping(link.LinkDocument, copiedSources, document, report.ElementIds, transform);
-                        report.Zeta = pairs.ElementPairs.Count - pairs.Level;
-                        report.Eta = pairs.Level;
-                        report.Theta = pairs.StartIndex;
+                        report.PairsByKey = pairs.ElementPairs.Count - pairs.Level;
+                        report.PairsByPosition = pairs.Level;
+                        report.UnpairedSources = pairs.StartIndex;
                     }
                     catch (Exception ex)
                     {
@@ -873,10 +873,10 @@ namespace Alignment
                     report.Checkpoint = stats.UnsupportedCount;
                     report.Found = stats.OutOfScopeCount;
                     report.Skipped = stats.ErrorCount;
-                    report.Left = stats.NotFoundCount;
-                    report.Top = stats.AmbiguousCount;
-                    report.Right = stats.BlockedCount;
-                    report.Epsilon = stats.OutOfRangeCount;
+                    report.NotFound = stats.NotFoundCount;
+                    report.OutOfRange = stats.AmbiguousCount;
+                    report.Ambiguous = stats.BlockedCount;
+                    report.FirstPassBridged = stats.OutOfRangeCount;
                     // UniqueIds collects modified ids from this pairing and from the retry below.
                     foreach (ElementId id in stats.ModifiedElementIds)
                     {
@@ -1089,12 +1089,12 @@ namespace Alignment
                             ConnectorPairFinder.PairingStatistics retry = new ConnectorPairFinder().RunPairing(document, report.ElementIds, remainingConnections, pairs.ElementPairs);
                             report.Attempts = retry.ConnectedCount;
                             report.BatchSize = retry.UnresolvedCount;
-                            report.Priority = retry.NotFoundCount;
+                            report.RetryNotFound = retry.NotFoundCount;
                             report.Weight = retry.AmbiguousCount;
                             report.Rank = retry.BlockedCount;
                             report.Score = retry.UnsupportedCount;
                             report.Sequence = retry.OutOfScopeCount;
-                            report.Revision = retry.ErrorCount;
+                            report.RetryErrors = retry.ErrorCount;
                             report.Generation = retry.ExtendedCount;
                             foreach (ElementId id in retry.ModifiedElementIds)
                             {
@@ -1110,15 +1110,15 @@ namespace Alignment
                             }
                             report.Messages.Clear();
                             report.Messages.AddRange(retry.ReasonList);
-                            // Only these two outcomes trigger a re-comparison. Beta and Gamma are
-                            // set only in that case.
+                            // Only these two outcomes trigger a re-comparison. SettledJoints and
+                            // BridgedJoints are set only in that case.
                             if (retry.AlreadyConnectedCount > 0 || retry.OutOfRangeCount > 0)
                             {
                                 AddNewRoutingElements(document, existingIds, report);
                                 report.Options = ElementComparer.CompareDocuments(document, report.ElementIds, link.LinkDocument, sourceIds, transform, copyParameters, compare, siteTransform);
                                 int movedAfter = report.Options.MovedCount + report.Options.LargeMoveCount;
-                                report.Beta = retry.AlreadyConnectedCount;
-                                report.Gamma = retry.OutOfRangeCount;
+                                report.SettledJoints = retry.AlreadyConnectedCount;
+                                report.BridgedJoints = retry.OutOfRangeCount;
                                 if (movedAfter > movedBefore)
                                 {
                                     report.Labels.Add(StringTable.GetCachedString2072()
@@ -2759,7 +2759,8 @@ namespace Alignment
 
         /// <summary>
         /// Appends host routing elements created since the snapshot and not already listed,
-        /// whatever step created them. Delta accumulates the count over repeated calls.
+        /// whatever step created them. RoutingElementsCreated accumulates the count over repeated
+        /// calls.
         /// </summary>
         private static void AddNewRoutingElements(Document document, HashSet<long> existingIds, ReportState report)
         {
@@ -2798,7 +2799,7 @@ namespace Alignment
                     return;
                 }
                 report.ElementIds.AddRange(added);
-                report.Delta = report.Delta + added.Count;
+                report.RoutingElementsCreated = report.RoutingElementsCreated + added.Count;
             }
             catch
             {
@@ -2898,15 +2899,15 @@ namespace Alignment
         }
 
         /// <summary>
-        /// Clears the workset outcome: IsComplete, and the Kappa, Iota and Lambda counts. Passing
-        /// null adds no label.
+        /// Clears the workset outcome: IsComplete, and the WorksetsKept, WorksetsCreated and
+        /// LeftOnActiveWorkset counts. Passing null adds no label.
         /// </summary>
         private static void ResetWorksetState(ReportState report, string message)
         {
             report.IsComplete = false;
-            report.Kappa = 0;
-            report.Iota = 0;
-            report.Lambda = 0;
+            report.WorksetsKept = 0;
+            report.WorksetsCreated = 0;
+            report.LeftOnActiveWorkset = 0;
             if (!string.IsNullOrEmpty(message))
             {
                 report.Labels.Add(message);
@@ -3109,9 +3110,10 @@ namespace Alignment
         }
 
         /// <summary>
-        /// Preview of workset assignment without changing anything. Timeout is the link's workset
-        /// count. Depth counts sources on a known user workset and Offset counts the rest. Priority
-        /// counts names the host already has, and Tags lists names the host lacks.
+        /// Preview of workset assignment without changing anything. LinkWorksetCount is the link's
+        /// workset count. OnUserWorkset counts sources on a known user workset and NotOnUserWorkset
+        /// counts the rest. ExistingWorksets counts names the host already has, and
+        /// WorksetsToCreate lists names the host lacks.
         /// </summary>
         public ScanOptions BuildWorksetPlan(Document document, Document linkDocument, List<ElementId> sourceIds)
         {
@@ -3119,7 +3121,7 @@ namespace Alignment
             (bool ok, string message, int count) = CheckWorkshared(document, linkDocument);
             plan.IsEnabled = ok;
             plan.Label = message;
-            plan.Timeout = count;
+            plan.LinkWorksetCount = count;
             if (!ok || sourceIds == null)
             {
                 return plan;
@@ -3139,16 +3141,16 @@ namespace Alignment
                     if (linkWorksets.TryGetValue(element.WorksetId.IntegerValue, out name))
                     {
                         used.Add(name);
-                        plan.Depth = plan.Depth + 1;
+                        plan.OnUserWorkset = plan.OnUserWorkset + 1;
                     }
                     else
                     {
-                        plan.Offset = plan.Offset + 1;
+                        plan.NotOnUserWorkset = plan.NotOnUserWorkset + 1;
                     }
                 }
                 catch
                 {
-                    plan.Offset = plan.Offset + 1;
+                    plan.NotOnUserWorkset = plan.NotOnUserWorkset + 1;
                 }
             }
             HashSet<string> hostNames = new HashSet<string>(GetWorksetsByName(document).Keys, StringComparer.OrdinalIgnoreCase);
@@ -3156,11 +3158,11 @@ namespace Alignment
             {
                 if (hostNames.Contains(name))
                 {
-                    plan.Priority = plan.Priority + 1;
+                    plan.ExistingWorksets = plan.ExistingWorksets + 1;
                 }
                 else
                 {
-                    plan.Tags.Add(name);
+                    plan.WorksetsToCreate.Add(name);
                 }
             }
             return plan;
@@ -3229,7 +3231,7 @@ namespace Alignment
             Dictionary<string, string> worksetByKey = BuildWorksetMap(linkDocument, transform, categories);
             if (worksetByKey.Count == 0)
             {
-                report.Lambda = report.ElementIds.Count;
+                report.LeftOnActiveWorkset = report.ElementIds.Count;
                 report.Labels.Add(StringTable.GetCachedString2127());
                 return;
             }
@@ -3274,7 +3276,7 @@ namespace Alignment
                     // Already on the right workset counts as done, without writing the parameter.
                     if (element.WorksetId.IntegerValue == worksetId.IntegerValue)
                     {
-                        report.Kappa = report.Kappa + 1;
+                        report.WorksetsKept = report.WorksetsKept + 1;
                         continue;
                     }
                     Parameter parameter = element.get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM);
@@ -3285,7 +3287,7 @@ namespace Alignment
                     }
                     if (parameter.Set(worksetId.IntegerValue))
                     {
-                        report.Kappa = report.Kappa + 1;
+                        report.WorksetsKept = report.WorksetsKept + 1;
                     }
                     else
                     {
@@ -3297,9 +3299,9 @@ namespace Alignment
                     unresolved++;
                 }
             }
-            // Lambda counts every element left without its workset: unmatched, read-only or
-            // outside the sources' worksets.
-            report.Lambda = unresolved + readOnly + outside;
+            // LeftOnActiveWorkset counts every element left without its workset: unmatched,
+            // read-only or outside the sources' worksets.
+            report.LeftOnActiveWorkset = unresolved + readOnly + outside;
             if (outside > 0)
             {
                 report.Labels.Add(outside.ToString(StringTable.CachedString955()) + StringTable.GetCachedString2128() + StringTable.GetCachedString2129());
@@ -3450,8 +3452,8 @@ namespace Alignment
 
         /// <summary>
         /// Returns the host's name-to-id map, including worksets created here. Blank names are
-        /// skipped. A name that is not unique among all worksets is reported, not created. Iota
-        /// counts creations.
+        /// skipped. A name that is not unique among all worksets is reported, not created.
+        /// WorksetsCreated counts creations.
         /// </summary>
         private static Dictionary<string, WorksetId> EnsureWorksets(Document document, IEnumerable<string> names, ReportState report)
         {
@@ -3472,7 +3474,7 @@ namespace Alignment
                     }
                     Workset workset = Workset.Create(document, name);
                     worksets[workset.Name] = workset.Id;
-                    report.Iota = report.Iota + 1;
+                    report.WorksetsCreated = report.WorksetsCreated + 1;
                 }
                 catch (Exception ex)
                 {

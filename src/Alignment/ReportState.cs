@@ -46,18 +46,18 @@ namespace Alignment
         public int Padding { get; set; }
         public int Margin { get; set; }
         public int Gap { get; set; }
-        public int Left { get; set; }
-        public int Top { get; set; }
-        public int Right { get; set; }
+        public int NotFound { get; set; }
+        public int OutOfRange { get; set; }
+        public int Ambiguous { get; set; }
         public bool IsEnabled { get; set; }
         public int Attempts { get; set; }
         public int BatchSize { get; set; }
-        public int Priority { get; set; }
+        public int RetryNotFound { get; set; }
         public int Weight { get; set; }
         public int Rank { get; set; }
         public int Score { get; set; }
         public int Sequence { get; set; }
-        public int Revision { get; set; }
+        public int RetryErrors { get; set; }
         /// <summary>
         /// This uses an ordinal comparer, so keys are case-sensitive here, unlike ColumnAliases,
         /// TypeCodes, RenameMap, Counters and Keywords.
@@ -144,24 +144,24 @@ namespace Alignment
         /// including with null.
         /// </summary>
         public List<CadWallImport.DimensionCreator.FamilyRecord> Families { get; set; } = new List<CadWallImport.DimensionCreator.FamilyRecord>();
-        public int Alpha { get; set; }
-        public int Beta { get; set; }
-        public int Gamma { get; set; }
+        public int ArrivedAfterAll { get; set; }
+        public int SettledJoints { get; set; }
+        public int BridgedJoints { get; set; }
         public List<PELBEZA.Models.SystemRenameRow> SystemRenames { get; } = new List<PELBEZA.Models.SystemRenameRow>();
         public Dictionary<string, int> RenameMap { get; } = new Dictionary<string, int>(System.StringComparer.OrdinalIgnoreCase);
-        public int Delta { get; set; }
+        public int RoutingElementsCreated { get; set; }
         public double Scale { get; set; }
         public Dictionary<string, int> Counters { get; } = new Dictionary<string, int>(System.StringComparer.OrdinalIgnoreCase);
         public List<string> Notes { get; } = new List<string>();
-        public int Epsilon { get; set; }
-        public int Zeta { get; set; }
-        public int Eta { get; set; }
-        public int Theta { get; set; }
+        public int FirstPassBridged { get; set; }
+        public int PairsByKey { get; set; }
+        public int PairsByPosition { get; set; }
+        public int UnpairedSources { get; set; }
         public Dictionary<string, int> Keywords { get; } = new Dictionary<string, int>(System.StringComparer.OrdinalIgnoreCase);
         public ElementCopier.CopyResult Job { get; set; }
-        public int Iota { get; set; }
-        public int Kappa { get; set; }
-        public int Lambda { get; set; }
+        public int WorksetsCreated { get; set; }
+        public int WorksetsKept { get; set; }
+        public int LeftOnActiveWorkset { get; set; }
         public bool IsComplete { get; set; }
     }
 }

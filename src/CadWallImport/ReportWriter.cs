@@ -378,9 +378,9 @@ namespace CadWallImport
                 // Epoch controls whether the suffix appears, but the suffix prints Anchor and
                 // Mark, not Epoch.
                 text.AppendLine(StringTable.CachedString1235() + comparison.AddedCount.ToString(intFormat) + (state.Epoch <= 0 ? StringTable.EmptyText() : StringTable.CachedString1162() + state.Anchor.ToString(intFormat) + StringTable.CachedString1236() + StringTable.CachedString1237() + state.Mark.ToString(intFormat)));
-                if (state.Alpha > 0)
+                if (state.ArrivedAfterAll > 0)
                 {
-                    text.AppendLine(StringTable.CachedString1238() + state.Alpha.ToString(intFormat) + StringTable.CachedString1198() + StringTable.CachedString1239());
+                    text.AppendLine(StringTable.CachedString1238() + state.ArrivedAfterAll.ToString(intFormat) + StringTable.CachedString1198() + StringTable.CachedString1239());
                 }
 
                 text.AppendLine(StringTable.CachedString1240() + comparison.NoLocationCount.ToString(intFormat) + StringTable.CachedString1241());
@@ -495,9 +495,9 @@ namespace CadWallImport
             {
                 text.AppendLine(StringTable.CachedString1277());
                 text.AppendLine(StringTable.CachedString1278());
-                text.AppendLine(StringTable.CachedString1279() + state.Zeta.ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1280() + state.Eta.ToString(intFormat) + StringTable.CachedString1281());
-                text.AppendLine(StringTable.CachedString1282() + state.Theta.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1279() + state.PairsByKey.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1280() + state.PairsByPosition.ToString(intFormat) + StringTable.CachedString1281());
+                text.AppendLine(StringTable.CachedString1282() + state.UnpairedSources.ToString(intFormat));
                 text.AppendLine(StringTable.CachedString1283() + state.Phase.ToString(intFormat));
                 text.AppendLine(
                     StringTable.CachedString1284() + state.Step.ToString(intFormat) + StringTable.CachedString1147() + state.Scale.ToString(intFormat) + StringTable.StringAt644());
@@ -559,9 +559,9 @@ namespace CadWallImport
                 text.AppendLine(StringTable.CachedString1307() + state.Renamed.ToString(intFormat));
                 AppendCounts(text, StringTable.CachedString1308(), state.TypeCodes);
                 text.AppendLine();
-                if (state.Delta > 0)
+                if (state.RoutingElementsCreated > 0)
                 {
-                    text.AppendLine(StringTable.CachedString1309() + state.Delta.ToString(intFormat) + StringTable.CachedString1310() + StringTable.CachedString1311());
+                    text.AppendLine(StringTable.CachedString1309() + state.RoutingElementsCreated.ToString(intFormat) + StringTable.CachedString1310() + StringTable.CachedString1311());
                 }
 
                 text.AppendLine(StringTable.CachedString1312() + state.MaxDepth.ToString(intFormat) + StringTable.CachedString1313());
@@ -604,9 +604,9 @@ namespace CadWallImport
                 if (state.Margin > 0)
                 {
                     text.AppendLine(StringTable.CachedString1331() + state.Gap.ToString(intFormat));
-                    text.AppendLine(StringTable.CachedString1332() + state.Left.ToString(intFormat));
-                    text.AppendLine(StringTable.CachedString1333() + state.Top.ToString(intFormat));
-                    text.AppendLine(StringTable.CachedString1334() + state.Right.ToString(intFormat));
+                    text.AppendLine(StringTable.CachedString1332() + state.NotFound.ToString(intFormat));
+                    text.AppendLine(StringTable.CachedString1333() + state.OutOfRange.ToString(intFormat));
+                    text.AppendLine(StringTable.CachedString1334() + state.Ambiguous.ToString(intFormat));
                     if (state.IsEnabled)
                     {
                         text.AppendLine();
@@ -617,19 +617,19 @@ namespace CadWallImport
                         text.AppendLine();
                         text.AppendLine(StringTable.CachedString1339());
                         text.AppendLine(StringTable.CachedString1340());
-                        // The first value is Attempts plus Beta and the second is Level. For
+                        // The first value is Attempts plus SettledJoints and the second is Level. For
                         // example, 3 + 2 of 10 prints 5 and 10. The Generation suffix appears only
                         // when Generation is positive.
                         text.AppendLine(
-                            StringTable.CachedString1341() + (state.Attempts + state.Beta).ToString(intFormat) + StringTable.StringAt661() + state.Level.ToString(intFormat)
+                            StringTable.CachedString1341() + (state.Attempts + state.SettledJoints).ToString(intFormat) + StringTable.StringAt661() + state.Level.ToString(intFormat)
                             + (state.Generation <= 0 ? StringTable.EmptyText() : StringTable.CachedString1210() + state.Generation.ToString(intFormat) + StringTable.CachedString1342()));
                         text.AppendLine(StringTable.CachedString1343() + state.BatchSize.ToString(intFormat));
-                        text.AppendLine(StringTable.CachedString1332() + state.Priority.ToString(intFormat) + StringTable.CachedString1344());
+                        text.AppendLine(StringTable.CachedString1332() + state.RetryNotFound.ToString(intFormat) + StringTable.CachedString1344());
                         text.AppendLine(StringTable.CachedString1333() + state.Weight.ToString(intFormat) + StringTable.CachedString1345());
                         text.AppendLine(StringTable.CachedString1334() + state.Rank.ToString(intFormat) + StringTable.CachedString1346());
                         text.AppendLine(StringTable.CachedString1347() + state.Score.ToString(intFormat));
                         text.AppendLine(StringTable.CachedString1348() + state.Sequence.ToString(intFormat));
-                        text.AppendLine(StringTable.CachedString1349() + state.Revision.ToString(intFormat));
+                        text.AppendLine(StringTable.CachedString1349() + state.RetryErrors.ToString(intFormat));
                         if (state.NameIndex.Count > 0)
                         {
                             text.AppendLine();
@@ -662,7 +662,7 @@ namespace CadWallImport
 
                 text.AppendLine(StringTable.CachedString1359() + state.LoadedCount.ToString(intFormat));
                 text.AppendLine(StringTable.CachedString1360() + state.FirstRow.ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1361() + state.Epsilon.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1361() + state.FirstPassBridged.ToString(intFormat));
                 text.AppendLine(StringTable.CachedString1362() + state.Height.ToString(intFormat));
                 text.AppendLine();
                 if (state.Families != null && state.Families.Count > 0)
@@ -761,9 +761,9 @@ namespace CadWallImport
                 text.AppendLine();
                 text.AppendLine(StringTable.CachedString1392());
                 text.AppendLine(StringTable.CachedString1278());
-                text.AppendLine(StringTable.CachedString1393() + state.Kappa.ToString(intFormat));
-                text.AppendLine(StringTable.CachedString1394() + state.Iota.ToString(intFormat));
-                text.AppendLine(StringTable.GetStringAt1395() + state.Lambda.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1393() + state.WorksetsKept.ToString(intFormat));
+                text.AppendLine(StringTable.CachedString1394() + state.WorksetsCreated.ToString(intFormat));
+                text.AppendLine(StringTable.GetStringAt1395() + state.LeftOnActiveWorkset.ToString(intFormat));
                 text.AppendLine();
                 AppendCopyResult(text, state.Job);
             }
