@@ -18,11 +18,9 @@ namespace Alignment
         private static readonly BuiltInParameter[] levelParamsHostOwned = new[]
         {
             BuiltInParameter.WALL_BASE_CONSTRAINT,
-            BuiltInParameter.FAMILY_LEVEL_PARAM,
             BuiltInParameter.FLOOR_HOST_LEVELID,
             BuiltInParameter.ROOF_CONSTRAINT_LEVEL_PARAM,
             BuiltInParameter.CEILING_CONSTRAINT_LEVEL_PARAM,
-            BuiltInParameter.SCHEDULE_LEVEL_PARAM,
             BuiltInParameter.STAIRS_BASE_LEVEL_PARAM,
             BuiltInParameter.RAILING_BASE_LEVEL_PARAM,
             BuiltInParameter.RAILING_TOP_LEVEL_PARAM,
@@ -178,9 +176,9 @@ namespace Alignment
                     continue;
                 }
 
-                // The host-owned check leaves out the generic parameters, so an element that
+                // The host-owned list holds none of the generic parameters, so an element that
                 // names its level only through them lands in Floors.
-                bool isHostOwned = ElementMatchesLevel(el, levelParamsHostOwned.Except(levelParamsGeneric).ToArray(), levelIdValue);
+                bool isHostOwned = ElementMatchesLevel(el, levelParamsHostOwned, levelIdValue);
 
                 if (isHostOwned)
                 {
