@@ -53,10 +53,11 @@ namespace Alignment
                 // Rows whose key or value does not parse are dropped, and a repeated key keeps the
                 // later row's value. Numeric cells are read as numbers; text is parsed with
                 // invariant culture, which makes the point the decimal separator.
+                bool isNumber = valueCell.DataType == XLDataType.Number;
                 double value = 0;
                 if (int.TryParse(keyText, NumberStyles.Any, CultureInfo.InvariantCulture, out int key)
-                    && (valueCell.DataType == XLDataType.Number || double.TryParse(valueText, NumberStyles.Any, CultureInfo.InvariantCulture, out value)))
-                    values[key] = valueCell.DataType == XLDataType.Number ? valueCell.GetDouble() : value;
+                    && (isNumber || double.TryParse(valueText, NumberStyles.Any, CultureInfo.InvariantCulture, out value)))
+                    values[key] = isNumber ? valueCell.GetDouble() : value;
             }
             return values;
         }
