@@ -35,23 +35,6 @@ namespace CadWallImport
         private static string Key(XYZ p)
             => Q(p.X) + StringTable.CachedString990() + Q(p.Y) + StringTable.CachedString990() + Q(p.Z);
 
-        private static void TransformedBounds(BoundingBoxXYZ bbox, Transform xform, out XYZ min, out XYZ max)
-        {
-            double minX = double.MaxValue, minY = double.MaxValue, minZ = double.MaxValue;
-            double maxX = double.MinValue, maxY = double.MinValue, maxZ = double.MinValue;
-            for (int i = 0; i < 8; i++)
-            {
-                var p = xform.OfPoint(new XYZ(
-                    (i & 1) == 0 ? bbox.Min.X : bbox.Max.X,
-                    (i & 2) == 0 ? bbox.Min.Y : bbox.Max.Y,
-                    (i & 4) == 0 ? bbox.Min.Z : bbox.Max.Z));
-                minX = Math.Min(minX, p.X); minY = Math.Min(minY, p.Y); minZ = Math.Min(minZ, p.Z);
-                maxX = Math.Max(maxX, p.X); maxY = Math.Max(maxY, p.Y); maxZ = Math.Max(maxZ, p.Z);
-            }
-            min = new XYZ(minX, minY, minZ);
-            max = new XYZ(maxX, maxY, maxZ);
-        }
-
         /// <summary>
         /// Возвращает строку-ключ для позиции/геометрии элемента с учётом
         /// категории.
@@ -133,9 +116,8 @@ namespace CadWallImport
                 var bbox = element.get_BoundingBox(null);
                 if (bbox != null)
                 {
-                    XYZ pMin, pMax;
-                    TransformedBounds(bbox, xform, out pMin, out pMax);
-                    return categoryId.ToString() + StringTable.CachedString1105() + Key(pMin) + StringTable.CachedString771() + Key(pMax);
+                    var box = WallSplitting.WallSplitter3.TransformBox(bbox, xform);
+                    return categoryId.ToString() + StringTable.CachedString1105() + Key(box.Min) + StringTable.CachedString771() + Key(box.Max);
                 }
 
                 // Null means no key could be built, both here and after any exception, so callers

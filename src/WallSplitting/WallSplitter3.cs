@@ -127,7 +127,7 @@ namespace WallSplitting
             return candidates;
         }
 
-        private static BoundingBoxXYZ TransformBox(BoundingBoxXYZ box, Transform transform)
+        internal static BoundingBoxXYZ TransformBox(BoundingBoxXYZ box, Transform transform)
         {
             // The link transform is composed with the box's own transform. All eight corners are
             // mapped and re-bounded, giving an axis-aligned box in host coordinates. A box rotated
