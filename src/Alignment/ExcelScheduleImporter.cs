@@ -175,8 +175,7 @@ namespace Alignment
                 // headerFirst, ends the header at its last row. The first such
                 // merge found wins, and the row scan below is skipped.
                 if (address.FirstAddress.ColumnNumber == firstColumn && address.LastAddress.ColumnNumber == firstColumn
-                    && address.FirstAddress.RowNumber == headerFirst && address.LastAddress.RowNumber > address.FirstAddress.RowNumber
-                    && address.FirstAddress.RowNumber <= headerFirst + MaxHeaderRows)
+                    && address.FirstAddress.RowNumber == headerFirst && address.LastAddress.RowNumber > address.FirstAddress.RowNumber)
                     return address.LastAddress.RowNumber;
             }
 
