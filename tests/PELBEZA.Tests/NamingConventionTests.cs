@@ -33,6 +33,9 @@ namespace PELBEZA.Tests
             FamilySymbol other = AddType(doc, BuiltInCategory.OST_StructuralColumns, "Concrete Column", "400x400");
             FamilySymbol door = AddType(doc, BuiltInCategory.OST_Doors, "Single Door", "900");
             var wallType = doc.AddElement(new WallType { Name = "Generic 200", Category = Category.GetCategory(doc, BuiltInCategory.OST_Walls) });
+            // Both columns are library aluminium: "Metal - Aluminum" is named aluminium, not steel.
+            var aluminium = doc.AddElement(new Material { Name = "Metal - Aluminum" });
+            foreach (var s in new[] { column, other }) s.AddParameter("Structural Material", StorageType.ElementId).Set(aluminium.Id);
 
             var mapper = new CategoryMapper();
             const OptionKind structural = OptionKind.Extended;
@@ -54,6 +57,7 @@ namespace PELBEZA.Tests
             ElementNotice renamed = mapper.RenameType(doc, item);
             Assert.True(renamed.Visible);
             Assert.StartsWith("ST-" + item.SelectedCategory.Code + "-", column.Name);
+            Assert.Contains("-ALM-", column.Name);
             Assert.Equal(column.Name, renamed.Items.Single().Item2);
             Assert.True(mapper.RenameSystemType(doc, system).Visible);
             Assert.Equal(CategoryMapper.SanitizeName(system.NewName), wallType.Name);

@@ -501,14 +501,15 @@ namespace PELBEZA.Models
             if (string.IsNullOrWhiteSpace(name)) return "RCON";
             string n = name.ToLowerInvariant();
 
-            // Order matters here. "plain" is tested before bare "concrete", and concrete before
-            // masonry, so "Concrete Block" gives "RCON" and "Plain Concrete" gives "PCON".
+            // Order matters here. "plain" is tested before bare "concrete", concrete before
+            // masonry, and aluminium before metal, so "Concrete Block" gives "RCON", "Plain
+            // Concrete" gives "PCON" and "Metal - Aluminum" gives "ALM".
             if (n.Contains("plain") && n.Contains("concrete")) return "PCON";
             if (n.Contains("concrete")) return "RCON";
+            if (n.Contains("alumin")) return "ALM";
             // "Cast Iron" gives "STL".
             if (n.Contains("steel") || n.Contains("metal") || n.Contains("iron")) return "STL";
             if (n.Contains("timber") || n.Contains("wood")) return "TMB";
-            if (n.Contains("alumin")) return "ALM";
             if (n.Contains("brick") || n.Contains("block") || n.Contains("mason")) return "MAS";
             if (n.Contains("glass")) return "GLS";
             return "RCON";
