@@ -54,9 +54,8 @@ namespace WallSplitting
                 get
                 {
                     if (Entries.Count == 0) return "No used pipe or duct types found in Project 1.";
-                    // Reached when no matched entry has warnings, including when no entry matched
-                    // at all.
-                    if (MatchedCount == 0) return "Project 1 used pipe/duct types are present and matched in Project 2.";
+                    // Reached only when every entry is matched and none has warnings.
+                    if (MatchedCount == 0 && MismatchedCount == 0) return "Project 1 used pipe/duct types are present and matched in Project 2.";
                     string format = StringTable.CachedString955();
                     return MatchedCount.ToString(format) + StringTable.GetCachedString4517() + StringTable.GetCachedString4518()
                         + TotalInstances.ToString(format) + StringTable.GetCachedString4519() + StringTable.GetCachedString4520();

@@ -56,6 +56,10 @@ namespace PELBEZA.Tests
         {
             var host = new Document("Host");
             var link = Link(out var ids);
+            // The empty host holds no type of the link's pipes, so none of them is called matched.
+            var routing = WallSplitting.RoutingComparison.CompareDocuments(host, link.LinkDocument, ids);
+            Assert.Equal(1, routing.MismatchedCount);
+            Assert.DoesNotContain("present and matched", routing.Summary);
             ReportState report = Copy(host, link, ids);
 
             Assert.Equal(2, report.ElementIds.Count);
