@@ -163,7 +163,8 @@ namespace Alignment
         }
 
         // Finds where the header block ends. Walks down from the first header row and
-        // keeps the last row with at least two filled cells that is not data.
+        // keeps the last row with at least two filled cells that is not data. The header names
+        // its first column once; the next such row that fills that column again is data.
         private int FindHeaderEnd(IXLWorksheet sheet, Dictionary<long, string> mergedValues, int headerFirst, int lastRow,
                                 int firstColumn, int lastColumn)
         {
@@ -179,7 +180,7 @@ namespace Alignment
                     return address.LastAddress.RowNumber;
             }
 
-            int headerLast = headerFirst;
+            int headerLast = headerFirst, named = 0;
             // Caps the scan at MaxHeaderRows + 1 rows; with headerFirst 2 it checks rows 2 to 14,
             // or fewer if the sheet ends sooner.
             int limit = System.Math.Min(lastRow, headerFirst + MaxHeaderRows);
@@ -210,7 +211,10 @@ namespace Alignment
                 // it does not extend the header block.
                 if (distinct.Count == 1 && filled > 1) continue;
 
-                // Rows with a single filled cell neither extend the header nor stop the scan.
+                // Rows with a single filled cell neither extend the header nor stop the scan. The
+                // cell's own text is read, so a first-column label merged down the header counts once.
+                if (filled >= 2 && !string.IsNullOrWhiteSpace(sheet.Cell(r, firstColumn).GetString()) && named++ > 0)
+                    break;
                 if (filled >= 2)
                     headerLast = r;
             }

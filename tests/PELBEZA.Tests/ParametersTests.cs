@@ -233,6 +233,11 @@ namespace PELBEZA.Tests
             string merged = EquipmentWorkbook();
             using (var book = new XLWorkbook(merged)) { book.Worksheet(1).Range("A4:A5").Merge(); book.Save(); }
             Assert.Equal(new[] { "AHU-1", "AHU-2", "AHU-2" }, new ScheduleImporter().ImportWorkbook(merged).Schedules.Single().Rows.Select(r => r.Key));
+
+            // Text data rows (one number each) are data too: the header ends above the next row filling the first column.
+            string text = EquipmentWorkbook();
+            using (var book = new XLWorkbook(text)) { book.Worksheet(1).Range("B3:B5").Value = "Roof"; book.Save(); }
+            Assert.Equal(new[] { "AHU-1", "AHU-2", "AHU-9" }, new ScheduleImporter().ImportWorkbook(text).Schedules.Single().Rows.Select(r => r.Key));
         }
 
         /// <summary>Options as the window sets them: the user's shared parameter file, values written, no schedule view.</summary>
