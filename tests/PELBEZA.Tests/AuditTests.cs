@@ -164,6 +164,8 @@ namespace PELBEZA.Tests
                 Assert.Equal(3, wb.Worksheet("Audit_Elements").RowsUsed().Count(r => r.Cell(1).GetString() == id));
                 Assert.Equal(AuditChecks3.BuiltInChecks().Count + 1, checks.RowsUsed().Count());
                 Assert.Equal("Office", wb.Worksheet("Audit").Cell(2, 4).GetString());
+                // fail_count (column 11) counts the checks whose result is Fail.
+                Assert.Equal(checks.RowsUsed().Count(r => r.Cell(5).GetString() == "Fail").ToString(), wb.Worksheet("Audit").Cell(2, 11).GetString());
             }
             Assert.NotNull(Send(uidoc, new AuditRequest { Action = AuditAction.RunPowerBiExport, PbiFolder = Path.Combine(folder, "gone") }).Error);
         }

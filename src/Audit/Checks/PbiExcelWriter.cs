@@ -88,17 +88,17 @@ namespace Audit.Checks
             PbiFileRow f = run.File;
 
             int pass  = run.Checks.Count(c => c.Result == "Pass");
-            int warn  = run.Checks.Count(c => c.Result == "Fail");
-            int fail  = run.Checks.Count(c => c.Result == "NotRun");
+            int warn  = run.Checks.Count(c => c.Result == "NotRun");
+            int fail  = run.Checks.Count(c => c.Result == "Fail");
             int error = run.Checks.Count(c => c.Result == "Error");
             int notrun= run.Checks.Count(c => c.Result == "Skipped");
 
-            int total = pass + warn;
-            // The score rounds half away from zero: pass 3 and warn 1 give 75, and pass 1 and warn
+            int total = pass + fail;
+            // The score rounds half away from zero: pass 3 and fail 1 give 75, and pass 1 and fail
             // 7 give 12.5, which becomes 13. When total is zero the score is 0, which avoids
             // dividing by zero.
             int score = total == 0 ? 0 : (int)Math.Round(100.0 * pass / total, MidpointRounding.AwayFromZero);
-            string result = warn > 0 || error > 0 ? "Fail" : "Pass";
+            string result = fail > 0 || error > 0 ? "Fail" : "Pass";
 
             WriteRow(ws, 2, new[]
             {
