@@ -164,6 +164,29 @@ namespace PELBEZA.Tests
         }
 
         [Fact]
+        public void AreaAndSpaceChecksFlagTheirOwnCategory()
+        {
+            var doc = new Document();
+            SpatialElement Add(SpatialElement e, BuiltInCategory category, bool placed)
+            {
+                e.Category = Category.GetCategory(doc, category);
+                e.Number = "7";
+                e.Location = placed ? new LocationPoint(new XYZ(0, 0, 0)) : null;
+                return doc.AddElement(e);
+            }
+            long unplacedArea = Add(new SpatialElement(), BuiltInCategory.OST_Areas, false).Id.Value;
+            long zeroArea = Add(new SpatialElement(), BuiltInCategory.OST_Areas, true).Id.Value;
+            long unplacedSpace = Add(new Autodesk.Revit.DB.Mechanical.Space(), BuiltInCategory.OST_MEPSpaces, false).Id.Value;
+            Add(new Autodesk.Revit.DB.Mechanical.Space(), BuiltInCategory.OST_MEPSpaces, true);
+            long[] Flagged(string key) => Rows(Run(doc, AuditRuleset.Defaults(), new McDefinitionCheck(CheckRegistry.FindCheck(key)))).Select(r => r.Item3).OrderBy(i => i).ToArray();
+
+            Assert.Equal(new[] { unplacedArea }, Flagged(StringTable.StringAt4166()));
+            Assert.Equal(new[] { zeroArea }, Flagged(StringTable.StringAt4169()));
+            Assert.Equal(new[] { unplacedArea, zeroArea }, Flagged(StringTable.StringAt4172()));
+            Assert.Equal(new[] { unplacedSpace }, Flagged(StringTable.StringAt4175()));
+        }
+
+        [Fact]
         public void ModelCheckerDefinitionCheckGradesItsValueAgainstTheRule()
         {
             McCheckDef north = CheckRegistry.FindCheck(StringTable.GetTableString4061());

@@ -104,15 +104,15 @@ namespace Audit.Checks
             => ReportElements(ctx, finding, WithDuplicateNumbers(CollectSpatialElements(ctx.Doc, BuiltInCategory.OST_Rooms)));
 
         public static void ReportAreasWithoutLocation(AuditContext ctx, AuditSectionWriter finding)
-            => ReportElements(ctx, finding, CollectSpatialElements(ctx.Doc, BuiltInCategory.OST_MEPSpaces).Where(IsNotLocated));
+            => ReportElements(ctx, finding, CollectSpatialElements(ctx.Doc, BuiltInCategory.OST_Areas).Where(IsNotLocated));
 
         public static void ReportAreasWithZeroArea(AuditContext ctx, AuditSectionWriter finding)
-            => ReportElements(ctx, finding, CollectSpatialElements(ctx.Doc, BuiltInCategory.OST_MEPSpaces).Where(IsLocatedWithZeroArea));
+            => ReportElements(ctx, finding, CollectSpatialElements(ctx.Doc, BuiltInCategory.OST_Areas).Where(IsLocatedWithZeroArea));
 
         public static void ReportDuplicateAreaNumbers(AuditContext ctx, AuditSectionWriter finding)
-            => ReportElements(ctx, finding, WithDuplicateNumbers(CollectSpatialElements(ctx.Doc, BuiltInCategory.OST_MEPSpaces)));
+            => ReportElements(ctx, finding, WithDuplicateNumbers(CollectSpatialElements(ctx.Doc, BuiltInCategory.OST_Areas)));
 
         public static void ReportSpacesWithoutLocation(AuditContext ctx, AuditSectionWriter finding)
-            => ReportElements(ctx, finding, CollectSpatialElements(ctx.Doc, BuiltInCategory.OST_Areas).Where(IsNotLocated));
+            => ReportElements(ctx, finding, CollectSpatialElements(ctx.Doc, BuiltInCategory.OST_MEPSpaces).Where(IsNotLocated));
     }
 }
