@@ -81,7 +81,10 @@ namespace PELBEZA.UI
 
             string remembered = UserSettings.GetExistingFile(KeyCadDxf);
             if (!string.IsNullOrEmpty(remembered))
+            {
                 DxfPathBox.Text = remembered;
+                LoadLayers(remembered);
+            }
 
             // Set last, so the default text and selections written above do not count as user
             // changes.
