@@ -180,7 +180,8 @@ namespace Alignment
                     return address.LastAddress.RowNumber;
             }
 
-            int headerLast = headerFirst, named = 0;
+            int headerLast = headerFirst;
+            bool named = false;
             // Caps the scan at MaxHeaderRows + 1 rows; with headerFirst 2 it checks rows 2 to 14,
             // or fewer if the sheet ends sooner.
             int limit = System.Math.Min(lastRow, headerFirst + MaxHeaderRows);
@@ -211,12 +212,18 @@ namespace Alignment
                 // it does not extend the header block.
                 if (distinct.Count == 1 && filled > 1) continue;
 
-                // Rows with a single filled cell neither extend the header nor stop the scan. The
-                // cell's own text is read, so a first-column label merged down the header counts once.
-                if (filled >= 2 && !string.IsNullOrWhiteSpace(sheet.Cell(r, firstColumn).GetString()) && named++ > 0)
-                    break;
+                // Rows with a single filled cell neither extend the header nor stop the scan.
                 if (filled >= 2)
+                {
+                    // The cell's own text is read, so a first-column label merged down the header
+                    // names the column once.
+                    if (!string.IsNullOrWhiteSpace(sheet.Cell(r, firstColumn).GetString()))
+                    {
+                        if (named) break;
+                        named = true;
+                    }
                     headerLast = r;
+                }
             }
 
             return headerLast;
